@@ -1,0 +1,9 @@
+#nullable enable
+using UnityEngine;
+
+namespace Torrinex
+{
+    /// <summary>Marks a renderer/attachment as contained by its parent wearable.</summary>
+    [DisallowMultipleComponent]
+    public sealed class WearableContactDecoration : MonoBehaviour { }
+}

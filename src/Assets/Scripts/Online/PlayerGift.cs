@@ -1,0 +1,17 @@
+using System;
+using UnityEngine;
+
+namespace Torrinex
+{
+    [Serializable]
+    public sealed class PlayerGift
+    {
+        public string id, type, itemId, currency, name, image, message;
+        public int amount;
+        public long createdAt, readAt;
+    }
+    [Serializable]
+    public sealed class PlayerGiftList { public PlayerGift[] gifts = Array.Empty<PlayerGift>(); }
+    [Serializable]
+    internal sealed class GiftReadRequest { public string id; }
+}

@@ -1,0 +1,63 @@
+using System;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
+using UnityEngine.Networking;
+using UnityEngine.UI;
+
+namespace Torrinex
+{
+    public sealed partial class GameMenu : MonoBehaviour
+    {
+        private void HoopChoice()
+        {
+            Row hoopRow = null;
+            Choice(caa.eei.Ja(),
+                HoopModes.Describe(HoopModes.Selected),
+                () => HoopModes.Name(HoopModes.Selected),
+                direction =>
+                {
+                    HoopModes.Cycle(direction);
+                    Preferences.HoopMode = HoopModes.Selected;
+                    hoopRow.Description = caa.eei.Jy(caa.eei.Ja(), HoopModes.Describe(HoopModes.Selected));
+                });
+            hoopRow = rows[rows.Count - 1];
+        }
+
+        private void TimeOfDayChoice()
+        {
+            Row row = null;
+            Choice(caa.eei.JB(),
+                TimesOfDay.Describe(TimesOfDay.Selected),
+                () => TimesOfDay.Name(TimesOfDay.Selected),
+                direction =>
+                {
+                    TimesOfDay.Cycle(direction);
+                    if (Page == MenuPage.Admin)
+                    {
+                        TimesOfDay.Apply(TimesOfDay.Selected);
+                        Preferences.TimeOfDay = TimesOfDay.Selected;
+                    }
+                    (row ?? rows[rows.Count - 1]).Description = caa.eei.Jy(caa.eei.JB(), TimesOfDay.Describe(TimesOfDay.Selected));
+                });
+            row = rows[rows.Count - 1];
+        }
+
+        private void SchemeChoice()
+        {
+            if (!PlayerAccess.IsAdmin) return;
+            bool appliesNow = Page == MenuPage.Admin;
+            Add(caa.eei.Jb(), appliesNow ? caa.eei.Jc() : caa.eei.JC(), () =>
+            {
+                localScheme = ControlScheme.Cycle(localScheme);
+                if (appliesNow)
+                {
+                    Hoop.ActiveScheme = localScheme;
+                }
+                Preferences.ControlScheme = localScheme;
+            }, RulesetLabel(localScheme).ToUpperInvariant(), false, 0);
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Torrinex
+{
+    public sealed class LanternTarget : MonoBehaviour
+    {
+    }
+}
