@@ -781,6 +781,8 @@ namespace UnityEngine.SceneManagement
     {
         internal static readonly Dictionary<int, string> names = new Dictionary<int, string> { { 1, "Courtyard" } };
         internal static Scene activeScene = new Scene(1);
+        /// <summary>Scenes created with their own 3D physics scene (read by the physics stand-in).</summary>
+        internal static readonly HashSet<int> localPhysics = new HashSet<int>();
         static int nextHandle = 2;
         public static int sceneCount => names.Count;
         public static Scene GetActiveScene() => activeScene;
@@ -790,6 +792,7 @@ namespace UnityEngine.SceneManagement
         {
             var s = new Scene(nextHandle++);
             names[s.handle] = sceneName;
+            if ((parameters.localPhysicsMode & LocalPhysicsMode.Physics3D) != 0) localPhysics.Add(s.handle);
             return s;
         }
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
