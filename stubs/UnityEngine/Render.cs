@@ -544,6 +544,14 @@ namespace UnityEngine
         public void SetVertices(Vector3[] v, int start, int length) => vertices = v.Skip(start).Take(length).ToArray();
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds, int baseVertex)
             => SetTriangles(baseVertex == 0 ? tris : tris.Select(i => i + baseVertex).ToArray(), submesh, calculateBounds);
+        public void SetTriangles(int[] tris, int trianglesStart, int trianglesLength, int submesh, bool calculateBounds = true, int baseVertex = 0)
+            => SetTriangles(tris.Skip(trianglesStart).Take(trianglesLength).ToArray(), submesh, calculateBounds, baseVertex);
+        public void SetTriangles(List<int> tris, int trianglesStart, int trianglesLength, int submesh, bool calculateBounds = true, int baseVertex = 0)
+            => SetTriangles(tris.Skip(trianglesStart).Take(trianglesLength).ToArray(), submesh, calculateBounds, baseVertex);
+        public void SetTriangles(List<int> tris, int submesh, bool calculateBounds, int baseVertex) => SetTriangles(tris.ToArray(), submesh, calculateBounds, baseVertex);
+        public void SetNormals(List<Vector3> v, int start, int length) => normals = v.Skip(start).Take(length).ToArray();
+        public void SetColors(List<Color> v, int start, int length) => colors = v.Skip(start).Take(length).ToArray();
+        public void SetUVs(int channel, List<Vector2> v, int start, int length) => SetUVs(channel, v.Skip(start).Take(length).ToArray());
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true, 0);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) => SetIndices(indices, topology, submesh, calculateBounds, 0);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds, int baseVertex)
