@@ -16,7 +16,7 @@ namespace TorrinexPlayer
         {
             Engine.Boot(Environment.GetCommandLineArgs());
             Application.version = typeof(Program).Assembly.GetName().Version is { } v ? $"{v.Major}.{v.Minor}.{v.Build}" : "1.0.0";
-            var game = Assembly.Load("Torrinex");
+            var game = Assembly.Load("Assembly-CSharp");
             var input = new Commands();
             input.Start();
 
