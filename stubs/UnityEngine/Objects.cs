@@ -732,15 +732,21 @@ namespace UnityEngine
         public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed
         {
-            add { if (doneField) value(this); else completedHandlers += value; }
-            remove { completedHandlers -= value; }
+            // Locked: Finish may run on a worker thread (web requests) while the main thread subscribes.
+            add { bool now; lock (gate) { now = doneField; if (!now) completedHandlers += value; } if (now) value(this); }
+            remove { lock (gate) completedHandlers -= value; }
         }
+        readonly object gate = new object();
         /// <summary>Marks the operation done; the completed callbacks run on the main thread.</summary>
         internal void Finish()
         {
-            if (doneField) return;
-            progress = 1f; doneField = true;
-            var handlers = completedHandlers; completedHandlers = null;
+            Action<AsyncOperation> handlers;
+            lock (gate)
+            {
+                if (doneField) return;
+                progress = 1f; doneField = true;
+                handlers = completedHandlers; completedHandlers = null;
+            }
             if (handlers != null) Engine.Post(() => handlers(this));
         }
     }
