@@ -138,6 +138,7 @@ namespace UnityEngine.InputSystem
             QueuedEvent[] events;
             lock (queue) { events = queue.ToArray(); queue.Clear(); }
             foreach (var device in deviceArray) device.BeginUpdate();
+            (Keyboard.current)?.typedThisUpdate.Clear();
             foreach (var e in events)
             {
                 if (!e.device.added) continue;
@@ -148,6 +149,10 @@ namespace UnityEngine.InputSystem
                 }
                 catch (Exception ex) { Debug.LogException(ex); }
             }
+            // The focused text field edits with Backspace, Delete, Enter and Escape (typed text reaches it through RaiseText).
+            if (Keyboard.current is Keyboard kb && UnityEngine.UI.InputField.focused != null)
+                foreach (var (key, c) in new[] { (kb.backspaceKey, '\b'), (kb.deleteKey, (char)127), (kb.enterKey, '\n'), (kb.numpadEnterKey, '\n'), (kb.escapeKey, (char)27) })
+                    if (key.wasPressedThisFrame && !kb.typedThisUpdate.Contains(c)) UnityEngine.UI.InputField.TypeCharacter(c);
         }
     }
 
@@ -377,7 +382,8 @@ namespace UnityEngine.InputSystem
 
         /// <summary>Raised at the input update for each character typed (feeds InputField).</summary>
         public event Action<char> onTextInput { add => textInput += value; remove => textInput -= value; }
-        internal void RaiseText(char c) => textInput?.Invoke(c);
+        internal readonly System.Collections.Generic.HashSet<char> typedThisUpdate = new System.Collections.Generic.HashSet<char>();
+        internal void RaiseText(char c) { typedThisUpdate.Add(c); textInput?.Invoke(c); UnityEngine.UI.InputField.TypeCharacter(c); }
 
         public override void MakeCurrent() => current = this;
         internal override void OnAdded() { if (current == null) current = this; }
@@ -997,7 +1003,7 @@ namespace UnityEngine.InputSystem.DualShock
 namespace UnityEngine.InputSystem.UI
 {
     /// <summary>The UI input module on the EventSystem object; the stand-in's UI reads devices directly, so it holds no actions.</summary>
-    public class InputSystemUIInputModule : MonoBehaviour
+    public class InputSystemUIInputModule : UnityEngine.EventSystems.BaseInputModule
     {
         public float moveRepeatDelay { get; set; } = 0.5f;
         public float moveRepeatRate { get; set; } = 0.1f;
