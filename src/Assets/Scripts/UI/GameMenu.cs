@@ -8,6 +8,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.InputSystem;
 using UnityEngine.Networking;
 using UnityEngine.UI;
+using Root = caa.eei;
 
 namespace Torrinex
 {

@@ -3,7 +3,7 @@ using System.Linq;
 using MagicaCloth2;
 using UnityEngine;
 using static UnityEngine.Mathf;
-using static Torrinex.caa.eei;
+using static caa.eei;
 
 namespace Torrinex {
     // Worn clothing gets character contact volumes, but never another cloth

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
-using static Torrinex.caa.eei;
+using static caa.eei;
 
 namespace Torrinex {
     // A wearable is motion and, where declared, cloth — never world physics.

@@ -40,7 +40,7 @@ namespace Torrinex {
                 bool rejected = false;
                 try { ProtectedContent.Read(root, password, "mesh/obj"); }
                 catch (InvalidDataException) { rejected = true; }
-                if (!rejected || Directory.GetFiles(root).Any(p => !p.EndsWith(".wzc"))) throw new Exception("corrupt protected object was not rejected and discarded");
+                if (!rejected || Directory.GetFiles(root).Any(p => !p.EndsWith(".wz2"))) throw new Exception("corrupt protected object was not rejected and discarded");
                 Debug.Log("TorrinexContentProtectionProbe:PASS");
                 Application.Quit(0);
                 return;
