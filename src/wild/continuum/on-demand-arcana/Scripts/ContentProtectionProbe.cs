@@ -9,7 +9,7 @@ namespace Torrinex {
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Run() {
             if (!Environment.GetCommandLineArgs().Contains("--torrinex-protection-probe")) return;
-            string password = "code §X/南" + new string('x', 16_384);
+            string password = "protection-probe-" + Guid.NewGuid().ToString("N");
             string root = Path.Combine(Path.GetTempPath(), "torrinex.protection-probe." + Guid.NewGuid().ToString("N"));
             GameObject test = null;
             Texture2D mark = null;
@@ -17,8 +17,8 @@ namespace Torrinex {
                 mark = new Texture2D(2, 2);
                 byte[] png = mark.EncodeToPNG();
                 ProtectedContent.Write(root, password, "tex", png);
-                ProtectedContent.Write(root, password, "mesh/obj", Encoding.UTF8.GetBytes(BundledSyrinor.Text));
-                var oddment = new Oddment { id = "recovery-proof-" + password, castAsset = password, recipe = "phantom/cyclone", slot = 0 };
+                ProtectedContent.Write(root, password, PolyPal.ReferenceCompatibility.Identity, Encoding.UTF8.GetBytes(BundledSyrinor.Text));
+                var oddment = new Oddment { id = "recovery-proof-" + password, castAsset = password, recipe = "phantom/cyclone", slot = CoreText.KkL };
                 test = new GameObject("ContentProtectionProbe");
                 GameObject model = SyrinorAsset.BuildFromDirectory(oddment, test.transform, root, true);
                 if (model.GetComponentInChildren<MeshFilter>().sharedMesh.vertexCount != 3
@@ -28,17 +28,17 @@ namespace Torrinex {
                 oldModule.components = new[] { new CollectionComponent {
                     id = "phantom/cyclone", anchor = "cloak", position = new float[3], rotation = new float[3], scale = new[]{1f,1f,1f}, parts = oldModule.parts } };
                 oldModule.parts = null;
-                oldModule.format = "torrinex.syrinor.mesh.v2";
-                ProtectedContent.Write(root, password, "mesh/obj", Encoding.UTF8.GetBytes(JsonUtility.ToJson(oldModule)));
+                oldModule.format = SyrinorAsset.NativeFormat;
+                ProtectedContent.Write(root, password, PolyPal.ReferenceCompatibility.Identity, Encoding.UTF8.GetBytes(JsonUtility.ToJson(oldModule)));
                 if (SyrinorAsset.BuildFromDirectory(oddment, test.transform, root, true)
                         .GetComponentInChildren<MeshFilter>().sharedMesh.vertexCount != 3)
                     throw new Exception("old whole-body module did not recover its retained mesh, atlas, and output settings");
-                string module = ProtectedContent.PathFor(root, "mesh/obj");
+                string module = ProtectedContent.PathFor(root, PolyPal.ReferenceCompatibility.Identity);
                 byte[] corrupt = File.ReadAllBytes(module);
                 corrupt[24] ^= 1;
                 File.WriteAllBytes(module, corrupt);
                 bool rejected = false;
-                try { ProtectedContent.Read(root, password, "mesh/obj"); }
+                try { ProtectedContent.Read(root, password, PolyPal.ReferenceCompatibility.Identity); }
                 catch (InvalidDataException) { rejected = true; }
                 if (!rejected || Directory.GetFiles(root).Any(p => !p.EndsWith(".wz2"))) throw new Exception("corrupt protected object was not rejected and discarded");
                 Debug.Log("TorrinexContentProtectionProbe:PASS");
