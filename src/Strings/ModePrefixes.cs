@@ -1,0 +1,8 @@
+namespace Torrinex
+{
+    /// <summary>Id prefix of the bundled sovereign pieces.</summary>
+    public static class ModePrefixes
+    {
+        public const string Bundle = SpecialEntitlements.SovereignPrefix;
+    }
+}

@@ -1,0 +1,7 @@
+namespace Torrinex
+{
+    public static class SparkStrings
+    {
+        public const string AssignedLesson = "Your assigned lesson";
+    }
+}
