@@ -14,16 +14,18 @@ namespace Torrinex
             public const string Desktop = "--collection-gameplay";
             public const string Win = "-probe";
         }
-        public static class PlayFab
+        /// <summary>An instance, not a nested class: one of its members is itself named PlayFab.</summary>
+        public static readonly PlayFabWords PlayFab = new PlayFabWords();
+        public sealed class PlayFabWords
         {
-            public const string Gesture = "Collection";
-            public const string I = "Gameplay";
-            public const string Player = "Probe";
-            public const string Blurred = "CollectionGameplayProbe:PASS";
-            public const string PlayFab = "CollectionGameplayProbe";
-            public const string Pop = ":FAIL ";
-            public const string Log = "launcher.log";
-            public const string Prospective = "The probe output folder holds files from another run.";
+            public readonly string Gesture = "Collection";
+            public readonly string I = "Gameplay";
+            public readonly string Player = "Probe";
+            public readonly string Blurred = "CollectionGameplayProbe:PASS";
+            public readonly string PlayFab = "CollectionGameplayProbe";
+            public readonly string Pop = ":FAIL ";
+            public readonly string Log = "launcher.log";
+            public readonly string Prospective = "The probe output folder holds files from another run.";
         }
         public static class File
         {
