@@ -13,8 +13,8 @@ namespace Torrinex
         public const string faq = "head";
         public const string KkT = "oddment";
         public const string KkB = "spin";
-        public const string KkU = CollectionAsset.Format;
-        public const string KkW = CollectionAsset.PhysicalFormat;
+        public const string KkU = "torrinex.collection.v1"; // = CollectionAsset.Format
+        public const string KkW = "torrinex.collection.v2"; // = CollectionAsset.PhysicalFormat
         public const string KkX = "syrinor-native";
 
         // Part shading: standard, garment, lit (URP Lit), hair.

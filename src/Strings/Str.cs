@@ -19,7 +19,7 @@ namespace Torrinex
             public const string Outfit2 = "outfit.pantsuit";
             public const string Posy = "outfit.posy";
             public const string Skirt = "skirt";
-            public const string SovereignHat = SpecialEntitlements.SovereignHat;
+            public const string SovereignHat = "hollow-sovereign.hat"; // = SpecialEntitlements.SovereignHat
         }
         public static class Outfits
         {
