@@ -13,11 +13,11 @@ namespace Torrinex
         {
             [""] = "",
 
-            // Owner and identity.
+            // Owner and identity (the macOS bundle ids follow the shop review identifier "com.ixmevan.syrinor.…").
             ["812129272906829119717592132245710817121762042"] = GameUpdatePlan.Owner,
             ["87156188158131176"] = "GameUpdater",
-            ["8290296642902192760211167840644422458961152015921061781832211181"] = "com.torrinex.game",
-            ["8290296642902192760211167810878023206261147862037836330067821"] = "com.torrinex.syrinor",
+            ["8290296642902192760211167840644422458961152015921061781832211181"] = "com.ixmevan.syrinor",
+            ["8290296642902192760211167810878023206261147862037836330067821"] = "com.ixmevan.torrinex",
 
             // Cache folders: LocalAppData/Torrinex/Updates on Windows, ~/Library/Caches/<bundle id>/Updates on macOS.
             ["822721282923137236090216212721152159152461"] = "Torrinex",

@@ -1,8 +1,9 @@
 namespace Torrinex
 {
+    /// <summary>Team names, after Teams.TeamColor (team 0 orange, team 1 blue).</summary>
     public static class GameText
     {
-        public static string TeamZeroName() => "Blue";
-        public static string TeamOneName() => "Red";
+        public static string TeamZeroName() => "Orange";
+        public static string TeamOneName() => "Blue";
     }
 }

@@ -2,6 +2,6 @@ namespace Torrinex
 {
     public static class SparkStrings
     {
-        public const string AssignedLesson = "Your assigned lesson";
+        public const string AssignedLesson = "The Assigned Lesson";
     }
 }
