@@ -57,7 +57,7 @@ namespace Torrinex
         public const string SyrinorAssetPrefix = CoreText.KkP;
         public const string CastingRecipeName = CoreText.KkN;
         public const string SyrinorShelfSlotValue = CoreText.KkL;
-        public const string JourneyFileName = PolyPal.ReferenceCompatibility.Identity;
+        public static string JourneyFileName => PolyPal.ReferenceCompatibility.Identity;
         public const string CastingCloudDefaultTitle = "Syrinor";
         public const string SyrinorProducedColor = "8B7CB5";
         public const string SyrinorProducedOrigin = "Syrinor forge";
