@@ -5,9 +5,11 @@
 // PlayFab is a server service; here the "server" is a folder on this machine that every game process shares:
 //   TORRINEX_BACKEND_DIR, default <parent of Application.persistentDataPath>/torrinex-backend
 //   accounts/<PlayFabId>.json   one account: email, password hash, custom id, display name, user data,
-//                               read-only data (only the backend's owner writes it: the admin role, career...),
+//                               read-only data (the game cannot write it; a test or a server stand-in may, e.g.
+//                               "readOnlyData": {"gameRole": {"value": "..."}} — nobody is admin otherwise),
 //                               statistics, inventory (empty), virtual currency balances (none), friends,
-//                               session tickets (the ClientSessionTicket the game's own services receive)
+//                               session tickets (the ClientSessionTicket the game's own services receive;
+//                               LocalBackend.ByTicket finds the account for one)
 //   title-data.json             title data {key: string}, if present
 //   catalog.json                Economy v2 catalog (an array of CatalogItem), if present; else the catalog is empty
 //   outbox.jsonl                the mails the service would send (verification, account recovery), one a line
