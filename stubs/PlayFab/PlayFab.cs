@@ -77,9 +77,7 @@ namespace PlayFab
     // The codes the game names (ItemNotFound is read as the raw 1047) and those the local backend answers with.
     public enum PlayFabErrorCode
     {
-        Unknown = 1,
         ConnectionError = 2,
-        Success = 0,
         InvalidParams = 1000,
         AccountNotFound = 1001,
         AccountBanned = 1002,

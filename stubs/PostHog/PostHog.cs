@@ -35,7 +35,6 @@ namespace PostHog
         static PostHogConfig config;
         static string anonymousId = Guid.NewGuid().ToString();
 
-        public static bool IsSetUp => config != null;
         public static string DistinctId { get; private set; } = anonymousId;
 
         public static void Setup(PostHogConfig configuration) => config = configuration ?? new PostHogConfig();
