@@ -33,6 +33,6 @@ namespace Torrinex.Runtime
             ["hindi na-process"] = "not processed",
         };
 
-        public static string V(string english, string tagalog) => English.TryGetValue(english, out var text) ? text : english;
+        public static string V(string a, string b) => English.TryGetValue(a, out var text) ? text : a;
     }
 }
