@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
+using Text = Torrinex.Wording.Text;
 namespace Torrinex
 {
     public sealed partial class GameMenu : MonoBehaviour
