@@ -1,0 +1,201 @@
+namespace Torrinex
+{
+    // Text of the online, room, party lobby, watch and on-screen keyboard pages (GameMenu.3).
+    public static class LocalizationCatalog
+    {
+        public const string Empty = "";
+        public const string Middot = " · ";
+        public const string Mark = " · ";
+        public const string ScoreDash = " – ";
+        public const string ClockSeparator = " · ";
+        public const string InSeparator = " · ";
+
+        // On-screen keyboard. Key + index names each letter key.
+        public const string Key = "Keyboard Key ";
+        public const string AccountField = "Type with the keys below or your keyboard.";
+        public const string Backspace = "Delete";
+        public const string Space = "Space";
+        public const string Shift = "Shift";
+        public const string Symbols = "#+=";
+        public const string Letters = "ABC";
+        public const string KeyboardDone = "Done";
+        public const string PublicGuide = "Other players see this name. Up to 16 characters.";
+        public const string AccountGuide = "Select Done when you have finished.";
+        public const string CodeTooShort = "Room codes have at least four characters.";
+        public const string NameTooShort = "Enter at least two characters of the name.";
+
+        // Online and rooms.
+        public const string Online = "Online";
+        public const string HostRoom = "Host a Room";
+        public const string HostRoomHelp = "open a room and share its code";
+        public const string JoinRoom = "Join a Room";
+        public const string RoomOnlineHelp = "enter a friend's room code";
+        public const string WatchCode = "Watch by Code";
+        public const string ShareableCode = "enter the code of the match you want to watch";
+        public const string CommunityOrRandom = "enter a room code, or a player's name";
+        public const string OpenKeyboard = "Enter Code";
+        public const string CodeKeyboardHelp = "open the keyboard";
+        public const string Watch = "Watch";
+        public const string Join = "Join";
+        public const string PrivateMatch = "Watchers";
+        public const string WatchersCanSee = "whether other players can watch this room";
+        public const string Listed = "Allowed";
+        public const string Private = "Private";
+        public const string CreateMatch = "Create Team Match";
+        public const string ComposeTeams = "set the teams and rules, then open the room";
+        public const string CreateRoom = "Create Room";
+        public const string ChangeRulesBeforeSearch = "set the rules, then open the room";
+        public const string TeamModel = "Teams";
+        public const string ChangesSoloFlow = "switch between a one-on-one room and a team room";
+        public const string CpuRanked = "Ranked Bot Assist";
+        public const string RankedBotModel = "how strongly bots help in ranked practice";
+        public const string KilledAssistShort = "Reduced";
+        public const string OffShort = "Off";
+        public const string SetTeams = "Set Teams";
+        public const string ConfigureRoom = "Your Room";
+        public const string WaitingForHost = "Waiting for the Host";
+        public const string Arena = "Arena";
+        public const string FieldHint = " · the host chooses";
+        public const string HostChangesArena = " · the host chooses the arena";
+        public const string EnterArena = "Enter the Arena";
+        public const string StartDuel = "Start Duel";
+        public const string CheckTeamsReady = "starts when both teams are ready";
+        public const string BeginOnceReady = "starts once your guest is ready";
+        public const string ShareCode = "Copy Code";
+        public const string ShareGuestCode = "copy the room code to send to your guest";
+        public const string InviteSameBuild = "copy the room code; friends need the same game version";
+        public const string Waiting = "Waiting";
+        public const string OpenReliableArena = "the arena opens when the host enters";
+        public const string HostSettingsApply = "the host's settings apply to the match";
+        public const string LeaveRoom = "Leave Room";
+        public const string Duel = "Duel";
+        public const string MatchLabel = " Match";
+        public const string LeaveMatchRoom = "Leave Match";
+        public const string RoomReturnsParty = "your party goes back to its room";
+        public const string RoomCloses = "the room closes";
+        public const string RankedMatch = "Ranked Match";
+        public const string QuickMatch = "Quick Match";
+        public const string Cancel = "Cancel";
+        public const string Searching = "Searching";
+        public const string Paired = "Opponent Found";
+        public const string MatchmakingRules = "you are matched with a player of similar skill";
+
+        // Roster.
+        public const string You = "You";
+        public const string Ally = "Ally";
+        public const string EmptySeat = "empty";
+        public const string YouReady = "you";
+        public const string Ready = "ready";
+        public const string NotReady = "not ready";
+        public const string YourParty = "Your Party";
+        public const string PartySuffix = "'s Party";
+        public const string HostParty = "Party";
+        public const string PartyHost = "The host";
+        public const string Your = " (yours)";
+        public const string Slot = " slot";
+        public const string Slots = " slots";
+        public const string Host = "host (you)";
+        public const string HostLabel = "host";
+        public const string Toggle = " · select to change team";
+        public const string Bot = "Bot";
+        public const string Bots = " bots";
+        public const string AssistFills = " · bots fill the empty seats";
+        public const string FreeSlot = "Free slot";
+        public const string FreeSlots = " free slots";
+        public const string NeedsPerson = " · needs a player";
+        public const string MissingFromMatch = "Not in the Match";
+        public const string NotInLaunched = "not in the launched ";
+        public const string NotPresent = " match";
+        public const string Offline = "offline";
+        public const string MatchRules = "Match Rules";
+        public const string CaptainChanges = "select to change your team";
+        public const string SetupBy = "set up by ";
+        public const string SetupBySuffix = "; select to ask to change team";
+        public const string HostReady = "ready";
+        public const string Map = "Arena default";
+        public const string LightingPreview = "Lighting Preview";
+        public const string DayNightTogether = "preview the arena by day or by night";
+        public const string Day = "Day";
+        public const string Night = "Night";
+        public const string PartyRules = "Party Rules";
+        public const string PartyRulesHelp = "The host's choices apply to the next match.";
+        public const string Setup = "";
+        public const string VersusSize = "v";
+        public const string ChangesRules = " sets the rules";
+        public const string MatchReady = "Match Ready";
+        public const string ReadyToQueue = " is ready to queue";
+        public const string WaitingFor = "Waiting for ";
+        public const string StartsWhenReady = " starts the match when ready";
+        public const string AddFriend = "Add Friends";
+        public const string InviteFriendsThree = "invite up to three friends";
+        public const string DedicatedServer = "Dedicated Server";
+        public const string AllPartyMembers = "play on a server with every party member";
+        public const string LeaveParty = "Leave Party";
+        public const string Hoops = "Hoops";
+        public const string Lighting = "Lighting";
+        public const string SelectedInEachArena = "chosen for each arena";
+        public const string ArenaTime = "Time of Day";
+        public const string AppliesBeforeLaunch = "applies before the match starts";
+        public const string Mobility = "Movement";
+        public const string MobilityHost = "how wizards move; the host chooses";
+        public const string FrienliesWith = "Friendlies";
+        public const string AppliesNextParty = "applies to the next party match";
+        public const string On = "On";
+        public const string Off = "Off";
+
+        // Team change.
+        public const string ChangeTeam = "Change Team";
+        public const string ExchangeBalancedQuestion = "The teams are full. Swap ";
+        public const string With = " with:";
+        public const string ExchangeWith = "Swap With ";
+        public const string WithPrefix = "Swap with ";
+        public const string ExchangeCancel = "Cancel Swap";
+
+        // Watching.
+        public const string WatchMatch = "Watching";
+        public const string Joining = "Joining...";
+        public const string LiveMatch = "Live Match";
+        public const string WatcherNoInput = "you are watching; your controls do nothing here";
+        public const string StopWatching = "Stop Watching";
+        public const string Resume = "Resume";
+        public const string WatchView = "View";
+        public const string Broadcast = "press ";
+        public const string RifleEye = " to change the camera";
+        public const string Outside = "Broadcast";
+        public const string LeaveToHall = "Back to the Hall";
+        public const string ReturnHall = "leave the match and return to the hall";
+        public const string PartyRemains = "your party stays together";
+        public const string RotationHasEnded = "The Round Has Ended";
+        public const string SwapGroups = "Swap Teams";
+        public const string SwapAfterFinal = "change the lineup for the next round";
+        public const string RotationReturnsAfter = "the lineup for the next round";
+        public const string TeamSuffix = " team";
+        public const string WinsSuffix = " wins";
+        public const string EnvironmentEnded = "Match Over";
+        public const string Leaver = " · ";
+        public const string LeaverSuffix = " left the match";
+        public const string OvertimeResult = " after overtime";
+        public const string ScoreFinal = " final";
+        public const string LeaveMatch = "Leave Match";
+        public const string Replay = "Replay";
+        public const string KeepSearching = "Keep searching for a ";
+        public const string QueueAtEnd = " match";
+        public const string MatchQueue = "Matchmaking";
+        public const string SearchingTag = "searching";
+        public const string Queue = "Queue";
+        public const string ConnectionStays = " · you stay in the queue while watching";
+        public const string LeaveQueue = "Leave the Queue?";
+        public const string LeaveNowOrWatch = "Leave matchmaking now, or keep watching and stay in the queue.";
+        public const string WatchWhileSearching = "Watch While Searching?";
+        public const string SearchContinues = "Matchmaking continues while you watch.";
+        public const string WatchNow = "Watch";
+
+        // Party journey.
+        public const string Party = "Party";
+        public const string BackToHall = "Back to the Hall";
+        public const string CancelSearch = "Cancel Search";
+        public const string KeepsParty = "your party stays together";
+        public const string Hall = "Hall";
+        public const string Cancellable = "go back to the hall";
+    }
+}
