@@ -158,8 +158,9 @@ namespace Torrinex
             ["settled.review.title"] = "Result under review",
             ["settled.cancelled.title"] = "Match cancelled: the room went stale",
             ["settled.notRated.title"] = "Not rated",
-            ["update.buildStamp"] = "Build ",
-            ["update.installedChannel"] = "Installed channel: ",
+            // The private-build receipt and bundled stamp, as PrivateBuildUpdate reads them.
+            ["update.installedChannel"] = PrivateBuildUpdate.InstalledKey,
+            ["update.buildStamp"] = "internal/dev-version",
             // Replay options and naming.
             ["copy.replyd03b4e"] = "Watch it again, keep it in your library, or give it a name.",
             ["copy.replydecf04"] = "This match was too short to record a replay.",
