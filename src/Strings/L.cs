@@ -1,7 +1,8 @@
-namespace Torrinex
+namespace Torrinex.Wording
 {
-    // Menu entry titles (Presentation/GameMenu) and the casting hall's text and object names (Rpg/GameMenu).
-    // Not the eei alias L of ReplayRestorer.cs.
+    // Menu entry titles (Presentation/GameMenu) and the casting hall's text and object names (Rpg/GameMenu), read
+    // there as L through a using alias. It lives outside namespace Torrinex because ReplayRestorer.cs names the
+    // caa.eei table L with its own alias, which a Torrinex.L would hide.
     public static class L
     {
         public static string MenuPlay() => "Play";

@@ -4,10 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using L = caa.eei;
 
 namespace Torrinex
 {
-    using L = global::caa.eei; // inside the namespace, so Torrinex.L does not hide it
     /// <summary>Downloads matches the client no longer has from the server's own copies.</summary>
     public sealed class ReplayRestorer
     {

@@ -6,6 +6,7 @@ using UnityEngine.Rendering.RenderGraphModule;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
+using L = Torrinex.Wording.L;
 using System.Buffers;
 using UnityEngine.InputSystem;
 using System;

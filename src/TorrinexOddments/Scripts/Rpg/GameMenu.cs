@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
+using L = Torrinex.Wording.L;
 namespace Torrinex
 {
     public sealed partial class GameMenu : MonoBehaviour
