@@ -295,7 +295,7 @@ namespace Torrinex
         public const string ApparelArt = "Loading the art...";
         public const string ApparelSaving = "Save ";
         public const string buy = " sparks with the set";
-        public const string Ii = "Backgrounds/Salon";
+        public const string Ii = "MenuArt/salon";
         public const string megacancel = "Back";
         public const string close = "CampaignClose";
         public const string ConfigurationPreview = "preview sparks";
