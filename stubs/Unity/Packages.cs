@@ -325,16 +325,28 @@ namespace Unity.Collections
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    /// A UTF-8 string of at most 61 bytes, held by value.
+    [InlineArray(62)]
+    internal struct FixedBytes62
+    {
+        byte element0;
+    }
+
+    /// A UTF-8 string of at most 61 bytes, held by value in 64 bytes (a 2-byte length and the bytes), so a struct
+    /// holding it stays unmanaged and can be copied as raw memory.
     public struct FixedString64Bytes : IEquatable<FixedString64Bytes>, IComparable<FixedString64Bytes>
     {
         public const int UTF8MaxLengthInBytes = 61;
-        string value;
+        ushort utf8LengthInBytes;
+        FixedBytes62 bytes;
 
         // Text longer than 61 UTF-8 bytes is cut at a character boundary.
         public FixedString64Bytes(string source)
         {
-            value = Truncate(source ?? "");
+            utf8LengthInBytes = 0;
+            bytes = default;
+            var utf8 = Encoding.UTF8.GetBytes(Truncate(source ?? ""));
+            utf8.CopyTo((Span<byte>)bytes);
+            utf8LengthInBytes = (ushort)utf8.Length;
         }
 
         static string Truncate(string s)
@@ -352,16 +364,25 @@ namespace Unity.Collections
             return s.Substring(0, i);
         }
 
-        public readonly string Value => value ?? "";
-        public readonly int Length => Encoding.UTF8.GetByteCount(Value);
-        public readonly int Capacity => UTF8MaxLengthInBytes;
-        public readonly bool IsEmpty => string.IsNullOrEmpty(value);
+        readonly byte[] Utf8
+        {
+            get
+            {
+                ReadOnlySpan<byte> all = bytes;
+                return all.Slice(0, Math.Min((int)utf8LengthInBytes, UTF8MaxLengthInBytes)).ToArray();
+            }
+        }
 
-        public readonly byte[] ToUtf8Bytes() => Encoding.UTF8.GetBytes(Value);
+        public readonly string Value => Encoding.UTF8.GetString(Utf8);
+        public readonly int Length => Math.Min((int)utf8LengthInBytes, UTF8MaxLengthInBytes);
+        public readonly int Capacity => UTF8MaxLengthInBytes;
+        public readonly bool IsEmpty => utf8LengthInBytes == 0;
+
+        public readonly byte[] ToUtf8Bytes() => Utf8;
         public static FixedString64Bytes FromUtf8Bytes(ReadOnlySpan<byte> bytes) => new FixedString64Bytes(Encoding.UTF8.GetString(bytes));
 
         public override readonly string ToString() => Value;
-        public readonly bool Equals(FixedString64Bytes other) => string.Equals(Value, other.Value, StringComparison.Ordinal);
+        public readonly bool Equals(FixedString64Bytes other) => Utf8.AsSpan().SequenceEqual(other.Utf8);
         public override readonly bool Equals(object obj) => obj is FixedString64Bytes other && Equals(other);
         public override readonly int GetHashCode() => Value.GetHashCode();
         public readonly int CompareTo(FixedString64Bytes other) => string.CompareOrdinal(Value, other.Value);
