@@ -39,7 +39,6 @@ namespace Unity.Netcode
 
         public double Time => time;
         public float TimeAsFloat => (float)time;
-        public uint TickRate => tickRate;
         public int Tick => tickRate == 0 ? 0 : (int)Math.Floor(time * tickRate);
     }
 
@@ -79,11 +78,8 @@ namespace Unity.Netcode
 
         Storage Live => storage?.data != null ? storage : throw new InvalidOperationException("The FastBufferWriter is not initialized or was disposed.");
 
-        public readonly bool IsInitialized => storage?.data != null;
         public readonly int Length => Live.length;
-        public readonly int Position => Live.length;
         public readonly int Capacity => Live.data.Length;
-        public readonly int MaxCapacity => Live.maxCapacity;
 
         readonly Span<byte> Reserve(int bytes)
         {
@@ -153,7 +149,6 @@ namespace Unity.Netcode
 
         Storage Live => storage?.data != null ? storage : throw new InvalidOperationException("The FastBufferReader is not initialized or was disposed.");
 
-        public readonly bool IsInitialized => storage?.data != null;
         public readonly int Length => Live.data.Length;
         public readonly int Position => Live.position;
 

@@ -468,7 +468,6 @@ namespace Unity.Services.Multiplayer
     public interface ISessionInfo
     {
         string Id { get; }
-        string Name { get; }
         string HostId { get; }
         DateTime Created { get; }
         int MaxPlayers { get; }
@@ -480,12 +479,10 @@ namespace Unity.Services.Multiplayer
     public interface IReadOnlyPlayer
     {
         string Id { get; }
-        IReadOnlyDictionary<string, PlayerProperty> Properties { get; }
     }
 
     public interface ISessionNetwork
     {
-        NetworkState State { get; }
         event Action<SessionError> StartFailed;
         event Action<NetworkState> StateChanged;
     }
@@ -502,16 +499,9 @@ namespace Unity.Services.Multiplayer
         string Code { get; }
         /// This process's name for the session (the key of MultiplayerService.Sessions).
         string Type { get; }
-        string Name { get; }
-        string Host { get; }
         bool IsHost { get; }
-        bool IsPrivate { get; }
-        bool IsLocked { get; }
-        int MaxPlayers { get; }
         int PlayerCount { get; }
-        int AvailableSlots { get; }
         IReadOnlyList<IReadOnlyPlayer> Players { get; }
-        IReadOnlyDictionary<string, SessionProperty> Properties { get; }
         ISessionNetwork Network { get; }
         event Action Deleted;
         event Action RemovedFromSession;
@@ -524,8 +514,7 @@ namespace Unity.Services.Multiplayer
 
     public interface IHostSession : ISession
     {
-        new bool IsPrivate { get; set; }
-        new bool IsLocked { get; set; }
+        bool IsPrivate { get; set; }
         new IHostSessionNetwork Network { get; }
         void SetProperty(string key, SessionProperty property);
         Task SavePropertiesAsync();
@@ -594,7 +583,7 @@ namespace Unity.Services.Multiplayer
             {
                 var record = ServicesFolder.Read<SessionRecord>(path);
                 if (record == null) continue;
-                if (record.Expired) { ServicesFolder.Locked(() => { var again = ServicesFolder.Read<SessionRecord>(path); if (again != null && again.Expired) File.Delete(path); return 0; }); continue; }
+                if (record.Expired) { try { File.Delete(path); } catch (IOException) { } continue; }
                 yield return record;
             }
         }
@@ -629,8 +618,8 @@ namespace Unity.Services.Multiplayer
         internal static Dictionary<string, PropertyRecord> Properties(Dictionary<string, PlayerProperty> from) =>
             from == null ? new Dictionary<string, PropertyRecord>() : from.Where(p => p.Value != null).ToDictionary(p => p.Key, p => new PropertyRecord { value = p.Value.Value, visibility = p.Value.Visibility });
 
-        internal IReadOnlyDictionary<string, SessionProperty> Visible(bool member) =>
-            properties.Where(p => member || p.Value.visibility == VisibilityPropertyOptions.Public)
+        internal IReadOnlyDictionary<string, SessionProperty> Public() =>
+            properties.Where(p => p.Value.visibility == VisibilityPropertyOptions.Public)
                 .ToDictionary(p => p.Key, p => new SessionProperty(p.Value.value, p.Value.visibility, p.Value.index));
     }
 
@@ -715,24 +704,19 @@ namespace Unity.Services.Multiplayer
         readonly SessionRecord record;
         internal SessionInfo(SessionRecord record) { this.record = record; }
         public string Id => record.id;
-        public string Name => record.name;
         public string HostId => record.hostId;
         public DateTime Created => DateTimeOffset.FromUnixTimeMilliseconds(record.created).UtcDateTime;
         public int MaxPlayers => record.maxPlayers;
         public int AvailableSlots => Math.Max(0, record.maxPlayers - record.players.Count);
         public bool IsLocked => record.isLocked;
-        public IReadOnlyDictionary<string, SessionProperty> Properties => record.Visible(false);
+        public IReadOnlyDictionary<string, SessionProperty> Properties => record.Public();
     }
 
     internal sealed class ReadOnlyPlayer : IReadOnlyPlayer
     {
         readonly PlayerRecord record;
-        readonly bool member;
-        internal ReadOnlyPlayer(PlayerRecord record, bool member) { this.record = record; this.member = member; }
+        internal ReadOnlyPlayer(PlayerRecord record) { this.record = record; }
         public string Id => record.id;
-        public IReadOnlyDictionary<string, PlayerProperty> Properties =>
-            record.properties.Where(p => member || p.Value.visibility == VisibilityPropertyOptions.Public)
-                .ToDictionary(p => p.Key, p => new PlayerProperty(p.Value.value, p.Value.visibility));
     }
 
     /// One process's membership of a session: a view of the session file, kept fresh, and its network.
@@ -747,7 +731,7 @@ namespace Unity.Services.Multiplayer
         bool disabled, networkRunning;
         Task networkChange = Task.CompletedTask;
         readonly Dictionary<string, SessionProperty> staged = new Dictionary<string, SessionProperty>();
-        bool? stagedPrivate, stagedLocked;
+        bool? stagedPrivate;
         double lastHeartbeat;
 
         internal Session(string type, string player, SessionRecord record, INetworkHandler handler)
@@ -764,26 +748,15 @@ namespace Unity.Services.Multiplayer
         public string Id => record.id;
         public string Code => record.code;
         public string Type => type;
-        public string Name => record.name;
-        public string Host => record.hostId;
         public bool IsHost => record.hostId == player;
-        public int MaxPlayers => record.maxPlayers;
         public int PlayerCount => record.players.Count;
-        public int AvailableSlots => Math.Max(0, record.maxPlayers - record.players.Count);
-        public IReadOnlyList<IReadOnlyPlayer> Players => record.players.Select(p => (IReadOnlyPlayer)new ReadOnlyPlayer(p, true)).ToList();
-        public IReadOnlyDictionary<string, SessionProperty> Properties => record.Visible(true);
-        public NetworkState State { get; private set; } = NetworkState.Stopped;
+        public IReadOnlyList<IReadOnlyPlayer> Players => record.players.Select(p => (IReadOnlyPlayer)new ReadOnlyPlayer(p)).ToList();
+        NetworkState State { get; set; } = NetworkState.Stopped;
 
         public bool IsPrivate
         {
             get => stagedPrivate ?? record.isPrivate;
             set { RequireHost(); stagedPrivate = value; }
-        }
-
-        public bool IsLocked
-        {
-            get => stagedLocked ?? record.isLocked;
-            set { RequireHost(); stagedLocked = value; }
         }
 
         public ISessionNetwork Network => this;
@@ -818,8 +791,8 @@ namespace Unity.Services.Multiplayer
             RequireHost();
             await Task.Yield();
             var changes = new Dictionary<string, SessionProperty>(staged);
-            bool? isPrivate = stagedPrivate, isLocked = stagedLocked;
-            staged.Clear(); stagedPrivate = stagedLocked = null;
+            bool? isPrivate = stagedPrivate;
+            staged.Clear(); stagedPrivate = null;
             Apply(SessionRecord.Update(record.id, r =>
             {
                 foreach (var c in changes)
@@ -828,7 +801,6 @@ namespace Unity.Services.Multiplayer
                     else r.properties[c.Key] = new PropertyRecord { value = c.Value.Value, visibility = c.Value.Visibility, index = c.Value.Index };
                 }
                 if (isPrivate.HasValue) r.isPrivate = isPrivate.Value;
-                if (isLocked.HasValue) r.isLocked = isLocked.Value;
                 return true;
             }));
         }

@@ -49,7 +49,7 @@ namespace Unity.Networking.Transport
         public readonly bool IsValid => family != NetworkFamily.Invalid;
         public readonly bool IsAny => IsValid && IP.Equals(family == NetworkFamily.Ipv4 ? IPAddress.Any : IPAddress.IPv6Any);
         public readonly bool IsLoopback => IsValid && IPAddress.IsLoopback(IP);
-        public readonly string Address => IsValid ? IP + ":" + port : "";
+        internal readonly string Address => IsValid ? IP + ":" + port : "";
 
         internal static NetworkEndpoint From(IPAddress ip, ushort port)
         {
