@@ -9,7 +9,8 @@
 // Members watch their session's file once a second (deleted, removed, host changed, network changed).
 // The Relay stand-in is the host: a session on the Relay network gets an allocation on this machine (its address on
 // the network, TORRINEX_RELAY_ADDRESS if set, and a free port), with a random allocation id, connection data and
-// HMAC key; the host's transport serves that endpoint and admits only clients of the allocation (see Transport.cs).
+// HMAC key, secure; the host's transport serves that endpoint, admits only clients of the allocation and encrypts
+// what they exchange (see Transport.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -662,7 +663,7 @@ namespace Unity.Services.Multiplayer
             var endpoint = NetworkEndpoint.From(IPAddress.Parse(network.address), (ushort)network.port);
             return new RelayServerData(endpoint, RelayAllocationId.From(RandomNumberGenerator.GetBytes(16)),
                 RelayConnectionData.From(host ? hostData : RandomNumberGenerator.GetBytes(255)), RelayConnectionData.From(hostData),
-                RelayHMACKey.From(Convert.FromBase64String(network.key)), false, false);
+                RelayHMACKey.From(Convert.FromBase64String(network.key)), true, false);
         }
     }
 

@@ -5,8 +5,10 @@
 // frames; unreliable deliveries are carried reliably. Directly, a host listens on the address and port given by
 // SetConnectionData and clients connect to them. Through a relay (SetRelayServerData), the relay endpoint is served
 // by the host itself (the stand-in Multiplayer service allocates it on this machine, see Services.cs): the host
-// listens there and only admits clients whose relay data names the host's allocation and carries the allocation's
-// HMAC key. Each side pings the other to measure the round trip; a peer silent for 10 s is dropped.
+// listens there and only admits clients whose relay data names the host's allocation and is signed with the
+// allocation's HMAC key; with secure relay data (IsSecure), every later frame is sealed with AES-GCM under a key derived
+// from the HMAC key and the client's allocation. Each side pings the other to measure the round trip; a peer silent
+// for 10 s is dropped.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -186,7 +188,7 @@ namespace Unity.Netcode.Transports.UTP
         }
 
         // Frame kinds on the wire.
-        const byte Hello = 1, Welcome = 2, Data = 3, Ping = 4, Pong = 5;
+        const byte Hello = 1, Welcome = 2, Data = 3, Ping = 4, Pong = 5, Sealed = 6;
         const double PingInterval = 0.5, SilenceLimit = 10, ConnectAttemptSeconds = 1;
         const int MaxConnectAttempts = 60, MaxFrame = 16 * 1024 * 1024;
 
@@ -239,6 +241,31 @@ namespace Unity.Netcode.Transports.UTP
             public readonly BlockingCollection<byte[]> outgoing = new BlockingCollection<byte[]>();
             public volatile bool admitted, closing, silent;
             public double heard, rtt;
+            // A secure relay connection seals every frame after the client's hello (AES-GCM, one counter each way).
+            public readonly object order = new object();
+            public bool server, sealedIn;
+            public AesGcm sealOut, openIn;
+            public long sent, received;
+
+            public void Seal(byte[] key)
+            {
+                sealOut = new AesGcm(key, 16);
+                openIn = new AesGcm(key, 16);
+            }
+        }
+
+        static byte[] Nonce(bool fromServer, long counter)
+        {
+            var nonce = new byte[12];
+            nonce[0] = (byte)(fromServer ? 1 : 0);
+            BitConverter.TryWriteBytes(nonce.AsSpan(4), counter);
+            return nonce;
+        }
+
+        static byte[] SessionKey(byte[] key, byte[] allocation, byte[] data)
+        {
+            using var hmac = new HMACSHA256(key);
+            return hmac.ComputeHash(System.Text.Encoding.ASCII.GetBytes("relay session").Concat(allocation).Concat(data).ToArray());
         }
 
         static double Now => clock.Elapsed.TotalSeconds;
@@ -304,17 +331,18 @@ namespace Unity.Netcode.Transports.UTP
         static byte[] HelloBody(Run run)
         {
             if (!run.relay) return new byte[] { 0 };
+            byte mode = (byte)(run.relayData.IsSecure == 1 ? 2 : 1);
             var allocation = run.relayData.AllocationId.ToArray();
             var data = run.relayData.ConnectionData.ToArray();
             using var hmac = new HMACSHA256(run.relayData.HMACKey.ToArray());
             var mac = hmac.ComputeHash(allocation.Concat(data).ToArray());
-            return new byte[] { 1 }.Concat(allocation).Concat(data).Concat(run.relayData.HostConnectionData.ToArray()).Concat(mac).ToArray();
+            return new byte[] { mode }.Concat(allocation).Concat(data).Concat(run.relayData.HostConnectionData.ToArray()).Concat(mac).ToArray();
         }
 
         static bool Admits(Run run, byte[] hello)
         {
             if (!run.relay) return hello.Length == 1 && hello[0] == 0;
-            if (hello.Length != 1 + 16 + 255 + 255 + 32 || hello[0] != 1) return false;
+            if (hello.Length != 1 + 16 + 255 + 255 + 32 || hello[0] != (run.relayData.IsSecure == 1 ? 2 : 1)) return false;
             var allocation = hello.AsSpan(1, 16).ToArray();
             var data = hello.AsSpan(17, 255).ToArray();
             var host = hello.AsSpan(272, 255);
@@ -341,7 +369,7 @@ namespace Unity.Netcode.Transports.UTP
                     return;
                 }
                 socket.NoDelay = true;
-                var link = new Link { id = (ulong)Interlocked.Increment(ref run.nextId), socket = socket, stream = socket.GetStream(), heard = Now };
+                var link = new Link { id = (ulong)Interlocked.Increment(ref run.nextId), socket = socket, stream = socket.GetStream(), heard = Now, server = true };
                 run.links[link.id] = link;
                 Start(run, link, true);
             }
@@ -359,9 +387,10 @@ namespace Unity.Netcode.Transports.UTP
                     {
                         if (!run.live) { socket.Dispose(); return; }
                         var link = new Link { id = ServerConnection, socket = socket, stream = socket.GetStream(), heard = Now };
+                        Enqueue(link, Hello, hello);
+                        if (hello[0] == 2) link.Seal(SessionKey(run.relayData.HMACKey.ToArray(), run.relayData.AllocationId.ToArray(), run.relayData.ConnectionData.ToArray()));
                         run.links[ServerConnection] = link;
                         Start(run, link, false);
-                        Enqueue(link, Hello, hello);
                         return;
                     }
                 }
@@ -408,13 +437,29 @@ namespace Unity.Netcode.Transports.UTP
                     var body = new byte[length - 1];
                     if (!Fill(link.stream, body, body.Length)) break;
                     link.heard = Now;
-                    switch (header[4])
+                    byte kind = header[4];
+                    if (kind == Sealed)
+                    {
+                        if (link.openIn == null || body.Length < 17) break;
+                        var plain = new byte[body.Length - 16];
+                        link.openIn.Decrypt(Nonce(!link.server, link.received++), body.AsSpan(0, plain.Length), body.AsSpan(plain.Length), plain);
+                        link.sealedIn = true;
+                        kind = plain[0];
+                        body = plain.AsSpan(1).ToArray();
+                    }
+                    else if (link.sealedIn) break;
+                    switch (kind)
                     {
                         case Hello when serverSide && !link.admitted:
                             if (!Admits(run, body))
                             {
                                 Debug.LogWarning("[UnityTransport] Refused a connection that does not belong to this " + (run.relay ? "relay allocation." : "server."));
                                 return;
+                            }
+                            if (body[0] == 2)
+                            {
+                                link.Seal(SessionKey(run.relayData.HMACKey.ToArray(), body.AsSpan(1, 16).ToArray(), body.AsSpan(17, 255).ToArray()));
+                                link.sealedIn = true;
                             }
                             link.admitted = true;
                             Enqueue(link, Welcome, Array.Empty<byte>());
@@ -463,11 +508,24 @@ namespace Unity.Netcode.Transports.UTP
 
         static void Enqueue(Link link, byte kind, byte[] body)
         {
-            var frame = new byte[5 + body.Length];
-            BitConverter.TryWriteBytes(frame.AsSpan(0, 4), body.Length + 1);
-            frame[4] = kind;
-            body.CopyTo(frame, 5);
-            try { link.outgoing.Add(frame); } catch (InvalidOperationException) { }
+            lock (link.order)
+            {
+                if (link.sealOut != null)
+                {
+                    var plain = new byte[1 + body.Length];
+                    plain[0] = kind;
+                    body.CopyTo(plain, 1);
+                    var cipher = new byte[plain.Length + 16];
+                    link.sealOut.Encrypt(Nonce(link.server, link.sent++), plain, cipher.AsSpan(0, plain.Length), cipher.AsSpan(plain.Length));
+                    kind = Sealed;
+                    body = cipher;
+                }
+                var frame = new byte[5 + body.Length];
+                BitConverter.TryWriteBytes(frame.AsSpan(0, 4), body.Length + 1);
+                frame[4] = kind;
+                body.CopyTo(frame, 5);
+                try { link.outgoing.Add(frame); } catch (InvalidOperationException) { }
+            }
         }
 
         static void Close(Run run, Link link)
