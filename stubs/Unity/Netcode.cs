@@ -318,7 +318,7 @@ namespace Unity.Netcode
         readonly List<PendingClient> pending = new List<PendingClient>();
         readonly HashSet<ulong> awaitingRequest = new HashSet<ulong>();
         NetworkTransport transport;
-        bool hooked, discardOnShutdown;
+        bool hooked, discardOnShutdown, toldWhy;
         double serverStartedAt, syncedServerTime, syncedAt = -1, nextTimeSync;
 
         public NetworkManager()
@@ -358,6 +358,7 @@ namespace Unity.Netcode
             }
             connected.Clear(); pending.Clear(); awaitingRequest.Clear();
             DisconnectReason = "";
+            toldWhy = false;
             LocalClientId = ServerClientId;
             IsConnectedClient = false;
             syncedAt = -1;
@@ -520,6 +521,7 @@ namespace Unity.Netcode
                 case MsgDisconnect when !IsServer:
                     int at = 0;
                     DisconnectReason = ReadString(body, ref at) ?? "";
+                    toldWhy = true;
                     break;
                 case MsgNamed:
                     if (IsServer && !connected.Contains(connection)) return;
@@ -562,7 +564,7 @@ namespace Unity.Netcode
                 return;
             }
             // The server went away or turned this client down: the client stops.
-            if (string.IsNullOrEmpty(DisconnectReason)) DisconnectReason = reason ?? "";
+            if (!toldWhy) DisconnectReason = reason ?? "";
             var id = LocalClientId;
             ShutdownNow();
             OnClientDisconnectCallback?.Invoke(id);
