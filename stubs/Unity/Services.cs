@@ -8,7 +8,7 @@
 // querying lists the public ones, deleting removes it; a session whose host stops refreshing it for 30 s is gone.
 // Members watch their session's file once a second (deleted, removed, host changed, network changed).
 // The Relay stand-in is the host: a session on the Relay network gets an allocation on this machine (its address on
-// the network, TORRINEX_RELAY_ADDRESS if set, and a free port), with a random allocation id, connection data and
+// the loopback range: 127.0.0.2, or TORRINEX_RELAY_ADDRESS if set, and a free port), with a random allocation id, connection data and
 // HMAC key, secure; the host's transport serves that endpoint, admits only clients of the allocation and encrypts
 // what they exchange (see Transport.cs).
 using System;
@@ -631,12 +631,8 @@ namespace Unity.Services.Multiplayer
         {
             var set = Environment.GetEnvironmentVariable("TORRINEX_RELAY_ADDRESS");
             if (!string.IsNullOrWhiteSpace(set)) return IPAddress.Parse(set.Trim());
-            var found = NetworkInterface.GetAllNetworkInterfaces()
-                .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
-                .SelectMany(n => n.GetIPProperties().UnicastAddresses.Select(u => u.Address))
-                .Where(a => !IPAddress.IsLoopback(a) && !a.IsIPv6LinkLocal && (a.AddressFamily == AddressFamily.InterNetwork || a.AddressFamily == AddressFamily.InterNetworkV6))
-                .OrderBy(a => a.AddressFamily == AddressFamily.InterNetwork ? 0 : 1)
-                .FirstOrDefault();
+            // The stand-in relay is this machine: an address of the loopback range that is not the loopback endpoint.
+            IPAddress found = IPAddress.Parse("127.0.0.2");
             return found ?? throw new SessionException("No relay is reachable: this machine has no network address (set TORRINEX_RELAY_ADDRESS).", SessionError.NetworkStartFailed);
         }
 

@@ -50,7 +50,7 @@ namespace Unity.Networking.Transport
         public readonly ushort Port => port;
         public readonly bool IsValid => family != NetworkFamily.Invalid;
         public readonly bool IsAny => IsValid && IP.Equals(family == NetworkFamily.Ipv4 ? IPAddress.Any : IPAddress.IPv6Any);
-        public readonly bool IsLoopback => IsValid && IPAddress.IsLoopback(IP);
+        public readonly bool IsLoopback => IsValid && (IP.Equals(IPAddress.Loopback) || IP.Equals(IPAddress.IPv6Loopback));
         internal readonly string Address => IsValid ? IP + ":" + port : "";
 
         internal static NetworkEndpoint From(IPAddress ip, ushort port)
