@@ -27,7 +27,7 @@ namespace Torrinex
         public static class Shop
         {
             // Currency codes passed to PurchaseAsync beside "RM" (real money): earned and paid sparks.
-            public const string Spark = "S";
+            public const string Spark = "gold";
             public const string paidSpark = "P";
             public const string notConfigured = "The shop is not set up for this build.";
             public const string notRefreshed = "not refreshed yet";

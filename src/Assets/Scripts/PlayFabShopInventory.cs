@@ -138,6 +138,8 @@ namespace Torrinex
         public Oddment Find(string id)
             => Items.FirstOrDefault(i => i.id == id) ?? Catalog?.Collections.FirstOrDefault(i => i.id == id);
         public bool Equipped(string id) => Profile.equipped.Contains(id);
+        /// <summary>Owned as the last server reconciliation says; nothing local adds to it.</summary>
+        public bool Owns(string id) => Profile.owned.Contains(id);
 
         public void ApplyCastingOwnership()
         {
@@ -378,7 +380,7 @@ namespace Torrinex
 
         async Task<string> PurchaseAsync(string id, string currency, int? reviewedPrice)
         {
-            if (currency != Copy.Shop.Spark && currency != Copy.Shop.paidSpark && currency != "RM")
+            if (currency != Copy.Shop.Spark && currency != Copy.Shop.paidSpark && currency != CurrencyKind.Free)
                 return Copy.Shop.unknownCurrency;
             var normal = currency == "RM" ? Copy.Shop.realMoney : Copy.Shop.sparksWord;
             if (Busy || account.Busy) return Copy.Shop.busy;

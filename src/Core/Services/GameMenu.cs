@@ -150,10 +150,9 @@ namespace Torrinex
                     bool useAccount = CloudAskChoices[i].account;
                     DialogButton(panel, CloudAskChoices[i].label, CloudAskChoices[i].detail, 40 + i * 520, 300f, 480f, delegate {
                         CloseDialog();
-                        if (useAccount) CloudSettings.ApplyAsk(world); else CloudSettings.Keep();
+                        CloudSettings.Accept(asked, useAccount);
                         SettingsHistory.Record(world, "Settings open by default");
-                        if (CloudSettings.ApplyRequest == CloudSettings.Request.Restart) CloudSettings.RestartToApply();
-                        else Ruleset.Reload();
+                        Ruleset.Reload();
                     }, true, i == 0);
                 }
                 dialogFocus.First();

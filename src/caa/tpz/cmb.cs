@@ -46,7 +46,7 @@ namespace Torrinex
         }
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Reliability", "CA2007", Justification = "The menu owns this one-shot HTTP request and disposes it after timeout, error, or success.")]
-        private IEnumerator CheckReleaseUpdate()
+        private IEnumerator CheckRelease()
         {
             checkingRelease = true;
             nextReleaseCheck = Time.realtimeSinceStartup + SkinRowHeight;

@@ -34,7 +34,7 @@ namespace Torrinex
                         {
                             AccountState.RoleKey,
                             SpecialEntitlements.ChampionKey,
-                            SpecialEntitlements.VictoryKey,
+                            SpecialEntitlements.DevVictoryKey,
                             PlayFabCareer.Key
                         }
                     }, ok, fail));
@@ -46,7 +46,7 @@ namespace Torrinex
                     && role.Value == AccountState.AdminValue;
                 var victoryChanged = SpecialEntitlements.ReadVictory(
                     data.Data != null
-                    && data.Data.TryGetValue(SpecialEntitlements.VictoryKey, out var victory)
+                    && data.Data.TryGetValue(SpecialEntitlements.DevVictoryKey, out var victory)
                     ? victory.Value : null);
                 var championChanged = SpecialEntitlements.ReadChampion(
                     data.Data != null
@@ -129,7 +129,7 @@ namespace Torrinex
             if (password.Length > 100 || create && password.Length < 6)
                 return ShopText.InvalidPassword;
             if (create && !string.IsNullOrEmpty(playerName)
-                && !PlayerIdentity.Valid(playerName)) return PlayerIdentity.InvalidMessage;
+                && !PlayerIdentity.Valid(playerName)) return PlayerIdentity.Guidance;
             Busy = true;
             ResolvingSignIn = true;
             try
@@ -239,7 +239,7 @@ namespace Torrinex
             if (Busy) return ShopText.Busy;
             if (!SignedIn)
                 return PlayerIdentity.SaveLocal(name);
-            if (!PlayerIdentity.Valid(name)) return PlayerIdentity.InvalidMessage;
+            if (!PlayerIdentity.Valid(name)) return PlayerIdentity.Guidance;
             if (OnlineRoom.Active)
                 return "Leave the online room before changing your display name.";
             Busy = true;

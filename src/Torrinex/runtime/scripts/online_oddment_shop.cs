@@ -55,7 +55,7 @@ namespace Torrinex
         {
             if (string.IsNullOrEmpty(bundleRevision)) return owned.Contains(itemId);
             HashSet<string> held = inventory.Where(r => r.Amount > 0).Select(r => r.Id).ToHashSet();
-            int expected = bundleKind == BundleKind.AvatarSkin ? OutfitCatalog.Slots.Length
+            int expected = bundleKind == ShopBundleKind.collection ? 3 * CollectionAsset.Slots.Length
                 : CollectionAsset.Slots.Length;
             return grantCatalogIds?.Length == expected && grantCatalogIds.Distinct().Count() == grantCatalogIds.Length &&
                 grantCatalogIds.All(held.Contains);

@@ -94,7 +94,7 @@ namespace Torrinex
         bool Quitting()
         {
             Store?.Flush();
-            PlayTimeSync.PushAsync(Store, immediate: true);
+            PlayTimeSync.PushAsync(Store, force: true);
             return true;
         }
 
@@ -139,7 +139,7 @@ namespace Torrinex
         public void MatchEnded()
         {
             Store?.Flush();
-            PlayTimeSync.PushAsync(Store, immediate: true);
+            PlayTimeSync.PushAsync(Store, force: true);
         }
     }
 }

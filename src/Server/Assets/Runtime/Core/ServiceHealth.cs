@@ -50,6 +50,9 @@ namespace Torrinex
             omitted = 0;
         }
 
+        /// <summary>What the player is told when an account call failed outside PlayFab's own error codes.</summary>
+        public static string Message() => ShopText.ServiceUnavailable;
+
         public static string Name(Kind kind)
         {
             switch (kind)
