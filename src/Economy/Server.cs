@@ -24,6 +24,10 @@ namespace Torrinex
 
         public const string ListGiftsRoute = "/api/gifts/list";
         public const string ReadGiftRoute = "/api/gifts/read";
+        /// <summary>The public release feed ({"release": …}); private builds are asked for at IosStrings.ReleaseUpdateUrl.</summary>
+        public const string ReleaseFeedRoute = "/api/releases";
+        /// <summary>Resolves PlayFab ids to current display names (ReplayNames).</summary>
+        public const string ResolveNamesRoute = "/api/names/resolve";
         public const string ContentType = "Content-Type";
         public const string JsonContentType = "application/json";
         /// <summary>The header that carries the PlayFab ClientSessionTicket the backend identifies the player by.</summary>

@@ -75,7 +75,7 @@ namespace Torrinex
                 var reply=await ShopCheckout.Request<SparksCheckoutReply>(Phrase.ShopOrderEndpoint,new SparksCheckoutRequest{requestId=request,version=quote.version,sparks=amount,expectedMinor=amount});
                 if(this==null||!IsOpen||Page!=walletPage||dialogSurface!=surface)return;
                 walletReturnItem=item;walletLeftGame=false;walletOrderId=reply.id;walletRequestKey=key;walletCheckoutUrl=ShopCheckout.TrustedUrl(reply.url)?reply.url:null;walletAccountRevision=PlayFabAccount.Instance.Revision;walletRefreshGeneration++;shopOperationWorking=dialogWorking=false;walletState=SparksPaymentState.CheckoutOpen;walletPaymentConfirmed=false;
-                if(reply.status!=SparksCheckoutReply.Paid){CheckWalletPayment(item);return;}
+                if(reply.status!=SparksCheckoutReply.Paid){CheckOddment(item);return;}
                 if(!ShopCheckout.TrustedUrl(reply.url))throw new InvalidOperationException(Phrase.ShopOrderFailed);
                 ShowShopItem(item);Application.OpenURL(reply.url);key=null;
             }catch(Exception error){

@@ -65,7 +65,7 @@ namespace Torrinex {
     static async Task<Dictionary<string, string>> WebLookup(string[] ids) {
       PlayFabAccount account = PlayFabAccount.Instance;
       if (!account.SignedIn) throw new InvalidOperationException("Not signed in");
-      using var request = new UnityWebRequest(TorrinexPlayFabBackend.ResolverURL, "POST");
+      using var request = new UnityWebRequest(Server.BaseUrl + Server.ResolveNamesRoute, "POST");
       request.uploadHandler = new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(JsonUtility.ToJson(new Request { ids = ids })));
       request.downloadHandler = new DownloadHandlerBuffer();
       request.timeout = 15;

@@ -178,7 +178,7 @@ namespace Torrinex
                 BuildPage();
                 return;
             }
-            RunAccountOperation(() => PlayFabAccount.Instance.CompleteRequiredName(name));
+            RunAccountOperation(() => PlayFabAccount.Instance.SetPublicName(name));
         }
 
         private void EditPublicPlayerName()
@@ -246,7 +246,7 @@ namespace Torrinex
             }
             string email = accountEmail;
             string password = accountPassword;
-            RunAccountOperation(() => create ? PlayFabAccount.Instance.Register(email, password, name) : PlayFabAccount.Instance.Login(email, password));
+            RunAccountOperation(() => PlayFabAccount.Instance.SignIn(email, password, create, name));
         }
 
         // The menu renders a frame, then awaits PlayFab. That one-frame state must

@@ -337,7 +337,7 @@ namespace Torrinex
         {
             skyBoard = null; skyPage = 0;
             Navigate(MenuPage.SkyLeaderboard);
-            LoadSkyLeaderboard();
+            loadSkyLeaderboard();
         }
 
         async void LoadSkyLeaderboard()

@@ -83,7 +83,7 @@ namespace Torrinex
                 if (background.shown != null) background.shown.color = Teal;
             }
             dialogBack = () => RefreshGiftMenu();
-            if (gift.readAt == 0 && !Application.isBatchMode) MarkGiftRead(gift, date);
+            if (gift.readAt == 0 && !Application.isBatchMode) AbortGift(gift, date);
         }
 
         async void MarkGiftRead(PlayerGift gift, Text status)

@@ -383,7 +383,7 @@ namespace Torrinex {
                 trialVersionsRevision = PlayFabAccount.Instance.Revision;
             }
             if (trialVersions == null && !trialVersionsLoading && trialVersionsError == null
-                && PlayFabAccount.Instance.SignedIn) LoadTrialVersions();
+                && PlayFabAccount.Instance.SignedIn) loadTrialVersions();
         }
         private async void LoadTrialVersions() {
             var generation = PlayFabAccount.Instance.Revision;
@@ -468,7 +468,7 @@ namespace Torrinex {
             trialBoardVersion = version ?? TrialVersion.Of(world);
             trialBoardId = id; trialBoardPage = 0; trialBoard = null;
             Navigate(MenuPage.TrialLeaderboard, id / 3);
-            LoadTrialLeaderboard();
+            loadTrialLeaderboard();
         }
         private async void LoadTrialLeaderboard() {
             var id = trialBoardId;

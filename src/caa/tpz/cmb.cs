@@ -46,7 +46,7 @@ namespace Torrinex
         }
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Reliability", "CA2007", Justification = "The menu owns this one-shot HTTP request and disposes it after timeout, error, or success.")]
-        private IEnumerator CheckRelease()
+        private IEnumerator CheckReleaseUpdate()
         {
             checkingRelease = true;
             nextReleaseCheck = Time.realtimeSinceStartup + SkinRowHeight;
@@ -56,7 +56,7 @@ namespace Torrinex
             var context = PlayFabAccount.Instance.Context;
             try
             {
-                using (var request = UnityWebRequest.Get(IosStrings.PublicReleaseFeedUrl))
+                using (var request = UnityWebRequest.Get(Server.BaseUrl + Server.ReleaseFeedRoute))
                 {
                     request.timeout = 8;
                     yield return request.SendWebRequest();

@@ -19,12 +19,9 @@ namespace Torrinex
             var revision = PlayFabAccount.Instance.Revision;
             try
             {
-                var reply = await PlayFabAccount.Instance.CallAsync<LeaderboardReply>("Leaderboard", new
-                {
-                    placement = RankedQueue.GameName(leaderboardMode),
-                });
+                var reply = await RankedMatch.Leaderboard(leaderboardMode);
                 if (this == null || !IsOpen || Page != MenuPage.Leaderboard || PlayFabAccount.Instance.Revision != revision) return;
-                leaderboard = reply.rankedBoard;
+                leaderboard = reply;
                 leaderboardRevision = revision;
                 leaderboardError = null;
             }
@@ -120,11 +117,7 @@ namespace Torrinex
             var revision = PlayFabAccount.Instance.Revision;
             try
             {
-                mmrHistory = await PlayFabAccount.Instance.CallAsync<RankedHistory>("RankedHistory", new
-                {
-                    placement = RankedQueue.GameName(leaderboardMode),
-                    from = mmrHistoryCursors[mmrHistoryCursors.Count - 1],
-                });
+                mmrHistory = await RankedMatch.History(leaderboardMode, mmrHistoryCursors[mmrHistoryCursors.Count - 1], mmrHistoryGeneration);
                 mmrHistoryRevision = revision;
             }
             catch (Exception error) { mmrHistoryError = Strings.OfflineHistory; Debug.LogWarning("[Ranked] History request failed: " + error.Message); }

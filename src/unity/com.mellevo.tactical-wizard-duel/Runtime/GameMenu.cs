@@ -275,7 +275,7 @@ namespace Torrinex
             if (!focused) { walletLeftGame = true; return; }
             if (!walletLeftGame) return;
             walletLeftGame = false;
-            if (IsOpen && Page == walletPage) CheckWalletPayment(walletReturnItem);
+            if (IsOpen && Page == walletPage) CheckOddment(walletReturnItem);
         }
 
         private async void CheckWalletPayment(Oddment item)
@@ -491,7 +491,7 @@ namespace Torrinex
             if (WalletUnresolved && !loading)
             {
                 DialogButton(box, "Check payment again", "RefreshPaymentStatus check", 32, 286, CollectionGridY,
-                    () => CheckWalletPayment(null));
+                    () => CheckOddment(null));
                 if (ShopCheckout.TrustedUrl(walletCheckoutUrl) && !walletPaymentConfirmed)
                     DialogButton(box, "Open payment again", "OpenSecureCheckoutWindow OpenSecureCheckoutWindow", 392, 286, CollectionGridY,
                         () => Application.OpenURL(walletCheckoutUrl));
@@ -562,7 +562,7 @@ namespace Torrinex
             {
                 bool handoff = (walletState == SparksPaymentState.Pending || walletState == SparksPaymentState.Unknown) && ShopCheckout.TrustedUrl(walletCheckoutUrl);
                 actionsTopUp = DialogButton(box, "Check payment again", "RefreshPaymentStatus check", 620,
-                    shopActionsY + 164, handoff ? 238 : 492, () => CheckWalletPayment(null), true, false, true);
+                    shopActionsY + 164, handoff ? 238 : 492, () => CheckOddment(null), true, false, true);
                 if (handoff) DialogButton(box, "Open payment again", "OpenSecureCheckoutWindow OpenSecureCheckoutWindow", 874, shopActionsY + 164, 238,
                     () => Application.OpenURL(walletCheckoutUrl), true, false, true);
             }

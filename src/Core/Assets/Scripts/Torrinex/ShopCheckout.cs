@@ -28,7 +28,12 @@ namespace Torrinex
         public int sparks, expectedMinor;
         public bool accept = true;
     }
-    [Serializable] public sealed class SparksCheckoutReply { public string id, url, status; }
+    [Serializable] public sealed class SparksCheckoutReply
+    {
+        // The status of a new order that still waits for the player's payment at its checkout URL.
+        public const string Paid = "unpaid";
+        public string id, url, status;
+    }
     [Serializable] public sealed class SparksReceipt { public string orderId, status; }
     [Serializable] public sealed class SparksEligibility { public bool eligible; }
     [Serializable] public sealed class SparksAttestation { public string version; public bool adult = true; }
@@ -79,7 +84,7 @@ namespace Torrinex
             var account = PlayFabAccount.Instance;
             int revision = account.Revision;
             if (!account.SignedIn) throw new InvalidOperationException("profile.sparks.unavailable");
-            string address = "https://api.example/" + path;
+            string address = Server.BaseUrl + "/" + path;
             string method = body == null ? UnityWebRequest.kHttpVerbGET : UnityWebRequest.kHttpVerbPOST;
             using (var request = new UnityWebRequest(address, method))
             {
