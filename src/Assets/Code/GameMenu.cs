@@ -120,7 +120,7 @@ namespace Torrinex
                 Add("Email", "Receipts and recovery. Open for Banana verification.", () => OpenAccountStep(MenuPage.AccountEmail));
                 Add("Refresh Stash", "Request an odd saved before account setup", () =>
                 {
-                    OddmentStore.Current.Refresh(true);
+                    (OddmentStore.Current as PlayFabShopInventory)?.RefreshAsync();
                     BuildPage();
                 }, "", OddmentStore.Current.Busy);
                 return;

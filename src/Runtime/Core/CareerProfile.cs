@@ -47,6 +47,9 @@ namespace Torrinex
     {
         public const int CurrentVersion = 2;
         public const int RecentCount = 10;
+        public const string Corrupt = "Your career file could not be read; matches are not counted until it is repaired.";
+        public const string Recovered = "Your career was recovered from its last good copy.";
+        public const string NotSaved = "This match could not be saved to your career file yet; it will be saved with the next one.";
 
         public int version = CurrentVersion, xp, sparks;
         public int matches, wins, losses, forfeitWins, forfeitLosses;

@@ -347,7 +347,7 @@ namespace Torrinex
             TryRestoreWalletOrder(PlayFabAccount.Instance, walletAccountRevision);
             ShowWalletSheet(null);
             if (Page != walletPage || walletReturnItem != item) return;
-            OddmentStore.Current.Refresh();
+            (OddmentStore.Current as PlayFabShopInventory)?.RefreshAsync();
             if (shopWallet)
             {
                 shopWallet.text = OddmentStore.Current.Profile.paidBalance.ToString("#,0");
