@@ -38,7 +38,7 @@ namespace Torrinex
 
         public static IEnumerable<CloudKey> Keys()
         {
-            yield return new CloudKey(TutorialGate.Key, CloudKind.Text, CloudMerge.TrialVersions);
+            yield return new CloudKey(TrialRecordSet.VersionsKey, CloudKind.Text, CloudMerge.TrialVersions);
             yield return new CloudKey(EventGate.Key, CloudKind.Text, CloudMerge.Replace);
             foreach (ControlScheme scheme in System.Enum.GetValues(typeof(ControlScheme)))
                 yield return new CloudKey(CameraFollowDrafts.Key(scheme, PlayFabAccount.Instance.PlayerId), CloudKind.Text, CloudMerge.Replace);
@@ -63,7 +63,7 @@ namespace Torrinex
             foreach (string name in new[] { GameConfiguration.FieldOfViewName, GameConfiguration.SensitivityName })
                 yield return new CloudKey(GameConfiguration.PreferencePrefix + name, CloudKind.Number, CloudMerge.Replace);
             // Only the wanted graphics fields cross; the renderer object itself stays on the device.
-            yield return new CloudKey(GameConfiguration.PortableGraphicsKey, CloudKind.Text, CloudMerge.Replace);
+            yield return new CloudKey(PortableGraphics, CloudKind.Text, CloudMerge.Replace);
             yield return new CloudKey(NameTagPreferences.Key, CloudKind.Text, CloudMerge.Replace);
             yield return new CloudKey(GameConfiguration.TargetFPSKey, CloudKind.Whole, CloudMerge.Replace);
             yield return new CloudKey(LeaderboardPrivacyPreferences.Key, CloudKind.Whole, CloudMerge.Max);
@@ -97,11 +97,11 @@ namespace Torrinex
         // The wanted fields of the stored renderer, or empty when there is none or it is malformed.
         static string UploadedGraphics(ISettingsStore store)
         {
-            if (!store.Has(GameConfiguration.GraphicsKey))
+            if (!store.Has(GraphicsKey))
                 return GameConfiguration.Empty;
             try
             {
-                GraphicsOptions local = JsonUtility.FromJson<GraphicsOptions>(store.Text(GameConfiguration.GraphicsKey));
+                GraphicsOptions local = JsonUtility.FromJson<GraphicsOptions>(store.Text(GraphicsKey));
                 return local == null ? GameConfiguration.Empty : JsonUtility.ToJson(new PortableGraphicsOptions
                 {
                     quality = local.quality,
@@ -120,11 +120,11 @@ namespace Torrinex
         // True only when it parsed and changed a stored wanted field.
         static bool MergeGraphicsJSON(ISettingsStore store, string json)
         {
-            if (string.IsNullOrEmpty(json) || !store.Has(GameConfiguration.GraphicsKey))
+            if (string.IsNullOrEmpty(json) || !store.Has(GraphicsKey))
                 return false;
             try
             {
-                GraphicsOptions local = JsonUtility.FromJson<GraphicsOptions>(store.Text(GameConfiguration.GraphicsKey));
+                GraphicsOptions local = JsonUtility.FromJson<GraphicsOptions>(store.Text(GraphicsKey));
                 PortableGraphicsOptions incoming = JsonUtility.FromJson<PortableGraphicsOptions>(json);
                 if (local == null || incoming == null)
                     return false;
@@ -137,7 +137,7 @@ namespace Torrinex
                 string merged = JsonUtility.ToJson(local);
                 if (merged == before)
                     return false;
-                store.SetText(GameConfiguration.GraphicsKey, merged);
+                store.SetText(GraphicsKey, merged);
                 return true;
             }
             catch (System.ArgumentException)
@@ -153,7 +153,7 @@ namespace Torrinex
             foreach (CloudKey key in Keys())
             {
                 // The renderer crosses only as its portable fields.
-                if (key.key == GameConfiguration.PortableGraphicsKey)
+                if (key.key == PortableGraphics)
                 {
                     string mapped = UploadedGraphics(store);
                     if (mapped != GameConfiguration.Empty)
@@ -210,7 +210,7 @@ namespace Torrinex
                 // Without replace only merging keys are taken; plain replacements keep the local value.
                 if (key.merge == CloudMerge.Replace && !replace)
                     continue;
-                if (key.key == GameConfiguration.PortableGraphicsKey)
+                if (key.key == PortableGraphics)
                 {
                     if (MergeGraphicsJSON(store, entry.text))
                         changed++;

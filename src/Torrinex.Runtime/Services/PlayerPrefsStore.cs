@@ -9,7 +9,7 @@ namespace Torrinex
     public sealed class PlayerPrefsStore : ISettingsStore
     {
         private static string Route(string key)
-            => key == SettingsKeys.TrialVersion
+            => key == TrialRecordSet.VersionsKey
                 ? TrialRecordSet.VersionStorageKey(PlayFabAccount.Instance.PlayerId)
                 : key;
 
