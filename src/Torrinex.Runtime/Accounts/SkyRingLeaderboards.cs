@@ -200,7 +200,7 @@ namespace Torrinex
                         catch (Exception e)
                         {
                             if (completed.revision == PlayFabAccount.Instance.Revision) Result(completed, "Lap " + Format(lap) + " was not submitted.");
-                            Debug.LogWarning("[SkyRingLeaderboards] Ranked finish failed: " + e.Message);
+                            UnityEngine.Debug.LogWarning("[SkyRingLeaderboards] Ranked finish failed: " + e.Message);
                             return false;
                         }
                     });

@@ -18,7 +18,7 @@ namespace Torrinex
         {
             var argv = Environment.GetCommandLineArgs();
 
-            if (CollectionDeliveryProbe.Requested || ShopSpecialNativeCheck.Requested || Application.isBatchMode || Array.IndexOf(argv, AccountForeground.AccountModeArg) >= 0)
+            if (CollectionDeliveryProbe.Requested || ShopSpecialNativeCheck.Requested || Application.isBatchMode || Array.IndexOf(argv, PlayFabShopSettings.AccountTestArgument) >= 0)
                 return;
 
             // Survives scene loads so the session loop keeps running.
