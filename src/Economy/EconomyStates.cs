@@ -29,6 +29,9 @@ namespace Torrinex
     /// <summary>What a settings pull does (CloudSettings.Decide).</summary>
     public enum CloudAction { None, Push, Apply, Ask }
 
+    /// <summary>A community challenge notice: a quick room still open to join, or one somebody already took.</summary>
+    public enum ChallengeState { Open, Taken }
+
     /// <summary>
     /// The currency codes of an oddment purchase, one vocabulary for the shop pages, PlayFabShopInventory and
     /// the purchase function's argument: earned sparks, paid sparks, a free claim.
