@@ -30,6 +30,9 @@ namespace Torrinex
         private int generation;
         private Task<string> loading;
         public static PlayFabCareer Instance { get; } = new PlayFabCareer();
+        /// <summary>Changes whenever the account changes; a read begun under another revision is superseded.</summary>
+        public int Revision => generation;
+        public bool Loading => loading != null && !loading.IsCompleted;
 
         private PlayFabCareer()
         {

@@ -48,7 +48,7 @@ namespace Torrinex
             {
                 careerCards.Add(null);
                 Add(PlayFabCareer.Instance.Notice.StartsWith(P.account.session_expired()) ? P.career.session_expired() : P.career.loading(), exp.CareerNotice,
-                    () => PlayFabCareer.Instance.Load(), P.copy.empty(), false);
+                    () => PlayFabCareer.Instance.RefreshAsync(), P.copy.empty(), false);
             }
 
             if (loaded)
@@ -76,7 +76,7 @@ namespace Torrinex
 
         async System.Threading.Tasks.Task RefreshCareerPage()
         {
-            await PlayFabCareer.Instance.Load();
+            await PlayFabCareer.Instance.RefreshAsync();
             int revision = PlayFabCareer.Instance.Revision;
             if (world == null || Page != MenuPage.Career ||
                 !PlayFabAccount.Instance.SignedIn || PlayFabCareer.Instance.Loading ||
