@@ -22,12 +22,13 @@ namespace Torrinex
         [Serializable] public sealed class Day { public string day; public int trial; public float score; }
 
         public int trial;
+        /// <summary>Today's board; a reply without one is not an answer (DailyCourt rejects it).</summary>
         public Standing[] everyone;
-        public Friend[] friends;
+        public Friend[] friends = Array.Empty<Friend>();
         public Mine mine;
         /// <summary>How many players have played today's opening.</summary>
         public int played;
-        public Day[] week;
+        public Day[] week = Array.Empty<Day>();
 
         /// <summary>This player has an attempt at today's opening.</summary>
         public bool Played => mine != null && mine.attempts > 0;
