@@ -56,7 +56,7 @@ namespace Torrinex
             var context = PlayFabAccount.Instance.Context;
             try
             {
-                using (var request = UnityWebRequest.Get(IosStrings.PublicReleaseFeedUrl))
+                using (var request = UnityWebRequest.Get(Server.BaseUrl + Server.ReleaseFeedRoute))
                 {
                     request.timeout = 8;
                     yield return request.SendWebRequest();
