@@ -32,7 +32,7 @@ namespace Torrinex
                     Focus(index);
                 }
 
-                Activate();
+                Activate(index);
             });
             MenuPointer pointer = rect.gameObject.AddComponent<MenuPointer>();
             pointer.menu = this;
@@ -151,7 +151,7 @@ namespace Torrinex
             {
                 if (!row.locked)
                 {
-                    row.change?.Invoke(value);
+                    row.write?.Invoke(value);
                     row.label.text = row.title;
                     row.shown.text = row.value();
                 }
