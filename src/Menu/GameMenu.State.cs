@@ -123,7 +123,7 @@ namespace Torrinex
         Button campaignPurchase;
         GameAction capturingBinding;
         int careerCardShown;
-        List<GameObject> careerCards = new();
+        List<Action<RectTransform>> careerCards = new();
         int careerRefreshRevision;
         bool careerRefreshed;
         ScrollRect careerScroll;

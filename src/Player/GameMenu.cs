@@ -15,7 +15,7 @@ namespace Torrinex
     {
         void BuildConfigurationRows()
         {
-            Add(configurationBusy ? "Checking Configuration" : "Review Configuration", configurationMessage, OpenConfigurationReview, null, configurationBusy);
+            Add(configurationBusy ? "Checking Configuration" : "Review Configuration", configurationMessage, SaveConfigurationPublish, null, configurationBusy);
             Add("Previous Published Version", "Open the version before the current live configuration.", PreviousConfiguration, null, configurationBusy);
             if (configurationRetry != null)
                 Add("Retry Publish", "Reuse the exact reviewed package; valid progress is kept and remaining work resumes.", RetryConfigurationShip, null, configurationBusy);

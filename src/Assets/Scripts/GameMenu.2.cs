@@ -97,27 +97,27 @@ namespace Torrinex
                     RankedPlacement.Refresh(false);
                     Add(ConfigurationLoading ? "Starting Shadow Wizard" : TutorialGate.Checking ? "Preparing Court" : "Play",
                         "",
-                        Play,
+                        OnPlayChosen,
                         RankedPlacement.Placing ? "ranked placement · " + RankedPlacement.Remaining + " left" : "",
                         ConfigurationLoading || TutorialGate.Checking);
-                    Add("Training", "", Training);
+                    Add("Training", "", OnTrainingChosen);
                     Add("Syrinoring · Casting Hall", "critique Casts, review examples, and vote",
                         ResumeSyrinoring);
                     Add("Grimoire", "",
                         Grimoire);
                     Add("Collection", "",
-                        Wardrobe);
+                        OnCollectionChosen);
                     Add("Gifts", "",
                         CourtGifts, NewGifts > 0 ? "new" : "", false, NewGifts);
                     Add("Settings",
                         "",
-                        Settings);
+                        OnSettingsChosen);
                     Add("Credits",
                         "Torrinex and the people who helped shape it",
-                        Credits);
+                        OnCreditsChosen);
                     Add("Exit Game",
                         "",
-                        Exit);
+                        OnQuitChosen);
                     renderedReleaseRevision = releaseUpdate.Revision;
                     break;
                 case MenuPage.Play:
@@ -140,7 +140,7 @@ namespace Torrinex
                         Add(HomeSupport.SearchPartyTitle, HomeSupport.SearchPartyDetail,
                             FindPartyRoom);
                         Add(HomeSupport.WatchPartyTitle, HomeSupport.WatchPartyDetail,
-                            JoinPartyRoom);
+                            OnWatchChosen);
                     }
                     break;
                 case MenuPage.Online:
@@ -179,26 +179,26 @@ namespace Torrinex
                     heroSubtitle = !PlayerAccess.IsAdmin ? "Impulse training" : localScheme == ControlScheme.Stakes ? "Stakes practice" : localScheme == ControlScheme.Freestyle ? "Freestyle practice" : localScheme.ToString();
                     if (!PlayerAccess.IsAdmin)
                     {
-                        if (Onboarding.Supports(localScheme)) Add("Practice Yard", TutorialRowText(), FocusedPracticeYard, TutorialRowBadge());
+                        if (Onboarding.Supports(localScheme)) Add("Practice Yard", TutorialRowText(), OnPracticeYardChosen, TutorialRowBadge());
                     }
                     else if (FirstSteps.Supports(localScheme))
                     {
-                        if (localScheme == ControlScheme.Stakes) Add("Practice Yard", TutorialRowText(), StakesPracticeYard, TutorialRowBadge());
+                        if (localScheme == ControlScheme.Stakes) Add("Practice Yard", TutorialRowText(), OnPracticeYardChosen, TutorialRowBadge());
                         else Add("First Steps", localScheme == ControlScheme.Stakes ? "the full Stakes lesson" : localScheme == ControlScheme.Freestyle ? "momentum in space" : "the basic controls", FirstSteps.Open, FirstSteps.IsCompleted(localScheme, TrainingCourse.Basics) ? HomeSupport.Completed : localScheme == ControlScheme.Stakes ? "Stakes" : localScheme == ControlScheme.Freestyle ? "Freestyle" : "Impulse");
                     }
                     Add("Lessons & Tips", localScheme == ControlScheme.Impulse ? "revisit controls and first successful rounds" : "review the lesson and core ideas", Lessons);
-                    Add("Free Play", "relaxed practice world", FreePlay);
-                    Add("Trials", FirstSteps.Supports(localScheme) || !PlayerAccess.IsAdmin ? "personal spell challenges" : "Trial sandboxes", Trials);
+                    Add("Free Play", "relaxed practice world", OnFreePlayChosen);
+                    Add("Trials", FirstSteps.Supports(localScheme) || !PlayerAccess.IsAdmin ? "personal spell challenges" : "Trial sandboxes", OnTrialsChosen);
                     break;
                 case MenuPage.YardComplete:
                     heroTitle = TrainingCourses.TrainingSupport.YardComplete;
                     heroSubtitle = Onboarding.LastTrack == Onboarding.Track.Advanced ? TrainingCourses.Support.ScholarYardDone : TrainingCourses.TrainingSupport.YardDone;
                     Add(TrainingCourses.TrainingSupport.RestartYard, TrainingCourses.TrainingSupport.RestartYardDetail, Yard, "");
-                    Add(TrainingCourses.TrainingSupport.Training, TrainingCourses.TrainingSupport.TrainingCompletionDetail, Training, "");
+                    Add(TrainingCourses.TrainingSupport.Training, TrainingCourses.TrainingSupport.TrainingCompletionDetail, OnTrainingChosen, "");
                     Section(HomeSupport.WhereNow);
-                    if (Onboarding.LastTrack == Onboarding.Track.Standard) Add(TrainingCourses.TrainingSupport.EnterScholarYard, TrainingCourses.TrainingSupport.EnterScholarYardDetail, AdvancedYard, "");
-                    Add(TrainingCourses.TrainingSupport.Wizards, TrainingCourses.TrainingSupport.WizardsDetail, Wizards, "");
-                    Add(TrainingCourses.TrainingSupport.Duel, TrainingCourses.TrainingSupport.DuelDetail, Duel, "");
+                    if (Onboarding.LastTrack == Onboarding.Track.Standard) Add(TrainingCourses.TrainingSupport.EnterScholarYard, TrainingCourses.TrainingSupport.EnterScholarYardDetail, OnOnboardingRequestChosen, "");
+                    Add(TrainingCourses.TrainingSupport.Wizards, TrainingCourses.TrainingSupport.WizardsDetail, OnPlayChosen, "");
+                    Add(TrainingCourses.TrainingSupport.Duel, TrainingCourses.TrainingSupport.DuelDetail, OnDuelSetupChosen, "");
                     Section("");
                     Add("Grimoire", "", Grimoire, "");
                     break;
@@ -221,13 +221,13 @@ namespace Torrinex
                         for(int s=0;s<count;s++) { int situation=s; Add(Onboarding.SituationTitles[act-1][s],TrainingCourses.TrainingSupport.ChoosePath,()=>PlayPracticeSituation(act,situation),done >= act ? TrainingCourses.TrainingSupport.Complete : ""); }
                     }
                     Section(TrainingCourses.TrainingSupport.Duels);
-                    Add(Onboarding.SituationTitles[3][0], TrainingCourses.TrainingSupport.RedFiresDetail, mission, done >= 4 ? TrainingCourses.TrainingSupport.Complete : ""); Section(TrainingCourses.Support.ScholarYard); Add(refinementOpen?TrainingCourses.Support.ScholarYardComplete:TrainingCourses.Support.Locked, TrainingCourses.TrainingSupport.CoreAcrossWorlds, AdvancedYard, refinementOpen?TrainingCourses.TrainingSupport.Complete:""); {for(int s=1;s<4;s++) { int situation=s; Add(Onboarding.SituationTitles[2][s],TrainingCourses.TrainingSupport.ChoosePath,()=>PlayRefinementSituation(situation),refinementOpen?TrainingCourses.TrainingSupport.Complete:""); }} break;
+                    Add(Onboarding.SituationTitles[3][0], TrainingCourses.TrainingSupport.RedFiresDetail, OnOnboardingMatchChosen, done >= 4 ? TrainingCourses.TrainingSupport.Complete : ""); Section(TrainingCourses.Support.ScholarYard); Add(refinementOpen?TrainingCourses.Support.ScholarYardComplete:TrainingCourses.Support.Locked, TrainingCourses.TrainingSupport.CoreAcrossWorlds, OnOnboardingRequestChosen, refinementOpen?TrainingCourses.TrainingSupport.Complete:""); {for(int s=1;s<4;s++) { int situation=s; Add(Onboarding.SituationTitles[2][s],TrainingCourses.TrainingSupport.ChoosePath,()=>PlayRefinementSituation(situation),refinementOpen?TrainingCourses.TrainingSupport.Complete:""); }} break;
                 case MenuPage.TrainingLessons: heroTitle = FirstSteps.LessonHeading; heroSubtitle = localScheme.ToString(); foreach (TrainingCourse c in Enum.GetValues(typeof(TrainingCourse))) { bool b=c==TrainingCourse.Basics; Section(b?"Start":TrainingCourses.TrainingSupport.NextCourse); string[] t=FirstSteps.Titles(localScheme,c); for(int i=0;i<t.Length;i++) { int k=i; string body=i>0?TrainingCourses.TrainingSupport.LessonBody:b?HomeSupport.Begin:localScheme==ControlScheme.Stakes?HomeSupport.OpenStakes:localScheme==ControlScheme.Freestyle?HomeSupport.OpenFreestyle:HomeSupport.OpenImpulse; Add(t[i],body,()=>LocalPlayController.StartLesson(c,k),i==0&&FirstSteps.IsCompleted(localScheme,c)?HomeSupport.Completed:i==0&&!b?FirstSteps.LessonLocked:""); } } break;
                 case MenuPage.TrainingComplete: heroTitle = world.GetComponent<FirstSteps>().CourseTitle + FirstSteps.CompleteHeadingSuffix; if (world.GetComponent<FirstSteps>().Course == TrainingCourse.Basics) Add(FirstSteps.ContinueLessons, world.tuning.stakes ? HomeSupport.NextStakesDetail : world.tuning.freestyle ? FirstSteps.NextFreestyleTip : FirstSteps.NextImpulseTip, FirstSteps.NextLesson); Add(FirstSteps.ReplayLesson, FirstSteps.ReplayLessonDetail, ReplayFinishedLesson); break;
                 case MenuPage.FreePlay:
                     heroTitle = HomeSupport.FreePlayTitle;
-                    Add(HomeSupport.KingsYardTitle, HomeSupport.KingsYardMenuDetail + CourtGoals.Line(ArenaField.Kingdom), LeaveLessonForKings);
-                    Add(HomeSupport.QueensYardTitle, HomeSupport.QueensYardMenuDetail + CourtGoals.Line(ArenaField.Forest), LeaveLessonForQueens, "new");
+                    Add(HomeSupport.KingsYardTitle, HomeSupport.KingsYardMenuDetail + CourtGoals.Line(ArenaField.Kingdom), OnKingdomFieldChosen);
+                    Add(HomeSupport.QueensYardTitle, HomeSupport.QueensYardMenuDetail + CourtGoals.Line(ArenaField.Forest), OnForestFieldChosen, "new");
                     Add(HomeSupport.ObserveDemonsTitle, "Watch a long-distance Hoop demonstration", ObserveDemons, HomeSupport.LockedDebug); Add(HomeSupport.HighSkyTitle, HomeSupport.HighSkyDetail, OpenSkyLeaderboard);
                     HoopChoice(); TimeOfDayChoice();
                     if (!world.Trials.SharedCommons || world.Trials.CanEditFreePlayOptions) { InfiniteEnergyChoice(); HeatChoice(); }
@@ -248,7 +248,7 @@ namespace Torrinex
                             () => OpenTrialDiscipline(discipline),
                             world.Trials.PracticeOnly(d * 3) ? HomeSupport.PracticeBadge : cleared + HomeSupport.TierProgressSuffix);
                     }
-                    Add(TrainingCourses.Support.Best721, HomeSupport.Best721Detail, TrialsBest, "");
+                    Add(TrainingCourses.Support.Best721, HomeSupport.Best721Detail, OnTrialBestRunsChosen, "");
                     break;
                 case MenuPage.TrialRanks:
                     heroTitle = DisciplineTitles[argument]; EnsureTrialVersions(); heroSubtitle = CurrentTrialVersion + TrainingCourses.Support.Dash + HomeSupport.ChooseTier;
@@ -257,7 +257,7 @@ namespace Torrinex
                         int id = argument * 3 + i; bool open = world.Trials.Unlocked(id); string score = world.Trials.FormatScore(id, world.Trials.Best(id));
                         Add(TrialChamber.Tiers[i], (world.Trials.TrialDescription(id) ?? DisciplineDescriptions[argument]) + TrainingCourses.Support.Newline + (open ? TrainingCourses.Support.Reach + CurrentTrialVersion + TrainingCourses.Support.Best + score + TrainingCourses.Support.Goal + (world.Trials.PracticeOnly(id)?HomeSupport.PracticeGoal:TrialGoal(id)) : TrainingCourses.Support.Clear + TrialChamber.Tiers[i-1] + HomeSupport.FirstSuffix), ()=>OpenTrialChamber(id), !open?"Locked":world.Trials.PracticeOnly(id)?HomeSupport.PracticeBadge:world.Trials.Cleared(id)?HomeSupport.Cleared:"", !open);
                     }
-                    if (!world.Trials.PracticeOnly(argument * 3)) Add(TrainingCourses.Support.Record, TrainingCourses.Support.Running + CurrentTrialVersion + TrainingCourses.Support.RecordBreak, TrialDisciplineLeaderboard);
+                    if (!world.Trials.PracticeOnly(argument * 3)) Add(TrainingCourses.Support.Record, TrainingCourses.Support.Running + CurrentTrialVersion + TrainingCourses.Support.RecordBreak, OnTrialLeaderboardChosen);
                     if (EarlierTrialVersions().Count > 0) Add(HomeSupport.EarlierVersionsTitle, HomeSupport.EarlierVersionsDetail, OpenTrialHistory);
                     break;
                 case MenuPage.TrialHistory:
@@ -279,19 +279,19 @@ namespace Torrinex
                     AddReleaseSettings();
                     Add("Preferences", HomeSupport.PreferencesDetail, Preferences);
                     Add(HomeSupport.ControlSetupTitle, HomeSupport.ControlSetupDetail,
-                        OpenControls);
+                        OnControlsChosen);
                     Add(HomeSupport.ProfileAccountTitle, HomeSupport.ProfileAccountDetail,
-                        Account);
+                        OnAccountChosen);
                     Add(HomeSupport.ResultsGiftsTitle, HomeSupport.ResultsGiftsDetail, Career);
                     Add(HomeSupport.CompetitiveSetupTitle, HomeSupport.CompetitiveSetupDetail,
                         physicsLab);
                     Add("Preferences", PlayerAccess.IsAdmin ? HomeSupport.InterfaceAdminDetail : HomeSupport.InterfaceDetail,
-                        OpenInterface);
-                    Add("Privacy", HomeSupport.PrivacyDetail, OpenPrivacy);
+                        OnInterfaceChosen);
+                    Add("Privacy", HomeSupport.PrivacyDetail, OnPrivacyChosen);
                     AddRestorePreviousSettings();
                     if (PlayerAccess.IsAdmin)
                         Add(HomeSupport.CreateEditAdminsTitle, HomeSupport.CreateEditAdminsDetail,
-                            Admin, HomeSupport.ConvocationsBadge);
+                            OnAdminChosen, HomeSupport.ConvocationsBadge);
                     break;
                 case MenuPage.Interface:
                     heroTitle = "Preferences";
@@ -315,13 +315,13 @@ namespace Torrinex
                     Add(HomeSupport.ArenaPresetsTitle, HomeSupport.ArenaPresetsDetail, Arena);
                     {
                         bool lockedHere = PlayerAccess.TuningLocked(world);
-                        Add("Leave Convocation", HomeSupport.LeaveConvocationDetail, OpenConfigurationReview,
+                        Add("Leave Convocation", HomeSupport.LeaveConvocationDetail, SaveConfigurationPublish,
                             world.Networked ? HomeSupport.LeaveConvocationBusy : "", world.Networked || lockedHere);
                         Add(HomeSupport.ConvocationHistoryTitle, HomeSupport.ConvocationHistoryDetail,
-                            ConfigurationHistory, SettingsHistory.Entries.Count + "/" + SettingsHistory.Limit, world.Networked || lockedHere);
-                        Add(HomeSupport.SettingsHistoryTitle, HomeSupport.SettingsHistoryDetail, OpenSettingsHistory,
+                            OpenConfigurationHistory, SettingsHistory.Entries.Count + "/" + SettingsHistory.Limit, world.Networked || lockedHere);
+                        Add(HomeSupport.SettingsHistoryTitle, HomeSupport.SettingsHistoryDetail, OnSettingsHistoryChosen,
                             lockedHere ? HomeSupport.ConvocationBusy : "", lockedHere);
-                        Add(HomeSupport.PhysicsDefaultsTitle, HomeSupport.PhysicsDefaultsDetail, ResetPhysics);
+                        Add(HomeSupport.PhysicsDefaultsTitle, HomeSupport.PhysicsDefaultsDetail, OnResetPhysicsChosen);
                         Add(HomeSupport.ServerConvocationTitle,
                             world.Networked && !lockedHere
                                 ? HomeSupport.ServerConvocationEnabledDetail : HomeSupport.ServerConvocationLockedDetail,
@@ -337,7 +337,7 @@ namespace Torrinex
                     Choice("Internet-Relayed Duels", "route region-accepted duels when a path is short",
                         () => BeaconDuel.Labels[BeaconDuel.Setting],
                         i => BeaconDuel.Setting = (BeaconDuel.Options)((((int)BeaconDuel.Setting + (i > 0 ? 1 : -1)) % 3 + 3) % 3));
-                    Add(HomeSupport.PlayerToolsTitle, HomeSupport.PlayerToolsDetail, Utilities);
+                    Add(HomeSupport.PlayerToolsTitle, HomeSupport.PlayerToolsDetail, OnAdminUtilitiesChosen);
                     break;
                 case MenuPage.PlayerOverview: BuildPlayerOverview(ref heroTitle, ref heroSubtitle); break;
                 case MenuPage.AdminUtilities:
@@ -375,20 +375,20 @@ namespace Torrinex
                     break;
                 case MenuPage.Controls:
                     heroTitle = HomeSupport.ControlSetupTitle;
-                    Add(HomeSupport.BindButtonsTitle, HomeSupport.BindButtonsDetail, BindingsPage);
-                    Add(HomeSupport.Sensitivity, HomeSupport.SensitivityDetail, fieldComfort);
+                    Add(HomeSupport.BindButtonsTitle, HomeSupport.BindButtonsDetail, OnBindingsChosen);
+                    Add(HomeSupport.Sensitivity, HomeSupport.SensitivityDetail, OnSensitivityChosen);
                     Choice(HomeSupport.AutomaticAssistTitle, HomeSupport.AutomaticAssistDetail, () => SoftLockAssist.Labels[SoftLockAssist.Setting], i => SoftLockAssist.Cycle(i>0));
                     Choice(HomeSupport.VibrationTitle, HomeSupport.VibrationDetail, () => ControllerRumble.Labels[ControllerRumble.Setting], i => ControllerRumble.Cycle(i > 0));
                     Choice(HomeSupport.ConnectionLineTitle, HomeSupport.ConnectionLineDetail, () => ConnectionLine.Labels[ConnectionLine.Setting], i => ConnectionLine.Cycle(i > 0));
                     Choice(HomeSupport.InputOverlayTitle, HomeSupport.InputOverlayDetail, () => InputOverlay.Labels[InputOverlay.Setting], i => InputOverlay.Cycle(i>0));
-                    Add(HomeSupport.UseControllerLayoutTitle, HomeSupport.UseControllerLayoutDetail, Guide);
-                    Add("Trials", "personal spell challenges", Trials);
+                    Add(HomeSupport.UseControllerLayoutTitle, HomeSupport.UseControllerLayoutDetail, OnGuideFromControlsChosen);
+                    Add("Trials", "personal spell challenges", OnTrialsChosen);
                     break;
                 case MenuPage.InputOverlay:
                     BuildInputOverlay(ref heroTitle, ref heroSubtitle);
                     break;
                 case MenuPage.Sensitivity:
-                    heroTitle = HomeSupport.Sensitivity; if (world.tuning.freestyle) { AddChaseLookSpeed(); AddPersonalRange(0); AddPersonalRange(1); } var indices = world.tuning.freestyle ? new[] { 6, 13, 8, 9 } : new[] { 7, 12, 6, 13, 10, 11, 8, 9 }; foreach (int index in indices) { int i=index; Range(CameraPreferences.Labels[i], CameraHint(i), ()=>CameraPreferences.Values[i], v=>CameraPreferences.Values[i]=CameraPreferences.Round(i,v), CameraPreferences.Minimum[i], CameraPreferences.Maximum[i], CameraPreferences.Step[i], "", i==11?HomeSupport.InvertedValue:i==6||i==8||i==9||i==13?HomeSupport.PerSideValue:i>=6?Value:HomeSupport.NormalValue); } Add(HomeSupport.PreviewTitle, HomeSupport.PreviewDetail, FreePlay); break;
+                    heroTitle = HomeSupport.Sensitivity; if (world.tuning.freestyle) { AddChaseLookSpeed(); AddPersonalRange(0); AddPersonalRange(1); } var indices = world.tuning.freestyle ? new[] { 6, 13, 8, 9 } : new[] { 7, 12, 6, 13, 10, 11, 8, 9 }; foreach (int index in indices) { int i=index; Range(CameraPreferences.Labels[i], CameraHint(i), ()=>CameraPreferences.Values[i], v=>CameraPreferences.Values[i]=CameraPreferences.Round(i,v), CameraPreferences.Minimum[i], CameraPreferences.Maximum[i], CameraPreferences.Step[i], "", i==11?HomeSupport.InvertedValue:i==6||i==8||i==9||i==13?HomeSupport.PerSideValue:i>=6?Value:HomeSupport.NormalValue); } Add(HomeSupport.PreviewTitle, HomeSupport.PreviewDetail, OnFreePlayChosen); break;
                 case MenuPage.SoundReview:
                     heroTitle = HomeSupport.ReviewChanges;
                     heroSubtitle = sound.LocalSoundEdits.Count != 0
@@ -462,7 +462,7 @@ namespace Torrinex
                     Range(HomeSupport.ProgressionMovement, statsHint, ()=>world.tuning.movementLevel,v=>world.tuning.setMovementLevel(v),0,100,5,HomeSupport.Percent,HomeSupport.NormalValue);
                     Range(HomeSupport.ProgressionMana, statsHint, ()=>world.tuning.manaLevel,v=>world.tuning.setManaLevel(v),0,100,5,HomeSupport.Percent,HomeSupport.NormalValue);
                     Add(HomeSupport.ResetTitle, HomeSupport.ResetDetail, ResetStats); break;
-                case MenuPage.Guide: heroTitle = TrainingCourses.TrainingSupport.ControllerLayoutTitle; Add(HomeSupport.BindButtonsTitle, TrainingCourses.TrainingSupport.BindingsRedirect, () => BindingsPage()); if (world.tuning.StakesControls) BuildStakesGuide(); else { if(world.tuning.freestyle) Add(TrainingCourses.TrainingSupport.SmallAdjustments,TrainingCourses.TrainingSupport.SmallAdjustmentsDetail,null,"",false); if(world.tuning.freestyle) Add(TrainingCourses.TrainingSupport.FreeAirRoll,TrainingCourses.TrainingSupport.FreeAirRollPrefix+ControlBindings.Hint(GameAction.FreeAirRoll)+TrainingCourses.TrainingSupport.RollLeft+ControlBindings.Hint(GameAction.RollLeft)+TrainingCourses.TrainingSupport.RollRight+ControlBindings.Hint(GameAction.RollRight)+TrainingCourses.TrainingSupport.Surge+ControlBindings.Hint(GameAction.Surge)+TrainingCourses.TrainingSupport.UsingControls,null,"",false); if(world.tuning.freestyle) Add("Browse and map buttons", "Open the full custom layout and limit each function to one button.",null,"",false); foreach (GameAction a in Enum.GetValues(typeof(GameAction))) {Add(ControlBindings.ActionName(a,world.tuning.ImpulsePull,world.tuning.freestyle),ControlBindings.Hint(a),null,"",false);rows[rows.Count-1].bindingAction=a;} Add(TrainingCourses.TrainingSupport.RollCannonTitle, world.tuning.ImpulsePull?TrainingCourses.TrainingSupport.RollCannonImpulse:TrainingCourses.TrainingSupport.RollCannonDefault,null,"",false);} break;
+                case MenuPage.Guide: heroTitle = TrainingCourses.TrainingSupport.ControllerLayoutTitle; Add(HomeSupport.BindButtonsTitle, TrainingCourses.TrainingSupport.BindingsRedirect, () => OnBindingsChosen()); if (world.tuning.StakesControls) BuildStakesGuide(); else { if(world.tuning.freestyle) Add(TrainingCourses.TrainingSupport.SmallAdjustments,TrainingCourses.TrainingSupport.SmallAdjustmentsDetail,null,"",false); if(world.tuning.freestyle) Add(TrainingCourses.TrainingSupport.FreeAirRoll,TrainingCourses.TrainingSupport.FreeAirRollPrefix+ControlBindings.Hint(GameAction.FreeAirRoll)+TrainingCourses.TrainingSupport.RollLeft+ControlBindings.Hint(GameAction.RollLeft)+TrainingCourses.TrainingSupport.RollRight+ControlBindings.Hint(GameAction.RollRight)+TrainingCourses.TrainingSupport.Surge+ControlBindings.Hint(GameAction.Surge)+TrainingCourses.TrainingSupport.UsingControls,null,"",false); if(world.tuning.freestyle) Add("Browse and map buttons", "Open the full custom layout and limit each function to one button.",null,"",false); foreach (GameAction a in Enum.GetValues(typeof(GameAction))) {Add(ControlBindings.ActionName(a,world.tuning.ImpulsePull,world.tuning.freestyle),ControlBindings.Hint(a),null,"",false);rows[rows.Count-1].bindingAction=a;} Add(TrainingCourses.TrainingSupport.RollCannonTitle, world.tuning.ImpulsePull?TrainingCourses.TrainingSupport.RollCannonImpulse:TrainingCourses.TrainingSupport.RollCannonDefault,null,"",false);} break;
                 case MenuPage.Pause:
                     if (OnlineRoom.Watching) { BuildNetworkPage(ref heroTitle, ref heroSubtitle); break; }
                     heroTitle = "Pause";
@@ -478,7 +478,7 @@ namespace Torrinex
                     {
                         Add("Repeat Duel", "another real first duel", () => { OnboardingMatch.Stop(); PlayOnboardingSituation(); });
                         Add(HomeSupport.ActOneResultsTitle, HomeSupport.ActOneResultsDetail, () => { OnboardingMatch.Stop(); world.BeginLocalPlay(ActOneResults.Story); });
-                        Add("Settings", "any settings you use now stay for your Hoop Duel", Settings);
+                        Add("Settings", "any settings you use now stay for your Hoop Duel", OnSettingsChosen);
                         Add(TrainingCourses.TrainingSupport.Home, HomeSupport.ReturnHomeDetail, ReturnHome);
                     }
                     else
@@ -496,7 +496,7 @@ namespace Torrinex
                         {
                             Add(HomeSupport.RestartLessonTitle, HomeSupport.RestartLessonDetail, () => { PlayerAccess.LocalPlayer(world).RestartLesson(); Close(); });
                             Add(HomeSupport.ReplayLesson, HomeSupport.ReplayLessonDetail, Lessons);
-                            Add(HomeSupport.FirstStepsTitle, TrainingCourses.TrainingSupport.ChooseAnotherTraining, () => { if (lesson.Course == TrainingCourse.Basics) FirstSteps.Open(); else StakesPracticeYard(); });
+                            Add(HomeSupport.FirstStepsTitle, TrainingCourses.TrainingSupport.ChooseAnotherTraining, () => { if (lesson.Course == TrainingCourse.Basics) FirstSteps.Open(); else OnPracticeYardChosen(); });
                         }
                         else if (!world.Networked)
                         {
@@ -505,16 +505,16 @@ namespace Torrinex
                                 Add("Choose Another Trial", "return from this sandbox to Trials", OpenTrials);
                         }
                         if (world.Trials.CanEditFreePlayOptions) { InfiniteEnergyChoice(); HeatChoice(); }
-                        Add(HomeSupport.SettingsTitle, HomeSupport.PauseSettingsDetail, Settings);
+                        Add(HomeSupport.SettingsTitle, HomeSupport.PauseSettingsDetail, OnSettingsChosen);
                         if (lesson.Active)
                             Add(HomeSupport.ReportLessonTitle, HomeSupport.ReportLessonDetail, ReportLesson);
                         else if (world.Networked && OnlineRoom.Instance.LeavingKeepsTeamPlaying)
-                            Add("Stay & Spectate", "Freestyle keeps the room running — a seat opens for the first to join", PartLeaveGame);
+                            Add("Stay & Spectate", "Freestyle keeps the room running — a seat opens for the first to join", OnLeaveRoomChosen);
                         else if (world.Networked && !world.Trials.Match.Finished && !OnlineRoom.Instance.FreePlay)
-                            Add(HomeSupport.LeaveDuelTitle, LeavePenaltyText, LeaveOnlineGame);
+                            Add(HomeSupport.LeaveDuelTitle, LeavePenaltyText, OnLeaveRoomChosen);
                         else if (world.Networked)
-                            Add("Leave Game", HomeSupport.LeaveGameDetail, LeaveOnlineGame);
-                        else Add(HomeSupport.HomeTitle, HomeSupport.HomePauseDetail, LeaveGame);
+                            Add("Leave Game", HomeSupport.LeaveGameDetail, OnLeaveRoomChosen);
+                        else Add(HomeSupport.HomeTitle, HomeSupport.HomePauseDetail, ReturnHome);
                     }
                     break;
                 case MenuPage.Results:

@@ -62,6 +62,20 @@ namespace Torrinex
             dialogFocus.First();
             input.Select();
             input.ActivateInputField();
+
+            char KeyboardText(int index)
+            {
+                const string letters = "1234567890qwertyuiopasdfghjkl@zxcvbnm._-";
+                const string marks = "1234567890!#$%&'*+/=?^`{|}~()[]<>:;,-_\"\\";
+                char c = (symbols ? marks : letters)[index];
+                return uppercase ? char.ToUpperInvariant(c) : c;
+            }
+
+            void RebuildKeyboard()
+            {
+                for (int index = 0; index < keys.Length; index++)
+                    keys[index].GetComponentInChildren<Text>().text = KeyboardText(index).ToString();
+            }
         }
 
         private bool UpdateMenuKeyboard()

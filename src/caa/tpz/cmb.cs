@@ -276,6 +276,16 @@ namespace Torrinex
                         ShowShopItem(item, null, null);
                 }
             }
+
+            // A later check, or another order, supersedes this one.
+            bool Current(int checkGeneration) => this != null && checkGeneration == walletRefreshGeneration && walletOrderId == orderId;
+
+            void WaitingFor(SparksPaymentState state)
+            {
+                walletState = state;
+                if (IsOpen && Page == walletPage && (item != null ? shownShopItem == item : walletSheetActive))
+                    ShowShopItem(item, null, null);
+            }
         }
     }
 }

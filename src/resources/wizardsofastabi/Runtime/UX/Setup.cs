@@ -15,6 +15,10 @@ public static class MenuArt {
 	public static readonly Color Scrim = new(.025f, .16f, .18f, .38f);
 	public static readonly Vector2 HomeDais = new(.6175f, .785f);
 	public static readonly Color Ink = new(.025f, .1f, .14f);
+	// Appended to a choice's label: the chosen one carries the mark, the others nothing.
+	public const string MarkerOn = "  ✓", MarkerOff = "";
+	public const string NavigateHints = "Arrows / D-Pad  Move  •  Enter / A  Select  •  Esc / B  Back";
+	public const string PoolBackdrop = "MenuArt/kingdom-pool";
 	static Sprite rounded, roundedLine;
 	public static Texture2D Load(string path) =>
 		Resources.Load<Texture2D>(string.IsNullOrEmpty(path) ? KingdomBackdrop : path) ?? Resources.Load<Texture2D>(KingdomBackdrop);
@@ -296,6 +300,18 @@ public sealed class MenuKeyboardInput : InputField {
 	public override void OnDeselect(UnityEngine.EventSystems.BaseEventData data) {
 		var anchor = selectionAnchorPosition; var focus = selectionFocusPosition;
 		base.OnDeselect(data); selectionAnchorPosition = anchor; selectionFocusPosition = focus;
+	}
+	// The on-screen keyboard types through these: they replace the selection at the caret, as a key press would.
+	public void InsertCharacter(char c) {
+		int start = Mathf.Min(selectionAnchorPosition, selectionFocusPosition), end = Mathf.Max(selectionAnchorPosition, selectionFocusPosition);
+		string value = text.Substring(0, start) + c + text.Substring(end);
+		if (characterLimit > 0 && value.Length > characterLimit) return;
+		text = value; caretPosition = start + 1; ForceLabelUpdate();
+	}
+	public void BackspaceLast() {
+		int start = Mathf.Min(selectionAnchorPosition, selectionFocusPosition), end = Mathf.Max(selectionAnchorPosition, selectionFocusPosition);
+		if (start == end) { if (start == 0) return; start--; }
+		text = text.Remove(start, end - start); caretPosition = start; ForceLabelUpdate();
 	}
 }
 }

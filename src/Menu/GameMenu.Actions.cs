@@ -1,0 +1,922 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Torrinex
+{
+    // The small actions the pages name and nobody had written: row actions, page aliases and their helpers.
+    public sealed partial class GameMenu
+    {
+        // ---------------------------------------------------------------- account gate
+
+        /// <summary>Torrinex is played signed in, with a public player name; until then only the account pages open.</summary>
+        public static bool AccountRequired => !PlayFabAccount.Instance.SignedIn || NameRequired;
+
+        /// <summary>Signed in, but the account has no valid public name yet.</summary>
+        static bool NameRequired => PlayFabAccount.Instance.SignedIn && !PlayerIdentity.Valid(PlayFabAccount.Instance.PublicName);
+
+        public static bool IsAccountPage(MenuPage page) =>
+            page == MenuPage.Account || page == MenuPage.AccountLogIn || page == MenuPage.AccountCreate ||
+            page == MenuPage.AccountRecovery || page == MenuPage.AccountEmail;
+
+        bool AccountPage => IsAccountPage(Page);
+        bool AccountForm => Page == MenuPage.AccountLogIn || Page == MenuPage.AccountCreate;
+        bool NameStep => Page == MenuPage.Account && NameRequired;
+
+        /// <summary>Shows the account pages while the account is required; true when it did (the caller stops there).</summary>
+        public bool RequireAccount()
+        {
+            if (!AccountRequired) return false;
+            accountGateActive = true;
+            if (IsOpen && AccountPage) return true;
+            HasSession = false;
+            ShowRoot(MenuPage.Account);
+            return true;
+        }
+
+        // After an account operation: the page the gate was holding back, and whether the menu still shows.
+        bool Visible => IsOpen && surface != null && surface.activeSelf;
+        MenuPage RequestedPage => accountGateActive ? MenuPage.Home : Page;
+
+        bool InlineAccountField(Row row) =>
+            AccountFieldRows && row.value != null && (row.title == "Email" || row.title == "Password" || row.title == "Skater Name");
+
+        void EditAccountEmail() => EditAccountText("Email", accountEmail, false, value =>
+        {
+            accountEmail = value.Trim();
+            accountNotice = "";
+            BuildPage();
+        }, false);
+
+        void EditAccountPassword() => EditAccountText("Password", accountPassword, true, value =>
+        {
+            accountPassword = value;
+            accountNotice = "";
+            BuildPage();
+        }, false);
+
+        void OpenAccountForm(bool create) => OpenAccountStep(create ? MenuPage.AccountCreate : MenuPage.AccountLogIn);
+
+        void ResetPassword()
+        {
+            if (string.IsNullOrWhiteSpace(accountEmail))
+            {
+                accountNotice = "Enter a valid email.";
+                BuildPage();
+                return;
+            }
+            string email = accountEmail.Trim();
+            RunAccountOperation(() => PlayFabAccount.Instance.ResetPassword(email));
+        }
+
+        void ShowAccountError(string message)
+        {
+            accountNotice = message;
+            if (IsOpen) BuildPage();
+        }
+
+        void GoSignIn() => Navigate(MenuPage.Account);
+
+        void AuthenticatePlayer() => Navigate(MenuPage.AccountLogIn);
+
+        void SignInPlayFab(MenuPage returnTo, string notice)
+        {
+            accountNotice = notice;
+            Navigate(PlayFabAccount.Instance.SignedIn ? returnTo : MenuPage.AccountLogIn);
+        }
+
+        // ---------------------------------------------------------------- page plumbing
+
+        /// <summary>Rebuilds the page shown, keeping the focused row.</summary>
+        void Build() => BuildPage();
+
+        void Refresh() => BuildPage();
+
+        /// <summary>Opens a page below this one, then focuses a row on it.</summary>
+        void Enter(MenuPage page, int arg = 0, int selection = 0)
+        {
+            Navigate(page, arg);
+            if (selection > 0 && Page == page) Focus(selection);
+        }
+
+        void Open(MenuPage page) => ShowRoot(page);
+
+        void OpenPage(MenuPage page) => Navigate(page);
+
+        void SelectRow(int index) => Focus(index);
+
+        int SelectedIndex
+        {
+            get => Selection;
+            set => Selection = Mathf.Max(0, value);
+        }
+
+        void SetSelectedTitle(string title)
+        {
+            int index = rows.FindIndex(row => row.title == title);
+            if (index >= 0) Focus(index);
+        }
+
+        /// <summary>Rebuilds the page on the next frame, once what an action changed has settled.</summary>
+        void RebuildSoon() => StartCoroutine(RebuildNextFrame());
+
+        IEnumerator RebuildNextFrame()
+        {
+            yield return null;
+            if (this != null && IsOpen) BuildPage();
+        }
+
+        /// <summary>A choice shown inline on its row: clicking the value steps it.</summary>
+        void ApplyInline(int index)
+        {
+            if (index < 0 || index >= rows.Count || rows[index].locked || rows[index].change == null) return;
+            rows[index].change(1);
+            RefreshRow(index);
+        }
+
+        /// <summary>Keeps the focused row in view after the rows changed size.</summary>
+        void ReflowScroll()
+        {
+            Canvas.ForceUpdateCanvases();
+            RevealSelection();
+        }
+
+        static string RowId(Row row) => row.stableId ?? row.title;
+
+        // The dialog box BeginDialog put up, if any.
+        RectTransform dialog => dialogSurface != null ? dialogSurface.transform.Find("DialogPanel") as RectTransform : null;
+
+        void ShowDialog(string message) => ConfirmDialog("", message, () => { }, "OK");
+
+        void OpenDialog(string title, string body, Action back, float width, float height)
+        {
+            BeginDialog(title, body, back, width, height);
+            DialogButton(dialog, "OK", "OK", 32f, height - 110f, width - 64f, () => { CloseDialog(); back?.Invoke(); }, true, true);
+            dialogFocus.First();
+        }
+
+        void ShowError(string message) => ShowDialog(message);
+
+        void ShowStatus(string message)
+        {
+            liveNotice.text = message;
+            liveNotice.gameObject.SetActive(true);
+        }
+
+        /// <summary>Runs a menu change once the current dialog has closed and the frame has ended.</summary>
+        void DeferredMenu(Action action) => StartCoroutine(Deferred(action));
+
+        IEnumerator Deferred(Action action)
+        {
+            CloseDialog();
+            yield return null;
+            if (this != null) action();
+        }
+
+        /// <summary>Keeps the post-match screen from advancing while a report is being sent.</summary>
+        void Hold() => lastPhaseSkip = Time.unscaledTime;
+
+        // ---------------------------------------------------------------- home, play and training
+
+        void ReturnToWaitingPartyRoom() => ShowRoot(MenuPage.Room);
+
+        void Grimoire() => Navigate(MenuPage.Grimoire);
+
+        void CourtGifts() => Navigate(MenuPage.Gifts);
+
+        void CreatePartyRoom()
+        {
+            onlineOrigin = MenuPage.Online;
+            OnlineRoom.Get().ClearError();
+            Enter(MenuPage.CreateRoom, 1);
+        }
+
+        void FindPartyRoom()
+        {
+            onlineOrigin = MenuPage.Online;
+            OnlineRoom.Get().ClearError();
+            Navigate(MenuPage.JoinRoom);
+        }
+
+        void Lessons() => Navigate(MenuPage.TrainingLessons);
+
+        // The practice yard runs as activity 26, at the act and situation requested.
+        void PlayPracticeSituation(int act, int situation)
+        {
+            Onboarding.Request(act, situation);
+            Launch(26);
+        }
+
+        void PlayRefinementSituation(int situation) => PlayPracticeSituation(3, situation);
+
+        /// <summary>Continues the yard where it was left: the next act, or the first duel once the acts are done.</summary>
+        void PlayOnboardingSituation()
+        {
+            int done = Onboarding.ActsCompleted;
+            if (done >= 3) OnOnboardingMatchChosen();
+            else PlayPracticeSituation(done + 1, 0);
+        }
+
+        void Yard() => PlayPracticeSituation(1, 0);
+
+        void ReplayFinishedLesson()
+        {
+            PlayerAccess.LocalPlayer(world).RestartLesson();
+            Close();
+        }
+
+        // The hoop demonstration ships only in debug builds; elsewhere the row says so.
+        void ObserveDemons() => ConfirmDialog(HomeSupport.ObserveDemonsTitle, "The long-distance hoop demonstration is only in debug builds.", () => { }, "OK");
+
+        void OpenTrialDiscipline(int discipline) => Navigate(MenuPage.TrialRanks, discipline);
+
+        void OpenTrialChamber(int id)
+        {
+            if (!world.Trials.Unlocked(id)) return;
+            Launch(id);
+        }
+
+        void TrialVictoryReturn()
+        {
+            var trials = world.Trials;
+            int next = trials.NextTrial(trials.Current);
+            if (trials.Passed && next < 24 && trials.Unlocked(next)) { Launch(next); return; }
+            ShowRoot(MenuPage.Pause);
+            Navigate(MenuPage.Trials);
+        }
+
+        void WatchTrialReplay() => OpenTrialLeaderboard(world.Trials.Current);
+
+        void ShowTrialBoard() => OpenTrialLeaderboard(trialBoardId);
+
+        // ---------------------------------------------------------------- pause
+
+        void RotationStandDown() => Confirm("Stand down", "Leave this rotation after the current round?", () =>
+        {
+            PartyService.Instance?.EndRotation();
+            BuildPage();
+        });
+
+        void ReportLesson()
+        {
+            Close();
+            MenuFeedback.Open();
+        }
+
+        // ---------------------------------------------------------------- settings and admin
+
+        void Preferences() => Navigate(MenuPage.Interface);
+
+        void Career() => Navigate(MenuPage.Career);
+
+        void Convocations() => Navigate(MenuPage.ConfigurationHistory);
+
+        void Arena() => Navigate(MenuPage.RulesetPicker);
+
+        void OpenConfigurationHistory() => Navigate(MenuPage.ConfigurationHistory);
+
+        // Publishing goes through the review: it reads the live version, then asks before shipping the draft.
+        void CommitConfiguration()
+        {
+            if (configurationReviewed && !configurationBusy) ReviewConfiguration();
+            else SaveConfigurationPublish();
+        }
+
+        void SetConfigurationDraft(string payload, string message)
+        {
+            configurationDraft = payload;
+            configurationMessage = message;
+            configurationReviewed = true;
+            RefreshConfigurationRows();
+        }
+
+        void RefreshConfigurationRows()
+        {
+            if (this != null && IsOpen && Page == MenuPage.ConfigurationRelease) BuildPage();
+        }
+
+        void ReviewConfiguration() => Confirm("Publish Draft v" + configurationNext, configurationMessage, () => ConfigurationApply(new ConfigurationPublish
+        {
+            baseVersion = configurationBase,
+            baseRevision = configurationRevision,
+            requestId = Guid.NewGuid().ToString("N"),
+            payload = configurationDraft,
+            note = "Published from the convocation review",
+        }));
+
+        void RetryConfigurationShip()
+        {
+            if (configurationRetry != null) ConfigurationApply(configurationRetry);
+        }
+
+        /// <summary>Restores an earlier published version as the live one, after asking.</summary>
+        void ShowConfigurationHistory(ConfigurationRelease entry) => Confirm("Restore version " + entry.version,
+            entry.publishedAt + " by " + entry.publishedBy + ". " + entry.note, () => ConfigurationApply(new ConfigurationRestore
+            {
+                baseVersion = configurationBase,
+                baseRevision = configurationRevision,
+                restoreVersion = entry.version,
+                requestId = Guid.NewGuid().ToString("N"),
+                note = "Restored version " + entry.version,
+            }));
+
+        async void PreviousConfiguration()
+        {
+            await LoadConfigurationHistory(true);
+            ConfigurationRelease previous = configurationHistory.Where(release => release.version < configurationBase)
+                .OrderByDescending(release => release.version).FirstOrDefault();
+            if (previous != null) ShowConfigurationHistory(previous);
+            else { configurationMessage = "No earlier published version."; RefreshConfigurationRows(); }
+        }
+
+        async Task LoadConfigurationHistory(bool force)
+        {
+            if (!force && configurationHistory.Length > 0) return;
+            var scheme = Ruleset.SchemeOf(world.tuning);
+            try
+            {
+                var history = await GameConfiguration.Request<ConfigurationHistory>("torrinex.configuration.publish", new ConfigurationPublish(), scheme);
+                configurationHistory = history.releases ?? Array.Empty<ConfigurationRelease>();
+                foreach (var release in configurationHistory) GameConfiguration.Validate(release);
+                var current = GameConfiguration.CurrentFor(scheme);
+                configurationBase = current.version;
+                configurationRevision = GameConfiguration.Revision(current);
+                configurationNext = GameConfiguration.NextVersion(current);
+            }
+            catch (Exception error)
+            {
+                configurationMessage = error.Message;
+            }
+        }
+
+        void SimulateFirstContact() => Confirm("Simulate a new player", "Preview the game as a first-time player? Your records are kept and return when the preview ends.", () =>
+        {
+            TutorialGate.Preview();
+            HasSession = false;
+            ShowRoot(MenuPage.Home);
+        });
+
+        void ResetTutorial() => Confirm("Reset tutorial records", "Forget the yard acts finished on this device?", () =>
+        {
+            PlayerPrefs.DeleteKey(Strings.ActsCompletedKey);
+            PlayerPrefs.Save();
+            BuildPage();
+        });
+
+        void ResetStats() => OnRestoreEarnedStatsChosen();
+
+        void ResetCameraTuning() => Confirm("Reset camera tuning", "Restore the built-in camera profile, poses and follow values?", () =>
+        {
+            var view = world.LocalWizard.view;
+            view.SetCameraProfile(WizardCameraProfile.Builtin);
+            view.SetPrefabCameraPose(WizardCameraProfile.Builtin);
+            view.SetSwordCameraPose(WizardCameraProfile.Builtin);
+            var defaults = new CameraFollowPreferences();
+            for (int index = 0; index <= 9; index++) view.Follow.Set(index, defaults.Get(index));
+            BuildPage();
+        });
+
+        void OpenCameraTuning() => Navigate(MenuPage.CameraTuning);
+
+        void GameRules() => OnGameRulesChosen();
+
+        void OpenBlockedPlayersMenu() => Navigate(MenuPage.Friends);
+
+        void OpenAllowlists() => Navigate(MenuPage.Privacy);
+
+        void RequestPhysicsChange(int[] keys, string body) => Confirm(HomeSupport.ChangeTechnicalSetting, body, () =>
+        {
+            foreach (int key in keys) PhysicsLab.SetToggle(key, PhysicsLab.Get(key) == 0);
+            BuildPage();
+        });
+
+        void OpenSoundSlot(string id)
+        {
+            soundSlot = id;
+            Navigate(MenuPage.SoundSlot);
+        }
+
+        void OpenGrimoireEntry(RankedSovereign sovereign)
+        {
+            grimoireSelected = sovereign;
+            Navigate(MenuPage.GrimoireEntry);
+        }
+
+        void RulesetPicked(ControlScheme scheme) => PickRuleset(scheme);
+
+        void ApplyRuleset(ControlScheme scheme)
+        {
+            localScheme = scheme;
+            Ruleset.Select(scheme);
+            rulesetAppliesNow = !HasSession;
+            BuildPage();
+        }
+
+        void RestoreSettings(SettingsSnapshot entry) => Confirm("Restore settings", SettingsHistory.Label(entry), () =>
+        {
+            SettingsHistory.Restore(world, entry);
+            settingsHistoryNotice = "Restored " + SettingsHistory.Label(entry) + ".";
+            BuildPage();
+        });
+
+        // ---------------------------------------------------------------- online and party
+
+        void ConfirmPartyInvite(PartyService.Friend friend) => Confirm("Invite to party", "Invite " + friend.name + " to your party?", () => InviteFriend(friend));
+
+        void InviteFriend(PartyService.Friend friend)
+        {
+            PartyService.Instance?.InviteFriend(friend.id);
+            BuildPage();
+        }
+
+        void RemoveFriend(PartyService.Friend friend)
+        {
+            PartyService.Instance?.RemoveFriend(friend.id);
+            BuildPage();
+        }
+
+        void OpenDuelSetup(PartyService.Friend friend)
+        {
+            CloseDialog();
+            Navigate(MenuPage.DuelSetup);
+        }
+
+        void AcceptPartyInvite()
+        {
+            CloseDialog();
+            PartyService.Instance?.AcceptInvite();
+            partyInviteDialog = false;
+        }
+
+        IEnumerator DeclinePartyInvite(PartyService party)
+        {
+            CloseDialog();
+            partyInviteDialog = false;
+            party.DeclineInvite();
+            yield return null;
+            if (this != null && IsOpen) BuildPage();
+        }
+
+        IEnumerator LeavePartyRotationRoutine()
+        {
+            PartyService.Instance?.EndRotation();
+            yield return null;
+            if (this != null && IsOpen) BuildPage();
+        }
+
+        void ReturnFromAway()
+        {
+            PartyService.Instance?.SetAway(false);
+            RejoinParty();
+        }
+
+        // Leaves matchmaking and the party together.
+        void Discard()
+        {
+            var party = PartyService.Instance;
+            party?.CancelMatchmaking();
+            party?.LeaveParty();
+            ShowRoot(MenuPage.Home);
+        }
+
+        string WatchPlayerName(int seat) => OnlineRoom.Instance != null ? OnlineRoom.Instance.SeatName(seat) : "";
+
+        void ConfirmCasualSpectator(string account, string name) => Confirm("Watch " + name, "Join this live game as a spectator?", () => OnlineRoom.Get().WatchPlayer(world, account));
+
+        // ---------------------------------------------------------------- wardrobe: collection, shop, casting
+
+        /// <summary>The shared entry of the three wardrobe pages: switching between them does not stack history.</summary>
+        void OpenWardrobe(MenuPage page)
+        {
+            bool inWardrobe = IsOpen && (Page == MenuPage.Collection || Page == MenuPage.Oddments || Page == MenuPage.Syrinoring);
+            if (inWardrobe)
+            {
+                if (Page == page) { BuildPage(); return; }
+                Page = page;
+                argument = 0;
+                Selection = 0;
+                BuildPage();
+                sound?.MenuAccept();
+                return;
+            }
+            if (IsOpen) Navigate(page);
+            else ShowRoot(page);
+        }
+
+        /// <summary>The Collection · Oddments · Syrinoring tab bar, built by each page with its own button factory.</summary>
+        void WardrobeTabs(Transform parent, Func<string, string, float, float, float, Action, Button> tab)
+        {
+            var pages = new[] { (MenuPage.Collection, "Collection"), (MenuPage.Oddments, "Oddments"), (MenuPage.Syrinoring, "Syrinoring") };
+            float x = 560f;
+            foreach (var (page, label) in pages)
+            {
+                MenuPage target = page;
+                tab("Wardrobe.Tab." + page, label + (Page == page ? MenuArt.MarkerOn : MenuArt.MarkerOff), x, WardrobeTabsY, WardrobeTabsX, () =>
+                {
+                    if (Page != target) OpenWardrobe(target);
+                });
+                x += WardrobeTabsX + 12f;
+            }
+        }
+
+        Button CollectionPageButton(string title, string description, float x, float y, Action action, bool primary, bool mutation, float width, float height)
+        {
+            var button = AddCollectionButton(title, title, x, y, width, action, height, 20, primary, false, mutation);
+            if (!string.IsNullOrEmpty(description) && collectionHints != null)
+                button.gameObject.AddComponent<ReplayButtonHint>().Show = message => collectionHints.text = message;
+            return button;
+        }
+
+        void ChangeCollectionPage(int step)
+        {
+            collectionPage = Mathf.Max(0, collectionPage + step);
+            RebuildCollection(true);
+        }
+
+        void OpenCollectionPage(Button button) => RefreshCollectionHints();
+
+        void RefreshCollectionHints()
+        {
+            if (collectionHints == null) return;
+            collectionHints.text = gamepadHints ? "D-Pad Move  •  A Choose  •  B Back" : "Arrows Move  •  Enter Choose  •  Esc Back";
+        }
+
+        void ShowCollectionItem(Oddment item)
+        {
+            collectionSelected = item?.id;
+            BuildCollectionDetails(item);
+        }
+
+        async Task OperateCollection(string name, Func<Task<string>> operation)
+        {
+            if (collectionWorking) return;
+            collectionWorking = true;
+            collectionNotice = "";
+            try
+            {
+                string error = await operation();
+                collectionNotice = string.IsNullOrEmpty(error) ? "" : error;
+            }
+            catch (Exception error)
+            {
+                Debug.LogWarning(name + ": " + error.Message);
+                collectionNotice = error.Message;
+            }
+            finally
+            {
+                collectionWorking = false;
+                if (this != null && IsOpen && Page == MenuPage.Collection) RebuildCollection(true);
+            }
+        }
+
+        void OpenOddmentsFolder() => OddmentStore.OpenFolder();
+
+        void ChooseShopTab(int tab)
+        {
+            shopTab = tab;
+            shopSelection = 0;
+            RebuildOddments(true);
+        }
+
+        void OpenShopCard(int index)
+        {
+            shopSelection = index;
+            SelectShopItem(index);
+        }
+
+        void MoveShopFocus(Button button) => ScrollShopToFocus(button);
+
+        void ScrollShopToFocus(Button button)
+        {
+            if (button == null || shopCards == null || !shopCardIndices.TryGetValue(button, out int index)) return;
+            shopSelection = index;
+        }
+
+        void LoadShop() => RunShopOperation(PlayFabShopInventory.Instance.RefreshAsync);
+
+        void BuildShop(int tab)
+        {
+            shopTab = tab;
+            BuildOddments();
+        }
+
+        void BeginShopOperation()
+        {
+            shopOperationWorking = true;
+            if (IsOpen && Page == MenuPage.Oddments) BuildOddments();
+        }
+
+        void EndShopOperation()
+        {
+            shopOperationWorking = false;
+            if (this != null && IsOpen && Page == MenuPage.Oddments) BuildOddments();
+        }
+
+        void EquipShopItem(Oddment item, bool equip) => RunShopOperation(() => OddmentStore.Current.EquipAsync(item.id, equip));
+
+        void ShowShopMessage(string title, string body) => ConfirmDialog(title, body, () => { }, "OK");
+
+        void StartStoreTransaction() => BeginWallet(null);
+
+        void DeferGoldTransaction(Oddment item) => walletReturnItem = item;
+
+        /// <summary>The items a shop tab shows now: everything for tab 0, else the tab's category, in store order.</summary>
+        Oddment[] ShopShelfItems(int tab, DateTimeOffset now)
+        {
+            var store = OddmentStore.Current;
+            return store.Items.Where(item => store.Listed(item, now) && (tab == 0 || store.CategoryOf(item) == tab)).ToArray();
+        }
+
+        void ReceiveOdd(string id) => CastingOperation(() => Syrinoring.Instance.Receive(id));
+
+        // false keeps the placement as it is now; true opens the fit adjustments first.
+        void SetCastingPlacement(bool adjust)
+        {
+            castingFit = adjust;
+            if (adjust) BuildSyrinoring();
+            else CastingOperation(() => Syrinoring.Instance.Place(castingPlacement));
+        }
+
+        void StartCastingReveal() => BeginCastingReveal();
+
+        void StopCastingOffering()
+        {
+            castingHall?.FinishOffering();
+            castingOfferingControls?.SetActive(false);
+        }
+
+        void Save() => Syrinoring.Instance.Persist();
+
+        void ToggleVirtualKeyboard(bool open)
+        {
+            if (castingInput == null) return;
+            if (open) { castingInput.Select(); castingInput.ActivateInputField(); }
+            else castingInput.DeactivateInputField();
+        }
+
+        // ---------------------------------------------------------------- trials and leaderboards
+
+        void BuildTrialLeaderboard(ref string title, ref string sub)
+        {
+            title = DisciplineTitles[Mathf.Clamp(trialBoardId / 3, 0, DisciplineTitles.Length - 1)] + " · " + TrialChamber.Tiers[trialBoardId % 3];
+            sub = trialBoardLoading ? "Loading the board…" : trialBoardError ?? "";
+            if (trialBoard == null)
+            {
+                if (!trialBoardLoading) Add("Retry", "Load the board again", LoadTrialLeaderboard);
+                return;
+            }
+            int rank = 1;
+            foreach (var entry in trialBoard.top)
+            {
+                Info(rank + ". " + entry.name, "", world.Trials.FormatScore(trialBoardId, entry.score));
+                rank++;
+            }
+            if (trialBoard.top.Length == 0) Info("No runs yet", "Be the first on this board.", "");
+        }
+
+        // ---------------------------------------------------------------- replays
+
+        sealed class ReplayEntry
+        {
+            public string path;
+            public MatchReplaySummary summary;
+            public bool unreadable;
+            public int seat;
+            public DateTime fileTime;
+            public IEnumerable<string> opponents = Array.Empty<string>();
+        }
+
+        /// <summary>The saved matches, newest first, with their index summaries (null until backfilled).</summary>
+        List<ReplayEntry> ReplayEntries(out string oddness)
+        {
+            oddness = null;
+            var entries = new List<ReplayEntry>();
+            string[] files;
+            try { files = MatchArchive.Files(); }
+            catch (Exception error) { oddness = error.Message; return entries; }
+            string account = PlayFabAccount.Instance.PlayerId;
+            foreach (string path in files)
+            {
+                var entry = new ReplayEntry { path = path, fileTime = File.GetLastWriteTimeUtc(path) };
+                try { entry.summary = ReplayIndex.ReadSidecar(path); }
+                catch (Exception) { entry.unreadable = true; }
+                if (entry.summary != null)
+                {
+                    entry.seat = ReplayFilter.Perspective(entry.summary, account);
+                    entry.opponents = ReplayFilter.Opponents(entry.summary, entry.seat, i => ReplayName(i), PlayerIdentity.Current);
+                }
+                entries.Add(entry);
+            }
+            return entries.OrderByDescending(e => e.fileTime).ToList();
+        }
+
+        static IEnumerable<ReplayEntry> Filtered(IEnumerable<ReplayEntry> entries, ReplayFilter filter) => entries.Where(e => Accepts(filter, e));
+
+        void ChoiceList<T>(string name, string about, T[] options, Func<T> get, Action<ReplayFilter, T> set, Func<T, string> label) =>
+            FilterChoice(ReplayEntries(out _), name, about, options, get, set, label);
+
+        static string WithCount(string text, int count) => text + " (" + count + ")";
+
+        void ConfirmDeleteReplay(string path) => Confirm("Delete replay", Path.GetFileName(path) + " will be removed from this device.", async () =>
+        {
+            try { await MatchArchive.DeleteAsync(path); }
+            catch (Exception error) { ShowError(error.Message); return; }
+            if (this != null && IsOpen) BuildPage();
+        });
+
+        void BuildReplayExport(ref string title, ref string sub)
+        {
+            title = "Replay export";
+            sub = ReplayRenderJobs.Latest != null ? RenderJobStatus(ReplayRenderJobs.Latest) : "No exports yet.";
+            RefreshReplayExportPage();
+        }
+
+        void StartMatchReplay(TrialRun run) => OpenReplayLibrary(run);
+
+        void OpenReplayLibrary(TrialRun run)
+        {
+            replayLibraryPage = 0;
+            if (IsOpen) Navigate(MenuPage.ReplayLibrary);
+            else ShowRoot(MenuPage.ReplayLibrary);
+        }
+
+        void SeekReplay(float seconds)
+        {
+            matchViewer.Seek(seconds);
+            UpdateReplayControls();
+        }
+
+        void UpdateReplayControls()
+        {
+            if (matchViewer == null || selectedReplay == null) return;
+            matchTimeline?.SetValueWithoutNotify(matchViewer.Position);
+            if (replayTime != null) replayTime.text = TimeLabel(matchViewer.Position) + " / " + TimeLabel(selectedReplay.Duration);
+            if (replayPlayIcon != null)
+            {
+                replayPlayIcon.symbol = matchViewer.Playing ? ReplayTransportIcon.Symbol.Pause : ReplayTransportIcon.Symbol.Play;
+                replayPlayIcon.SetVerticesDirty();
+            }
+            bool exporting = matchViewer.Exporting;
+            if (replaySave != null) replaySave.gameObject.SetActive(!exporting);
+            if (replayCancel != null) replayCancel.gameObject.SetActive(exporting);
+            if (replayProgress != null) replayProgress.gameObject.SetActive(exporting);
+            if (exporting && replayProgressFill != null)
+            {
+                replayProgressFill.anchorMax = new Vector2(matchViewer.ExportProgress, 1f);
+                replayProgressLabel.text = matchViewer.ExportLabel;
+                replayProgressPercent.text = Mathf.FloorToInt(matchViewer.ExportProgress * 100f) + "%";
+            }
+            UpdateReplayClip();
+        }
+
+        void UpdateReplayClip()
+        {
+            if (replayClipRange == null) return;
+            replayClipRange.text = replayWholeMatch ? "Whole match · " + TimeLabel(selectedReplay.Duration)
+                : TimeLabel(clipIn) + " – " + TimeLabel(clipOut) + " · " + TimeLabel(clipOut - clipIn);
+            if (replayClipStart != null) replayClipStart.gameObject.SetActive(!replayWholeMatch);
+            if (replayClipEnd != null) replayClipEnd.gameObject.SetActive(!replayWholeMatch);
+        }
+
+        void SetReplayScope(bool wholeMatch)
+        {
+            replayWholeMatch = wholeMatch;
+            UpdateReplayControls();
+        }
+
+        void SaveReplayClip()
+        {
+            EnsureReplayExportFits();
+            int height = HighlightSizes[Mathf.Clamp(replayExportQuality, 0, HighlightSizes.Length - 1)].y;
+            matchViewer.ExportVideo(ReplayExportFrom, ReplayExportTo, height, replayExportFps, replayExportMov);
+            UpdateReplayControls();
+        }
+
+        void CancelReplayClip()
+        {
+            matchViewer.CancelExport();
+            UpdateReplayControls();
+        }
+
+        // The MOV container only carries the lower resolutions at 60 fps.
+        void EnsureReplayExportFits()
+        {
+            if (replayExportMov && replayExportQuality > 1) replayExportQuality = 1;
+        }
+
+        void ShowReplayRecording() => ConfirmDialog("Recording", selectedReplay.frames.Any(f => f.hasVisuals)
+            ? "This replay keeps every frame with its terrain snapshots."
+            : "This replay keeps positions and events; live terrain snapshots were not recorded.", () => { }, "OK");
+
+        void ShowReplayFormatMenu(Button button)
+        {
+            replayExportFps = replayExportFps == 60 ? 30 : 60;
+            button.GetComponentInChildren<Text>().text = replayExportFps + " fps";
+            UpdateReplayControls();
+        }
+
+        void ShowReplayResolutionMenu(Button button)
+        {
+            replayExportQuality = (replayExportQuality + 1) % ExportResolutionNames.Length;
+            EnsureReplayExportFits();
+            button.GetComponentInChildren<Text>().text = ExportResolutionNames[replayExportQuality];
+            UpdateReplayControls();
+        }
+
+        void ShowReplayRateMenu(Button button)
+        {
+            replayExportFps = replayExportFps == 60 ? 30 : 60;
+            button.GetComponentInChildren<Text>().text = replayExportFps == 60 ? "High" : "Standard";
+            UpdateReplayControls();
+        }
+
+        /// <summary>A dark strip behind a group of replay controls.</summary>
+        void AddReplayTray(string name, float x, float y, float width, float height)
+        {
+            var tray = Rect(name, collectorPanel, x, y, width, height);
+            MenuArt.Panel(tray, ReplayPanelColor, false).raycastTarget = false;
+        }
+
+        Button TransportButton(string name, string label, float x, ReplayTransportIcon.Symbol symbol, Action action, bool primary)
+        {
+            var button = CollectorButton(name, "", x, 812f, 72f, action, primary);
+            var icon = Rect(label, button.transform, 24f, 11f, 24f, 24f).gameObject.AddComponent<ReplayTransportIcon>();
+            icon.symbol = symbol;
+            icon.color = primary ? MenuArt.Surface : ReplayCream;
+            icon.raycastTarget = false;
+            return button;
+        }
+
+        void Camera(string name, string text, float y, ReplayCameraMode mode)
+        {
+            var button = CollectorButton(name, text, 28f, y, 424f, () =>
+            {
+                matchViewer.SetCamera(mode);
+                UpdateReplayControls();
+            });
+            replayCameraChoices.Add((button, text, mode));
+        }
+
+        // ---------------------------------------------------------------- career
+
+        /// <summary>A career row: its value on the right, its card in the detail pane while focused.</summary>
+        void Hero(string title, string value, Action<RectTransform> card)
+        {
+            int index = rows.Count;
+            while (careerCards.Count < index) careerCards.Add(null);
+            careerCards.Add(card);
+            AddRow(new Row { title = title, value = () => value, action = () => ShowCareerCard(index) });
+        }
+
+        // ---------------------------------------------------------------- release and update
+
+        void RefreshReleaseMenu()
+        {
+            if (!IsOpen || DialogOpen) return;
+            if (Page == MenuPage.Home || Page == MenuPage.Settings) BuildPage();
+        }
+
+        void ShowUpdateReady()
+        {
+            var update = preparedUpdate.Available;
+            if (update == null) return;
+            Confirm("Update ready", "Restart Torrinex to finish installing " + update.version + "?", () => preparedUpdate.Apply());
+        }
+
+        void ShowUpdateFailure(string error) => ConfirmDialog("Update failed", string.IsNullOrEmpty(error) ? "The update could not be installed." : error, () => { }, "OK");
+
+        void ShowUpdateProgress(GameUpdater updater)
+        {
+            var box = BeginDialog("Updating Torrinex", "Downloading the new version…", () => CancelUpdate(updater), 900f, 360f);
+            var status = Label(box, "", 32f, 180f, 836f, 30f, 18, Muted);
+            var track = Rect("Update progress", box, 32f, 220f, 836f, 10f);
+            track.gameObject.AddComponent<Image>().color = MenuArt.Line;
+            var fill = Rect("Update fill", track, 0f, 0f, 0f, 0f);
+            Stretch(fill);
+            fill.gameObject.AddComponent<Image>().color = Gold;
+            var cancel = DialogButton(box, "Cancel update", "Cancel", 32f, 262f, 836f, () => CancelUpdate(updater));
+            StartCoroutine(CancelUpdate(dialogSurface, updater, status, fill, cancel));
+        }
+
+        void ShowPublicReturn() => OpenRelease(releaseUpdate.Latest, false);
+
+        // ---------------------------------------------------------------- gifts and notices
+
+        void CreateIfPlayable(Action create)
+        {
+            if (RequireAccount() || HasSession || OnlineRoom.Active) return;
+            create?.Invoke();
+        }
+
+        void ShareCupReferral()
+        {
+            GUIUtility.systemCopyBuffer = CupReferral.InviteLink(PlayFabAccount.Instance.PlayerId);
+            ShowStatus("Link copied.");
+        }
+    }
+}
