@@ -191,6 +191,7 @@ namespace Torrinex
             DialogButton(panel,"notes_send",Copy.Get("notes.send"),32f,366f,330,()=>{if(HearthFeedback.Last==null)return;Hold();StartCoroutine(HearthFeedback.Submit(ratings,status=>{DeferredMenu(delegate{FinishReport(status);});}));},HearthFeedback.Last!=null,true);
             DialogButton(panel,"notes_close",Copy.Get("common.close"),398f,366f,330,CloseDialog);
             dialogFocus.First();
+            string Word(int q)=>HearthFeedback.QuestionsFor(world.tuning)[q]+"  ·  "+new[]{"—","Yes","No"}[ratings[q]];
         }
         void ShowPostReplayOptions()
         {

@@ -153,12 +153,16 @@ namespace Torrinex
 
         void ShowDialog(string message) => ConfirmDialog("", message, () => { }, "OK");
 
-        void OpenDialog(string title, string body, Action back, float width, float height)
+        /// <summary>A dialog with a status line above its single close button.</summary>
+        void OpenDialog(string title, string body, Action back, string status, float width, float height)
         {
-            BeginDialog(title, body, back, width, height);
-            DialogButton(dialog, "OK", "OK", 32f, height - 110f, width - 64f, () => { CloseDialog(); back?.Invoke(); }, true, true);
+            var box = BeginDialog(title, body, back, width, height);
+            Label(box, status, 32f, height - 170f, width - 64f, 40f, 17, Muted);
+            DialogButton(box, "Close", "Close", 32f, height - 110f, width - 64f, () => { CloseDialog(); back?.Invoke(); }, true, true);
             dialogFocus.First();
         }
+
+        string ConfirmationStrip() => PlayerConfirmation.Pending ? "Waiting for your teammates to confirm…" : "Ask again to send the request to your teammates.";
 
         void ShowError(string message) => ShowDialog(message);
 
@@ -574,7 +578,12 @@ namespace Torrinex
             }
         }
 
-        void OpenOddmentsFolder() => OddmentStore.OpenFolder();
+        // The local library keeps its oddments beside the save, in the player's data folder.
+        void OpenOddmentsFolder()
+        {
+            Directory.CreateDirectory(Application.persistentDataPath);
+            Application.OpenURL(new Uri(Application.persistentDataPath + Path.DirectorySeparatorChar).AbsoluteUri);
+        }
 
         void ChooseShopTab(int tab)
         {
@@ -632,7 +641,7 @@ namespace Torrinex
             return store.Items.Where(item => store.Listed(item, now) && (tab == 0 || store.CategoryOf(item) == tab)).ToArray();
         }
 
-        void ReceiveOdd(string id) => CastingOperation(() => Syrinoring.Instance.Receive(id));
+        void ReceiveOdd(string id) => CastingOperation(() => Syrinoring.Instance.UseExisting(id));
 
         // false keeps the placement as it is now; true opens the fit adjustments first.
         void SetCastingPlacement(bool adjust)
@@ -862,6 +871,8 @@ namespace Torrinex
             replayCameraChoices.Add((button, text, mode));
         }
 
+        void MotionWizard() => Navigate(MenuPage.Sensitivity);
+
         // ---------------------------------------------------------------- career
 
         /// <summary>A career row: its value on the right, its card in the detail pane while focused.</summary>
@@ -881,11 +892,19 @@ namespace Torrinex
             if (Page == MenuPage.Home || Page == MenuPage.Settings) BuildPage();
         }
 
+        /// <summary>A prepared build is installed beside the game: say where, or put it off.</summary>
         void ShowUpdateReady()
         {
-            var update = preparedUpdate.Available;
-            if (update == null) return;
-            Confirm("Update ready", "Restart Torrinex to finish installing " + update.version + "?", () => preparedUpdate.Apply());
+            var build = preparedUpdate.Available;
+            if (build == null) return;
+            var box = BeginDialog("Update ready", "Torrinex " + build.version + " is prepared in " + PreparedPcUpdate.Folder + ". Close the game and start it from there.", CloseDialog, 900f, 360f);
+            DialogButton(box, "Open prepared folder", "Open folder", 32f, 262f, 410f, () =>
+            {
+                preparedUpdate.Notified();
+                Application.OpenURL(new Uri(PreparedPcUpdate.Folder + "/").AbsoluteUri);
+            }, true, true);
+            DialogButton(box, "Later", "Later", 458f, 262f, 410f, () => { preparedUpdate.Dismiss(); CloseDialog(); RefreshReleaseMenu(); });
+            dialogFocus.First();
         }
 
         void ShowUpdateFailure(string error) => ConfirmDialog("Update failed", string.IsNullOrEmpty(error) ? "The update could not be installed." : error, () => { }, "OK");
@@ -917,6 +936,247 @@ namespace Torrinex
         {
             GUIUtility.systemCopyBuffer = CupReferral.InviteLink(PlayFabAccount.Instance.PlayerId);
             ShowStatus("Link copied.");
+        }
+    
+        // ---------------------------------------------------------------- more actions named by the pages
+
+        const string Value = "0.00";
+
+        // The casting hall's review mode for admins: the hall shows even while Syrinoring is closed to players.
+        bool HallReview => PlayerAccess.IsAdmin && Syrinoring.Instance.Save.jobs.Any();
+
+        // The wallet dialog is loading: the same waiting state as any working dialog.
+        bool DialogLoading { get => dialogWorking; set => dialogWorking = value; }
+
+        bool Interactable => IsOpen && !DialogOpen;
+
+        // A confirmation dialog is up.
+        bool Confirmation => DialogOpen;
+
+        Color SkinWarning => NegativeString;
+
+        void Select(Button opener)
+        {
+            CloseDialog();
+            var focus = Page == MenuPage.Oddments ? shopFocus : collectorFocus;
+            if (opener != null) focus?.Focus(opener);
+        }
+
+        async Task EnsureShopProfileAsync(int accountRevision)
+        {
+            if (OddmentStore.Current is PlayFabShopInventory inventory && !inventory.HasData && !inventory.Busy
+                && PlayFabAccount.Instance.Revision == accountRevision)
+                await inventory.RefreshAsync();
+        }
+
+        // Orders live only with the account that placed them: another account starts with none.
+        void TryRestoreWalletOrder(PlayFabAccount account, int accountRevision)
+        {
+            if (walletAccountRevision == accountRevision && !string.IsNullOrEmpty(walletOrderId)) return;
+            walletOrderId = null;
+            walletCheckoutUrl = null;
+            walletRequestKey = null;
+            walletPaymentConfirmed = false;
+            walletAccountRevision = account.SignedIn ? accountRevision : -1;
+        }
+
+        void Buy(Oddment item) => ConfirmShopPurchase(item);
+
+        void Equip(Oddment item) => EquipShopItem(item, true);
+
+        void EditOutfit(Oddment item) => ShowShopItem(item);
+
+        void BeginMenu(MenuPage page)
+        {
+            if (IsOpen && Page == page) BuildPage();
+            else ShowRoot(page);
+        }
+
+        /// <summary>The wizard's worn look: preview shelves built for another look are rebuilt.</summary>
+        string WardrobeLookSignature()
+        {
+            var store = OddmentStore.Current;
+            string equipped = store?.Profile?.equipped == null ? "" : string.Join(",", store.Profile.equipped.OrderBy(id => id, StringComparer.Ordinal));
+            return equipped + "|" + WizardSkin.Saved;
+        }
+
+        void ShopStill(RawImage image, Oddment item, int slot, float width) => shopPreviews?.Add(item.id, item, null);
+
+        void ShowCollectorskins(Syrinoring source)
+        {
+            wardrobeEntry = "Collection";
+            collectionTab = 3;
+            OpenCollection();
+        }
+
+        void SaveSkin()
+        {
+            WizardSkin.Save(skinDraft);
+            skinSaveResult = WizardSkin.Saved.Equals(skinDraft) ? SkinSaveResult.Saved : SkinSaveResult.Failed;
+            skinEdited = false;
+            collectionPreview?.Wardrobe?.SetSkin(skinDraft);
+            if (IsOpen && Page == MenuPage.Collection) RebuildCollection(true);
+        }
+
+        void PeekMorePlayers() => Navigate(MenuPage.Friends);
+
+        void SetPartyWager(bool wagered)
+        {
+            PartyService.Instance?.SetWagered(wagered);
+            BuildPage();
+        }
+
+        void PartyWagerChoice(PartyService party)
+        {
+            party.Request(PartyPreset.FourWizard);
+            BuildPage();
+        }
+
+        void RepeatPartySetup(PartyService party)
+        {
+            party.Request(party.LastPreset);
+            BuildPage();
+        }
+
+        // The waiting court's framework row: opens the room's rules.
+        void Result() => Navigate(MenuPage.PartyRules);
+
+        // Leaving the post-match lobby with the party: back to the room the party waits in.
+        void Return() => ShowRoot(MenuPage.Room);
+
+        async Task RunPartyChatOperation(Func<Task<string>> operation)
+        {
+            if (dialogWorking) return;
+            dialogWorking = true;
+            partyChatValidation = "";
+            try { partyChatValidation = await operation() ?? ""; }
+            catch (Exception error) { partyChatValidation = error.Message; }
+            finally
+            {
+                dialogWorking = false;
+                if (this != null && DialogOpen) UpdatePartyChat();
+            }
+        }
+
+        void OpenRotationFieldMenu()
+        {
+            var party = PartyService.Instance;
+            if (party == null) return;
+            var box = BeginDialog(LimitFourLocalization.RotationCourt(), "", () => BuildRotationSurface(party), 700f, 420f);
+            float y = 150f;
+            foreach (ArenaField field in new[] { ArenaField.Forest, ArenaField.Kingdom })
+            {
+                ArenaField chosen = field;
+                DialogButton(box, "Court " + field, ArenaFields.Name(field), 32f, y, 636f, () =>
+                {
+                    CloseDialog();
+                    party.SetRotationMap((int)chosen);
+                    BuildRotationSurface(party);
+                });
+                y += 62f;
+            }
+            dialogFocus.First();
+        }
+
+        void OpenRotationRulesMenu() => Navigate(MenuPage.PartyRules);
+
+        void MoveRotationToTeam(int team)
+        {
+            var party = PartyService.Instance;
+            if (party == null || rotationSelected == null) return;
+            party.SwapRotationPlayers(rotationSelected, team);
+            rotationSelected = null;
+            BuildRotationSurface(party);
+        }
+
+        void MoveRotationPlayer(string id)
+        {
+            var party = PartyService.Instance;
+            if (party == null) return;
+            if (OnlineRoom.Active && OnlineRoom.Instance.CanMakeCasualSpectator(id)) OnlineRoom.Instance.MakeCasualSpectator(id);
+            rotationSelected = null;
+            BuildRotationSurface(party);
+        }
+
+        IEnumerator RefreshWhenCooled()
+        {
+            while (Time.unscaledTime < nextOverviewPoll) yield return null;
+            if (this != null && IsOpen && Page == MenuPage.PlayerOverview) RefreshPlayerOverview();
+        }
+
+        void RedrawNeighbors()
+        {
+            if (!IsOpen) return;
+            for (int i = 0; i < rows.Count; i++) RefreshRow(i);
+            UpdateDetail();
+        }
+
+        void OpenChangeQueue(string slot)
+        {
+            soundSlot = slot;
+            Navigate(MenuPage.SoundSlot);
+        }
+
+        // The Chosen-field row: steps through the fields the session allows.
+        void ChangeField(int direction, bool team, Row row)
+        {
+            ArenaField[] fields = team ? new[] { ArenaField.Forest } : new[] { ArenaField.Forest, ArenaField.Kingdom };
+            int index = Array.IndexOf(fields, GameSession.SessionField);
+            GameSession.SessionField = fields[((index < 0 ? 0 : index) + (direction < 0 ? -1 : 1) + fields.Length) % fields.Length];
+            if (row != null)
+            {
+                row.description = FieldDescription(GameSession.SessionField);
+                UpdateDetail();
+            }
+        }
+
+        void ConfigureCollectionPreview(OddmentPreview preview, int stageIndex, Oddment item, Oddment[] look, WizardAppearance appearance)
+        {
+            if (preview == null) return;
+            preview.Build(item, look, appearance, stageIndex);
+        }
+    
+        // ---------------------------------------------------------------- overloads the callers use
+
+        /// <summary>A button's label text.</summary>
+        static string Label(Button button) => button.GetComponentInChildren<Text>()?.text ?? "";
+
+        /// <summary>Casting-sheet text placed anywhere on the sheet.</summary>
+        void CastText(string text, float x, float y, float width, float height, int size, bool bold)
+        {
+            Label(castingSheet, text, x, y, width, height, size, bold ? HallInk : Muted, bold, TextAnchor.UpperLeft).supportRichText = false;
+        }
+
+        /// <summary>Shows one controller's button icons in the replay prompts, then returns to the replay.</summary>
+        void ShowReplayControllerIcons(int device, bool wasPlaying)
+        {
+            InputPresentation.Override = device;
+            CloseDialog();
+            if (matchViewer != null) matchViewer.Playing = wasPlaying;
+            UpdateReplayControls();
+            if (replayControllerIcons != null) collectorFocus.Focus(replayControllerIcons);
+        }
+
+        /// <summary>A release's notes, page by page, with install and later.</summary>
+        void ShowReleaseNotes(PublishedGameRelease release)
+        {
+            if (release == null) return;
+            var box = BeginDialog((release.privateBuild ? "Private build " : "Torrinex ") + (release.label ?? release.version),
+                release.published_at ?? "", CloseDialog, 1080f, 680f);
+            var pages = new List<string>();
+            string notes = string.IsNullOrEmpty(release.notes) ? "No notes for this release." : release.notes;
+            for (int start = 0; start < notes.Length; start += 900) pages.Add(notes.Substring(start, Mathf.Min(900, notes.Length - start)));
+            int page = 0;
+            var text = Label(box, "", 32f, 150f, 1016f, 380f, 18, Paper, false, TextAnchor.UpperLeft);
+            var pageLabel = Label(box, "", 32f, 540f, 300f, 30f, 15, Muted);
+            Button previous = null, next = null;
+            previous = DialogButton(box, "Release notes previous", "‹", 700f, 534f, 80f, () => page = PreviousReleaseNotesPage(page, text, pages, pageLabel, previous, next));
+            next = DialogButton(box, "Release notes next", "›", 792f, 534f, 80f, () => page = NextReleaseNotesPage(page, text, pages, pageLabel, previous, next));
+            ShowReleaseNotesPage(text, pages, page, pageLabel, previous, next);
+            bool integrated = GameUpdater.Instance != null && (release.privateBuild || release.verified);
+            DialogButton(box, "Install release", integrated ? "Install now" : "Open downloads", 32f, 596f, 500f, () => { CloseDialog(); BeginRelease(release, integrated); }, true, true);
+            DialogButton(box, "Later", "Later", 548f, 596f, 500f, () => DismissRelease(release));
+            dialogFocus.First();
         }
     }
 }

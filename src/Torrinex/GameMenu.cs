@@ -356,7 +356,7 @@ namespace Torrinex
             return i < 0 ? label : label.Substring(i + 1).Trim();
         }
 
-        void StartTeamSearch() => StartTeamSearch(false, 2);
+        void StartTeamSearch() => FindTeamMatch(false, 2);
 
         static string SearchClock(float seconds)
         {

@@ -35,7 +35,7 @@ namespace Torrinex
 
             if (!Application.isBatchMode && !checkingRelease && Time.realtimeSinceStartup >= nextReleaseCheck)
             {
-                StartCoroutine(CheckRelease());
+                StartCoroutine(CheckReleaseUpdate());
             }
 
             if (!manualUpdateCheck && UpdatePromptSafe)
@@ -161,7 +161,7 @@ namespace Torrinex
             }
             manualUpdateCheck = true;
             updateCheckStatus = caa.eei.xW();
-            StartCoroutine(CheckRelease());
+            StartCoroutine(CheckReleaseUpdate());
             if (IsOpen && Page == MenuPage.Settings && !DialogOpen)
             {
                 RefreshReleaseMenu();

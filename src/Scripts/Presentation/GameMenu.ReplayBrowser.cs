@@ -132,7 +132,7 @@ namespace Torrinex
         private void BuildMatchReplay()
         {
             panel.gameObject.SetActive(false);
-            collectorFocus = new MenuFocusGroup(mirrorWithMouse: false);
+            collectorFocus = new MenuFocusGroup(false);
             collectorSurface = Rect("Match collector", surface.transform, 0f, 0f, 0f, 0f).gameObject;
             Stretch((RectTransform)collectorSurface.transform);
             collectorSurface.AddComponent<Image>().color = ReplayPanelColor;

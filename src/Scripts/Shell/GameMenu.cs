@@ -263,7 +263,7 @@ namespace Torrinex {
             SparringFallback.End();
             ReturnHome();
             onlineOrigin = MenuPage.Play;
-            StartTeamSearch(false, 1);
+            FindTeamMatch(false, 1);
         }
 
         private void BuildStakesGuide() {
@@ -371,7 +371,7 @@ namespace Torrinex {
             catch (Exception error) { UnityEngine.Debug.LogWarning(C.ReplayReadFailed + error.Message); }
             if (run == null)
                 Confirm(C.ReplayUnavailableTitle, C.ReplayUnavailableText, () => { });
-            else { trialBoardVersion = version; StartCoroutine(PlayTrialRun(run, id, back)); }
+            else { trialBoardVersion = version; StartCoroutine(PlayReplay(run, id, back)); }
         }
 
         private string CurrentTrialVersion => TrialVersion.Of(world).Label;

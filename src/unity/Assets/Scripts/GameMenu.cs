@@ -20,7 +20,7 @@ namespace Torrinex
             postProgressFill = null;
             postLandingAction = null;
             panel.gameObject.SetActive(false);
-            collectorFocus = new MenuFocusGroup(confined: true);
+            collectorFocus = new MenuFocusGroup(true);
             collectorStage = null;
             collectorSurface = Rect("PostMatch", surface.transform, 0f, 0f, 0f, 0f).gameObject;
             Stretch((RectTransform)collectorSurface.transform);

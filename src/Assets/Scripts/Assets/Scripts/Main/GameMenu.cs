@@ -60,7 +60,7 @@ namespace Torrinex
                     Hero(P.copy.defense(), Count(totals.saves, P.copy.stops(), null), c => DefenseCard(c, p));
                     Hero(P.career.mechanics(), totals.strikes > 0 ? Percent(totals.strikeHits, totals.strikes) + P.copy.timing() : Count(totals.catches, P.copy.catch_word(), P.copy.catches()), c => MechanicsCard(c, p));
                     Hero(P.career.recent(), p.recent.Count == 0 ? P.common.r0() : string.Join(P.career.sep(), p.recent.Take(5).Select(r => r.won ? P.player.w() : r.lost ? P.player.l() : P.career.tied()).ToArray()), c => RecentCard(c, p));
-                    Hero(P.career.best(), p.bests.goals > 0 ? Count(p.bests.goals, P.weapon.goal(), null) + P.career.one_match() : P.common.r0(), c => RecordsCard(c, p));
+                    Hero(P.career.best(), p.bests.goals > 0 ? Count(p.bests.goals, P.weapon.goal(), null) + P.career.one_match() : P.common.r0(), c => RecordCard(c, p));
                 }
             }
             if (cloud)
@@ -69,7 +69,7 @@ namespace Torrinex
                 int offline = OfflineRecords(local).Sum(r => r.matches);
                 Hero(P.career.offline(), offline == 0 ? P.common.r0() : Count(offline, P.career.match(), P.career.matches()), c => OfflineCard(c, local));
             }
-            Hero(P.career.levels(), P.career.level() + level, c => LevelCard(c, p));
+            Hero(P.career.levels(), P.career.level() + level, c => LevelsCard(c, p, cloud));
             string error = exp.Career.Error ?? exp.Career.SaveError;
             if (error != null) { careerCards.Add(null); Add(P.common.career_error(), error, null, P.copy.empty(), false); }
         }
