@@ -745,9 +745,16 @@ namespace Torrinex
             RefreshReplayExportPage();
         }
 
-        void StartMatchReplay(TrialRun run) => OpenReplayLibrary(run);
+        /// <summary>Plays the match just recorded in the replay player.</summary>
+        void StartMatchReplay(MatchReplayData replay)
+        {
+            if (replay == null) return;
+            selectedReplay = replay;
+            if (IsOpen) Navigate(MenuPage.MatchReplay);
+            else ShowRoot(MenuPage.MatchReplay);
+        }
 
-        void OpenReplayLibrary(TrialRun run)
+        void OpenReplayLibrary(MatchReplayData replay)
         {
             replayLibraryPage = 0;
             if (IsOpen) Navigate(MenuPage.ReplayLibrary);

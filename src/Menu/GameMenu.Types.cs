@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -61,5 +63,105 @@ namespace Torrinex
         private enum PostMatchPhase { Result, Contribution, Scoreboard, Rewards }
 
         private enum SkinSaveResult { None, Saved, Failed }
+    
+        /// <summary>The menu's move and confirm cues, played by the menu's CourtAudio.</summary>
+        private static class MenuSounds
+        {
+            static CourtAudio Audio => FindFirstObjectByType<GameMenu>()?.sound;
+            public static void Confirm() => Audio?.MenuAccept();
+            public static void Move() => Audio?.MenuMove();
+        }
+
+        /// <summary>Glyphs used as button labels.</summary>
+        private static class MenuIcons
+        {
+            public const string RefreshIcon = "⟳", CaretIcon = "›", Submit = "OK", Back = "Later";
+        }
+
+        /// <summary>Art resources of the shop and wallet (Resources paths; MenuArt.Load falls back to the kingdom backdrop).</summary>
+        private static class Art
+        {
+            public const string PaidSparks = "MenuArt/paid-sparks", PurchasedLight = "MenuArt/purchased-light", Star = "MenuArt/star";
+        }
+
+        /// <summary>The post-match contribution kinds, as MatchStatIcon draws them.</summary>
+        private static class MatchMeasurements
+        {
+            public const string Damage = "burst", Defense = "key", Magic = "sun", Support = "people", Hearth = "crown";
+        }
+
+        /// <summary>The outcome states a match report can be held in (MatchReport.resultConfirmation).</summary>
+        private static class ResultConfirmation
+        {
+            public const string AbuseReview = "abuse-review", SeriousReview = "serious-review", StaleRoom = "stale-room";
+        }
+
+        /// <summary>The notice shown after naming the match's replay.</summary>
+        private sealed class MatchPostSaveCopy
+        {
+            public static readonly MatchPostSaveCopy SAVED = new MatchPostSaveCopy("Replay name saved.");
+            public static readonly MatchPostSaveCopy UNSAVED = new MatchPostSaveCopy("The replay name could not be saved.");
+            public readonly string Notice;
+            MatchPostSaveCopy(string notice) => Notice = notice;
+        }
+
+        /// <summary>The replay of the match just played, as the post-match screen offers it.</summary>
+        private static class TrialsStore
+        {
+            static MatchExperience Experience => FindFirstObjectByType<MatchExperience>();
+
+            public static MatchReplayData Run => Experience?.Recording;
+
+            /// <summary>Names the recording of this report; false when it is not the current recording.</summary>
+            public static bool NameRun(MatchReport report, string name)
+            {
+                var experience = Experience;
+                var recording = experience?.Recording;
+                if (recording == null || report == null || recording.report.id != report.id) return false;
+                recording.report.replayName = CollectorRecipes.Clean(name ?? "", 60);
+                _ = experience.SaveReplayNameAsync(recording);
+                return true;
+            }
+        }
+    
+        /// <summary>
+        /// Which shop releases this account has not seen yet. The newest release seen is kept per account in
+        /// PlayerPrefs: visiting the shop acknowledges everything listed; dismissing the Home notice hides the notice only.
+        /// </summary>
+        private sealed class ShopDiscovery
+        {
+            const string SeenKey = "Torrinex.ShopSeen.", NoticeKey = "Torrinex.ShopNoticeDismissed.";
+            string account;
+            Oddment[] fresh = Array.Empty<Oddment>();
+
+            public void SetAccount(string id) => account = id;
+
+            public void Receive(IEnumerable<Oddment> released)
+            {
+                string seen = account == null ? "" : PlayerPrefs.GetString(SeenKey + account, "");
+                fresh = released.Where(item => string.CompareOrdinal(item.shopReleasedAt, seen) > 0)
+                    .OrderByDescending(item => item.shopReleasedAt, StringComparer.Ordinal).ToArray();
+            }
+
+            public Oddment Featured => fresh.Length > 0 ? fresh[0] : null;
+            public bool Visible => account != null && Featured != null;
+            public Oddment NoticeFeatured => Visible && PlayerPrefs.GetString(NoticeKey + account, "") != Featured.shopReleasedAt ? Featured : null;
+            public string Heading => fresh.Length == 1 ? "New in the shop" : fresh.Length + " new in the shop";
+
+            public void Acknowledge()
+            {
+                if (account == null || Featured == null) return;
+                PlayerPrefs.SetString(SeenKey + account, Featured.shopReleasedAt);
+                PlayerPrefs.Save();
+                fresh = Array.Empty<Oddment>();
+            }
+
+            public void DismissNotice()
+            {
+                if (account == null || Featured == null) return;
+                PlayerPrefs.SetString(NoticeKey + account, Featured.shopReleasedAt);
+                PlayerPrefs.Save();
+            }
+        }
     }
 }

@@ -193,7 +193,7 @@ namespace Torrinex
             }
             status = Label(box, notice, 32, 246, 696, 44, 16, Muted, false);
             DialogButton(box, "NOBODY", "", 32, 300, 336, Submit, true, false, true);
-            main = DialogButton(box, "OK", Icons.Submit, 392, 300, 336, SubmitSignInCode, true, true);
+            main = DialogButton(box, "OK", MenuIcons.Submit, 392, 300, 336, SubmitSignInCode, true, true);
             dialogSubmit = () => SubmitSignInCode();
             dialogUseController = UseMouse;
             if (gamepad != null) dialogFocus.Focus(string.IsNullOrEmpty(value) ? gamepad : main);
@@ -342,7 +342,7 @@ namespace Torrinex
             Label(box, "Take the Developer Cap now, or find its preview in the wardrobe whenever you choose.", 424, 260, 532, 92, 24, Paper, false);
             Label(box, "You earned more than one cap for clearing all 52 motes with the published tuning unchanged.", 424, 376, 532, 86, 21, Muted, false);
             DialogButton(box, "DEVELOPER'S DRESSING ROOM", "", 424, 526, 304, () => AcknowledgeDevVictory(owner), true, true);
-            DialogButton(box, "LATER", Icons.Back, 748, 526, 208, () => CloseDialog());
+            DialogButton(box, "LATER", MenuIcons.Back, 748, 526, 208, () => CloseDialog());
             dialogBack = CloseDialog;
             dialogFocus.First();
             sound?.Result(true);

@@ -408,7 +408,7 @@ namespace Torrinex
             foreach (string group in new[] { "rooms", "weather", "combat", "skills", "lessons", "ui", "shop", "board", "wardrobe", "other" })
             {
                 int slots = sound.SoundEvents.Count(s => s.group == group);
-                Add(group, group == "other" ? caa.eei.abb() : slots + caa.eei.abB(), () => { soundGroup = group; MenuSound.Move(); BuildPage(); },
+                Add(group, group == "other" ? caa.eei.abb() : slots + caa.eei.abB(), () => { soundGroup = group; MenuSounds.Move(); BuildPage(); },
                     slots.ToString(), slots == 0);
             }
         }
@@ -419,7 +419,7 @@ namespace Torrinex
             {
                 string id = slot.id; int variants = sound.Variations(id).Length;
                 Add(slot.label, sound.Revision(id)?.label ?? (sound.Clip(id) == null ? caa.eei.abc() : caa.eei.abC()),
-                    () => { MenuSound.Move(); OpenSoundSlot(id); }, variants > 1 ? variants + caa.eei.abE() : sound.Clip(id) == null ? caa.eei.abd() : caa.eei.abD(), false);
+                    () => { MenuSounds.Move(); OpenSoundSlot(id); }, variants > 1 ? variants + caa.eei.abE() : sound.Clip(id) == null ? caa.eei.abd() : caa.eei.abD(), false);
             }
         }
     }
