@@ -916,16 +916,16 @@ namespace Torrinex
 
         void ShowUpdateFailure(string error) => ConfirmDialog("Update failed", string.IsNullOrEmpty(error) ? "The update could not be installed." : error, () => { }, "OK");
 
+        /// <summary>The update dialog: progress while the updater works; CancelUpdate watches it and closes or reports.</summary>
         void ShowUpdateProgress(GameUpdater updater)
         {
-            var box = BeginDialog("Updating Torrinex", "Downloading the new version…", () => CancelUpdate(updater), 900f, 360f);
-            var status = Label(box, "", 32f, 180f, 836f, 30f, 18, Muted);
-            var track = Rect("Update progress", box, 32f, 220f, 836f, 10f);
+            var box = BeginDialog("Updating Torrinex", "The new version downloads, is verified, then replaces this one.", () => CancelUpdate(updater), 840f, 340f);
+            var status = Label(box, "", 32f, 150f, 776f, 30f, 18, Muted);
+            var track = Rect("Update progress", box, 32f, 194f, 776f, 8f);
             track.gameObject.AddComponent<Image>().color = MenuArt.Line;
-            var fill = Rect("Update fill", track, 0f, 0f, 0f, 0f);
-            Stretch(fill);
+            var fill = Rect("Update fill", track, 0f, 0f, 0f, 8f);
             fill.gameObject.AddComponent<Image>().color = Gold;
-            var cancel = DialogButton(box, "Cancel update", "Cancel", 32f, 262f, 836f, () => CancelUpdate(updater));
+            var cancel = DialogButton(box, "Cancel update", "Cancel", 32f, 230f, 776f, () => CancelUpdate(updater));
             StartCoroutine(CancelUpdate(dialogSurface, updater, status, fill, cancel));
         }
 
@@ -1184,6 +1184,38 @@ namespace Torrinex
             DialogButton(box, "Install release", integrated ? "Install now" : "Open downloads", 32f, 596f, 500f, () => { CloseDialog(); BeginRelease(release, integrated); }, true, true);
             DialogButton(box, "Later", "Later", 548f, 596f, 500f, () => DismissRelease(release));
             dialogFocus.First();
+        }
+    
+        /// <summary>Starts a cast: paid, a local test from an earlier job, or an admin's cast without payment.</summary>
+        Task CreateCast(SyrinorCommitIntent intent, SyrinorJob source)
+        {
+            var hall = Syrinoring.Instance;
+            if (intent == SyrinorCommitIntent.LocalTest) return hall.StartTest(source?.id);
+            if (intent == SyrinorCommitIntent.AdminOverride) return hall.StartWithoutPayment(SyrinorCloud.Profile.quote?.version);
+            return hall.Start();
+        }
+
+        void RefreshStore() => OddmentStore.Current.Refresh(true);
+
+        /// <summary>While Home sits idle, renders the shop's and the collection's previews ahead of a visit.</summary>
+        void TickWardrobePrefetch()
+        {
+            if (AnyInput()) prefetchQuietSince = Time.unscaledTime;
+            if (!IsOpen || HasSession || Page != MenuPage.Home || DialogOpen || surface == null) return;
+            if (Time.unscaledTime - prefetchQuietSince < 1f) return;
+            var store = OddmentStore.Current;
+            if (store == null || store.Busy || !string.IsNullOrEmpty(store.Error)) return;
+            string look = WardrobeLookSignature();
+            if (prefetchedFor != look)
+            {
+                prefetchedFor = look;
+                shopPreviews = PrefetchShelf(shopPreviews, 0.9392857f, ShopShelfItems(0, DateTimeOffset.UtcNow).Take(8), false);
+            }
+            else if (prefetchedCollectionFor != look)
+            {
+                prefetchedCollectionFor = look;
+                collectionPreviews = PrefetchShelf(collectionPreviews, 1.0566038f, store.Items.Where(item => store.Owns(item.id)).Take(6), true);
+            }
         }
     }
 }

@@ -284,7 +284,7 @@ namespace Torrinex
                         OnAccountChosen);
                     Add(HomeSupport.ResultsGiftsTitle, HomeSupport.ResultsGiftsDetail, Career);
                     Add(HomeSupport.CompetitiveSetupTitle, HomeSupport.CompetitiveSetupDetail,
-                        physicsLab);
+                        OnPhysicsChosen);
                     Add("Preferences", PlayerAccess.IsAdmin ? HomeSupport.InterfaceAdminDetail : HomeSupport.InterfaceDetail,
                         OnInterfaceChosen);
                     Add("Privacy", HomeSupport.PrivacyDetail, OnPrivacyChosen);

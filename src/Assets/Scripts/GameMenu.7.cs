@@ -89,7 +89,7 @@ namespace Torrinex
             {
                 if (release.privateBuild)
                 {
-                    StartCoroutine(StartPrivateUpdate(release));
+                    StartCoroutine(DownloadPrivateBuild(release));
                     return;
                 }
                 StartGameUpdate(release);

@@ -106,7 +106,7 @@ namespace Torrinex
             var file = CredentialInput(panel, "Replay file path", 164f, path, false, _ => { });
             file.contentType = InputField.ContentType.Standard;
             file.characterLimit = 1024;
-            DialogButton(panel, "Cancel", "Choose another file", 32f, 292f, 426f, BackDialog, true);
+            var dialogCancelButton = DialogButton(panel, "Cancel", "Choose another file", 32f, 292f, 426f, BackDialog, true);
             var confirm = DialogButton(panel, "Import", "Import file", 482f, 292f, 446f, () =>
             {
                 string typed = (file.text ?? "").Trim().Trim('"');
