@@ -84,9 +84,9 @@ namespace Torrinex
 
         void AuthenticatePlayer() => Navigate(MenuPage.AccountLogIn);
 
-        void SignInPlayFab(MenuPage returnTo, string notice)
+        void SignInPlayFab(MenuPage returnTo, string title, string notice)
         {
-            accountNotice = notice;
+            accountNotice = title + ". " + notice;
             Navigate(PlayFabAccount.Instance.SignedIn ? returnTo : MenuPage.AccountLogIn);
         }
 
@@ -1216,6 +1216,13 @@ namespace Torrinex
                 prefetchedCollectionFor = look;
                 collectionPreviews = PrefetchShelf(collectionPreviews, 1.0566038f, store.Items.Where(item => store.Owns(item.id)).Take(6), true);
             }
+        }
+    
+        /// <summary>Closes a post-match dialog and puts the focus back on the control that opened it.</summary>
+        void Back(Button returnTo)
+        {
+            CloseDialog();
+            if (returnTo != null) collectorFocus?.Focus(returnTo);
         }
     }
 }

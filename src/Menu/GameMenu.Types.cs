@@ -163,5 +163,20 @@ namespace Torrinex
                 PlayerPrefs.Save();
             }
         }
+    
+        /// <summary>The private-build request body: which release, for which platform.</summary>
+        [Serializable]
+        private sealed class PrivateUpdateQuery
+        {
+            public string id, platform;
+        }
+
+        /// <summary>The private-build reply: the release as the server knows it and its signed download address.</summary>
+        [Serializable]
+        private sealed class PrivateDownload
+        {
+            public PublishedGameRelease release;
+            public string url;
+        }
     }
 }

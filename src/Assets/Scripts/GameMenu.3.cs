@@ -512,7 +512,7 @@ namespace Torrinex
                 title = LocalizationCatalog.Party;
                 sub = LocalizationCatalog.Empty;
                 shownJourney = LocalizationCatalog.Empty;
-                Add(LocalizationCatalog.BackToHall, LocalizationCatalog.Empty, () => ShowRoot());
+                Add(LocalizationCatalog.BackToHall, LocalizationCatalog.Empty, () => ShowRoot(MenuPage.Home));
                 return;
             }
 

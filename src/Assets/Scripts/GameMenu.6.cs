@@ -27,7 +27,7 @@ namespace Torrinex
             Quaternion rotation = dialogRig != null ? dialogRig.localRotation : Quaternion.Euler(0f, 155f, 0f);
             RectTransform content = ShopShowcase(item, true, () => TryShopLook(item));
             if (dialogRig != null) dialogRig.localRotation = rotation;
-            ShopHeaderWallet(content, item);
+            ShopHeaderWallet(content, item, false);
             Label(content, "Wear it now?", 620f, shopDetailsY, 492f, ChipHeight, 24, Paper, true);
             string change = WardrobeSets.ChangeHint(item, inventory.Profile.equipped, inventory.Find);
             Label(content, change ?? "This replaces the costume you're wearing now.", 620f, shopDetailsY + 48f, 492f, 54f, 18, Muted);

@@ -33,7 +33,7 @@ namespace Torrinex
             shopInventory = OddmentStore.Current;
             shopInventory.Changed += ShopChanged;
         
-            shopSurface = Rect("Wardrobe", surface.transform).gameObject;
+            shopSurface = Rect("Wardrobe", surface.transform, 0f, 0f, 0f, 0f).gameObject;
             Stretch((RectTransform) shopSurface.transform);
             MenuArt.Backdrop(shopSurface.transform, MenuArt.PoolBackdrop);
             shopPanel = Rect("Wardrobe.Safe", shopSurface.transform, 0, 0, 1600, 900);

@@ -25,7 +25,7 @@ namespace Torrinex
             collectorSurface = Rect("PostMatch", surface.transform, 0f, 0f, 0f, 0f).gameObject;
             Stretch((RectTransform)collectorSurface.transform);
             collectorSurface.AddComponent<Image>().color = PostCard;
-            MenuArt.Backdrop(collectorSurface.transform);
+            MenuArt.Backdrop(collectorSurface.transform, MenuArt.KingdomBackdrop);
             collectorPanel = Rect("PostMatchContent", collectorSurface.transform, 0, 0, 1600, 900);
             collectorPanel.anchorMin = collectorPanel.anchorMax = collectorPanel.pivot = new Vector2(.5f, .5f);
             collectorPanel.anchoredPosition = Vector2.zero;
