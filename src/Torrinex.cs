@@ -107,13 +107,13 @@ namespace Torrinex
             bool stayReady = inRoom && room.PostLobbyClosed && friends!=null && friends.InParty;
             Button primary;
             if (inRoom && room.RotationRoom) primary = DialogButton(Copy.Get("post.ready"),Copy.Get("post.ready"),delegate{_=room.SendPostReady();});
-            else if (partyLobby && room.IsHost) primary = postLobbyVote = DialogButton(Copy.Get("post.playAgain"),Copy.Get("post.playAgain"),()=>{room.RequestPostNextMode(0); RefreshPostLobby(true);});
+            else if (partyLobby && room.IsHost) primary = postLobbyVote = DialogButton(Copy.Get("post.playAgain"),Copy.Get("post.playAgain"),()=>{room.RequestPostNextMode(0); RefreshPostLobby();});
             else if (stayReady) primary = DialogButton(Copy.Get("post.rejoinParty"),Copy.Get("post.rejoinParty"),RejoinParty);
             else if (forfeit && !partyLobby
                 && (!inRoom || (!room.PartyRoom && !room.RotationRoom))
                 && ((report.mode==Copy.Get("mode.quick") && friends!=null) || (report.mode==Copy.Get("mode.party") && inRoom)))
                 primary = DialogButton(Copy.Get("post.findAnother"),Copy.Get("post.findAnother"),()=>FindAnotherMatch(report.mode,inRoom));
-            else if (partyLobby) primary = postLobbyVote = DialogButton(Copy.Get("post.vote"),Copy.Get("post.vote"),()=>{room.RequestPostNextMode(0); RefreshPostLobby(true);});
+            else if (partyLobby) primary = postLobbyVote = DialogButton(Copy.Get("post.vote"),Copy.Get("post.vote"),()=>{room.RequestPostNextMode(0); RefreshPostLobby();});
             else if (lobbyOpen) primary = postLobbyVote = DialogButton(Copy.Get("post.readyUp"),Copy.Get("post.readyUp"),delegate{_=room.SendPostReady();});
             else if (!world.Networked && SparringFallback.Active && world.SecondPlayer==SecondPlayerMode.Bot) {
                 primary=DialogButton(Copy.Get("post.findRanked"),Copy.Get("post.findRanked"),FindMatchAfterSparring);
@@ -124,7 +124,7 @@ namespace Torrinex
             var stats = DialogButton(Copy.Get("post.stats"),Copy.Get("stats.title"),ShowPostStats);
             DialogButton(Copy.Get("post.skip"),Copy.Get("menu.skip"),delegate{lobbyConfirmed=true; postPhase=PostMatchPhase.Rewards; lastPhaseSkip=Time.unscaledTime-9999f; BuildPage();});
             if (partyLobby && room.IsHost && !room.RotationRoom)
-                postLobbyHome = DialogButton(Copy.Get("post.partyHome"),friends!=null && friends.InParty ? Copy.Get("post.partyHome") : Copy.Get("post.home"),()=>{room.RequestPostNextMode(1); RefreshPostLobby(true);});
+                postLobbyHome = DialogButton(Copy.Get("post.partyHome"),friends!=null && friends.InParty ? Copy.Get("post.partyHome") : Copy.Get("post.home"),()=>{room.RequestPostNextMode(1); RefreshPostLobby();});
             else if ((partyLobby || stayReady) && friends!=null && friends.InParty)
                 DialogButton(Copy.Get("post.leaveWithParty"),Copy.Get("post.leaveWithParty"),delegate{_=room.SendPostReady(); Return();});
             else DialogButton(Copy.Get("post.exit"),world.Networked ? Copy.Get("post.leave"): Copy.Get("menu.exit.home"),ReturnHome);
