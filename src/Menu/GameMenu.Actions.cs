@@ -34,7 +34,6 @@ namespace Torrinex
             if (!AccountRequired) return false;
             accountGateActive = true;
             if (IsOpen && AccountPage) return true;
-            HasSession = false;
             ShowRoot(MenuPage.Account);
             return true;
         }
@@ -365,9 +364,10 @@ namespace Torrinex
             ShowRoot(MenuPage.Home);
         });
 
-        void ResetTutorial() => Confirm("Reset tutorial records", "Forget the yard acts finished on this device?", () =>
+        void ResetTutorial() => Confirm("Reset tutorial records", "Forget the yard acts and the scholar yard finished on this device?", () =>
         {
             PlayerPrefs.DeleteKey(Strings.ActsCompletedKey);
+            PlayerPrefs.DeleteKey(Onboarding.AdvancedKey);
             PlayerPrefs.Save();
             BuildPage();
         });
