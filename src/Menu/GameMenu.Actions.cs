@@ -423,8 +423,8 @@ namespace Torrinex
 
         void RestoreSettings(SettingsSnapshot entry) => Confirm("Restore settings", SettingsHistory.Label(entry), () =>
         {
-            SettingsHistory.Restore(world, entry);
-            settingsHistoryNotice = "Restored " + SettingsHistory.Label(entry) + ".";
+            string outcome = SettingsHistory.Restore(world, entry);
+            settingsHistoryNotice = char.ToUpperInvariant(outcome[0]) + outcome.Substring(1) + ".";
             BuildPage();
         });
 
