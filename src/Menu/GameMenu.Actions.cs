@@ -244,18 +244,19 @@ namespace Torrinex
             Launch(id);
         }
 
+        /// <summary>After a passed trial, on to the next one; otherwise back to the Trials page.</summary>
         void TrialVictoryReturn()
         {
             var trials = world.Trials;
             int next = trials.NextTrial(trials.Current);
             if (trials.Passed && next < 24 && trials.Unlocked(next)) { Launch(next); return; }
-            ShowRoot(MenuPage.Pause);
-            Navigate(MenuPage.Trials);
+            OpenTrials();
         }
 
-        void WatchTrialReplay() => OpenTrialLeaderboard(world.Trials.Current);
+        /// <summary>Plays back the run just finished, then returns to its results.</summary>
+        void WatchTrialReplay() => WatchSavedRun(world.Trials.Current, TrialVersion.Of(world), () => ShowRoot(MenuPage.Results));
 
-        void ShowTrialBoard() => OpenTrialLeaderboard(trialBoardId);
+        void ShowTrialBoard() => OpenTrialLeaderboard(trialBoardId, trialBoardVersion);
 
         // ---------------------------------------------------------------- pause
 
