@@ -489,9 +489,14 @@ namespace Torrinex
             ShowRoot(MenuPage.Home);
         }
 
-        string WatchPlayerName(int seat) => OnlineRoom.Instance != null ? OnlineRoom.Instance.SeatName(seat) : "";
+        string WatchPlayerName(int seat) => OnlineRoom.Instance != null ? OnlineRoom.Instance.PlayerName(seat) : "";
 
-        void ConfirmCasualSpectator(string account, string name) => Confirm("Watch " + name, "Join this live game as a spectator?", () => OnlineRoom.Get().WatchPlayer(world, account));
+        /// <summary>The host moves a player from the field to the stands, after asking.</summary>
+        void ConfirmCasualSpectator(string account, string name) => Confirm("Move " + name + " to spectators", name + " leaves the field and watches the rest of this game from the stands.", () =>
+        {
+            var room = OnlineRoom.Instance;
+            if (room != null && room.CanMakeCasualSpectator(account)) room.MakeCasualSpectator(account);
+        });
 
         // ---------------------------------------------------------------- wardrobe: collection, shop, casting
 
@@ -533,7 +538,11 @@ namespace Torrinex
         {
             var button = AddCollectionButton(title, title, x, y, width, action, height, 20, primary, false, mutation);
             if (!string.IsNullOrEmpty(description) && collectionHints != null)
-                button.gameObject.AddComponent<ReplayButtonHint>().Show = message => collectionHints.text = message;
+            {
+                var hint = button.gameObject.AddComponent<ReplayButtonHint>();
+                hint.Hint = description;
+                hint.Show = message => collectionHints.text = message;
+            }
             return button;
         }
 
