@@ -1234,5 +1234,25 @@ namespace Torrinex
             CloseDialog();
             if (returnTo != null) collectorFocus?.Focus(returnTo);
         }
+    
+        // A typed name lands in the field before the page is rebuilt around it.
+        const float TextEntryRefreshDelay = .25f;
+
+        IEnumerator After(float seconds, Action action)
+        {
+            yield return new WaitForSecondsRealtime(seconds);
+            if (this != null) action();
+        }
+
+        void SelectionChanged()
+        {
+            UpdateDetail();
+            UpdateFooter();
+        }
+
+        // The daily court's trial, opened from the profile.
+        void OpenTrial(int trial) => Launch(trial);
+
+        void FinishReport(string status) => SetPostNotice(status);
     }
 }
