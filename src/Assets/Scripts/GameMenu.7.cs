@@ -10,6 +10,7 @@ namespace Torrinex
     {
         async void SaveReplayName(string value)
         {
+            var exp = world.GetComponent<MatchExperience>();
             var saved = exp.Recording;
             var previous = saved.report.replayName;
             var name = CollectorRecipes.Clean(value, 60);
