@@ -644,12 +644,16 @@ namespace Torrinex
 
         void DeferGoldTransaction(Oddment item) => walletReturnItem = item;
 
-        /// <summary>The items a shop tab shows now: everything for tab 0, else the tab's category, in store order.</summary>
+        /// <summary>The items a shop tab shows now: everything released for tab 0, outfits for 1, one equipment slot for 3–10.</summary>
         Oddment[] ShopShelfItems(int tab, DateTimeOffset now)
         {
             var store = OddmentStore.Current;
-            return store.Items.Where(item => store.Listed(item, now) && (tab == 0 || store.CategoryOf(item) == tab)).ToArray();
+            return store.Items.Where(item => Released(item, now) && (tab == 0 || tab == 1 && item.costume
+                || tab >= 3 && tab <= 10 && item.slot == CollectionSlots[tab - 3])).ToArray();
         }
+
+        static bool Released(Oddment item, DateTimeOffset now) =>
+            string.IsNullOrEmpty(item.shopReleasedAt) || DateTimeOffset.TryParse(item.shopReleasedAt, out var at) && at <= now;
 
         void ReceiveOdd(string id) => CastingOperation(() => Syrinoring.Instance.UseExisting(id));
 
