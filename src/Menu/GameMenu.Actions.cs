@@ -1153,8 +1153,9 @@ namespace Torrinex
 
         void ConfigureCollectionPreview(OddmentPreview preview, int stageIndex, Oddment item, Oddment[] look, WizardAppearance appearance)
         {
+            // The card's picture is 208×128; a set shows its pieces together.
             if (preview == null) return;
-            preview.Build(item, look, appearance, stageIndex);
+            preview.Build(item, appearance, stageIndex, false, cardAspect: 208f / 128f, presetLook: look);
         }
     
         // ---------------------------------------------------------------- overloads the callers use
