@@ -11,6 +11,7 @@ namespace Torrinex
     {
         async void SaveReplayName(string value)
         {
+            var exp = world.GetComponent<MatchExperience>();
             var saved = exp.Recording;
             var previous = saved.report.replayName;
             var name = CollectorRecipes.Clean(value, 60);
@@ -90,7 +91,7 @@ namespace Torrinex
             {
                 if (release.privateBuild)
                 {
-                    StartCoroutine(StartPrivateUpdate(release));
+                    StartCoroutine(DownloadPrivateBuild(release));
                     return;
                 }
                 StartGameUpdate(release);
