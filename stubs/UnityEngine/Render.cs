@@ -1146,3 +1146,27 @@ namespace UnityEngine.Rendering
     public enum GraphicsTier { Tier1 = 0, Tier2 = 1, Tier3 = 2 }
     public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
 }
+
+namespace UnityEngine
+{
+    /// <summary>A screenshot is the screen-sized blank frame the stand-in renderer has (nothing is drawn).</summary>
+    public static class ScreenCapture
+    {
+        public static Texture2D CaptureScreenshotAsTexture() => new Texture2D(Screen.width, Screen.height, TextureFormat.RGBA32, false);
+        public static Texture2D CaptureScreenshotAsTexture(int superSize) => CaptureScreenshotAsTexture();
+    }
+
+    public struct FrameTiming
+    {
+        public double cpuFrameTime, cpuMainThreadFrameTime, cpuRenderThreadFrameTime, gpuFrameTime;
+        public ulong frameStartTimestamp;
+    }
+
+    /// <summary>No GPU: no frame timings are captured.</summary>
+    public static class FrameTimingManager
+    {
+        public static void CaptureFrameTimings() { }
+        public static uint GetLatestTimings(uint numFrames, FrameTiming[] timings) => 0;
+        public static bool IsFeatureEnabled() => false;
+    }
+}
