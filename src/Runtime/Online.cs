@@ -49,7 +49,7 @@ namespace Torrinex
             var invite = new PendingInvite { room = this, sessionId = sessionId, challenger = challenger };
             if (MatchmakingBlocksRoomChange(world)) return;
             if (LeaveHangoutThen(invite.Resume)) return;
-            if (world == null || string.IsNullOrEmpty(sessionId) || Phase != Courtyard.OnlinePhase.Context || disposing || Searching || GameMenu.ConfigurationLoading) return;
+            if (world == null || string.IsNullOrEmpty(sessionId) || Phase != RoomPhase.Idle || disposing || Searching || GameMenu.ConfigurationLoading) return;
             if (GameMenu.AccountRequired) { world.Menu.RequireAccount(); return; }
             Error = caa.eei.E(); Quick = true; IsWatcher = false; roomAllowsWatchers = MatchPrivacy.AllowWatchers;
             matchFoundAt = quickStartAt = -1; quickJoinId = sessionId; acceptingChallenge = sessionId; acceptingName = challenger ?? caa.eei.E();
@@ -131,12 +131,12 @@ namespace Torrinex
             {
                 Error = caa.eei.aKb(); world?.Menu?.PartyNote(Error, caa.eei.hq()); return;
             }
-            if (Phase != Courtyard.OnlinePhase.Context || disposing || Searching) return;
+            if (Phase != RoomPhase.Idle || disposing || Searching) return;
             CommunityChallenges.Instance?.CancelWatch(caa.eei.E());
             IsWatcher = true; Quick = false; partyRequested = false; watchSessionId = sessionId;
             watchHostName = watchGuestName = caa.eei.E(); WatchLeaver = -1; ReturnToWatchList = true;
             await Begin(world, false, world.tuning.purist, code, address, 30, 2);
-            if (Phase == Courtyard.OnlinePhase.Context && !disposing) IsWatcher = false;
+            if (Phase == RoomPhase.Idle && !disposing) IsWatcher = false;
         }
     }
 }

@@ -81,7 +81,7 @@ namespace Torrinex
                     backend,
                     current,
                     cancellation,
-                    stage: stage => Debug.Log(caa.eei.bZW() + stage));
+                    diagnostic: stage => Debug.Log(caa.eei.bZW() + stage));
             }
             int seats = Activity == 24 ? 2 : RoomConnectionCapacity;
             if (Quick)

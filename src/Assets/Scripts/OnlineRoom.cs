@@ -198,45 +198,7 @@ namespace Torrinex
             }
             if(desired==publishedTag&&key==publishedKey&&
                 (desired!=Spectating.LiveTag||Time.unscaledTime<listingRefreshAt))return;
-            publishingListing=true;PublishListing(session,desired,key,summary);
-        }
-
-        async Task PublishListing(ISession target,string tag,string key,string summary)
-        {
-            try
-            {
-                await target.SetVisibilityAsync(tag==Spectating.PrivateTag);
-                if(tag==Spectating.LiveTag)
-                    SpectatorListings.Publish(target,listingType,summary,tag,key);
-                if(session==target)
-                {
-                    publishedTag=tag;publishedKey=key;
-                    listingRefreshAt=Time.unscaledTime+
-                        SpectatorRules.LiveRefreshSeconds;
-                }
-                else if(tag==Spectating.LiveTag&&target!=null)
-                    await target.SetVisibilityAsync(true);
-            }
-            catch(ObjectDisabledException)
-            {
-                if(session!=target&&target!=null)
-                    await target.LeaveAsync();
-                throw;
-            }
-            catch(HttpRequestException error)
-            {
-                Transports.LogCloseDiagnosis(PlayFabHttp.Diagnosis(error),tag);
-            }
-            catch(Exception error)
-                when(error is SessionException||error is HttpRequestException)
-            {
-                Debug.LogWarning(caa.eei.cHh()+tag+
-                    caa.eei.bOz()+(error as SessionException)?.Error.ToString());
-                if(error is SessionException &&
-                    (error as SessionException)?.Error==SessionError.TooManyRequests)
-                    nextListingAt=Time.unscaledTime+SpectatorRules.PublishRetryBackoff;
-            }
-            finally { publishingListing=false; }
+            publishingListing=true;PublishListing(session,desired,summary,key);
         }
 
         void ResetListing()

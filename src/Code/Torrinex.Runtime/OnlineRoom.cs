@@ -136,7 +136,7 @@ namespace Torrinex
                         requestedAccount, generation),
                 confirmed && (party?.Searching ?? false)))
                 return;
-            await BeginWatching(world, listing?.id, code, null);
+            await Watch(world, listing?.id, code, null);
         }
 
         async Task StartRoom(bool party, bool? allowWatchers, Courtyard world, bool host,
@@ -163,7 +163,7 @@ namespace Torrinex
                 Error = caa.eei.CAD();
                 return;
             }
-            await BeginWatching(world, null, null, address);
+            await Watch(world, null, null, address);
         }
 
         async Task ImportVictory(VictoryImportedCue cue)

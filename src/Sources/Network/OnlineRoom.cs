@@ -315,7 +315,7 @@ public sealed partial class OnlineRoom : MonoBehaviour
         custom.RegisterNamedMessageHandler(caa.eei.aIL(), ReceiveImportedCue);
         custom.RegisterNamedMessageHandler(caa.eei.aIl(), ReceiveImportedRoster);
         custom.RegisterNamedMessageHandler(caa.eei.ahv(), ReceiveMatchReport);
-        custom.RegisterNamedMessageHandler(caa.eei.ahu(), ReceiveMatchLook);
+        custom.RegisterNamedMessageHandler(caa.eei.ahu(), ReceiveLook);
         custom.RegisterNamedMessageHandler(caa.eei.aht(), ReceiveCommons);
         custom.RegisterNamedMessageHandler(caa.eei.aIM(), ReceiveCourtCue);
         custom.RegisterNamedMessageHandler(caa.eei.aIm(), ReceiveConfig);
@@ -330,7 +330,7 @@ public sealed partial class OnlineRoom : MonoBehaviour
         custom.RegisterNamedMessageHandler(caa.eei.aIR(), ReceiveAuditPong);
         custom.RegisterNamedMessageHandler(caa.eei.aIr(), ReceiveWatchReady);
         custom.RegisterNamedMessageHandler(caa.eei.aIS(), ReceiveWatchInfo);
-        custom.RegisterNamedMessageHandler(caa.eei.aIs(), ReceiveWatchLook);
+        custom.RegisterNamedMessageHandler(caa.eei.aIs(), ReceiveWatchedLook);
         custom.RegisterNamedMessageHandler(caa.eei.aIT(), ReceiveWatchEnd);
         custom.RegisterNamedMessageHandler(caa.eei.aIt(), ReceiveCasualWatch);
         custom.RegisterNamedMessageHandler(caa.eei.aIU(), ReceivePrivacy);

@@ -178,7 +178,7 @@ namespace Torrinex
                 if (IsHost)
                     await AuthorizeImportedRequest(cue, 0);
                 else
-                    SendImported("ImportedRequest", 0, cue);
+                    SendImported(caa.eei.aIk(), 0, cue);
             }
             catch (Exception) { }
         }

@@ -20,7 +20,7 @@ namespace Torrinex
             rotationStartAt = -1f;
             if (watch)
             {
-                await BeginWatching(world, null, rotation.room, null);
+                await Watch(world, null, rotation.room, null);
                 ReturnToWatchList = false;
                 return;
             }

@@ -1,0 +1,9 @@
+using Unity.Netcode;
+
+namespace Torrinex
+{
+    public struct NetworkForfeitRequest : INetworkSerializeByMemcpy
+    {
+        public uint version, epoch;
+    }
+}

@@ -1,0 +1,9 @@
+using Unity.Netcode;
+
+namespace Torrinex
+{
+    public struct NetworkMatchStart : INetworkSerializeByMemcpy
+    {
+        public uint version, epoch;
+    }
+}

@@ -1,0 +1,7 @@
+namespace Torrinex
+{
+    public static class NetworkMessageVersion
+    {
+        public const uint Value = NetworkProtocol.Version;
+    }
+}

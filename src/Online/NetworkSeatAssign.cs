@@ -1,0 +1,10 @@
+using Unity.Netcode;
+
+namespace Torrinex
+{
+    public struct NetworkSeatAssign : INetworkSerializeByMemcpy
+    {
+        public uint version;
+        public byte seat;
+    }
+}
