@@ -261,7 +261,7 @@ namespace Torrinex
                 return;
             }
             SetSeat(HostSeat, PlayFabAccount.Instance.PlayerId);
-            seats[HostSeat].ready = true;
+            this.seats[HostSeat].ready = true;
             Phase = RoomPhase.Waiting;
             if (!string.IsNullOrEmpty(Code)) Debug.Log("[TorrinexNet] Private code: " + Code);
             GameSession.Launch(world, activity, Ruleset.SchemeOf(world.tuning), SecondPlayerMode.Remote);
@@ -544,6 +544,21 @@ namespace Torrinex
             internal bool StillValid() =>
                 room.ImportedCurrent(operation, account, window, match, seat, owner, look)
                 && room.importedSelection[seat] == selection;
+        }
+
+        bool ImportedRequestStillCurrent(CancellationToken cancel, int selection, CelebrationPermission request, int look,
+            IShopInventory inventory, int operation, int account, int seat, VictorySpotlight.Window window) =>
+            !cancel.IsCancellationRequested && importedSelection[seat] == selection
+            && ImportedCurrent(operation, account, window, request.matchId, seat, request.owner, look)
+            && CelebrationLibrary.FindPlayerClip(request.clipId, inventory) != null;
+
+        /// <summary>The party's team search, started once the room was handed to the party's leader.</summary>
+        async Task StartPartyMatchmaking(string account)
+        {
+            var party = PartyService.Instance;
+            if (party == null || party.MatchmakingActive || PlayFabAccount.Instance.PlayerId != account) return;
+            string failure = await party.FindTeamMatch(false, 1);
+            if (!string.IsNullOrEmpty(failure)) World?.Menu?.PartyNote(failure, "Ask your party leader to start the search.");
         }
 
         // == Personal commons embers ================================================
