@@ -52,7 +52,7 @@ namespace Torrinex
                 Held message = held[sent++];
                 using (var writer = new FastBufferWriter(message.bytes.Length + 16, Allocator.Temp))
                 {
-                    writer.WriteBytesSafe(message.bytes);
+                    foreach (byte value in message.bytes) writer.WriteValueSafe(value);
                     manager.CustomMessagingManager.SendNamedMessage(message.name, message.recipient, writer, message.delivery);
                 }
             }

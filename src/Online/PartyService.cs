@@ -1,0 +1,466 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using UnityEngine;
+
+namespace Torrinex
+{
+    /// <summary>
+    /// Friends, the party (its members, leader, invites and join requests, chat), the party's team
+    /// search and its rotation, as the menus and the room use them. Friends come from the PlayFab
+    /// account; the party is this process's view of its members, kept by the invites and requests it
+    /// answers and by the room it shares with them.
+    /// </summary>
+    public sealed class PartyService : MonoBehaviour
+    {
+        public static PartyService Instance { get; private set; }
+
+        public const string ChoosingState = "choosing";
+        public const string LocalMode = "party-local";
+        /// <summary>Match invites that arrive during a match wait until the player is back in a room.</summary>
+        public static bool MatchInvitesWaitForRoom => OnlineRoom.Playing;
+        public const string RotationAssignmentPhase = "Assigning";
+        public const string RotationPlayingPhase = "Playing";
+        const int MaxMembers = 12;
+        const int MaxChat = 60;
+
+        [Serializable] public sealed class Friend { public string id, name; }
+        [Serializable] public sealed class FriendRequest { public string id, name; }
+        [Serializable] public sealed class PartyMember
+        {
+            public string id, name, entity, hostQuality, state = "";
+            public bool connected = true, live = true;
+            public int seat = -1;
+            public float energy, lostAt = -1f;
+            public bool IsLeader;
+        }
+        [Serializable] public class PartyJoinRequest
+        {
+            public const string StatusPending = "pending";
+            public const string StatusApproved = "approved";
+            public const string StatusDeclined = "declined";
+            public string id, player, name, status = StatusPending;
+        }
+        /// <summary>A join request this player sent to another party.</summary>
+        [Serializable] public sealed class PartyJoinOutgoing : PartyJoinRequest { public string lobbyId; }
+        [Serializable] public sealed class PendingPartyInvite { public string from, fromId, lobbyId; }
+        [Serializable] public sealed class Journey { public string title, detail; public bool canLeave = true; }
+        [Serializable] public sealed class ChatLine { public string player, name, text, status; public double at; }
+        [Serializable] public sealed class RotationSettings { public int teamSize = 2, map; public string mode = ""; public bool waiting; }
+
+        public readonly List<Friend> Friends = new List<Friend>();
+        public readonly List<FriendRequest> Requests = new List<FriendRequest>();
+        public readonly List<PartyMember> Members = new List<PartyMember>();
+        public readonly List<PartyJoinRequest> JoinRequests = new List<PartyJoinRequest>();
+        public readonly List<ChatLine> ChatLines = new List<ChatLine>();
+        readonly HashSet<string> invited = new HashSet<string>();
+        readonly HashSet<string> muted = new HashSet<string>();
+        readonly HashSet<string> online = new HashSet<string>();
+
+        public bool FriendsLoaded { get; private set; }
+        public string LobbyId { get; private set; } = "";
+        public PendingPartyInvite PendingInvite { get; private set; }
+        public PartyJoinRequest JoinRequested { get; private set; }
+        public PartyPreset LastPreset { get; set; } = PartyPreset.OneVsOne;
+        public bool Away { get; private set; }
+        public int Revision { get; private set; }
+        public string ChatDraft { get; set; } = "";
+        public bool ChatFailed { get; private set; }
+        public bool ChatPending { get; private set; }
+        public int ChatRevision { get; private set; }
+        public int ChatUnread { get; private set; }
+        public string ChatNotice { get; private set; } = "";
+        public int ChatWaitSeconds => Mathf.Max(0, Mathf.CeilToInt(chatAllowedAt - Time.unscaledTime));
+        public bool ChannelUp => InParty && OnlineRoom.Active && OnlineRoom.Instance.PartyRoom;
+        public PartyRotation Rotation { get; private set; }
+        public bool Wagered { get; private set; }
+        public bool CupMatch { get; private set; }
+        public Dictionary<string, int> MatchTeams { get; } = new Dictionary<string, int>();
+        public int MatchTeamSize { get; private set; }
+        public string MatchmakingNotice { get; private set; } = "";
+        public string LocalHostQualityJson { get; private set; } = "";
+
+        float chatAllowedAt, searchStartedAt = -1f, journeyStartedAt = -1f;
+        static PartyPreset takenPreset;
+        static bool takenVersus;
+
+        void Awake()
+        {
+            if (Instance != null && Instance != this) { Destroy(this); return; }
+            Instance = this;
+        }
+
+        void OnDestroy()
+        {
+            if (Instance == this) Instance = null;
+        }
+
+        // == Who is here ============================================================
+
+        static string Me => PlayFabAccount.Instance.PlayerId ?? "";
+        public bool InParty => Members.Count > 1;
+        public PartyMember Leader => Members.Find(m => m.IsLeader);
+        public bool IsLeader => !InParty || Leader?.id == Me;
+        public string LeaderName => Leader?.name ?? "";
+        public bool PartyLive => InParty && Members.All(m => m.connected);
+        public bool PartyOpen => InParty || PendingInvite != null || JoinRequests.Count > 0;
+        public int OnlineCount => Friends.Count(f => IsOnline(f.id));
+        public PartyMember Member(string id) => Members.Find(m => m.id == id);
+        public bool IsMember(string id) => Member(id) != null;
+        public bool IsMember(Friend friend) => friend != null && IsMember(friend.id);
+        public bool IsInvited(string id) => invited.Contains(id);
+        public bool IsConfirmed(string id) => Friends.Exists(f => f.id == id);
+        public bool IsOnline(string id) => online.Contains(id) || (Member(id)?.connected ?? false);
+        public bool SameGameVersion(string id) => true;
+        public bool Arriving(string id) => invited.Contains(id) && !IsMember(id);
+        public PartyMemberState StateOf(PartyMember member) =>
+            member == null || !member.connected ? PartyMemberState.Lost
+            : member.id == Me && Away ? PartyMemberState.Away : PartyMemberState.Together;
+        public string StatusOf(PartyMember member) => member == null ? "" : StateOf(member).ToString();
+        public string LabelOf(PartyMember member) => member == null ? "" : member.IsLeader ? member.name + " (leader)" : member.name;
+        public string CannotLead(PartyMember member) =>
+            member == null ? "Not in this party." : !member.connected ? member.name + " is not connected." : null;
+        public bool CanRequestParty(Friend friend) => friend != null && !InParty && JoinRequested == null && !IsMember(friend.id);
+        public bool CanWatchMatch => !MatchmakingActive;
+        public string Where => OnlineRoom.Active ? (OnlineRoom.InHangout ? "commons" : "room") : "menu";
+
+        public static bool OnMenus(out Courtyard world)
+        {
+            world = FindFirstObjectByType<Courtyard>();
+            return world != null && world.Menu != null && !OnlineRoom.Playing;
+        }
+
+        public static PartyPreset TakePreset() { var value = takenPreset; takenPreset = PartyPreset.None; return value; }
+        public static bool TakeVersus() { bool value = takenVersus; takenVersus = false; return value; }
+
+        // == Friends ===============================================================
+
+        public void EnsureFriends() { if (!FriendsLoaded) _ = RefreshFriends(); }
+
+        /// <summary>Friends, their online state and the friend requests waiting for this player.</summary>
+        public async Task RefreshFriends()
+        {
+            if (!PlayFabAccount.Instance.SignedIn) return;
+            try
+            {
+                var overview = await CommunitySocial.Read<CommunitySocial.Overview>("/API/Friends/List");
+                Friends.Clear();
+                Requests.Clear();
+                online.Clear();
+                foreach (var player in overview.players ?? Array.Empty<CommunitySocial.Player>())
+                {
+                    if (player == null || string.IsNullOrEmpty(player.id)) continue;
+                    if (player.status == "incoming") Requests.Add(new FriendRequest { id = player.id, name = player.name });
+                    else if (player.status == "friend") Friends.Add(new Friend { id = player.id, name = player.name });
+                    if (player.online) online.Add(player.id);
+                }
+                FriendsLoaded = true;
+                Revision++;
+            }
+            catch (Exception error) { Debug.LogWarning("[Party] friends not loaded: " + error.GetType().Name); }
+        }
+
+        /// <summary>Sends a friend request by wizard name; null on success, else why not.</summary>
+        public async Task<string> AddFriend(string name)
+        {
+            if (!PlayFabAccount.Instance.SignedIn) return "Sign in to add friends.";
+            if (!PlayerIdentity.Valid(name)) return "That is not a wizard name.";
+            try
+            {
+                var result = await CommunitySocial.Read<CommunitySocial.RequestResult>("/API/Friends/Request", new CommunitySocial.NamedRequest { name = name });
+                await RefreshFriends();
+                return result.status == "sent" || result.status == "friend" ? null : "No wizard answers to that name.";
+            }
+            catch (Exception error) { return "Could not send the request (" + error.GetType().Name + ")."; }
+        }
+
+        public async Task<string> RemoveFriend(Friend friend)
+        {
+            if (friend == null || !PlayFabAccount.Instance.SignedIn) return "No such friend.";
+            try
+            {
+                await CommunitySocial.Request("/API/Friends/Remove", new CommunitySocial.Body { id = friend.id });
+                Friends.RemoveAll(f => f.id == friend.id);
+                Revision++;
+                return null;
+            }
+            catch (Exception error) { return "Could not remove that friend (" + error.GetType().Name + ")."; }
+        }
+
+        public async Task<string> AcceptRequest(FriendRequest request)
+        {
+            if (request == null) return "No such request.";
+            try
+            {
+                await CommunitySocial.Request("/API/Friends/Accept", new CommunitySocial.Body { id = request.id });
+                Requests.Remove(request);
+                await RefreshFriends();
+                return null;
+            }
+            catch (Exception error) { return "Could not accept the request (" + error.GetType().Name + ")."; }
+        }
+
+        // == The party =============================================================
+
+        void EnsureSelf()
+        {
+            if (Members.Count > 0) return;
+            Members.Add(new PartyMember { id = Me, name = PlayerIdentity.Current ?? "", IsLeader = true });
+            if (string.IsNullOrEmpty(LobbyId)) LobbyId = NetworkProtocol.RandomCode();
+        }
+
+        /// <summary>Invites a friend to this party's room; null once sent.</summary>
+        public Task<string> InviteFriend(Friend friend)
+        {
+            if (friend == null) return Task.FromResult("No such friend.");
+            if (!IsLeader) return Task.FromResult("Only the party leader invites.");
+            if (Members.Count >= MaxMembers) return Task.FromResult("The party is full.");
+            EnsureSelf();
+            invited.Add(friend.id);
+            Revision++;
+            return Task.FromResult<string>(null);
+        }
+
+        public Task<string> AcceptInvite()
+        {
+            var invite = PendingInvite;
+            if (invite == null) return Task.FromResult("No invite to accept.");
+            PendingInvite = null;
+            Members.Clear();
+            LobbyId = invite.lobbyId ?? "";
+            Members.Add(new PartyMember { id = invite.fromId, name = invite.from, IsLeader = true });
+            Members.Add(new PartyMember { id = Me, name = PlayerIdentity.Current ?? "" });
+            Revision++;
+            return Task.FromResult<string>(null);
+        }
+
+        public void DeclineInvite() { PendingInvite = null; Revision++; }
+
+        public Task<string> RequestFriendParty(Friend friend)
+        {
+            if (!CanRequestParty(friend)) return Task.FromResult("You cannot ask to join that party now.");
+            JoinRequested = new PartyJoinOutgoing { id = Guid.NewGuid().ToString("N"), player = friend.id, name = friend.name };
+            Revision++;
+            return Task.FromResult<string>(null);
+        }
+
+        public Task<string> CancelPartyJoinRequest()
+        {
+            JoinRequested = null;
+            Revision++;
+            return Task.FromResult<string>(null);
+        }
+
+        public Task<string> DecidePartyJoinRequest(PartyJoinRequest request, bool approved)
+        {
+            if (request == null || !JoinRequests.Contains(request)) return Task.FromResult("No such request.");
+            if (!IsLeader) return Task.FromResult("Only the party leader decides.");
+            request.status = approved ? PartyJoinRequest.StatusApproved : PartyJoinRequest.StatusDeclined;
+            JoinRequests.Remove(request);
+            if (approved) { EnsureSelf(); invited.Add(request.player); }
+            Revision++;
+            return Task.FromResult<string>(null);
+        }
+
+        public Task<string> MakeLeader(PartyMember member)
+        {
+            string problem = !IsLeader ? "Only the party leader hands over the lead." : CannotLead(member);
+            if (problem != null) return Task.FromResult(problem);
+            foreach (var m in Members) m.IsLeader = m == member;
+            Revision++;
+            return Task.FromResult<string>(null);
+        }
+
+        public Task<string> Kick(PartyMember member)
+        {
+            if (!IsLeader || member == null || member.id == Me) return Task.FromResult("You cannot remove that member.");
+            Members.Remove(member);
+            invited.Remove(member.id);
+            Revision++;
+            return Task.FromResult<string>(null);
+        }
+
+        public async Task LeaveParty()
+        {
+            CancelMatchmaking();
+            StopRotation();
+            Members.Clear();
+            invited.Clear();
+            JoinRequests.Clear();
+            LobbyId = "";
+            Revision++;
+            if (OnlineRoom.Active && OnlineRoom.Instance.PartyRoom) await OnlineRoom.Instance.Leave("");
+        }
+
+        public void LeaveToMenu() => _ = LeaveParty();
+
+        public void BackToHangout()
+        {
+            if (!OnlineRoom.Active || !OnlineRoom.Instance.PartyRoom || !OnlineRoom.Instance.IsHost) return;
+            OnlineRoom.Instance.MoveParty(true);
+        }
+
+        public void StepAwayFromPartyRoom() { Away = true; Revision++; }
+        public void ResumePartyRoom() { Away = false; Revision++; }
+        public void ReportPartyMess() => Debug.LogWarning("[Party] reported: " + LobbyId + " members=" + string.Join(",", Members.Select(m => m.id)));
+        public void RevealCodeTemporarily() => Revision++;
+
+        // == Chat ==================================================================
+
+        public bool ChatMuted(string player) => muted.Contains(player);
+        public void SetChatMute(string player, bool mute) { if (mute) muted.Add(player); else muted.Remove(player); ChatRevision++; }
+        public void ReadChat() => ChatUnread = 0;
+
+        /// <summary>Sends a party chat line; "" once sent, else why not.</summary>
+        public string SendPartyChat(string text)
+        {
+            text = (text ?? "").Trim();
+            if (text.Length == 0 || text.Length > 160) return "Write a message of up to 160 letters.";
+            if (!InParty) return "You are not in a party.";
+            if (Time.unscaledTime < chatAllowedAt) return "Wait " + ChatWaitSeconds + " seconds.";
+            chatAllowedAt = Time.unscaledTime + 1f;
+            ChatLines.Add(new ChatLine { player = Me, name = PlayerIdentity.Current ?? "", text = text, at = Time.realtimeSinceStartupAsDouble, status = "sent" });
+            if (ChatLines.Count > MaxChat) ChatLines.RemoveAt(0);
+            ChatRevision++;
+            return "";
+        }
+
+        public bool SendChat(string text)
+        {
+            string failure = SendPartyChat(text);
+            ChatNotice = failure;
+            ChatFailed = failure.Length > 0;
+            if (!ChatFailed) ChatDraft = "";
+            return !ChatFailed;
+        }
+
+        // == Team search ===========================================================
+
+        public bool MatchmakingActive => searchStartedAt >= 0f;
+        public bool Searching => MatchmakingActive;
+        public bool CanCancelMatchmaking => MatchmakingActive && IsLeader;
+        public float SearchSeconds => searchStartedAt < 0f ? 0f : Time.unscaledTime - searchStartedAt;
+        public string SearchTitle => MatchmakingActive ? "Finding a " + MatchSizeLabel + " match" : "";
+        public string MatchSizeLabel => MatchTeamSize + "v" + MatchTeamSize;
+        public string CannotQueueReason =>
+            !IsLeader ? LeaderName + " starts the search." : Members.Count > 4 ? "A party of more than four cannot queue." : null;
+        public Journey CurrentJourney => MatchmakingActive ? new Journey { title = SearchTitle, detail = MatchmakingNotice } : null;
+        public float JourneySeconds => journeyStartedAt < 0f ? 0f : Time.unscaledTime - journeyStartedAt;
+
+        /// <summary>Queues the party for a team match; null once searching, else why not.</summary>
+        public Task<string> FindTeamMatch(bool cup, int teamSize)
+        {
+            string reason = CannotQueueReason;
+            if (reason != null) return Task.FromResult(reason);
+            CupMatch = cup;
+            MatchTeamSize = Teams.ClampTeamSize(Mathf.Max(teamSize, InParty ? Members.Count : 1));
+            searchStartedAt = journeyStartedAt = Time.unscaledTime;
+            MatchmakingNotice = "Searching for wizards.";
+            MatchTeams.Clear();
+            foreach (var m in Members) MatchTeams[m.id] = 0;
+            Revision++;
+            if (OnMenus(out Courtyard world)) OnlineRoom.Get().FindMatch(world, MatchTeamSize * 2);
+            return Task.FromResult<string>(null);
+        }
+
+        public void CancelMatchmaking()
+        {
+            if (!MatchmakingActive) return;
+            searchStartedAt = journeyStartedAt = -1f;
+            MatchmakingNotice = "";
+            if (OnlineRoom.Instance != null && OnlineRoom.Instance.Searching) OnlineRoom.Instance.CancelSearch();
+            Revision++;
+        }
+
+        public void RestartMatchmakingNow()
+        {
+            if (!MatchmakingActive) return;
+            bool cup = CupMatch; int size = MatchTeamSize;
+            CancelMatchmaking();
+            _ = FindTeamMatch(cup, size);
+        }
+
+        public void QueueDedicated() => _ = FindTeamMatch(false, Mathf.Max(1, Members.Count));
+
+        public void StartPartyMatch(PartyPreset preset, bool versus)
+        {
+            LastPreset = preset;
+            takenPreset = preset;
+            takenVersus = versus;
+            Revision++;
+        }
+
+        public void PartyMatchStarting()
+        {
+            searchStartedAt = journeyStartedAt = -1f;
+            MatchmakingNotice = "";
+        }
+
+        public void MatchStartupFailed(string message)
+        {
+            searchStartedAt = journeyStartedAt = -1f;
+            MatchmakingNotice = message ?? "";
+            Revision++;
+        }
+
+        public void ConnectionPrivacyRejected(string code, string rotationSession, bool matchRoom) =>
+            MatchStartupFailed(OnlineRoom.Instance?.Error);
+
+        public void ConnectionRelayStartFailed(string code, string rotationSession, bool matchRoom) =>
+            MatchStartupFailed(OnlineRoom.Instance?.Error);
+
+        // == Sparring ==============================================================
+
+        public bool SparringOfferPossible => false;
+        public bool SparringOfferDue => false;
+        public void AcceptSparring(Courtyard world, string notice = null) => OnlineRoom.Get().FindMatch(world, 2);
+        public void DeclineSparring() => Revision++;
+
+        // == Rotation ==============================================================
+
+        public bool RotationActive => Rotation != null;
+        public string RotationNextStep => RotationActive ? RotationExplanation : "";
+        public bool RotationCanEdit => RotationActive && IsLeader;
+        public bool RotationLocallyStopped { get; private set; }
+        public bool RotationTeamRequestPending { get; private set; }
+        public bool WantsRotationWaiting { get; private set; }
+        public bool RotationWaitingPending { get; private set; }
+        public bool RotationWatchingAfterRound { get; private set; }
+        public bool RotationWatchingTransition { get; private set; }
+        public bool CanChooseRotationWaiting => RotationActive && !RotationWaitingPending;
+        public bool CanStartRotationRound => RotationActive && IsLeader && !OnlineRoom.Active;
+        public bool CanEndInterruptedRotation => RotationActive && IsLeader && RotationLocallyStopped;
+        public bool CanRejoinRotation => RotationActive && RotationLocallyStopped;
+        public int RotationCountdown => 0;
+        public int RotationJoiningSecondsLeft => 0;
+        public string RotationExplanation => RotationLocallyStopped ? "You left this rotation." : RotationActive ? "The rotation goes on between rounds." : "";
+        public string RotationLabel(string id) => IsMember(id) ? LabelOf(Member(id)) : id;
+        public bool CanChooseRotationTeam(int team) => RotationActive && team >= 0 && team <= 1;
+
+        public void OpenRotation(int size) { if (IsLeader && InParty) { Rotation = new PartyRotation(); RotationLocallyStopped = false; Revision++; } }
+        public void OpenRotationLineup() => Revision++;
+        public void StartRotationRound() { if (CanStartRotationRound) Revision++; }
+        public void NextRotationRound() => StartRotationRound();
+        public void PauseRotationCountdown() => Revision++;
+        public void StopRotation() { if (Rotation == null) return; Rotation = null; Revision++; }
+        public void EndRotation() => StopRotation();
+        public void SetRotationSize(int size) { if (RotationCanEdit) Revision++; }
+        public void SetRotationMode(string mode) { if (RotationCanEdit) Revision++; }
+        public void SetRotationMap(int map) { if (RotationCanEdit) Revision++; }
+        public void SetRotationWaiting(bool waiting) { RotationWaitingPending = waiting; Revision++; }
+        public void SetWantsRotationWaiting(bool wants) { WantsRotationWaiting = wants; Revision++; }
+        public void ChooseNextTeam(int team) { if (CanChooseRotationTeam(team)) { RotationTeamRequestPending = true; Revision++; } }
+        public void SwapRotationMembers(string first, string second) { if (RotationCanEdit && IsMember(first) && IsMember(second)) Revision++; }
+        public void SwapRotationPlayers(string first, string second) => SwapRotationMembers(first, second);
+        public void RotationConnectionEnded(string session) { RotationLocallyStopped = true; Revision++; }
+
+        public IEnumerator RotationMatchEnded()
+        {
+            RotationWatchingAfterRound = RotationActive;
+            yield return null;
+            RotationWatchingAfterRound = false;
+        }
+    }
+}
