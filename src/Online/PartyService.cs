@@ -44,11 +44,19 @@ namespace Torrinex
             public string id, player, name, status = StatusPending;
         }
         /// <summary>A join request this player sent to another party.</summary>
-        [Serializable] public sealed class PartyJoinOutgoing : PartyJoinRequest { public string lobbyId; }
+        [Serializable] public sealed class PartyJoinOutgoing : PartyJoinRequest { public string lobbyId, friendName; }
         [Serializable] public sealed class PendingPartyInvite { public string from, fromId, lobbyId; }
         [Serializable] public sealed class Journey { public string title, detail; public bool canLeave = true; }
         [Serializable] public sealed class ChatLine { public string player, name, text, status; public double at; }
-        [Serializable] public sealed class RotationSettings { public int teamSize = 2, map; public string mode = ""; public bool waiting; }
+        /// <summary>Which notices this player has already been shown, by kind.</summary>
+        public sealed class NoticeLog
+        {
+            readonly Dictionary<string, string> taken = new Dictionary<string, string>();
+            public bool Seen(string kind, string key) => key != null && taken.TryGetValue(kind, out string value) && value == key;
+            public bool Pending(string kind, int revision) => revision > 0 && !Seen(kind, revision.ToString());
+            public void Take(string kind, int revision) => taken[kind] = revision.ToString();
+            public void Take(string kind, string key) => taken[kind] = key;
+        }
 
         public readonly List<Friend> Friends = new List<Friend>();
         public readonly List<FriendRequest> Requests = new List<FriendRequest>();
@@ -60,6 +68,17 @@ namespace Torrinex
         readonly HashSet<string> online = new HashSet<string>();
 
         public bool FriendsLoaded { get; private set; }
+        public NoticeLog Notices { get; } = new NoticeLog();
+        /// <summary>The last wizard who came into this party (a request this leader approved, or the invite taken).</summary>
+        public int AcceptedRevision { get; private set; }
+        public string AcceptedName { get; private set; } = "";
+        public string AcceptedWho { get; private set; } = "";
+        public PendingPartyInvite AcceptedInviteAfterMatch { get; private set; }
+        public int LeaderNoticeRevision { get; private set; }
+        public string LeaderNoticeTitle { get; private set; } = "";
+        public string LeaderNotice { get; private set; } = "";
+        /// <summary>This player's own id in the party.</summary>
+        public string PartyId => Me;
         public string LobbyId { get; private set; } = "";
         public PendingPartyInvite PendingInvite { get; private set; }
         public PartyJoinRequest JoinRequested { get; private set; }
@@ -232,6 +251,10 @@ namespace Torrinex
             LobbyId = invite.lobbyId ?? "";
             Members.Add(new PartyMember { id = invite.fromId, name = invite.from, IsLeader = true });
             Members.Add(new PartyMember { id = Me, name = PlayerIdentity.Current ?? "" });
+            if (OnlineRoom.Playing) AcceptedInviteAfterMatch = invite;
+            AcceptedName = invite.from ?? "";
+            AcceptedWho = invite.fromId ?? "";
+            AcceptedRevision++;
             Revision++;
             return Task.FromResult<string>(null);
         }
@@ -241,7 +264,7 @@ namespace Torrinex
         public Task<string> RequestFriendParty(Friend friend)
         {
             if (!CanRequestParty(friend)) return Task.FromResult("You cannot ask to join that party now.");
-            JoinRequested = new PartyJoinOutgoing { id = Guid.NewGuid().ToString("N"), player = friend.id, name = friend.name };
+            JoinRequested = new PartyJoinOutgoing { id = Guid.NewGuid().ToString("N"), player = friend.id, name = friend.name, friendName = friend.name };
             Revision++;
             return Task.FromResult<string>(null);
         }
@@ -259,19 +282,43 @@ namespace Torrinex
             if (!IsLeader) return Task.FromResult("Only the party leader decides.");
             request.status = approved ? PartyJoinRequest.StatusApproved : PartyJoinRequest.StatusDeclined;
             JoinRequests.Remove(request);
-            if (approved) { EnsureSelf(); invited.Add(request.player); }
+            if (approved)
+            {
+                EnsureSelf();
+                invited.Add(request.player);
+                AcceptedName = request.name ?? "";
+                AcceptedWho = request.player ?? "";
+                AcceptedRevision++;
+            }
             Revision++;
             return Task.FromResult<string>(null);
         }
+
+        public Task<string> RespondToJoinRequest(string id, bool approved) =>
+            DecidePartyJoinRequest(JoinRequests.Find(r => r.id == id), approved);
+
+        public void DismissAcceptedInviteAfterMatch() { AcceptedInviteAfterMatch = null; Revision++; }
 
         public Task<string> MakeLeader(PartyMember member)
         {
             string problem = !IsLeader ? "Only the party leader hands over the lead." : CannotLead(member);
             if (problem != null) return Task.FromResult(problem);
             foreach (var m in Members) m.IsLeader = m == member;
+            LeaderNoticeTitle = member.name + " leads the party";
+            LeaderNotice = member.name + " now starts the party's matches.";
+            LeaderNoticeRevision++;
             Revision++;
             return Task.FromResult<string>(null);
         }
+
+        /// <summary>The leader leaves: the lead goes to <paramref name="next"/> first.</summary>
+        public async Task HandOffLeadership(PartyMember next)
+        {
+            if (next != null && IsLeader) await MakeLeader(next);
+            await LeaveParty();
+        }
+
+        public Task LeaveAndEnd() => LeaveParty();
 
         public Task<string> Kick(PartyMember member)
         {
@@ -303,6 +350,7 @@ namespace Torrinex
         }
 
         public void StepAwayFromPartyRoom() { Away = true; Revision++; }
+        public void SetAway(bool away) { Away = away; Revision++; }
         public void ResumePartyRoom() { Away = false; Revision++; }
         public void ReportPartyMess() => Debug.LogWarning("[Party] reported: " + LobbyId + " members=" + string.Join(",", Members.Select(m => m.id)));
         public void RevealCodeTemporarily() => Revision++;
