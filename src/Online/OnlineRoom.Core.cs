@@ -201,7 +201,6 @@ namespace Torrinex
             attemptedRoomCode = code ?? "";
             Code = "";
             Tuned = false;
-            ResetSeats();
             Config = null;
             gotConfig = worldReady = false;
             quickSeats = seats;
@@ -263,7 +262,6 @@ namespace Torrinex
             SetSeat(HostSeat, PlayFabAccount.Instance.PlayerId);
             this.seats[HostSeat].ready = true;
             Phase = RoomPhase.Waiting;
-            if (!string.IsNullOrEmpty(Code)) Debug.Log("[TorrinexNet] Private code: " + Code);
             GameSession.Launch(world, activity, Ruleset.SchemeOf(world.tuning), SecondPlayerMode.Remote);
         }
 
@@ -332,9 +330,11 @@ namespace Torrinex
         public void Create(Courtyard world, bool purist, int activity, bool? allowWatchers = null, int seats = 2) =>
             HostRoom(world, purist, activity, seats, allowWatchers);
 
+        /// <summary>The session-less room of the two-process checks: <paramref name="solo"/> opens a party
+        /// room (the team checks), <paramref name="seconds"/> is the activity (24 free play, 30 duel).</summary>
         public Task StartDirect(Courtyard world, bool host, string address, bool? allowWatchers, int seats,
-            bool party, int seconds) =>
-            StartRoom(party, allowWatchers, world, host, address, seconds, seats);
+            bool solo, int seconds) =>
+            StartRoom(solo, allowWatchers, world, host, address, seconds, seats);
 
         public Task StartDirectWatch(Courtyard world, string address) => StartWatching(world, address);
 
