@@ -156,19 +156,19 @@ namespace Torrinex
             }
             LocalTick++;
             int local = room.LocalSeat;
+            // The local wizard (and a host's bots) run on their own live input; the frame is kept
+            // for the host, for replay and for the snapshot's acknowledgement.
             NetworkInputFrame mine = room.CaptureLocalTick(LocalTick);
             room.StoreLocalCommand(mine);
             localHistory[(int)(LocalTick % History)] = mine;
-            Feed(local, mine);
+            if (local >= 0 && local < MaxSeats) applied[local] = mine;
             if (room.IsHost)
             {
-                for (int seat = 0; seat < world.Seats && seat < room.SeatCount; seat++)
+                for (int seat = 0; seat < world.Seats && seat < room.SeatCount && seat < MaxSeats; seat++)
                 {
                     if (seat == local) continue;
-                    NetworkInputFrame frame = room.HostBotSeat(seat)
-                        ? room.CaptureBotTick(seat, LocalTick)
-                        : room.TakeRemoteTick(seat, applied[seat]);
-                    Feed(seat, frame);
+                    if (room.HostBotSeat(seat)) { applied[seat] = room.CaptureBotTick(seat, LocalTick); continue; }
+                    Feed(seat, room.TakeRemoteTick(seat, applied[seat]));
                 }
             }
             Physics.Simulate(TickSeconds);

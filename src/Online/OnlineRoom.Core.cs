@@ -483,7 +483,6 @@ namespace Torrinex
         Task ApplyLook(string json, WizardMotor motor, int seat, bool broadcast)
         {
             if (string.IsNullOrEmpty(json) || seat < 0 || seat >= seatLooks.Length) return Task.CompletedTask;
-            if (IsHost && broadcast) remoteLookJson = json;
             return ApplyRemoteLook(seat, motor, json, broadcast);
         }
 
