@@ -221,6 +221,27 @@ namespace Torrinex
             catch (Exception error) { return "Could not accept the request (" + error.GetType().Name + ")."; }
         }
 
+        /// <summary>Sends a friend request to a player by id (a coroutine for the menus).</summary>
+        public IEnumerator Request(string id)
+        {
+            if (string.IsNullOrEmpty(id) || !PlayFabAccount.Instance.SignedIn) yield break;
+            Task sending = CommunitySocial.Request("/API/Friends/Request", new CommunitySocial.Body { id = id });
+            while (!sending.IsCompleted) yield return null;
+            if (sending.IsFaulted) Debug.LogWarning("[Party] friend request failed: " + sending.Exception?.GetBaseException().GetType().Name);
+            Task refresh = RefreshFriends();
+            while (!refresh.IsCompleted) yield return null;
+        }
+
+        /// <summary>Accepts or ignores a friend request (a coroutine for the menus).</summary>
+        public IEnumerator ResolveRequest(string id, bool accept)
+        {
+            FriendRequest request = Requests.Find(r => r.id == id);
+            if (request == null) yield break;
+            if (!accept) { Requests.Remove(request); Revision++; yield break; }
+            Task<string> accepting = AcceptRequest(request);
+            while (!accepting.IsCompleted) yield return null;
+        }
+
         // == The party =============================================================
 
         void EnsureSelf()
@@ -343,6 +364,44 @@ namespace Torrinex
 
         public void LeaveToMenu() => _ = LeaveParty();
 
+        public IEnumerator Transfer(string id)
+        {
+            Task<string> handing = MakeLeader(Member(id));
+            while (!handing.IsCompleted) yield return null;
+        }
+
+        public IEnumerator Remove(string id)
+        {
+            Task<string> removing = Kick(Member(id));
+            while (!removing.IsCompleted) yield return null;
+        }
+
+        public async Task<bool> Invite(Friend friend) => await InviteFriend(friend) == null;
+        public Task<bool> Invite(string id) => Invite(Friends.Find(f => f.id == id));
+
+        /// <summary>This player's approved request to join another party, and whether the join runs.</summary>
+        bool JoinApproved => JoinRequested is PartyJoinOutgoing && JoinRequested.status == PartyJoinRequest.StatusApproved;
+        public bool ApprovedPartyJoinInProgress => JoinApproved && OnlineRoom.Active && !OnlineRoom.Instance.PartyRoom;
+        public bool ApprovedPartyJoinWillAutoJoin => JoinApproved && !OnlineRoom.Active;
+        public bool ApprovedPartyJoinNeedsRetry => JoinApproved && !ApprovedPartyJoinInProgress && !ApprovedPartyJoinWillAutoJoin;
+
+        public void RetryApprovedPartyJoin()
+        {
+            if (!JoinApproved || !(JoinRequested is PartyJoinOutgoing outgoing) || string.IsNullOrEmpty(outgoing.lobbyId)) return;
+            if (OnMenus(out Courtyard world)) OnlineRoom.Get().Join(world, outgoing.lobbyId);
+        }
+
+        public void WithdrawPartyJoinRequest() => _ = CancelPartyJoinRequest();
+
+        /// <summary>From a party room: leave it and search again as this party.</summary>
+        public void LeaveAndSearchAgain()
+        {
+            if (OnlineRoom.Active) OnlineRoom.Instance.LeaveAndFindMatch();
+        }
+
+        /// <summary>From the menus: the party's last search again.</summary>
+        public void SearchAgainOnMenus() => _ = FindTeamMatch(CupMatch, Mathf.Max(1, MatchTeamSize));
+
         public void BackToHangout()
         {
             if (!OnlineRoom.Active || !OnlineRoom.Instance.PartyRoom || !OnlineRoom.Instance.IsHost) return;
@@ -373,6 +432,25 @@ namespace Torrinex
             if (ChatLines.Count > MaxChat) ChatLines.RemoveAt(0);
             ChatRevision++;
             return "";
+        }
+
+        /// <summary>Sends the draft that failed again; "" once sent, else why not.</summary>
+        public Task<string> RetryPendingChatAsync()
+        {
+            string failure = SendPartyChat(ChatDraft);
+            ChatFailed = failure.Length > 0;
+            ChatNotice = failure;
+            if (!ChatFailed) ChatDraft = "";
+            return Task.FromResult(failure);
+        }
+
+        public Task<string> DiscardPendingChatAsync()
+        {
+            ChatDraft = "";
+            ChatFailed = ChatPending = false;
+            ChatNotice = "";
+            ChatRevision++;
+            return Task.FromResult("");
         }
 
         public bool SendChat(string text)
