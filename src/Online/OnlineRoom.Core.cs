@@ -26,11 +26,8 @@ namespace Torrinex
         /// <summary>The room's match is live on this machine.</summary>
         public static bool Playing { get; private set; }
 
-        public static OnlineRoom Get()
-        {
-            if (Instance == null) new GameObject("Online Room").AddComponent<OnlineRoom>();
-            return Instance;
-        }
+        public static OnlineRoom Get() =>
+            Instance != null ? Instance : new GameObject("Online Room").AddComponent<OnlineRoom>();
 
         /// <summary>How long kickoff waits for the opening goal-replay theatre before waiving it.</summary>
         public const float TheaterGrace = 12f;

@@ -3,6 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using PlayFab;
+using PlayFab.MultiplayerModels;
 using UnityEngine;
 
 namespace Torrinex
@@ -102,6 +104,10 @@ namespace Torrinex
         public string LocalHostQualityJson { get; private set; } = "";
 
         float chatAllowedAt, searchStartedAt = -1f, journeyStartedAt = -1f;
+        /// <summary>The matchmaking ticket of the running search (a network check reads it by name).</summary>
+        string matchTicket, matchQueue;
+        int searchGeneration;
+        const string CodeKey = "code";
         static PartyPreset takenPreset;
         static bool takenVersus;
 
@@ -476,27 +482,127 @@ namespace Torrinex
         public float JourneySeconds => journeyStartedAt < 0f ? 0f : Time.unscaledTime - journeyStartedAt;
 
         /// <summary>Queues the party for a team match; null once searching, else why not.</summary>
-        public Task<string> FindTeamMatch(bool cup, int teamSize)
+        public async Task<string> FindTeamMatch(bool cup, int teamSize)
         {
             string reason = CannotQueueReason;
-            if (reason != null) return Task.FromResult(reason);
+            if (reason != null) return reason;
+            if (MatchmakingActive) return "The party is already searching.";
+            if (!PlayFabAccount.Instance.SignedIn) return "Sign in to search for a match.";
             CupMatch = cup;
             MatchTeamSize = Teams.ClampTeamSize(Mathf.Max(teamSize, InParty ? Members.Count : 1));
             searchStartedAt = journeyStartedAt = Time.unscaledTime;
             MatchmakingNotice = "Searching for wizards.";
             MatchTeams.Clear();
-            foreach (var m in Members) MatchTeams[m.id] = 0;
             Revision++;
-            if (OnMenus(out Courtyard world)) OnlineRoom.Get().FindMatch(world, MatchTeamSize * 2);
-            return Task.FromResult<string>(null);
+            int search = ++searchGeneration;
+            matchQueue = (cup ? "cup-" : "team-") + MatchTeamSize;
+            try
+            {
+                var ticket = await Matchmaking().Request<CreateMatchmakingTicketResult>(
+                    new CreateMatchmakingTicketRequest { QueueName = matchQueue });
+                if (search != searchGeneration) return null;
+                matchTicket = ticket.TicketId;
+                _ = FollowTicket(search, matchQueue, matchTicket);
+                return null;
+            }
+            catch (Exception error)
+            {
+                if (search == searchGeneration) searchStartedAt = journeyStartedAt = -1f;
+                Debug.LogWarning("[Party] team search did not start: " + error.GetType().Name);
+                return "The team search could not start. Try again.";
+            }
+        }
+
+        IMatchmakingBackend Matchmaking() =>
+            new MatchmakingBackend(new PlayFabMultiplayerInstanceAPI(PlayFabAccount.Instance.Settings, PlayFabAccount.Instance.Context));
+
+        /// <summary>
+        /// Waits for the ticket's match, then meets the matched players in the match's lobby: each
+        /// posts its account; the first entity hosts the match room with their roster and posts its
+        /// code, which the others join.
+        /// </summary>
+        async Task FollowTicket(int search, string queue, string ticketId)
+        {
+            var backend = Matchmaking();
+            try
+            {
+                string matchId = null;
+                while (search == searchGeneration && matchId == null)
+                {
+                    await Task.Delay(3000);
+                    if (search != searchGeneration) return;
+                    var ticket = await backend.Request<GetMatchmakingTicketResult>(
+                        new GetMatchmakingTicketRequest { QueueName = queue, TicketId = ticketId });
+                    if (ticket.Status == "Canceled") { if (search == searchGeneration) MatchStartupFailed("The search was cancelled."); return; }
+                    if (ticket.Status == "Matched") matchId = ticket.MatchId;
+                }
+                if (search != searchGeneration) return;
+                var match = await backend.Request<GetMatchResult>(new GetMatchRequest { QueueName = queue, MatchId = matchId });
+                var entities = match.Members.Select(m => m.Id).OrderBy(id => id, StringComparer.Ordinal).ToList();
+                string me = PlayFabAccount.Instance.Context.EntityId;
+                MatchmakingNotice = entities.Count + " wizards found. Opening the match room.";
+                var lobby = await backend.Request<JoinLobbyResult>(new JoinArrangedLobbyRequest
+                {
+                    ArrangementString = matchId, MaxPlayers = (uint)entities.Count,
+                    MemberEntity = new EntityKey { Id = me, Type = PlayFabAccount.Instance.Context.EntityType ?? "title_player_account" }
+                });
+                await backend.Request<LobbyEmptyResult>(new UpdateLobbyRequest
+                {
+                    LobbyId = lobby.LobbyId, LobbyData = new Dictionary<string, string> { [me] = Me }
+                });
+                bool host = entities.Count > 0 && entities[0] == me;
+                float deadline = Time.unscaledTime + OnlineRoom.MatchDeadlineSeconds;
+                Dictionary<string, string> data = null;
+                while (search == searchGeneration && Time.unscaledTime < deadline)
+                {
+                    data = (await backend.Request<GetLobbyResult>(new GetLobbyRequest { LobbyId = lobby.LobbyId })).Lobby.LobbyData;
+                    if (host ? entities.All(data.ContainsKey) : data.ContainsKey(CodeKey)) break;
+                    await Task.Delay(1000);
+                }
+                if (search != searchGeneration) return;
+                if (data == null || (host ? !entities.All(data.ContainsKey) : !data.ContainsKey(CodeKey)))
+                { MatchStartupFailed("The matched wizards did not all arrive."); return; }
+                MatchTeams.Clear();
+                for (int i = 0; i < entities.Count; i++) MatchTeams[data[entities[i]]] = i % 2;
+                if (!OnMenus(out Courtyard world)) { MatchStartupFailed("Return to the menus to take the match."); return; }
+                if (!host)
+                {
+                    PartyMatchStarting();
+                    OnlineRoom.Get().JoinFollowedPartyRoom(world, data[CodeKey], null);
+                    return;
+                }
+                OnlineRoom room = OnlineRoom.Get();
+                room.HostRoster(world, null, new Dictionary<string, int>(MatchTeams));
+                while (search == searchGeneration && Time.unscaledTime < deadline
+                    && (string.IsNullOrEmpty(room.Code) || room.Phase != RoomPhase.Waiting) && string.IsNullOrEmpty(room.Error))
+                    await Task.Yield();
+                if (search != searchGeneration) return;
+                if (string.IsNullOrEmpty(room.Code)) { MatchStartupFailed(room.Error ?? "The match room did not open."); return; }
+                await backend.Request<LobbyEmptyResult>(new UpdateLobbyRequest
+                {
+                    LobbyId = lobby.LobbyId, LobbyData = new Dictionary<string, string> { [CodeKey] = room.Code }
+                });
+                PartyMatchStarting();
+            }
+            catch (Exception error)
+            {
+                if (search != searchGeneration) return;
+                Debug.LogWarning("[Party] team search failed: " + error.GetType().Name + ": " + error.Message);
+                MatchStartupFailed("The team search failed. Try again.");
+            }
         }
 
         public void CancelMatchmaking()
         {
             if (!MatchmakingActive) return;
+            searchGeneration++;
             searchStartedAt = journeyStartedAt = -1f;
             MatchmakingNotice = "";
-            if (OnlineRoom.Instance != null && OnlineRoom.Instance.Searching) OnlineRoom.Instance.CancelSearch();
+            string ticket = matchTicket, queue = matchQueue;
+            matchTicket = null;
+            if (!string.IsNullOrEmpty(ticket))
+                _ = Matchmaking().Request<CancelMatchmakingTicketResult>(new CancelMatchmakingTicketRequest { QueueName = queue, TicketId = ticket })
+                    .ContinueWith(t => { if (t.IsFaulted) Debug.LogWarning("[Party] ticket not cancelled: " + t.Exception.GetBaseException().GetType().Name); });
             Revision++;
         }
 
@@ -520,12 +626,16 @@ namespace Torrinex
 
         public void PartyMatchStarting()
         {
+            searchGeneration++;
             searchStartedAt = journeyStartedAt = -1f;
+            matchTicket = null;
             MatchmakingNotice = "";
         }
 
         public void MatchStartupFailed(string message)
         {
+            searchGeneration++;
+            matchTicket = null;
             searchStartedAt = journeyStartedAt = -1f;
             MatchmakingNotice = message ?? "";
             Revision++;
