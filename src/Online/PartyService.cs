@@ -250,6 +250,120 @@ namespace Torrinex
 
         // == The party =============================================================
 
+        // The party's channel is a PlayFab lobby arranged on the party's code: "leader" holds the
+        // leader's account, "m:<account>" each member's name, "c:<time>" the chat lines. Each player
+        // has an inbox lobby arranged on its account, where invites and join requests arrive.
+        static string Inbox(string player) => "inbox/" + player;
+        static string Channel(string lobby) => "party/" + lobby;
+        readonly Dictionary<string, string> lobbyIds = new Dictionary<string, string>();
+        string declinedLobby;
+        float nextPoll;
+        bool polling;
+
+        async Task<string> LobbyOf(string arrangement)
+        {
+            if (lobbyIds.TryGetValue(arrangement, out string id)) return id;
+            var joined = await Matchmaking().Request<JoinLobbyResult>(new JoinArrangedLobbyRequest { ArrangementString = arrangement });
+            return lobbyIds[arrangement] = joined.LobbyId;
+        }
+
+        async Task Write(string arrangement, string key, string value) =>
+            await Matchmaking().Request<LobbyEmptyResult>(new UpdateLobbyRequest
+            {
+                LobbyId = await LobbyOf(arrangement), LobbyData = new Dictionary<string, string> { [key] = value }
+            });
+
+        async Task<Dictionary<string, string>> Read(string arrangement) =>
+            (await Matchmaking().Request<GetLobbyResult>(new GetLobbyRequest { LobbyId = await LobbyOf(arrangement) })).Lobby?.LobbyData
+            ?? new Dictionary<string, string>();
+
+        void Update()
+        {
+            if (polling || Time.unscaledTime < nextPoll || !PlayFabAccount.Instance.SignedIn) return;
+            nextPoll = Time.unscaledTime + 2f;
+            _ = Poll();
+        }
+
+        /// <summary>Reads this player's inbox (invites, join requests, answers) and the party's channel.</summary>
+        async Task Poll()
+        {
+            polling = true;
+            try
+            {
+                var inbox = await Read(Inbox(Me));
+                if (inbox.TryGetValue("invite", out string json) && JsonUtility.FromJson<PendingPartyInvite>(json) is PendingPartyInvite invite
+                    && !string.IsNullOrEmpty(invite.lobbyId) && invite.lobbyId != LobbyId && invite.lobbyId != declinedLobby)
+                {
+                    if (JoinRequested is PartyJoinOutgoing outgoing && outgoing.player == invite.fromId)
+                    {
+                        outgoing.status = PartyJoinRequest.StatusApproved;
+                        outgoing.lobbyId = invite.lobbyId;
+                        PendingInvite = invite;
+                        await AcceptInvite();
+                        JoinRequested = null;
+                    }
+                    else if (PendingInvite?.lobbyId != invite.lobbyId) { PendingInvite = invite; Revision++; }
+                }
+                foreach (var pair in inbox)
+                {
+                    if (!pair.Key.StartsWith("request:", StringComparison.Ordinal) || pair.Value == null) continue;
+                    var request = JsonUtility.FromJson<PartyJoinRequest>(pair.Value);
+                    if (request != null && request.status == PartyJoinRequest.StatusPending && !JoinRequests.Exists(r => r.id == request.id) && !IsMember(request.player))
+                    { JoinRequests.Add(request); Revision++; }
+                }
+                if (!string.IsNullOrEmpty(LobbyId) && Members.Count > 0) ReadChannel(await Read(Channel(LobbyId)));
+            }
+            catch (Exception error) { Debug.LogWarning("[Party] channel not read: " + error.GetType().Name); }
+            finally { polling = false; }
+        }
+
+        void ReadChannel(Dictionary<string, string> channel)
+        {
+            channel.TryGetValue("leader", out string leader);
+            var members = new List<PartyMember>();
+            foreach (var pair in channel)
+                if (pair.Key.StartsWith("m:", StringComparison.Ordinal) && pair.Value != null)
+                {
+                    string id = pair.Key.Substring(2);
+                    var known = Member(id);
+                    members.Add(new PartyMember { id = id, name = pair.Value, IsLeader = id == leader, connected = true,
+                        seat = known?.seat ?? -1, state = known?.state ?? "" });
+                }
+            if (!members.Exists(m => m.id == Me)) { ClearParty(); return; }
+            string before = Leader?.id;
+            bool changed = members.Count != Members.Count || members.Exists(m => Member(m.id) == null) || before != leader;
+            Members.Clear();
+            Members.AddRange(members.OrderBy(m => m.IsLeader ? 0 : 1).ThenBy(m => m.id, StringComparer.Ordinal));
+            foreach (var m in Members) if (m.id != Me) invited.Remove(m.id);
+            if (before != null && before != leader && Leader != null)
+            {
+                LeaderNoticeTitle = Leader.name + " leads the party";
+                LeaderNotice = Leader.name + " now starts the party's matches.";
+                LeaderNoticeRevision++;
+            }
+            var lines = channel.Where(pair => pair.Key.StartsWith("c:", StringComparison.Ordinal) && pair.Value != null)
+                .OrderBy(pair => pair.Key, StringComparer.Ordinal).Select(pair => JsonUtility.FromJson<ChatLine>(pair.Value))
+                .Where(line => line != null).ToList();
+            int fresh = lines.Count(line => !ChatLines.Exists(old => old.player == line.player && old.at == line.at));
+            if (fresh > 0)
+            {
+                ChatLines.Clear();
+                ChatLines.AddRange(lines.Skip(Math.Max(0, lines.Count - MaxChat)));
+                ChatUnread += fresh;
+                ChatRevision++;
+            }
+            if (changed) Revision++;
+        }
+
+        void ClearParty()
+        {
+            Members.Clear();
+            invited.Clear();
+            JoinRequests.Clear();
+            LobbyId = "";
+            Revision++;
+        }
+
         void EnsureSelf()
         {
             if (Members.Count > 0) return;
@@ -257,25 +371,50 @@ namespace Torrinex
             if (string.IsNullOrEmpty(LobbyId)) LobbyId = NetworkProtocol.RandomCode();
         }
 
-        /// <summary>Invites a friend to this party's room; null once sent.</summary>
-        public Task<string> InviteFriend(Friend friend)
+        /// <summary>Opens this player's party channel (as its leader) if it has none.</summary>
+        async Task OpenChannel()
         {
-            if (friend == null) return Task.FromResult("No such friend.");
-            if (!IsLeader) return Task.FromResult("Only the party leader invites.");
-            if (Members.Count >= MaxMembers) return Task.FromResult("The party is full.");
+            bool fresh = Members.Count == 0;
             EnsureSelf();
-            invited.Add(friend.id);
-            Revision++;
-            return Task.FromResult<string>(null);
+            if (!fresh) return;
+            await Write(Channel(LobbyId), "leader", Me);
+            await Write(Channel(LobbyId), "m:" + Me, PlayerIdentity.Current ?? "");
         }
 
-        public Task<string> AcceptInvite()
+        /// <summary>Invites a friend to this party; null once sent.</summary>
+        public async Task<string> InviteFriend(Friend friend)
+        {
+            if (friend == null) return "No such friend.";
+            if (!IsLeader) return "Only the party leader invites.";
+            if (Members.Count >= MaxMembers) return "The party is full.";
+            try
+            {
+                await OpenChannel();
+                await Write(Inbox(friend.id), "invite", JsonUtility.ToJson(new PendingPartyInvite
+                {
+                    from = PlayerIdentity.Current ?? "", fromId = Me, lobbyId = LobbyId
+                }));
+                invited.Add(friend.id);
+                Revision++;
+                return null;
+            }
+            catch (Exception error) { return "The invite did not reach " + friend.name + " (" + error.GetType().Name + ")."; }
+        }
+
+        public async Task<string> AcceptInvite()
         {
             var invite = PendingInvite;
-            if (invite == null) return Task.FromResult("No invite to accept.");
+            if (invite == null) return "No invite to accept.";
+            try
+            {
+                if (Members.Count > 0) await LeaveParty();
+                await Write(Channel(invite.lobbyId), "m:" + Me, PlayerIdentity.Current ?? "");
+                await Write(Inbox(Me), "invite", null);
+            }
+            catch (Exception error) { return "Could not join the party (" + error.GetType().Name + ")."; }
             PendingInvite = null;
-            Members.Clear();
             LobbyId = invite.lobbyId ?? "";
+            Members.Clear();
             Members.Add(new PartyMember { id = invite.fromId, name = invite.from, IsLeader = true });
             Members.Add(new PartyMember { id = Me, name = PlayerIdentity.Current ?? "" });
             if (OnlineRoom.Playing) AcceptedInviteAfterMatch = invite;
@@ -283,42 +422,72 @@ namespace Torrinex
             AcceptedWho = invite.fromId ?? "";
             AcceptedRevision++;
             Revision++;
-            return Task.FromResult<string>(null);
+            return null;
         }
 
-        public void DeclineInvite() { PendingInvite = null; Revision++; }
-
-        public Task<string> RequestFriendParty(Friend friend)
+        public void DeclineInvite()
         {
-            if (!CanRequestParty(friend)) return Task.FromResult("You cannot ask to join that party now.");
-            JoinRequested = new PartyJoinOutgoing { id = Guid.NewGuid().ToString("N"), player = friend.id, name = friend.name, friendName = friend.name };
+            if (PendingInvite == null) return;
+            declinedLobby = PendingInvite.lobbyId;
+            PendingInvite = null;
             Revision++;
-            return Task.FromResult<string>(null);
+            _ = Write(Inbox(Me), "invite", null);
         }
 
-        public Task<string> CancelPartyJoinRequest()
+        /// <summary>Asks a friend's party to take this player in; null once asked.</summary>
+        public async Task<string> RequestFriendParty(Friend friend)
         {
+            if (!CanRequestParty(friend)) return "You cannot ask to join that party now.";
+            var request = new PartyJoinOutgoing { id = Guid.NewGuid().ToString("N"), player = friend.id, name = friend.name, friendName = friend.name };
+            try
+            {
+                await Write(Inbox(friend.id), "request:" + Me, JsonUtility.ToJson(new PartyJoinRequest
+                {
+                    id = request.id, player = Me, name = PlayerIdentity.Current ?? ""
+                }));
+            }
+            catch (Exception error) { return "The request did not reach " + friend.name + " (" + error.GetType().Name + ")."; }
+            JoinRequested = request;
+            Revision++;
+            return null;
+        }
+
+        public async Task<string> CancelPartyJoinRequest()
+        {
+            var request = JoinRequested;
             JoinRequested = null;
             Revision++;
-            return Task.FromResult<string>(null);
+            if (request == null) return null;
+            try { await Write(Inbox(request.player), "request:" + Me, null); return null; }
+            catch (Exception error) { return "Could not withdraw the request (" + error.GetType().Name + ")."; }
         }
 
-        public Task<string> DecidePartyJoinRequest(PartyJoinRequest request, bool approved)
+        /// <summary>The leader answers a join request: an approval is an invite the asker takes at once.</summary>
+        public async Task<string> DecidePartyJoinRequest(PartyJoinRequest request, bool approved)
         {
-            if (request == null || !JoinRequests.Contains(request)) return Task.FromResult("No such request.");
-            if (!IsLeader) return Task.FromResult("Only the party leader decides.");
+            if (request == null || !JoinRequests.Contains(request)) return "No such request.";
+            if (!IsLeader) return "Only the party leader decides.";
             request.status = approved ? PartyJoinRequest.StatusApproved : PartyJoinRequest.StatusDeclined;
             JoinRequests.Remove(request);
-            if (approved)
+            try
             {
-                EnsureSelf();
-                invited.Add(request.player);
-                AcceptedName = request.name ?? "";
-                AcceptedWho = request.player ?? "";
-                AcceptedRevision++;
+                await Write(Inbox(Me), "request:" + request.player, null);
+                if (approved)
+                {
+                    await OpenChannel();
+                    await Write(Inbox(request.player), "invite", JsonUtility.ToJson(new PendingPartyInvite
+                    {
+                        from = PlayerIdentity.Current ?? "", fromId = Me, lobbyId = LobbyId
+                    }));
+                    invited.Add(request.player);
+                    AcceptedName = request.name ?? "";
+                    AcceptedWho = request.player ?? "";
+                    AcceptedRevision++;
+                }
             }
+            catch (Exception error) { return "The answer did not reach " + request.name + " (" + error.GetType().Name + ")."; }
             Revision++;
-            return Task.FromResult<string>(null);
+            return null;
         }
 
         public Task<string> RespondToJoinRequest(string id, bool approved) =>
@@ -326,16 +495,18 @@ namespace Torrinex
 
         public void DismissAcceptedInviteAfterMatch() { AcceptedInviteAfterMatch = null; Revision++; }
 
-        public Task<string> MakeLeader(PartyMember member)
+        public async Task<string> MakeLeader(PartyMember member)
         {
             string problem = !IsLeader ? "Only the party leader hands over the lead." : CannotLead(member);
-            if (problem != null) return Task.FromResult(problem);
+            if (problem != null) return problem;
+            try { await Write(Channel(LobbyId), "leader", member.id); }
+            catch (Exception error) { return "The lead did not pass (" + error.GetType().Name + ")."; }
             foreach (var m in Members) m.IsLeader = m == member;
             LeaderNoticeTitle = member.name + " leads the party";
             LeaderNotice = member.name + " now starts the party's matches.";
             LeaderNoticeRevision++;
             Revision++;
-            return Task.FromResult<string>(null);
+            return null;
         }
 
         /// <summary>The leader leaves: the lead goes to <paramref name="next"/> first.</summary>
@@ -347,24 +518,34 @@ namespace Torrinex
 
         public Task LeaveAndEnd() => LeaveParty();
 
-        public Task<string> Kick(PartyMember member)
+        public async Task<string> Kick(PartyMember member)
         {
-            if (!IsLeader || member == null || member.id == Me) return Task.FromResult("You cannot remove that member.");
+            if (!IsLeader || member == null || member.id == Me) return "You cannot remove that member.";
+            try { await Write(Channel(LobbyId), "m:" + member.id, null); }
+            catch (Exception error) { return "Could not remove " + member.name + " (" + error.GetType().Name + ")."; }
             Members.Remove(member);
             invited.Remove(member.id);
             Revision++;
-            return Task.FromResult<string>(null);
+            return null;
         }
 
+        /// <summary>Leaves the party; a leader with others behind hands the lead to the next first.</summary>
         public async Task LeaveParty()
         {
             CancelMatchmaking();
             StopRotation();
-            Members.Clear();
-            invited.Clear();
-            JoinRequests.Clear();
-            LobbyId = "";
-            Revision++;
+            string lobby = LobbyId;
+            var next = IsLeader ? Members.Find(m => m.id != Me) : null;
+            ClearParty();
+            if (!string.IsNullOrEmpty(lobby))
+            {
+                try
+                {
+                    if (next != null) await Write(Channel(lobby), "leader", next.id);
+                    await Write(Channel(lobby), "m:" + Me, null);
+                }
+                catch (Exception error) { Debug.LogWarning("[Party] leave not recorded: " + error.GetType().Name); }
+            }
             if (OnlineRoom.Active && OnlineRoom.Instance.PartyRoom) await OnlineRoom.Instance.Leave("");
         }
 
@@ -434,10 +615,30 @@ namespace Torrinex
             if (!InParty) return "You are not in a party.";
             if (Time.unscaledTime < chatAllowedAt) return "Wait " + ChatWaitSeconds + " seconds.";
             chatAllowedAt = Time.unscaledTime + 1f;
-            ChatLines.Add(new ChatLine { player = Me, name = PlayerIdentity.Current ?? "", text = text, at = Time.realtimeSinceStartupAsDouble, status = "sent" });
+            var line = new ChatLine { player = Me, name = PlayerIdentity.Current ?? "", text = text,
+                at = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000d, status = "sent" };
+            ChatLines.Add(line);
             if (ChatLines.Count > MaxChat) ChatLines.RemoveAt(0);
             ChatRevision++;
+            ChatPending = true;
+            _ = PostChat(line);
             return "";
+        }
+
+        async Task PostChat(ChatLine line)
+        {
+            try
+            {
+                await Write(Channel(LobbyId), "c:" + ((long)(line.at * 1000)).ToString("D15") + ":" + Me, JsonUtility.ToJson(line));
+                ChatFailed = false;
+            }
+            catch (Exception error)
+            {
+                line.status = "failed";
+                ChatFailed = true;
+                ChatNotice = "The message was not delivered (" + error.GetType().Name + ").";
+            }
+            finally { ChatPending = false; ChatRevision++; }
         }
 
         /// <summary>Sends the draft that failed again; "" once sent, else why not.</summary>
