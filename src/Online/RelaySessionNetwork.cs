@@ -78,8 +78,9 @@ namespace Torrinex
             ? handler.Started
             : !closed && settings?.Manager != null && settings.Manager.IsListening;
 
-        /// <summary>Private: never a direct (loopback or published) endpoint, and no refused start.</summary>
-        internal bool Secure => !Rejected && !closed && (handler != null || state != NetworkState.Stopped || Started);
+        /// <summary>Private: the Relay-only handler admitted the endpoint, or the session's own (Relay)
+        /// network is connected; never a plain transport started beside it.</summary>
+        internal bool Secure => !Rejected && !closed && (handler != null || state == NetworkState.Connected);
 
         internal string FailureDiagnostic => handler != null ? handler.FailureDiagnostic
             : "/f" + (failed ? "refused" : "none") + "/s" + state;
