@@ -628,7 +628,7 @@ namespace Torrinex
             roomPassword = AccountBirdSupport.ServiceCredential();
             try
             {
-                var session = await MultiplayerService.Instance.JoinSessionByCodeAsync(rotation.code, new JoinSessionOptions
+                var session = await MultiplayerService.Instance.JoinSessionByCodeAsync(rotation.room, new JoinSessionOptions
                 {
                     Password = roomPassword,
                     PlayerProperties = AccountProperties()
