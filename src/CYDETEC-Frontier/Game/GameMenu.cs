@@ -35,7 +35,7 @@ namespace Torrinex
 
             if (!Application.isBatchMode && !checkingRelease && Time.realtimeSinceStartup >= nextReleaseCheck)
             {
-                StartCoroutine(CheckRelease());
+                StartCoroutine(CheckReleaseUpdate());
             }
 
             if (!manualUpdateCheck && UpdatePromptSafe)
@@ -161,7 +161,7 @@ namespace Torrinex
             }
             manualUpdateCheck = true;
             updateCheckStatus = caa.eei.xW();
-            StartCoroutine(CheckRelease());
+            StartCoroutine(CheckReleaseUpdate());
             if (IsOpen && Page == MenuPage.Settings && !DialogOpen)
             {
                 RefreshReleaseMenu();
@@ -170,7 +170,7 @@ namespace Torrinex
 
         private static UnityWebRequest PrivateRequest(string route, string id, string ticket)
         {
-            var request = new UnityWebRequest(caa.eei.xw() + route, caa.eei.xX())
+            var request = new UnityWebRequest(Server.BaseUrl + route, caa.eei.xX())
             {
                 uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(JsonUtility.ToJson(new PrivateUpdateQuery
                 {
