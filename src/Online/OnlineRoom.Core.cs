@@ -141,7 +141,7 @@ namespace Torrinex
         PartyPreset preset;
         Dictionary<string, int> matchRoster;
         Action<Courtyard> afterHangout;
-        OddmentStore lookInventory;
+        IShopInventory lookInventory;
         Courtyard publishedLookWorld;
         NetworkManager publishedLookManager;
         ImportedRoster importedRoster;

@@ -97,6 +97,14 @@ namespace Torrinex
         public bool ChannelUp => InParty && OnlineRoom.Active && OnlineRoom.Instance.PartyRoom;
         public PartyRotation Rotation { get; private set; }
         public bool Wagered { get; private set; }
+        /// <summary>The leader stakes the party's next match (or not).</summary>
+        public void SetWagered(bool wagered)
+        {
+            if (!IsLeader || Wagered == wagered) return;
+            Wagered = wagered;
+            Revision++;
+            if (InParty) _ = Write(Channel(LobbyId), "wagered", wagered ? "1" : null);
+        }
         public bool CupMatch { get; private set; }
         public Dictionary<string, int> MatchTeams { get; } = new Dictionary<string, int>();
         public int MatchTeamSize { get; private set; }
@@ -320,6 +328,7 @@ namespace Torrinex
         void ReadChannel(Dictionary<string, string> channel)
         {
             channel.TryGetValue("leader", out string leader);
+            Wagered = channel.ContainsKey("wagered");
             var members = new List<PartyMember>();
             foreach (var pair in channel)
                 if (pair.Key.StartsWith("m:", StringComparison.Ordinal) && pair.Value != null)
