@@ -201,6 +201,46 @@ namespace Torrinex
             publishingListing=true;PublishListing(session,desired,summary,key);
         }
 
+#if LEFT_OUT_DUPLICATE // another copy of PublishListing: the build keeps Torrinex.Blitz/Runtime/Online/OnlineRoom.Sessions.cs's
+        async Task PublishListing(ISession target,string tag,string key,string summary)
+        {
+            try
+            {
+                await target.SetVisibilityAsync(tag==Spectating.PrivateTag);
+                if(tag==Spectating.LiveTag)
+                    SpectatorListings.Publish(target,listingType,summary,tag,key);
+                if(session==target)
+                {
+                    publishedTag=tag;publishedKey=key;
+                    listingRefreshAt=Time.unscaledTime+
+                        SpectatorRules.LiveRefreshSeconds;
+                }
+                else if(tag==Spectating.LiveTag&&target!=null)
+                    await target.SetVisibilityAsync(true);
+            }
+            catch(ObjectDisabledException)
+            {
+                if(session!=target&&target!=null)
+                    await target.LeaveAsync();
+                throw;
+            }
+            catch(HttpRequestException error)
+            {
+                Transports.LogCloseDiagnosis(PlayFabHttp.Diagnosis(error),tag);
+            }
+            catch(Exception error)
+                when(error is SessionException||error is HttpRequestException)
+            {
+                Debug.LogWarning(caa.eei.cHh()+tag+
+                    caa.eei.bOz()+(error as SessionException)?.Error.ToString());
+                if(error is SessionException &&
+                    (error as SessionException)?.Error==SessionError.TooManyRequests)
+                    nextListingAt=Time.unscaledTime+SpectatorRules.PublishRetryBackoff;
+            }
+            finally { publishingListing=false; }
+        }
+#endif
+
         void ResetListing()
         {
             publishedTag=publishedKey=null;
