@@ -180,7 +180,7 @@ namespace Torrinex
 
     sealed class WebTransport : IReplayRestoreTransport
     {
-      const string Api = "https://api.game.example/replays/";
+      static string Api => ReplayHost.Replays;
 
       public async Task<RestoreLibraryReply> Library(string cursor, CancellationToken token)
       {

@@ -65,7 +65,7 @@ public static class ReplaySharing {
     }
 
     sealed class WebTransport : IReplayTransport {
-        const string Api = "https://api.replay-host.example/replays/";
+        static string Api => ReplayHost.Replays;
 
         public Task<ReplayReply> Declare(string json, CancellationToken token)
             => Call(ReplayContract.Declare, json, token);

@@ -80,7 +80,7 @@ namespace Torrinex
     // A thing worth watching again. `kind` is a stable word; `title` is ready to print rather
     // than built from fragments at the other end of the network.
     [Serializable]
-    public sealed class MatchMoment
+    public sealed partial class MatchMoment
     {
         public float time;
         public int player;

@@ -7,8 +7,8 @@ using System.IO.Compression;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
-using static CollectorRecipes;
-using static ReplayStream;
+using static Torrinex.CollectorRecipes;
+using static Torrinex.ReplayStream;
 
 namespace Torrinex {
 

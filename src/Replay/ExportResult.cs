@@ -1,0 +1,14 @@
+namespace Torrinex
+{
+    /// <summary>The codes a failed export ends with, as the player reads them in
+    /// "Could not save the video (code)". ReplayExportFailure words each one.</summary>
+    public static class ExportResult
+    {
+        public const string ErrorSource = "REX-SOURCE";
+        public const string ErrorPermission = "REX-PERMISSION";
+        public const string ErrorCanceled = "REX-CANCELED";
+        public const string ErrorUnsupported = "REX-UNSUPPORTED";
+        public const string ErrorWrite = "REX-WRITE";
+        public const string ErrorDiskFull = "REX-DISK-FULL";
+    }
+}

@@ -1,0 +1,10 @@
+namespace Torrinex
+{
+    /// <summary>The restore rows the service retries once a minute: ones the server was still
+    /// preparing, and ones whose restore failed. They are RestoreItem's own states.</summary>
+    public static class RestoreState
+    {
+        public const string Found = RestoreItem.Preparing;
+        public const string Receipt = RestoreItem.Failed;
+    }
+}
