@@ -17,7 +17,7 @@ public sealed class ReplayUploadEntry {
     public string sha256 = "";
     public string record = "";
     public string fingerprint = "";
-    public string state = "queued";
+    public string state = ReplayUploadQueue.Waiting;
     public int attempts;
     public long retryAtTicks;
     public string note = "";

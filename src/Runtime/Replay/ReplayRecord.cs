@@ -35,7 +35,7 @@ namespace Torrinex
 
 		public const string Fingerprint = "fp1";
 
-		private static readonly Regex MatchIdPattern = new Regex("^m-[0-9a-f]{24}$");
+		private static readonly Regex MatchIdPattern = new Regex("^[0-9a-f]{32}$");
 
 		private static readonly Regex ItemPattern = new Regex("^[A-Za-z0-9_-]{1,40}$");
 

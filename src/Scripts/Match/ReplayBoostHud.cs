@@ -155,7 +155,7 @@ namespace Torrinex
         public void Validate() {
             if (featuredSeat < -1 || featuredSeat >= 6) throw new System.IO.InvalidDataException("invalid featured seat");
             if (!float.IsFinite(duration) || duration < .2f || duration > 300 || !float.IsFinite(replayFrom)) throw new System.IO.InvalidDataException("invalid shot timing");
-            if (camera != "broadcast" && camera != "fixed") throw new System.IO.InvalidDataException("invalid camera");
+            if (camera != "broadcast" && camera != "fixed" && camera != "pitchSide" && camera != "rail") throw new System.IO.InvalidDataException("invalid camera");
             if (Array.IndexOf(CinematicFraming.SubjectNames, subject) < 0)
                 throw new System.IO.InvalidDataException("invalid cinematic subject");
             if (speed == null || keys == null || speed.Length == 0 || keys.Length == 0 || speed.Length > 512 || keys.Length > 512)
@@ -189,7 +189,7 @@ namespace Torrinex
         {
             t = Mathf.Clamp01(t);
             switch (curve) {
-                case "linear": return t; case "smooth": return t * t * (3 - 2 * t);
+                case "linear": return t; case "smooth": case "smoothStep": return t * t * (3 - 2 * t);
                 case "smootherstep": return t * t * t * (10 + t * (-15 + 6 * t));
                 case "easeIn": return t * t; case "easeOut": return 2 * t - t * t;
                 case "hold": return 0;
@@ -199,7 +199,7 @@ namespace Torrinex
         public static float Integral(string curve, float t) {
             t = Mathf.Clamp01(t);
             switch (curve) {
-                case "linear": return t * t / 2; case "smooth": return t * t * t - t * t * t * t / 2;
+                case "linear": return t * t / 2; case "smooth": case "smoothStep": return t * t * t - t * t * t * t / 2;
                 case "smootherstep": return 2.5f * t * t * t * t - 3 * t * t * t * t * t + t * t * t * t * t * t;
                 case "easeIn": return t * t * t / 3; case "easeOut": return t * t - t * t * t / 3;
                 case "hold": return 0;
@@ -209,15 +209,15 @@ namespace Torrinex
     }
     public static class CinematicFraming
     {
-        public static readonly string[] SubjectNames = { "ball", "selfCar", "opponent", "selfPad", "opponentPad", "fixed" };
+        public static readonly string[] SubjectNames = { "ball", "selfCar", "opponent", "selfPad", "opponentPad", "fixed", "scorerFace", "scorer", "falter", "cheer", "rail" };
         public static Vector3 Focus(string subject, Vector3 first, Vector3 second, Vector3 ember)
         {
             switch (subject) {
-                case "selfCar": return first + Vector3.up;
-                case "opponent": return second + Vector3.up;
+                case "selfCar": case "scorerFace": return first + Vector3.up;
+                case "opponent": case "scorer": return second + Vector3.up;
                 case "ball": return ember;
-                case "selfPad": return (first + ember) * .5f;
-                case "opponentPad": return (second + ember) * .5f;
+                case "selfPad": case "falter": return (first + ember) * .5f;
+                case "opponentPad": case "cheer": return (second + ember) * .5f;
                 default: return Vector3.zero;
             }
         }
@@ -225,7 +225,7 @@ namespace Torrinex
             Func<Vector3, Vector3> contain, out Vector3 position, out Vector3 focus)
         {
             focus = Focus(shot.subject, first, second, ember) + key.target;
-            position = shot.camera == "fixed" ? key.position : focus + Quaternion.Euler(0, key.yaw, 0) *
+            position = shot.camera == "fixed" || shot.camera == "rail" ? key.position : focus + Quaternion.Euler(0, key.yaw, 0) *
                 new Vector3(0, key.height, -key.radius);
             if (contain != null) position = contain(position);
         }

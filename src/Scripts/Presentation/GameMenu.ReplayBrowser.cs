@@ -217,7 +217,7 @@ namespace Torrinex
             var restart = CollectorButton("Restart replay", "Restart", 484f, 812f, 84f, () => matchViewer.Seek(0f), false);
             restart.image.color = ReplayPanelColor;
             restart.GetComponentInChildren<Text>().color = MatchMenuTheme.Muted;
-            CollectorButton("Replay speed", "1×", 580f, 812f, 84f, () => matchViewer.PlaybackRate = matchViewer.PlaybackRate == 0.5f ? 1f : matchViewer.PlaybackRate == 1f ? 1.5f : matchViewer.PlaybackRate == 1.5f ? 2f : 0.5f, false);
+            CollectorButton("Replay speed", "1×", 580f, 812f, 84f, () => matchViewer.Speed = matchViewer.Speed == 0.5f ? 1f : matchViewer.Speed == 1f ? 1.5f : matchViewer.Speed == 1.5f ? 2f : 0.5f, false);
             replayHint = Label(collectorPanel, "", 684f, 812f, 210f, 46f, 15, MatchMenuTheme.Muted);
             replayCameraOpener = CollectorButton("Choose camera", "Choose camera", 912f, 812f, 220f, () => OpenReplayDrawer(replayCameraPanel, replayCameraOpener, "All wizards"), false);
             replayClipOpener = CollectorButton("Export replay", "Export", 1156f, 812f, 232f, () => OpenReplayDrawer(replayClipPanel, replayClipOpener, "Whole match"), true);

@@ -190,7 +190,7 @@ namespace Torrinex
 			int indexed = 0;
 			if (!Directory.Exists(folder))
 				return 0;
-			foreach (string path in Directory.GetFiles(folder, "*.replay"))
+			foreach (string path in Directory.GetFiles(folder, "match-*.wzs"))
 			{
 				if (NeedsIndex(path) && BackfillOne(path) == Outcome.Indexed)
 					indexed++;

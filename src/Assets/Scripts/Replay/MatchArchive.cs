@@ -295,7 +295,7 @@ public static class MatchArchive {
 			// would pull the file from under that writer.
 			if(ReplayStreamWriter.IsActive(path + ".part")) throw new IOException("A new replay is recording into this name.");
 			File.Delete(path);
-			File.Delete(path + ".summary");
+			File.Delete(path + ReplayIndex.Extension);
 			return path;
 		});
 	}
@@ -304,7 +304,7 @@ public static class MatchArchive {
 	public static string[] Files() {
 		if(!Directory.Exists(Folder)) return Array.Empty<string>();
 		Salvage(Folder);
-		return Directory.GetFiles(Folder, "match-*.w?m").OrderByDescending(File.GetLastWriteTimeUtc).ToArray();
+		return Directory.GetFiles(Folder, "match-*.wzs").OrderByDescending(File.GetLastWriteTimeUtc).ToArray();
 	}
 
 	/// <summary>

@@ -382,7 +382,7 @@ public sealed class MatchReplayViewer : MonoBehaviour
 
     public void Goal(int direction)
     {
-        var goals = Data.report.moments.Where(m => m.kind == "goal");
+        var goals = Data.report.moments.Where(m => m.kind == MatchMoment.Goal);
         MatchMoment target = direction > 0
             ? goals.FirstOrDefault(m => Mathf.Max(0f, m.time - 3f) > Position + .15f)
             : goals.LastOrDefault(m => Mathf.Max(0f, m.time - 3f) < Position - .15f);
@@ -725,7 +725,7 @@ public sealed class MatchReplayViewer : MonoBehaviour
         if (height is 720 or 1080 or 1440 or 2160)
         {
             BeginExport(from, to, height * 16 / 9, height, fps,
-                mov ? ReplayVideoEncoder.VideoFormat.QuickTime : ReplayVideoEncoder.VideoFormat.Mp4);
+                mov ? ReplayVideoEncoder.VideoFormat.Mov : ReplayVideoEncoder.VideoFormat.Mp4);
             return;
         }
         Notice = "Export is available at 720p, 1080p, 1440p, or 2160p";
