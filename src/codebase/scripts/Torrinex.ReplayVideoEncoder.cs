@@ -51,7 +51,7 @@ public sealed class ReplayVideoEncoder : IDisposable
         string executable=windows?"ffmpeg-x264-gpl.exe":"ffmpeg-x264-gpl";
         string platformFolder=windows ? "x86-64"
             : Application.platform==RuntimePlatform.OSXPlayer||Application.platform==RuntimePlatform.OSXEditor ? "osx-arm64" : "linux-x64";
-        var candidates=new List<string>{Path.Combine(Application.streamingAssetsPath,"MediaEncoders",platformFolder=="osx-arm64"?"osx-"+(RuntimeInformation.ProcessArchitecture==Architecture.Arm64?"arm64":"x64"):platformFolder,executable),Path.Combine(Application.streamingAssetsPath,"MediaEncoders",platformFolder,executable),Path.Combine(Application.streamingAssetsPath,"MediaEncoders",executable)};
+        var candidates=new List<string>{Environment.GetEnvironmentVariable("TORRINEX_FFMPEG_PATH")??"",Path.Combine(Application.streamingAssetsPath,"MediaEncoders",platformFolder=="osx-arm64"?"osx-"+(RuntimeInformation.ProcessArchitecture==Architecture.Arm64?"arm64":"x64"):platformFolder,executable),Path.Combine(Application.streamingAssetsPath,"MediaEncoders",platformFolder,executable),Path.Combine(Application.streamingAssetsPath,"MediaEncoders",executable)};
         foreach(string candidateDirectory in(Environment.GetEnvironmentVariable("PATH")??"").Split(Path.PathSeparator,StringSplitOptions.None)){string trimmed=candidateDirectory.Trim().Trim('"');if(Path.IsPathRooted(trimmed))candidates.Add(Path.Combine(trimmed,executable));}
         if(windows){candidates.Add(@"C:\Program Files\FFmpeg\bin\ffmpeg-x264-gpl.exe");candidates.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"ffmpeg-x264-gpl","bin",executable));}
         else candidates.AddRange(new[]{"/opt/homebrew/bin/ffmpeg-x264-gpl","/usr/local/bin/ffmpeg-x264-gpl","/usr/bin/ffmpeg-x264-gpl","/snap/bin/ffmpeg-x264-gpl"});
@@ -83,11 +83,11 @@ public sealed class ReplayVideoEncoder : IDisposable
         string output=Path.GetDirectoryName(OutputPath);Directory.CreateDirectory(Path.GetDirectoryName(OutputPath));
         temporaryPath=Path.Combine(output,".torrinex-video-"+Guid.NewGuid().ToString("N")+extension);
         string media=format==VideoFormat.Gif
-            ? "-filter_complex "+Quote("[0:v]"+(input==PixelLayout.Rgba32?"format=rgb24,":"")+"palettegen=max_colors=128:reserve_transparent=0:stats_mode=diff[p];[0:v][p]paletteuse=dither=bayer:bayer_scale=3[v]")+" -map [v] "
-            : (audioPath==null?"":"-filter_complex aresample=async=1:min_hard_comp=0.100:first_pts=0 -map 0:v:0 -map 1:a:0 -c:a aac -b:a 160k -shortest ")+"-c:v libx264 -preset "+X264Preset+" -pix_fmt yuv420p "+(format==VideoFormat.Mp4?"-movflags +faststart ":"-movflags +write_colr ");
+            ? "-filter_complex "+Quote("[0:v]vflip,"+(input==PixelLayout.Rgba32?"format=rgb24,":"")+"split[s][t];[s]palettegen=max_colors=128:reserve_transparent=0:stats_mode=diff[p];[t][p]paletteuse=dither=bayer:bayer_scale=3[v]")+" -map [v] "
+            : (audioPath==null?"":"-filter_complex aresample=async=1:min_hard_comp=0.100:first_pts=0 -map 0:v:0 -map 1:a:0 -c:a aac -b:a 160k -shortest ")+"-vf vflip -c:v libx264 -preset "+X264Preset+" -pix_fmt yuv420p "+(format==VideoFormat.Mp4?"-movflags +faststart ":"-movflags +write_colr ");
         var startInfo=new ProcessStartInfo {FileName=EncoderPath,UseShellExecute=false,CreateNoWindow=true,RedirectStandardInput=true,RedirectStandardError=true,
-            Arguments="-hide_banner -nostats -y -f rawvideo -pix_fmt "+(input==PixelLayout.Rgba32?"rgba":"rgb24")+" -s "+width+"x"+height+" -r "+fps+" -colorspace bt709 -color_primaries bt709 -color_trc bt709"
-                +(audioPath==null?" -an ":" -f wav -ar "+AudioRate+" -i "+Quote(Path.GetFullPath(audioPath))+" ")+media+Quote(temporaryPath)};
+            Arguments="-hide_banner -nostats -y -f rawvideo -pix_fmt "+(input==PixelLayout.Rgba32?"rgba":"rgb24")+" -s "+width+"x"+height+" -r "+fps+" -colorspace bt709 -color_primaries bt709 -color_trc bt709 -i pipe:0"
+                +(audioPath==null?" -an ":" -f s16le -ac 2 -ar "+AudioRate+" -i "+Quote(Path.GetFullPath(audioPath))+" ")+media+Quote(temporaryPath)};
         try{process=new Process{StartInfo=startInfo};if(!process.Start())throw new IOException("FFmpeg process did not start.");stderrTask=Task.Run(()=>ReadDiagnostics(process.StandardError));}
         catch(Exception exception){Finish("Could not start FFmpeg: "+EncoderPath+" — "+exception.Message);throw new IOException(Error,exception);}
     }
