@@ -222,7 +222,7 @@ namespace Torrinex
         public IReadOnlyList<ReplayCue> Cues => cues;
         public void ReplaceCues(IReadOnlyList<ReplayCue> replacement) { Silence(); cues = replacement; }
 
-        public void Advance(float from, float to, int focus)
+        public void Advance(float from, float to, int focus = -1)
         {
             Tick(true, from, focus);
             if (court == null || court.Muted || to <= from) return;
