@@ -9,7 +9,7 @@ using UnityEngine.Networking;
 namespace Torrinex {
   // Current account names for the PlayFab ids a replay recorded.
   public static class ReplayNames {
-    static readonly Regex Id = new Regex(@"^playfab:([0-9A-Fa-f]{8,64})$");
+    static readonly Regex Id = new Regex(@"^(?:playfab:)?([0-9A-Fa-f]{8,64})$");
     public static event Action Resolved;
     static readonly Dictionary<string, (string name, DateTime at)> cache = new Dictionary<string, (string, DateTime)>();
     static readonly HashSet<string> wanted = new HashSet<string>();
