@@ -281,6 +281,21 @@ public static class MatchArchive {
 	private static bool Finite(float value) => float.IsFinite(value) && value >= 0 && value <= 1;
 
 	/// <summary>
+	/// Import a replay file from anywhere into matches/. The copy is marked imported (untrusted),
+	/// keeps its identity unless a match here already has it, and gets its sidecar on save.
+	/// </summary>
+	public static MatchReplayData CopyToArchive(string path) {
+		if(string.IsNullOrWhiteSpace(path) || !File.Exists(path)) throw new FileNotFoundException("No replay file at that path.", path);
+		var data = Load(path);
+		data.match ??= new ReplayMatchInfo();
+		data.match.imported = true;
+		if(!Guid.TryParseExact(data.report.id, "N", out _) || File.Exists(Path.Combine(Folder, $"match-{data.report.id}.wzs")))
+			data.report.id = Guid.NewGuid().ToString("N");
+		Save(data);
+		return data;
+	}
+
+	/// <summary>
 	/// Delete a finished match. The folder is this class's private storage, so the name is
 	/// checked rather than merely joined: a caller must never be able to aim this at a file
 	/// outside matches/ with "../".
