@@ -71,7 +71,7 @@ namespace Torrinex
 
         private string ReplayName(int slot)
         {
-            PlayerAccount remote = selectedReplay.Participant(slot).account;
+            string remote = selectedReplay.Participant(slot).account;
             string identity = selectedReplay.report.names[slot];
             return ReplayNames.Display(remote, identity);
         }
