@@ -966,7 +966,7 @@ namespace Torrinex
         }
 
         public Task<string> SaveReplayNameAsync(MatchReplayData recording)
-            => recording == Recording && stream != null && stream.Finished && !stream.Failed
+            => recording == Recording && stream != null && !stream.Failed
             ? stream.FinishAsync(recording)
             : MatchArchive.SaveAsync(recording, null);
 
