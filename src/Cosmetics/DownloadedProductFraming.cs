@@ -391,7 +391,14 @@ namespace Torrinex
     }
 
     [System.Serializable]
-    public sealed class OddmentCatalog { public Oddment[] items; }
+    public sealed class OddmentCatalog
+    {
+        public Oddment[] items;
+        // Body and robe models, the default outfit, the layered scarf recipe, headwear seating and the trail slot.
+        public const string Robes = "robes", LongRobes = "longRobes", DefaultRobes = Robes, BodyDefault = "body";
+        public const string LayeredScarf = OddmentRecipes.SlinkyCat, Brimmed = "brimmed", OverHair = "overHair";
+        public const string SecondSlot = CosmeticSlots.Magic;
+    }
 
     [System.Serializable]
     public sealed class OddmentProfile

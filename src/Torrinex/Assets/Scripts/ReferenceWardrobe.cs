@@ -645,7 +645,7 @@ namespace Torrinex
                 finally { Destroy(scratch); }
             }
             float push = WardrobeClearance.RequiredPush(local, near, wornLayers != null ? .006f : clearance,
-                template != null ? (template.kind == WearableTemplateKind.Classic ? 0f : .08f) : wornLayers != null ? 0f : clearance);
+                template != null ? (template.kind == WearableTemplate.Kind.FixedMount ? 0f : .08f) : wornLayers != null ? 0f : clearance);
             if (push > 0) piece.localPosition += WearableFitPose.RelativeMatrix(presentation, piece.parent)
                 .MultiplyVector(outward * push);
         }
