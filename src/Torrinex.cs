@@ -177,7 +177,7 @@ namespace Torrinex
         {
             var panel=BeginDialog(Copy.Get("menu.emotes"),Copy.Get("common.empty"),null,680,420,true);
             string[] names={Copy.Get("emote.bow"),Copy.Get("emote.wave"),Copy.Get("menu.emotes")};
-            for (int i=0;i<3;i++) { int emote=i; DialogButton(panel,"emote_"+i,names[i],32f,140+i*66,616,()=>{if(world.Networked)_=OnlineRoom.Instance.SendEmote(emote);else collectorStage.EmoteNow(emote);}); }
+            for (int i=0;i<3;i++) { int emote=i; DialogButton(panel,"emote_"+i,names[i],32f,140+i*66,616,()=>{if(world.Networked)_=OnlineRoom.Instance.SendEmote(emote);else collectorStage.Emote(emote);}); }
             dialogFocus.First();
         }
         void ShowHearthNotes()

@@ -38,7 +38,7 @@ namespace Torrinex
 
     public sealed class OddmentMotion : MonoBehaviour
     {
-        public enum Kind { Bob, Orbit, Sway, Spin, Dangle }
+        public enum Kind { Bob, Orbit, Sway, Spin, Dangle, Rise, Float = Bob, Turn = Spin }
         public Kind kind;
         public float amplitude = 8f;
         public float speed = 2f;
@@ -57,6 +57,7 @@ namespace Torrinex
             float t = Time.unscaledTime * speed + phase;
             if (kind == Kind.Bob) transform.localPosition = origin + Vector3.up * (Mathf.Sin(t) * amplitude * 0.003f);
             else if (kind == Kind.Orbit) transform.localPosition = Quaternion.Euler(0, t * 35f, 0) * origin;
+            else if (kind == Kind.Rise) transform.localPosition = origin + Vector3.up * (Mathf.PingPong(t * 0.5f, 1f) * amplitude * 0.006f);
             else if (kind == Kind.Spin) transform.localRotation = rotation * Quaternion.Euler(0, t * 25f, 0);
             else if (kind == Kind.Dangle) transform.localRotation = rotation * Quaternion.Euler(Mathf.Sin(t) * amplitude * 0.15f, 0, Mathf.Cos(t * 0.8f) * amplitude);
             else transform.localRotation = rotation * Quaternion.Euler(Mathf.Sin(t) * amplitude, 0, Mathf.Cos(t * 0.8f) * amplitude * 0.6f);

@@ -126,11 +126,11 @@ namespace Torrinex
             static bool F(float v, float min, float max) => !float.IsNaN(v) && !float.IsInfinity(v) && v >= min && v <= max;
             public bool Valid => kind switch
             {
-                "art" => keyframes != null && keyframes.Valid,
-                "artStudy" => System.Enum.TryParse(movement, out ArtStudyMotion.Movement m) && System.Enum.IsDefined(typeof(ArtStudyMotion.Movement), m) && F(phase, -7f, 7f),
+                "keyframes" => keyframes != null && keyframes.Valid,
+                "art_study" => System.Enum.TryParse(movement, out ArtStudyMotion.Movement m) && System.Enum.IsDefined(typeof(ArtStudyMotion.Movement), m) && F(phase, -7f, 7f),
                 "oddment" => System.Enum.TryParse(movement, out OddmentMotion.Kind k) && System.Enum.IsDefined(typeof(OddmentMotion.Kind), k) && F(phase, 0f, 7f) && F(amplitude, 0f, 15f) && F(speed, 0f, 4f),
-                "cosmetic" => System.Enum.TryParse(movement, out CosmeticSecondaryMotion.Kind k) && System.Enum.IsDefined(typeof(CosmeticSecondaryMotion.Kind), k) && axis != null && axis.Length == 3 && axis.All(a => F(a, -1f, 1f)) && F(degreesPerSecond, -180f, 180f) && F(response, 1f, 20f),
-                "bubbleColumn" => F(radius, 0.05f, 0.3f) && liquidColor != null && liquidColor.Length == 4 && liquidColor.All(c => F(c, 0f, 1f)) && bubbleCount >= 1 && bubbleCount <= 24,
+                "spin" => System.Enum.TryParse(movement, out CosmeticSecondaryMotion.Kind k) && System.Enum.IsDefined(typeof(CosmeticSecondaryMotion.Kind), k) && axis != null && axis.Length == 3 && axis.All(a => F(a, -1f, 1f)) && F(degreesPerSecond, -180f, 180f) && F(response, 1f, 20f),
+                "liquid_globe" => F(radius, 0.05f, 0.3f) && liquidColor != null && liquidColor.Length == 4 && liquidColor.All(c => F(c, 0f, 1f)) && bubbleCount >= 1 && bubbleCount <= 24,
                 "costumeField" => @field != null && @field.Present && @field.Valid,
                 _ => false,
             };

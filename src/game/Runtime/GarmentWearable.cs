@@ -64,7 +64,7 @@ double A(Vector3 a,double e){int v=Math.Min(Count-2,(int)e);double f=e-v,x=point
  /// Verifies everything and then mutates only r.
  public void Apply(WearableRecipe r){Validate();if(kind==WearableAssetStore.Hanger)throw new InvalidDataException("hanger recipe cannot apply to a tube");
   r.version=version;r.attachmentOnly=kind==WearableAssetStore.Ribbon;r.shoulderDrape=kind==WearableAssetStore.Pendant;
-  r.material=material==WearableAssetStore.Woven?WearablePart.StrandMaterial.Woven:WearablePart.StrandMaterial.Soft;
+  r.material=material==WearableAssetStore.Woven?WearablePart.StrandMaterial.Woven:WearablePart.StrandMaterial.Plush;
   r.radius=radius;r.wrapRadius=wrapRadius;r.maximumFitOffset=maximumFitOffset;
   r.contactPadding=contactPadding;r.supportedTravel=supportedTravel;r.path=path.ToArray();
   r.shoulderPins=shoulderPins?.ToArray()??Array.Empty<int>();r.ribbonSupportedRows=ribbonSupportedRows;}
@@ -103,7 +103,7 @@ double A(Vector3 a,double e){int v=Math.Min(Count-2,(int)e);double f=e-v,x=point
 
  public void Apply(WearablePart p,Func<string,Transform>resolve){
   p.motion=motions[motion];p.endpoint=endpoint;p.closedSurface=closedSurface;p.sectionRadii=sectionRadii?.ToArray()??Array.Empty<float>();p.detailPath=path?.ToArray()??Array.Empty<Vector3>();
-  p.detailRadius=radius;p.detailBendStiffness=bendStiffness;p.detailMaterial=material==WearableAssetStore.Woven?WearablePart.StrandMaterial.Woven:WearablePart.StrandMaterial.Soft;
+  p.detailRadius=radius;p.detailBendStiffness=bendStiffness;p.detailMaterial=material==WearableAssetStore.Woven?WearablePart.StrandMaterial.Woven:WearablePart.StrandMaterial.Plush;
   p.detailRigidTip=string.IsNullOrEmpty(rigidTip)?null:resolve(rigidTip);
  }
 }

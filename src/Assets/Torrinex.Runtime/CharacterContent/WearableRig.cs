@@ -89,7 +89,7 @@ namespace Torrinex {
           "acceleration anchor.");
       }
       path = WearableBoneRest.Create(
-        path, pins, anchor, zeroBend: bendRestoration == 0);
+        path, pins, anchor, freelyDraping: bendRestoration == 0);
       var go = new GameObject("WearableCurveDriver");
       go.transform.SetParent(parent, false);
       var rig = go.AddComponent<WearableRig>();
@@ -1273,7 +1273,7 @@ namespace Torrinex {
       rig.appearance = appearance;
       rig.Surfaces = Surfaces;
       rig.Material = part.detailMaterial ==
-        WearablePart.DetailMaterial.Plush
+        WearablePart.StrandMaterial.Plush
         ? MaterialKind.Plush : MaterialKind.Woven;
       rig.drag = rig.Material == MaterialKind.Plush ? 0.03f : 0.08f;
       var source = part.detailPath;

@@ -27,7 +27,7 @@ namespace Torrinex
             path = Path.Combine(Path.GetTempPath(), "TorrinexCollectorCheck-" + Guid.NewGuid().ToString() + ".json");
             var seed = Resources.Load<TextAsset>("wizocHHi-Oddments");
             var store = new OddmentStore(seed.text, path);
-            typeof(OddmentStore).GetField("mine", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, store);
+            typeof(OddmentStore).GetField("local", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, store);
             var item = store.Items.Where(i => i.slot == "wand").Skip(host ? 0 : 1).First();
             store.Profile.owned.Add(item.id);
             store.Equip(item.id, false);

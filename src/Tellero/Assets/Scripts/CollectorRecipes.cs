@@ -25,7 +25,8 @@ namespace Torrinex
 
     public static class CollectorRecipes
     {
-        public static readonly string[] Keys = { "wrench", "dustplate", "radiogem", "crossedspoons", "cleanerhalo" };
+        public const string Scepter = "wrench", Bloom = "dustplate", Kite = "radiogem", Narwhal = "crossedspoons";
+        public static readonly string[] Keys = { Scepter, Bloom, Kite, Narwhal, "cleanerhalo" };
         public static readonly string[] Names = { "Besmeurde moersleutel", "Dikke duisterdisk", "Piepende radiosteen", "Gekruiste lepelfakkels", "Magische stofniethalo" };
         public static readonly string[] Colors = { "#FF9AA8", "#36414A", "#35D6CD", "#E3B04B", "#C13BFF" };
         public static readonly string[] Materials = { "Zacht matglas", "Spiegelchroom", "Galaktisch glas", "Goud mét brandkrocfakkel", "Drot mét magische glitter" };

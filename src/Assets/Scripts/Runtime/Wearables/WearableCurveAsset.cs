@@ -215,7 +215,7 @@ namespace Torrinex
                     transform, projection, neck.path[neck.anchor].y, true);
                 var path = fit.FitBand(neck.path, Asset.neckBandStart,
                     Asset.neckBandEnd, WearableRig.CurveCollisionRadius(neck.radius),
-                    clamp: false);
+                    closed: false);
                 FittedPath = Array.AsReadOnly(path);
                 var garment = Asset.garmentBinding;
                 if (garment != null)
