@@ -366,6 +366,8 @@ namespace Torrinex
     [System.Serializable]
     public sealed class Oddment
     {
+        public const string OriginEmoji = "emoji";
+        public enum TriggerKind { Purchase }
         public string id, title, slot, recipe, color;
         public string rarity = "common", description, collection;
         public string implementStyle, visionImage;

@@ -4,6 +4,8 @@ namespace Torrinex
 {
     public static class WizardPalette
     {
+        /// <summary>The colour property of the palette materials.</summary>
+        public const string Color = CharacterAppearance.ColorProperty;
         public static readonly Color Indigo = new(72f / 255f, 85f / 255f, 132f / 255f);
         public static readonly Color IndigoLight = new(103f / 255f, 118f / 255f, 160f / 255f);
         public static readonly Color Cream = new(234f / 255f, 220f / 255f, 181f / 255f);

@@ -5,6 +5,7 @@ namespace Torrinex
 {
 	public static class ShapeKit
 	{
+		public const string NeckTag = "NeckTag";
 		public static GameObject CloneGeneratedVisual(GameObject source, Transform parent)
 		{
 			var root = Object.Instantiate(source, parent, false);

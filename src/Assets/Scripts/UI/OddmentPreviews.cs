@@ -164,7 +164,7 @@ namespace Torrinex
                 owner.materials.Add(material);
                 return material;
             }
-            Rig = ShapeKit.Socket("preview rig", stage.transform);
+            Rig = ShapeKit.Socket("preview rig", stage.transform, Vector3.zero);
             // Catalog cards stay front-facing: their idle should communicate the item, not spin away.
             Rig.localRotation = Quaternion.Euler(0, item?.slot == "backgroundCharacter" ? -25 : 155, 0);
             var root = Rig.gameObject.AddComponent<WizardAppearance>();
@@ -367,7 +367,7 @@ namespace Torrinex
             stage = new GameObject("CatalogProductPedestal");
             stage.transform.position = new Vector3(10000 + index * 10, -10000, 0);
             var owner = stage.AddComponent<OddmentMaterials>();
-            Rig = ShapeKit.Socket("product item", stage.transform);
+            Rig = ShapeKit.Socket("product item", stage.transform, Vector3.zero);
             Rig.localRotation = Quaternion.Euler(0, 155, 0);
             // Both the complete flight effect and the outline-only teaching preview ride the same hat
             // bundle used in the wardrobe; no generic cone can know which variant is being offered.

@@ -906,6 +906,8 @@ namespace Torrinex {
 
     public bool Ready => ready && details.All(d => d.Ready);
     public bool Failed => failed || details.Any(d => d.Failed);
+    // Holds a live cloth that has not been released for a rebuild.
+    public bool BoundCloth => !released && Cloth != null;
     public bool Culled {
       get {
         return Ready && Cloth != null &&

@@ -1034,7 +1034,7 @@ namespace Torrinex
 
         /// <summary>Stable 0..1 phase derived from an id.</summary>
         public static float CosmeticPhase(int id) =>
-            ((id * unchecked((int)0x9e3779b1) ^ ((id * unchecked((int)0x9e3779b1)) >>> 15)) & 0xffff) / 65536f;
+            ((id * unchecked((int)0x9e3779b1) ^ (int)((uint)(id * unchecked((int)0x9e3779b1)) >> 15)) & 0xffff) / 65536f;
 
         /// <summary>Blinks, gaze, effort, and delight on the eyes.</summary>
         /// <param name="recordedBlink">0..1 closure from a replayed run; below 0 draws the wizard's own.</param>

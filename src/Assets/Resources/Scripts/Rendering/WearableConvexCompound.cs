@@ -13,6 +13,8 @@ public static class WearableConvexCompound {
 [Serializable] public sealed class Source { public string name; public string sourceHash; public Vector3[] vertices; public int[] triangles; public int version=1; }
 [Serializable] public sealed class Baked { public int version; public string sourceHash; public string generator; public Hull[] hulls; }
 
+/// <summary>The worn mesh a body source was measured from (the rest mesh under a flight-wind copy); baked hulls are keyed by it.</summary>
+public static Mesh WornSource(WearableBodyShell.Source source) => source.filter != null ? WearableFitPose.RestMesh(source.filter) : source.mesh;
 public static bool RigidBone(SkinnedMeshRenderer skin, out int bone) { var weights = skin.sharedMesh.boneWeights; bone=weights.Length==0?-1:weights[0].boneIndex0; int index=bone; return bone>=0&&weights.All(w=>w.weight0>.9999f&&w.boneIndex0==index); }
 
 public static string Key(Mesh mesh) {

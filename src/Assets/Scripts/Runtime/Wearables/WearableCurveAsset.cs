@@ -253,7 +253,7 @@ namespace Torrinex
                 }
                 Skin = WearableCurveSkin.CreateBaked(transform, curves, skins);
                 Skin.SetDriver(0, Root.CurveDrivers[0], fit.Attachment,
-                    fittingRotation: fit.FittingRotation);
+                    fitRotation: fit.FittingRotation);
                 for (int c = 1; c < curves.Length; c++)
                 {
                     var d = Asset.curves[c];
