@@ -30,6 +30,8 @@ namespace Torrinex
         }
 
         public static string Root => Path.Combine(Application.persistentDataPath, CoreText.KkG);
+        /// <summary>The package file that holds the mesh document.</summary>
+        public static string RootFile => PolyPal.ReferenceCompatibility.Identity;
         public static bool SafeId(string id) => !string.IsNullOrEmpty(id) && id.Length <= 80 && id.All(c => c < 128 && (char.IsLetterOrDigit(c) || c == '-'));
 
         public static bool ValidItem(Oddment i) => i != null && i.recipe == CoreText.KkN && i.slot == CoreText.KkL && i.id == CoreText.KkP + i.castAsset

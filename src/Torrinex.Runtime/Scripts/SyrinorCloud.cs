@@ -173,7 +173,7 @@ namespace Torrinex {
                 if (data.Length != file.bytes || A(data) != file.sha256)
                     throw new IOException(e.bn("NSc8PFZJF1d2IG1vPmMz"));
                 if (file.name == e.bn("NSYyJA==")) {
-                    SyrinorAsset asset = SyrinorAsset.Parse(Encoding.UTF8.GetString(data));
+                    SyrinorMeshData asset = SyrinorAsset.Parse(Encoding.UTF8.GetString(data));
                     if (asset.Parts.Any(p => !string.IsNullOrEmpty(p.texture) &&
                         !manifest.files.Any(f => f.name == p.texture)))
                         throw new IOException(e.bn("NSc8PFZJF05oPHxtYQo5JA=="));

@@ -7,6 +7,10 @@ namespace Torrinex
 {
     [Serializable] public sealed class SyrinorJob
     {
+        // Statuses and stages as the forge pages read them: the client's own (GameTerms), the failed ones and the server's refund states.
+        public const string Queued = GameTerms.SyrinorForming, Live = "failed", Attached = "rejected";
+        public const string ReadyForReveal = GameTerms.SyrinorComplete, HardFail = GameTerms.SyrinorRepeatedFailure;
+        public const string ReadyForViewing = "ready_for_viewing", RefundPending = "refund_pending", RefundedVisible = "refunded", RefundDenied = "refund_denied";
         public string id, requestId, title, blurb, status, stage, error;
         public string serverStatus;
         public string artifactHash;

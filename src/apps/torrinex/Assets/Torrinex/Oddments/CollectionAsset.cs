@@ -33,6 +33,7 @@ namespace Torrinex
         public const string WearingFormat = "torrinex.collection.v3"; // adds local skin binding
         public const string TrailFormat = "torrinex.collection.v4"; // adds self-contained trail particles
         public const string Trail = "trail"; // the slot of trail particles
+        public const string RootFile = "collection.json"; // the package file that holds the collection document
         public static readonly string[] Slots = { "hat", "eye", "horns", "tail", "collar", "sleeve", "shoulder", "trail" };
 
         static readonly string[] Anchors = { "head", "left_wrist", "right_wrist", "left_ankle", "right_ankle" };
