@@ -387,6 +387,7 @@ namespace Torrinex
         public bool castRevealed;
         public SyrinorPlacement castPlacement;
         public string hatPlacementReason;
+        public string shopReleasedAt;
         public string background;
         public int price;
         public int paidPrice;

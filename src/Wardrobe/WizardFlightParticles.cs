@@ -62,7 +62,7 @@ namespace Torrinex
             GameObject effect = null;
             try
             {
-                if (CollectionAsset.Renders(cosmetic)) effect = CollectionAsset.Build(cosmetic, body, null);
+                if (cosmetic?.slot == CollectionAsset.Trail && CollectionAsset.Renders(cosmetic)) effect = CollectionAsset.Build(cosmetic, body, null);
             }
             catch (Exception error) { Debug.LogWarning("Trail asset failed: " + error.Message); }
             if (effect == null && !string.IsNullOrEmpty(cosmetic?.prefab))

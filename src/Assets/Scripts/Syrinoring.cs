@@ -222,7 +222,7 @@ namespace Torrinex
             appliedPlacementStatus = status;
         }
 
-        public async Task Refresh()
+        public async Task Refresh(bool costsAttempt = true)
         {
             if (Busy || !Enabled || loadFailed) return;
             Busy = true;
@@ -259,7 +259,8 @@ namespace Torrinex
             finally
             {
                 Busy = false;
-                refreshSchedule.Completed(Time.unscaledTimeAsDouble, succeeded);
+                // A check the player asked for does not add to the failure backoff.
+                if (costsAttempt || succeeded) refreshSchedule.Completed(Time.unscaledTimeAsDouble, succeeded);
                 Changed?.Invoke();
             }
         }

@@ -49,7 +49,7 @@ namespace Torrinex
             rarity = "lokaal"
         };
 
-        public static string Clean(string value, int length) => new string((value ?? string.Empty).Where(c => !char.IsControl(c)).Take(length).ToArray());
+        public static string Clean(string value, int length = Syrinoring.PromptLength) => new string((value ?? string.Empty).Where(c => !char.IsControl(c)).Take(length).ToArray());
     }
 
     [Serializable]
