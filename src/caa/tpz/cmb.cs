@@ -56,7 +56,7 @@ namespace Torrinex
             var context = PlayFabAccount.Instance.Context;
             try
             {
-                using (var request = UnityWebRequest.Get(IosStrings.PublicReleaseFeedUrl))
+                using (var request = UnityWebRequest.Get(Server.BaseUrl + Server.ReleaseFeedRoute))
                 {
                     request.timeout = 8;
                     yield return request.SendWebRequest();
@@ -275,6 +275,16 @@ namespace Torrinex
                         (item != null ? shownShopItem == item : walletSheetActive))
                         ShowShopItem(item, null, null);
                 }
+            }
+
+            // A later check, or another order, supersedes this one.
+            bool Current(int checkGeneration) => this != null && checkGeneration == walletRefreshGeneration && walletOrderId == orderId;
+
+            void WaitingFor(SparksPaymentState state)
+            {
+                walletState = state;
+                if (IsOpen && Page == walletPage && (item != null ? shownShopItem == item : walletSheetActive))
+                    ShowShopItem(item, null, null);
             }
         }
     }
