@@ -335,6 +335,8 @@ namespace Torrinex
                 clothPresets ??= motor.world.cloth;
                 trimPresets ??= motor.world.trim;
             }
+            // A playing wizard leaves its flight trail; the wardrobe styles it by the worn magic.
+            if (motor != null && GetComponent<WizardFlightParticles>() == null) gameObject.AddComponent<WizardFlightParticles>();
             Build();
         }
 
