@@ -335,9 +335,9 @@ namespace Torrinex
                 clothPresets ??= motor.world.cloth;
                 trimPresets ??= motor.world.trim;
             }
+            Build();
             // A playing wizard leaves its flight trail; the wardrobe styles it by the worn magic.
             if (motor != null && GetComponent<WizardFlightParticles>() == null) gameObject.AddComponent<WizardFlightParticles>();
-            Build();
         }
 
         /// <summary>The live wizard's pose follows its motor: cheering, running, flying or falling.</summary>
