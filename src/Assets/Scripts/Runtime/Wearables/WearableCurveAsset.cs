@@ -215,7 +215,7 @@ namespace Torrinex
                     transform, projection, neck.path[neck.anchor].y, true);
                 var path = fit.FitBand(neck.path, Asset.neckBandStart,
                     Asset.neckBandEnd, WearableRig.CurveCollisionRadius(neck.radius),
-                    clamp: false);
+                    closed: false);
                 FittedPath = Array.AsReadOnly(path);
                 var garment = Asset.garmentBinding;
                 if (garment != null)
@@ -253,7 +253,7 @@ namespace Torrinex
                 }
                 Skin = WearableCurveSkin.CreateBaked(transform, curves, skins);
                 Skin.SetDriver(0, Root.CurveDrivers[0], fit.Attachment,
-                    fittingRotation: fit.FittingRotation);
+                    fitRotation: fit.FittingRotation);
                 for (int c = 1; c < curves.Length; c++)
                 {
                     var d = Asset.curves[c];
