@@ -527,7 +527,7 @@ namespace Torrinex
                 if (!(inputControl is ButtonControl button) || !button.wasPressedThisFrame ||
                     (button.synthetic && !(button.parent is StickControl)) || button.noisy) continue;
                 string path = inputControl.path.Substring(device.path.Length + 1);
-                FinishBinding(prefix + path, true);
+                FinishBinding("<" + prefix + ">/" + path, true);
                 return true;
             }
             return false;

@@ -123,6 +123,9 @@ namespace Torrinex
             return o;
         }
         public static void Apply() { Preview(Current); }
+        // The saved video settings take effect as the game starts.
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        static void Boot() { Apply(); }
         public static void Preview(GraphicsOptions options)
         {
             current = Validate(options);

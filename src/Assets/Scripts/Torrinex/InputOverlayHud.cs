@@ -53,7 +53,7 @@ namespace Torrinex
             InputPresentation.Poll();
             var detected = InputOverlayPreferences.Device;
             if (InputOverlayPreferences.Template == InputOverlayTemplate.Dynamic && !input.KeyboardAvailable && input.OverlayGamepad != null)
-                detected = InputPresentation.Override == PromptDevice.Auto ? InputPresentation.Identify(input.OverlayGamepad) : InputPresentation.ControllerDevice;
+                detected = (PromptDevice)InputPresentation.Override == PromptDevice.Auto ? InputPresentation.Identify(input.OverlayGamepad) : InputPresentation.ControllerDevice;
             diagram.Configure(detected);
             float width = (detected == PromptDevice.Keyboard ? 500 : 380) * InputOverlayPreferences.Size;
             var viewFrame = world.LocalWizard.view.GetComponent<Camera>().rect;

@@ -16,6 +16,13 @@ namespace Torrinex {
         const string StakesKeyboardFocus = "<Gamepad>/buttonWest";
         const string StakesPadFocus = "<Gamepad>/buttonEast";
         public const string StakesCameraMigrationKey = "Torrinex.Controls.v1.Stakes.CameraR3.v1";
+        // The key families the bindings are saved under (Key below), as the cloud copy lists them.
+        public const string KeyboardPrefix = Prefix + "Keyboard.", PadPrefix = Prefix + "Pad.";
+        public const string KeyboardAlternatePrefix = Prefix + "Stakes.Keyboard.", ScrollModePrefix = Prefix + "Stakes.Pad.";
+        // The one whole-number control key: the Stakes profile's camera move, done once.
+        public const string CurrentSchemeKey = StakesCameraMigrationKey;
+        // The pad button the hall book answers to.
+        public const string Jump = "<Gamepad>/buttonNorth";
         static bool freeRollReady;
         public static bool StakesProfile { get; private set; }
         public static int Revision { get; private set; }
@@ -79,19 +86,19 @@ namespace Torrinex {
             string path = Path(action, controller);
             if (string.IsNullOrEmpty(path)) return null;
             InputControl device = controller ? pad : (path.StartsWith("<Keyboard>") ? (InputControl)keys : mouse);
-            return device?.TryGetChildControl(controller ? path : path[2..]);
+            return device?.TryGetChildControl(path);
         }
         public static float Value(GameAction action, Keyboard keys, Mouse mouse, Gamepad pad, bool controller) {
             return Resolve(action, keys, mouse, pad, controller) is AxisControl axis
                 ? Mathf.Clamp01(axis.ReadUnprocessedValue()) : 0f;
         }
-        public static bool Pressed(GameAction action, Keyboard keys, Mouse mouse, Gamepad pad, bool controller) {
+        public static bool Pressed(GameAction action, Keyboard keys, Mouse mouse, Gamepad pad, bool controller = false) {
             return Resolve(action, keys, mouse, pad, controller) is ButtonControl b && b.wasPressedThisFrame;
         }
-        public static string Label(GameAction action, bool pad) {
+        public static string Label(GameAction action, bool pad = false) {
             string path = Path(action, pad);
             if (path == NotBound) return "None";
-            if (!pad) return Resolve(action, Keyboard.current, Mouse.current, null, false)?.displayName ?? path[2..];
+            if (!pad) return Resolve(action, Keyboard.current, Mouse.current, null, false)?.displayName ?? path.Substring(path.IndexOf('/') + 1);
             return path switch {
                 "<Gamepad>/dpad/up" => WizardInput.Button("DpadUp"),
                 "<Gamepad>/buttonNorth" => WizardInput.Button("North"),
