@@ -9,7 +9,7 @@ using UnityEngine.Networking;
 
 namespace Torrinex
 {
-    public static class GameConfiguration
+    public static partial class GameConfiguration
     {
         static ConfigurationSchema schema; static readonly Dictionary<ControlScheme, ConfigurationRelease> current = new(); static readonly Dictionary<ControlScheme, Task<bool>> refreshing = new();
         public static ConfigurationSchema Schema => schema ??= JsonUtility.FromJson<ConfigurationSchema>(Resources.Load<TextAsset>("GameConfigurationSchema").text);
