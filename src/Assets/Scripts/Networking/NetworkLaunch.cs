@@ -13,6 +13,12 @@ namespace Torrinex
 {
     public sealed class NetworkLaunch : MonoBehaviour
     {
+        // Cues the host shows through TrialChamber.ShowSeatLeftCue for PlayerFeedbackNetworkCheck; the cue is
+        // upper-cased, and a grab step reads as "GRAB STEP <command>" (word 2 is the command).
+        internal const string GrabStep = "GRAB STEP ";
+        internal const string GrabDone = GrabStep + "300";
+        internal const string PracticeRadius = "PRACTICE RADIUS";
+
         static string[] Args => Environment.GetCommandLineArgs();
         static bool Flag(string name) => Array.IndexOf(Args, name) >= 0;
         static string Arg(string name)
@@ -51,7 +57,7 @@ namespace Torrinex
                     string.IsNullOrEmpty(credentials.password) || string.IsNullOrWhiteSpace(credentials.playFabId))
                     return false;
                 var account = PlayFabAccount.Instance;
-                await account.SignIn(credentials.email, credentials.password);
+                await account.SignIn(credentials.email, credentials.password, false);
                 if (account.SignedIn && account.PlayerId == credentials.playFabId &&
                     PlayerIdentity.Valid(account.PublicName)) return true;
                 account.SignOut();

@@ -197,7 +197,8 @@ namespace Torrinex
             Dictionary<string, string> choices = survivors.ToDictionary(id => id, id => party.Rotation.ChoiceToken(id));
             Dictionary<string, bool> consent = survivors.ToDictionary(id => id, id => party.Rotation.Participating(id));
             Dictionary<string, string> playerNames = survivors.ToDictionary(id => id, id => party.Member(id).name);
-            Record("1", room, participant ? firstExperience.Report : null, original.match);
+            Evidence first = Record("1", room, participant ? firstExperience.Report : null, original.match);
+            if (room.IsHost) File.WriteAllText(Signal("before"), JsonUtility.ToJson(first));
             yield return Wait(() => Has("before"), "before evidence");
             Evidence before = JsonUtility.FromJson<Evidence>(File.ReadAllText(Signal("before")));
             Assert(before.scenario == Scenario && before.session == original.session && before.match == original.match && before.host == original.host && before.partyLeader == original.partyLeader, "before-round authority matched");
@@ -250,7 +251,8 @@ namespace Torrinex
                 yield return Wait(returned, "clean lineup returned to room menu");
                 string leaderBefore = party.Leader.id;
                 Assert(Scenario == "host" ? leaderBefore != original.partyLeader : leaderBefore == original.partyLeader, "authority changed before transition");
-                Record("clean-before", room, cleanReport, original.match);
+                Evidence cleanEvidence = Record("clean-before", room, cleanReport, original.match);
+                if (party.IsLeader) File.WriteAllText(Signal("clean"), JsonUtility.ToJson(cleanEvidence));
                 if (participant) Assert((cleanReport?.complete ?? false) && cleanReport.resultConfirmation == "available" &&
                     !cleanReport.OutcomeConfirmed && cleanReport.winner == -1 && cleanReport.forfeit == -1 &&
                     !RankedMatch.InProgress, "clean report had no synthetic terminal state");
@@ -291,7 +293,8 @@ namespace Torrinex
                 if (!room.IsWatcher) yield return Wait(() => restartedExperience.Report != null && RankedMatch.MatchId == restartedExperience.Report.id &&
                     RankedMatch.Mode == "duel" && RankedMatch.Status == RankedMatch.State.Waiting, "fresh ranked tracking");
                 MatchReport restartedReport = restartedExperience.Report;
-                Record("clean-next", room, room.IsWatcher ? null : restartedReport, room.IsWatcher ? "" : restartedReport?.id);
+                Evidence nextEvidence = Record("clean-next", room, room.IsWatcher ? null : restartedReport, room.IsWatcher ? "" : restartedReport?.id);
+                if (room.IsHost) File.WriteAllText(Signal("next"), JsonUtility.ToJson(nextEvidence));
                 Send(me + ".clean-next");
                 yield return Wait(() => Sent(survivors, "clean-next"), "clean-next evidence");
                 yield return Wait(() => Has("next"), "next evidence");
@@ -318,7 +321,7 @@ namespace Torrinex
         {
             PartyService party = PartyService.Instance;
             bool host = result.player == ids[0]; int localIndex = Array.IndexOf(ids, result.player);
-            Assert(localIndex >= 0 && PlayFabAccount.Instance.PublicName == "TorrinexP" + (localIndex + 3), "provider canonical name");
+            Assert(localIndex >= 0 && PlayFabAccount.Instance.PublicName == "TorrinexP" + localIndex, "provider canonical name");
             Assert(Validate(ids, Argument("-torrinexPartyRotationNames").Split(',')) && PlayFabAccount.Instance.SignedIn, "cleanup identity and signed-in account");
             if (party != null) party.enabled = false;
             if (Scenario != "committed" && party?.InParty == true && party.IsLeader && Has("host"))
@@ -332,7 +335,7 @@ namespace Torrinex
                 }
             }
             string lobby = party?.LobbyId ?? ""; bool acknowledged = string.IsNullOrEmpty(lobby), warning = false;
-            Application.LogCallback log = (message, trace, type) => { if (message == "Wizard rotation lobby left " + lobby) acknowledged = true; if (message.StartsWith("Could not leave rotation lobby", StringComparison.Ordinal)) warning = true; };
+            Application.LogCallback log = (message, trace, type) => { if (message == "torrinex-party-qa-lobby-left:" + lobby) acknowledged = true; if (message.StartsWith("Could not leave rotation lobby", StringComparison.Ordinal)) warning = true; };
             Application.logMessageReceived += log; Exception leaveFailure = null;
             try {
                 if (party?.InParty == true)
