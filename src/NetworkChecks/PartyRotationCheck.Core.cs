@@ -27,8 +27,8 @@ namespace Torrinex
         private static IEnumerator RunCore(OnlineRoom room)
         {
             string[] ids = Order(), names = Names();
-            PartyService party = PartyService.Instance;
             yield return A(() => PlayFabAccount.Instance.SignedIn && PartyService.OnMenus(out _) && !GameMenu.ConfigurationLoading, 120f);
+            PartyService party = PartyService.Instance;
             string me = PlayFabAccount.Instance.PlayerId;
             int index = Array.IndexOf(ids, me);
             if (party == null || !PlayFabAccount.Instance.SignedIn || index < 0 || ids.Distinct().Count() != ids.Length || ids.Length < 2 ||
