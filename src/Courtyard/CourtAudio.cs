@@ -1,0 +1,56 @@
+using UnityEngine;
+
+namespace Torrinex
+{
+    /// The court's sound: the music and ambience sources, the mixer levels, and the cues gameplay
+    /// raises (a result, an accolade, a lesson's chime, a swell of the music).
+    public class CourtAudio : MonoBehaviour
+    {
+        const string MuteKey = "Torrinex.Audio.Muted", EffectsKey = "Torrinex.Audio.Effects", MusicKey = "Torrinex.Audio.Music";
+        public Courtyard world;
+        public AudioSource AmbientSource { get; private set; }
+        AudioSource music, effects;
+        float swellUntil;
+
+        public bool Muted => PlayerPrefs.GetInt(MuteKey, 0) == 1;
+        public float EffectsLevel => PlayerPrefs.GetFloat(EffectsKey, 1f);
+        public float MusicLevel => PlayerPrefs.GetFloat(MusicKey, 0.6f);
+
+        void Awake()
+        {
+            AmbientSource = gameObject.AddComponent<AudioSource>();
+            AmbientSource.loop = true;
+            music = gameObject.AddComponent<AudioSource>();
+            music.loop = true;
+            effects = gameObject.AddComponent<AudioSource>();
+            ApplyLevels();
+        }
+
+        public void ToggleMute() { PlayerPrefs.SetInt(MuteKey, Muted ? 0 : 1); PlayerPrefs.Save(); ApplyLevels(); }
+        public void SetEffectsLevel(float level) { PlayerPrefs.SetFloat(EffectsKey, Mathf.Clamp01(level)); PlayerPrefs.Save(); ApplyLevels(); }
+        public void SetMusicLevel(float level) { PlayerPrefs.SetFloat(MusicKey, Mathf.Clamp01(level)); PlayerPrefs.Save(); ApplyLevels(); }
+
+        void ApplyLevels()
+        {
+            AudioListener.volume = Muted ? 0f : 1f;
+            effects.volume = EffectsLevel;
+            AmbientSource.volume = EffectsLevel * 0.5f;
+            music.volume = MusicLevel * (Time.time < swellUntil ? 1.5f : 1f);
+        }
+
+        void Update() { if (swellUntil > 0f && Time.time >= swellUntil) { swellUntil = 0f; ApplyLevels(); } }
+
+        public void SwellMusic(float seconds) { swellUntil = Time.time + seconds; ApplyLevels(); }
+        public void Result(bool won, bool tutorial) => Play(won ? "result.win" : "result.loss", tutorial ? 0.7f : 1f);
+        public void Accolade(string kind) => Play("accolade." + kind, 0.8f);
+        public void Lesson() => Play("lesson", 0.8f);
+
+        // Plays a catalogued clip once, when it is present.
+        void Play(string id, float volume)
+        {
+            if (Muted) return;
+            AudioClip clip = Resources.Load<AudioClip>("Sounds/" + id);
+            if (clip != null) effects.PlayOneShot(clip, volume * EffectsLevel);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Torrinex
+{
+    public partial class CourtCraft
+    {
+        public Courtyard world;
+    }
+}

@@ -1,0 +1,428 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Torrinex
+{
+    /// The ember (the ball) and the casting upon it. Each seat's wizard casts through its own
+    /// SyriNorer: pulling draws the ember to the hand (MagicForces), close enough it is caught and
+    /// held, letting go throws it, braking stops it, and a strike knocks it away. Possession is
+    /// exclusive under the duel rules, with a hold limit and a re-catch delay. Every touch is
+    /// logged for saves and assists.
+    public class Ember : MonoBehaviour
+    {
+        public Courtyard world;
+        public MagicTuning tuning;
+        // The primary caster (the seat whose ember this is in the commons, seat 0 in a match).
+        public WizardMotor wizard;
+        public WizardInput input;
+        public Transform visual;
+        public Light glow;
+        public TrailRenderer trail;
+        public bool NetworkReplica { get; set; }
+
+        public Rigidbody Body { get; private set; }
+        public float Radius { get; private set; } = 0.35f;
+        public float VisualScale => visual != null ? visual.localScale.x : 1f;
+        public Vector3 Velocity => Body.linearVelocity;
+        public float Speed => Body.linearVelocity.magnitude;
+
+        public event Action<WizardMotor, ImpulseAction, Vector3> ImpulseApplied;
+
+        // ---- casters ----
+        readonly Dictionary<WizardMotor, SyriNorer> casters = new Dictionary<WizardMotor, SyriNorer>();
+        public SyriNorer[] Casters
+        {
+            get
+            {
+                Refresh();
+                var all = new SyriNorer[casters.Count];
+                casters.Values.CopyTo(all, 0);
+                return all;
+            }
+        }
+        public SyriNorer CasterOf(WizardMotor who)
+        {
+            if (who == null) return null;
+            Refresh();
+            return casters.TryGetValue(who, out SyriNorer caster) ? caster : null;
+        }
+        SyriNorer Primary => CasterOf(wizard);
+
+        // Every seat's wizard casts on the shared ember; a personal ember answers its wizard only.
+        void Refresh()
+        {
+            if (world == null) return;
+            foreach (WizardMotor w in world.Wizards)
+                if (w != null && !casters.ContainsKey(w) && (!world.PersonalCommons || w == wizard))
+                    casters[w] = new SyriNorer(this, w);
+        }
+        public void RemoveTutorialCaster(WizardMotor who) { if (who != null) casters.Remove(who); }
+
+        // ---- possession ----
+        public WizardMotor Owner { get; private set; }
+        public WizardMotor LastThrower { get; private set; }
+        public bool Held => Owner != null && Owner == wizard;
+        public bool AnyOtherHeld => Owner != null && Owner != wizard;
+        public bool PossessionRules => tuning.duelExclusivePossession;
+        public bool TimedCatches => tuning.duelCatchRequiresBrake;
+        public int TimedCatchesMade { get; private set; }
+        public float CatchWindow => tuning.CatchWindow;
+        float heldSince;
+        public float HoldRemaining => Owner == null || tuning.duelHoldLimit <= 0f ? 0f : Mathf.Max(0f, tuning.duelHoldLimit - (Time.time - heldSince));
+        public bool ClockExpiredFor(WizardMotor who) => Owner == who && who != null && tuning.duelHoldLimit > 0f && HoldRemaining <= 0f;
+        public bool Exposed => Owner != null && tuning.duelStealByTouch && NearestRival(Owner, tuning.duelProtectRadius) != null;
+        public float TouchDistance(WizardMotor who) => who == null ? float.PositiveInfinity : Vector3.Distance(Body.position, who.ForceAnchor);
+        public float RelativeSpeed(WizardMotor who) => who == null ? 0f : (Body.linearVelocity - who.Velocity).magnitude;
+        public bool InAcquisition(WizardMotor who) => TouchDistance(who) <= tuning.CatchRadius && InBodyCone(who);
+        public bool InBodyCone(WizardMotor who)
+        {
+            if (who == null) return false;
+            if (!tuning.StakesCone) return true;
+            Vector3 to = Vector3.ProjectOnPlane(Body.position - who.transform.position, Vector3.up);
+            return to.sqrMagnitude < 0.25f || Vector3.Angle(who.transform.forward, to) <= tuning.stakesAcquireAngle;
+        }
+        public bool InStrikeZone(WizardMotor who) => who != null && TouchDistance(who) <= tuning.stakesStrikeReach;
+        public float CatchLockRemaining(WizardMotor who) => CasterOf(who)?.LockRemaining ?? 0f;
+        public float LockoutRemaining(WizardMotor who) => Mathf.Max(CatchLockRemaining(who), HandBurnRemaining(who));
+        public bool CanCatch(WizardMotor who) =>
+            who != null && !who.Downed && CatchLockRemaining(who) <= 0f && HandBurnRemaining(who) <= 0f
+            && (Owner == null || Owner != who && tuning.duelStealByTouch && !ProtectedFrom(who))
+            && RelativeSpeed(who) <= tuning.duelCatchMaxSpeed;
+        bool ProtectedFrom(WizardMotor who) => Owner != null && tuning.duelProtectRadius > 0f
+            && Vector3.Distance(who.transform.position, Owner.transform.position) > tuning.duelProtectRadius;
+        public bool PressedWhileStill => Primary != null && Primary.Pulling && Speed < 0.5f && Owner == null;
+        public bool GrabHintAvailable => wizard != null && Owner == null && InAcquisition(wizard) && CanCatch(wizard);
+
+        // The holder gets credit for the ember's travel (a carried goal).
+        public void CreditCarrier() { if (Owner != null) LastThrower = Owner; }
+
+        // ---- throwing and striking ----
+        public Vector3 LastReleasePoint { get; private set; }
+        public Vector3 ReleaseWizardPosition { get; private set; }
+        public float ReleaseHeightAim => tuning.releaseHeightAim;
+        public Vector3 ReleasePreview => wizard != null ? ReleaseVelocity(wizard) : Vector3.zero;
+        public int StrikeHits { get; private set; }
+        public bool StrikeLive => Primary != null && Primary.StrikeUntil > Time.time;
+        public float StrikeReadyIn => Primary != null ? Mathf.Max(0f, Primary.StrikeReadyAt - Time.time) : 0f;
+        public float StrikeRecoveryRemaining => StrikeReadyIn;
+        public Vector3 LastStrikeHeldAxis { get; private set; }
+        public uint StrikeEventOf(WizardMotor who) => CasterOf(who)?.StrikeEvent ?? 0u;
+        public StrikeFeedback StrikeCueOf(WizardMotor who) => CasterOf(who)?.StrikeCue ?? StrikeFeedback.None;
+        public int GuardHitsRemaining(WizardMotor who) => CasterOf(who)?.GuardHits ?? 0;
+        public float Punch { get; private set; }
+        public float Twang { get; private set; }
+        const float StrikeCooldown = 0.8f, StrikeSpeed = 26f;
+
+        // A throw's tangent raised by the camera's casting elevation (degrees).
+        public static Vector3 ElevateRelease(Vector3 tangent, float elevation)
+        {
+            Vector3 flat = Vector3.ProjectOnPlane(tangent, Vector3.up);
+            if (flat.sqrMagnitude < 0.0001f) return tangent;
+            Vector3 axis = Vector3.Cross(Vector3.up, flat.normalized);
+            return Quaternion.AngleAxis(-elevation, axis) * flat.normalized * tangent.magnitude;
+        }
+
+        Vector3 ReleaseVelocity(WizardMotor who)
+        {
+            float elevation = who.view != null ? who.view.CastingElevation : 10f;
+            return ElevateRelease(who.CastingDirection * tuning.throwSpeed, elevation) + who.Velocity * tuning.momentumTransferGain;
+        }
+
+        public Vector3 PredictedStrikeVelocity(WizardMotor who)
+        {
+            if (who == null) return Vector3.zero;
+            Vector3 away = Body.position - who.ForceAnchor;
+            Vector3 dir = (who.CastingDirection + away.normalized).normalized;
+            return dir * StrikeSpeed + Vector3.up * 4f;
+        }
+
+        public bool TryStrikePreview(WizardMotor who, out Vector3 velocity)
+        {
+            velocity = InStrikeZone(who) ? PredictedStrikeVelocity(who) : Vector3.zero;
+            return InStrikeZone(who);
+        }
+
+        // ---- forces ----
+        public bool Braking => Primary != null && Primary.Braking;
+        public bool Freezing => Braking && Speed < 0.5f;
+        public bool ImpulsePull => tuning.ImpulsePull;
+        public bool Pushed { get; private set; }
+        public bool PullPressed => Primary != null && Primary.Pulling;
+        public float Reserve(WizardMotor who) => CasterOf(who)?.Energy ?? 0f;
+
+        // ---- energy and heat ----
+        public bool InfiniteEnergy { get; set; }
+        public bool HeatResource => tuning.HeatResource;
+        public float Heat { get; private set; }
+        public bool SharedHeat => HeatResource && !SharedHeatOff;
+        public bool SharedHeatOff { get; set; }
+        public bool TooHotToHold => SharedHeat && Heat >= tuning.heatGripThreshold;
+        public float EnergyOf(WizardMotor who) => CasterOf(who)?.Energy ?? 0f;
+        public void SpendEnergy(float amount) => SpendEnergyOf(wizard, amount);
+        public void SpendEnergyOf(WizardMotor who, float amount)
+        {
+            SyriNorer caster = CasterOf(who);
+            if (caster != null && !InfiniteEnergy) caster.Energy = Mathf.Max(0f, caster.Energy - amount);
+        }
+        public void GiveEnergy(WizardMotor who, float amount)
+        {
+            SyriNorer caster = CasterOf(who);
+            if (caster != null) caster.Energy = Mathf.Min(tuning.ConcentrationCapacity, caster.Energy + amount);
+        }
+        public void RestoreConcentration()
+        {
+            Refresh();
+            foreach (SyriNorer caster in casters.Values) caster.Energy = tuning.ConcentrationCapacity;
+        }
+        public float HandBurnRemaining(WizardMotor who) => CasterOf(who)?.BurnRemaining ?? 0f;
+        public void Cool() { Heat = 0f; }
+
+        // ---- placement ----
+        public bool Suspended { get; private set; }
+        public void Suspend() { Suspended = true; Body.linearVelocity = Vector3.zero; }
+        public void EndSuspension() { Suspended = false; }
+
+        public void Teleport(Vector3 position, Vector3 velocity)
+        {
+            Drop(false);
+            Body.position = position;
+            transform.position = position;
+            Body.linearVelocity = velocity;
+            Heat = 0f;
+            if (world != null && world.Trials != null) world.Trials.EmberRepositioned(position);
+        }
+
+        // Brings the ember back to the caster's hand, or the court's centre.
+        public void Recall(bool toHand, bool stopped)
+        {
+            Vector3 spot = toHand && wizard != null ? wizard.ForceAnchor + wizard.transform.forward
+                : TrialChamber.Origin + Vector3.up * 1.5f;
+            Teleport(spot, stopped ? Vector3.zero : Body.linearVelocity);
+        }
+
+        // ---- the log ----
+        readonly List<EmberTouch> touches = new List<EmberTouch>();
+        public event Action<string> Reported;
+        public string LastReport { get; private set; }
+        public void Report(string cue) { LastReport = cue; Reported?.Invoke(cue); }
+        public void TakeTouches(List<EmberTouch> into) { into.AddRange(touches); touches.Clear(); }
+        void Touch(WizardMotor who)
+        {
+            touches.Add(new EmberTouch { who = who, owner = Owner, thrower = LastThrower, position = Body.position, velocity = Body.linearVelocity });
+        }
+
+        void Awake()
+        {
+            Body = gameObject.GetComponent<Rigidbody>() ?? gameObject.AddComponent<Rigidbody>();
+            Body.useGravity = false;
+            Body.mass = 0.5f;
+            Body.collisionDetectionMode = CollisionDetectionMode.ContinuousDynamic;
+            var sphere = gameObject.GetComponent<SphereCollider>() ?? gameObject.AddComponent<SphereCollider>();
+            sphere.radius = 0.5f;
+            transform.localScale = Vector3.one * Radius * 2f;
+            visual = transform;
+            glow = new GameObject("Ember glow").AddComponent<Light>();
+            glow.transform.SetParent(transform, false);
+            glow.color = new Color(1f, 0.55f, 0.2f);
+            glow.range = 6f;
+            gameObject.AddComponent<EmberTethers>().ember = this;
+        }
+
+        void Start()
+        {
+            var surface = new PhysicsMaterial("Ember")
+            {
+                bounciness = tuning.emberBounce,
+                staticFriction = tuning.emberStaticFriction,
+                dynamicFriction = tuning.emberDynamicFriction,
+            };
+            GetComponent<Collider>().sharedMaterial = surface;
+            RestoreConcentration();
+        }
+
+        void FixedUpdate()
+        {
+            if (NetworkReplica || tuning == null || NetworkSimulation.Manages(this)) return;
+            Step(Time.fixedDeltaTime);
+        }
+
+        public void Step(float dt)
+        {
+            Refresh();
+            Pushed = false;
+            Punch = Mathf.Max(0f, Punch - dt * 4f);
+            Twang = Mathf.Max(0f, Twang - dt * 4f);
+            Heat = SharedHeat ? Mathf.Clamp01(Heat + (Owner != null ? tuning.heatHoldRate : -tuning.heatLooseCool) * dt) : 0f;
+            foreach (SyriNorer caster in casters.Values) caster.Step(dt);
+            if (Owner != null)
+            {
+                if (Owner.Downed || ClockExpiredFor(Owner) || TooHotToHold || Owner.Parked) Release(Owner, false);
+                else
+                {
+                    Vector3 hand = Owner.ForceAnchor + Owner.transform.forward * 0.6f;
+                    Body.linearVelocity = (hand - Body.position) / Mathf.Max(dt, 0.0001f);
+                    return;
+                }
+            }
+            if (Suspended) { Body.linearVelocity = Vector3.zero; return; }
+            Vector3 v = Body.linearVelocity;
+            float gravity = LastThrower != null && v.y < 0f ? tuning.releasedFallGravity : tuning.emberGravity;
+            v += Vector3.down * gravity * dt;
+            v *= Mathf.Max(0f, 1f - tuning.emberDrag * dt);
+            Body.linearVelocity = Vector3.ClampMagnitude(v, tuning.maxEmberSpeed);
+        }
+
+        // ---- what a caster does to the ember ----
+        internal void Cast(SyriNorer caster, float dt)
+        {
+            WizardMotor who = caster.Wizard;
+            Vector3 hand = who.ForceAnchor;
+            if (Owner == who)
+            {
+                if (!caster.Pulling) Release(who, true);
+                return;
+            }
+            if (caster.Braking && Owner == null && caster.Energy > 0f)
+            {
+                Vector3 brake = MagicForces.Brake(Body.linearVelocity, tuning.emberGravity, tuning.maxBraking, dt);
+                Body.AddForce(brake * Body.mass);
+                SpendEnergyOf(who, tuning.heatBrakeRate * dt);
+                ImpulseApplied?.Invoke(who, ImpulseAction.Brake, brake);
+            }
+            if (!caster.Pulling || caster.Energy <= 0f) return;
+            if (InAcquisition(who) && CanCatch(who)) { Catch(who); return; }
+            if (Owner != null) return;
+            Vector3 force = MagicForces.Evaluate(Body.position, hand, 1f, 0f, tuning.pullAttraction, tuning.pushRepulsion, tuning.castRadius);
+            if (force == Vector3.zero) return;
+            Body.AddForce(force * Body.mass);
+            SpendEnergyOf(who, 0.15f * dt);
+            ImpulseApplied?.Invoke(who, ImpulseAction.Pull, force);
+        }
+
+        void Catch(WizardMotor who)
+        {
+            if (Owner != null && Owner != who) { CasterOf(Owner)?.Lock(tuning.duelRecatchDelay); }
+            Touch(who);
+            Owner = who;
+            heldSince = Time.time;
+            if (TimedCatches && CasterOf(who).Braking) TimedCatchesMade++;
+        }
+
+        void Release(WizardMotor who, bool thrown)
+        {
+            Touch(who);
+            Owner = null;
+            LastThrower = who;
+            LastReleasePoint = Body.position;
+            ReleaseWizardPosition = who.transform.position;
+            CasterOf(who)?.Lock(tuning.duelRecatchDelay);
+            if (thrown)
+            {
+                Body.linearVelocity = Vector3.ClampMagnitude(ReleaseVelocity(who), tuning.maxEmberSpeed);
+                ImpulseApplied?.Invoke(who, ImpulseAction.Push, Body.linearVelocity);
+            }
+            if (world != null && world.Trials != null) world.Trials.RegisterStrike(who, false);
+        }
+
+        void Drop(bool thrown) { if (Owner != null) { WizardMotor who = Owner; Owner = null; CasterOf(who)?.Lock(0f); } Suspended = false; }
+
+        internal void Strike(SyriNorer caster)
+        {
+            WizardMotor who = caster.Wizard;
+            caster.StrikeEvent++;
+            if (Time.time < caster.StrikeReadyAt) { caster.StrikeCue = who.Downed ? StrikeFeedback.Recovering : StrikeFeedback.Cooldown; return; }
+            caster.StrikeReadyAt = Time.time + StrikeCooldown;
+            caster.StrikeUntil = Time.time + 0.2f;
+            if (!InStrikeZone(who)) { caster.StrikeCue = StrikeFeedback.Miss; return; }
+            bool brokeHold = Owner != null && Owner != who;
+            if (Owner == who) { caster.StrikeCue = StrikeFeedback.Nudge; return; }
+            if (brokeHold && !tuning.duelDeflectEnabled) { caster.StrikeCue = StrikeFeedback.Held; LastStrikeHeldAxis = who.CastingDirection; return; }
+            if (brokeHold) { WizardMotor holder = Owner; Drop(false); CasterOf(holder)?.Lock(tuning.duelRecatchDelay); }
+            Touch(who);
+            LastThrower = who;
+            Body.linearVelocity = PredictedStrikeVelocity(who);
+            StrikeHits++;
+            Punch = 1f;
+            caster.StrikeCue = StrikeFeedback.Hit;
+            world?.Trials?.RegisterStrike(who, brokeHold);
+        }
+
+        WizardMotor NearestRival(WizardMotor of, float radius)
+        {
+            if (world == null) return null;
+            foreach (WizardMotor w in world.Wizards)
+                if (w != null && w != of && !w.Parked && world.TeamOf(w) != world.TeamOf(of)
+                    && Vector3.Distance(w.transform.position, of.transform.position) <= radius) return w;
+            return null;
+        }
+
+        void OnCollisionEnter(Collision collision)
+        {
+            Twang = Mathf.Clamp01(collision.relativeVelocity.magnitude / 20f);
+            if (world == null || world.Trials == null) return;
+            world.Trials.Contact(collision);
+            world.Trials.DuelFloorContact(collision);
+        }
+    }
+
+    /// One wizard's casting on an ember: the pull, the brake, the strike, its concentration
+    /// (energy) and its catch lock.
+    public class SyriNorer
+    {
+        readonly Ember ember;
+        public WizardMotor Wizard { get; }
+        public float Energy { get; set; }
+        public float LockRemaining { get; private set; }
+        public float BurnRemaining { get; private set; }
+        public bool Pulling { get; private set; }
+        public bool Braking { get; private set; }
+        public uint StrikeEvent { get; internal set; }
+        public StrikeFeedback StrikeCue { get; internal set; }
+        public int GuardHits { get; internal set; }
+        internal float StrikeReadyAt, StrikeUntil;
+        uint strikeSeen;
+
+        public SyriNorer(Ember ember, WizardMotor wizard)
+        {
+            this.ember = ember;
+            Wizard = wizard;
+            Energy = ember.tuning.ConcentrationCapacity;
+            strikeSeen = wizard.input != null ? wizard.input.LocalStrikePressSequence : 0u;
+        }
+
+        public bool Held => ember.Owner == Wizard;
+        public void Lock(float seconds) { LockRemaining = Mathf.Max(LockRemaining, seconds); }
+        public void Release() { Pulling = false; if (Held) ember.Cast(this, 0f); }
+
+        internal void Step(float dt)
+        {
+            LockRemaining = Mathf.Max(0f, LockRemaining - dt);
+            BurnRemaining = Mathf.Max(0f, BurnRemaining - dt);
+            WizardInput input = Wizard.input;
+            bool control = input != null && !input.Paused && !Wizard.Downed && !Wizard.Parked;
+            Pulling = control && input.Pull > 0.5f;
+            Braking = control && input.Push > 0.5f;
+            if (!Pulling && !Braking)
+            {
+                float refill = ember.tuning.ConcentrationCapacity / Mathf.Max(0.1f, ember.tuning.impulseRefillTime);
+                Energy = Mathf.Min(ember.tuning.ConcentrationCapacity, Energy + refill * dt);
+            }
+            if (ember.InfiniteEnergy) Energy = ember.tuning.ConcentrationCapacity;
+            if (input != null && input.LocalStrikePressSequence != strikeSeen)
+            {
+                strikeSeen = input.LocalStrikePressSequence;
+                if (control) ember.Strike(this);
+            }
+            if (!ember.PossessionRules || ember.Owner == null || ember.Owner == Wizard || Pulling)
+                if (control || Held) ember.Cast(this, dt);
+        }
+    }
+
+    /// A touch of the ember, for the save and assist rules.
+    public struct EmberTouch
+    {
+        public WizardMotor who, owner, thrower;
+        public Vector3 position, velocity;
+    }
+}

@@ -1,0 +1,158 @@
+using UnityEngine;
+
+namespace Torrinex
+{
+    public enum TravelingHoopQuality { Still, Drifting, Travelling }
+
+    /// The physics and rules of a match. The public fields are the published configuration: the
+    /// game reads and writes them by name (GameConfiguration.Capture/Apply), so their names are the
+    /// schema's. The properties derive the scheme's rules from them.
+    [CreateAssetMenu(menuName = "Torrinex/Magic Tuning")]
+    public class MagicTuning : ScriptableObject
+    {
+        // ---- the scheme ----
+        public string rulesetName = "Stakes";
+        public bool stakes = true;
+        public bool freestyle;
+        public bool impulse;
+        public bool hearth;
+        public bool intercept;
+        public bool purist;
+
+        // ---- motion ----
+        public float gravity = 24f;
+        public float moveSpeed = 9f;
+        public float sprintSpeedMultiplier = 1.45f;
+        public float sprintCost = 0.35f;
+        public float jumpSpeed = 9.5f;
+        public float airJumpSpeed = 8.5f;
+        public float airJumps = 1f;
+        public float dashSpeed = 18f;
+        public float dashCooldown = 1.2f;
+        public float freestyleGravity = 18f;
+        public float freestyleJumpSpeed = 10f;
+        public float freestyleAirJumpSpeed = 9f;
+        public float freestyleThrust = 22f;
+        public float stakesRunSpeed = 10f;
+        public float stakesRunAcceleration = 60f;
+        public float stakesBrakeAcceleration = 80f;
+        public float stakesTurnLimit = 720f;
+        public float stakesDashAcceleration = 120f;
+        public float stakesDashDuration = 0.18f;
+        public float stakesAcquireRange = 3.2f;
+        public float stakesAcquireAngle = 70f;
+        public float stakesStrikeReach = 2.6f;
+        public float stakesBodyRadius = 0.45f;
+        public float stakesBodyHeight = 1.8f;
+        public float stakesHeatRelease = 0.6f;
+        public float surfaceLandingAngle = 45f;
+        public bool surfaceGlideLandings = true;
+        public float surfaceGlideLandingAngle = 100f;
+
+        // ---- the ember ----
+        public float emberGravity = 14f;
+        public float emberDrag = 0.15f;
+        public float emberBounce = 0.55f;
+        public float emberBounceSpeed = 2f;
+        public float emberStaticFriction = 0.6f;
+        public float emberDynamicFriction = 0.4f;
+        public float maxEmberSpeed = 42f;
+        public float releasedFallGravity = 18f;
+        public float releaseHeightAim = 1.2f;
+        public float maximumSwingRadius = 14f;
+        public float reelRate = 6f;
+        public float reelMinRadius = 1.5f;
+        public float reelPressureStart = 0.6f;
+        public float forceAnchorHeight = 1.3f;
+        public float momentumTransferGain = 0.5f;
+        public float pullAttraction = 60f;
+        public float pushRepulsion = 70f;
+        public float castRadius = 16f;
+        public float maxBraking = 60f;
+        public float throwSpeed = 24f;
+
+        // ---- heat and impulse ----
+        public float heatAmbient = 0.05f;
+        public float heatBraceCost = 0.2f;
+        public float heatBrakeRate = 0.25f;
+        public float heatBurnCooldown = 1.5f;
+        public float heatGripThreshold = 0.85f;
+        public float heatHoldRate = 0.12f;
+        public float heatLooseCool = 0.3f;
+        public float burnInjuryDuration = 1.5f;
+        public float impulsePush = 16f;
+        public float impulseRefillTime = 2.5f;
+        public float impulseReserve = 3f;
+
+        // ---- duel rules ----
+        public float duelMatchSeconds = 180f;
+        public float duelCeilingHeight = 24f;
+        public float duelHoopDiameter = 5f;
+        public float duelGoalResetDelay = 3.5f;
+        public bool duelHalfCourt;
+        public bool duelHitScores;
+        public float duelMinimumThrowDistance = 4f;
+        public bool duelExclusivePossession = true;
+        public bool duelCatchRequiresBrake;
+        public float duelCatchMaxSpeed = 30f;
+        public bool duelDeflectEnabled = true;
+        public float duelLooseCatchRange = 2.2f;
+        public float duelRecatchDelay = 0.5f;
+        public bool duelStealByTouch = true;
+        public float duelProtectRadius = 1.2f;
+        public float duelChallengeCost = 0.25f;
+        public float duelHoldLimit = 6f;
+        public bool duelSpatialEnergy;
+        public bool duelMidfieldPads;
+        public float duelWellAmount = 0.5f;
+        public float duelWellRespawn = 8f;
+        public float duelPadAmount = 0.25f;
+        public float duelPadRespawn = 5f;
+        public float duelTouchHeight = 2.5f;
+        public float wardRadius = 4f;
+        public float goalReplayExtraLead = 0.5f;
+        public float partyInviteSeconds = 30f;
+        public TravelingHoopQuality travelingHoopQuality;
+        public int travelingHoopDirection;
+
+        // ---- progression ----
+        public bool progressionScaling = true;
+        public float concentration = 1f;
+        public float airtimeMastery = 1f;
+        public float fireResistance = 1f;
+        public float heightLevel, movementLevel, manaLevel;
+
+        public void setHeightLevel(float v) { heightLevel = Mathf.Clamp(v, 0f, 100f); airtimeMastery = 1f + heightLevel / 100f; }
+        public void setMovementLevel(float v) { movementLevel = Mathf.Clamp(v, 0f, 100f); }
+        public void setManaLevel(float v) { manaLevel = Mathf.Clamp(v, 0f, 100f); concentration = 1f + manaLevel / 100f; }
+        public void cycleMovingHoopDirection(bool forward) { travelingHoopDirection = (travelingHoopDirection + (forward ? 1 : 2)) % 3; }
+
+        // ---- the scheme's rules ----
+        public bool StakesControls => stakes;
+        public bool ImpulsePull => impulse;
+        public bool GoalWard => stakes || hearth;
+        public bool HeatResource => hearth || stakes;
+        public bool StakesHeat => stakes;
+        public bool StakesCarryGoals => stakes;
+        public bool StakesNoMinimumDistance => stakes;
+        public bool StakesCone => stakes;
+        public bool StakesBody => stakes;
+        public bool StakesStrike => stakes;
+        public bool StakesDash => stakes;
+        public bool StakesMomentum => stakes;
+        public bool StakesReference => stakes && !progressionScaling;
+        public int CurrentStakesStage => stakes ? 1 : 0;
+        public bool TugOfWar => !duelExclusivePossession;
+        public bool Reel => freestyle || stakes;
+        public bool SurfaceLandings => freestyle || stakes;
+        public float CatchWindow => duelLooseCatchRange;
+        public float CatchRadius => stakes ? stakesAcquireRange : duelLooseCatchRange;
+        public float ConcentrationCapacity => progressionScaling ? 1f + 0.5f * (concentration - 1f) : 1f;
+        public float AirtimeCapacity => 2f * (progressionScaling ? airtimeMastery : 1f);
+        public float HeatAllowance => progressionScaling ? fireResistance : 1f;
+        public float Gravity => freestyle ? freestyleGravity : gravity;
+        public float JumpSpeed => freestyle ? freestyleJumpSpeed : jumpSpeed;
+        public float AirJumpSpeed => freestyle ? freestyleAirJumpSpeed : airJumpSpeed;
+        public float RunSpeed => stakes ? stakesRunSpeed : moveSpeed;
+    }
+}

@@ -1,0 +1,185 @@
+using UnityEngine;
+
+namespace Torrinex
+{
+    // The parts of TrialChamber that its other files read and none declares: the world, the
+    // activity ids, the attempt state, and the practice ground (free play outside the arena).
+    public sealed partial class TrialChamber
+    {
+        public Courtyard world;
+
+        // Activity ids: 0-23 trials, then the menu's activities.
+        public const int CourtyardIndex = 25;
+        public const int TutorialIndex = 26;
+        public const int AdvancedTutorialIndex = 27;
+        public const int RulesetIndex = 28;   // also the blue goal's z and the heading's font size
+        public const int SoundIndex = 29;
+        public const int DuelIndex = 30;
+        public const int PlayersIndex = 31;
+        public const int ArenaFreePlayIndex = 32;   // also the ring's segment count
+        const float PracticeLaneX = 36f;      // the lane's gauge height, a plank tier and a pixel offset
+        const float PracticeReleaseZ = 14f;
+        const float PlankReach = 300f;
+        const float PlankFloorLength = 1500f;
+        const string stakeOwn = "own", stakeTarget = "target";
+
+        // ---- property backing fields ----
+        string izg; bool izh; string izi; float izj; bool izk;
+        float izl, izm, izn, izo, izp, izq, izr; bool izs; string izt;
+        Vector3 izu; float izv; int izw, izx; float izy; int izz, jaa;
+        uint jab; bool jad; int jae; float jaf;
+
+        // ---- attempt state ----
+        public int Current { get; private set; } = -1;
+        public bool Active { get; private set; }
+        public bool Finished { get; private set; }
+        public bool Passed { get; private set; }
+        public bool FreePlay { get; private set; }
+        public float Score { get; private set; }
+        public int NetworkCueId { get; private set; }
+        public int AnalyticsAttemptSerial { get; private set; }
+        public bool MenuOpen => world.Menu != null && world.Menu.IsOpen;
+        public bool PresentationBusy => Presentation != null && Presentation.Busy;
+        public TrialPresentation Presentation { get; set; }
+
+        GameObject room;
+        Bounds duelInterior;
+        Rigidbody guard;
+        Collider landingFloor, castingTerrace;
+        MeshCollider forestBowl;
+        Transform reachMarker, peakMarker;
+        Vector3 wizardSpawn, duelSpawn2, previousEmber, previousWizard, previousPracticeWizard;
+        bool shot, heldLast, flightActive, practiceCast, looseFloorContact, extendedView;
+        bool wizardReady, wizardAirborne, resultPassed;
+        bool sawFinish, skipFlaunt, spotlightPlaced, spotlightEnded, networkClockRunning;
+        float started, wizardStarted, wizardFinalTime, heightDatum, impactSpeed, settled, flightStarted;
+        float crossingCueUntil, steadyClock, finishedClock, networkClockAt, forestHeight, replayArenaHeight;
+        float savedFogStart, savedFogEnd, savedFarClip;
+        double victoryWaitUntil;
+        int kickoffFormation, startingBounces, shownAscentJumps;
+        string crossingCue, resultTitle, recordOwner;
+        WizardMotor practiceHolder;
+        ArenaField replayArenaField;
+        HoopMode builtHoops = (HoopMode)(-1);
+        GUIStyle centered, heading, body, small, resultHeading, resultBody, button, distanceStyle;
+
+        // ---- free-play options ----
+        public bool SharedCommons => world.Networked && !world.PersonalCommons;
+        public bool CanUseFreePlayOptions => FreePlay && !world.TutorialActive;
+        public bool CanEditFreePlayOptions => CanUseFreePlayOptions && (!world.Networked || OnlineRoom.Instance == null || OnlineRoom.Instance.IsHost);
+        public bool CasualMatchOptions => Duel && !world.Networked && world.SecondPlayer == SecondPlayerMode.Bot;
+        const string InfiniteEnergyKey = "Torrinex.Practice.InfiniteEnergy", HeatKey = "Torrinex.Practice.Heat";
+        public bool PracticeInfiniteEnergy
+        {
+            get => PlayerPrefs.GetInt(InfiniteEnergyKey, 0) == 1;
+            set { PlayerPrefs.SetInt(InfiniteEnergyKey, value ? 1 : 0); PlayerPrefs.Save(); }
+        }
+        public bool PracticeHeat
+        {
+            get => PlayerPrefs.GetInt(HeatKey, 0) == 1;
+            set { PlayerPrefs.SetInt(HeatKey, value ? 1 : 0); PlayerPrefs.Save(); }
+        }
+
+        // ---- the practice ground ----
+        // A long lane with distance gauges: a cast is measured from where it leaves the hand to
+        // where it first lands, and the wizard can fly the lane after it.
+        public Vector3 PracticeSpawn => Origin + new Vector3(0f, 0.2f, 2f);
+        public Vector3 PracticeFlightStart => Origin + new Vector3(0f, 0.2f, PracticeReleaseZ);
+        Vector3 practiceCastFrom;
+        public float PracticeFlightProgress { get; private set; }
+
+        void BuildPracticeGrounds()
+        {
+            landingFloor = Box("PracticeGround", new Vector3(0, -0.5f, 120f), new Vector3(90f, 1f, 300f), world.ground).GetComponent<Collider>();
+            castingTerrace = landingFloor;
+            for (int metres = 10; metres <= 250; metres += 10)
+                Box("Gauge " + metres, new Vector3(-PracticeLaneX * 0.5f, 0.02f, PracticeReleaseZ + metres), new Vector3(PracticeLaneX, 0.04f, 0.12f), metres % 50 == 0 ? world.stoneLight : world.stone, false);
+            wizardSpawn = PracticeSpawn;
+            previousPracticeWizard = wizardSpawn;
+            PracticeFlightProgress = 0f;
+        }
+
+        void UpdatePracticeGrounds()
+        {
+            if (room == null) return;
+            WizardMotor wizard = world.Wizard;
+            Vector3 pos = wizard.transform.position;
+            if (!wizard.OnSolidGround && pos.z > previousPracticeWizard.z)
+                PracticeFlightProgress = Mathf.Max(PracticeFlightProgress, pos.z - PracticeFlightStart.z);
+            else if (wizard.OnSolidGround) PracticeFlightProgress = 0f;
+            previousPracticeWizard = pos;
+            if (practiceCast)
+            {
+                Vector3 ember = world.Ember.Body.position;
+                LiveDistance = Mathf.Max(0f, ember.z - practiceCastFrom.z);
+                CurrentHeight = ember.y - Origin.y;
+                PeakHeight = Mathf.Max(PeakHeight, CurrentHeight);
+                LiveSpeed = world.Ember.Speed;
+                FlightTime = Time.time - flightStarted;
+            }
+            if (world.Ember.Held && world.Ember.Owner != practiceHolder) practiceCast = false;
+        }
+
+        void ArmPracticeCast(Vector3 from)
+        {
+            practiceCast = true;
+            practiceCastFrom = from;
+            practiceHolder = null;
+            flightStarted = Time.time;
+            LiveDistance = PeakHeight = CurrentHeight = 0f;
+        }
+
+        void ArmPersonalCast(WizardMotor who)
+        {
+            ArmPracticeCast(who.transform.position);
+            practiceHolder = who;
+        }
+
+        void LandPracticeCast(Collision collision)
+        {
+            if (!practiceCast) return;
+            practiceCast = false;
+            Score = LiveDistance;
+            ShowCrossingCue(LiveDistance.ToString("0.0") + " m", 2.5f);
+        }
+
+        // After a distance cast the wizard is put back at the lane's start, and the flight is kept.
+        bool RestartPracticeFlight(WizardMotor wizard, bool fell)
+        {
+            if (!fell || PracticeFlightProgress <= 0f) return false;
+            wizard.ResetTo(PracticeFlightStart);
+            wizard.view.RecenterAfterTeleport();
+            PracticeFlightProgress = 0f;
+            previousPracticeWizard = PracticeFlightStart;
+            return true;
+        }
+
+        void RestorePracticeSkyVisibility()
+        {
+            if (!extendedView) return;
+            extendedView = false;
+            RenderSettings.fogStartDistance = savedFogStart;
+            RenderSettings.fogEndDistance = savedFogEnd;
+            Camera camera = world.LocalWizard != null ? world.LocalWizard.view.GetComponent<Camera>() : null;
+            if (camera != null) camera.farClipPlane = savedFarClip;
+        }
+
+        // Borders the room with the court's dressing.
+        void DecorateRoom()
+        {
+            if (room == null || Duel || Arena) return;
+            for (int side = -1; side <= 1; side += 2)
+                for (int z = 0; z < 3; z++)
+                    Box("Pillar", new Vector3(side * 12f, 2f, -6f + z * 12f), new Vector3(1.2f, 4f, 1.2f), world.stone);
+        }
+    }
+
+    // The trial's presentation (an attempt's intro and replay card), when one is shown.
+    public class TrialPresentation
+    {
+        public bool Pending { get; set; }
+        public bool Busy { get; set; }
+        public virtual void ResetAttempt() { Pending = false; Busy = false; }
+        public virtual void FinishAttempt() { Pending = true; }
+    }
+}
