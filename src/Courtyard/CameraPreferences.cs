@@ -23,7 +23,7 @@ namespace Torrinex
         public PersonalControls controls = new PersonalControls();
         public FreestyleChasePreferences chase = new FreestyleChasePreferences();
         public CameraFollowPreferences follow = new CameraFollowPreferences();
-        public float distance = Values[0], height = Values[1];
+        public float distance = Values[0], height = Values[1], angle = 12f;
         public float stickSensitivity = Values[2], stickVerticalSensitivity = Values[3], emberHeightStickSensitivity = Values[4];
         public float strikeVectorScale = Values[5];
         public float shake = Values[8], fieldOfView = Values[9], response = Values[10], recenterDelay = Values[11];

@@ -103,6 +103,9 @@ namespace Torrinex
         public float ReleaseHeightAim => tuning.releaseHeightAim;
         public Vector3 ReleasePreview => wizard != null ? ReleaseVelocity(wizard) : Vector3.zero;
         public int StrikeHits { get; private set; }
+        public int Strikes { get; private set; }
+        public int CatchWhiffs { get; private set; }
+        public int HoldSnaps { get; private set; }
         public bool StrikeLive => Primary != null && Primary.StrikeUntil > Time.time;
         public float StrikeReadyIn => Primary != null ? Mathf.Max(0f, Primary.StrikeReadyAt - Time.time) : 0f;
         public float StrikeRecoveryRemaining => StrikeReadyIn;
@@ -112,7 +115,7 @@ namespace Torrinex
         public int GuardHitsRemaining(WizardMotor who) => CasterOf(who)?.GuardHits ?? 0;
         public float Punch { get; private set; }
         public float Twang { get; private set; }
-        const float StrikeCooldown = 0.8f, StrikeSpeed = 26f;
+        const float StrikeSpeed = 26f;
 
         // A throw's tangent raised by the camera's casting elevation (degrees).
         public static Vector3 ElevateRelease(Vector3 tangent, float elevation)
@@ -177,6 +180,8 @@ namespace Torrinex
         }
         public float HandBurnRemaining(WizardMotor who) => CasterOf(who)?.BurnRemaining ?? 0f;
         public void Cool() { Heat = 0f; }
+        // A drill starts with the ember already this hot.
+        public void WarmForDrill(float heat) { Heat = Mathf.Clamp01(heat); }
 
         // ---- placement ----
         public bool Suspended { get; private set; }
@@ -257,6 +262,7 @@ namespace Torrinex
             foreach (SyriNorer caster in casters.Values) caster.Step(dt);
             if (Owner != null)
             {
+                if (TooHotToHold && world != null && world.Trials != null) world.Trials.RegisterHeatDrop(Owner);
                 if (Owner.Downed || ClockExpiredFor(Owner) || TooHotToHold || Owner.Parked) Release(Owner, false);
                 else
                 {
@@ -291,7 +297,12 @@ namespace Torrinex
                 ImpulseApplied?.Invoke(who, ImpulseAction.Brake, brake);
             }
             if (!caster.Pulling || caster.Energy <= 0f) return;
-            if (InAcquisition(who) && CanCatch(who)) { Catch(who); return; }
+            if (InAcquisition(who))
+            {
+                if (CanCatch(who)) { Catch(who); return; }
+                if (!caster.Whiffed) { caster.Whiffed = true; CatchWhiffs++; }
+            }
+            else caster.Whiffed = false;
             if (Owner != null) return;
             Vector3 force = MagicForces.Evaluate(Body.position, hand, 1f, 0f, tuning.pullAttraction, tuning.pushRepulsion, tuning.castRadius);
             if (force == Vector3.zero) return;
@@ -302,9 +313,15 @@ namespace Torrinex
 
         void Catch(WizardMotor who)
         {
-            if (Owner != null && Owner != who) { CasterOf(Owner)?.Lock(tuning.duelRecatchDelay); }
+            WizardMotor previous = Owner;
+            if (previous != null && previous != who) CasterOf(previous)?.Lock(tuning.duelRecatchDelay);
             Touch(who);
             Owner = who;
+            if (world != null && world.Trials != null)
+            {
+                if (previous != null && previous != who) world.Trials.RegisterSteal(who, previous);
+                else world.Trials.RegisterCatch(who);
+            }
             heldSince = Time.time;
             if (TimedCatches && CasterOf(who).Braking) TimedCatchesMade++;
         }
@@ -330,15 +347,17 @@ namespace Torrinex
         internal void Strike(SyriNorer caster)
         {
             WizardMotor who = caster.Wizard;
+            if (tuning.stakes && !tuning.StakesStrike) return;
             caster.StrikeEvent++;
             if (Time.time < caster.StrikeReadyAt) { caster.StrikeCue = who.Downed ? StrikeFeedback.Recovering : StrikeFeedback.Cooldown; return; }
-            caster.StrikeReadyAt = Time.time + StrikeCooldown;
-            caster.StrikeUntil = Time.time + 0.2f;
-            if (!InStrikeZone(who)) { caster.StrikeCue = StrikeFeedback.Miss; return; }
+            caster.StrikeReadyAt = Time.time + tuning.stakesStrikeActive + tuning.stakesStrikeRecovery + tuning.stakesStrikeCooldown;
+            caster.StrikeUntil = Time.time + tuning.stakesStrikeActive;
+            Strikes++;
+            if (!InStrikeZone(who)) { caster.StrikeCue = StrikeFeedback.Miss; world?.Trials?.RegisterWhiff(who, ""); return; }
             bool brokeHold = Owner != null && Owner != who;
             if (Owner == who) { caster.StrikeCue = StrikeFeedback.Nudge; return; }
             if (brokeHold && !tuning.duelDeflectEnabled) { caster.StrikeCue = StrikeFeedback.Held; LastStrikeHeldAxis = who.CastingDirection; return; }
-            if (brokeHold) { WizardMotor holder = Owner; Drop(false); CasterOf(holder)?.Lock(tuning.duelRecatchDelay); }
+            if (brokeHold) { WizardMotor holder = Owner; Drop(false); CasterOf(holder)?.Lock(tuning.duelRecatchDelay); HoldSnaps++; world?.Trials?.RegisterDeflect(who); }
             Touch(who);
             LastThrower = who;
             Body.linearVelocity = PredictedStrikeVelocity(who);
@@ -381,6 +400,7 @@ namespace Torrinex
         public StrikeFeedback StrikeCue { get; internal set; }
         public int GuardHits { get; internal set; }
         internal float StrikeReadyAt, StrikeUntil;
+        internal bool Whiffed;
         uint strikeSeen;
 
         public SyriNorer(Ember ember, WizardMotor wizard)

@@ -17,6 +17,7 @@ namespace Torrinex
 
         public bool Available => Time.time >= cooldownUntil;
         public float CooldownRemaining => Mathf.Max(0f, cooldownUntil - Time.time);
+        public float Recharge => respawn <= 0f ? 1f : 1f - CooldownRemaining / respawn;
         public void ResetCooldown() { cooldownUntil = 0f; }
 
         // The network host says whether the well is up and how long until it is.

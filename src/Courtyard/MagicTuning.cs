@@ -28,7 +28,6 @@ namespace Torrinex
         public float airJumpSpeed = 8.5f;
         public float airJumps = 1f;
         public float dashSpeed = 18f;
-        public float dashCooldown = 1.2f;
         public float freestyleGravity = 18f;
         public float freestyleJumpSpeed = 10f;
         public float freestyleAirJumpSpeed = 9f;
@@ -37,8 +36,16 @@ namespace Torrinex
         public float stakesRunAcceleration = 60f;
         public float stakesBrakeAcceleration = 80f;
         public float stakesTurnLimit = 720f;
+        public bool stakesDash = true;
         public float stakesDashAcceleration = 120f;
         public float stakesDashDuration = 0.18f;
+        public float stakesDashRecovery = 0.25f;
+        public float stakesDashCooldown = 0.9f;
+        public float stakesDashCost = 0.15f;
+        public bool stakesStrike = true;
+        public float stakesStrikeActive = 0.2f;
+        public float stakesStrikeRecovery = 0.3f;
+        public float stakesStrikeCooldown = 0.5f;
         public float stakesAcquireRange = 3.2f;
         public float stakesAcquireAngle = 70f;
         public float stakesStrikeReach = 2.6f;
@@ -137,8 +144,8 @@ namespace Torrinex
         public bool StakesNoMinimumDistance => stakes;
         public bool StakesCone => stakes;
         public bool StakesBody => stakes;
-        public bool StakesStrike => stakes;
-        public bool StakesDash => stakes;
+        public bool StakesStrike => stakes && stakesStrike;
+        public bool StakesDash => stakes && stakesDash;
         public bool StakesMomentum => stakes;
         public bool StakesReference => stakes && !progressionScaling;
         public int CurrentStakesStage => stakes ? 1 : 0;

@@ -47,6 +47,7 @@ namespace Torrinex
         {
             eye = GetComponent<Camera>();
             Settings = CameraPreferences.Load();
+            pitch = Settings.angle;
             CameraProfile = (WizardCameraProfile)PlayerPrefs.GetInt(ProfileKey, 0);
             PrefabCameraPose = (WizardCameraProfile)PlayerPrefs.GetInt(PrefabPoseKey, 0);
             SwordCameraPose = (WizardCameraProfile)PlayerPrefs.GetInt(SwordPoseKey, 0);
@@ -104,7 +105,7 @@ namespace Torrinex
             if (target == null) return;
             Vector3 to = Vector3.ProjectOnPlane(ember - target.transform.position, Vector3.up);
             if (to.sqrMagnitude > 0.01f) Yaw = Quaternion.LookRotation(to).eulerAngles.y;
-            pitch = 12f;
+            pitch = Settings.angle;
             flight.Reset();
             look.Reset();
             Place(1f);
@@ -132,7 +133,7 @@ namespace Torrinex
             if (recenter) RecenterAfterTeleport();
         }
 
-        public void ResetTutorialView() { EndReveal(true); Training = false; pitch = 12f; }
+        public void ResetTutorialView() { EndReveal(true); Training = false; pitch = Settings.angle; }
 
         // True once after a reveal has been shown.
         public bool ConsumePreview() { bool shown = previewing && !Revealing; if (shown) previewing = false; return shown; }

@@ -80,6 +80,43 @@ namespace Torrinex
             set { PlayerPrefs.SetInt(HeatKey, value ? 1 : 0); PlayerPrefs.Save(); }
         }
 
+        // ---- the commons' personal notices (one per seat, sent to that seat's HUD) ----
+        public static CommonsNotice[] CreatePersonalNotices()
+        {
+            var notices = new CommonsNotice[12];
+            for (int i = 0; i < notices.Length; i++) notices[i] = new CommonsNotice();
+            return notices;
+        }
+        public CommonsNotice PersonalNotice(int seat) => personalNotices[seat];
+        public void SetPersonalNotice(int seat, byte kind, float value)
+        {
+            CommonsNotice notice = personalNotices[seat];
+            notice.sequence++; notice.kind = kind; notice.value = value; notice.until = Time.time + 2.5f;
+        }
+        // A notice from the host: newer ones only.
+        public void ReceivePersonalNotice(int seat, uint sequence, byte kind, float value)
+        {
+            CommonsNotice notice = personalNotices[seat];
+            if (sequence <= notice.sequence) return;
+            notice.sequence = sequence; notice.kind = kind; notice.value = value; notice.until = Time.time + 2.5f;
+        }
+        public void ClearPersonalPracticeSeat(int seat)
+        {
+            personalHeld[seat] = personalCast[seat] = false;
+            personalRings[seat] = 0;
+            personalNotices[seat].until = 0f;
+        }
+        public void ResetPersonalPracticeSeat(int seat, uint noticeFloor)
+        {
+            ClearPersonalPracticeSeat(seat);
+            personalNotices[seat].sequence = noticeFloor;
+        }
+
+        // The cue on screen now, for the network to carry.
+        public string NetworkCue => Time.time < crossingCueUntil ? crossingCue : null;
+        // Recalling the ember is a free-play convenience, not a match move.
+        public bool RecallAllowed => FreePlay || !Duel && !Active;
+
         // ---- the practice ground ----
         // A long lane with distance gauges: a cast is measured from where it leaves the hand to
         // where it first lands, and the wizard can fly the lane after it.
@@ -133,6 +170,8 @@ namespace Torrinex
         {
             ArmPracticeCast(who.transform.position);
             practiceHolder = who;
+            int seat = world.SeatOf(who);
+            if (seat >= 0 && seat < personalCast.Length) personalCast[seat] = true;
         }
 
         void LandPracticeCast(Collision collision)

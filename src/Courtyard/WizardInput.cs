@@ -41,6 +41,7 @@ namespace Torrinex
         public bool TackleSuppressed { get; private set; }
         public bool ShovePressed { get; private set; }
         public bool ResetPressed { get; private set; }
+        public bool RecallPressed { get; private set; }
         public bool CheckpointPressed { get; private set; }
         public Vector3? NetworkAim { get; private set; }
         public uint LocalDashPressSequence { get; private set; }
@@ -129,7 +130,7 @@ namespace Torrinex
             if (pad != null && (second || pad.wasUpdatedThisFrame)) UsingGamepad = true;
             else if (!second && (Keyboard.current != null && Keyboard.current.anyKey.wasPressedThisFrame
                 || Mouse.current != null && Mouse.current.delta.ReadValue().sqrMagnitude > 0f)) UsingGamepad = false;
-            ResetPressed = CheckpointPressed = ShovePressed = false;
+            ResetPressed = RecallPressed = CheckpointPressed = ShovePressed = false;
             if (Paused)
             {
                 Move = Look = FlightStick = Vector2.zero;
@@ -162,7 +163,8 @@ namespace Torrinex
             ShovePressed = Pressed(GameAction.Shove, usePad);
             if (Pressed(GameAction.Dash, usePad)) LocalDashPressSequence++;
             if (Pressed(GameAction.Strike, usePad)) LocalStrikePressSequence++;
-            ResetPressed = Pressed(GameAction.Reset, usePad) || Pressed(GameAction.Recall, usePad);
+            ResetPressed = Pressed(GameAction.Reset, usePad);
+            RecallPressed = Pressed(GameAction.Recall, usePad);
             CheckpointPressed = Pressed(GameAction.Checkpoint, usePad);
         }
 

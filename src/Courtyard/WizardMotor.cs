@@ -138,6 +138,8 @@ namespace Torrinex
 
         public void Nudge(Vector3 impulse) { if (!Immovable) Velocity += impulse; }
         public void DrillVelocity(Vector3 velocity) { Velocity = velocity; }
+        // Launched: the body leaves the ground with this velocity.
+        public void Lunge(Vector3 velocity) { Velocity = velocity; OnSolidGround = false; }
 
         // Parked seats wait out of the court: no simulation, no collisions.
         public void Park(Vector3 spot)
@@ -240,11 +242,12 @@ namespace Torrinex
             if (input.LocalDashPressSequence != dashSeen)
             {
                 dashSeen = input.LocalDashPressSequence;
-                if (control && DashReady)
+                if (control && DashReady && (!tuning.stakes || tuning.StakesDash))
                 {
                     DashDirection = wish.sqrMagnitude > 0.01f ? wish.normalized : transform.forward;
                     dashUntil = Time.time + tuning.stakesDashDuration;
-                    dashReadyAt = Time.time + tuning.dashCooldown;
+                    dashReadyAt = Time.time + tuning.stakesDashDuration + tuning.stakesDashRecovery + tuning.stakesDashCooldown;
+                    ember?.SpendEnergyOf(this, tuning.stakesDashCost);
                     Dashes++; DashEvent++; DashCue = DashFeedback.Dash;
                 }
                 else DashCue = Downed ? DashFeedback.Recovering : DashFeedback.Cooldown;
