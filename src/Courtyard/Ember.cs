@@ -173,6 +173,15 @@ namespace Torrinex
             SyriNorer caster = CasterOf(who);
             if (caster != null) caster.Energy = Mathf.Min(tuning.ConcentrationCapacity, caster.Energy + amount);
         }
+        // A wizard's casting state from the network (the host's word on energy and guard).
+        void ApplyState(WizardMotor who, NetworkMotorState state)
+        {
+            SyriNorer caster = CasterOf(who);
+            if (caster == null) return;
+            caster.Energy = Mathf.Clamp(state.energy, 0f, tuning.ConcentrationCapacity);
+            caster.GuardHits = state.guardHits;
+        }
+
         public void RestoreConcentration()
         {
             Refresh();

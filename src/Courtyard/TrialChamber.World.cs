@@ -80,6 +80,12 @@ namespace Torrinex
             set { PlayerPrefs.SetInt(HeatKey, value ? 1 : 0); PlayerPrefs.Save(); }
         }
 
+        // A finished attempt's replay shown over the trial.
+        public bool PreviewingReplay => Presentation != null && (Presentation.Pending || Presentation.Busy);
+        public void CloseReplay() { Presentation?.ResetAttempt(); }
+        // Whether an earlier record set holds a score for the trial.
+        public bool HasLegacyScore(int index, int set) => PreviousBest(index, set) > 0f;
+
         // ---- the commons' personal notices (one per seat, sent to that seat's HUD) ----
         public static CommonsNotice[] CreatePersonalNotices()
         {

@@ -77,6 +77,7 @@ namespace Torrinex
             bool dashPressed, bool sprintHeld, float airRoll = 0f, bool glideHeld = false, bool strikePressed = false,
             Vector3? aim = null)
         {
+            MoveInWorld = false;
             Move = Vector2.ClampMagnitude(move, 1f);
             TutorialRawMove = move;
             Look = look;
@@ -92,6 +93,44 @@ namespace Torrinex
             GlideHeld = glideHeld;
             NetworkAim = aim;
         }
+
+        // A remote seat's frame (or a simulated one, from the learned opponent): its move is on
+        // the ground in world axes, and its press counters carry over as they are.
+        public void FeedNetwork(NetworkInputFrame frame, bool jumpPressed, bool pullStarted, bool live)
+        {
+            MoveInWorld = true;
+            Move = Vector2.ClampMagnitude(frame.move, 1f);
+            TutorialRawMove = frame.move;
+            EmberSteer = frame.steer.y;
+            FlightStick = frame.flight;
+            AirRoll = Mathf.Clamp(frame.roll, -1f, 1f);
+            if (pullStarted) Pull = 0f;
+            SetPull(frame.pull);
+            Push = frame.stop;
+            JumpHeld = (frame.buttons & NetworkButtons.Jump) != 0;
+            if (jumpPressed) jumpQueued = true;
+            SprintHeld = (frame.buttons & NetworkButtons.Sprint) != 0;
+            GlideHeld = (frame.buttons & NetworkButtons.Glide) != 0;
+            FreeAirRollHeld = (frame.buttons & NetworkButtons.FreeAirRoll) != 0;
+            TackleHeld = (frame.buttons & (NetworkButtons.Tackle | NetworkButtons.TackleHeld)) != 0;
+            TackleSuppressed = (frame.buttons & NetworkButtons.TackleSuppressed) != 0;
+            if ((frame.buttons & NetworkButtons.Cast) != 0 && Pull < 1f) SetPull(1f);
+            if (live || frame.dashes != 0) LocalDashPressSequence = frame.dashes;
+            if (live || frame.strikes != 0) LocalStrikePressSequence = frame.strikes;
+            if (live || frame.brakes != 0) LocalBrakePressSequence = frame.brakes;
+            Look = Vector2.zero;
+            NetworkAim = frame.aimDirection.sqrMagnitude > 0f ? frame.aimDirection : (Vector3?)null;
+            NetworkYaw = frame.yaw;
+            NetworkElevation = frame.elevation;
+        }
+
+        public void ApplySimulationInput(NetworkInputFrame frame, bool jumpPressed, bool pullStarted, bool live) =>
+            FeedNetwork(frame, jumpPressed, pullStarted, live);
+
+        // Set by network and simulated frames: Move is then a ground direction in world axes.
+        public bool MoveInWorld { get; private set; }
+        public float NetworkYaw { get; private set; }
+        public float NetworkElevation { get; private set; }
 
         void SetPull(float value)
         {
@@ -139,6 +178,7 @@ namespace Torrinex
                 return;
             }
             bool usePad = UsingGamepad && pad != null;
+            MoveInWorld = false;
             Vector2 move;
             if (usePad) move = pad.leftStick.ReadValue();
             else move = new Vector2(Axis(GameAction.Right, false) - Axis(GameAction.Left, false),

@@ -57,6 +57,8 @@ namespace Torrinex
         public bool LastLandingCrashed => !LastLanding.Clean;
         public SkyRingProgress SkyFlight { get; } = new SkyRingProgress();
         float landingRecovery;
+        // Airtime: boosting in flight spends it, standing on the ground refills it.
+        public float Air { get; private set; } = 2f;
 
         // ---- dash ----
         public int Dashes { get; private set; }
@@ -77,7 +79,7 @@ namespace Torrinex
         public uint TackleEvent { get; private set; }
         public PushFeedbackKind TackleFeedback { get; private set; }
         public float TackleRecoveryRemaining => Mathf.Max(0f, tackleReadyAt - Time.time);
-        float lungeUntil, tackleReadyAt;
+        float lungeUntil, tackleReadyAt, lastTackle = -100f;
         const float TackleRange = 2.2f, TackleCooldown = 1.5f, TackleChargeTime = 0.6f;
 
         // ---- damage ----
@@ -225,7 +227,8 @@ namespace Torrinex
             Vector2 stick = control ? input.Move : Vector2.zero;
             Vector3 forward = view != null ? view.MovementForward : transform.forward;
             Vector3 right = Vector3.Cross(Vector3.up, forward);
-            Vector3 wish = Vector3.ClampMagnitude(forward * stick.y + right * stick.x, 1f);
+            Vector3 wish = input.MoveInWorld ? Vector3.ClampMagnitude(new Vector3(stick.x, 0f, stick.y), 1f)
+                : Vector3.ClampMagnitude(forward * stick.y + right * stick.x, 1f);
             Sprinting = control && input.SprintHeld && wish.sqrMagnitude > 0.01f && OnSolidGround;
             if (Sprinting) SprintSpent += tuning.sprintCost * dt;
             float speed = tuning.RunSpeed * (Sprinting ? tuning.sprintSpeedMultiplier : 1f) * (landingRecovery > 0f ? 0.5f : 1f);
@@ -269,7 +272,11 @@ namespace Torrinex
                 {
                     BodyRotation = FreestyleRotation.Step(BodyRotation, ref angularVelocity, input.FlightStick, input.AirRoll,
                         Vector3.one * FreestyleRotation.DefaultRate, dt);
-                    if (input.JumpHeld) velocity += BodyRotation * Vector3.up * tuning.freestyleThrust * dt;
+                    if (input.JumpHeld && Air > 0f)
+                    {
+                        velocity += BodyRotation * Vector3.up * tuning.freestyleThrust * dt;
+                        Air = Mathf.Max(0f, Air - dt);
+                    }
                 }
             }
             Gliding = !OnSolidGround && control && input.GlideHeld && velocity.y < 0f;
@@ -305,6 +312,7 @@ namespace Torrinex
                     if (!wasGrounded) Land(velocity, hit.normal, ref velocity);
                     velocity.y = 0f;
                     airJumpsUsed = 0;
+                    Air = Mathf.Min(tuning.AirtimeCapacity, Air + dt * tuning.AirtimeCapacity);
                 }
             }
             if (!OnSolidGround && wasFlying && !FreestyleFlight) BodyRotation = Quaternion.identity;
@@ -364,6 +372,7 @@ namespace Torrinex
                 ? Vector3.ProjectOnPlane(target.transform.position - transform.position, Vector3.up).normalized
                 : transform.forward;
             lungeUntil = Time.time + 0.2f;
+            lastTackle = Time.time;
             tackleReadyAt = Time.time + TackleCooldown;
             TackleEvent++;
             TackleFeedback = PushFeedbackKind.Lunge;
@@ -389,6 +398,24 @@ namespace Torrinex
             }
             return best;
         }
+
+        // This body's state as the network carries it.
+        public NetworkMotorState CaptureNetworkState() => new NetworkMotorState
+        {
+            position = transform.position,
+            velocity = Velocity,
+            energy = ember != null ? ember.EnergyOf(this) : 0f,
+            air = Air,
+            downed = DownedRemaining,
+            heat = ContactHeat,
+            injury = InjuryRemaining,
+            landingRecovery = landingRecovery,
+            shoveAgo = Time.time - lastTackle,
+            stagger = staggerRemaining,
+            tackleDirection = TackleDirection,
+            tacklePhase = TackleCharging ? 1 : TackleLunging ? 2 : TackleRecoveryRemaining > 0f ? 3 : 0,
+            guardHits = ember != null ? ember.GuardHitsRemaining(this) : 0,
+        };
 
         // Knocked down: thrown by the impulse and out of control for a while.
         public void Knock(Vector3 impulse, float seconds)
