@@ -8,8 +8,8 @@ namespace Torrinex
     {
         const string MuteKey = "Torrinex.Audio.Muted", EffectsKey = "Torrinex.Audio.Effects", MusicKey = "Torrinex.Audio.Music";
         public Courtyard world;
-        public AudioSource AmbientSource { get; private set; }
-        AudioSource music, effects;
+        AudioSource ambience, music, effects;
+        readonly System.Collections.Generic.Dictionary<string, AudioSource> loops = new System.Collections.Generic.Dictionary<string, AudioSource>();
         float swellUntil;
 
         public bool Muted => PlayerPrefs.GetInt(MuteKey, 0) == 1;
@@ -18,8 +18,8 @@ namespace Torrinex
 
         void Awake()
         {
-            AmbientSource = gameObject.AddComponent<AudioSource>();
-            AmbientSource.loop = true;
+            ambience = gameObject.AddComponent<AudioSource>();
+            ambience.loop = true;
             music = gameObject.AddComponent<AudioSource>();
             music.loop = true;
             effects = gameObject.AddComponent<AudioSource>();
@@ -34,7 +34,7 @@ namespace Torrinex
         {
             AudioListener.volume = Muted ? 0f : 1f;
             effects.volume = EffectsLevel;
-            AmbientSource.volume = EffectsLevel * 0.5f;
+            ambience.volume = EffectsLevel * 0.5f;
             music.volume = MusicLevel * (Time.time < swellUntil ? 1.5f : 1f);
         }
 
@@ -44,6 +44,43 @@ namespace Torrinex
         public void Result(bool won, bool tutorial) => Play(won ? "result.win" : "result.loss", tutorial ? 0.7f : 1f);
         public void Accolade(string kind) => Play("accolade." + kind, 0.8f);
         public void Lesson() => Play("lesson", 0.8f);
+
+        // A looping sound placed in the world under `key` (one per key), at `level` of full.
+        public AudioSource AmbientSource(string key) => key != null && loops.TryGetValue(key, out AudioSource source) ? source : null;
+
+        public void SetAmbientLoop(string sound, string key, Vector3 position, float level)
+        {
+            AudioSource source = AmbientSource(key);
+            if (source == null)
+            {
+                source = new GameObject("Ambient " + key).AddComponent<AudioSource>();
+                source.transform.SetParent(transform, false);
+                source.loop = true;
+                source.spatialBlend = 1f;
+                source.clip = Resources.Load<AudioClip>("Sounds/" + sound);
+                loops[key] = source;
+            }
+            source.transform.position = position;
+            source.volume = Muted ? 0f : Mathf.Clamp01(level) * EffectsLevel;
+            if (source.clip != null && !source.isPlaying && level > 0f) source.Play();
+            else if (level <= 0f && source.isPlaying) source.Stop();
+        }
+
+        public void ReleaseAmbientLoop(string key)
+        {
+            AudioSource source = AmbientSource(key);
+            if (source == null) return;
+            loops.Remove(key);
+            Destroy(source.gameObject);
+        }
+
+        // A one-shot sound at a point in the world.
+        public void PlayEvent(string sound, Vector3 position)
+        {
+            if (Muted) return;
+            AudioClip clip = Resources.Load<AudioClip>("Sounds/" + sound);
+            if (clip != null) AudioSource.PlayClipAtPoint(clip, position, EffectsLevel);
+        }
 
         // Plays a catalogued clip once, when it is present.
         void Play(string id, float volume)

@@ -159,10 +159,13 @@ namespace Torrinex
         float kick, kickVelocity;
 
         public void Kick(float amount) { kickVelocity += amount * 20f; }
+        float scheduledKick, scheduledAt = -1f;
+        public void ScheduleKick(float amount, float delay) { scheduledKick = amount; scheduledAt = Time.time + delay; }
 
         void Update()
         {
             if (!set) { rest = transform.localRotation; set = true; }
+            if (scheduledAt >= 0f && Time.time >= scheduledAt) { Kick(scheduledKick); scheduledAt = -1f; }
             float dt = Mathf.Min(Time.deltaTime, 0.05f);
             kickVelocity += (-kick * 18f - kickVelocity * 2.5f) * dt;
             kick += kickVelocity * dt;

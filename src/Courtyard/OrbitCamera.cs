@@ -138,6 +138,15 @@ namespace Torrinex
         // True once after a reveal has been shown.
         public bool ConsumePreview() { bool shown = previewing && !Revealing; if (shown) previewing = false; return shown; }
 
+        // A shake from an impact; false when the player's settings turn shakes off.
+        Vector3 shake;
+        public bool Kick(Vector3 direction, float amount)
+        {
+            if (Settings.reducedMotion || Settings.shake <= 0f || amount <= 0f) return false;
+            shake += (direction.sqrMagnitude > 0.0001f ? direction.normalized : Random.onUnitSphere) * amount * 0.25f * Settings.shake;
+            return true;
+        }
+
         public void EndVictoryCamera() { Spotlight = null; RecenterAfterTeleport(); }
         public void ClearReleaseHeightLock() { CastingElevation = 10f; }
 
@@ -168,6 +177,11 @@ namespace Torrinex
                 lastLook = turn.sqrMagnitude > 0.0001f ? Time.time : lastLook;
             }
             Place(Time.deltaTime);
+            if (shake.sqrMagnitude > 0.000001f)
+            {
+                transform.position += shake * Mathf.Sin(Time.time * 60f);
+                shake = Vector3.Lerp(shake, Vector3.zero, 8f * Time.deltaTime);
+            }
             UpdateSpeedEffects();
         }
 
