@@ -39,6 +39,7 @@ namespace Torrinex
         public CourtCraft Craft { get; private set; }
         public GoalReplay GoalReplays { get; private set; }
         public Behaviour Course, GripLesson;
+        public WizardProgress Progress { get; private set; }
         public DayLook DayLook { get; private set; }
 
         // ---- bodies ----
@@ -139,6 +140,8 @@ namespace Torrinex
             TuningSource = TuningSource != null ? TuningSource : ScriptableObject.CreateInstance<MagicTuning>();
             tuning = Instantiate(TuningSource);
             ApplySchemeDefaults(tuning, GameSession.SessionScheme ?? Ruleset.Selected);
+            Progress = new WizardProgress(this);
+            Progress.RestoreEarnedStats();
             SecondPlayer = GameSession.SessionPlayers;
             BuildMaterials();
             sun = new GameObject("Sun").AddComponent<Light>();
@@ -240,6 +243,8 @@ namespace Torrinex
         {
             ApplySecondPlayer();
         }
+
+        void Update() => Progress.Tick(Time.deltaTime);
 
         // The second seat follows the session: a sparring bot (or the learned one), a local gamepad
         // on a split screen, or a remote player whom the online room seats.

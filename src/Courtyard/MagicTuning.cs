@@ -123,15 +123,16 @@ namespace Torrinex
         public int travelingHoopDirection;
 
         // ---- progression ----
+        // The wizard's earned stats (0..1) and how fast each is earned (percent of normal).
         public bool progressionScaling = true;
-        public float concentration = 1f;
-        public float airtimeMastery = 1f;
-        public float fireResistance = 1f;
-        public float heightLevel, movementLevel, manaLevel;
+        public float concentration;
+        public float airtimeMastery;
+        public float fireResistance;
+        public float heightLevel = 100f, movementLevel = 100f, manaLevel = 100f;
 
-        public void setHeightLevel(float v) { heightLevel = Mathf.Clamp(v, 0f, 100f); airtimeMastery = 1f + heightLevel / 100f; }
+        public void setHeightLevel(float v) { heightLevel = Mathf.Clamp(v, 0f, 100f); }
         public void setMovementLevel(float v) { movementLevel = Mathf.Clamp(v, 0f, 100f); }
-        public void setManaLevel(float v) { manaLevel = Mathf.Clamp(v, 0f, 100f); concentration = 1f + manaLevel / 100f; }
+        public void setManaLevel(float v) { manaLevel = Mathf.Clamp(v, 0f, 100f); }
         public void cycleMovingHoopDirection(bool forward) { travelingHoopDirection = (travelingHoopDirection + (forward ? 1 : 2)) % 3; }
 
         // ---- the scheme's rules ----
@@ -154,9 +155,9 @@ namespace Torrinex
         public bool SurfaceLandings => freestyle || stakes;
         public float CatchWindow => duelLooseCatchRange;
         public float CatchRadius => stakes ? stakesAcquireRange : duelLooseCatchRange;
-        public float ConcentrationCapacity => progressionScaling ? 1f + 0.5f * (concentration - 1f) : 1f;
-        public float AirtimeCapacity => 2f * (progressionScaling ? airtimeMastery : 1f);
-        public float HeatAllowance => progressionScaling ? fireResistance : 1f;
+        public float ConcentrationCapacity => progressionScaling ? 1f + 0.5f * Mathf.Clamp01(concentration) : 1.5f;
+        public float AirtimeCapacity => 2f * (progressionScaling ? 1f + 0.5f * Mathf.Clamp01(airtimeMastery) : 1.5f);
+        public float HeatAllowance => progressionScaling ? 1f + 0.5f * Mathf.Clamp01(fireResistance) : 1.5f;
         public float Gravity => freestyle ? freestyleGravity : gravity;
         public float JumpSpeed => freestyle ? freestyleJumpSpeed : jumpSpeed;
         public float AirJumpSpeed => freestyle ? freestyleAirJumpSpeed : airJumpSpeed;
