@@ -158,20 +158,35 @@ namespace Torrinex
             Trials.world = this;
             foreach (WizardMotor w in Wizards) w.input.trialChamber = Trials;
             GoalReplays = gameObject.AddComponent<GoalReplay>();
+            GoalReplays.world = this;
             gameObject.AddComponent<MatchExperience>();
-            gameObject.AddComponent<CourtGoals>();
-            gameObject.AddComponent<CourtFeedback>();
-            gameObject.AddComponent<CourtImpact>();
+            gameObject.AddComponent<CourtGoals>().world = this;
+            gameObject.AddComponent<CourtFeedback>().world = this;
+            gameObject.AddComponent<CourtImpact>().world = this;
             gameObject.AddComponent<CourtFlourishes>();
             gameObject.AddComponent<CourtAudio>().world = this;
-            gameObject.AddComponent<Onboarding>();
-            gameObject.AddComponent<OnboardingMatch>();
+            gameObject.AddComponent<Onboarding>().world = this;
             gameObject.AddComponent<FirstSteps>().world = this;
-            gameObject.AddComponent<StakesDrills>();
+            gameObject.AddComponent<EmberActionHints>().world = this;
+            gameObject.AddComponent<ImpulseFlourish>().world = this;
+            gameObject.AddComponent<HitboxOverlay>().world = this;
+            gameObject.AddComponent<TuningInbox>().world = this;
+            gameObject.AddComponent<PlayerNameTags>().world = this;
+            foreach (WizardMotor w in Wizards) w.gameObject.AddComponent<TacklePresentation>().motor = w;
+            Hud<LiveMatchStatsHud>("Live match stats").Initialize(this);
+            Hud<InputOverlayHud>("Input overlay").Initialize(this);
+            Hud<SkyRingWindow>("Sky rings").Build(this);
 
             Menu = new GameObject("Menu").AddComponent<GameMenu>();
             Menu.transform.SetParent(transform, false);
             Menu.Initialize(this);
+        }
+
+        T Hud<T>(string name) where T : Component
+        {
+            var host = new GameObject(name);
+            host.transform.SetParent(transform, false);
+            return host.AddComponent<T>();
         }
 
         void BuildMaterials()

@@ -59,12 +59,24 @@ namespace Torrinex
         // A full look hides the wizard's silhouette, which the other side reads play from.
         public static bool IsHandicapped(Oddment item) => item != null && item.slot == "fullLook";
 
-        // Reloads the world: the scene's objects go and a fresh Courtyard boots from the session.
+        // Reloads the world: the scene's objects go at the end of the frame, and a fresh Courtyard
+        // boots from the session on the next one, as a scene load would.
         public static void Reload()
         {
             foreach (GameObject root in UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects())
                 UnityEngine.Object.Destroy(root);
-            Courtyard.Create();
+            var loader = new GameObject("World reload");
+            UnityEngine.Object.DontDestroyOnLoad(loader);
+            loader.AddComponent<Loader>();
+        }
+
+        sealed class Loader : MonoBehaviour
+        {
+            void Update()
+            {
+                Courtyard.Create();
+                Destroy(gameObject);
+            }
         }
     }
 }
