@@ -102,9 +102,11 @@ namespace Torrinex
         Vector3? laneStart, laneEnd;
         bool guidedFlight; float guidedHeight;
 
+        CapsuleCollider body;
+
         void Awake()
         {
-            var body = gameObject.AddComponent<CapsuleCollider>();
+            body = gameObject.AddComponent<CapsuleCollider>();
             body.height = Height;
             body.radius = 0.45f;
             body.center = new Vector3(0f, Height * 0.5f, 0f);
@@ -295,15 +297,24 @@ namespace Torrinex
                 Vector3 onLane = laneStart.Value + lane * t;
                 position.x = onLane.x;
             }
+            PushOutOfWalls(ref position, ref velocity);
             bool wasGrounded = OnSolidGround;
             OnSolidGround = OnEmber = false;
             standingOn = null;
             float probe = Mathf.Max(SurfaceMotion.Snap, -velocity.y * dt) + Skin;
-            if (velocity.y <= 0.01f && Physics.Raycast(position + Vector3.up * (Skin + 0.5f), Vector3.down, out RaycastHit hit, 0.5f + probe, ~0, QueryTriggerInteraction.Ignore)
-                && hit.collider.attachedRigidbody == null || velocity.y <= 0.01f && OnEmberBelow(position, out hit))
+            // A steep surface is footing only when the surface rules take the landing.
+            if (velocity.y <= 0.01f && Ground(position, probe, out RaycastHit hit)
+                && (hit.normal.y >= (wasGrounded ? SurfaceMotion.GripExit : SurfaceMotion.GripEnter)
+                    || SurfaceLandingRules.Accepts(tuning, BodyRotation, hit.normal, velocity.normalized, Gliding)))
             {
-                Ember under = hit.collider.GetComponent<Ember>();
-                if (under != null) { OnEmber = true; velocity.y = Mathf.Max(0f, tuning.JumpSpeed * 0.6f); EmberJumps++; }
+                if (hit.collider.GetComponent<Ember>() != null)
+                {
+                    // Standing on the ember: a jump from it counts as an ember jump.
+                    OnEmber = true;
+                    position.y = hit.point.y;
+                    velocity.y = 0f;
+                    airJumpsUsed = 0;
+                }
                 else
                 {
                     OnSolidGround = true;
@@ -322,17 +333,34 @@ namespace Torrinex
             transform.position = position;
         }
 
-        bool OnEmberBelow(Vector3 feet, out RaycastHit hit)
+        // The nearest surface under the feet within `reach`, not this body nor another wizard.
+        bool Ground(Vector3 feet, float reach, out RaycastHit ground)
         {
-            hit = default;
-            Ember under = ember;
-            if (under == null || under.Body == null) return false;
-            Vector3 centre = under.Body.position;
-            float radius = under.Radius;
-            Vector3 offset = feet - centre;
-            if (offset.y < 0f || offset.y > radius + Skin * 2f || new Vector2(offset.x, offset.z).magnitude > radius * 0.8f) return false;
-            return Physics.Raycast(feet + Vector3.up * 0.5f, Vector3.down, out hit, 0.5f + radius, ~0, QueryTriggerInteraction.Ignore)
-                && hit.collider.GetComponent<Ember>() != null;
+            ground = default;
+            float best = float.PositiveInfinity;
+            foreach (RaycastHit h in Physics.RaycastAll(feet + Vector3.up * 0.5f, Vector3.down, 0.5f + reach, ~0, QueryTriggerInteraction.Ignore))
+            {
+                if (h.collider == null || h.collider.transform.IsChildOf(transform) || h.collider.GetComponentInParent<WizardMotor>() != null) continue;
+                if (h.distance < best) { best = h.distance; ground = h; }
+            }
+            return best < float.PositiveInfinity;
+        }
+
+        // Walls and other solid things push the body back out; moving into them stops.
+        void PushOutOfWalls(ref Vector3 position, ref Vector3 velocity)
+        {
+            if (body == null || !body.enabled) return;
+            float radius = body.radius;
+            Vector3 low = position + Vector3.up * (radius + SurfaceMotion.Snap), high = position + Vector3.up * (Height - radius);
+            foreach (Collider other in Physics.OverlapCapsule(low, high, radius, ~0, QueryTriggerInteraction.Ignore))
+            {
+                if (other == null || other == body || other.transform.IsChildOf(transform) || other.GetComponent<Ember>() != null) continue;
+                if (!Physics.ComputePenetration(body, position, transform.rotation, other, other.transform.position, other.transform.rotation,
+                    out Vector3 direction, out float distance)) continue;
+                position += direction * distance;
+                float into = Vector3.Dot(velocity, direction);
+                if (into < 0f) velocity -= direction * into;
+            }
         }
 
         void Land(Vector3 velocity, Vector3 normal, ref Vector3 kept)
