@@ -51,7 +51,7 @@ namespace Torrinex
             bool appliesNow = Page == MenuPage.Admin;
             Add(caa.eei.Jb(), appliesNow ? caa.eei.Jc() : caa.eei.JC(), () =>
             {
-                localScheme = ControlScheme.Cycle(localScheme);
+                localScheme = Ruleset.Cycle(localScheme, 1);
                 if (appliesNow)
                 {
                     Hoop.ActiveScheme = localScheme;
