@@ -13,6 +13,8 @@ namespace Torrinex
         // Names the casting hall gives its lights, for the hall's own scripts to find them.
         public const string FireBoardGlow = "Fire board glow";
         public const string HallHeatLight = "Hall heat light";
+        // The lanterns' lights (the court secrets ring them).
+        public const string LampName = "GroveLanternCandle";
         const float HallDaisTop = 0.62f;
 
         Material jjf; Material jjg;
@@ -112,7 +114,7 @@ namespace Torrinex
             Block(root, "Lantern cap", new Vector3(0f, 0.22f, 0f), new Vector3(0.32f, 0.06f, 0.32f), Bronze, false);
             Block(root, "Lantern core", Vector3.zero, new Vector3(0.2f, 0.34f, 0.2f), glow ?? WarmGlow, false);
             Block(root, "Lantern base", new Vector3(0f, -0.2f, 0f), new Vector3(0.28f, 0.05f, 0.28f), Bronze, false);
-            var light = new GameObject("Lantern light").AddComponent<Light>();
+            var light = new GameObject(LampName).AddComponent<Light>();
             light.transform.SetParent(root, false);
             light.type = LightType.Point;
             light.color = new Color(1f, 0.7f, 0.4f);

@@ -70,7 +70,7 @@ namespace Torrinex {
       effects = world.GetComponent<CourtFlourishes>();
       var found = new List<Light>();
       foreach (Light light in GetComponentsInChildren<Light>(true)) {
-        if (light.name == ArenaField.LampName) found.Add(light);
+        if (light.name == CourtCraft.LampName) found.Add(light);
       }
       lamps = found.ToArray();
       rung = new bool[lamps.Length];
