@@ -33,12 +33,39 @@ namespace Torrinex
         void ApplyLevels()
         {
             AudioListener.volume = Muted ? 0f : 1f;
-            effects.volume = EffectsLevel;
+            effects.volume = EffectsLevel * Sfx / 100f;
             ambience.volume = EffectsLevel * 0.5f;
             music.volume = MusicLevel * (Time.time < swellUntil ? 1.5f : 1f);
         }
 
         void Update() { if (swellUntil > 0f && Time.time >= swellUntil) { swellUntil = 0f; ApplyLevels(); } }
+
+        // The mixer page's sliders (percent) and output device.
+        const string SfxKey = "Torrinex.Audio.Sfx", SpellKey = "Torrinex.Audio.Spell", DeviceKey = "Torrinex.Audio.Device";
+        public float Sfx
+        {
+            get => PlayerPrefs.GetFloat(SfxKey, 100f);
+            set { PlayerPrefs.SetFloat(SfxKey, Mathf.Clamp(value, 0f, 100f)); PlayerPrefs.Save(); ApplyLevels(); }
+        }
+        public float Spell
+        {
+            get => PlayerPrefs.GetFloat(SpellKey, 100f);
+            set { PlayerPrefs.SetFloat(SpellKey, Mathf.Clamp(value, 0f, 100f)); PlayerPrefs.Save(); ApplyLevels(); }
+        }
+        static readonly string[] Devices = { "Default", "Speakers", "Headphones" };
+        public string Device => Devices[Mathf.Clamp(PlayerPrefs.GetInt(DeviceKey, 0), 0, Devices.Length - 1)];
+        public void CycleDevice(bool forward)
+        {
+            int i = (PlayerPrefs.GetInt(DeviceKey, 0) + (forward ? 1 : Devices.Length - 1)) % Devices.Length;
+            PlayerPrefs.SetInt(DeviceKey, i);
+            PlayerPrefs.Save();
+        }
+
+        // The menu's clicks.
+        public void MenuMove() => Play("menu.move", 0.4f);
+        public void MenuSelect() => Play("menu.select", 0.6f);
+        public void MenuAccept() => Play("menu.accept", 0.7f);
+        public void MenuBack() => Play("menu.back", 0.6f);
 
         public void SwellMusic(float seconds) { swellUntil = Time.time + seconds; ApplyLevels(); }
         public void Result(bool won, bool tutorial) => Play(won ? "result.win" : "result.loss", tutorial ? 0.7f : 1f);
