@@ -239,7 +239,7 @@ public sealed partial class TrialChamber : UnityEngine.MonoBehaviour
         Wells.Clear(); clockWaitUntil = -1f;
         if (world.Ember != null) world.Ember.EndSuspension();
         ClearResult();
-        world.Course.enabled = false; world.GripLesson.enabled = false;
+        if (world.Course != null) world.Course.enabled = false; if (world.GripLesson != null) world.GripLesson.enabled = false;
     }
     void RestoreView()
     {
@@ -276,7 +276,7 @@ public sealed partial class TrialChamber : UnityEngine.MonoBehaviour
         if (world.DistantTowers != null) world.DistantTowers.SetActive(false);
         room = new UnityEngine.GameObject(Arena ? "CourtRoom" : FreePlay ? "PracticeRoom" : "TrialRoom" + Current);
         room.transform.position = Origin;
-        world.Course.enabled = false; world.GripLesson.enabled = false;
+        if (world.Course != null) world.Course.enabled = false; if (world.GripLesson != null) world.GripLesson.enabled = false;
         bool distance = !FreePlay && Kind == TrialKind.Distance;
         if (distance || IsWizardTrial || ForestArena || FreePlay)
         {
