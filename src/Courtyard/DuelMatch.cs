@@ -13,9 +13,9 @@ namespace Torrinex
         public float Length { get; set; } = 180f;
         // Seconds the last play may run before the clock ends it anyway (0 = until the ember lands).
         public float RoundEnd { get; set; }
-        public double Elapsed { get; private set; }
+        public float Elapsed { get; private set; }
         public float OvertimeElapsed { get; private set; }
-        public float Remaining => Mathf.Max(0f, Length - (float)Elapsed);
+        public float Remaining => Mathf.Max(0f, Length - Elapsed);
         public bool LastPlay { get; private set; }
         public bool Overtime { get; set; }
         public bool Deciding { get; private set; }
@@ -45,7 +45,7 @@ namespace Torrinex
         {
             if (Finished || Deciding) return false;
             this.score0 = score0; this.score1 = score1;
-            Elapsed += dt;
+            Elapsed += (float)dt;
             if (Overtime) { OvertimeElapsed += (float)dt; return false; }
             if (!LastPlay)
             {

@@ -67,7 +67,7 @@ namespace Torrinex
         public bool PossessionRules => tuning.duelExclusivePossession;
         public bool TimedCatches => tuning.duelCatchRequiresBrake;
         public int TimedCatchesMade { get; private set; }
-        public float CatchWindow => tuning.CatchWindow;
+        public bool CatchWindow => tuning.CatchWindow;
         float heldSince;
         public float HoldRemaining => Owner == null || tuning.duelHoldLimit <= 0f ? 0f : Mathf.Max(0f, tuning.duelHoldLimit - (Time.time - heldSince));
         public bool ClockExpiredFor(WizardMotor who) => Owner == who && who != null && tuning.duelHoldLimit > 0f && HoldRemaining <= 0f;
@@ -75,12 +75,12 @@ namespace Torrinex
         public float TouchDistance(WizardMotor who) => who == null ? float.PositiveInfinity : Vector3.Distance(Body.position, who.ForceAnchor);
         public float RelativeSpeed(WizardMotor who) => who == null ? 0f : (Body.linearVelocity - who.Velocity).magnitude;
         public bool InAcquisition(WizardMotor who) => TouchDistance(who) <= tuning.CatchRadius && InBodyCone(who);
-        public bool InBodyCone(WizardMotor who)
+        public bool InBodyCone(WizardMotor who) => !tuning.StakesCone || InBodyCone(who, tuning.stakesAcquireAngle);
+        public bool InBodyCone(WizardMotor who, float angle)
         {
             if (who == null) return false;
-            if (!tuning.StakesCone) return true;
             Vector3 to = Vector3.ProjectOnPlane(Body.position - who.transform.position, Vector3.up);
-            return to.sqrMagnitude < 0.25f || Vector3.Angle(who.transform.forward, to) <= tuning.stakesAcquireAngle;
+            return to.sqrMagnitude < 0.25f || Vector3.Angle(who.transform.forward, to) <= angle;
         }
         public bool InStrikeZone(WizardMotor who) => who != null && TouchDistance(who) <= tuning.stakesStrikeReach;
         public float CatchLockRemaining(WizardMotor who) => CasterOf(who)?.LockRemaining ?? 0f;
@@ -88,7 +88,7 @@ namespace Torrinex
         public bool CanCatch(WizardMotor who) =>
             who != null && !who.Downed && CatchLockRemaining(who) <= 0f && HandBurnRemaining(who) <= 0f
             && (Owner == null || Owner != who && tuning.duelStealByTouch && !ProtectedFrom(who))
-            && RelativeSpeed(who) <= tuning.duelCatchMaxSpeed;
+            && (!CatchWindow || RelativeSpeed(who) <= tuning.duelCatchMaxSpeed);
         bool ProtectedFrom(WizardMotor who) => Owner != null && tuning.duelProtectRadius > 0f
             && Vector3.Distance(who.transform.position, Owner.transform.position) > tuning.duelProtectRadius;
         public bool PressedWhileStill => Primary != null && Primary.Pulling && Speed < 0.5f && Owner == null;
@@ -158,9 +158,11 @@ namespace Torrinex
         public bool InfiniteEnergy { get; set; }
         public bool HeatResource => tuning.HeatResource;
         public float Heat { get; private set; }
-        public bool SharedHeat => HeatResource && !SharedHeatOff;
+        // The heat the ember carries for everyone, in the units the release threshold uses.
+        public float SharedHeat => HeatOn ? Heat * tuning.stakesHeatRelease : 0f;
         public bool SharedHeatOff { get; set; }
-        public bool TooHotToHold => SharedHeat && Heat >= tuning.heatGripThreshold;
+        bool HeatOn => HeatResource && !SharedHeatOff;
+        public bool TooHotToHold => HeatOn && Heat >= tuning.heatGripThreshold;
         public float EnergyOf(WizardMotor who) => CasterOf(who)?.Energy ?? 0f;
         public void SpendEnergy(float amount) => SpendEnergyOf(wizard, amount);
         public void SpendEnergyOf(WizardMotor who, float amount)
@@ -267,7 +269,7 @@ namespace Torrinex
             Pushed = false;
             Punch = Mathf.Max(0f, Punch - dt * 4f);
             Twang = Mathf.Max(0f, Twang - dt * 4f);
-            Heat = SharedHeat ? Mathf.Clamp01(Heat + (Owner != null ? tuning.heatHoldRate : -tuning.heatLooseCool) * dt) : 0f;
+            Heat = HeatOn ? Mathf.Clamp01(Heat + (Owner != null ? tuning.heatHoldRate : -tuning.heatLooseCool) * dt) : 0f;
             foreach (SyriNorer caster in casters.Values) caster.Step(dt);
             if (Owner != null)
             {

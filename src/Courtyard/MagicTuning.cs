@@ -153,7 +153,8 @@ namespace Torrinex
         public bool TugOfWar => !duelExclusivePossession;
         public bool Reel => freestyle || stakes;
         public bool SurfaceLandings => freestyle || stakes;
-        public float CatchWindow => duelLooseCatchRange;
+        // A catch needs the ember slow enough relative to the hand.
+        public bool CatchWindow => duelCatchMaxSpeed > 0f;
         public float CatchRadius => stakes ? stakesAcquireRange : duelLooseCatchRange;
         public float ConcentrationCapacity => progressionScaling ? 1f + 0.5f * Mathf.Clamp01(concentration) : 1.5f;
         public float AirtimeCapacity => 2f * (progressionScaling ? 1f + 0.5f * Mathf.Clamp01(airtimeMastery) : 1.5f);

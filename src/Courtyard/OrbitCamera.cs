@@ -133,7 +133,20 @@ namespace Torrinex
             if (recenter) RecenterAfterTeleport();
         }
 
-        public void ResetTutorialView() { EndReveal(true); Training = false; pitch = Settings.angle; }
+        // Back behind the wizard, looking toward `lookAt`.
+        public void ResetTutorialView(Vector3 lookAt)
+        {
+            EndReveal(false);
+            Training = false;
+            pitch = Settings.angle;
+            if (target != null)
+            {
+                Vector3 to = Vector3.ProjectOnPlane(lookAt - target.transform.position, Vector3.up);
+                Yaw = to.sqrMagnitude > 0.0001f ? Quaternion.LookRotation(to).eulerAngles.y : target.transform.eulerAngles.y;
+            }
+            flight.Reset();
+            Place(1f);
+        }
 
         // True once after a reveal has been shown.
         public bool ConsumePreview() { bool shown = previewing && !Revealing; if (shown) previewing = false; return shown; }
@@ -173,7 +186,7 @@ namespace Torrinex
                 Yaw += turn.x * sensitivity * Follow.yawSpeed;
                 float vertical = turn.y * (input.UsingGamepad ? Settings.stickVerticalSensitivity * 60f * Time.deltaTime : 1f) * Follow.pitchSpeed;
                 pitch = Mathf.Clamp(pitch - vertical * BuiltinPitchDirection * (Settings.invertY ? -1f : 1f), -30f, 70f);
-                CastingElevation = Mathf.Clamp(10f - (pitch - 12f) * 0.8f + Settings.emberHeightStickSensitivity * input.EmberSteer * 10f, -20f, 60f);
+                CastingElevation = Mathf.Clamp(10f - (pitch - 12f) * 0.8f + Settings.emberHeightStickSensitivity * input.EmberSteer.y * 10f, -20f, 60f);
                 lastLook = turn.sqrMagnitude > 0.0001f ? Time.time : lastLook;
             }
             Place(Time.deltaTime);

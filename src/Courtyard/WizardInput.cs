@@ -30,7 +30,7 @@ namespace Torrinex
         public Vector2 Look { get; private set; }
         public Vector2 FlightStick { get; private set; }
         public float AirRoll { get; private set; }
-        public float EmberSteer { get; private set; }
+        public Vector2 EmberSteer { get; private set; }
         public float Pull { get; private set; }
         public float Push { get; private set; }
         public bool JumpHeld { get; private set; }
@@ -101,7 +101,7 @@ namespace Torrinex
             MoveInWorld = true;
             Move = Vector2.ClampMagnitude(frame.move, 1f);
             TutorialRawMove = frame.move;
-            EmberSteer = frame.steer.y;
+            EmberSteer = frame.steer;
             FlightStick = frame.flight;
             AirRoll = Mathf.Clamp(frame.roll, -1f, 1f);
             if (pullStarted) Pull = 0f;
@@ -189,7 +189,7 @@ namespace Torrinex
             Look = usePad ? pad.rightStick.ReadValue() * 3f
                 : Mouse.current != null ? Mouse.current.delta.ReadValue() * 0.1f : Vector2.zero;
             AirRoll = Axis(GameAction.RollLeft, usePad) - Axis(GameAction.RollRight, usePad);
-            EmberSteer = Axis(GameAction.LookUp, usePad) - Axis(GameAction.LookDown, usePad);
+            EmberSteer = new Vector2(0f, Axis(GameAction.LookUp, usePad) - Axis(GameAction.LookDown, usePad));
             SetPull(Axis(GameAction.Pull, usePad));
             SetPush(Axis(GameAction.Stop, usePad));
             Keyboard keys = Keyboard.current;
