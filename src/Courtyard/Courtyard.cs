@@ -212,9 +212,12 @@ namespace Torrinex
 
         Ember BuildEmber(string name, WizardMotor carrier)
         {
-            var go = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            go.name = name;
-            go.GetComponent<Renderer>().sharedMaterial = emberMaterial;
+            var go = new GameObject(name);
+            var look = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            look.name = name + " visual";
+            DestroyImmediate(look.GetComponent<Collider>());
+            look.GetComponent<Renderer>().sharedMaterial = emberMaterial;
+            look.transform.SetParent(go.transform, false);
             var ember = go.AddComponent<Ember>();
             ember.world = this;
             ember.tuning = tuning;

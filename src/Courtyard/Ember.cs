@@ -91,8 +91,12 @@ namespace Torrinex
             && (!CatchWindow || RelativeSpeed(who) <= tuning.duelCatchMaxSpeed);
         bool ProtectedFrom(WizardMotor who) => Owner != null && tuning.duelProtectRadius > 0f
             && Vector3.Distance(who.transform.position, Owner.transform.position) > tuning.duelProtectRadius;
-        public bool PressedWhileStill => Primary != null && Primary.Pulling && Speed < 0.5f && Owner == null;
-        public bool GrabHintAvailable => wizard != null && Owner == null && InAcquisition(wizard) && CanCatch(wizard);
+        // A pull pressed while the tutorial held time still counts when time resumes: in reach, it catches.
+        public void PressedWhileStill(WizardMotor who)
+        {
+            if (Owner == null && InAcquisition(who) && CanCatch(who)) Catch(who);
+        }
+        public bool GrabHintAvailable(WizardMotor who) => who != null && Owner == null && InAcquisition(who) && CanCatch(who);
 
         // The holder gets credit for the ember's travel (a carried goal).
         public void CreditCarrier() { if (Owner != null) LastThrower = Owner; }
@@ -106,15 +110,24 @@ namespace Torrinex
         public int Strikes { get; private set; }
         public int CatchWhiffs { get; private set; }
         public int HoldSnaps { get; private set; }
-        public bool StrikeLive => Primary != null && Primary.StrikeUntil > Time.time;
-        public float StrikeReadyIn => Primary != null ? Mathf.Max(0f, Primary.StrikeReadyAt - Time.time) : 0f;
-        public float StrikeRecoveryRemaining => StrikeReadyIn;
+        public bool StrikeLive(WizardMotor who) => CasterOf(who) is SyriNorer c && c.StrikeUntil > Time.time;
+        // After a swing: the recovery, then the cooldown until the next swing.
+        public float StrikeRecoveryRemaining(WizardMotor who) =>
+            CasterOf(who) is SyriNorer c ? Mathf.Max(0f, c.StrikeUntil + tuning.stakesStrikeRecovery - Time.time) : 0f;
+        public float StrikeReadyIn(WizardMotor who) => CasterOf(who) is SyriNorer c ? Mathf.Max(0f, c.StrikeReadyAt - Time.time) : 0f;
         public Vector3 LastStrikeHeldAxis { get; private set; }
         public uint StrikeEventOf(WizardMotor who) => CasterOf(who)?.StrikeEvent ?? 0u;
         public StrikeFeedback StrikeCueOf(WizardMotor who) => CasterOf(who)?.StrikeCue ?? StrikeFeedback.None;
         public int GuardHitsRemaining(WizardMotor who) => CasterOf(who)?.GuardHits ?? 0;
-        public float Punch { get; private set; }
-        public float Twang { get; private set; }
+        // Visual reactions: a punch swells the ember, a twang shivers it along a direction.
+        float punch, twang;
+        Vector3 twangAxis = Vector3.up;
+        public void Punch(float amount) { punch = Mathf.Max(punch, Mathf.Clamp01(amount)); }
+        public void Twang(Vector3 direction, float amount)
+        {
+            twang = Mathf.Max(twang, Mathf.Clamp01(amount));
+            if (direction.sqrMagnitude > 0.0001f) twangAxis = direction.normalized;
+        }
         const float StrikeSpeed = 26f;
 
         // A throw's tangent raised by the camera's casting elevation (degrees).
@@ -150,8 +163,10 @@ namespace Torrinex
         public bool Braking => Primary != null && Primary.Braking;
         public bool Freezing => Braking && Speed < 0.5f;
         public bool ImpulsePull => tuning.ImpulsePull;
-        public bool Pushed { get; private set; }
-        public bool PullPressed => Primary != null && Primary.Pulling;
+        // A caster's pull engaging (true) or letting go (false), and a push's change of velocity.
+        public event Action<WizardMotor, bool> PullPressed;
+        public event Action<WizardMotor, Vector3> Pushed;
+        internal void RaisePull(WizardMotor who, bool engaged) => PullPressed?.Invoke(who, engaged);
         public float Reserve(WizardMotor who) => CasterOf(who)?.Energy ?? 0f;
 
         // ---- energy and heat ----
@@ -235,9 +250,9 @@ namespace Torrinex
             Body.mass = 0.5f;
             Body.collisionDetectionMode = CollisionDetectionMode.ContinuousDynamic;
             var sphere = gameObject.GetComponent<SphereCollider>() ?? gameObject.AddComponent<SphereCollider>();
-            sphere.radius = 0.5f;
-            transform.localScale = Vector3.one * Radius * 2f;
-            visual = transform;
+            sphere.radius = Radius;
+            visual = transform.childCount > 0 ? transform.GetChild(0) : null;
+            if (visual != null) visual.localScale = Vector3.one * Radius * 2f;
             glow = new GameObject("Ember glow").AddComponent<Light>();
             glow.transform.SetParent(transform, false);
             glow.color = new Color(1f, 0.55f, 0.2f);
@@ -266,9 +281,7 @@ namespace Torrinex
         public void Step(float dt)
         {
             Refresh();
-            Pushed = false;
-            Punch = Mathf.Max(0f, Punch - dt * 4f);
-            Twang = Mathf.Max(0f, Twang - dt * 4f);
+            UpdateVisual(dt);
             Heat = HeatOn ? Mathf.Clamp01(Heat + (Owner != null ? tuning.heatHoldRate : -tuning.heatLooseCool) * dt) : 0f;
             foreach (SyriNorer caster in casters.Values) caster.Step(dt);
             if (Owner != null)
@@ -288,6 +301,16 @@ namespace Torrinex
             v += Vector3.down * gravity * dt;
             v *= Mathf.Max(0f, 1f - tuning.emberDrag * dt);
             Body.linearVelocity = Vector3.ClampMagnitude(v, tuning.maxEmberSpeed);
+        }
+
+        void UpdateVisual(float dt)
+        {
+            punch = Mathf.Max(0f, punch - dt * 4f);
+            twang = Mathf.Max(0f, twang - dt * 3f);
+            if (visual == null) return;
+            float shiver = twang * 0.15f * Mathf.Sin(Time.time * 60f);
+            Vector3 scale = Vector3.one * (Radius * 2f * (1f + 0.25f * punch));
+            visual.localScale = scale + twangAxis * (shiver * Radius * 2f);
         }
 
         // ---- what a caster does to the ember ----
@@ -347,8 +370,10 @@ namespace Torrinex
             CasterOf(who)?.Lock(tuning.duelRecatchDelay);
             if (thrown)
             {
+                Vector3 before = Body.linearVelocity;
                 Body.linearVelocity = Vector3.ClampMagnitude(ReleaseVelocity(who), tuning.maxEmberSpeed);
                 ImpulseApplied?.Invoke(who, ImpulseAction.Push, Body.linearVelocity);
+                Pushed?.Invoke(who, Body.linearVelocity - before);
             }
             if (world != null && world.Trials != null) world.Trials.RegisterStrike(who, false);
         }
@@ -373,7 +398,7 @@ namespace Torrinex
             LastThrower = who;
             Body.linearVelocity = PredictedStrikeVelocity(who);
             StrikeHits++;
-            Punch = 1f;
+            Punch(1f);
             caster.StrikeCue = StrikeFeedback.Hit;
             world?.Trials?.RegisterStrike(who, brokeHold);
         }
@@ -389,7 +414,6 @@ namespace Torrinex
 
         void OnCollisionEnter(Collision collision)
         {
-            Twang = Mathf.Clamp01(collision.relativeVelocity.magnitude / 20f);
             if (world == null || world.Trials == null) return;
             world.Trials.Contact(collision);
             world.Trials.DuelFloorContact(collision);
@@ -432,7 +456,9 @@ namespace Torrinex
             BurnRemaining = Mathf.Max(0f, BurnRemaining - dt);
             WizardInput input = Wizard.input;
             bool control = input != null && !input.Paused && !Wizard.Downed && !Wizard.Parked;
+            bool was = Pulling;
             Pulling = control && input.Pull > 0.5f;
+            if (Pulling != was) ember.RaisePull(Wizard, Pulling);
             Braking = control && input.Push > 0.5f;
             if (!Pulling && !Braking)
             {
