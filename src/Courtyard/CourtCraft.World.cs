@@ -89,9 +89,9 @@ namespace Torrinex
         // A piece's name in the scene.
         static string Piece(string name) => name;
 
-        // A box under `parent`: solid ones collide.
-        GameObject Block(Transform parent, string name, Vector3 position, Vector3 size, Material material, bool solid = true) =>
-            ShapeKit.Box(name, parent, position, size, material, solid);
+        // A box under `parent`, with a collider unless told otherwise.
+        GameObject Block(Transform parent, string name, Vector3 position, Vector3 size, Material material, bool collider = true) =>
+            ShapeKit.Box(name, parent, position, size, material, collider);
 
         // A hanging banner on a short pole; its cloth sways.
         PennantSway Banner(Transform parent, Vector3 at, Material cloth, float length, Material trim = null)
