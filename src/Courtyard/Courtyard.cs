@@ -152,7 +152,10 @@ namespace Torrinex
             Craft = gameObject.AddComponent<CourtCraft>();
             Craft.world = this;
             Ember = BuildEmber("Ember", null);
-            BuildSeats(Mathf.Clamp(GameSession.SessionSeats, 2, 12));
+            // Online rooms bring their seat count and this machine's seat; offline play seats up to 3v3.
+            bool online = SecondPlayer == SecondPlayerMode.Remote;
+            BuildSeats(online ? Mathf.Clamp(GameSession.SessionSeats, 2, 12) : Teams.MaxSeats);
+            LocalSeat = online ? Mathf.Clamp(GameSession.SessionSeat, 0, Seats - 1) : 0;
 
             Trials = gameObject.AddComponent<TrialChamber>();
             Trials.world = this;
