@@ -239,7 +239,8 @@ namespace Torrinex
             float accel = OnSolidGround
                 ? (wish.sqrMagnitude > 0.01f ? tuning.stakesRunAcceleration : tuning.stakesBrakeAcceleration)
                 : tuning.stakesRunAcceleration * 0.35f;
-            if (!Dashing) flat = Vector3.MoveTowards(flat, target, accel * dt);
+            // In freestyle flight the stick steers the body's attitude, not a run.
+            if (!Dashing && !FreestyleFlight) flat = Vector3.MoveTowards(flat, target, accel * dt);
             if (wish.sqrMagnitude > 0.01f && !FreestyleFlight)
                 transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(wish), tuning.stakesTurnLimit * dt);
 
