@@ -62,6 +62,20 @@ namespace Torrinex
             dialogFocus.First();
             input.Select();
             input.ActivateInputField();
+
+            char KeyboardText(int index)
+            {
+                const string letters = "1234567890qwertyuiopasdfghjkl@zxcvbnm._-";
+                const string marks = "1234567890!#$%&'*+/=?^`{|}~()[]<>:;,-_\"\\";
+                char c = (symbols ? marks : letters)[index];
+                return uppercase ? char.ToUpperInvariant(c) : c;
+            }
+
+            void RebuildKeyboard()
+            {
+                for (int index = 0; index < keys.Length; index++)
+                    keys[index].GetComponentInChildren<Text>().text = KeyboardText(index).ToString();
+            }
         }
 
         private bool UpdateMenuKeyboard()
@@ -498,7 +512,7 @@ namespace Torrinex
                 title = LocalizationCatalog.Party;
                 sub = LocalizationCatalog.Empty;
                 shownJourney = LocalizationCatalog.Empty;
-                Add(LocalizationCatalog.BackToHall, LocalizationCatalog.Empty, () => ShowRoot());
+                Add(LocalizationCatalog.BackToHall, LocalizationCatalog.Empty, () => ShowRoot(MenuPage.Home));
                 return;
             }
 

@@ -27,7 +27,7 @@ namespace Torrinex
             Quaternion rotation = dialogRig != null ? dialogRig.localRotation : Quaternion.Euler(0f, 155f, 0f);
             RectTransform content = ShopShowcase(item, true, () => TryShopLook(item));
             if (dialogRig != null) dialogRig.localRotation = rotation;
-            ShopHeaderWallet(content, item);
+            ShopHeaderWallet(content, item, false);
             Label(content, "Wear it now?", 620f, shopDetailsY, 492f, ChipHeight, 24, Paper, true);
             string change = WardrobeSets.ChangeHint(item, inventory.Profile.equipped, inventory.Find);
             Label(content, change ?? "This replaces the costume you're wearing now.", 620f, shopDetailsY + 48f, 492f, 54f, 18, Muted);
@@ -337,7 +337,7 @@ namespace Torrinex
         {
             skyBoard = null; skyPage = 0;
             Navigate(MenuPage.SkyLeaderboard);
-            LoadSkyLeaderboard();
+            loadSkyLeaderboard();
         }
 
         async void LoadSkyLeaderboard()
@@ -408,7 +408,7 @@ namespace Torrinex
             foreach (string group in new[] { "rooms", "weather", "combat", "skills", "lessons", "ui", "shop", "board", "wardrobe", "other" })
             {
                 int slots = sound.SoundEvents.Count(s => s.group == group);
-                Add(group, group == "other" ? caa.eei.abb() : slots + caa.eei.abB(), () => { soundGroup = group; MenuSound.Move(); BuildPage(); },
+                Add(group, group == "other" ? caa.eei.abb() : slots + caa.eei.abB(), () => { soundGroup = group; MenuSounds.Move(); BuildPage(); },
                     slots.ToString(), slots == 0);
             }
         }
@@ -419,7 +419,7 @@ namespace Torrinex
             {
                 string id = slot.id; int variants = sound.Variations(id).Length;
                 Add(slot.label, sound.Revision(id)?.label ?? (sound.Clip(id) == null ? caa.eei.abc() : caa.eei.abC()),
-                    () => { MenuSound.Move(); OpenSoundSlot(id); }, variants > 1 ? variants + caa.eei.abE() : sound.Clip(id) == null ? caa.eei.abd() : caa.eei.abD(), false);
+                    () => { MenuSounds.Move(); OpenSoundSlot(id); }, variants > 1 ? variants + caa.eei.abE() : sound.Clip(id) == null ? caa.eei.abd() : caa.eei.abD(), false);
             }
         }
     }

@@ -198,9 +198,10 @@ namespace Torrinex
             }
             if(desired==publishedTag&&key==publishedKey&&
                 (desired!=Spectating.LiveTag||Time.unscaledTime<listingRefreshAt))return;
-            publishingListing=true;PublishListing(session,desired,key,summary);
+            publishingListing=true;PublishListing(session,desired,summary,key);
         }
 
+#if LEFT_OUT_DUPLICATE // another copy of PublishListing: the build keeps Torrinex.Blitz/Runtime/Online/OnlineRoom.Sessions.cs's
         async Task PublishListing(ISession target,string tag,string key,string summary)
         {
             try
@@ -238,6 +239,7 @@ namespace Torrinex
             }
             finally { publishingListing=false; }
         }
+#endif
 
         void ResetListing()
         {

@@ -263,7 +263,7 @@ namespace Torrinex {
             SparringFallback.End();
             ReturnHome();
             onlineOrigin = MenuPage.Play;
-            StartTeamSearch(false, 1);
+            FindTeamMatch(false, 1);
         }
 
         private void BuildStakesGuide() {
@@ -371,7 +371,7 @@ namespace Torrinex {
             catch (Exception error) { UnityEngine.Debug.LogWarning(C.ReplayReadFailed + error.Message); }
             if (run == null)
                 Confirm(C.ReplayUnavailableTitle, C.ReplayUnavailableText, () => { });
-            else { trialBoardVersion = version; StartCoroutine(PlayTrialRun(run, id, back)); }
+            else { trialBoardVersion = version; StartCoroutine(PlayReplay(run, id, back)); }
         }
 
         private string CurrentTrialVersion => TrialVersion.Of(world).Label;
@@ -383,7 +383,7 @@ namespace Torrinex {
                 trialVersionsRevision = PlayFabAccount.Instance.Revision;
             }
             if (trialVersions == null && !trialVersionsLoading && trialVersionsError == null
-                && PlayFabAccount.Instance.SignedIn) LoadTrialVersions();
+                && PlayFabAccount.Instance.SignedIn) loadTrialVersions();
         }
         private async void LoadTrialVersions() {
             var generation = PlayFabAccount.Instance.Revision;
@@ -468,7 +468,7 @@ namespace Torrinex {
             trialBoardVersion = version ?? TrialVersion.Of(world);
             trialBoardId = id; trialBoardPage = 0; trialBoard = null;
             Navigate(MenuPage.TrialLeaderboard, id / 3);
-            LoadTrialLeaderboard();
+            loadTrialLeaderboard();
         }
         private async void LoadTrialLeaderboard() {
             var id = trialBoardId;
