@@ -81,6 +81,19 @@ namespace Torrinex
             End(Winner >= 0 ? Winner : score0 == score1 ? -1 : score0 > score1 ? 0 : 1);
         }
 
+        // A replica's clock and result from the host's snapshot.
+        public void ApplyNetwork(float remaining, float overtimeElapsed, int flags, int winner)
+        {
+            Elapsed = Mathf.Max(0f, Length - remaining);
+            OvertimeElapsed = overtimeElapsed;
+            LastPlay = (flags & LastPlayFlag) != 0;
+            Overtime = (flags & OvertimeFlag) != 0;
+            Deciding = (flags & DecidingFlag) != 0;
+            Finished = (flags & FinishedFlag) != 0;
+            EndedByMercy = (flags & MercyFlag) != 0;
+            Winner = winner;
+        }
+
         public void Forfeit(int winner) { EndedByMercy = false; End(winner); }
 
         void End(int winner)

@@ -190,6 +190,35 @@ namespace Torrinex
             SyriNorer caster = CasterOf(who);
             if (caster != null) caster.Energy = Mathf.Min(tuning.ConcentrationCapacity, caster.Energy + amount);
         }
+        // The ember in a snapshot: where it is, who holds it (a seat, or -1), its state flags.
+        const int SuspendedFlag = 1, FrozenFlag = 2;
+        public NetworkEmberState CaptureNetworkState() => new NetworkEmberState
+        {
+            position = Body.position,
+            velocity = Body.linearVelocity,
+            owner = world != null ? world.SeatOf(Owner) : -1,
+            flags = (Suspended ? SuspendedFlag : 0) | (Freezing ? FrozenFlag : 0),
+            challenges = HoldSnaps,
+        };
+
+        public void ApplyNetworkState(NetworkEmberState state)
+        {
+            Body.position = state.position;
+            transform.position = state.position;
+            Body.linearVelocity = state.velocity;
+            WizardMotor owner = world != null ? world.Seat(state.owner) : null;
+            if (owner != Owner)
+            {
+                if (owner != null) { LastThrower = null; heldSince = Time.time; }
+                else if (Owner != null) LastThrower = Owner;
+                Owner = owner;
+            }
+            Suspended = (state.flags & SuspendedFlag) != 0;
+            HoldSnaps = state.challenges;
+        }
+
+        internal void ApplyNetworkEnergy(WizardMotor who, NetworkMotorState state) => ApplyState(who, state);
+
         // A wizard's casting state from the network (the host's word on energy and guard).
         void ApplyState(WizardMotor who, NetworkMotorState state)
         {
@@ -274,7 +303,8 @@ namespace Torrinex
 
         void FixedUpdate()
         {
-            if (NetworkReplica || tuning == null || NetworkSimulation.Manages(this)) return;
+            // A replica takes the host's snapshots; the host and offline play step here.
+            if (NetworkReplica || tuning == null) return;
             Step(Time.fixedDeltaTime);
         }
 
@@ -436,14 +466,14 @@ namespace Torrinex
         public int GuardHits { get; internal set; }
         internal float StrikeReadyAt, StrikeUntil;
         internal bool Whiffed;
-        uint strikeSeen;
+        int strikeSeen;
 
         public SyriNorer(Ember ember, WizardMotor wizard)
         {
             this.ember = ember;
             Wizard = wizard;
             Energy = ember.tuning.ConcentrationCapacity;
-            strikeSeen = wizard.input != null ? wizard.input.LocalStrikePressSequence : 0u;
+            strikeSeen = wizard.input != null ? wizard.input.LocalStrikePressSequence : 0;
         }
 
         public bool Held => ember.Owner == Wizard;

@@ -50,8 +50,6 @@ namespace Torrinex
     // 0 is the "no override" value of the prompt settings.
     public enum PromptDevice { Generic, Keyboard, KeyboardMouse, Xbox, PlayStation3, PlayStation4, PlayStation5, Auto }
 
-    public enum PlayActivity { Ranked, Quick, Parties, Bots, FreePlay, Trials, Tutorial, Local }
-
     public enum TrainingCourse { Basics, Advanced }
 
     public enum StrikeFeedback { None, Swing, Hit, Knocked, Nudge, Held, Miss, Cooldown, Recovering }

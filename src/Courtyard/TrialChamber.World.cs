@@ -86,6 +86,21 @@ namespace Torrinex
         // Whether an earlier record set holds a score for the trial.
         public bool HasLegacyScore(int index, int set) => PreviousBest(index, set) > 0f;
 
+        // A replica takes the score, the clock and the kickoff from the host's snapshot.
+        public void ApplyNetworkScore(NetworkWorldState state)
+        {
+            DuelScore[0] = state.hostScore;
+            DuelScore[1] = state.guestScore;
+            LastGoalSpeed = state.goalSpeed;
+            bool wasFinished = Match.Finished;
+            Match.ApplyNetwork(state.matchRemaining, state.overtimeElapsed, state.matchFlags, state.matchWinner);
+            networkClockRunning = !Match.Finished && !Match.LastPlay && state.kickoffRemaining <= 0f;
+            networkClockAt = Time.time;
+            if (state.kickoffRemaining > 0f) kickoffUntil = NetworkSimulation.Now + state.kickoffRemaining;
+            if (state.cueId != NetworkCueId) NetworkCueId = state.cueId;
+            if (Match.Finished && !wasFinished) world.GetComponent<MatchExperience>()?.Complete();
+        }
+
         // ---- the commons' personal notices (one per seat, sent to that seat's HUD) ----
         public static CommonsNotice[] CreatePersonalNotices()
         {

@@ -44,9 +44,9 @@ namespace Torrinex
         public bool RecallPressed { get; private set; }
         public bool CheckpointPressed { get; private set; }
         public Vector3? NetworkAim { get; private set; }
-        public uint LocalDashPressSequence { get; private set; }
-        public uint LocalStrikePressSequence { get; private set; }
-        public uint LocalBrakePressSequence { get; private set; }
+        public int LocalDashPressSequence { get; private set; }
+        public int LocalStrikePressSequence { get; private set; }
+        public int LocalBrakePressSequence { get; private set; }
 
         bool jumpQueued;
         public bool JumpQueued => jumpQueued;
@@ -108,7 +108,10 @@ namespace Torrinex
             SetPull(frame.pull);
             Push = frame.stop;
             JumpHeld = (frame.buttons & NetworkButtons.Jump) != 0;
-            if (jumpPressed) jumpQueued = true;
+            if (jumpPressed || frame.jumps != seenJumps) jumpQueued = true;
+            ShovePressed = frame.shoves != seenShoves;
+            RecallPressed = frame.recalls != seenRecalls;
+            seenJumps = frame.jumps; seenShoves = frame.shoves; seenRecalls = frame.recalls;
             SprintHeld = (frame.buttons & NetworkButtons.Sprint) != 0;
             GlideHeld = (frame.buttons & NetworkButtons.Glide) != 0;
             FreeAirRollHeld = (frame.buttons & NetworkButtons.FreeAirRoll) != 0;
@@ -126,6 +129,8 @@ namespace Torrinex
 
         public void ApplySimulationInput(NetworkInputFrame frame, bool jumpPressed, bool pullStarted, bool live) =>
             FeedNetwork(frame, jumpPressed, pullStarted, live);
+
+        uint seenJumps, seenShoves, seenRecalls;
 
         // Set by network and simulated frames: Move is then a ground direction in world axes.
         public bool MoveInWorld { get; private set; }

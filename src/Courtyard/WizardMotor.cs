@@ -69,7 +69,7 @@ namespace Torrinex
         public DashFeedback DashCue { get; private set; }
         public Vector3 DashDirection { get; private set; }
         float dashUntil, dashReadyAt;
-        uint dashSeen;
+        int dashSeen;
 
         // ---- tackle ----
         public float TackleCharge { get; private set; }
@@ -190,8 +190,8 @@ namespace Torrinex
         // ---- the tick ----
         void FixedUpdate()
         {
+            // A replica body takes the host's snapshots; the network feeds the others' input.
             if (Parked || NetworkReplica || tutorialMotion || tuning == null || input == null) return;
-            if (NetworkSimulation.Manages(this)) return;
             Step(Time.fixedDeltaTime);
         }
 
@@ -432,7 +432,9 @@ namespace Torrinex
         public NetworkMotorState CaptureNetworkState() => new NetworkMotorState
         {
             position = transform.position,
+            rotation = transform.rotation,
             velocity = Velocity,
+            parked = (byte)(Parked ? 1 : 0),
             energy = ember != null ? ember.EnergyOf(this) : 0f,
             air = Air,
             downed = DownedRemaining,
@@ -445,6 +447,30 @@ namespace Torrinex
             tacklePhase = TackleCharging ? 1 : TackleLunging ? 2 : TackleRecoveryRemaining > 0f ? 3 : 0,
             guardHits = ember != null ? ember.GuardHitsRemaining(this) : 0,
         };
+
+        // A replica body takes the host's state.
+        public void ApplyNetworkState(NetworkMotorState state)
+        {
+            transform.SetPositionAndRotation(state.position, state.rotation);
+            Velocity = state.velocity;
+            Air = state.air;
+            ContactHeat = state.heat;
+            InjuryRemaining = state.injury;
+            DownedRemaining = state.downed;
+            staggerRemaining = state.stagger;
+            landingRecovery = state.landingRecovery;
+            lastTackle = Time.time - state.shoveAgo;
+            TackleDirection = state.tackleDirection;
+            TackleCharging = state.tacklePhase == 1;
+            if (state.tacklePhase == 2 && !TackleLunging) lungeUntil = Time.time + 0.2f;
+            bool parked = state.parked != 0;
+            if (parked != Parked)
+            {
+                Parked = parked;
+                foreach (Collider c in GetComponents<Collider>()) c.enabled = !parked;
+            }
+            if (ember != null) ember.ApplyNetworkEnergy(this, state);
+        }
 
         // Knocked down: thrown by the impulse and out of control for a while.
         public void Knock(Vector3 impulse, float seconds)
