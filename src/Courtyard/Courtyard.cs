@@ -299,6 +299,7 @@ namespace Torrinex
         public static void ApplySchemeDefaults(MagicTuning tuning, ControlScheme scheme)
         {
             if (scheme == ControlScheme.Auto) scheme = Ruleset.DefaultScheme;
+            else if (scheme == ControlScheme.Cycle) scheme = Ruleset.NextInRotation();
             tuning.stakes = scheme == ControlScheme.Stakes;
             tuning.freestyle = scheme == ControlScheme.Freestyle;
             tuning.impulse = scheme == ControlScheme.Impulse;

@@ -25,8 +25,9 @@ namespace Torrinex
     // Saved by number in reports and settings.
     public enum ArenaField { Court, Classic = Court, Forest, Kingdom }
 
-    // Parsed by name from configurations.
-    public enum ControlScheme { Stakes, Freestyle, Impulse, Hearth, Intercept, Classic, Auto }
+    // Parsed by name from configurations. Cycle is a room rule (the court rotates the scheme each
+    // game) and Auto the configured default; neither is a scheme of its own.
+    public enum ControlScheme { Stakes, Freestyle, Impulse, Hearth, Intercept, Classic, Cycle, Auto }
 
     // Tiers go by index: 0-11 Easy, 12-18 Regular, 19-22 Hard, 23 Summit.
     public enum CourtGoal

@@ -49,6 +49,17 @@ namespace Torrinex
             : tuning.intercept ? ControlScheme.Intercept
             : ControlScheme.Classic;
 
+        // The scheme a rotating court plays next: each game the one after the last.
+        const string RotationKey = "Torrinex.Ruleset.Rotation";
+        public static ControlScheme NextInRotation()
+        {
+            Enum.TryParse(PlayerPrefs.GetString(RotationKey, ""), out ControlScheme last);
+            ControlScheme next = Cycle(last, 1);
+            PlayerPrefs.SetString(RotationKey, next.ToString());
+            PlayerPrefs.Save();
+            return next;
+        }
+
         public static ControlScheme Cycle(ControlScheme scheme, int direction)
         {
             int i = Array.IndexOf(Cycled, scheme);
