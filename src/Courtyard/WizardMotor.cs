@@ -19,6 +19,8 @@ namespace Torrinex
         public OrbitCamera view;
         public WizardAppearance appearance;
         public Ember ember;
+        // The wardrobe's rig that dresses this wizard.
+        public WearableRig rig => GetComponentInChildren<WearableRig>();
 
         // ---- kinematic state ----
         public Vector3 Velocity { get; private set; }
