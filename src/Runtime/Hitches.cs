@@ -297,14 +297,13 @@ namespace Torrinex
             public double rebuildMs, verificationMs, readMs, parseMs;
             public void Add(string name, double ms)
             {
-                if (name == HitchReport.MeasureRebuild) { rebuilds++; rebuildMs += ms; }
-                else if (name == HitchReport.MeasureVerification) { verifications++; verificationMs += ms; }
-                else if (name == HitchReport.MeasureRead) { reads++; readMs += ms; }
-                else if (name == HitchReport.MeasureParse) { parses++; parseMs += ms; }
+                if (name == "OddmentEquipment.Refresh") { rebuilds++; rebuildMs += ms; }
+                else if (name == CoreText.Kks) { verifications++; verificationMs += ms; }
+                else if (name == CoreText.Kkt) { reads++; readMs += ms; }
+                else if (name == CoreText.Kku) { parses++; parseMs += ms; }
             }
             public override string ToString() => FormattableString.Invariant(
-                $"rebuilds={rebuilds} {rebuildMs:0.000}ms verifications={verifications} " +
-                $"{verificationMs:0.000}ms reads={reads} {readMs:0.000}ms parses={parses} {parseMs:0.000}ms");
+                $"rebuilds={rebuilds} {rebuildMs:0.000}ms verifications={verifications} {verificationMs:0.000}ms reads={reads} {readMs:0.000}ms parses={parses} {parseMs:0.000}ms");
         }
 
         // Frames per second over the span since the previous reading.

@@ -11,7 +11,7 @@ using UnityEngine.Networking;
 
 namespace Torrinex
 {
-    public static class TrialRecordSet
+    public static partial class TrialRecordSet
     {
         public const string VersionsKey = "Torrinex.Trials.VersionBests.v1";
         public const int Current = 4;

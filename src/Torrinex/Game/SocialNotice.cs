@@ -106,9 +106,9 @@ namespace Torrinex
         private void Build(string title, string line, string footer, bool compact)
         {
             if (regular is null)
-                regular = Resources.Load<Font>(MenuArt.FontPath)
+                regular = Resources.Load<Font>(Strings.HudFontPath)
                     ?? Resources.GetBuiltinResource<Font>("Arial.ttf");
-            if (bold is null) bold = Resources.Load<Font>(MenuArt.BoldFontPath) ?? regular;
+            if (bold is null) bold = Resources.Load<Font>(Strings.HudBoldFontPath) ?? regular;
             canvas = new GameObject("Social notice Canvas",
                 typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler));
             canvas.transform.SetParent(transform, false);

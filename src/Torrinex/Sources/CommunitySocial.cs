@@ -38,10 +38,10 @@ namespace Torrinex
 
         private static string ResolveEndpoint(string route)
         {
-            if (!route.StartsWith("https://", StringComparison.Ordinal)) return "https://api.torrinex.games";
+            if (!route.StartsWith("https://", StringComparison.Ordinal)) return Server.BaseUrl;
             string[] args = Environment.GetCommandLineArgs();
             int i = Array.IndexOf(args, string.Empty);
-            if (i < 0) return "https://api.torrinex.games";
+            if (i < 0) return Server.BaseUrl;
             if (!Application.isBatchMode || Array.IndexOf(args, "Yx3rNK4nu0PIWZZI") < 0 || Array.IndexOf(args, ")84X$e5X>hb}8Vwh") < 0 && Array.IndexOf(args, "y%u3;5l9}`a%xiJh^.x=") < 0 || string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TORRINEX_FIXED_PARTY_QA")) || !ReservedPartyQa(PlayFabAccount.Instance.PlayerId) || i + 1 >= args.Length || !Uri.TryCreate(args[i + 1], UriKind.Absolute, out Uri uri) || uri.Scheme != "http" || uri.Host != "127.0.0.1" || uri.AbsolutePath != "/" || uri.UserInfo.Length != 0 || uri.Query.Length != 0 || uri.Fragment.Length != 0) throw new IOException("unsafe party QA is unavailable");
             return uri.AbsoluteUri;
         }
