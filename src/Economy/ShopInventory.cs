@@ -33,6 +33,7 @@ namespace Torrinex
         ShopCampaign Campaign { get; }
         /// <summary>The clock the campaign's sale window is judged by.</summary>
         DateTimeOffset CampaignNow { get; }
+        bool Owns(string id);
         bool OwnsCampaignOutfit(string id);
         Task<string> BuyCampaignOutfit(string id, int expectedPrice);
         Task<string> BuyCampaignCollection(int expectedPrice);

@@ -20,6 +20,8 @@ namespace Torrinex
         public const string GraphicsKey = "Torrinex.Graphics.v1";
         public const string PortableGraphics = "graphics.portable.v1";
         const int MaximumBlobCharacters = 60000;
+        // The digits of a hash (GameConfiguration.Hash writes lowercase hex).
+        public const string Hexadecimal = "0123456789abcdef";
         static readonly string[] TrialPrefixes = { "", Records.OnlineKey, Records.ReplayKey, Records.SectorOnlineKey, Records.SectorReplayKey, Records.LevelWarpKey, Records.LapWarpKey };
         static readonly ISettingsStore prefs = new PlayerPrefsStore();
         static int pushGeneration;

@@ -318,7 +318,7 @@ namespace Torrinex
                         Add("Leave Convocation", HomeSupport.LeaveConvocationDetail, SaveConfigurationPublish,
                             world.Networked ? HomeSupport.LeaveConvocationBusy : "", world.Networked || lockedHere);
                         Add(HomeSupport.ConvocationHistoryTitle, HomeSupport.ConvocationHistoryDetail,
-                            OpenConfigurationHistory, SettingsHistory.Entries.Count + "/" + SettingsHistory.Limit, world.Networked || lockedHere);
+                            OpenConfigurationHistory, SettingsHistory.Entries.Count + "/" + SettingsHistory.Capacity, world.Networked || lockedHere);
                         Add(HomeSupport.SettingsHistoryTitle, HomeSupport.SettingsHistoryDetail, OnSettingsHistoryChosen,
                             lockedHere ? HomeSupport.ConvocationBusy : "", lockedHere);
                         Add(HomeSupport.PhysicsDefaultsTitle, HomeSupport.PhysicsDefaultsDetail, OnResetPhysicsChosen);

@@ -17,7 +17,7 @@ namespace Torrinex
         [Serializable] public sealed class Body { public string id; }
         [Serializable] public sealed class NamedRequest { public string name; }
         [Serializable] public sealed class SearchQuery { public string query; }
-        [Serializable] public sealed class SearchResult { public string status; public Identity[] players; }
+        [Serializable] public sealed class SearchResult { public const string Throttled = "throttled"; public string status; public Identity[] players; }
         [Serializable] public sealed class Identity { public string id; public string name; }
         [Serializable] public sealed class RequestResult { public string status; public string id; public string name; }
         [Serializable] public sealed class Overview { public string status; public long observedAt; public Player[] players; }
