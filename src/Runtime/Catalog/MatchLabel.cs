@@ -2,6 +2,9 @@ using UnityEngine;
 
 namespace Torrinex
 {
+    // What kind of match a label names: practice alone, a bot, a local or online game of some kind.
+    public enum MatchLabelKind { Practice, Bot, Local, Private, Quick, Ranked, Party, Cup }
+
     // The match screen used to show the size and venue as two unrelated chips; a player should
     // not have to reconstruct "what am I watching" from two fragments. This composes them into
     // one descriptive line, shared by the opening intro and the post-match result.

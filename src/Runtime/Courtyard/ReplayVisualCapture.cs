@@ -192,7 +192,7 @@ namespace Torrinex
                         position = pulse.position - TrialChamber.Origin,
                         rotation = pulse.rotation,
                         scale = pulse.lossyScale,
-                        color = block.GetColor(TrialMaterials.ColorProperty)
+                        color = block.GetColor(Hex.BaseColor)
                     });
                 }
             }
@@ -284,8 +284,8 @@ namespace Torrinex
                 owner = owner,
                 system = index,
                 particles = values.ToArray(),
-                tint = material != null && material.HasProperty(TrialMaterials.ColorProperty)
-                    ? material.GetColor(TrialMaterials.ColorProperty) : Color.white
+                tint = material != null && material.HasProperty(Hex.BaseColor)
+                    ? material.GetColor(Hex.BaseColor) : Color.white
             };
         }
 

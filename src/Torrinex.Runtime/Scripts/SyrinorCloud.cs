@@ -10,13 +10,40 @@ using UnityEngine.Networking;
 
 namespace Torrinex {
     public static class SyrinorCloud {
+        // The texts this class reads by key: e.bn(key) is the text filed under that key.
+        static class e {
+            internal static string bn(string key) => texts[key];
+            static readonly System.Collections.Generic.Dictionary<string, string> texts = new System.Collections.Generic.Dictionary<string, string> {
+                ["39KD"] = "Cloud/CollectibleService", ["Uyon"] = "POST", ["ZXpKa"] = GameTerms.HttpContentTypeHeader,
+                ["Uydv"] = GameTerms.JsonContentType, ["ZXpKZ/k9"] = "X-PlayFab-SessionTicket",
+                ["UhAzK09hFhdmMWYnVTF+PiY/ZQ=="] = "/casting/profile", ["UhAzK09gFAUnN296dTFzOw=="] = "/casting/file",
+                ["URPMOycA"] = "/casting/public", ["URPMHSdI"] = "/casting/public-file",
+                ["pls="] = "Sign in to use the casting service.", ["NBc8KkU="] = GameTerms.SyrinorResponseTooLargeFailure,
+                ["AiE/K09gAxpxHCVpVDp3OiU="] = "The account changed while the casting request was in flight.",
+                ["QypIAns="] = "unavailable", ["QmV2Ik8hERxxegI4PSYzEW4="] = "HTTP ", ["Bz1w"] = "P",
+                ["RQgvLUABUwY8f3ltWm0x"] = "The casting profile was invalid.", ["EC5DCgM8p0J0GmN0fi4EJA=="] = GameTerms.SyrinorInvalidResponseFailure,
+                ["VQ8="] = SyrinorJob.ReadyForViewing, ["MSA/OQ=="] = GameTerms.SyrinorComplete, ["EBIgIw=="] = GameTerms.SyrinorDownloaded,
+                ["URweOqWPGQs="] = GameTerms.SyrinorAccepted, ["URweOrjBX2EwM280AQ=="] = GameTerms.SyrinorReviewing,
+                ["Dx8kPA=="] = GameTerms.SyrinorCheckingFulfillment, ["IBwESksvMmdNK3ggBA=="] = GameTerms.SyrinorWaitingForStitch,
+                ["CS5DEHwwHl4="] = GameTerms.SyrinorBuilding, ["IBwETks4XAM2"] = GameTerms.SyrinorVerifying, ["EjA8NQ=="] = GameTerms.SyrinorForming,
+                ["ShRGNA=="] = SyrinorJob.HardFail, ["Bhg9PQ=="] = SyrinorJob.Live,
+                ["NQ=="] = GameTerms.SyrinorAssetPrefix, ["JA=="] = GameTerms.CastingRecipeName, ["GBE="] = GameTerms.SyrinorShelfSlotValue,
+                ["EQA="] = GameTerms.CastingCloudDefaultTitle, ["GB06PBIGIw=="] = "Shared Syrinor", ["IhsmPA=="] = GameTerms.SyrinorProducedOrigin,
+                ["IhsmIEo3GQwlEzMuNh8="] = GameTerms.SyrinorProducedDescription, ["dDB0UHo="] = "-", ["QA=="] = "",
+                ["NQgvOk8XQ1gxKmRlGW4kImg2ZQ=="] = GameTerms.SyrinorArtworkUnrecordedFailure,
+                ["NSYyJA=="] = PolyPal.ReferenceCompatibility.Identity, ["JSFHFzAbSg=="] = "The casting manifest was invalid.",
+                ["NSc8PFZJFhVqNyc/ezEG"] = @"^[A-Za-z0-9_-]{1,64}\.(png|jpg|jpeg)$", ["IjAhN1hCOwopN3AyZjFs"] = "^[0-9a-f]{64}$",
+                ["NSc8PFZJF1d0ImxqNjAo"] = "A casting file entry was invalid.", ["NSc8PFZJF1d2IG1vPmMz"] = "A casting file did not match its manifest.",
+                ["NSc8PFZJF05oPHxtYQo5JA=="] = "A casting texture is missing from the manifest.",
+            };
+        }
         private static CollectibleServiceSettings settings;
         private static Oddment[] jpo = Array.Empty<Oddment>();
         private static CastingCloudProfile jpp = new CastingCloudProfile();
         private static CastingCloudProfile jpq = new CastingCloudProfile();
         public static CollectibleServiceSettings Settings => settings ??
             (settings = JsonUtility.FromJson<CollectibleServiceSettings>(
-                Resources.Load<TextAsset>(e.bn("39KD").b()).text));
+                Resources.Load<TextAsset>(e.bn("39KD")).text));
         public static bool PublicViewingEnabled => Settings.enabled &&
             Settings.url == caa.eei.Bbw();
         public static bool Enabled => PublicViewingEnabled && !Syrinoring.LocalRequested;
@@ -60,10 +87,10 @@ namespace Torrinex {
                 if (request.responseCode == 0 || request.responseCode >= 500L ||
                     request.responseCode == 429L)
                     ServiceHealth.Report("Casting/Request", route,
-                        request.responseCode == 429L ? ServiceHealth.Kind.Rate :
+                        request.responseCode == 429L ? ServiceHealth.Kind.RateLimited :
                             (request.error?.Contains(e.bn("QypIAns="),
                                 StringComparison.OrdinalIgnoreCase) ==true ?
-                                ServiceHealth.Kind.Outage : ServiceHealth.Kind.Rejected),
+                                ServiceHealth.Kind.Unavailable : ServiceHealth.Kind.Error),
                         request.responseCode == 0 ? request.error : e.bn("QmV2Ik8hERxxegI4PSYzEW4=") + request.responseCode);
                 string message = null;
                 try {
@@ -125,6 +152,19 @@ namespace Torrinex {
                 throw new IOException(e.bn("AiE/K09gAxpxHCVpVDp3OiU="));
             Profile = profile;
             Items = minted.ToArray();
+        }
+        // The wallet check's refresh: false when it failed or the account changed while it ran.
+        public static async Task<bool> RefreshBoundProfileAsync(int revision) {
+            if (!Enabled || PlayFabAccount.Instance.Revision != revision) return false;
+            try { await Refresh(); } catch (IOException) { return false; }
+            return PlayFabAccount.Instance.Revision == revision;
+        }
+        // Asks the service to queue again the casts paid for but never delivered; nothing is charged twice.
+        public static async void QueueRecoverableInkFromRoomKey() {
+            try {
+                await Request("/casting/recover", new CastingAssetRequest());
+                await Refresh();
+            } catch (IOException error) { Debug.LogWarning("Casting recovery failed: " + error.Message); }
         }
         private static string A(byte[] a) {
             using SHA256 b = SHA256.Create();
