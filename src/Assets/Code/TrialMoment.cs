@@ -206,7 +206,7 @@ namespace Torrinex
     }
 
     /// <summary>Compressed replays. Uploads are fire-and-forget.</summary>
-    public static class TrialReplays
+    public static partial class TrialReplays
     {
         public const int MaxBytes = 16 * 1048576;
         public static string RootOverride;
