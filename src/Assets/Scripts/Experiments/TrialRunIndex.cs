@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using UnityEngine;
 
 namespace Torrinex
@@ -60,6 +61,15 @@ namespace Torrinex
             if (File.Exists(file)) File.Replace(staged, file, null);
             else File.Move(staged, file);
             }
+
+        // Index, off the main thread: the history page lists runs while their answers are written.
+        public static Task<TrialRunSummary> Enrich(string runPath) => Task.Run(() => Index(runPath));
+
+        // The server's version bests without the legacy ones from before configurations had versions (version 0).
+        public static TrialVersionHistory ModernOnly(IEnumerable<TrialVersion> versions) => new TrialVersionHistory
+            {
+            versions = (versions ?? Enumerable.Empty<TrialVersion>()).Where(v => v != null && v.version > 0).ToList()
+            };
 
         // Safe where a write's failure is not the caller's problem: the disk can be full or go away.
         public static bool TryWrite(string runPath, TrialRunSummary summary)
