@@ -704,60 +704,10 @@ namespace Torrinex
 
         // ---------------------------------------------------------------- replays
 
-        sealed class ReplayEntry
-        {
-            public string path;
-            public MatchReplaySummary summary;
-            public bool unreadable;
-            public int seat;
-            public DateTime fileTime;
-            public IEnumerable<string> opponents = Array.Empty<string>();
-        }
-
-        /// <summary>The saved matches, newest first, with their index summaries (null until backfilled).</summary>
-        List<ReplayEntry> ReplayEntries(out string oddness)
-        {
-            oddness = null;
-            var entries = new List<ReplayEntry>();
-            string[] files;
-            try { files = MatchArchive.Files(); }
-            catch (Exception error) { oddness = error.Message; return entries; }
-            string account = PlayFabAccount.Instance.PlayerId;
-            foreach (string path in files)
-            {
-                var entry = new ReplayEntry { path = path, fileTime = File.GetLastWriteTimeUtc(path) };
-                try { entry.summary = ReplayIndex.ReadSidecar(path); }
-                catch (Exception) { entry.unreadable = true; }
-                if (entry.summary != null)
-                {
-                    entry.seat = ReplayFilter.Perspective(entry.summary, account);
-                    entry.opponents = ReplayFilter.Opponents(entry.summary, entry.seat, i => ReplayName(i), PlayerIdentity.Current);
-                }
-                entries.Add(entry);
-            }
-            return entries.OrderByDescending(e => e.fileTime).ToList();
-        }
-
-        static IEnumerable<ReplayEntry> Filtered(IEnumerable<ReplayEntry> entries, ReplayFilter filter) => entries.Where(e => Accepts(filter, e));
-
         void ChoiceList<T>(string name, string about, T[] options, Func<T> get, Action<ReplayFilter, T> set, Func<T, string> label) =>
             FilterChoice(ReplayEntries(out _), name, about, options, get, set, label);
 
         static string WithCount(string text, int count) => text + " (" + count + ")";
-
-        void ConfirmDeleteReplay(string path) => Confirm("Delete replay", Path.GetFileName(path) + " will be removed from this device.", async () =>
-        {
-            try { await MatchArchive.DeleteAsync(path); }
-            catch (Exception error) { ShowError(error.Message); return; }
-            if (this != null && IsOpen) BuildPage();
-        });
-
-        void BuildReplayExport(ref string title, ref string sub)
-        {
-            title = "Replay export";
-            sub = ReplayRenderJobs.Latest != null ? RenderJobStatus(ReplayRenderJobs.Latest) : "No exports yet.";
-            RefreshReplayExportPage();
-        }
 
         /// <summary>Plays the match just recorded in the replay player.</summary>
         void StartMatchReplay(MatchReplayData replay)
@@ -773,12 +723,6 @@ namespace Torrinex
             replayLibraryPage = 0;
             if (IsOpen) Navigate(MenuPage.ReplayLibrary);
             else ShowRoot(MenuPage.ReplayLibrary);
-        }
-
-        void SeekReplay(float seconds)
-        {
-            matchViewer.Seek(seconds);
-            UpdateReplayControls();
         }
 
         void UpdateReplayControls()
@@ -813,32 +757,6 @@ namespace Torrinex
             if (replayClipEnd != null) replayClipEnd.gameObject.SetActive(!replayWholeMatch);
         }
 
-        void SetReplayScope(bool wholeMatch)
-        {
-            replayWholeMatch = wholeMatch;
-            UpdateReplayControls();
-        }
-
-        void SaveReplayClip()
-        {
-            EnsureReplayExportFits();
-            int height = HighlightSizes[Mathf.Clamp(replayExportQuality, 0, HighlightSizes.Length - 1)].y;
-            matchViewer.ExportVideo(ReplayExportFrom, ReplayExportTo, height, replayExportFps, replayExportMov);
-            UpdateReplayControls();
-        }
-
-        void CancelReplayClip()
-        {
-            matchViewer.CancelExport();
-            UpdateReplayControls();
-        }
-
-        // The MOV container only carries the lower resolutions at 60 fps.
-        void EnsureReplayExportFits()
-        {
-            if (replayExportMov && replayExportQuality > 1) replayExportQuality = 1;
-        }
-
         void ShowReplayRecording() => ConfirmDialog("Recording", selectedReplay.frames.Any(f => f.hasVisuals)
             ? "This replay keeps every frame with its terrain snapshots."
             : "This replay keeps positions and events; live terrain snapshots were not recorded.", () => { }, "OK");
@@ -853,7 +771,6 @@ namespace Torrinex
         void ShowReplayResolutionMenu(Button button)
         {
             replayExportQuality = (replayExportQuality + 1) % ExportResolutionNames.Length;
-            EnsureReplayExportFits();
             button.GetComponentInChildren<Text>().text = ExportResolutionNames[replayExportQuality];
             UpdateReplayControls();
         }

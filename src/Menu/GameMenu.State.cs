@@ -78,7 +78,6 @@ namespace Torrinex
         static readonly string[] ShopTabs = { "All", "Outfits", "Embers", "Coins", "Wands", "Hats", "Cloaks", "Collars", "Left Bracers", "Right Bracers", "Tail Gems", "Campaign" };
         static readonly string[] SkinRowNames = { "Hue", "Tint", "Depth" };
         static readonly Vector2Int[] HighlightSizes = { new Vector2Int(1920, 1080), new Vector2Int(1080, 1920), new Vector2Int(1080, 1080) };
-        static readonly string[] ExportResolutionNames = { "720p", "1080p", "1440p" };
         static readonly (ControlScheme scheme, string description)[] RulesetList =
         {
             (ControlScheme.Freestyle, "Free movement; strikes aim where you look"),
@@ -121,7 +120,7 @@ namespace Torrinex
         bool cameraSaved;
         bool campaignFirstVisit;
         Button campaignPurchase;
-        GameAction capturingBinding;
+        GameAction? capturingBinding;
         int careerCardShown;
         List<Action<RectTransform>> careerCards = new();
         int careerRefreshRevision;
@@ -454,7 +453,6 @@ namespace Torrinex
         int replayExportFps;
         bool replayExportMov;
         int replayExportQuality;
-        string replayExportState = "";
         Text replayExportSummary;
         ReplayFilter replayFilter = new ReplayFilter();
         Text replayHint;

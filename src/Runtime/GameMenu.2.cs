@@ -356,6 +356,7 @@ namespace Torrinex
                     status, known != null && !party.IsConfirmed(p.id));
             }
         }
+#if LEFT_OUT_DUPLICATE // another copy of SearchPlayers: the build keeps Runtime/GameMenu.3.cs's
         async void SearchPlayers(string query)
         {
             if (query == null || query.Length != 4 || playerSearchBusy ||
@@ -390,6 +391,7 @@ namespace Torrinex
             if (IsOpen && Page == MenuPage.PlayerSearch)
                 BuildPage();
         }
+#endif
         void BuildPostLobby(OnlineRoom room)
         {
             PostCardAt(Is.PostLobbyTitle, 850f, 110f, 650f, 650f);

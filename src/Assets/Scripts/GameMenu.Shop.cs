@@ -146,6 +146,7 @@ namespace Torrinex {
             dialogFocus.First();
         }
 
+#if LEFT_OUT_DUPLICATE // another copy of EquipCampaignOutfit: the build keeps caa/tpz/cmb.cs's
         async void EquipCampaignOutfit(Oddment outfit) {
             if (CampaignShop is not { } provider || !provider.OwnsCampaignOutfit(outfit.id)) return;
             Oddment[] worn = CampaignPieces(outfit); if (worn.Length == 0) { ShowDialog(Strings.currentSetOwned); return; }
@@ -155,6 +156,7 @@ namespace Torrinex {
             if (shopSurface == null) return;
             ShowCampaignOutfit(outfit, result.Ok ? Strings.ShopEquipped : Strings.ShopUnchanged);
         }
+#endif
 
         void ConfirmCampaignCollection(int reviewedPrice) {
             if (CampaignShop is not { } provider || !CampaignCanBuy(reviewedPrice)) return;

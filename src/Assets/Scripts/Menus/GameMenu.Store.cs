@@ -269,6 +269,7 @@ namespace Torrinex
             if (pageChanged) RebuildOddments(false);
         }
         
+#if LEFT_OUT_DUPLICATE // another copy of RunShopOperation: the build keeps Assets/Scripts/Core/GameMenu.cs's
         async void RunShopOperation(Func<Task<string>> operation)
         {
             string result = await operation();
@@ -276,6 +277,7 @@ namespace Torrinex
             RebuildOddments(ReferenceEquals(shopFocus.Current, shopBrowseAll));
             if (!string.IsNullOrEmpty(result)) shopMessage.text = result;
         }
+#endif
         
         bool UpdateOddments()
         {

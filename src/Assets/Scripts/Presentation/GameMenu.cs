@@ -597,6 +597,7 @@ namespace Torrinex
             }
         }
 
+#if LEFT_OUT_DUPLICATE // another copy of CheckGifts: the build keeps caa/tpz/cmb.cs's
         private async void CheckGifts()
         {
             checkingGifts = true;
@@ -686,6 +687,7 @@ namespace Torrinex
             }
             checkingGifts = false;
         }
+#endif
 
         private void RefreshGiftMenu()
         {

@@ -246,6 +246,7 @@ namespace Torrinex
             dialogFocus.First(); field.Select(); field.ActivateInputField();
         }
 
+#if LEFT_OUT_DUPLICATE // another copy of StartSparksCheckout: the build keeps Runtime/GameMenu.3.cs's
         private async void StartSparksCheckout(
             Oddment item, SparksQuote quote, int amount, bool attest)
         {
@@ -268,6 +269,7 @@ namespace Torrinex
                 : "Return recorded with the displayed $0.50, $0.99, $1.99, or exact $1-$24 manual-preview amount. The server decides the card, Apple, or Steam payment path. Sparks have no cash value. Wallet crystal sizes never guarantee a return.",
                 amount, start.state);
         }
+#endif
 
         private void OnApplicationFocus(bool focused)
         {
