@@ -229,7 +229,7 @@ namespace Torrinex
 
         void ReplayFinishedLesson()
         {
-            PlayerAccess.LocalPlayer(world).RestartLesson();
+            world.GetComponent<FirstSteps>().RetryLesson();
             Close();
         }
 
@@ -433,15 +433,23 @@ namespace Torrinex
 
         void ConfirmPartyInvite(PartyService.Friend friend) => Confirm("Invite to party", "Invite " + friend.name + " to your party?", () => InviteFriend(friend));
 
-        void InviteFriend(PartyService.Friend friend)
+        async void InviteFriend(PartyService.Friend friend)
         {
-            PartyService.Instance?.InviteFriend(friend.id);
+            var party = PartyService.Instance;
+            if (party == null) return;
+            string error = await party.InviteFriend(friend);
+            if (this == null || !IsOpen) return;
+            if (error != null) ShowError(error);
             BuildPage();
         }
 
-        void RemoveFriend(PartyService.Friend friend)
+        async void RemoveFriend(PartyService.Friend friend)
         {
-            PartyService.Instance?.RemoveFriend(friend.id);
+            var party = PartyService.Instance;
+            if (party == null) return;
+            string error = await party.RemoveFriend(friend);
+            if (this == null || !IsOpen) return;
+            if (error != null) ShowError(error);
             BuildPage();
         }
 
@@ -872,7 +880,7 @@ namespace Torrinex
 
         void ShareCupReferral()
         {
-            GUIUtility.systemCopyBuffer = CupReferral.InviteLink(PlayFabAccount.Instance.PlayerId);
+            GUIUtility.systemCopyBuffer = CupReferral.InviteLink(PlayFabAccount.Instance.PublicName);
             ShowStatus("Link copied.");
         }
     
@@ -966,13 +974,13 @@ namespace Torrinex
 
         void PartyWagerChoice(PartyService party)
         {
-            party.Request(PartyPreset.FourWizard);
+            party.StartPartyMatch(PartyPreset.TogetherVsBots, false);
             BuildPage();
         }
 
         void RepeatPartySetup(PartyService party)
         {
-            party.Request(party.LastPreset);
+            party.StartPartyMatch(party.LastPreset, false);
             BuildPage();
         }
 
@@ -1127,7 +1135,7 @@ namespace Torrinex
             return hall.Start();
         }
 
-        void RefreshStore() => OddmentStore.Current.Refresh(true);
+        void RefreshStore() => RunShopOperation(PlayFabShopInventory.Instance.RefreshAsync);
 
         /// <summary>While Home sits idle, renders the shop's and the collection's previews ahead of a visit.</summary>
         void TickWardrobePrefetch()

@@ -366,7 +366,7 @@ namespace Torrinex
         float nextShopNoticeCheck;
         MenuPage onlineOrigin = MenuPage.Online;
         int openedFrame;
-        PlayFabAuthenticationContext overviewContext;
+        PlayFab.PlayFabAuthenticationContext overviewContext;
         string overviewError;
         bool overviewLoading;
         int overviewPage;

@@ -96,6 +96,10 @@ namespace Torrinex
             public const string AbuseReview = "abuse-review", SeriousReview = "serious-review", StaleRoom = "stale-room";
         }
 
+        /// <summary>How a Syrinoring cast is commissioned: paid, an administrator's local test of an
+        /// earlier job, or an administrator's cast without payment.</summary>
+        private enum SyrinorCommitIntent { StandardTransaction, LocalTest, AdminOverride }
+
         /// <summary>The notice shown after naming the match's replay.</summary>
         private sealed class MatchPostSaveCopy
         {

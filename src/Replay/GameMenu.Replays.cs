@@ -110,5 +110,12 @@ namespace Torrinex
             matchViewer.CancelExport();
             UpdateReplayControls();
         }
+
+        // The drawer's choices stay among the heights and rates the viewer's export takes.
+        void EnsureReplayExportFits()
+        {
+            replayExportQuality = Math.Clamp(replayExportQuality, 0, ExportHeights.Length - 1);
+            if (replayExportFps != 30) replayExportFps = 60;
+        }
     }
 }

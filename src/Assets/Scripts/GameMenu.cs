@@ -208,7 +208,7 @@ namespace Torrinex
                     foreach (var r in party.Requests)
                         y = Person("person:request:" + r.id, r.name, "Wants to be friends", OfflineDot, false, ("Accept", () => party.AnswerFriendRequest(r, true)), ("consider.ignore", () => party.AnswerFriendRequest(r, false)), y);
                     foreach (var f in friends)
-                        y = Person("person:pending:" + f.id, f.name, "Friendship request sent", OfflineDot, false, null, ("Withdraw", () => party.RemoveFriend(f.id)), y);
+                        y = Person("person:pending:" + f.id, f.name, "Friendship request sent", OfflineDot, false, null, ("Withdraw", () => party.RemoveFriend(f)), y);
                 }
 
                 y = Divider(y);
@@ -263,7 +263,7 @@ namespace Torrinex
                     var busy = party.StatusOf(f);
                     var invited = party.IsInvited(f.id);
                     var bl = busy.IndexOf("busy", StringComparison.OrdinalIgnoreCase) >= 0 && !busy.StartsWith("Not online");
-                    y = Person("person:online:" + f.id, f.name, invited ? ("Invite sent · " + busy) : busy, bl ? BusyDot : OnlineDot, false, ("Invite", () => party.Invite(f.id)), null, y);
+                    y = Person("person:online:" + f.id, f.name, invited ? ("Invite sent · " + busy) : busy, bl ? BusyDot : OnlineDot, false, ("Invite", () => party.Invite(f)), null, y);
                 }
             }
 

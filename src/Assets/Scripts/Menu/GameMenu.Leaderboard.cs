@@ -148,7 +148,7 @@ namespace Torrinex
                 foreach (var e in mmrHistory.entries)
                 {
                     var when = DateTimeOffset.FromUnixTimeMilliseconds(e.at).ToLocalTime().ToString(Strings.DateTime);
-                    Status(when + Strings.Dash + (e.won ? Strings.Won : Strings.Lost), e.RatingLabel, Strings.PlacedFull + e.games.ToString() + Strings.End);
+                    Status(when + Strings.Dash + (e.won ? Strings.Won : Strings.Lost), e.RatingLabel, Strings.PlacedFull + e.games.ToString() + Strings.End, null, Strings.Empty);
                 }
                 if (mmrHistoryCursors.Count > 1)
                     Add(Strings.NewestRatedMatches, Strings.Empty, () =>
@@ -337,12 +337,12 @@ namespace Torrinex
                 DailyCourt.Refresh(world, () => { if (this != null && IsOpen && Page == MenuPage.CourtGoalsPage) BuildPage(); });
             if (day == null)
             {
-                Add(Strings.DailyCourt, DailyCourt.Error.Length > 0 ? DailyCourt.Error : Strings.GettingTodaysChallenge);
+                Add(Strings.DailyCourt, DailyCourt.Error.Length > 0 ? DailyCourt.Error : Strings.GettingTodaysChallenge, null);
                 return;
             }
             if (!world.Trials.Available(day.trial))
             {
-                Add(Strings.DailyCourt, Strings.DailyCourtUnavailable);
+                Add(Strings.DailyCourt, Strings.DailyCourtUnavailable, null);
                 return;
             }
             var trial = day.trial;
