@@ -49,7 +49,7 @@ namespace Torrinex
                     if (party.ChatMuted(line.player)) continue;
                     string who = line.player == PlayFabAccount.Instance.PlayerId ? "You" : line.name;
                     string when = line.at > 0
-                        ? DateTimeOffset.FromUnixTimeMilliseconds(line.at).ToLocalTime().ToString("g")
+                        ? DateTimeOffset.FromUnixTimeMilliseconds((long)line.at).ToLocalTime().ToString("g")
                         : "";
                     Text title = Label(partyChatContent, who + "  " + when + (line.status.Length > 0 ? "  " + line.status : ""), 18f, y, 976f, 26f, 17, Muted, true, TextAnchor.MiddleLeft);
                     title.supportRichText = false;
@@ -132,7 +132,7 @@ namespace Torrinex
         {
             title = "Rotation rules";
             sub = "Choose how this Ranked, Squad, or Custom Play session is refreshed.";
-            PartyService.RotationSettings review = party.Rotation;
+            PartyRotation review = party.Rotation;
             if (!party.RotationCanEdit)
             {
                 Info("You are on the team", "Only the current leader can change how the next refresh is decided.", "");
@@ -170,7 +170,7 @@ namespace Torrinex
         }
         private void BuildRotationPage(PartyService party, OnlineRoom room, ref string title, ref string sub)
         {
-            PartyService.RotationSettings rotation = party.Rotation;
+            PartyRotation rotation = party.Rotation;
             title = "Rotation";
             sub = rotation.notice.Length > 0 ? rotation.notice : party.RotationExplanation;
             rotationPageState = RotationMenuState(party);

@@ -86,6 +86,7 @@ namespace Torrinex
             if (gift.readAt == 0 && !Application.isBatchMode) AbortGift(gift, date);
         }
 
+#if LEFT_OUT_DUPLICATE // another copy of the mark-gift-read job (MarkGiftRead, unreferenced): the build keeps Assets/Scripts/Core/GameMenu.cs's AbortGift
         async void MarkGiftRead(PlayerGift gift, Text status)
         {
             if (await GameBackend.MarkGiftRead(gift))
@@ -98,6 +99,7 @@ namespace Torrinex
             }
             else if (status) status.text = Words.GiftReadLater;
         }
+#endif
 
         // Shows the full-screen goal replay overlay and returns the picture it renders into.
         public RectTransform GoalReplayPicture()
@@ -142,7 +144,7 @@ namespace Torrinex
             goalProgress.gameObject.AddComponent<Image>().color = MenuArt.Gold;
             goalTitle = Label(goalBar, Words.GoalReplay, 40, 15, 150, 42, 21, Paper, true);
             goalPip = Rect("Score pip", goalBar, 176, 25, 22, 22).gameObject.AddComponent<MatchStatIcon>();
-            goalPip.kind = MatchStatIcon.GoalKind;
+            goalPip.kind = MatchMoment.Goal;
             goalPip.raycastTarget = false;
             goalScorer = Label(goalBar, "", 208, 15, 820, 42, 21, Paper, false, TextAnchor.MiddleLeft);
             goalScorer.alignment = TextAnchor.MiddleLeft;
@@ -216,8 +218,8 @@ namespace Torrinex
         {
             // Goal seeds count the goals up to this one; anything else gets a
             // fixed offset so no two highlights in a reel collide.
-            return events[index].kind == MatchStatIcon.GoalKind
-                ? events.Take(index + 1).Count(e => e.kind == MatchStatIcon.GoalKind)
+            return events[index].kind == MatchMoment.Goal
+                ? events.Take(index + 1).Count(e => e.kind == MatchMoment.Goal)
                 : 1000 + index;
         }
 
@@ -370,7 +372,7 @@ namespace Torrinex
                 Destroy(old);
             }
             if (audio == null || audio.Muted || highlightPreview == null) return;
-            float[] samples = ReplaySoundtrack.MixCinematic(selectedReplay, ReplaySoundtrack.Build(selectedReplay), audio, highlightPreview);
+            float[] samples = ReplaySoundtrack.MixCinematic(selectedReplay, ReplaySoundtrack.Build(selectedReplay), audio, highlightPreview, -1);
             if (samples.Length < 4) return;
             highlightVoice.clip = AudioClip.Create(Words.AudioConfig, samples.Length / 2, 2, 48000, false);
             highlightVoice.clip.SetData(samples, 0);

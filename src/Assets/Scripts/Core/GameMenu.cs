@@ -124,7 +124,7 @@ namespace Torrinex
         private IEnumerator PlayReplay(TrialRun run, int id, System.Action back)
         {
             var previous = world.Trials.Current;
-            int revision = trialBoardVersion;
+            var revision = trialBoardVersion;
             if (back == null)
                 back = () => { if (this != null && trialBoardVersion == revision && Page == MenuPage.TrialReplay &&
                         world.Trials.Current == id && world.Trials.PreviewingReplay) ShowTrialBoard(); };

@@ -417,8 +417,7 @@ namespace Torrinex
             if (party == null || !party.InParty || !TutorialGate.SocialAllowed(world))
                 return;
             if (TrayOpen) CloseTray();
-            var panel = BeginDialog("PartyChat", "Party Chat", null, 1080, 700,
-                dismissable: true, sound: true);
+            var panel = BeginDialog("PartyChat", "Party Chat", CloseDialog, 1080, 700);
             const float viewortTop = 140;
             const float viewportHeight = 348;
             var viewport = Rect("Chat.Viewport", panel, 32,

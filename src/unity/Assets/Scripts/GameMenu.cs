@@ -101,9 +101,9 @@ namespace Torrinex
         {
             var exp = world.GetComponent<MatchExperience>();
             var match = exp.Report;
-            var panel = BeginDialog("Score Receipt", "The animal's detailed contribution sheet.", width: 1120, height: 700, printed: true);
+            var panel = BeginDialog("Score Receipt", "The animal's detailed contribution sheet.", CloseDialog, width: 1120, height: 700);
             PostDialogPanel(panel);
-            var grouped = match.moments.Where(m => m.magnitude != 0).GroupBy(m => m.kind)
+            var grouped = match.moments.Where(m => m.points != 0).GroupBy(m => m.kind)
                 .Select(g => new { Title = g.First().title, Points = g.Sum(m => m.points), Count = g.Key == MatchMeasurements.Support ? g.Sum(m => m.points) / 20 : g.Count() })
                 .OrderByDescending(g => g.Points).ToArray();
             for (int i = 0; i < grouped.Length; i++)
@@ -257,7 +257,7 @@ namespace Torrinex
             var exp = world.GetComponent<MatchExperience>();
             var report = exp.Report;
             var panel = BeginDialog(exp.CloudCareer ? "Account Payout" : "Reward Breakdown",
-                exp.CloudCareer ? "Account progress, catalogue unlocks, and country score" : "Hearth Shells", width: 1050, height: 640, printed: true);
+                exp.CloudCareer ? "Account progress, catalogue unlocks, and country score" : "Hearth Shells", CloseDialog, width: 1050, height: 640);
             PostDialogPanel(panel);
             if (exp.CloudCareer)
             {

@@ -213,7 +213,7 @@ namespace Torrinex
             var seconds = time.Total;
             float y = CardHead(c, P.career.time(), PlayTimeRecord.Hours(seconds),
                 PlayTimeSync.Shared ? P.career.shared_sync() : P.career.time_hint() + (PlayFabAccount.Instance.SignedIn ? P.copy.empty() : P.career.this_device()));
-            var modes = PlayTimeRecord.All.Select(a => (a, seconds: time.Seconds(a))).Where(x => x.seconds >= 30f).OrderByDescending(x => x.seconds).ToList();
+            var modes = PlayTimeRecord.All.Select(a => (a, seconds: time.Get(a))).Where(x => x.seconds >= 30f).OrderByDescending(x => x.seconds).ToList();
             if (modes.Count == 0)
                 Label(c, P.career.time_empty(), 36f, y + 10f, 556f, SkinRowHeight, 19, Muted);
             else
