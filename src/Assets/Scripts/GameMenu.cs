@@ -168,7 +168,7 @@ namespace Torrinex
                         foreach (var pending in party.JoinRequests)
                         {
                             y = Person("party:request:" + pending.id, pending.name, pending.status == "approved" ? "Approved — joining your party" : "Party-join request", OnlineDot, false,
-                                ("Approve", () => party.AnswerPartyJoinRequest(pending, true)), null, y);
+                                ("Approve", () => party.DecidePartyJoinRequest(pending, true)), null, y);
                         }
                         // Our own request to join someone else's party.
                         if (party.AcceptedInviteAfterMatch == null && (party.JoinRequested is PartyService.PartyJoinOutgoing outgoing))
@@ -206,7 +206,7 @@ namespace Torrinex
                 if (!trayCollapsed.Contains("Requests"))
                 {
                     foreach (var r in party.Requests)
-                        y = Person("person:request:" + r.id, r.name, "Wants to be friends", OfflineDot, false, ("Accept", () => party.AnswerFriendRequest(r, true)), ("consider.ignore", () => party.AnswerFriendRequest(r, false)), y);
+                        y = Person("person:request:" + r.id, r.name, "Wants to be friends", OfflineDot, false, ("Accept", () => StartCoroutine(party.ResolveRequest(r.id, true))), ("consider.ignore", () => StartCoroutine(party.ResolveRequest(r.id, false))), y);
                     foreach (var f in friends)
                         y = Person("person:pending:" + f.id, f.name, "Friendship request sent", OfflineDot, false, null, ("Withdraw", () => party.RemoveFriend(f)), y);
                 }
