@@ -257,7 +257,7 @@ namespace Torrinex
                     throw new InvalidOperationException(Is.NotAdmin);
                 var response = await CommunitySocial.GetOverview(account.Context);
                 bool changed = playerOverview == null ||
-                    playerOverview.updated != response.updated ||
+                    playerOverview.observedAt != response.observedAt ||
                     playerOverview.players.Length !=
                         response.players.Length ||
                     overviewError != null;
