@@ -152,6 +152,8 @@ namespace Torrinex
             member == null || !member.connected ? PartyMemberState.Lost
             : member.id == Me && Away ? PartyMemberState.Away : PartyMemberState.Together;
         public string StatusOf(PartyMember member) => member == null ? "" : StateOf(member).ToString();
+        public string StatusOf(Friend friend) =>
+            friend == null ? "" : IsMember(friend.id) ? StatusOf(Member(friend.id)) : IsOnline(friend.id) ? "Online" : "Not online";
         public string LabelOf(PartyMember member) => member == null ? "" : member.IsLeader ? member.name + " (leader)" : member.name;
         public string CannotLead(PartyMember member) =>
             member == null ? "Not in this party." : !member.connected ? member.name + " is not connected." : null;
@@ -552,6 +554,7 @@ namespace Torrinex
                 {
                     if (next != null) await Write(Channel(lobby), "leader", next.id);
                     await Write(Channel(lobby), "m:" + Me, null);
+                    Debug.Log("torrinex-party-qa-lobby-left:" + lobby);
                 }
                 catch (Exception error) { Debug.LogWarning("[Party] leave not recorded: " + error.GetType().Name); }
             }

@@ -19,7 +19,7 @@ namespace Torrinex
         public int teamSize = 3;
         public int winner = -1;       // -1: no winning team
         public string session = "";   // one id per round
-        public string phase = ClubManager.Default;
+        public string phase = Open;
         public string room = "";
         public string host = "";
         public string relayRegion = "";
@@ -37,6 +37,8 @@ namespace Torrinex
         public bool heat = true;
         public string notice = "";
         public const int Capacity = 12;
+        // Phases, as the checks and the menus compare them.
+        public const string Open = "waiting", Starting = "joining", Playing = "playing", Resolving = "Complete";
         public const string HostDisconnectedNotice = "The host disconnected. Match ended; your party is still together.";
         public const string LeaderEndedNotice = "The party leader ended the round. Your party is still together.";
         public bool Valid()

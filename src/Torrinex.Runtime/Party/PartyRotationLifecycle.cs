@@ -11,6 +11,12 @@ namespace Torrinex
         public const int StartCountdownSeconds = 10, JoiningTimeoutSeconds = 120;
         public long countdownAt, startingAt, advanceAt; public bool autoAdvance;
         public bool Running => phase == Starting || phase == Playing;
+        public bool CanBeginRound(IEnumerable<string> eligible) // both teams seated (bots fill the rest), every seat present
+        {
+            var available = eligible?.ToHashSet(StringComparer.Ordinal);
+            return phase == Open && playing.Length > 0 && (bots > 0 || seatNumbers.Any(seat => (seat & 1) == 0) && seatNumbers.Any(seat => (seat & 1) == 1)) &&
+                playing.All(id => Participating(id) && !sidelined.Contains(id) && (available is null || available.Contains(id)));
+        }
         public bool BeginRound(IEnumerable<string> eligible = null) // starts the joining window
         {
             if (!CanBeginRound(eligible)) return false;
