@@ -7,7 +7,7 @@ namespace Torrinex
     {
         public NetworkEmberState ember;
         public uint notice;
-        public int kind;
-        public int value;
+        public byte kind;
+        public float value;
     }
 }

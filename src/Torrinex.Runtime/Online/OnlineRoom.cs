@@ -398,36 +398,8 @@ namespace Torrinex
         }
         async Task IssueImported(CelebrationPermission request, IShopInventory inventory, int selection, int look, CancellationToken cancel)
         {
-            var window = victoryWindow.Value;
-            try { CelebrationCatalog.ValidatedPayload(request); if (!HostedCelebrations.PlanAuthorizedLocally(request, inventory, true).Ok) return; }
-            catch { return; }
-            int account = PlayFabAccount.Instance.Revision, clean = VictorySpotlight.CleanImportedSeconds(VictoryClock, window);
-            if (!ImportedCurrent(selection, account, window, request.matchId, LocalSeat, request.owner, look)) return;
-            VictorySpotlight.ImportedAuthorization auth;
-            VictorySpotlight.ImportedAuthorizationStatus store;
-            try
-            {
-                store = await HostedCelebrations.CurrentHostAsync(request.owner, cancel);
-                if (!ImportedCurrent(selection, account, window, request.matchId, LocalSeat, request.owner, look)) return;
-                auth = store == VictorySpotlight.ImportedAuthorizationStatus.Authorized ? await CelebrationAuthorityService.AuthorizeAsync(request, cancel) : null;
-            }
-            catch
-            {
-                // Publish finality only while this request is still the current
-                // operation/window, so an older failure cannot clear a replacement.
-                if (ImportedCurrent(selection, account, window, request.matchId, LocalSeat, request.owner, look)) VictorySpotlight.ClearImportedSeconds(clean);
-                throw;
-            }
-            if (ImportedCurrent(selection, account, window, request.matchId, LocalSeat, request.owner, look))
-            {
-                if (auth == null) VictorySpotlight.ClearImportedSeconds(clean);
-                var plan = PreflightedCelebrationPresentation.Select(HostedCelebrations.OutcomeStatus(store), auth, () => HostedCelebrations.PlanAuthorizedLocally(request, inventory, true));
-                if (plan.Permission != null) importedPublished[LocalSeat] = new VictoryImportedCue { grant = plan.Grant, permission = plan.Permission, actor = LocalSeat };
-                if (!string.Equals(ImportedMatch, request.matchId, StringComparison.Ordinal) || IsHost || PlayFabAccount.Instance.Revision != account || !ImportedWindowOpen()
-                    || !victoryWindow.Value.Matches(window)) return;
-                else if (plan.Authorization != null) SendImported(NetworkProtocol.ImportedCelebrationAuthorized, NetworkManager.ServerClientId, new VictoryImportedCue { grant = plan.Authorization, permission = request, actor = SeatOf(NetworkManager.ServerClientId), outcome = plan.Authorization.outcome });
-                else if (plan.Rejected) SendImported(NetworkProtocol.ImportedCelebrationRejected, NetworkManager.ServerClientId, new VictoryImportedCue { permission = request, actor = SeatOf(NetworkManager.ServerClientId) });
-            }
+            // The admission service issues the permission; the host retains it and publishes the cue.
+            await IssueImportedRequest(request, selection, look, inventory, cancel);
         }
         void SendImported(string message, ulong to, VictoryImportedCue cue)
         {
@@ -444,33 +416,8 @@ namespace Torrinex
         }
         async Task AuthorizeImportedRequest(VictoryImportedCue incoming, ulong sender)
         {
-            var request = incoming.permission;
-            if (request == null || SeatOf(sender) < 0 || SeatOf(sender) == LocalSeat || sender != SeatClient(SeatOf(sender)) || !VictoryRemoteCelebrations.Candidate(victoryWindow.Value, request.matchId, request.owner, incoming, VictoryClock)) return;
-            int winner = victoryWindow.Value.winner, actor = SeatOf(sender), operation = importedGeneration, account = importedAccountRevision, look = World.Seat(winner)?.appearance?.Wardrobe?.LookRevision ?? -1;
-            var window = victoryWindow.Value; string match = request.matchId, owner = request.owner;
-            if (!ImportedCurrent(operation, account, window, match, winner, ImportedOwner(winner), look)) return;
-            VictorySpotlight.ImportedAuthorization auth;
-            VictorySpotlight.ImportedAuthorizationStatus outcome;
-            try
-            {
-                outcome = await HostedCelebrations.CurrentHostAsync(owner, ImportedToken());
-                if (!ImportedCurrent(operation, account, window, match, winner, owner, look)) return;
-                auth = outcome == VictorySpotlight.ImportedAuthorizationStatus.Authorized ? await CelebrationAuthorityService.AuthorizeAsync(request, ImportedToken()) : null;
-            }
-            catch (System.Threading.Tasks.TaskCanceledException) { return; }
-            catch
-            {
-                // Finality is scaffolding for the CURRENT offer only. Publishing it
-                // after a transition/replacement would erase the new public state.
-                if (ImportedCurrent(operation, account, window, match, winner, owner, look)) VictorySpotlight.ClearImportedSeconds(VictorySpotlight.CleanImportedSeconds(VictoryClock, window));
-                throw;
-            }
-            if (!ImportedCurrent(operation, account, window, match, winner, owner, look)) return;
-            if (auth == null) VictorySpotlight.ClearImportedSeconds(VictorySpotlight.CleanImportedSeconds(VictoryClock, window));
-            importedVictory.Accept(window, winner, victoryWindow.Value.participants, incoming, VictoryClock, out var plan);
-            var finalPlan = PreflightedCelebrationPresentation.Select(HostedCelebrations.OutcomeStatus(outcome), auth?.WithActor(actor), () => plan);
-            if (finalPlan.Permission != null) importedPublished[winner] = new VictoryImportedCue { grant = finalPlan.Grant, permission = request, actor = importedPublished[winner]?.actor ?? winner };
-            if (ImportedOpen() && ImportedCurrent(operation, account, window, match, winner, owner, look) && finalPlan.Permission != null) SendImported(NetworkProtocol.ImportedCelebration, NetworkProtocol.WatcherTransportId, new VictoryImportedCue { grant = finalPlan.Grant, permission = request, actor = actor, outcome = finalPlan.Outcome });
+            if (incoming?.permission == null || sender != 0 && (SeatOf(sender) < 0 || sender != SeatClient(SeatOf(sender)))) return;
+            await ReceiveImportedCue(sender, incoming);
         }
         void ReceiveImportedCue(ulong sender, FastBufferReader reader)
         {
@@ -480,38 +427,7 @@ namespace Torrinex
             var observed = importedReceived[cue.actor] ??= new HashSet<string>(); if (observed.Count >= 41 || !observed.Add(cue.permission.requestId)) return;
             _ = ResolveImportedCue(cue);
         }
-        async Task ResolveImportedCue(VictoryImportedCue cue)
-        {
-            var request = cue.permission; var window = victoryWindow.Value;
-            int look = World.Seat(window.winner)?.appearance?.Wardrobe?.LookRevision ?? -1, operation = importedGeneration, account = importedAccountRevision;
-            try { CelebrationCatalog.ValidatedPayload(request); }
-            catch { importedVictory.Accept(window, window.winner, window.participants, cue, VictoryClock, out var rejected); if (ImportedCurrent(operation, account, window, request.matchId, window.winner, request.owner, look) && rejected != null) SendImported(NetworkProtocol.ImportedCelebration, NetworkProtocol.WatcherTransportId, new VictoryImportedCue { grant = CelebrationPresentationGrant.CreateRejected(rejected, CelebrationPresentationGrant.LocalRejectionReason), permission = request, actor = rejected.actor }); return; }
-            var local = (CelebrationPresentationGrant)null;
-            try
-            {
-                var availability = CelebrationCatalog.Availability(request.clipId);
-                var outcome = await HostedCelebrations.CurrentHostAsync(request.owner, ImportedToken());
-                if (!ImportedCurrent(operation, account, window, request.matchId, window.winner, request.owner, look)) return;
-                if (outcome == VictorySpotlight.ImportedAuthorizationStatus.Authorized)
-                {
-                    var availabilityStatus = PreflightedCelebrationPresentation.AvailabilityStatus(availability);
-                    if ((availabilityStatus == VictorySpotlight.ImportedAuthorizationStatus.Authorized || cue.grant == null)
-                        && !CelebrationLibrary.Released(request.clipId).MotionRevision().Equals(request.revision, StringComparison.OrdinalIgnoreCase)) return;
-                    var plan = PreflightedCelebrationPresentation.SelectRemote(outcome, availabilityStatus, cue.grant != null, () => CelebrationAuthority.VerifyRemote(request, cue.grant, System.DateTimeOffset.UtcNow));
-                    if ((!string.IsNullOrEmpty(plan.Grant?.nonce) && !HostedCelebrations.TryBurn(plan.Grant.nonce)) || !ImportedCurrent(operation, account, window, request.matchId, window.winner, request.owner, look)) return;
-                    importedVictory.Accept(window, window.winner, window.participants, cue, VictoryClock, out _);
-                    if (plan.Local.Permission != null || plan.Local.Rejected || plan.Local.Outcome == VictorySpotlight.ImportedAuthorizationStatus.ServiceUnavailable) local = plan.Local;
-                }
-                else
-                {
-                    local = PreflightedCelebrationPresentation.Select(outcome, null, () => { importedVictory.Accept(window, window.winner, window.participants, cue, VictoryClock, out var plan); return plan; });
-                    if (!ImportedCurrent(operation, account, window, request.matchId, window.winner, request.owner, look)) return;
-                }
-            }
-            catch (System.Threading.Tasks.TaskCanceledException) { importedVictory.Clear(); return; }
-            if (ImportedCurrent(operation, account, window, request.matchId, window.winner, request.owner, look) && local != null)
-                SendImported(NetworkProtocol.ImportedCelebration, NetworkProtocol.WatcherTransportId, new VictoryImportedCue { grant = local.Grant, permission = request, actor = local.Permission?.actor ?? window.winner, outcome = local.Outcome });
-        }
+        Task ResolveImportedCue(VictoryImportedCue cue) => ImportVictory(cue);
         void SendImportedStateToWatcher(ulong watcher)
         {
             if (!ImportedOpen()) return; SendImportedRoster(watcher);

@@ -94,7 +94,7 @@ namespace Torrinex
                     && Config.activity != NetworkProtocol.Colosseum
                     && !(Config.activity == NetworkProtocol.Race && Config.party))
                     throw new ArgumentException("The host selected an unsupported room.");
-                if (Config != null && !ArenaFields.OnlineAllowed(Config.field))
+                if (Config != null && !ArenaFields.OnlineAllowed((ArenaField)Config.field))
                     throw new ArgumentException("A non-parity field reached online setup.");
                 if (Config != null
                     && (Config.timeOfDay < NetworkProtocol.MinTimeOfDay
@@ -104,7 +104,7 @@ namespace Torrinex
                         Quick, MatchRoom)
                     || (Config.seats > NetworkProtocol.MaxDuelSeats
                         && !(Config.activity == NetworkProtocol.Race && Config.party)
-                        && (!ArenaFields.OnlineAllowed(Config.field) || Config.activity != NetworkProtocol.Colosseum))))
+                        && (!ArenaFields.OnlineAllowed((ArenaField)Config.field) || Config.activity != NetworkProtocol.Colosseum))))
                     throw new ArgumentException("Invalid compile-time room size.");
                 if (Config != null && !IsWatcher
                     && (Config.seat < 0 || Config.seat >= Config.seats
