@@ -23,8 +23,8 @@ namespace Torrinex
         public const string LocalMode = "party-local";
         /// <summary>Match invites that arrive during a match wait until the player is back in a room.</summary>
         public static bool MatchInvitesWaitForRoom => OnlineRoom.Playing;
-        public const string RotationAssignmentPhase = "Assigning";
-        public const string RotationPlayingPhase = "Playing";
+        public const string RotationAssignmentPhase = PartyRotation.Resolving;
+        public const string RotationPlayingPhase = PartyRotation.Playing;
         const int MaxMembers = 12;
         const int MaxChat = 60;
 
@@ -888,20 +888,20 @@ namespace Torrinex
         public string RotationLabel(string id) => IsMember(id) ? LabelOf(Member(id)) : id;
         public bool CanChooseRotationTeam(int team) => RotationActive && team >= 0 && team <= 1;
 
-        public void OpenRotation(int size) { if (IsLeader && InParty) { Rotation = new PartyRotation(); RotationLocallyStopped = false; Revision++; } }
+        public void OpenRotation(int size) { if (IsLeader && InParty) { Rotation = PartyRotation.Create(Members.Select(m => m.id), size, new System.Random()); RotationLocallyStopped = false; Revision++; } }
         public void OpenRotationLineup() => Revision++;
         public void StartRotationRound() { if (CanStartRotationRound) Revision++; }
         public void NextRotationRound() => StartRotationRound();
         public void PauseRotationCountdown() => Revision++;
         public void StopRotation() { if (Rotation == null) return; Rotation = null; Revision++; }
         public void EndRotation() => StopRotation();
-        public void SetRotationSize(int size) { if (RotationCanEdit) Revision++; }
-        public void SetRotationMode(string mode) { if (RotationCanEdit) Revision++; }
-        public void SetRotationMap(int map) { if (RotationCanEdit) Revision++; }
+        public void SetRotationSize(int size) { if (RotationCanEdit && Rotation.SetSize(size, Members.Select(m => m.id))) Revision++; }
+        public void SetRotationMode(int step) { if (RotationCanEdit) Revision++; } // one rule is played: PartyRotation.mode
+        public void SetRotationMap(int map) { if (RotationCanEdit && Rotation.phase == PartyRotation.Open && map is >= 0 and <= 2 && map != Rotation.field) { Rotation.field = map; Rotation.revision++; Revision++; } }
         public void SetRotationWaiting(bool waiting) { RotationWaitingPending = waiting; Revision++; }
         public void SetWantsRotationWaiting(bool wants) { WantsRotationWaiting = wants; Revision++; }
         public void ChooseNextTeam(int team) { if (CanChooseRotationTeam(team)) { RotationTeamRequestPending = true; Revision++; } }
-        public void SwapRotationMembers(string first, string second) { if (RotationCanEdit && IsMember(first) && IsMember(second)) Revision++; }
+        public void SwapRotationMembers(string first, string second) { if (RotationCanEdit && IsMember(first) && IsMember(second) && Rotation.Swap(first, second)) Revision++; }
         public void SwapRotationPlayers(string first, string second) => SwapRotationMembers(first, second);
         public void RotationConnectionEnded(string session) { RotationLocallyStopped = true; Revision++; }
 

@@ -78,6 +78,8 @@ namespace Torrinex
                 return $"{Math.Max(first, second)}v{Math.Min(first, second)}";
             }
         }
+        public string map => ArenaFields.Name((ArenaField)field);
+        public string mode => "Challengers"; // the rule OpenNextRound plays: the losing team gives way to the queue
         public int Seat(string id) => Array.IndexOf(playing, id); // slot index, -1 if not playing
         public int CourtSeat(string id) // physical seat, -1 if not playing
             => Seat(id) is var s && s >= 0 && s < seatNumbers.Length ? seatNumbers[s] : -1;
