@@ -289,6 +289,7 @@ namespace Torrinex
 
         void Update()
         {
+            TickRotation();
             if (polling || Time.unscaledTime < nextPoll || !PlayFabAccount.Instance.SignedIn) return;
             nextPoll = Time.unscaledTime + 2f;
             _ = Poll();
@@ -363,6 +364,7 @@ namespace Torrinex
                 ChatUnread += fresh;
                 ChatRevision++;
             }
+            ReadRotation(channel);
             if (changed) Revision++;
         }
 
@@ -372,6 +374,7 @@ namespace Torrinex
             invited.Clear();
             JoinRequests.Clear();
             LobbyId = "";
+            Rotation = null; publishedRotation = -1; wantsWaiting = null;
             Revision++;
         }
 
@@ -544,8 +547,7 @@ namespace Torrinex
         public async Task LeaveParty()
         {
             CancelMatchmaking();
-            StopRotation();
-            string lobby = LobbyId;
+            string lobby = LobbyId; // the rotation goes on for those who stay
             var next = IsLeader ? Members.Find(m => m.id != Me) : null;
             ClearParty();
             if (!string.IsNullOrEmpty(lobby))
@@ -879,31 +881,195 @@ namespace Torrinex
         public bool RotationWatchingAfterRound { get; private set; }
         public bool RotationWatchingTransition { get; private set; }
         public bool CanChooseRotationWaiting => RotationActive && !RotationWaitingPending;
-        public bool CanStartRotationRound => RotationActive && IsLeader && !OnlineRoom.Active;
+        public bool CanStartRotationRound => RotationActive && IsLeader && !RotationLocallyStopped && Rotation.countdownAt == 0 && Rotation.CanBeginRound(Members.Select(m => m.id));
         public bool CanEndInterruptedRotation => RotationActive && IsLeader && RotationLocallyStopped;
         public bool CanRejoinRotation => RotationActive && RotationLocallyStopped;
-        public int RotationCountdown => 0;
-        public int RotationJoiningSecondsLeft => 0;
+        public int RotationCountdown => Rotation == null ? 0 : SecondsUntil(Rotation.countdownAt > 0 ? Rotation.countdownAt : Rotation.advanceAt);
+        public int RotationJoiningSecondsLeft => Rotation?.phase == PartyRotation.Starting ? SecondsUntil(Rotation.startingAt + PartyRotation.JoiningTimeoutSeconds * 1000L) : 0;
         public string RotationExplanation => RotationLocallyStopped ? "You left this rotation." : RotationActive ? "The rotation goes on between rounds." : "";
         public string RotationLabel(string id) => IsMember(id) ? LabelOf(Member(id)) : id;
         public bool CanChooseRotationTeam(int team) => RotationActive && team >= 0 && team <= 1;
 
-        public void OpenRotation(int size) { if (IsLeader && InParty) { Rotation = PartyRotation.Create(Members.Select(m => m.id), size, new System.Random()); RotationLocallyStopped = false; Revision++; } }
+        public void OpenRotation(int size) { if (IsLeader && InParty) { Rotation = PartyRotation.Create(Members.Select(m => m.id), size, new System.Random()); RotationLocallyStopped = false; wantsWaiting = null; Revision++; } }
         public void OpenRotationLineup() => Revision++;
-        public void StartRotationRound() { if (CanStartRotationRound) Revision++; }
-        public void NextRotationRound() => StartRotationRound();
-        public void PauseRotationCountdown() => Revision++;
-        public void StopRotation() { if (Rotation == null) return; Rotation = null; Revision++; }
+        public void StartRotationRound() // the leader starts the countdown; the round begins when it runs out
+        {
+            if (!CanStartRotationRound) return;
+            Rotation.countdownAt = Now + PartyRotation.StartCountdownSeconds * 1000L; Rotation.revision++; Revision++;
+        }
+        public void NextRotationRound()
+        {
+            if (!RotationCanEdit) return;
+            if (Rotation.phase == PartyRotation.Resolving) { Rotation.OpenNextRound(Members.Select(m => m.id)); Revision++; }
+            else StartRotationRound();
+        }
+        public void PauseRotationCountdown()
+        {
+            if (!RotationCanEdit || Rotation.countdownAt == 0 && Rotation.advanceAt == 0) return;
+            Rotation.countdownAt = Rotation.advanceAt = 0; Rotation.autoAdvance = false; Rotation.revision++; Revision++;
+        }
+        public void StopRotation()
+        {
+            if (Rotation == null) return;
+            if (IsLeader && InParty) Publish("rotation", null);
+            Rotation = null; publishedRotation = -1; Revision++;
+        }
         public void EndRotation() => StopRotation();
         public void SetRotationSize(int size) { if (RotationCanEdit && Rotation.SetSize(size, Members.Select(m => m.id))) Revision++; }
         public void SetRotationMode(int step) { if (RotationCanEdit) Revision++; } // one rule is played: PartyRotation.mode
         public void SetRotationMap(int map) { if (RotationCanEdit && Rotation.phase == PartyRotation.Open && map is >= 0 and <= 2 && map != Rotation.field) { Rotation.field = map; Rotation.revision++; Revision++; } }
-        public void SetRotationWaiting(bool waiting) { RotationWaitingPending = waiting; Revision++; }
+        public void SetRotationWaiting(bool waiting) // volunteers for a seat (true) or withdraws
+        {
+            if (Rotation == null) return;
+            string token = waiting ? Rotation.ChoiceToken(Me) : null;
+            wantsWaiting = waiting;
+            if (IsLeader) Choose(Me, token ?? "");
+            else RotationWaitingPending = Rotation.Participating(Me) != waiting;
+            if (InParty) Publish("w:" + Me, token);
+            Revision++;
+        }
         public void SetWantsRotationWaiting(bool wants) { WantsRotationWaiting = wants; Revision++; }
         public void ChooseNextTeam(int team) { if (CanChooseRotationTeam(team)) { RotationTeamRequestPending = true; Revision++; } }
         public void SwapRotationMembers(string first, string second) { if (RotationCanEdit && IsMember(first) && IsMember(second) && Rotation.Swap(first, second)) Revision++; }
         public void SwapRotationPlayers(string first, string second) => SwapRotationMembers(first, second);
-        public void RotationConnectionEnded(string session) { RotationLocallyStopped = true; Revision++; }
+        public void RotationConnectionEnded(string session) { if (Rotation == null || session != Rotation.session) return; RotationLocallyStopped = true; Revision++; }
+
+        // The leader holds the rotation and writes it to the channel ("rotation"); each member writes its
+        // choice token ("w:<account>"), and the round's host the room it opened ("room"), that the match
+        // is on ("playing") and its result ("result"). The others follow the rotation they read.
+        [Serializable] sealed class RotationResult { public string session; public int winner = -1; public string[] accounts; public int[] scores; }
+        int publishedRotation = -1;
+        bool? wantsWaiting;
+        bool rotationMoving;
+        string reportedRoom, reportedPlaying, reportedResult, enteredRound;
+        static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        static int SecondsUntil(long at) => at <= 0 ? 0 : (int)Math.Max(0, Math.Ceiling((at - Now) / 1000.0));
+
+        void Publish(string key, string value)
+        {
+            string lobby = LobbyId;
+            if (string.IsNullOrEmpty(lobby)) return;
+            Write(Channel(lobby), key, value).ContinueWith(t => { if (t.IsFaulted) Debug.LogWarning("[Party] rotation not written: " + t.Exception.GetBaseException().GetType().Name); });
+        }
+
+        bool Choose(string id, string token) => Rotation.Seat(id) >= 0 ? Rotation.RevokeSelection(id, token) : Rotation.SetWaitingChoice(id, token);
+
+        void ReadRotation(Dictionary<string, string> channel)
+        {
+            channel.TryGetValue("rotation", out string json);
+            if (!IsLeader)
+            {
+                PartyRotation read = string.IsNullOrEmpty(json) ? null : JsonUtility.FromJson<PartyRotation>(json);
+                if (read != null && !read.Valid()) return;
+                if (read == null ? Rotation != null : Rotation == null || read.revision != Rotation.revision || read.session != Rotation.session)
+                {
+                    if (read == null || Rotation == null || read.session != Rotation.session) RotationLocallyStopped = false;
+                    Rotation = read; Revision++;
+                }
+                if (Rotation != null && wantsWaiting.HasValue) RotationWaitingPending = Rotation.Participating(Me) != wantsWaiting.Value;
+                return;
+            }
+            if (Rotation == null) return;
+            var ids = Members.Select(m => m.id).ToArray();
+            Rotation.Reconcile(ids);
+            foreach (string id in ids)
+            {
+                channel.TryGetValue("w:" + id, out string token);
+                Choose(id, token ?? "");
+            }
+            RotationWaitingPending = false;
+            string session = Rotation.session;
+            if (Rotation.phase == PartyRotation.Starting && string.IsNullOrEmpty(Rotation.room) && channel.TryGetValue("room", out string room)
+                && room != null && room.StartsWith(session + ":", StringComparison.Ordinal))
+            { Rotation.room = room.Substring(session.Length + 1); Rotation.revision++; }
+            if (Rotation.phase == PartyRotation.Starting && !string.IsNullOrEmpty(Rotation.room) && channel.TryGetValue("playing", out string playing) && playing == session)
+                Rotation.MarkPlaying();
+            if (Rotation.Running && channel.TryGetValue("result", out string reported) && JsonUtility.FromJson<RotationResult>(reported ?? "{}") is RotationResult result
+                && result.session == session && result.accounts != null && result.scores != null && result.accounts.Length == result.scores.Length)
+            {
+                var scores = new Dictionary<string, int>();
+                for (int i = 0; i < result.accounts.Length; i++) scores[result.accounts[i]] = result.scores[i];
+                if (Rotation.FinishRound(scores, result.winner))
+                { Rotation.advanceAt = Now + PartyRotation.StartCountdownSeconds * 1000L; Rotation.autoAdvance = true; }
+            }
+        }
+
+        void TickRotation()
+        {
+            if (Rotation == null || !InParty) return;
+            if (IsLeader)
+            {
+                if (Rotation.countdownAt > 0 && Now >= Rotation.countdownAt)
+                {
+                    var present = Members.Where(m => m.connected).Select(m => m.id).ToArray();
+                    if (!Rotation.BeginRound(present)) { Rotation.countdownAt = 0; Rotation.revision++; }
+                }
+                else if (Rotation.advanceAt > 0 && Now >= Rotation.advanceAt && Rotation.phase == PartyRotation.Resolving)
+                    Rotation.OpenNextRound(Members.Select(m => m.id));
+                if (Rotation.revision != publishedRotation) { publishedRotation = Rotation.revision; Publish("rotation", JsonUtility.ToJson(Rotation)); Revision++; }
+            }
+            FollowRotation();
+        }
+
+        /// <summary>Takes this player to the round's room (the host opens it), reports it, and leaves it for the next lineup.</summary>
+        void FollowRotation()
+        {
+            if (rotationMoving || RotationLocallyStopped) return;
+            OnlineRoom room = OnlineRoom.Instance;
+            string session = Rotation.session;
+            bool inRound = OnlineRoom.Active && room != null && room.RotationRoom && room.RotationSession == session;
+            if (Rotation.Running && !inRound)
+            {
+                bool hosting = Rotation.host == Me;
+                if (!hosting && string.IsNullOrEmpty(Rotation.room)) return;
+                Courtyard world = FindFirstObjectByType<Courtyard>();
+                if (world == null) return;
+                _ = EnterRound(world, Rotation, hosting);
+            }
+            else if (Rotation.Running && Rotation.host == Me && room.IsHost)
+            {
+                if (!string.IsNullOrEmpty(room.Code) && reportedRoom != session) { reportedRoom = session; Publish("room", session + ":" + room.Code); }
+                if (OnlineRoom.Playing && reportedPlaying != session) { reportedPlaying = session; Publish("playing", session); }
+                var match = room.World != null ? room.World.Trials.Match : null;
+                if (match != null && match.Finished && reportedResult != session)
+                {
+                    reportedResult = session;
+                    int[] score = room.World.Trials.DuelScore;
+                    Publish("result", JsonUtility.ToJson(new RotationResult
+                    {
+                        session = session, winner = match.Winner, accounts = Rotation.playing.ToArray(),
+                        scores = Rotation.playing.Select(id => score[Rotation.CourtSeat(id) & 1]).ToArray()
+                    }));
+                }
+            }
+            else if (Rotation.phase == PartyRotation.Open && OnlineRoom.Active && room != null && room.RotationRoom && room.RotationSession == enteredRound)
+                _ = LeaveRound(room);
+        }
+
+        async Task EnterRound(Courtyard world, PartyRotation rotation, bool hosting)
+        {
+            rotationMoving = true;
+            try
+            {
+                if (OnlineRoom.Active) await OnlineRoom.Instance.Leave("");
+                if (rotation != Rotation || !rotation.Running) return;
+                OnlineRoom room = OnlineRoom.Get();
+                enteredRound = rotation.session;
+                if (hosting) room.CreateRotationRoom(world, rotation);
+                else room.JoinRotationRoom(world, rotation, rotation.Seat(Me) < 0);
+                float deadline = Time.unscaledTime + 30f;
+                while (!OnlineRoom.Active && string.IsNullOrEmpty(room.Error) && Time.unscaledTime < deadline) await Task.Yield();
+                if (!OnlineRoom.Active) Debug.LogWarning("Could not join rotation round " + rotation.session + ": " + room.Error);
+            }
+            finally { rotationMoving = false; }
+        }
+
+        async Task LeaveRound(OnlineRoom room)
+        {
+            rotationMoving = true;
+            try { await room.Leave(""); }
+            finally { rotationMoving = false; }
+        }
 
         public IEnumerator RotationMatchEnded()
         {
