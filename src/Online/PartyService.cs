@@ -211,6 +211,7 @@ namespace Torrinex
             catch (Exception error) { return "Could not send the request (" + error.GetType().Name + ")."; }
         }
 
+        public Task<string> RemoveFriend(string id) => RemoveFriend(Friends.Find(f => f.id == id));
         public async Task<string> RemoveFriend(Friend friend)
         {
             if (friend == null || !PlayFabAccount.Instance.SignedIn) return "No such friend.";
@@ -395,6 +396,7 @@ namespace Torrinex
             await Write(Channel(LobbyId), "m:" + Me, PlayerIdentity.Current ?? "");
         }
 
+        public Task<string> InviteFriend(string id) => InviteFriend(Friends.Find(f => f.id == id));
         /// <summary>Invites a friend to this party; null once sent.</summary>
         public async Task<string> InviteFriend(Friend friend)
         {
@@ -838,6 +840,9 @@ namespace Torrinex
             takenVersus = versus;
             Revision++;
         }
+
+        /// <summary>Asks for a party match set up as the preset (the same one again, or another).</summary>
+        public void Request(PartyPreset preset) => StartPartyMatch(preset, false);
 
         public void PartyMatchStarting()
         {
