@@ -186,6 +186,7 @@ namespace Torrinex
         {
             if (world == null || disposing || Phase != RoomPhase.Idle) return;
             int operation = Touch();
+            TakeRotationRequest();
             World = world;
             Error = "";
             this.admission = admission;

@@ -977,7 +977,7 @@ namespace Torrinex
             if (Rotation == null) return;
             var ids = Members.Select(m => m.id).ToArray();
             Rotation.Reconcile(ids);
-            foreach (string id in ids)
+            foreach (string id in ids.Where(id => id != Me)) // the leader's own choice is applied as it is made
             {
                 channel.TryGetValue("w:" + id, out string token);
                 Choose(id, token ?? "");
@@ -1060,8 +1060,8 @@ namespace Torrinex
                 if (rotation != Rotation || !rotation.Running) return;
                 OnlineRoom room = OnlineRoom.Get();
                 enteredRound = rotation.session;
-                if (hosting) room.CreateRotationRoom(world, rotation);
-                else room.JoinRotationRoom(world, rotation, rotation.Seat(Me) < 0);
+                if (hosting) room.HostRotation(world, rotation);
+                else room.StartRotationRound(world, rotation, rotation.Seat(Me) < 0);
                 float deadline = Time.unscaledTime + 30f;
                 while (!OnlineRoom.Active && string.IsNullOrEmpty(room.Error) && Time.unscaledTime < deadline) await Task.Yield();
                 if (!OnlineRoom.Active) Debug.LogWarning("Could not join rotation round " + rotation.session + ": " + room.Error);

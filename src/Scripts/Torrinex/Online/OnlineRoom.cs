@@ -431,6 +431,7 @@ namespace Torrinex
             WatchLocalLook();
             TickListing();
             if (MatchRoom) TickMatchRoom();
+            TickRotationRoom();
             if (Quick && IsHost && Phase == RoomPhase.Waiting
                 && QuickReadyToStart && quickStartAt > 0f && Time.unscaledTime >= quickStartAt)
             {

@@ -11,7 +11,7 @@ namespace Torrinex
         // ----------------------------------------------------------------
         // Rotation rounds: join the round's room as a player or a watcher.
         // ----------------------------------------------------------------
-        async void StartRotationRound(Courtyard world, PartyRotation rotation, bool watch)
+        internal async void StartRotationRound(Courtyard world, PartyRotation rotation, bool watch)
         {
             if (Phase != RoomPhase.Offline || world == null || !rotation.Valid()) return;
             rotationPending = true;
