@@ -392,7 +392,7 @@ namespace Torrinex
             // motion to synchronize toward, and an unknown id must never become input.
             if (released == null || wardrobe == null || !wardrobe.LookReady || wardrobe.LookFailed || VictoryClock - importedRequestAt[LocalSeat] < 0.15) return false;
             importedRequestAt[LocalSeat] = VictoryClock;
-            var request = new CelebrationPermission { owner = PlayFabAccount.Instance.PlayerId, matchId = ImportedMatch, epoch = matchEpoch, clipId = id, revision = released.MotionRevision(), requestId = Guid.NewGuid().ToString("N") };
+            var request = new CelebrationPermission { owner = PlayFabAccount.Instance.PlayerId, matchId = ImportedMatch, epoch = matchEpoch, clipId = id, revision = released.MotionRevision(), requestId = Guid.NewGuid().ToString("D") };
             _ = IssueImported(request, inventory, ++importedSelection[LocalSeat], wardrobe.LookRevision, ImportedToken());
             return true;
         }
