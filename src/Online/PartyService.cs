@@ -1026,17 +1026,18 @@ namespace Torrinex
             if (Rotation.Running && !inRound)
             {
                 bool hosting = Rotation.host == Me;
-                if (!hosting && string.IsNullOrEmpty(Rotation.room)) return;
+                if (enteredRound == session || !hosting && string.IsNullOrEmpty(Rotation.room)) return; // one attempt per round
                 Courtyard world = FindFirstObjectByType<Courtyard>();
                 if (world == null) return;
-                _ = EnterRound(world, Rotation, hosting);
+                _ = EnterRound(world, session, hosting);
             }
             else if (Rotation.Running && Rotation.host == Me && room.IsHost)
             {
                 if (!string.IsNullOrEmpty(room.Code) && reportedRoom != session) { reportedRoom = session; Publish("room", session + ":" + room.Code); }
                 if (OnlineRoom.Playing && reportedPlaying != session) { reportedPlaying = session; Publish("playing", session); }
                 var match = room.World != null ? room.World.Trials.Match : null;
-                if (match != null && match.Finished && reportedResult != session)
+                if (match != null && match.Finished && reportedPlaying == session && reportedResult != session
+                    && (room.Phase == RoomPhase.Playing || room.Phase == RoomPhase.Concluded))
                 {
                     reportedResult = session;
                     int[] score = room.World.Trials.DuelScore;
@@ -1051,20 +1052,22 @@ namespace Torrinex
                 _ = LeaveRound(room);
         }
 
-        async Task EnterRound(Courtyard world, PartyRotation rotation, bool hosting)
+        async Task EnterRound(Courtyard world, string session, bool hosting)
         {
             rotationMoving = true;
             try
             {
                 if (OnlineRoom.Active) await OnlineRoom.Instance.Leave("");
-                if (rotation != Rotation || !rotation.Running) return;
                 OnlineRoom room = OnlineRoom.Get();
-                enteredRound = rotation.session;
+                float deadline = Time.unscaledTime + 30f;
+                while (room.Phase != RoomPhase.Idle && Time.unscaledTime < deadline) await Task.Yield();
+                PartyRotation rotation = Rotation;
+                if (rotation == null || rotation.session != session || !rotation.Running || room.Phase != RoomPhase.Idle) return;
+                enteredRound = session;
                 if (hosting) room.HostRotation(world, rotation);
                 else room.StartRotationRound(world, rotation, rotation.Seat(Me) < 0);
-                float deadline = Time.unscaledTime + 30f;
                 while (!OnlineRoom.Active && string.IsNullOrEmpty(room.Error) && Time.unscaledTime < deadline) await Task.Yield();
-                if (!OnlineRoom.Active) Debug.LogWarning("Could not join rotation round " + rotation.session + ": " + room.Error);
+                if (!OnlineRoom.Active) Debug.LogWarning("Could not join rotation round " + session + ": " + room.Error);
             }
             finally { rotationMoving = false; }
         }
