@@ -896,7 +896,13 @@ namespace Torrinex
         public bool CanChooseRotationTeam(int team) => RotationActive && team >= 0 && team <= 1;
 
         public void OpenRotation(int size) { if (IsLeader && InParty) { Rotation = PartyRotation.Create(Members.Select(m => m.id), size, new System.Random()); RotationLocallyStopped = false; wantsWaiting = null; Revision++; } }
-        public void OpenRotationLineup() => Revision++;
+        /// <summary>Leaves the finished round's room for the party's lineup.</summary>
+        public void OpenRotationLineup()
+        {
+            OnlineRoom room = OnlineRoom.Instance;
+            if (RotationActive && !rotationMoving && OnlineRoom.Active && room != null && room.RotationRoom) _ = LeaveRound(room);
+            Revision++;
+        }
         public void StartRotationRound() // the leader starts the countdown; the round begins when it runs out
         {
             if (!CanStartRotationRound) return;
@@ -1016,7 +1022,7 @@ namespace Torrinex
             FollowRotation();
         }
 
-        /// <summary>Takes this player to the round's room (the host opens it), reports it, and leaves it for the next lineup.</summary>
+        /// <summary>Takes this player to the round's room (the host opens it) and reports it, its match and its result.</summary>
         void FollowRotation()
         {
             if (rotationMoving || RotationLocallyStopped) return;
@@ -1048,8 +1054,6 @@ namespace Torrinex
                     }));
                 }
             }
-            else if (Rotation.phase == PartyRotation.Open && OnlineRoom.Active && room != null && room.RotationRoom && room.RotationSession == enteredRound)
-                _ = LeaveRound(room);
         }
 
         async Task EnterRound(Courtyard world, string session, bool hosting)
