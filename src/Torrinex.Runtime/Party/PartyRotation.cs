@@ -19,7 +19,7 @@ namespace Torrinex
         public int teamSize = 3;
         public int winner = -1;       // -1: no winning team
         public string session = "";   // one id per round
-        public string phase = ClubManager.Default;
+        public string phase = Open;
         public string room = "";
         public string host = "";
         public string relayRegion = "";
@@ -37,6 +37,8 @@ namespace Torrinex
         public bool heat = true;
         public string notice = "";
         public const int Capacity = 12;
+        // Phases, as the checks and the menus compare them.
+        public const string Open = "waiting", Starting = "joining", Playing = "playing", Resolving = "Complete";
         public const string HostDisconnectedNotice = "The host disconnected. Match ended; your party is still together.";
         public const string LeaderEndedNotice = "The party leader ended the round. Your party is still together.";
         public bool Valid()
@@ -76,6 +78,8 @@ namespace Torrinex
                 return $"{Math.Max(first, second)}v{Math.Min(first, second)}";
             }
         }
+        public string map => ArenaFields.Name((ArenaField)field);
+        public string mode => "Challengers"; // the rule OpenNextRound plays: the losing team gives way to the queue
         public int Seat(string id) => Array.IndexOf(playing, id); // slot index, -1 if not playing
         public int CourtSeat(string id) // physical seat, -1 if not playing
             => Seat(id) is var s && s >= 0 && s < seatNumbers.Length ? seatNumbers[s] : -1;
