@@ -75,7 +75,7 @@ namespace Torrinex
                 CurrencyAmount(Rect("reward_spark", collectorPanel, awardedEnd, 394f, 468f-awardedEnd, 32f),
                     false,MatchReport.Sparks(report,exp.LocalSlot).ToString(Copy.Get("format.count")),19,Paper,Copy.Get("reward.xp"));
                 var prediction = CareerLevels.Progress(exp.PreviousXP+MatchReport.XP(report,exp.LocalSlot));
-                PostLabel(Copy.Get("unit.level")+prediction.level+Copy.Get("common.colon")+prediction.progress.ToString(Copy.Get("format.count"))+Copy.Get("common.slash")+prediction.span.ToString(Copy.Get("format.count"))+Copy.Get("reward.suffix"),
+                PostLabel(Copy.Get("unit.level")+prediction.level+Copy.Get("common.colon")+prediction.xp.ToString(Copy.Get("format.count"))+Copy.Get("common.slash")+prediction.next.ToString(Copy.Get("format.count"))+Copy.Get("reward.suffix"),
                     92f,424f,376f,24f,16,PostMuted,false);
             }
             float point = 468f;
@@ -106,6 +106,13 @@ namespace Torrinex
             bool partyLobby = lobbyOpen && room.PartyRoom;
             bool stayReady = inRoom && room.PostLobbyClosed && friends!=null && friends.InParty;
             Button primary;
+            float actionX = 72f;
+            Button DialogButton(string name, string label, Action action)
+            {
+                var button = PostButton(name, label, actionX, 830f, 230f, action);
+                actionX += 240f;
+                return button;
+            }
             if (inRoom && room.RotationRoom) primary = DialogButton(Copy.Get("post.ready"),Copy.Get("post.ready"),delegate{_=room.SendPostReady();});
             else if (partyLobby && room.IsHost) primary = postLobbyVote = DialogButton(Copy.Get("post.playAgain"),Copy.Get("post.playAgain"),()=>{room.RequestPostNextMode(0); RefreshPostLobby();});
             else if (stayReady) primary = DialogButton(Copy.Get("post.rejoinParty"),Copy.Get("post.rejoinParty"),RejoinParty);
@@ -188,7 +195,7 @@ namespace Torrinex
             var panel=BeginDialog(Copy.Get("notes.title"),Copy.Get("notes.help"),delegate{Back(returnControl);},760,470,true);
             var rows=new Button[3];
             for (int i=0;i<3;i++) { int q=i; rows[q]=DialogButton(panel,"note_"+q,Word(q),32f,160+q*62,696,()=>{ratings[q]=(ratings[q]+1)%3; rows[q].GetComponentInChildren<Text>().text=Word(q);});}
-            DialogButton(panel,"notes_send",Copy.Get("notes.send"),32f,366f,330,()=>{if(HearthFeedback.Last==null)return;Hold();StartCoroutine(HearthFeedback.Submit(ratings,status=>{DeferredMenu(delegate{FinishReport(status);});}));},HearthFeedback.Last!=null,true);
+            DialogButton(panel,"notes_send",Copy.Get("notes.send"),32f,366f,330,()=>{if(HearthFeedback.Last==null)return;HearthFeedback.SaveRatings(ratings);FinishReport(HearthFeedback.Notice);},HearthFeedback.Last!=null,true);
             DialogButton(panel,"notes_close",Copy.Get("common.close"),398f,366f,330,CloseDialog);
             dialogFocus.First();
             string Word(int q)=>HearthFeedback.QuestionsFor(world.tuning)[q]+"  ·  "+new[]{"—","Yes","No"}[ratings[q]];
@@ -217,6 +224,22 @@ namespace Torrinex
             Label(box,report.TeamScore(exp.LocalSlot)+Copy.Get("copy.replayd49608")+report.OpponentScore(exp.LocalSlot),
                 940,53,CollectionGridX,62,46,Paper,true,TextAnchor.MiddleRight);
             Label(box,MatchResultConfirmation.Title(report, exp.LocalSlot).ToUpperInvariant(),940,119,CollectionGridX,26,15,PostMuted,true,TextAnchor.MiddleRight);
+            void Section(string title, float y, string[] labels, Func<MatchStats, string[]> values)
+            {
+                float column = (1240f - 2f * ChipHeight - 300f) / labels.Length, rowHeight = wide ? 28f : 32f;
+                Label(box, title, ChipHeight, y, 300f, 28f, 17, Paper, true, TextAnchor.UpperLeft);
+                for (int c = 0; c < labels.Length; c++)
+                    Label(box, labels[c], ChipHeight + 300f + c * column, y, column, 28f, 14, PostMuted, true, TextAnchor.UpperRight);
+                for (int p = 0; p < report.players.Length; p++)
+                {
+                    float rowY = y + 34f + p * rowHeight;
+                    bool mine = p == exp.LocalSlot;
+                    Label(box, exp.PlayerName(p), ChipHeight, rowY, 300f, rowHeight, 17, mine ? Paper : PostMuted, mine, TextAnchor.MiddleLeft);
+                    string[] cells = values(report.players[p]);
+                    for (int c = 0; c < cells.Length && c < labels.Length; c++)
+                        Label(box, cells[c], ChipHeight + 300f + c * column, rowY, column, rowHeight, 17, mine ? Paper : PostMuted, mine, TextAnchor.MiddleRight);
+                }
+            }
             Section(Copy.Get("stats.net"),183,new[]{Copy.Get("stats.rounds"),Copy.Get("goal.title"),Copy.Get("stats.saves"),Copy.Get("stats.steals"),Copy.Get("stats.deflections"),Copy.Get("stats.knockdowns")},
                 s=>new[]{s.points.ToString(Copy.Get("format.count")),s.goals.ToString(),s.saves.ToString(),s.steals.ToString(),s.deflections.ToString(),s.knockdowns.ToString()});
             Section(Copy.Get("stats.all"),wide?452:teams?448:411,new[]{Copy.Get("stats.touches"),Copy.Get("stats.emberJumps"),Copy.Get("stats.aerialGoals"),Copy.Get("stats.longGoals"),Copy.Get("stats.airTime"),Copy.Get("stats.pullTime"),Copy.Get("stats.distance")},
@@ -257,7 +280,7 @@ namespace Torrinex
                 bool up = CareerLevels.Level(award.before) < level.level;
                 postXpTitle.text = Copy.Get("reward.xp")+award.xp.ToString(Copy.Get("format.count"))+Copy.Get("reward.suffix")+(up?Copy.Get("copy.reply185c6f"):Copy.Get("common.empty"));
                 postXpTitle.color = up ? Teal : Paper;
-                postXpLine.text = Copy.Get("unit.level")+level.level+Copy.Get("common.middot")+level.progress.ToString(Copy.Get("format.count"))+Copy.Get("common.slash")+level.span.ToString(Copy.Get("format.count"))+Copy.Get("reward.suffix");
+                postXpLine.text = Copy.Get("unit.level")+level.level+Copy.Get("common.middot")+level.xp.ToString(Copy.Get("format.count"))+Copy.Get("common.slash")+level.next.ToString(Copy.Get("format.count"))+Copy.Get("reward.suffix");
                 return;
             }
             if (exp.AccountXp) {
@@ -272,9 +295,9 @@ namespace Torrinex
         void ShowLevelProgress(int before,int total)
         {
             var p=CareerLevels.Progress(total); bool up=p.level>CareerLevels.Level(before);
-            postProgress.text=Copy.Get("unit.level")+p.level+Copy.Get("common.middot")+p.progress.ToString(Copy.Get("format.count"))+Copy.Get("common.slash")+p.span.ToString(Copy.Get("format.count"))+Copy.Get("reward.suffix")+(up?Copy.Get("copy.reply185c6f"):Copy.Get("common.empty"));
+            postProgress.text=Copy.Get("unit.level")+p.level+Copy.Get("common.middot")+p.xp.ToString(Copy.Get("format.count"))+Copy.Get("common.slash")+p.next.ToString(Copy.Get("format.count"))+Copy.Get("reward.suffix")+(up?Copy.Get("copy.reply185c6f"):Copy.Get("common.empty"));
             postProgress.color=up?Teal:Paper;
-            postProgressFill.rectTransform.sizeDelta=new Vector2(670f*p.progress/Mathf.Max(1,p.span),WatchResultSeconds);
+            postProgressFill.rectTransform.sizeDelta=new Vector2(670f*p.xp/Mathf.Max(1,p.next),WatchResultSeconds);
         }
         bool UpdatePostMatch()
         {

@@ -407,7 +407,7 @@ namespace Torrinex
                 bool isLeader = ReferenceEquals(party.Leader, member);
                 RectTransform chip = Rect("friend-" + member.name, panel, x, ChipTop, chipWidth, ChipHeight);
                 partyChipObjects.Add(chip.gameObject);
-                UnityEngine.UI.Button hit = Button(chip, "", () => OpenFriends(member.id), 16);
+                UnityEngine.UI.Button hit = Button(chip, "", () => OpenFriends(), 16);
                 hit.image.color = MenuArt.Inset;
                 PartyMemberState memberState = party.StateOf(member);
                 RectTransform dot = Rect("state-dot", chip, 12f, 15f, 10f, 10f);

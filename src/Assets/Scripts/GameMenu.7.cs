@@ -69,7 +69,7 @@ namespace Torrinex
                 StartGameUpdate(release);
                 return;
             }
-            Application.OpenURL(PcReleaseUpdate.ReleasesUrl);
+            Application.OpenURL(ReleaseUpdate.DownloadUrl);
         }
         void ShowReleaseNotesPage(UnityEngine.UI.Text notes, List<string> pages, int page, UnityEngine.UI.Text pageLabel, Button previous, Button next)
         {
@@ -97,7 +97,7 @@ namespace Torrinex
                 StartGameUpdate(release);
                 return;
             }
-            Application.OpenURL(PcReleaseUpdate.ReleasesUrl);
+            Application.OpenURL(ReleaseUpdate.DownloadUrl);
         }
         int PreviousReleaseNotesPage(int page, UnityEngine.UI.Text notes, List<string> pages, UnityEngine.UI.Text pageLabel, Button previous, Button next)
         {

@@ -44,10 +44,10 @@ namespace Torrinex
         private void LevelsCard(RectTransform c, CareerProfile p, bool cloud)
         {
             var level = CareerLevels.Progress(p.xp);
-            float y = CardHead(c, "Level", "Level " + level.level, (level.next - level.currentXp).ToString("N0") + " to go  ·  level " + (level.level + 1) + "  ·  " + p.xp.ToString("N0") + " career XP");
+            float y = CardHead(c, "Level", "Level " + level.level, (level.next - level.xp).ToString("N0") + " to go  ·  level " + (level.level + 1) + "  ·  " + p.xp.ToString("N0") + " career XP");
             var bar = Rect("Level bar", c, 36f, y, 556f, 10f);
             bar.gameObject.AddComponent<Image>().color = MenuArt.Line;
-            Rect("Level fill", bar, 0f, 0f, 556f * level.currentXp / Mathf.Max(1, level.next), 10f).gameObject.AddComponent<Image>().color = MenuArt.Primary;
+            Rect("Level fill", bar, 0f, 0f, 556f * level.xp / Mathf.Max(1, level.next), 10f).gameObject.AddComponent<Image>().color = MenuArt.Primary;
             y += 30f;
             var copy = Label(c, (cloud ? "" : "Saved on this device - ") + "Level updates after online matches, private Story stages, and rated watches.", 36f, y, 556f, 110f, 20, Paper, false, TextAnchor.UpperLeft);
             copy.verticalOverflow = VerticalWrapMode.Overflow;

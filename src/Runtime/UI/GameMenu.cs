@@ -19,9 +19,9 @@ namespace Torrinex
                 () => HoopModes.Name(HoopModes.Selected),
                 direction =>
                 {
-                    HoopModes.Cycle(direction);
-                    Preferences.HoopMode = HoopModes.Selected;
-                    hoopRow.Description = caa.eei.Jy(caa.eei.Ja(), HoopModes.Describe(HoopModes.Selected));
+                    HoopModes.Selected = (HoopMode)(((int)HoopModes.Selected + direction + 3) % 3);
+                    PlayerPrefs.Save();
+                    hoopRow.description = caa.eei.Jy(caa.eei.Ja(), HoopModes.Describe(HoopModes.Selected));
                 });
             hoopRow = rows[rows.Count - 1];
         }
@@ -34,13 +34,13 @@ namespace Torrinex
                 () => TimesOfDay.Name(TimesOfDay.Selected),
                 direction =>
                 {
-                    TimesOfDay.Cycle(direction);
+                    TimesOfDay.Selected = (TimeOfDay)(((int)TimesOfDay.Selected + direction + 4) % 4);
                     if (Page == MenuPage.Admin)
                     {
-                        TimesOfDay.Apply(TimesOfDay.Selected);
-                        Preferences.TimeOfDay = TimesOfDay.Selected;
+                        world.RefreshTimeOfDay();
+                        PlayerPrefs.Save();
                     }
-                    (row ?? rows[rows.Count - 1]).Description = caa.eei.Jy(caa.eei.JB(), TimesOfDay.Describe(TimesOfDay.Selected));
+                    (row ?? rows[rows.Count - 1]).description = caa.eei.Jy(caa.eei.JB(), TimesOfDay.Describe(TimesOfDay.Selected));
                 });
             row = rows[rows.Count - 1];
         }
@@ -54,9 +54,9 @@ namespace Torrinex
                 localScheme = Ruleset.Cycle(localScheme, 1);
                 if (appliesNow)
                 {
-                    Hoop.ActiveScheme = localScheme;
+                    Ruleset.Reload();
                 }
-                Preferences.ControlScheme = localScheme;
+                Ruleset.Select(localScheme);
             }, RulesetLabel(localScheme).ToUpperInvariant(), false, 0);
         }
     }

@@ -475,7 +475,7 @@ namespace Torrinex
                 accountGateActive = false;
                 ShowRoot(MenuPage.Home);
             }
-            world.LocalWizard?.view?.RefreshCameraFollowProfile(world);
+            world.LocalWizard?.view?.RefreshCameraFollowProfile();
             TickSoundMixer();
             TickPlayerOverview();
             TickReleaseUpdates();
