@@ -7,7 +7,6 @@ using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using UnityEngine.InputSystem;
 using UnityEngine.EventSystems;
-using Torrinex.Net;
 
 namespace Torrinex
 {
@@ -85,7 +84,7 @@ namespace Torrinex
                 var primary = DialogButton(panel, "Create Room", "The host rolls the challenge through unlocked spells.", 32f, 172f, 282f, delegate {
                     CloseDialog();
                     challengeDialog = false;
-                    CreateIfPlayable(feed.CreateLive);
+                    CreateIfPlayable(() => feed.Accept(world));
                 }, true);
                 DialogButton(panel, "Learn More", "Open the community challenges screen.", 329f, 172f, 282f, delegate {
                     CloseDialog();
@@ -184,7 +183,7 @@ namespace Torrinex
                 });
             }, "", false);
         }
-        private static bool IsCostume(Oddment i) => i != null && i.slot == Outfit.Headwear && (i.costume || KnownCostumes.Contains(i.id));
+        private static bool IsCostume(Oddment i) => i != null && i.slot == CosmeticSlots.Headwear && (i.costume || KnownCostumes.Contains(i.id));
 
         /// <summary>Opens My Collection.</summary>
         public void OpenCollection()
@@ -241,7 +240,7 @@ namespace Torrinex
             collectionInventory = OddmentStore.Current;
             collectionInventory.Changed += CollectionChanged;
             var store = collectionInventory;
-            Oddment[] all = store.Items.Where(i => (i.slot != Outfit.Headwear || IsCostume(i)) && !(tricks.enabled && !store.IsPreview && World.Authority(room) && Ruleset.IsHandicapped(i))).GroupBy(i => i.id).Select(g => g.First()).ToArray();
+            Oddment[] all = store.Items.Where(i => (i.slot != CosmeticSlots.Headwear || IsCostume(i)) && !(tricks.enabled && !store.IsPreview && World.Authority(room) && Ruleset.IsHandicapped(i))).GroupBy(i => i.id).Select(g => g.First()).ToArray();
             collectionOwned = all;
             collectionItems = SkinTabOpen ? Array.Empty<Oddment>() : collectionTab == 4 ? CollectionOutfitCards(all).OrderBy(i => i.title, StringComparer.CurrentCultureIgnoreCase).ToArray() :
                 all.Where(i => collectionTab == 1 ? IsCostume(i) : (int)i.slot == collectionTab).OrderBy(i => i.slot).ThenBy(i => i.title, StringComparer.CurrentCultureIgnoreCase).ToArray();
@@ -371,8 +370,8 @@ namespace Torrinex
                 var appearance = world.LocalWizard.appearance;
                 look = look.Length > 1 ? look : null;
                 string key = "collection-" + OddmentPresentation.VisualKey(item) + "-" + (look == null ? "" : string.Join("-", look.Select(OddmentPresentation.VisualKey))) + "-" +
-                             PlayerPrefs.GetString(PlayerPreferences.Key(), "");
-                PreviewSnapshots.Show(preview, key, p => ConfigureCollectionPreview(p, stageIndex, item, look, appearance), item.slot == Outfit.Boots);
+                             PlayerPrefs.GetString(WizardSkin.SaveKey, "");
+                PreviewSnapshots.Show(preview, key, p => ConfigureCollectionPreview(p, stageIndex, item, look, appearance), item.slot == OddmentStore.Trails);
             }
             var title = Label(plate, pending ? "Ember pending" : ShelfTitle(item, 34), WatchResultSeconds, 134f, WardrobeTabsX, 48f, 20, Paper, true, TextAnchor.MiddleLeft);
             title.raycastTarget = false;

@@ -146,7 +146,7 @@ namespace Torrinex {
                     // A value committed elsewhere since this draft was made is a conflict.
                     var saved = sound.SoundReviewReady ? sound.SoundSavedValue(current) : current.before;
                     var committed = sound.SoundReviewReady && saved != current.before && saved != current.after;
-                    var oldValue = current.Display(saved), newValue = current.Display(current.after);
+                    string oldValue = current.Display(saved), newValue = current.Display(current.after);
                     AddRow(new Row {
                         title = current.label, tag = C.Empty,
                         value = () => oldValue + " → " + newValue,

@@ -175,7 +175,7 @@ namespace Torrinex
             if (!Syrinoring.ValidPrompt(source.Save.draft)) { castingMessage.text = caa.eei.Gf(); return; }
             if (SyrinorCloud.Enabled)
             {
-                SyrinorPriceResult quote = SyrinorCloud.Profile.quote;
+                CastingQuote quote = SyrinorCloud.Profile.quote;
                 if (quote == null || !quote.enabled) return;
                 if (WalletUnresolved || CastingSpendableBalance < quote.price) { OpenCastingWallet(quote.price); return; }
                 RectTransform purchase = BeginDialog(caa.eei.GG(), (quote.purchasedOnly ? caa.eei.GH() : caa.eei.Gg()) + caa.eei.Gh(), null, 920f, 430f, true, false);
@@ -195,7 +195,7 @@ namespace Torrinex
             if (!source.CanOverridePayment) return;
             if (castingInput) source.Draft(CollectorRecipes.Clean(castingInput.text, 160));
             if (!Syrinoring.ValidPrompt(source.Save.draft)) { castingMessage.text = caa.eei.Gf(); return; }
-            SyrinorPriceResult quote = SyrinorCloud.Profile.adminQuote;
+            CastingQuote quote = SyrinorCloud.Profile.adminQuote;
             if (!source.Connected || quote?.enabled != true)
             {
                 RectTransform unavailable = BeginDialog(caa.eei.Gl(), source.Connected ? CastingPauseText(quote?.reason) : caa.eei.GM(), null, 920f, 430f, true, false);
