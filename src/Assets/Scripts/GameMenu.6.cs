@@ -36,7 +36,7 @@ namespace Torrinex
             Button back = DialogButton(content, "Back", "shop-buy-back", 988f, 650f, 124f,
                 () => Focus(Selection, true), true, false, true);
             ShopBuyButton(content, "WEAR NOW", "shop-buy-equip", shopCurrency == "gold", ShopPrice(item),
-                620f, shopDetailsY + 166f, 492f, () => CompleteShopItem(item, true), true, null, null);
+                620f, shopDetailsY + 166f, 492f, () => OfferOddment(item, true), true, null, null);
             if (item.shopSpecial?.Active(SpecialNow) is true) SpecialCountdown(content, item.shopSpecial, shopDetailsY + 238f);
             dialogFocus.Focus(back);
         }
@@ -44,6 +44,7 @@ namespace Torrinex
         internal static bool WholeShopOutfit(Oddment item) => item?.slot == caa.eei.cH()
             && (item.shopBundle?.kind == "outfit" || WardrobeSets.IsSetPiece(item));
 
+#if LEFT_OUT_DUPLICATE // another copy of OfferOddment, written against a season campaign that is not in the tree: the build keeps caa/tpz/cmb.cs's
         async void CompleteShopItem(Oddment item, bool purchase)
         {
             IShopInventory inventory = OddmentStore.Current;
@@ -90,6 +91,7 @@ namespace Torrinex
                     new JObject { ["owned"] = wasOwned, ["result"] = outcome, ["returning"] = wardrobeEntry == "profile", ["oldEquipment"] = oldEquipment });
             }
         }
+#endif
 
         bool ShopNoticeSafe => IsOpen && Page == default(MenuPage) && !AccountRequired && !DialogOpen && !MatchRunning
             && (!HasSession || !world.Trials.Active) && !world.TutorialActive && !world.Trials.PresentationBusy;
@@ -158,7 +160,7 @@ namespace Torrinex
                 Focus(Selection, true);
             }, 16);
             shopNoticeDismiss.image.color = Color.clear; footerFocus.AddTeal(shopNoticeDismiss);
-            if (hadFocus) footerFocus.Focus(focusedDismiss ? (Selectable)shopNoticeDismiss : shopNoticeOpen);
+            if (hadFocus) footerFocus.Focus(focusedDismiss ? shopNoticeDismiss : shopNoticeOpen);
         }
 
         void SetShopFlair(bool visible)
@@ -217,8 +219,8 @@ namespace Torrinex
             countdown.label = label; countdown.backing = back; countdown.Now = () => SpecialNow; countdown.EndsAt = special.EndsAt;
             countdown.Expired = () =>
             {
-                if (dialogFocus == null || IsOpen && !dialogFocus.Interactive) RefreshStore();
-                else CloseDialog(caa.eei.aAc(), caa.eei.aAw(), () => { RefreshStore(); BuildPage(); });
+                if (dialogFocus == null || IsOpen && !DialogOpen) RefreshStore();
+                else { CloseDialog(); ConfirmDialog(caa.eei.aAc(), caa.eei.aAw(), () => { RefreshStore(); BuildPage(); }, "OK"); }
             };
         }
 
@@ -342,16 +344,16 @@ namespace Torrinex
 
         async void LoadSkyLeaderboard()
         {
-            if (!await PlayFabAccount.Instance.PrepareAsync()) return;
-            // Ensure the server can read the current profile even if the app was launched on this page.
-            BackendSync.Push(world);
+            if (!PlayFabAccount.Instance.SignedIn) return;
             skyLoading = true; skyError = null; skyRevision = PlayFabAccount.Instance.Revision;
             if (IsOpen && Page == MenuPage.SkyLeaderboard) BuildPage();
             else world.BoardPillarRefresh();
-            TrialBoard fresh = await new TrialAccess(world.PlayerPresentation.Identity).LoadVersionAsync(CurrentTrialVersion);
+            TrialBoard fresh;
+            try { fresh = await SkyRingLeaderboards.Board(world); }
+            catch (Exception) { fresh = null; }
             skyLoading = false;
             if (fresh == null) skyError = "Couldn't reach the Sky Ring board. Your best time is still saved.";
-            else { skyBoard = fresh; SkyRingLeaderboards.Store(fresh); }
+            else skyBoard = fresh;
             if (IsOpen && Page == MenuPage.SkyLeaderboard) Build();
             else world.BoardPillarRefresh();
         }
@@ -369,11 +371,11 @@ namespace Torrinex
             if (skyError != null) { Add(caa.eei.Bj(), skyError, LoadSkyLeaderboard, ""); return; }
             if (skyBoard == null) return;
             var mine = skyBoard.you;
-            if (mine != null) AddRow(new Row { title = caa.eei.aBR() + mine.rank, value = () => SkyRingLeaderboards.Format(mine.finalMillis) });
+            if (mine != null) AddRow(new Row { title = caa.eei.aBR() + mine.rank, value = () => SkyRingLeaderboards.Format(mine.score) });
             int pages = Mathf.Max(1, (skyBoard.top.Length + 3) / 4); skyPage = Mathf.Clamp(skyPage, 0, pages - 1);
             foreach (TrialStanding entry in skyBoard.top.Skip(skyPage * 4).Take(4))
                 AddRow(new Row { title = entry.rank + " · " + entry.name + (entry.you ? "  you" : ""),
-                    value = () => SkyRingLeaderboards.Format(entry.finalMillis) });
+                    value = () => SkyRingLeaderboards.Format(entry.score) });
             if (skyBoard.top.Length == 0) Info(caa.eei.aBr(), caa.eei.aBS(), "");
             if (pages > 1) Choice("More", caa.eei.aBs(), () => (skyPage + 1) + " / " + pages,
                 delta => { skyPage = (skyPage + delta + pages) % pages; Build(); });

@@ -379,11 +379,11 @@ namespace Torrinex
             if (allowed) action();
         }
         void ReopenShopItem(Oddment item, string notice, Quaternion? rotation) => ShowShopItem(item, notice, rotation);
-        void CompleteShopItemFree(Oddment item) => CompleteShopItem(item, false);
+        void CompleteShopItemFree(Oddment item) => OfferOddment(item, false);
         void CompleteShopItemWithSparks(Oddment item)
         {
             shopCurrency = Text.Store.SparksCurrency;
-            CompleteShopItem(item, true);
+            OfferOddment(item, true);
         }
     }
 }
