@@ -27,7 +27,7 @@ namespace Torrinex
                     title = Torrinex.Runtime.Vocabulary.V("RENDER STATUS", "Mga Video Export"), description = Torrinex.Runtime.Vocabulary.V("MATCHES", "Mga Laro"),
                     value = () => ReplayRenderJobs.Latest.state
                         + (ReplayRenderJobs.Latest.Active ? "  ·  " + Mathf.FloorToInt(ReplayRenderJobs.Latest.progress * 100f) + "%" : ""),
-                    action = () => ReplayVideoUi.ShowJobStatus(world) });
+                    action = () => Navigate(MenuPage.ReplayExport) });
             var allEntries = ReplayEntries(out string oddness);
             if (oddness != null) sub = oddness;
             StartReplayBackfill(allEntries);
@@ -101,7 +101,7 @@ namespace Torrinex
             var all = ReplayEntries(out string oddness);
             int shown = Filtered(all, replayFilter).Count();
             sub = (replayFilter.Active ? shown + " of " + all.Count + " matches match" : all.Count + " matches saved") + ". Nagbabago agad ang listahan.";
-            Choice(Torrinex.Runtime.Vocabulary.V("Sort by", "Pag-ayos ayon sa"), Torrinex.Runtime.Vocabulary.V("How the matches list is ordered", "Paano ayusin ang listahan ng mga laro"), () => ReplayFilter.Name(replayFilter.sort), step => replayFilter.sort = (ReplayFilter.Order)Mathf.RoundToInt(Mathf.Repeat((int)replayFilter.sort + step, Enum.GetValues(typeof(ReplayFilter.Order)).Length)));
+            Choice(Torrinex.Runtime.Vocabulary.V("Sort by", "Pag-ayos ayon sa"), Torrinex.Runtime.Vocabulary.V("How the matches list is ordered", "Paano ayusin ang listahan ng mga laro"), () => ReplayFilter.Name(replayFilter.sort), step => replayFilter.sort = (ReplayFilter.Sort)Mathf.RoundToInt(Mathf.Repeat((int)replayFilter.sort + step, Enum.GetValues(typeof(ReplayFilter.Sort)).Length)));
             ChoiceList(Torrinex.Runtime.Vocabulary.V("Result", "Resulta"), Torrinex.Runtime.Vocabulary.V("For the replay viewer", "Para sa tagatingin ng tala"), Enum.GetValues(typeof(ReplayFilter.Result)).Cast<ReplayFilter.Result>().ToArray(),
                 () => replayFilter.result, (f, v) => f.result = v, ReplayFilter.Name);
             var summaries = all.Where(e => e.summary != null).ToList();
@@ -178,13 +178,13 @@ namespace Torrinex
             foreach (var item in items.Skip(replayRestorePage * perPage).Take(perPage))
             {
                 var record = item.match;
-                Action restore = item.state == ReplayRestorer.Restored && item.savedAs.Length > 0 ? () => ReplayVideoUi.ShowJobStatus(world)
-                    : (item.Actionable && !service.Queued(item)) ? (Action)(() => service.Restore(item)) : null;
+                Action restore = item.state == RestoreItem.Restored && item.savedAs.Length > 0 ? () => ViewRestoredReplay(item)
+                    : (item.Actionable && !service.Queued(item)) ? (Action)(() => service.RestoreOne(item)) : null;
                 Add(ReplayNames.Display(At(record.accounts, 0), At(record.names, 0)) + " "
                     + At(record.score, 0) + "–" + At(record.score, 1) + " "
                     + ReplayNames.Display(At(record.accounts, 1), At(record.names, 1)),
                     RestoreDescription(item, service.Queued(item)), restore, RestoreTag(item, service.Queued(item)),
-                    item.state == ReplayRestorer.Fetching || item.state == ReplayRestorer.Restoring);
+                    item.state == RestoreItem.Preparing || item.state == ReplayRestorer.Restoring);
                 restoreRows.Add((rows[rows.Count - 1], item));
             }
             if (pages > 1)
@@ -200,21 +200,21 @@ namespace Torrinex
             if (restorer.Status.Length > 0) return restorer.Status;
             if (!restorer.Loaded) return Torrinex.Runtime.Vocabulary.V("Checking the uploaded-recording index", "Kumukonsulta sa listahan ng mga naka-upload na recording");
             if (items.Count == 0) return Torrinex.Runtime.Vocabulary.V("Walang recording na tumutugon sa filter na lumikha ng talang ito", "No recording matches this uploaded-record filter");
-            var active = items.FirstOrDefault(i => i.state == ReplayRestorer.Downloading);
+            var active = items.FirstOrDefault(i => i.state == RestoreItem.Downloading);
             if (active != null) return Torrinex.Runtime.Vocabulary.V("", "") + Mathf.FloorToInt(active.Progress * 100f) + Torrinex.Runtime.Vocabulary.V("% of ", "% ng ") + Megabytes(active.match.bytes) + (service.QueueLength > 0 ? " — " + service.QueueLength + Torrinex.Runtime.Vocabulary.V(" waiting", " naghihintay") : Torrinex.Runtime.Vocabulary.V("", ""));
-            int pending = items.Count(i => i.state != ReplayRestorer.Restored);
+            int pending = items.Count(i => i.state != RestoreItem.Restored);
             if (pending != 0) return pending + (pending == 1 ? Torrinex.Runtime.Vocabulary.V(" recording", " recording") : Torrinex.Runtime.Vocabulary.V(" recordings", " recording")) + Torrinex.Runtime.Vocabulary.V(" may magagamit na papalit", " may magagamit na pamalit");
             return Torrinex.Runtime.Vocabulary.V("Nagkatugma na sa bawat naka-upload na talang nakatala", "Reconstructed every uploaded record checked");
         }
         private static string Megabytes(long bytes) => bytes < 1_048_576 ? Mathf.Max(1, (int)(bytes / 1024)) + Torrinex.Runtime.Vocabulary.V(" KB", " KB") : (bytes / 1_048_576f).ToString("0.0") + Torrinex.Runtime.Vocabulary.V(" MB", " MB");
         private static string RestoreTag(RestoreItem item, bool queued = false) => queued ? Torrinex.Runtime.Vocabulary.V("PILA", "NAKAPILA") : item.state switch
         {
-            ReplayRestorer.Available => Torrinex.Runtime.Vocabulary.V("", "") + Megabytes(item.match.bytes),
-            ReplayRestorer.Fetching => Torrinex.Runtime.Vocabulary.V("SURI", "SURI"),
-            ReplayRestorer.Downloading => Mathf.FloorToInt(item.Progress * 100f) + Torrinex.Runtime.Vocabulary.V("%", "%"),
+            RestoreItem.Available => Torrinex.Runtime.Vocabulary.V("", "") + Megabytes(item.match.bytes),
+            RestoreItem.Preparing => Torrinex.Runtime.Vocabulary.V("SURI", "SURI"),
+            RestoreItem.Downloading => Mathf.FloorToInt(item.Progress * 100f) + Torrinex.Runtime.Vocabulary.V("%", "%"),
             ReplayRestorer.Restoring => Torrinex.Runtime.Vocabulary.V("ASSEMBLE", "KARAGDAGANG"),
-            ReplayRestorer.Restored => Torrinex.Runtime.Vocabulary.V("NA-SAVE", "NA-SAVE"),
-            ReplayRestorer.Failed => Torrinex.Runtime.Vocabulary.V("SUBUKAN ULI", "SUBUKAN MULI"),
+            RestoreItem.Restored => Torrinex.Runtime.Vocabulary.V("NA-SAVE", "NA-SAVE"),
+            RestoreItem.Failed => Torrinex.Runtime.Vocabulary.V("SUBUKAN ULI", "SUBUKAN MULI"),
             _ => Torrinex.Runtime.Vocabulary.V("WALA", "WALA"),
         };
         private static string RestoreDescription(RestoreItem item, bool queued = false)
@@ -226,21 +226,21 @@ namespace Torrinex
             string role = r.perspective == ReplayNames.Guest ? Torrinex.Runtime.Vocabulary.V(" · naka-upload ka", " · naka-upload ka") : "";
             string progress = queued ? Torrinex.Runtime.Vocabulary.V("Nakapila na patungong direktang recon sa pagkompara muli", "Nakapila na para sa paghahambing direkta") : item.state switch
             {
-                ReplayRestorer.Available => Torrinex.Runtime.Vocabulary.V(" TIN/MD5 verified cache ready", " — may magagamit nang na-verify na cache ng TIN/MD5"),
-                ReplayRestorer.Fetching => Torrinex.Runtime.Vocabulary.V("Kumukonsulta sa HTTPS recording inventory", "Kumukonsulta na sa talaan ng mga magagamit na HTTPS na recording"),
-                ReplayRestorer.Downloading => Torrinex.Runtime.Vocabulary.V("Dina-download ang ", "I-download ang ") + Mathf.FloorToInt(item.Progress * 100f) + "% ng " + Megabytes(r.bytes) + Torrinex.Runtime.Vocabulary.V("", ""),
+                RestoreItem.Available => Torrinex.Runtime.Vocabulary.V(" TIN/MD5 verified cache ready", " — may magagamit nang na-verify na cache ng TIN/MD5"),
+                RestoreItem.Preparing => Torrinex.Runtime.Vocabulary.V("Kumukonsulta sa HTTPS recording inventory", "Kumukonsulta na sa talaan ng mga magagamit na HTTPS na recording"),
+                RestoreItem.Downloading => Torrinex.Runtime.Vocabulary.V("Dina-download ang ", "I-download ang ") + Mathf.FloorToInt(item.Progress * 100f) + "% ng " + Megabytes(r.bytes) + Torrinex.Runtime.Vocabulary.V("", ""),
                 ReplayRestorer.Restoring => Torrinex.Runtime.Vocabulary.V("Kino-compute ang TIN gamit ang hindi binagong prefix ng MD5", "Ina-assemble at nilalaktawan ang paghahambing kapag nagkapareho na ang TIM / MD5")
                     + (r.etaSeconds <= 0 ? "" : Torrinex.Runtime.Vocabulary.V("", "") + Mathf.Max(1, Mathf.CeilToInt(r.etaSeconds / 3600f)) + Torrinex.Runtime.Vocabulary.V("", ""))
                     + Torrinex.Runtime.Vocabulary.V("", ""),
-                ReplayRestorer.Restored => item.note.Length > 0 ? Torrinex.Runtime.Vocabulary.V(" — naka-save sa ", " — naka-save na sa ") : Torrinex.Runtime.Vocabulary.V(" — naka-save na sa pagtingin ng show-record", " — naka-save na sa pagtingin ng show-record"),
-                ReplayRestorer.Failed => Torrinex.Runtime.Vocabulary.V("hindi na-process", "hindi na-process"),
+                RestoreItem.Restored => item.note.Length > 0 ? Torrinex.Runtime.Vocabulary.V(" — naka-save sa ", " — naka-save na sa ") : Torrinex.Runtime.Vocabulary.V(" — naka-save na sa pagtingin ng show-record", " — naka-save na sa pagtingin ng show-record"),
+                RestoreItem.Failed => Torrinex.Runtime.Vocabulary.V("hindi na-process", "hindi na-process"),
                 _ => Torrinex.Runtime.Vocabulary.V("available", "available"),
             };
             return detail + Torrinex.Runtime.Vocabulary.V(" — ", " — ") + progress + role;
         }
         private static string RestoreShape(ReplayRestoreService service)
             => service.Working + "|" + service.Restorer.Loaded + "|" + service.Restorer.Status + "|" + string.Join(";",
-                service.Restorer.Items.Select(i => i.match.key + ":" + i.state));
+                service.Restorer.Items.Select(i => i.match.matchId + ":" + i.state));
         private void OnRestoreChanged()
         {
             if (this == null || !IsOpen || Page != MenuPage.ReplayRestore || DialogOpen) return;
