@@ -94,9 +94,7 @@ namespace Torrinex
             ConfirmDialog("Remove Configuration Change?", label + " would return to its live value of " + priorText + ". No other unsaved changes will be discarded.", () =>
             {
                 if (!(CanRemoveConfigurationChange && revision == PlayFabAccount.Instance.Revision && version == configurationBase && reviewed == configurationDraft)) return;
-                ConfigurationValues values = GameConfiguration.Parse(reviewed);
-                if (camera) values.cameraFollow[index] = prior; else values.values[index] = (float)Convert.ToDouble(prior, System.Globalization.CultureInfo.InvariantCulture);
-                SetConfigurationDraft(GameConfiguration.Build(values), "Removed unpublished change to " + label + ". Review before publishing.");
+                SetConfigurationDraft(GameConfiguration.RestoreDraftField(reviewed, camera, index, prior), "Removed unpublished change to " + label + ". Review before publishing.");
             }, "Remove");
         }
 
@@ -111,13 +109,9 @@ namespace Torrinex
 
         async void BroadcastDefault(ControlScheme scheme)
         {
-            Options preferences = Options.Instance;
-            if (preferences.DefaultInputScheme == scheme.ToString()) return;
-            string previous = preferences.DefaultInputScheme;
-            try { await preferences.SetDefaultInputScheme(scheme.ToString()); }
+            if (GameConfiguration.DefaultScheme == scheme) return;
+            try { await GameConfiguration.SetDefault(scheme); RedrawNeighbors(); }
             catch (Exception error) { ShowAccountError(error.Message); }
-            if (preferences.FromCloud) RedrawNeighbors();
-            else { preferences.DefaultInputScheme = previous; ShowAccountError("Couldn't update the default input binding."); }
         }
 
         async void ShipConfiguration(object request)
@@ -128,7 +122,7 @@ namespace Torrinex
             RefreshConfigurationRows();
             try
             {
-                await GameConfiguration.Ship(request);
+                await GameConfiguration.Publish(request, Ruleset.SchemeOf(world.tuning));
                 configurationBusy = false;
                 configurationRetry = null;
                 configurationMessage = "Live for every player on this starter library.";
@@ -138,8 +132,8 @@ namespace Torrinex
             catch (Exception error)
             {
                 configurationBusy = false;
-                configurationRetry = error is GameConfiguration.ShipException retryable && retryable.retryable ? request : null;
-                configurationMessage = error is GameConfiguration.ShipException partial && partial.published ? partial.Message : "Publishing stopped: " + error.Message;
+                configurationRetry = request;
+                configurationMessage = "Publishing stopped: " + error.Message;
                 if (Page == MenuPage.Configuration) { BuildPage(); }
             }
         }
@@ -177,6 +171,7 @@ namespace Torrinex
             InputField input = null;
             Text status = null;
             Button main = null;
+            Button gamepad = null;
             box = BeginDialog("WHO INVITED YOU?", "Who invited you to these Cup rounds? You only need to do this once.", () => SubmitSignInCode(), 760, 440);
             input = CredentialInput(box, "NAME", 180, value, false, _ => { });
             input.contentType = InputField.ContentType.Standard;
@@ -185,7 +180,6 @@ namespace Torrinex
             inputRect.anchoredPosition = new Vector2(32, inputRect.anchoredPosition.y);
             inputRect.sizeDelta = new Vector2(696, inputRect.sizeDelta.y);
             foreach (Text text in input.GetComponentsInChildren<Text>(true)) text.rectTransform.sizeDelta = new Vector2(668, text.rectTransform.sizeDelta.y);
-            Button gamepad = null;
             if (gamepadHints)
             {
                 input.gameObject.SetActive(false);
@@ -345,7 +339,7 @@ namespace Torrinex
             DialogButton(box, "LATER", MenuIcons.Back, 748, 526, 208, () => CloseDialog());
             dialogBack = CloseDialog;
             dialogFocus.First();
-            sound?.Result(true);
+            sound?.Result(true, false);
         }
 
         void AcknowledgeDevVictory(string owner)
@@ -381,7 +375,7 @@ namespace Torrinex
         {
             if (IsOpen && Page == MenuPage.Syrinoring) { PrepareHallVisit(); BuildSyrinoring(); }
             else OpenWardrobe(MenuPage.Syrinoring);
-            if (SyrinorCloud.Enabled) CastingOperation(Syrinoring.Instance.Refresh);
+            if (SyrinorCloud.Enabled) CastingOperation(() => Syrinoring.Instance.Refresh());
         }
 
         void ResumeSyrinoring()
