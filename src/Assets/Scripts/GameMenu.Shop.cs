@@ -8,7 +8,7 @@ using UnityEngine.UI;
 namespace Torrinex {
     public sealed partial class GameMenu {
         IShopCampaignInventory CampaignShop => OddmentStore.Current as IShopCampaignInventory is { Campaign: not null } provider ? provider : null;
-        Oddment[] CampaignPieces(Oddment outfit) => OddmentStore.Current.Items.Where(i => outfit.pieceIds?.Contains(i.id) == true || (i.slot == Strings.apparelEffectsSlot && i.effect != null && outfit.EffectSlugs().Contains(i.effect.name))).ToArray();
+        Oddment[] CampaignPieces(Oddment outfit) => outfit.shopBundle?.Preview(outfit) ?? new[] { outfit };
         string CampaignIncluded(Oddment outfit) => string.Join(Strings.listSeparator, CampaignPieces(outfit).Select(i => i.slot == Strings.apparelHatSlot ? Strings.ShopHat : i.slot == Strings.apparelRobeSlot ? Strings.ShopRobe : i.slot == Strings.apparelEffectsSlot ? Strings.apparelEffectsSlot : i.slot));
 
         void CampaignCountdown(Transform parent, float x, float y, float width) {
@@ -80,7 +80,7 @@ namespace Torrinex {
             shopGoldWallet.gameObject.SetActive(false);
             shopWalletGroup = null;
             if (!inventory.IsPreview) AddShopControl(Strings.store, Strings.RulesRefresh, shopPanel, 1484f, WardrobeTabsY, WardrobeTabHeight, WardrobeTabHeight, LoadShop, false);
-            for (int i = 0; i < ShopTabOrder.Length; i++) { ShopCategory category = ShopTabOrder[i]; Button button = AddShopControl("wardrobe.category." + category, ShopTabs[category], shopPanel, 72f, 144 + i * 52, WardrobeTabsX, WardrobeTabHeight, () => ChooseShopTab(category), category == shopTab); button.GetComponentInChildren<Text>().alignment = TextAnchor.MiddleLeft; Stretch(button.GetComponentInChildren<Text>().rectTransform); button.GetComponentInChildren<Text>().rectTransform.offsetMin = new Vector2(14f, 0); button.GetComponentInChildren<Text>().rectTransform.offsetMax = new Vector2(-8f, 0); if (category == shopTab) activeShopTab = button; }
+            for (int i = 0; i < ShopTabOrder.Length; i++) { int category = ShopTabOrder[i]; Button button = AddShopControl("wardrobe.category." + category, ShopTabs[category], shopPanel, 72f, 144 + i * 52, WardrobeTabsX, WardrobeTabHeight, () => ChooseShopTab(category), category == shopTab); button.GetComponentInChildren<Text>().alignment = TextAnchor.MiddleLeft; Stretch(button.GetComponentInChildren<Text>().rectTransform); button.GetComponentInChildren<Text>().rectTransform.offsetMin = new Vector2(14f, 0); button.GetComponentInChildren<Text>().rectTransform.offsetMax = new Vector2(-8f, 0); if (category == shopTab) activeShopTab = button; }
             Label(shopPanel, Strings.SalonTitle, 280f, 144f, 860f, TrayRow, 42, Paper, true, TextAnchor.UpperLeft);
             CampaignCountdown(shopPanel, 1098f, 142f, 430f);
             Label(shopPanel, Strings.ApparelIntro, 280f, 204f, 1220f, 32f, 21, Muted, false, TextAnchor.UpperLeft);
@@ -166,11 +166,11 @@ namespace Torrinex {
 
         async void BuyCampaign(Oddment outfit, int reviewedPrice) {
             if (CampaignShop is not { } provider || !CampaignCanBuy(reviewedPrice)) return;
-            BeginShopOperation(); ShopPurchaseResult result;
-            try { result = await provider.BuyCampaignAsync(reviewedPrice); }
+            BeginShopOperation(); string result;
+            try { result = await provider.BuyCampaignCollection(reviewedPrice); }
             finally { EndShopOperation(); }
             if (shopSurface == null) return;
-            ShowCampaignOutfit(outfit, result.Ok ? Strings.ShopBought : result.Status == ShopOperationStatus.InsufficientFunds ? provider.Campaign.SaleOpen(provider.CampaignNow) ? Strings.buyCredits + (reviewedPrice - OddmentStore.Current.Profile.paidBalance).ToString(Strings.Bf) + Strings.configurationCma : Strings.UnavailableNow : result.Status == ShopOperationStatus.Unhandled ? Strings.confirmStore : Strings.ShopUnchanged);
+            ShowCampaignOutfit(outfit, result);
         }
     }
 }

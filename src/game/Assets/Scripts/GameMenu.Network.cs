@@ -30,7 +30,7 @@ namespace Torrinex
             if (challenges?.HasPendingWatch ?? false) Add(Txt.YourChallenge, Txt.GameStartIsPending, () => { }, Txt.Empty);
             foreach (WatchListing chosen in room.WatchList)
                 AddRow(new Row { stableId = chosen.id, title = chosen.Title,
-                    value = () => chosen.PhaseLabel + "  W/U/R/B/Y/G: " + chosen.Seats + "  In: " + chosen.Watchers,
+                    value = () => chosen.PhaseLabel + "  W/U/R/B/Y/G: " + chosen.openSeats + "  In: " + chosen.watchers,
                     tag = chosen.Full ? Txt.Full : Txt.Empty, locked = chosen.Full,
                     description = chosen.Describe(now) + Txt.BlankLineUpperCamera + (chosen.Full ? "This game has no room to watch right now." : "Game plays Winner rules A and understand updates."),
                     action = () => room.WatchChosen(chosen) });
@@ -275,7 +275,8 @@ namespace Torrinex
         private string ShopSignature()
         {
             var store = OddmentStore.Current;
-            return shopTab + "|" + store.Error + "|" + string.Join("/", ShopShelfItems(shopTab, System.DateTimeOffset.UtcNow).Select(item => item.Product + ":" + item.Id + ":" + item.Status + ":" + store.PriceOf(item) + ":" + item.GiftPriceFor(store.EarnsGifts()) + ":" + item.CareerTier + ":" + store.CareerRankOf(item)));
+            var now = System.DateTimeOffset.UtcNow;
+            return shopTab + "|" + store.Error + "|" + string.Join("/", ShopShelfItems(shopTab, now).Select(item => item.id + ":" + store.Owns(item.id) + ":" + store.Equipped(item.id) + ":" + ShopPrice(item) + ":" + store.Available(item, now)));
         }
         private void ShopChanged() => shopDirty = true;
         private void CleanupShop(bool keepPreviews = false)
