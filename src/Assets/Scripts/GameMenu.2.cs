@@ -163,8 +163,8 @@ namespace Torrinex
                         Choice("Sparring opponent", SparringOpponents.Description(duelDifficulty),
                             () => SparringOpponents.Label(duelDifficulty), i =>
                         {
-                            duelDifficulty = SparringOpponents.Wrap(SparringOpponents.Current(duelDifficulty)
-                                + (i == 0 ? -1 : 1));
+                            duelDifficulty = SparringOpponents.Cycle(duelDifficulty,
+                                i == 0 ? -1 : 1);
                             if (difficultyRow != null)
                                 difficultyRow.hint.text = SparringOpponents.Description(duelDifficulty);
                         });
@@ -196,7 +196,7 @@ namespace Torrinex
                     Add(TrainingCourses.TrainingSupport.RestartYard, TrainingCourses.TrainingSupport.RestartYardDetail, Yard, "");
                     Add(TrainingCourses.TrainingSupport.Training, TrainingCourses.TrainingSupport.TrainingCompletionDetail, OnTrainingChosen, "");
                     Section(HomeSupport.WhereNow);
-                    if (Onboarding.LastTrack == Onboarding.Track.Standard) Add(TrainingCourses.TrainingSupport.EnterScholarYard, TrainingCourses.TrainingSupport.EnterScholarYardDetail, OnOnboardingRequestChosen, "");
+                    if (Onboarding.LastTrack == Onboarding.Track.Basic) Add(TrainingCourses.TrainingSupport.EnterScholarYard, TrainingCourses.TrainingSupport.EnterScholarYardDetail, OnOnboardingRequestChosen, "");
                     Add(TrainingCourses.TrainingSupport.Wizards, TrainingCourses.TrainingSupport.WizardsDetail, OnPlayChosen, "");
                     Add(TrainingCourses.TrainingSupport.Duel, TrainingCourses.TrainingSupport.DuelDetail, OnDuelSetupChosen, "");
                     Section("");
@@ -222,7 +222,7 @@ namespace Torrinex
                     }
                     Section(TrainingCourses.TrainingSupport.Duels);
                     Add(Onboarding.SituationTitles[3][0], TrainingCourses.TrainingSupport.RedFiresDetail, OnOnboardingMatchChosen, done >= 4 ? TrainingCourses.TrainingSupport.Complete : ""); Section(TrainingCourses.Support.ScholarYard); Add(refinementOpen?TrainingCourses.Support.ScholarYardComplete:TrainingCourses.Support.Locked, TrainingCourses.TrainingSupport.CoreAcrossWorlds, OnOnboardingRequestChosen, refinementOpen?TrainingCourses.TrainingSupport.Complete:""); {for(int s=1;s<4;s++) { int situation=s; Add(Onboarding.SituationTitles[2][s],TrainingCourses.TrainingSupport.ChoosePath,()=>PlayRefinementSituation(situation),refinementOpen?TrainingCourses.TrainingSupport.Complete:""); }} break;
-                case MenuPage.TrainingLessons: heroTitle = FirstSteps.LessonHeading; heroSubtitle = localScheme.ToString(); foreach (TrainingCourse c in Enum.GetValues(typeof(TrainingCourse))) { bool b=c==TrainingCourse.Basics; Section(b?"Start":TrainingCourses.TrainingSupport.NextCourse); string[] t=FirstSteps.Titles(localScheme,c); for(int i=0;i<t.Length;i++) { int k=i; string body=i>0?TrainingCourses.TrainingSupport.LessonBody:b?HomeSupport.Begin:localScheme==ControlScheme.Stakes?HomeSupport.OpenStakes:localScheme==ControlScheme.Freestyle?HomeSupport.OpenFreestyle:HomeSupport.OpenImpulse; Add(t[i],body,()=>LocalPlayController.StartLesson(c,k),i==0&&FirstSteps.IsCompleted(localScheme,c)?HomeSupport.Completed:i==0&&!b?FirstSteps.LessonLocked:""); } } break;
+                case MenuPage.TrainingLessons: heroTitle = FirstSteps.LessonHeading; heroSubtitle = localScheme.ToString(); foreach (TrainingCourse c in Enum.GetValues(typeof(TrainingCourse))) { bool b=c==TrainingCourse.Basics; Section(b?"Start":TrainingCourses.TrainingSupport.NextCourse); string[] t=FirstSteps.Titles(localScheme,c); for(int i=0;i<t.Length;i++) { int k=i; string body=i>0?TrainingCourses.TrainingSupport.LessonBody:b?HomeSupport.Begin:localScheme==ControlScheme.Stakes?HomeSupport.OpenStakes:localScheme==ControlScheme.Freestyle?HomeSupport.OpenFreestyle:HomeSupport.OpenImpulse; Add(t[i],body,()=>{FirstSteps.RequestLesson(k);Launch(b?TrialChamber.TutorialIndex:TrialChamber.AdvancedTutorialIndex);},i==0&&FirstSteps.IsCompleted(localScheme,c)?HomeSupport.Completed:i==0&&!b?FirstSteps.LessonLocked:""); } } break;
                 case MenuPage.TrainingComplete: heroTitle = world.GetComponent<FirstSteps>().CourseTitle + FirstSteps.CompleteHeadingSuffix; if (world.GetComponent<FirstSteps>().Course == TrainingCourse.Basics) Add(FirstSteps.ContinueLessons, world.tuning.stakes ? HomeSupport.NextStakesDetail : world.tuning.freestyle ? FirstSteps.NextFreestyleTip : FirstSteps.NextImpulseTip, FirstSteps.NextLesson); Add(FirstSteps.ReplayLesson, FirstSteps.ReplayLessonDetail, ReplayFinishedLesson); break;
                 case MenuPage.FreePlay:
                     heroTitle = HomeSupport.FreePlayTitle;
@@ -318,7 +318,7 @@ namespace Torrinex
                         Add("Leave Convocation", HomeSupport.LeaveConvocationDetail, SaveConfigurationPublish,
                             world.Networked ? HomeSupport.LeaveConvocationBusy : "", world.Networked || lockedHere);
                         Add(HomeSupport.ConvocationHistoryTitle, HomeSupport.ConvocationHistoryDetail,
-                            OpenConfigurationHistory, SettingsHistory.Entries.Count + "/" + SettingsHistory.Limit, world.Networked || lockedHere);
+                            OpenConfigurationHistory, SettingsHistory.Entries.Count + "/" + SettingsHistory.Capacity, world.Networked || lockedHere);
                         Add(HomeSupport.SettingsHistoryTitle, HomeSupport.SettingsHistoryDetail, OnSettingsHistoryChosen,
                             lockedHere ? HomeSupport.ConvocationBusy : "", lockedHere);
                         Add(HomeSupport.PhysicsDefaultsTitle, HomeSupport.PhysicsDefaultsDetail, OnResetPhysicsChosen);
@@ -476,8 +476,8 @@ namespace Torrinex
                         Add("Rejoin Party", PartyService.Instance.LeaderName + " · " + PartyService.Instance.Where + HomeSupport.RejoinPrefix, RejoinParty);
                     if (OnboardingMatch.Active != null)
                     {
-                        Add("Repeat Duel", "another real first duel", () => { OnboardingMatch.Stop(); PlayOnboardingSituation(); });
-                        Add(HomeSupport.ActOneResultsTitle, HomeSupport.ActOneResultsDetail, () => { OnboardingMatch.Stop(); world.BeginLocalPlay(ActOneResults.Story); });
+                        Add("Repeat Duel", "another real first duel", () => { OnboardingMatch.Active?.Abandon(); PlayOnboardingSituation(); });
+                        Add(HomeSupport.ActOneResultsTitle, HomeSupport.ActOneResultsDetail, () => { OnboardingMatch.Active?.Abandon(); world.BeginLocalPlay(ActOneResults.Story); });
                         Add("Settings", "any settings you use now stay for your Hoop Duel", OnSettingsChosen);
                         Add(TrainingCourses.TrainingSupport.Home, HomeSupport.ReturnHomeDetail, ReturnHome);
                     }
@@ -494,7 +494,7 @@ namespace Torrinex
                         }
                         else if (lesson.Active)
                         {
-                            Add(HomeSupport.RestartLessonTitle, HomeSupport.RestartLessonDetail, () => { PlayerAccess.LocalPlayer(world).RestartLesson(); Close(); });
+                            Add(HomeSupport.RestartLessonTitle, HomeSupport.RestartLessonDetail, () => { lesson.RetryLesson(); Close(); });
                             Add(HomeSupport.ReplayLesson, HomeSupport.ReplayLessonDetail, Lessons);
                             Add(HomeSupport.FirstStepsTitle, TrainingCourses.TrainingSupport.ChooseAnotherTraining, () => { if (lesson.Course == TrainingCourse.Basics) FirstSteps.Open(); else OnPracticeYardChosen(); });
                         }
@@ -523,7 +523,7 @@ namespace Torrinex
                     heroSubtitle = ActivityName();
                     Add(trials.Passed ? trials.NextTrial(trials.Current) < 24 ? HomeSupport.NextTrial : TrainingCourses.Support.ReturnToTrials : "Return", trials.ResultMessage, TrialVictoryReturn, "");
                     if (trials.Passed) Add(HomeSupport.ReplayCleanRunTitle, HomeSupport.ReplayCleanRunDetail, WatchTrialReplay);
-                    Add("Trial Chamber", "attempt again", () => Start(settings.Source));
+                    Add("Trial Chamber", "attempt again", () => Launch(trials.Current));
                     break;
             }
             float topY = 0f;
