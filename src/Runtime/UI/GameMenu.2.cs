@@ -51,7 +51,7 @@ namespace Torrinex
             trialRunsTried.UnionWith(paths);
             try
             {
-                try { await Task.Run(() => SkyRingHistory.CarveRuns(paths)); }
+                try { await Task.Run(() => { foreach (string path in paths) TrialRunIndex.Index(path); }); }
                 catch (Exception e) { UnityEngine.Debug.LogWarning("[SkyRingHistory] Index failed: " + e.Message); }
             }
             finally

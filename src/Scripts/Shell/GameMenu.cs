@@ -316,15 +316,15 @@ namespace Torrinex {
             trialRunsIndexing = true;
             if (Page == MenuPage.TrialHistory) Refresh();
             foreach (var path in paths)
-                if (await TrialRunIndex.Enrich(path) == null) trialRunsTried.Add(path);
+                if (await System.Threading.Tasks.Task.Run(() => TrialRunIndex.Index(path)) == null) trialRunsTried.Add(path);
             trialRunsIndexing = false;
-            foreach (var entry in trialRuns ?? new List<TrialRunEntry>()) entry.Invalidate();
+            trialRuns = TrialRunIndex.List(TrialScheme);
             if (Page == MenuPage.TrialHistory) Refresh();
         }
         private TrialRunEntry BestRun(IEnumerable<TrialRunEntry> runs, int trial, TrialVersion version) =>
             TrialRunIndex.Distinct(runs, version.scheme).FirstOrDefault(e => e.summary != null
-                && e.summary.Trial == trial && e.summary.score == version.BestScore(trial)
-                && (version.version < 0 ? e.summary.SetIsLegacy : e.summary.Version == version));
+                && e.summary.trial == trial && e.summary.score == version.scores[trial]
+                && (version.version < 0 ? e.summary.recordSet == version.recordSet : e.summary.Version.Same(version)));
         private string TrialName(int trial) => DisciplineTitles[trial / 3] + C.Dash + TrialChamber.Tiers[trial % 3];
         private static string RunDate(TrialRunSummary s) =>
             DateTimeOffset.TryParse(s.createdUtc, out var c) ? c.ToLocalTime().ToString("ddd d MMM yyyy, HH:mm")
@@ -367,7 +367,7 @@ namespace Torrinex {
         private void WatchSavedRun(int id, TrialVersion version, Action back) {
             TrialRun run = null;
             trialRunNotice = C.Empty;
-            try { run = TrialReplays.LoadLocal(version.scheme, id, acceptLegacy: true, expected: version); }
+            try { run = TrialReplays.LoadLocal(version.scheme, id, true, version); }
             catch (Exception error) { UnityEngine.Debug.LogWarning(C.ReplayReadFailed + error.Message); }
             if (run == null)
                 Confirm(C.ReplayUnavailableTitle, C.ReplayUnavailableText, () => { });
@@ -385,19 +385,10 @@ namespace Torrinex {
             if (trialVersions == null && !trialVersionsLoading && trialVersionsError == null
                 && PlayFabAccount.Instance.SignedIn) loadTrialVersions();
         }
-        private async void LoadTrialVersions() {
-            var generation = PlayFabAccount.Instance.Revision;
-            trialVersionsLoading = true;
-            if (Page == MenuPage.TrialHistory) Refresh();
-            var (ok, data) = await PlayFabAccount.Instance.ApiAsync<TrialRecordSet>(
-                "/GetTrialVersions", "{}", noSession: $"{C.SaveCloudVersionsUnavailable} {C.CheckConnection}");
-            if (generation == PlayFabAccount.Instance.Revision) {
-                trialVersions = TrialRunIndex.ModernOnly(data.versions);
-                trialVersionsError = ok && data.ok ? null : string.IsNullOrEmpty(data.error)
-                    ? C.VersionHistoryError : data.error;
-                trialVersionsLoading = false;
-            }
-            if (Page == MenuPage.TrialHistory) Refresh();
+        // The versions come from TrialLeaderboards.History, through the loader that keeps them.
+        private void LoadTrialVersions() {
+            trialVersionsError = null;
+            loadTrialVersions();
         }
         private void OpenTrialHistory() {
             trialHistoryVersion = null;
@@ -470,12 +461,7 @@ namespace Torrinex {
             Navigate(MenuPage.TrialLeaderboard, id / 3);
             loadTrialLeaderboard();
         }
-        private async void LoadTrialLeaderboard() {
-            var id = trialBoardId;
-            var board = await PlayFabLeaderboard.Fetch(trialBoardVersion.TrialStatistic(id), 100);
-            if (id != trialBoardId) return; // player has moved on
-            trialBoard = board;
-            if (Page == MenuPage.TrialLeaderboard) Refresh();
-        }
+        // The board comes from TrialLeaderboards.Board, through the loader that guards the request.
+        private void LoadTrialLeaderboard() => loadTrialLeaderboard();
     }
 }
