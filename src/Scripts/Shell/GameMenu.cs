@@ -386,10 +386,7 @@ namespace Torrinex {
                 && PlayFabAccount.Instance.SignedIn) loadTrialVersions();
         }
         // The versions come from TrialLeaderboards.History, through the loader that keeps them.
-        private void LoadTrialVersions() {
-            trialVersionsError = null;
-            loadTrialVersions();
-        }
+        private void LoadTrialVersions() => loadTrialVersions();
         private void OpenTrialHistory() {
             trialHistoryVersion = null;
             Navigate(MenuPage.TrialHistory, argument);

@@ -397,12 +397,12 @@ namespace Torrinex
 
         private async void SaveCastingPlacement()
         {
-            string error = await EmberForge.SavePlacementDraft(castingPlacement);
+            string error = await Syrinoring.Instance.Place(castingPlacement) ? null : Syrinoring.Instance.Error;
             castingMessage.text = error == null ? caa.eei.gQ() : error;
             if (castingFitSave != null)
             {
                 castingFitSave.interactable = true;
-                castingFitSave.GetComponentInChildren<Text>().color = Syrinoring.Instance.Save.mode == SyrinorCarrierMode.CustomFit ? new Color(0.11f, 0.34f, 0.42f) : new Color(0.34f, 0.25f, 0.12f);
+                castingFitSave.GetComponentInChildren<Text>().color = error == null ? new Color(0.11f, 0.34f, 0.42f) : new Color(0.34f, 0.25f, 0.12f);
             }
         }
         #endregion
