@@ -147,8 +147,8 @@ namespace Torrinex
                 replayBackfillTried.Add(path);
                 try
                 {
-                    var result = await ReplayIndex.EnsureFromGzAsync(path);
-                    if (result == ReplayIndex.Update.Indexed) replayBackfillDone++;
+                    var result = await System.Threading.Tasks.Task.Run(() => ReplayIndex.BackfillOne(path));
+                    if (result == ReplayIndex.Outcome.Indexed) replayBackfillDone++;
                 }
                 catch (Exception e) { Debug.LogWarning($"[Replay index backfill] {e.Message}"); }
                 if (this == null || Page != MenuPage.ReplayLibrary) break;
