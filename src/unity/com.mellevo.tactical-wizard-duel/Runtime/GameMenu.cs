@@ -318,7 +318,7 @@ namespace Torrinex
             }
             else if (state == SparksPaymentState.Confirmed && previous == SparksPaymentState.Confirmed)
             {
-                ShowWalletSheet(ShopCheckout.PaymentMessage(SparksPaymentState.Crediting, 0, 0));
+                ShowWalletSheet(ShopCheckout.PaymentMessage(SparksPaymentState.Crediting));
                 await ShopCheckout.PollUntilSettledAsync(walletOrderId);
                 if (this == null || !HasWalletOrder || Page != walletPage) return;
             }
