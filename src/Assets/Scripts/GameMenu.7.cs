@@ -69,7 +69,7 @@ namespace Torrinex
                 StartGameUpdate(release);
                 return;
             }
-            Application.OpenURL(PcReleaseUpdate.ReleasesUrl);
+            Application.OpenURL(ReleaseUpdate.DownloadUrl);
         }
         void ShowReleaseNotesPage(UnityEngine.UI.Text notes, List<string> pages, int page, UnityEngine.UI.Text pageLabel, Button previous, Button next)
         {
@@ -97,7 +97,7 @@ namespace Torrinex
                 StartGameUpdate(release);
                 return;
             }
-            Application.OpenURL(PcReleaseUpdate.ReleasesUrl);
+            Application.OpenURL(ReleaseUpdate.DownloadUrl);
         }
         int PreviousReleaseNotesPage(int page, UnityEngine.UI.Text notes, List<string> pages, UnityEngine.UI.Text pageLabel, Button previous, Button next)
         {
@@ -379,11 +379,11 @@ namespace Torrinex
             if (allowed) action();
         }
         void ReopenShopItem(Oddment item, string notice, Quaternion? rotation) => ShowShopItem(item, notice, rotation);
-        void CompleteShopItemFree(Oddment item) => CompleteShopItem(item, false);
+        void CompleteShopItemFree(Oddment item) => OfferOddment(item, false);
         void CompleteShopItemWithSparks(Oddment item)
         {
             shopCurrency = Text.Store.SparksCurrency;
-            CompleteShopItem(item, true);
+            OfferOddment(item, true);
         }
     }
 }

@@ -7,7 +7,6 @@ using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using UnityEngine.InputSystem;
 using UnityEngine.EventSystems;
-using Torrinex.Net;
 
 namespace Torrinex
 {
@@ -44,10 +43,10 @@ namespace Torrinex
         private void LevelsCard(RectTransform c, CareerProfile p, bool cloud)
         {
             var level = CareerLevels.Progress(p.xp);
-            float y = CardHead(c, "Level", "Level " + level.level, (level.next - level.currentXp).ToString("N0") + " to go  ·  level " + (level.level + 1) + "  ·  " + p.xp.ToString("N0") + " career XP");
+            float y = CardHead(c, "Level", "Level " + level.level, (level.next - level.xp).ToString("N0") + " to go  ·  level " + (level.level + 1) + "  ·  " + p.xp.ToString("N0") + " career XP");
             var bar = Rect("Level bar", c, 36f, y, 556f, 10f);
             bar.gameObject.AddComponent<Image>().color = MenuArt.Line;
-            Rect("Level fill", bar, 0f, 0f, 556f * level.currentXp / Mathf.Max(1, level.next), 10f).gameObject.AddComponent<Image>().color = MenuArt.Primary;
+            Rect("Level fill", bar, 0f, 0f, 556f * level.xp / Mathf.Max(1, level.next), 10f).gameObject.AddComponent<Image>().color = MenuArt.Primary;
             y += 30f;
             var copy = Label(c, (cloud ? "" : "Saved on this device - ") + "Level updates after online matches, private Story stages, and rated watches.", 36f, y, 556f, 110f, 20, Paper, false, TextAnchor.UpperLeft);
             copy.verticalOverflow = VerticalWrapMode.Overflow;
@@ -85,7 +84,7 @@ namespace Torrinex
                 var primary = DialogButton(panel, "Create Room", "The host rolls the challenge through unlocked spells.", 32f, 172f, 282f, delegate {
                     CloseDialog();
                     challengeDialog = false;
-                    CreateIfPlayable(feed.CreateLive);
+                    CreateIfPlayable(() => feed.Accept(world));
                 }, true);
                 DialogButton(panel, "Learn More", "Open the community challenges screen.", 329f, 172f, 282f, delegate {
                     CloseDialog();
@@ -184,7 +183,7 @@ namespace Torrinex
                 });
             }, "", false);
         }
-        private static bool IsCostume(Oddment i) => i != null && i.slot == Outfit.Headwear && (i.costume || KnownCostumes.Contains(i.id));
+        private static bool IsCostume(Oddment i) => i != null && i.slot == CosmeticSlots.Headwear && (i.costume || KnownCostumes.Contains(i.id));
 
         /// <summary>Opens My Collection.</summary>
         public void OpenCollection()
@@ -241,7 +240,7 @@ namespace Torrinex
             collectionInventory = OddmentStore.Current;
             collectionInventory.Changed += CollectionChanged;
             var store = collectionInventory;
-            Oddment[] all = store.Items.Where(i => (i.slot != Outfit.Headwear || IsCostume(i)) && !(tricks.enabled && !store.IsPreview && World.Authority(room) && Ruleset.IsHandicapped(i))).GroupBy(i => i.id).Select(g => g.First()).ToArray();
+            Oddment[] all = store.Items.Where(i => (i.slot != CosmeticSlots.Headwear || IsCostume(i)) && !(tricks.enabled && !store.IsPreview && World.Authority(room) && Ruleset.IsHandicapped(i))).GroupBy(i => i.id).Select(g => g.First()).ToArray();
             collectionOwned = all;
             collectionItems = SkinTabOpen ? Array.Empty<Oddment>() : collectionTab == 4 ? CollectionOutfitCards(all).OrderBy(i => i.title, StringComparer.CurrentCultureIgnoreCase).ToArray() :
                 all.Where(i => collectionTab == 1 ? IsCostume(i) : (int)i.slot == collectionTab).OrderBy(i => i.slot).ThenBy(i => i.title, StringComparer.CurrentCultureIgnoreCase).ToArray();
@@ -371,8 +370,8 @@ namespace Torrinex
                 var appearance = world.LocalWizard.appearance;
                 look = look.Length > 1 ? look : null;
                 string key = "collection-" + OddmentPresentation.VisualKey(item) + "-" + (look == null ? "" : string.Join("-", look.Select(OddmentPresentation.VisualKey))) + "-" +
-                             PlayerPrefs.GetString(PlayerPreferences.Key(), "");
-                PreviewSnapshots.Show(preview, key, p => ConfigureCollectionPreview(p, stageIndex, item, look, appearance), item.slot == Outfit.Boots);
+                             PlayerPrefs.GetString(WizardSkin.SaveKey, "");
+                PreviewSnapshots.Show(preview, key, p => ConfigureCollectionPreview(p, stageIndex, item, look, appearance), item.slot == OddmentStore.Trails);
             }
             var title = Label(plate, pending ? "Ember pending" : ShelfTitle(item, 34), WatchResultSeconds, 134f, WardrobeTabsX, 48f, 20, Paper, true, TextAnchor.MiddleLeft);
             title.raycastTarget = false;

@@ -175,7 +175,7 @@ namespace Torrinex
             if (!Syrinoring.ValidPrompt(source.Save.draft)) { castingMessage.text = caa.eei.Gf(); return; }
             if (SyrinorCloud.Enabled)
             {
-                SyrinorPriceResult quote = SyrinorCloud.Profile.quote;
+                CastingQuote quote = SyrinorCloud.Profile.quote;
                 if (quote == null || !quote.enabled) return;
                 if (WalletUnresolved || CastingSpendableBalance < quote.price) { OpenCastingWallet(quote.price); return; }
                 RectTransform purchase = BeginDialog(caa.eei.GG(), (quote.purchasedOnly ? caa.eei.GH() : caa.eei.Gg()) + caa.eei.Gh(), null, 920f, 430f, true, false);
@@ -195,7 +195,7 @@ namespace Torrinex
             if (!source.CanOverridePayment) return;
             if (castingInput) source.Draft(CollectorRecipes.Clean(castingInput.text, 160));
             if (!Syrinoring.ValidPrompt(source.Save.draft)) { castingMessage.text = caa.eei.Gf(); return; }
-            SyrinorPriceResult quote = SyrinorCloud.Profile.adminQuote;
+            CastingQuote quote = SyrinorCloud.Profile.adminQuote;
             if (!source.Connected || quote?.enabled != true)
             {
                 RectTransform unavailable = BeginDialog(caa.eei.Gl(), source.Connected ? CastingPauseText(quote?.reason) : caa.eei.GM(), null, 920f, 430f, true, false);
@@ -397,12 +397,12 @@ namespace Torrinex
 
         private async void SaveCastingPlacement()
         {
-            string error = await EmberForge.SavePlacementDraft(castingPlacement);
+            string error = await Syrinoring.Instance.Place(castingPlacement) ? null : Syrinoring.Instance.Error;
             castingMessage.text = error == null ? caa.eei.gQ() : error;
             if (castingFitSave != null)
             {
                 castingFitSave.interactable = true;
-                castingFitSave.GetComponentInChildren<Text>().color = Syrinoring.Instance.Save.mode == SyrinorCarrierMode.CustomFit ? new Color(0.11f, 0.34f, 0.42f) : new Color(0.34f, 0.25f, 0.12f);
+                castingFitSave.GetComponentInChildren<Text>().color = error == null ? new Color(0.11f, 0.34f, 0.42f) : new Color(0.34f, 0.25f, 0.12f);
             }
         }
         #endregion
