@@ -48,8 +48,8 @@ namespace Torrinex
     // A trial id is kind * 3 + tier. Ward is the older name of the Impact trial.
     public enum TrialKind { Distance, Ring, Hoop, Impact, Ward = Impact, Ascent, WizardHeight, ClimbRace, PlankJump }
 
-    // 0 is the "no override" value of the prompt settings.
-    public enum PromptDevice { Generic, Keyboard, KeyboardMouse, Xbox, PlayStation3, PlayStation4, PlayStation5, Auto }
+    // 0 is the "no override" value of the prompt settings ("an override of 0 means Auto").
+    public enum PromptDevice { Generic, Auto = Generic, Keyboard, KeyboardMouse, Xbox, PlayStation3, PlayStation4, PlayStation5 }
 
     public enum TrainingCourse { Basics, Advanced }
 
