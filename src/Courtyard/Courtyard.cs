@@ -110,7 +110,7 @@ namespace Torrinex
         public void ApplyTimeOfDay()
         {
             DayLook = TimesOfDay.Look(TimeOfDayInForce);
-            TimesOfDay.Apply(DayLook, sun, null, null);
+            TimesOfDay.Apply(DayLook, sun, RenderSettings.skybox, null);
         }
         Light sun;
 
