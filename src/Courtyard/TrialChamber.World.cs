@@ -31,7 +31,8 @@ namespace Torrinex
 
         // ---- attempt state ----
         public int Current { get; private set; } = -1;
-        public bool Active { get; private set; }
+        // A trial (0-23) is being run in its room.
+        public bool Active => room != null && !Duel && !FreePlay && Current >= 0 && Current < 24;
         public bool Finished { get; private set; }
         public bool Passed { get; private set; }
         public bool FreePlay { get; private set; }
