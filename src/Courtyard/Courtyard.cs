@@ -70,15 +70,17 @@ namespace Torrinex
             set { PlayerPrefs.SetFloat(AimSensitivityKey, Mathf.Clamp(value, 0.5f, 5f)); PlayerPrefs.Save(); }
         }
 
-        // ---- configuration ----
-        public string PublishedPhysics { get; set; }
-        public CameraFollowPreferences PublishedCameraFollow { get; set; }
-        public int ConfigurationVersion { get; set; }
-        public string ConfigurationHash { get; set; }
+        // ---- configuration: the release published for the scheme in play ----
+        ConfigurationRelease Release => GameConfiguration.CurrentFor(Ruleset.SchemeOf(tuning));
+        public string PublishedPhysics => Release.payload;
+        public CameraFollowPreferences PublishedCameraFollow =>
+            string.IsNullOrEmpty(PublishedPhysics) ? null : GameConfiguration.ReadCameraFollow(PublishedPhysics);
+        public int ConfigurationVersion => Release.version;
+        public string ConfigurationHash => Release.sha256;
 
-        // ---- modes ----
-        public bool Networked { get; set; }
-        public bool NetworkReplica { get; set; }
+        // ---- modes: this world in an online room, and a replica of the host's ----
+        public bool Networked => OnlineRoom.Active && OnlineRoom.Instance != null && OnlineRoom.Instance.World == this;
+        public bool NetworkReplica => Networked && !OnlineRoom.Instance.IsHost;
         public SecondPlayerMode SecondPlayer { get; private set; }
         public bool SplitScreen => SecondPlayer == SecondPlayerMode.Gamepad && !Networked;
         public bool TeamMatch => Teams.IsTeamMatch(Seats, FieldMaskFromSimulation());
@@ -140,6 +142,11 @@ namespace Torrinex
             TuningSource = TuningSource != null ? TuningSource : ScriptableObject.CreateInstance<MagicTuning>();
             tuning = Instantiate(TuningSource);
             ApplySchemeDefaults(tuning, GameSession.SessionScheme ?? Ruleset.Selected);
+            if (!string.IsNullOrEmpty(PublishedPhysics))
+            {
+                try { GameConfiguration.Apply(tuning, PublishedPhysics); }
+                catch (System.IO.IOException e) { Debug.LogWarning("[Courtyard] published physics not applied: " + e.Message); }
+            }
             Progress = new WizardProgress(this);
             Progress.RestoreEarnedStats();
             SecondPlayer = GameSession.SessionPlayers;
