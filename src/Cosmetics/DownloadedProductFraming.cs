@@ -38,7 +38,7 @@ namespace Torrinex
 
     public sealed class OddmentMotion : MonoBehaviour
     {
-        public enum Kind { Bob, Orbit, Sway, Spin, Dangle }
+        public enum Kind { Bob, Orbit, Sway, Spin, Dangle, Rise, Float = Bob, Turn = Spin }
         public Kind kind;
         public float amplitude = 8f;
         public float speed = 2f;
@@ -57,6 +57,7 @@ namespace Torrinex
             float t = Time.unscaledTime * speed + phase;
             if (kind == Kind.Bob) transform.localPosition = origin + Vector3.up * (Mathf.Sin(t) * amplitude * 0.003f);
             else if (kind == Kind.Orbit) transform.localPosition = Quaternion.Euler(0, t * 35f, 0) * origin;
+            else if (kind == Kind.Rise) transform.localPosition = origin + Vector3.up * (Mathf.PingPong(t * 0.5f, 1f) * amplitude * 0.006f);
             else if (kind == Kind.Spin) transform.localRotation = rotation * Quaternion.Euler(0, t * 25f, 0);
             else if (kind == Kind.Dangle) transform.localRotation = rotation * Quaternion.Euler(Mathf.Sin(t) * amplitude * 0.15f, 0, Mathf.Cos(t * 0.8f) * amplitude);
             else transform.localRotation = rotation * Quaternion.Euler(Mathf.Sin(t) * amplitude, 0, Mathf.Cos(t * 0.8f) * amplitude * 0.6f);
@@ -365,6 +366,8 @@ namespace Torrinex
     [System.Serializable]
     public sealed class Oddment
     {
+        public const string OriginEmoji = "emoji";
+        public enum TriggerKind { Purchase }
         public string id, title, slot, recipe, color;
         public string rarity = "common", description, collection;
         public string implementStyle, visionImage;
@@ -384,6 +387,7 @@ namespace Torrinex
         public bool castRevealed;
         public SyrinorPlacement castPlacement;
         public string hatPlacementReason;
+        public string shopReleasedAt;
         public string background;
         public int price;
         public int paidPrice;
@@ -391,7 +395,14 @@ namespace Torrinex
     }
 
     [System.Serializable]
-    public sealed class OddmentCatalog { public Oddment[] items; }
+    public sealed class OddmentCatalog
+    {
+        public Oddment[] items;
+        // Body and robe models, the default outfit, the layered scarf recipe, headwear seating and the trail slot.
+        public const string Robes = "robes", LongRobes = "longRobes", DefaultRobes = Robes, BodyDefault = "body";
+        public const string LayeredScarf = OddmentRecipes.SlinkyCat, Brimmed = "brimmed", OverHair = "overHair";
+        public const string SecondSlot = CosmeticSlots.Magic;
+    }
 
     [System.Serializable]
     public sealed class OddmentProfile

@@ -89,7 +89,7 @@ namespace Torrinex {
           "acceleration anchor.");
       }
       path = WearableBoneRest.Create(
-        path, pins, anchor, zeroBend: bendRestoration == 0);
+        path, pins, anchor, freelyDraping: bendRestoration == 0);
       var go = new GameObject("WearableCurveDriver");
       go.transform.SetParent(parent, false);
       var rig = go.AddComponent<WearableRig>();
@@ -906,6 +906,8 @@ namespace Torrinex {
 
     public bool Ready => ready && details.All(d => d.Ready);
     public bool Failed => failed || details.Any(d => d.Failed);
+    // Holds a live cloth that has not been released for a rebuild.
+    public bool BoundCloth => !released && Cloth != null;
     public bool Culled {
       get {
         return Ready && Cloth != null &&
@@ -1273,7 +1275,7 @@ namespace Torrinex {
       rig.appearance = appearance;
       rig.Surfaces = Surfaces;
       rig.Material = part.detailMaterial ==
-        WearablePart.DetailMaterial.Plush
+        WearablePart.StrandMaterial.Plush
         ? MaterialKind.Plush : MaterialKind.Woven;
       rig.drag = rig.Material == MaterialKind.Plush ? 0.03f : 0.08f;
       var source = part.detailPath;
