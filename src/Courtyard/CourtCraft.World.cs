@@ -19,6 +19,13 @@ namespace Torrinex
 
         Material jjf; Material jjg;
 
+        // How vines grow over a wall: stems per metre, how far a run droops, and the seed.
+        public struct VineStyle
+        {
+            public float density, droop;
+            public int seed;
+        }
+
         // Materials the arena builders fill in as they first need them.
         Material leafLight, leafDark, leafGold, timber, finishedTimber, jointIron, roof;
         Material mossStone, mossBand, forestFloor, forestIndigo, crownStone, crownRecess;

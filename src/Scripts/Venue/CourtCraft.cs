@@ -231,7 +231,7 @@ namespace Torrinex
                 CourtLook.LeafDark, position);
             batch.Clump(new Vector3(9.4f, 0.5f, 14f), 0.9f, gold, leafPale, leafGreen);
             batch.Clump(new Vector3(9.8f, 0.6f, 22f), 1.2f, gold, leafPale, leafGreen);
-            batch.Build(CatalogLookup.hallFoliage, hall);
+            batch.Build(CatalogLookup.hallFoliage, hall, true);
 
             var dais = ShapeKit.Socket(CatalogLookup.hallDais, hall, HallDais);
             ShapeKit.Frustum(CatalogLookup.hallTierLower, dais, Vector3.zero, 3.6f, 3.55f, 0.22f, pale, 48);

@@ -60,7 +60,7 @@ public sealed partial class CourtCraft : MonoBehaviour
         for (int clump = 0; clump < 26; clump++)
             leaves.Clump(new Vector3(leaves.Range(-14f, 14f), -1.2f + leaves.Range(0.1f, 0.5f),
                 leaves.Range(18.8f, bedFar - 0.8f)), leaves.Range(0.9f, 1.7f), leafDark, leafLight, leafDark);
-        Transform bedLeaves = ShapeKit.Socket("Wood Catch Leaves", root);
+        Transform bedLeaves = ShapeKit.Socket("Wood Catch Leaves", root, Vector3.zero);
         leaves.Build("Wood Catch Leaves", bedLeaves, false);
         layout.bedLeaves = bedLeaves;
         // pale lines marking the court's bounds on the floor
@@ -192,8 +192,8 @@ public sealed partial class CourtCraft : MonoBehaviour
         // ---- a practice hoop on posts at the far end ----
         Transform goal = ShapeKit.Socket("Forest Hoop", root, PracticeYardLayout.Hoop);
         goal.localRotation = Quaternion.LookRotation(-Vector3.forward);
-        GoalVisual.Build(goal, goalHalfWidth: 2.4f, rimHeight: PracticeYardLayout.Hoop.y, Inlay, world.stoneLight, practice: true);
-        const float halfWidth = 2.52f, posts = PracticeYardLayout.Hoop.y;
+        GoalVisual.Build(goal, apertureRadius: 2.4f, goalHeight: PracticeYardLayout.Hoop.y, Inlay, world.stoneLight, posts: false);
+        float halfWidth = 2.52f, posts = PracticeYardLayout.Hoop.y;
         foreach (float side in new[] {-1f, 1f})
             Solid(goal, "Forest Hoop Post", new Vector3(side * (halfWidth + 0.34f), -posts / 2 + 0.16f, 0f), new Vector3(0.62f, posts + 0.32f, 0.62f));
         for (int segment = 0; segment < 32; segment++)
@@ -248,7 +248,7 @@ public sealed partial class CourtCraft : MonoBehaviour
             (-6f, far + 7f, 3f, 14), (14f, -18f, 2.6f, 15), (-20f, far + 3f, 2.9f, 16)})
             Tree(root, new Vector3(x, 0, z), scale, seed);
         // the wood's lanterns follow the time of day
-        TimesOfDay.Lanterns(world.DayLook, root, interval: 0.4f);
+        TimesOfDay.Lanterns(world.DayLook, root, scale: 0.4f);
         return layout;
     }
 
@@ -277,7 +277,7 @@ public sealed partial class CourtCraft : MonoBehaviour
         Transform root = layout.root;
 
         // the glide lane: two pairs of lit posts
-        layout.glideLane = ShapeKit.Socket("Glide Lane", root).gameObject;
+        layout.glideLane = ShapeKit.Socket("Glide Lane", root, Vector3.zero).gameObject;
         foreach (float z in new[] {1f, 8f})
             foreach (float x in new[] {-2.8f, 2.8f})
             {

@@ -139,7 +139,7 @@ namespace Torrinex
                 }
                 Build("Monolith Branches", tree, tubes.vertices, tubes.triangles, Copy(world.stone, "Monolith Branches", new Color(0.23f, 0.18f, 0.12f)));
             }
-            foliage.Build("Foliage", tree);
+            foliage.Build("Foliage", tree, true);
             Combine(tree);
         }
 

@@ -194,7 +194,7 @@ namespace Torrinex
                 leaves.Leaf(leaves.Next(6) == 0 ? leafGold : (leaves.Next(5) < 2 ? leafDark : leafLight),
                     at, turn, scale, 0.008f, 0.045f);
             }
-            leaves.Build("TorrinexFootIvy", heap);
+            leaves.Build("TorrinexFootIvy", heap, true);
             heap.gameObject.AddComponent<ArenaDressing>().light = true;
             var drape = heap.gameObject.AddComponent<ForestIvy>();
             drape.Initialize(length, seed, face.position.y);

@@ -204,9 +204,9 @@ namespace Torrinex
                 grass.Spray(stone + Vector3.up * 0.6f, 3f, groveLight, groveShade, groveGold, 210, 0.32f);
                 ShapeKit.Primitive("Lit Face Of Stone", PrimitiveType.Sphere, mats, stone + new Vector3(2, 0.4f, 0), new Vector3(4, 1.8f, 3), groveRock).transform.localRotation = Quaternion.Euler(11, stone.z, 7);
             }
-            grass.Build("Shaded Northern Grass", mats);
+            grass.Build("Shaded Northern Grass", mats, true);
             Build("Northern Tree Bark", trees, trunks.vertices, trunks.triangles, groveBark);
-            canopy.Build("Northern Leaves", trees);
+            canopy.Build("Northern Leaves", trees, true);
 
             // Two stone gateposts and a lintel at the northern end.
             foreach (float side in new float[] { -1, 1 })
