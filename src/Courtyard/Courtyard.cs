@@ -40,6 +40,7 @@ namespace Torrinex
         public GoalReplay GoalReplays { get; private set; }
         public Behaviour Course, GripLesson;
         public WizardProgress Progress { get; private set; }
+        public TrialCoach Coach { get; private set; }
         public DayLook DayLook { get; private set; }
 
         // ---- bodies ----
@@ -148,6 +149,7 @@ namespace Torrinex
                 catch (System.IO.IOException e) { Debug.LogWarning("[Courtyard] published physics not applied: " + e.Message); }
             }
             Progress = new WizardProgress(this);
+            Coach = new TrialCoach(this);
             Progress.RestoreEarnedStats();
             SecondPlayer = GameSession.SessionPlayers;
             BuildMaterials();
