@@ -68,7 +68,7 @@ namespace Torrinex
         public void MenuBack() => Play("menu.back", 0.6f);
 
         public void SwellMusic(float seconds) { swellUntil = Time.time + seconds; ApplyLevels(); }
-        public void Result(bool won, bool tutorial) => Play(won ? "result.win" : "result.loss", tutorial ? 0.7f : 1f);
+        public void Result(bool won, bool tutorial = false) => Play(won ? "result.win" : "result.loss", tutorial ? 0.7f : 1f);
         public void Accolade(string kind) => Play("accolade." + kind, 0.8f);
         public void Lesson() => Play("lesson", 0.8f);
 

@@ -31,14 +31,12 @@ namespace Torrinex
 
         // ---- casters ----
         readonly Dictionary<WizardMotor, SyriNorer> casters = new Dictionary<WizardMotor, SyriNorer>();
-        public SyriNorer[] Casters
+        public IReadOnlyList<SyriNorer> Casters
         {
             get
             {
                 Refresh();
-                var all = new SyriNorer[casters.Count];
-                casters.Values.CopyTo(all, 0);
-                return all;
+                return new List<SyriNorer>(casters.Values);
             }
         }
         public SyriNorer CasterOf(WizardMotor who)
