@@ -31,12 +31,17 @@ namespace Torrinex
 
         // ---- casters ----
         readonly Dictionary<WizardMotor, SyriNorer> casters = new Dictionary<WizardMotor, SyriNorer>();
+        // The other seats' casters, in seat order (the primary caster's state is the ember's own).
         public IReadOnlyList<SyriNorer> Casters
         {
             get
             {
                 Refresh();
-                return new List<SyriNorer>(casters.Values);
+                var others = new List<SyriNorer>();
+                if (world != null)
+                    foreach (WizardMotor w in world.Wizards)
+                        if (w != null && w != wizard && casters.TryGetValue(w, out SyriNorer c)) others.Add(c);
+                return others;
             }
         }
         public SyriNorer CasterOf(WizardMotor who)
