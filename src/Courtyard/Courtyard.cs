@@ -176,6 +176,7 @@ namespace Torrinex
             gameObject.AddComponent<CourtFeedback>().world = this;
             gameObject.AddComponent<CourtImpact>().world = this;
             gameObject.AddComponent<CourtFlourishes>();
+            gameObject.AddComponent<CourtAtmosphere>();
             gameObject.AddComponent<CourtAudio>().world = this;
             gameObject.AddComponent<Onboarding>().world = this;
             gameObject.AddComponent<FirstSteps>().world = this;
