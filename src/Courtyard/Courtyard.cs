@@ -227,7 +227,7 @@ namespace Torrinex
         {
             var go = new GameObject(name);
             var look = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            look.name = name + " visual";
+            look.name = EmberArt.ChildName;
             DestroyImmediate(look.GetComponent<Collider>());
             look.GetComponent<Renderer>().sharedMaterial = emberMaterial;
             look.transform.SetParent(go.transform, false);

@@ -290,6 +290,7 @@ namespace Torrinex
             glow.color = new Color(1f, 0.55f, 0.2f);
             glow.range = 6f;
             gameObject.AddComponent<EmberTethers>().ember = this;
+            gameObject.AddComponent<EmberControlParticles>().ember = this;
         }
 
         void Start()
