@@ -10,10 +10,26 @@ namespace Torrinex
 
     /// Sparks shed by the ember while it is being cast on: more the harder it is pulled, and a
     /// flurry when it is braked. Rendered as small shards (CreateShard, shared with other effects).
+    /// Also the connection line from the primary caster's hand while casting, and the release
+    /// arrow (where a throw would go) while it is held.
     public sealed class EmberControlParticles : MonoBehaviour
     {
         public Ember ember;
         public ParticleSystem Motes { get; private set; }
+        public LineRenderer Connection { get; private set; }
+        public LineRenderer ReleaseArrow { get; private set; }
+
+        LineRenderer Line(string name, float width)
+        {
+            var line = new GameObject(name).AddComponent<LineRenderer>();
+            line.transform.SetParent(transform, false);
+            line.useWorldSpace = true;
+            line.positionCount = 2;
+            line.widthMultiplier = width;
+            line.startColor = line.endColor = CourtFlourishes.Honey;
+            line.enabled = false;
+            return line;
+        }
 
         void Awake()
         {
@@ -33,6 +49,8 @@ namespace Torrinex
             var renderer = host.GetComponent<ParticleSystemRenderer>();
             if (renderer != null) { renderer.renderMode = ParticleSystemRenderMode.Mesh; renderer.mesh = CreateShard(); }
             Motes.Play();
+            Connection = Line("Ember connection", 0.04f);
+            ReleaseArrow = Line("Ember release arrow", 0.06f);
         }
 
         void Update()
@@ -46,6 +64,19 @@ namespace Torrinex
             }
             var emission = Motes.emission;
             emission.rateOverTime = 18f * Mathf.Min(pull, 2f) + (ember.Braking ? 40f : 0f);
+
+            WizardMotor caster = ember.wizard;
+            SyriNorer own = caster != null ? ember.CasterOf(caster) : null;
+            Vector3 at = ember.Body.position;
+            Connection.enabled = own != null && (own.Pulling || own.Held);
+            if (Connection.enabled) { Connection.SetPosition(0, caster.ForceAnchor); Connection.SetPosition(1, at); }
+            ReleaseArrow.enabled = own != null && own.Held;
+            if (ReleaseArrow.enabled)
+            {
+                Vector3 throwAt = ember.ReleasePreview;
+                ReleaseArrow.SetPosition(0, at);
+                ReleaseArrow.SetPosition(1, at + throwAt.normalized * Mathf.Min(4f, throwAt.magnitude * 0.15f));
+            }
         }
 
         // A small four-faced shard.
