@@ -59,8 +59,8 @@ namespace Torrinex
             float pull = 0f;
             foreach (WizardMotor w in ember.world.Wizards)
             {
-                SyriNorer caster = w != null ? ember.CasterOf(w) : null;
-                if (caster != null && (caster.Pulling || caster.Held)) pull += 1f;
+                SyriNorer c = w != null ? ember.CasterOf(w) : null;
+                if (c != null && (c.Pulling || c.Held)) pull += 1f;
             }
             var emission = Motes.emission;
             emission.rateOverTime = 18f * Mathf.Min(pull, 2f) + (ember.Braking ? 40f : 0f);
