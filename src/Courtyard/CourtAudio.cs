@@ -109,6 +109,25 @@ namespace Torrinex
             if (clip != null) AudioSource.PlayClipAtPoint(clip, position, EffectsLevel);
         }
 
+        // ---- replays: the sound a replay cue makes, how loud for the seat in focus, and its pitch ----
+        public AudioClip ReplayClip(ReplayCue cue) =>
+            Resources.Load<AudioClip>("Sounds/" + (cue.kind == ReplayCueKind.Clock && !string.IsNullOrEmpty(cue.clock)
+                ? "clock." + cue.clock : "replay." + cue.kind.ToString().ToLowerInvariant()));
+
+        public float ReplayLevel(ReplayCue cue, int focus) =>
+            Muted ? 0f : EffectsLevel * Mathf.Max(0f, cue.gain) * ReplaySoundtrack.Focus(cue, focus);
+
+        // Each kind is pitched a little apart so repeated cues stay distinct; a cue's gain nudges it.
+        public static float ReplayPitch(ReplayCue cue) => cue.kind switch
+        {
+            ReplayCueKind.Jump => 1.08f,
+            ReplayCueKind.Land => 0.92f,
+            ReplayCueKind.Swing => 1.05f + 0.05f * Mathf.Clamp01(cue.gain),
+            ReplayCueKind.Hit => 0.95f + 0.1f * Mathf.Clamp01(cue.gain),
+            ReplayCueKind.Wall => 0.85f,
+            _ => 1f,
+        };
+
         // Plays a catalogued clip once, when it is present.
         void Play(string id, float volume)
         {
