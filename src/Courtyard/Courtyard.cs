@@ -168,6 +168,7 @@ namespace Torrinex
 
             Trials = gameObject.AddComponent<TrialChamber>();
             Trials.world = this;
+            Trials.Presentation = gameObject.AddComponent<TrialPresentation>();
             foreach (WizardMotor w in Wizards) w.input.trialChamber = Trials;
             GoalReplays = gameObject.AddComponent<GoalReplay>();
             GoalReplays.world = this;

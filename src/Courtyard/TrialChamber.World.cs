@@ -82,8 +82,8 @@ namespace Torrinex
         }
 
         // A finished attempt's replay shown over the trial.
-        public bool PreviewingReplay => Presentation != null && (Presentation.Pending || Presentation.Busy);
-        public void CloseReplay() { Presentation?.ResetAttempt(); }
+        public bool PreviewingReplay => Presentation != null && Presentation.Replaying;
+        public void CloseReplay() { Presentation?.Act(2); }
         // Whether an earlier record set holds a score for the trial.
         public bool HasLegacyScore(int index, int set) => PreviousBest(index, set) > 0f;
 
@@ -233,14 +233,5 @@ namespace Torrinex
                 for (int z = 0; z < 3; z++)
                     Box("Pillar", new Vector3(side * 12f, 2f, -6f + z * 12f), new Vector3(1.2f, 4f, 1.2f), world.stone);
         }
-    }
-
-    // The trial's presentation (an attempt's intro and replay card), when one is shown.
-    public class TrialPresentation
-    {
-        public bool Pending { get; set; }
-        public bool Busy { get; set; }
-        public virtual void ResetAttempt() { Pending = false; Busy = false; }
-        public virtual void FinishAttempt() { Pending = true; }
     }
 }
