@@ -89,7 +89,7 @@ namespace Torrinex
         public float CatchLockRemaining(WizardMotor who) => CasterOf(who)?.LockRemaining ?? 0f;
         public float LockoutRemaining(WizardMotor who) => Mathf.Max(CatchLockRemaining(who), HandBurnRemaining(who));
         public bool CanCatch(WizardMotor who) =>
-            who != null && !who.Downed && CatchLockRemaining(who) <= 0f && HandBurnRemaining(who) <= 0f
+            who != null && !who.Downed && CatchLockRemaining(who) <= 0f && HandBurnRemaining(who) <= 0f && !TooHotToHold
             && (Owner == null || Owner != who && tuning.duelStealByTouch && !ProtectedFrom(who))
             && (!CatchWindow || RelativeSpeed(who) <= tuning.duelCatchMaxSpeed);
         bool ProtectedFrom(WizardMotor who) => Owner != null && tuning.duelProtectRadius > 0f
@@ -320,7 +320,13 @@ namespace Torrinex
             foreach (SyriNorer caster in casters.Values) caster.Step(dt);
             if (Owner != null)
             {
-                if (TooHotToHold && world != null && world.Trials != null) world.Trials.RegisterHeatDrop(Owner);
+                if (TooHotToHold)
+                {
+                    // Too hot: the hand lets go and stays burnt a while.
+                    CasterOf(Owner)?.Burn(tuning.heatBurnCooldown);
+                    InjureHand(Owner);
+                    if (world != null && world.Trials != null) world.Trials.RegisterHeatDrop(Owner);
+                }
                 if (Owner.Downed || ClockExpiredFor(Owner) || TooHotToHold || Owner.Parked) Release(Owner, false);
                 else
                 {
@@ -412,6 +418,8 @@ namespace Torrinex
             if (world != null && world.Trials != null) world.Trials.RegisterStrike(who, false);
         }
 
+        void InjureHand(WizardMotor who) => who.Burn(tuning.burnInjuryDuration / Mathf.Max(0.1f, tuning.HeatAllowance));
+
         void Drop(bool thrown) { if (Owner != null) { WizardMotor who = Owner; Owner = null; CasterOf(who)?.Lock(0f); } Suspended = false; }
 
         internal void Strike(SyriNorer caster)
@@ -482,6 +490,7 @@ namespace Torrinex
 
         public bool Held => ember.Owner == Wizard;
         public void Lock(float seconds) { LockRemaining = Mathf.Max(LockRemaining, seconds); }
+        internal void Burn(float seconds) { BurnRemaining = Mathf.Max(BurnRemaining, seconds); }
         public void Release() { Pulling = false; if (Held) ember.Cast(this, 0f); }
 
         internal void Step(float dt)

@@ -474,6 +474,9 @@ namespace Torrinex
             if (ember != null) ember.ApplyNetworkEnergy(this, state);
         }
 
+        // Burnt by a too-hot ember: the injury wears off over time.
+        public void Burn(float seconds) { InjuryRemaining = Mathf.Max(InjuryRemaining, seconds); }
+
         // Knocked down: thrown by the impulse and out of control for a while.
         public void Knock(Vector3 impulse, float seconds)
         {
