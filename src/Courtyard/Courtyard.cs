@@ -41,6 +41,7 @@ namespace Torrinex
         public Behaviour Course, GripLesson;
         public WizardProgress Progress { get; private set; }
         public TrialCoach Coach { get; private set; }
+        public PhysicsLab Physics { get; private set; }
         public DayLook DayLook { get; private set; }
 
         // ---- bodies ----
@@ -150,6 +151,7 @@ namespace Torrinex
             }
             Progress = new WizardProgress(this);
             Coach = new TrialCoach(this);
+            Physics = new PhysicsLab(this);
             Progress.RestoreEarnedStats();
             SecondPlayer = GameSession.SessionPlayers;
             BuildMaterials();

@@ -25,6 +25,8 @@ namespace Torrinex
             SessionScheme = scheme;
             SessionPlayers = players;
             PendingActivity = activity;
+            // Physics changed in this world ride along into the next.
+            if (world != null && world.Physics != null && world.Physics.Changed) PendingPhysics = world.Physics.Export();
             Ruleset.Reload();
         }
     }
