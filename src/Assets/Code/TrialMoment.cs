@@ -11,7 +11,7 @@ using UnityEngine.Networking;
 
 namespace Torrinex
 {
-    public static class TrialRecordSet
+    public static partial class TrialRecordSet
     {
         public const string VersionsKey = "Torrinex.Trials.VersionBests.v1";
         public const int Current = 4;
@@ -206,7 +206,7 @@ namespace Torrinex
     }
 
     /// <summary>Compressed replays. Uploads are fire-and-forget.</summary>
-    public static class TrialReplays
+    public static partial class TrialReplays
     {
         public const int MaxBytes = 16 * 1048576;
         public static string RootOverride;

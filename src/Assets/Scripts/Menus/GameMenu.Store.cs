@@ -269,6 +269,7 @@ namespace Torrinex
             if (pageChanged) RebuildOddments(false);
         }
         
+#if LEFT_OUT_DUPLICATE // another copy of RunShopOperation: the build keeps Assets/Scripts/Core/GameMenu.cs's
         async void RunShopOperation(Func<Task<string>> operation)
         {
             string result = await operation();
@@ -276,6 +277,7 @@ namespace Torrinex
             RebuildOddments(ReferenceEquals(shopFocus.Current, shopBrowseAll));
             if (!string.IsNullOrEmpty(result)) shopMessage.text = result;
         }
+#endif
         
         bool UpdateOddments()
         {
@@ -415,8 +417,7 @@ namespace Torrinex
             if (party == null || !party.InParty || !TutorialGate.SocialAllowed(world))
                 return;
             if (TrayOpen) CloseTray();
-            var panel = BeginDialog("PartyChat", "Party Chat", null, 1080, 700,
-                dismissable: true, sound: true);
+            var panel = BeginDialog("PartyChat", "Party Chat", CloseDialog, 1080, 700);
             const float viewortTop = 140;
             const float viewportHeight = 348;
             var viewport = Rect("Chat.Viewport", panel, 32,
