@@ -143,7 +143,7 @@ namespace Torrinex
         {
             TuningSource = TuningSource != null ? TuningSource : ScriptableObject.CreateInstance<MagicTuning>();
             tuning = Instantiate(TuningSource);
-            ApplySchemeDefaults(tuning, GameSession.SessionScheme ?? Ruleset.Selected);
+            ApplySchemeDefaults(tuning, GameSession.SessionScheme);
             if (!string.IsNullOrEmpty(PublishedPhysics))
             {
                 try { GameConfiguration.Apply(tuning, PublishedPhysics); }

@@ -6,7 +6,13 @@ namespace Torrinex
     /// the next Courtyard reads them when it boots.
     public static class GameSession
     {
-        public static ControlScheme? SessionScheme;
+        // The scheme of this session: the last launched, else the player's selected one.
+        static ControlScheme? sessionScheme;
+        public static ControlScheme SessionScheme
+        {
+            get => sessionScheme ?? Ruleset.Selected;
+            set => sessionScheme = value;
+        }
         public static SecondPlayerMode SessionPlayers = SecondPlayerMode.Bot;
         public static SparringDifficulty? SessionDifficulty;
         public static ArenaField SessionField = ArenaField.Forest;
