@@ -68,7 +68,7 @@ namespace Torrinex
         public void MenuBack() => Play("menu.back", 0.6f);
 
         public void SwellMusic(float seconds) { swellUntil = Time.time + seconds; ApplyLevels(); }
-        public void Result(bool won, bool tutorial) => Play(won ? "result.win" : "result.loss", tutorial ? 0.7f : 1f);
+        public void Result(bool won, bool tutorial = false) => Play(won ? "result.win" : "result.loss", tutorial ? 0.7f : 1f);
         public void Accolade(string kind) => Play("accolade." + kind, 0.8f);
         public void Lesson() => Play("lesson", 0.8f);
 
@@ -108,6 +108,25 @@ namespace Torrinex
             AudioClip clip = Resources.Load<AudioClip>("Sounds/" + sound);
             if (clip != null) AudioSource.PlayClipAtPoint(clip, position, EffectsLevel);
         }
+
+        // ---- replays: the sound a replay cue makes, how loud for the seat in focus, and its pitch ----
+        public AudioClip ReplayClip(ReplayCue cue) =>
+            Resources.Load<AudioClip>("Sounds/" + (cue.kind == ReplayCueKind.Clock && !string.IsNullOrEmpty(cue.clock)
+                ? "clock." + cue.clock : "replay." + cue.kind.ToString().ToLowerInvariant()));
+
+        public float ReplayLevel(ReplayCue cue, int focus) =>
+            Muted ? 0f : EffectsLevel * Mathf.Max(0f, cue.gain) * ReplaySoundtrack.Focus(cue, focus);
+
+        // Each kind is pitched a little apart so repeated cues stay distinct; a cue's gain nudges it.
+        public static float ReplayPitch(ReplayCue cue) => cue.kind switch
+        {
+            ReplayCueKind.Jump => 1.08f,
+            ReplayCueKind.Land => 0.92f,
+            ReplayCueKind.Swing => 1.05f + 0.05f * Mathf.Clamp01(cue.gain),
+            ReplayCueKind.Hit => 0.95f + 0.1f * Mathf.Clamp01(cue.gain),
+            ReplayCueKind.Wall => 0.85f,
+            _ => 1f,
+        };
 
         // Plays a catalogued clip once, when it is present.
         void Play(string id, float volume)

@@ -40,6 +40,8 @@ namespace Torrinex
         public GoalReplay GoalReplays { get; private set; }
         public Behaviour Course, GripLesson;
         public WizardProgress Progress { get; private set; }
+        public TrialCoach Coach { get; private set; }
+        public PhysicsLab Physics { get; private set; }
         public DayLook DayLook { get; private set; }
 
         // ---- bodies ----
@@ -70,15 +72,17 @@ namespace Torrinex
             set { PlayerPrefs.SetFloat(AimSensitivityKey, Mathf.Clamp(value, 0.5f, 5f)); PlayerPrefs.Save(); }
         }
 
-        // ---- configuration ----
-        public string PublishedPhysics { get; set; }
-        public CameraFollowPreferences PublishedCameraFollow { get; set; }
-        public int ConfigurationVersion { get; set; }
-        public string ConfigurationHash { get; set; }
+        // ---- configuration: the release published for the scheme in play ----
+        ConfigurationRelease Release => GameConfiguration.CurrentFor(Ruleset.SchemeOf(tuning));
+        public string PublishedPhysics => Release.payload;
+        public CameraFollowPreferences PublishedCameraFollow =>
+            string.IsNullOrEmpty(PublishedPhysics) ? null : GameConfiguration.ReadCameraFollow(PublishedPhysics);
+        public int ConfigurationVersion => Release.version;
+        public string ConfigurationHash => Release.sha256;
 
-        // ---- modes ----
-        public bool Networked { get; set; }
-        public bool NetworkReplica { get; set; }
+        // ---- modes: this world in an online room, and a replica of the host's ----
+        public bool Networked => OnlineRoom.Active && OnlineRoom.Instance != null && OnlineRoom.Instance.World == this;
+        public bool NetworkReplica => Networked && !OnlineRoom.Instance.IsHost;
         public SecondPlayerMode SecondPlayer { get; private set; }
         public bool SplitScreen => SecondPlayer == SecondPlayerMode.Gamepad && !Networked;
         public bool TeamMatch => Teams.IsTeamMatch(Seats, FieldMaskFromSimulation());
@@ -110,7 +114,7 @@ namespace Torrinex
         public void ApplyTimeOfDay()
         {
             DayLook = TimesOfDay.Look(TimeOfDayInForce);
-            TimesOfDay.Apply(DayLook, sun, null, null);
+            TimesOfDay.Apply(DayLook, sun, RenderSettings.skybox, null);
         }
         Light sun;
 
@@ -139,8 +143,15 @@ namespace Torrinex
         {
             TuningSource = TuningSource != null ? TuningSource : ScriptableObject.CreateInstance<MagicTuning>();
             tuning = Instantiate(TuningSource);
-            ApplySchemeDefaults(tuning, GameSession.SessionScheme ?? Ruleset.Selected);
+            ApplySchemeDefaults(tuning, GameSession.SessionScheme);
+            if (!string.IsNullOrEmpty(PublishedPhysics))
+            {
+                try { GameConfiguration.Apply(tuning, PublishedPhysics); }
+                catch (System.IO.IOException e) { Debug.LogWarning("[Courtyard] published physics not applied: " + e.Message); }
+            }
             Progress = new WizardProgress(this);
+            Coach = new TrialCoach(this);
+            Physics = new PhysicsLab(this);
             Progress.RestoreEarnedStats();
             SecondPlayer = GameSession.SessionPlayers;
             BuildMaterials();
@@ -159,6 +170,7 @@ namespace Torrinex
 
             Trials = gameObject.AddComponent<TrialChamber>();
             Trials.world = this;
+            Trials.Presentation = gameObject.AddComponent<TrialPresentation>();
             foreach (WizardMotor w in Wizards) w.input.trialChamber = Trials;
             GoalReplays = gameObject.AddComponent<GoalReplay>();
             GoalReplays.world = this;
@@ -167,6 +179,7 @@ namespace Torrinex
             gameObject.AddComponent<CourtFeedback>().world = this;
             gameObject.AddComponent<CourtImpact>().world = this;
             gameObject.AddComponent<CourtFlourishes>();
+            gameObject.AddComponent<CourtAtmosphere>();
             gameObject.AddComponent<CourtAudio>().world = this;
             gameObject.AddComponent<Onboarding>().world = this;
             gameObject.AddComponent<FirstSteps>().world = this;
@@ -217,7 +230,7 @@ namespace Torrinex
         {
             var go = new GameObject(name);
             var look = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            look.name = name + " visual";
+            look.name = EmberArt.ChildName;
             DestroyImmediate(look.GetComponent<Collider>());
             look.GetComponent<Renderer>().sharedMaterial = emberMaterial;
             look.transform.SetParent(go.transform, false);
