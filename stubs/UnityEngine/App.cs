@@ -347,7 +347,7 @@ namespace UnityEngine
     {
         public static int vSyncCount { get; set; } = 1;
         public static float lodBias { get; set; } = 1f;
-        public static Rendering.RenderPipelineAsset renderPipeline { get; set; }
+        public static Rendering.RenderPipelineAsset renderPipeline { get; set; } = Rendering.GraphicsSettings.defaultRenderPipeline;
         public static int antiAliasing { get; set; }
     }
 

@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace Torrinex
 {
-    public enum TimeOfDay { Dawn, Day, Dusk, Night }
+    public enum TimeOfDay { Dawn, Day, Dusk, Night, Morning = Dawn, Noon = Day, GoldenHour = Dusk }
 
     // Lighting look for one time of day.
     public sealed class DayLook
