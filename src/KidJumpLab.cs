@@ -65,6 +65,9 @@ namespace Torrinex
     {
         public const string Folder = "C:/Users/Public/Games/SyrinorQuick";
         public const string Owner = "syrinor-quick-v1";
+        // The build announced in Folder; the manifest a build carries of its own; and, beside a build
+        // under its id, the plan and state an install leaves behind (a build found with either was tried).
+        const string UpdateInfoFile = "update.json", ManifestFile = "build-manifest.json", PlanFile = "plan.json", StateFile = "state.json";
         public PreparedPcBuild Available { get; private set; }
         public int Revision { get; private set; }
         public bool NeedsPrompt => Available is not null && notified != Available.id;

@@ -132,6 +132,14 @@ namespace Torrinex
         public float Duration => frames.Count > 1 ? frames[frames.Count - 1].time - frames[0].time : 0f;
     }
 
+    /// <summary>One sample of a course run: when, where the wizard was and where the ember was.</summary>
+    [Serializable]
+    public sealed class TrialRunFrame
+    {
+        public float time;
+        public Vector3 wizard, ember;
+    }
+
     [Serializable] sealed class TrialReplayCommit
     {
         public string attempt, sha256;
@@ -305,6 +313,9 @@ namespace Torrinex
         }
 
         public static string RootFolder => Root;
+        // Every run file under the root, and the folder prefix of a run a retry has superseded.
+        public const string RunPattern = "*.wizreplay";
+        public const string SupersededPrefix = "superseded";
 
         public static TrialRun LoadLocal(string scheme, int trial, bool best)
         {

@@ -48,6 +48,26 @@ namespace Torrinex
 
         enum Phase { Reveal, Play, After, Miss, Done }
 
+        /// How a run was entered or left, as TutorialAnalytics reports it.
+        static class Entry
+        {
+            public const string Unknown = "unknown";
+            public const string MidMatch = "mid_match";
+            public const string SchemeChanged = "scheme_changed";
+        }
+
+        /// The track names TutorialAnalytics reports.
+        static class Analytics
+        {
+            public const string TrackBasic = "basic";
+            public const string TrackAdvanced = "advanced";
+        }
+
+        static class StoryCopy
+        {
+            public const string DeliveryFormat = "[Onboarding] {0} delivery at act {1}.{2}, guidance {3}, phase {4}: requested {5}, ember {6} (active {7}), partner {8}, wizard {9}";
+        }
+
         enum Beat
         {
             None, Incoming, Jump, AirJump, Climb, Catch, Land, Run, LetGoBoost, LetGoStick,
@@ -174,7 +194,7 @@ namespace Torrinex
         bool paced;
         bool momentDone;
         bool pullHeldAtFreeze;
-        uint strikeAtFreeze;
+        int strikeAtFreeze;
         Beat frozeOn;
         float previousDistance = float.MaxValue;
         float previousAim = float.MaxValue;
@@ -1247,6 +1267,19 @@ namespace Torrinex
             world.Wizard.view.Reveal(
                 Local(new Vector3(-13f, 11f, PracticeYardLayout.BedFar - 6f)),
                 Local(PracticeYardLayout.Hoop + new Vector3(0f, -1.5f, -6f)), 900f, false);
+        }
+
+        /// The bonus round asked for directly: the advanced track counts as done and the point is offered.
+        void GrantAdvancedAndServe()
+        {
+            if (!Active) return;
+            if (!Application.isBatchMode)
+            {
+                PlayerPrefs.SetInt(AdvancedKey, 1);
+                PlayerPrefs.Save();
+                CloudSettings.NotifyChanged();
+            }
+            StartMatch();
         }
 
         public bool PointOffered => pointOffered;

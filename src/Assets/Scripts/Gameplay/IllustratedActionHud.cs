@@ -42,7 +42,7 @@ public void Initialize(Courtyard courtyard) {
  var surface=new GameObject("Illustrated arcane actions",typeof(RectTransform),typeof(Canvas),typeof(CanvasScaler));
  surface.transform.SetParent(transform,false);canvas=surface.GetComponent<Canvas>();canvas.renderMode=RenderMode.ScreenSpaceOverlay;canvas.sortingOrder=5;
  var scaler=surface.GetComponent<CanvasScaler>();scaler.uiScaleMode=CanvasScaler.ScaleMode.ScaleWithScreenSize;scaler.referenceResolution=new Vector2(1600,900);scaler.screenMatchMode=CanvasScaler.ScreenMatchMode.Expand;
- var dash=Resources.Load<Texture2D>($"Fonts/{nameof(IllustratedArts.DashTexture)}"),beam=Resources.Load<Texture2D>($"Fonts/{nameof(IllustratedArts.BeamTexture)}");
+ Texture2D dash=Resources.Load<Texture2D>($"Fonts/{nameof(IllustratedArts.DashTexture)}"),beam=Resources.Load<Texture2D>($"Fonts/{nameof(IllustratedArts.BeamTexture)}");
  dashSprite=Sprite.Create(dash,new Rect(0,0,dash.width/2,dash.height),Vector2.one*.5f,100);strikeSprite=Sprite.Create(dash,new Rect(dash.width/2,0,dash.width/2,dash.height),Vector2.one*.5f,100);
  frameSprite=Sprite.Create(beam,new Rect(0,0,beam.width,beam.height),Vector2.one*.5f,100);
  seats=new[] {CreateSeat(surface.transform,"Local arcane powers"),CreateSeat(surface.transform,"Second arcane powers")};Refresh();
@@ -107,4 +107,6 @@ void OnDisable(){if(canvas!=null)canvas.enabled=false;}
 void OnDestroy() {if(incumbent!=null&&incumbent.IllustratedActions==this)incumbent.IllustratedActions=null;if(canvas!=null)Destroy(canvas.gameObject);
  if(dashSprite!=null)Destroy(dashSprite);if(strikeSprite!=null)Destroy(strikeSprite);if(frameSprite!=null)Destroy(frameSprite);}
 }
+// The illustrated art sheets under Resources/Fonts: the dash and strike icons side by side, and the mana beam frame.
+static class IllustratedArts{public const string DashTexture="Fonts/DashTexture",BeamTexture="Fonts/BeamTexture";}
 }

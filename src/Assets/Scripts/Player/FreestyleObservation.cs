@@ -6,7 +6,7 @@ namespace Torrinex
 {
     // The canonical freestyle policy observation. It is fixed-width and
     // mirrors in both team orientations.
-    public static class FreestyleObservation
+    public static partial class FreestyleObservation
     {
         public const string Schema = "freestyle-shared-v2";
         public const int FeatureCount = 193;

@@ -344,7 +344,7 @@ namespace Torrinex
                         settings.controls.aerialSensitivity)),
                 roll = PersonalControls.Response(actions[2],
                     settings.controls.rollSensitivity),
-                pull = pull, stop = stop, brakes = brakeSequence,
+                pull = pull, stop = stop, brakes = (int)brakeSequence,
                 yaw = yaw, view = view, elevation = -pitch,
                 aimOrigin = origin, aimDirection = direction,
                 buttons = (buttons[0] ? NetworkButtons.Jump : 0) |
@@ -378,5 +378,26 @@ namespace Torrinex
         }
 
         void OnDestroy() { Release(); }
+    }
+
+    /// <summary>
+    /// Two pulls on the analog pull channel in quick succession: Sample
+    /// reports a pull that starts within the window after the previous one.
+    /// </summary>
+    public struct DoublePullGesture
+    {
+        bool down;
+        double lastStart;
+
+        public bool Sample(float pull, double now, double window)
+        {
+            bool pressed = pull > 0.5f;
+            bool started = pressed && !down;
+            down = pressed;
+            if (!started) return false;
+            bool twice = lastStart > 0.0 && now - lastStart <= window;
+            lastStart = twice ? 0.0 : now;
+            return twice;
+        }
     }
 }

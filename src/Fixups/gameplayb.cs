@@ -1,0 +1,21 @@
+namespace Torrinex
+{
+    // The policy model's tensor names, as the ML-Agents exporter writes them:
+    // one observation input, the discrete-branch mask, and the two action heads.
+    public static partial class FreestyleObservation
+    {
+        public const string ModelInputName = "obs_0";
+        public const string MaskInputName = "action_masks";
+        public const string ModelActionOutputName = "continuous_actions";
+        public const string ModelDiscreteOutputName = "discrete_actions";
+    }
+}
+
+namespace Torrinex.arena
+{
+    // Launch switches of the arena harnesses that take the second seat themselves.
+    public static class Launch
+    {
+        public const string GoalmouthOpponentCommand = "--goalmouth-opponent";
+    }
+}
