@@ -19,3 +19,12 @@ namespace Torrinex.arena
         public const string GoalmouthOpponentCommand = "--goalmouth-opponent";
     }
 }
+
+namespace Torrinex
+{
+    // The account a signed-out player's cloud settings and trial records are kept under.
+    public static class PlayerCloudSettings
+    {
+        public const string Guest = "guest";
+    }
+}

@@ -25,6 +25,19 @@ namespace Torrinex
             set => PlayerPrefs.SetInt(Key, (int)value);
         }
 
+        /// Steps the selected hour forward or back, round the four.
+        public static void Cycle(int direction) =>
+            Selected = (TimeOfDay)(((int)Selected + direction) % 4 + 4) % 4;
+
+        /// Shows an hour on the scene as it stands: its sun, sky and global grade.
+        public static void Apply(TimeOfDay t)
+        {
+            VolumeProfile grade = null;
+            foreach (var volume in Object.FindObjectsByType<Volume>(FindObjectsSortMode.None))
+                if (volume.isGlobal && volume.sharedProfile != null) { grade = volume.sharedProfile; break; }
+            Apply(Look(t), RenderSettings.sun, RenderSettings.skybox, grade);
+        }
+
         /// The hour's name.
         public static string Name(TimeOfDay t)
         {

@@ -427,11 +427,15 @@ namespace Torrinex
         public long runBytes, runWrittenTicks;
         public TrialVersion Version => new TrialVersion { scheme = scheme, version = configurationVersion,
             hash = configurationHash ?? string.Empty, recordSet = recordSet };
+        /// <summary>Earned on courses older than the current record set.</summary>
+        public bool SetIsLegacy => recordSet != TrialRecordSet.Current;
     }
 
     public sealed class TrialRunEntry
     {
         public string path;
         public TrialRunSummary summary;
+        /// <summary>Drops the summary held and reads the run's index as it now stands.</summary>
+        public void Invalidate() => summary = TrialRunIndex.Read(path);
     }
 }

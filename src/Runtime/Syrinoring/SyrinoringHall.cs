@@ -271,6 +271,22 @@ namespace Torrinex
             Begin(Phase.Casting); FrameMedium(); CutToFrame();
         }
 
+        // Back at the book while the next finished cast is received: the hearth stays lit and the visitor
+        // reads at the cauldron. The visit's analytics note why.
+        public void BeginTending(string reason)
+        {
+            if (hall == null) Build();
+            if (standing == null) return;
+            revealFinished = null;
+            carryingEmber = false;
+            hearthOccupied = true;
+            EmberAt(Vector3.zero, 0f, 0f);
+            standing.localPosition = CourtCraft.HallReader;
+            standing.localRotation = Quaternion.identity;
+            Begin(Phase.Casting); FrameMedium(); CutToFrame();
+            TrackVisit(reason);
+        }
+
         // The naming choreography: the ember leaves the cauldron for the dais, and the new hat
         // comes down, turns and lands on the wizard's head. revealDone latches once it has played.
         public void BeginReveal(Oddment item, Action finished)
@@ -992,5 +1008,12 @@ namespace Torrinex
             if (hall != null) Destroy(hall.gameObject);
         }
 
+    }
+
+    /// <summary>The shader properties of a ground that receives the hall's soft shadow: the floor's centre and how dark it shades.</summary>
+    static class HearthGround
+    {
+        public static readonly int ReceiverOrigin = Shader.PropertyToID("_ReceiverOrigin");
+        public static readonly int ShadowIntensity = Shader.PropertyToID("_ShadowIntensity");
     }
 }

@@ -148,6 +148,17 @@ namespace Torrinex
             Application.wantsToQuit += PrepareQuit;
         }
 
+        // Re-reads the local career of the scheme now in force, off the main thread, for the career page
+        // (a cloud career is read by PlayFabCareer itself).
+        public async Task LoadCareerAsync()
+        {
+            if (CloudCareer || Application.isBatchMode || Ephemeral) return;
+            var source = world != null ? world : GetComponent<Courtyard>();
+            var scheme = source != null && source.tuning != null ? Ruleset.SchemeOf(source.tuning) : ControlScheme.Classic;
+            string path = Path.Combine(Application.persistentDataPath, CareerFile(scheme));
+            Career = await Task.Run(() => new CareerStore(path));
+        }
+
         private bool PrepareQuit()
         {
             if (!quitRequested)
@@ -977,5 +988,13 @@ namespace Torrinex
             // Drop a stream that holds almost nothing.
             if (stream != null && !stream.Finished && (Recording == null || Recording.frames.Count < 2)) stream.DiscardAsync();
         }
+    }
+
+    // The states a report's resultConfirmation is written in here, as MatchResultConfirmation reads them:
+    // an online result waiting for the match service, and an interrupted casual match, which never gets one.
+    public static class MatchResultState
+    {
+        public const string Pending = "pending";
+        public const string Interrupted = "casual-only";
     }
 }

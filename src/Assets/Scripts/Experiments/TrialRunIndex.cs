@@ -109,6 +109,17 @@ namespace Torrinex
             return summary;
             }
 
+        // Index, off the main thread: the listing asks for the runs it found without an answer.
+        public static System.Threading.Tasks.Task<TrialRunSummary> Enrich(string runPath)
+            => System.Threading.Tasks.Task.Run(() => Index(runPath));
+
+        // The versions earned on the current courses; records of older record sets are left out.
+        public static TrialVersionHistory ModernOnly(IEnumerable<TrialVersion> versions) => new()
+            {
+            versions = (versions ?? Enumerable.Empty<TrialVersion>())
+                .Where(v => v != null && v.recordSet == TrialRecordSet.Current).ToList()
+            };
+
         // Every run on disk under one scheme, with its summary where there is a trustworthy one. The run
         // itself is never skipped for lacking an answer: it is the rating, the index is a cache of it.
         // Ordered by path so the pass is deterministic.
