@@ -95,7 +95,7 @@ namespace Torrinex
                         throw new InvalidOperationException("wearable cost rig " + bodies[i]);
                     foreach (var piece in companions.Append(item))
                     {
-                        var sibling = wizard.Wardrobe.Presentation.Find(piece.slot == Slot.Shoes
+                        var sibling = wizard.Wardrobe.Presentation.Find(piece.slot == CastFields.Shoes
                             ? WearableIds.LeftShoe : piece.slot + "\u2011sibling");
                         if (sibling == null || sibling.GetComponentsInChildren<WearableRig>().Length +
                             sibling.GetComponentsInChildren<WearableTemplate>().Length == 0)
@@ -289,5 +289,18 @@ namespace Torrinex
             return previous;
         }
         static double Ms(long start) => (Stopwatch.GetTimestamp() - start) * 1000d / Stopwatch.Frequency;
+    }
+
+    /// <summary>The four bundled bodies a wearable's cost is measured on: grown, grown feminine, child and tall.</summary>
+    public static class BodyProfile
+    {
+        public static readonly string Male = StringTable.BodyGB(), Female = StringTable.BodyGF(),
+            Tiny = StringTable.ChildBody(), Height = StringTable.BodyGVB();
+    }
+
+    /// <summary>Presentation names of pieces that come in pairs: the shoes stand as a left and a right sibling, measured by the left.</summary>
+    public static class WearableIds
+    {
+        public const string LeftShoe = CastFields.Shoes + "\u2011left";
     }
 }
