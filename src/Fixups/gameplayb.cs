@@ -28,3 +28,22 @@ namespace Torrinex
         public const string Guest = "guest";
     }
 }
+
+namespace Torrinex
+{
+    // The menu's type faces, under Resources.
+    public static partial class MenuArt
+    {
+        public const string FontPath = "Fonts/Graph35-Regular_Lt";
+        public const string BoldFontPath = "Fonts/Graph35-Heavy_Lt";
+    }
+}
+
+namespace Torrinex
+{
+    public static partial class TutorialGate
+    {
+        // Set once the guided point after the yard has been played through.
+        public const string LifeSkeletonKey = "onboarding.lifeSkeleton";
+    }
+}

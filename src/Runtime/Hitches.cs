@@ -303,8 +303,7 @@ namespace Torrinex
                 else if (name == HitchReport.MeasureParse) { parses++; parseMs += ms; }
             }
             public override string ToString() => FormattableString.Invariant(
-                $"rebuilds={rebuilds} {rebuildMs:0.000}ms verifications={verifications} " +
-                $"{verificationMs:0.000}ms reads={reads} {readMs:0.000}ms parses={parses} {parseMs:0.000}ms");
+                $"rebuilds={rebuilds} {rebuildMs:0.000}ms verifications={verifications} {verificationMs:0.000}ms reads={reads} {readMs:0.000}ms parses={parses} {parseMs:0.000}ms");
         }
 
         // Frames per second over the span since the previous reading.
@@ -369,5 +368,21 @@ namespace Torrinex
             [NonSerialized]
             public AppearanceCosts appearance;
         }
+    }
+
+    // The spans a frame's report counts as appearance work: the wardrobe's rebuild of a look, and the
+    // protected Syrinor model's verification, read and parse.
+    public static class HitchReport
+    {
+        public const string MeasureRebuild = "wear-income";
+        public const string MeasureVerification = CoreText.Kks;
+        public const string MeasureRead = CoreText.Kkt;
+        public const string MeasureParse = CoreText.Kku;
+    }
+
+    // Span names measured outside the wardrobe.
+    public static class Hitch
+    {
+        public const string Rumble = "Rumble";
     }
 }

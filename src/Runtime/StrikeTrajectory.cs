@@ -170,4 +170,12 @@ namespace Torrinex
             return count;
         }
     }
+
+    // Tags a hoop's backboard: an ember struck into its face keeps this share of its speed, up to a cap,
+    // and loses its spin, so a banked shot drops towards the hoop instead of flying off.
+    public sealed class AbsorbingBackboard : MonoBehaviour
+    {
+        public float retainedSpeed = .45f;
+        public float maximumExitSpeed = 6f;
+    }
 }

@@ -148,7 +148,7 @@ namespace Torrinex {
         int closest = -1;
         float closestReach = float.MaxValue;
         for (int i = 0, count = life.Birds; i < count; i++) {
-          if (life.BirdState(i) != CourtLife.BirdMode.FlyingUnowned) continue;
+          if (!life.BirdInFlight(i)) continue;
           Vector3 at = life.BirdPosition(i);
           if (emberLive) {
             DistanceTests++;

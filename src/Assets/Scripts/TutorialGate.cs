@@ -18,7 +18,7 @@ namespace Torrinex
     /// skipped) puts the tutorial away even on an account with no settings,
     /// because an older build's answer is as good as a settings write. And an
     /// answer kept on this computer is written back to the account record.
-    public static class TutorialGate
+    public static partial class TutorialGate
     {
         public const string RecordKey = "onboarding.v1";
         public const string Done = "done";

@@ -44,6 +44,37 @@ namespace Torrinex
             }
         }
 
+        // Resolves the ids and, for a downloaded collection item, has its package verified on disk and
+        // loads it. A download that fails is tried again after a wait (Task.Delay unless one is given);
+        // null once the request is no longer current.
+        private static async Task<Oddment[]> Prepare(string[] ids, Func<string, Task<Oddment>> resolve,
+                                                     ContentCache content, Func<bool> current, Func<int, Task> delay)
+        {
+            var items = new Oddment[ids.Length];
+            for (int i = 0; i < ids.Length; i++)
+            {
+                items[i] = await resolve(ids[i]);
+                if (!current()) return null;
+                if (items[i] == null) throw new InvalidOperationException("Unknown item " + ids[i] + ".");
+            }
+            foreach (Oddment item in items.Where(i => CollectionAsset.ValidItem(i) && i.contentPackage != null))
+            {
+                ContentState state = await content.Ensure(item.contentPackage, ContentPriority.ActivePreview);
+                for (int attempt = 1; state != ContentState.Ready && attempt < 3; attempt++)
+                {
+                    await (delay ?? Task.Delay)(500 * attempt);
+                    if (!current()) return null;
+                    state = await content.Ensure(item.contentPackage, ContentPriority.ActivePreview);
+                }
+                if (!current()) return null;
+                if (state != ContentState.Ready)
+                    throw new InvalidOperationException(content.Failure(item.contentPackage.packageHash) ?? "Unable to download collection content.");
+                using (CollectionAsset.BeginReadSnapshot())
+                    CollectionAsset.LoadDownloaded(item, content);
+            }
+            return items;
+        }
+
         internal static async Task<bool> PrepareVisible(string[] ids,
                                                         Func<string, Task<Oddment>> resolve,
                                                         ContentCache content,

@@ -431,4 +431,10 @@ namespace Torrinex
             return request.downloadHandler.data;
         }
     }
+
+    // The one file a content package may carry beside its document and textures: who made its hero art.
+    public static class HeroCredit
+    {
+        public const string File = "hero-credit.json";
+    }
 }

@@ -536,7 +536,7 @@ namespace Torrinex
         {
             if (!Application.isBatchMode)
             {
-                PlayerPrefs.SetInt(TutorialGate.Key, 4);
+                PlayerPrefs.SetInt(Strings.ActsCompletedKey, 4);
                 PlayerPrefs.SetInt(TutorialGate.LifeSkeletonKey, 1);
                 PlayerPrefs.Save();
                 CloudSettings.NotifyChanged();

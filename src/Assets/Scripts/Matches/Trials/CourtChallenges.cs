@@ -118,4 +118,11 @@ namespace Torrinex
                 record.Set(Field, CourtGoal.ThreeExpertStreak, 0);
         }
     }
+
+    /// <summary>How a match ended for the local wizard: completed, won, against a human or a bot of a tier (-1 for none), the score and the touches the other side made.</summary>
+    public struct MatchOutcome
+    {
+        public bool complete, won, human;
+        public int botTier, myScore, theirScore, theirTouches;
+    }
 }

@@ -114,14 +114,14 @@ namespace Torrinex
                     // so it is shown before what it did.
                     if (near && w.tuning.StakesStrike && landed)
                     {
-                        Raise(new CourtEvent(CourtMoment.StrikeSwing, w, Hand(w), w.transform.forward));
+                        Raise(new CourtEvent(CourtMoment.StrikeSwing, w, Hand(w), w.transform.forward, 1f));
                     }
 
                     if (near && w.tuning.StakesStrike)
                     {
                         switch (cue)
                         {
-                            case StrikeFeedback.Swing: Raise(new CourtEvent(CourtMoment.StrikeSwing, w, Hand(w), w.transform.forward)); break;
+                            case StrikeFeedback.Swing: Raise(new CourtEvent(CourtMoment.StrikeSwing, w, Hand(w), w.transform.forward, 1f)); break;
                             case StrikeFeedback.Hit: Raise(new CourtEvent(CourtMoment.StrikeHit, w, emberPosition, along, ball.Speed / 26f)); break;
                             case StrikeFeedback.Knocked: Raise(new CourtEvent(CourtMoment.Knocked, w, emberPosition, along, 0.6f + ball.Speed / 40f)); break;
                             case StrikeFeedback.Nudge: Raise(new CourtEvent(CourtMoment.StrikeNudge, w, emberPosition, along, 0.25f)); break;

@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 namespace Torrinex {
 // Kingdom-book visual language — process-global so every panel, any file.
-public static class MenuArt {
+public static partial class MenuArt {
 	public const string KingdomBackdrop = "MenuArt/kingdom-courtyard";
 	public const string HomeBackdrop = "MenuArt/kingdom-courtyard-home";
 	public static readonly Color Surface = new(.99f, .97f, .90f), Inset = new(.92f, .93f, .86f);
