@@ -47,3 +47,13 @@ namespace Torrinex
         public const string LifeSkeletonKey = "onboarding.lifeSkeleton";
     }
 }
+
+namespace Torrinex
+{
+    // What this run of the game stamps on the files it stages before moving them into place, so two
+    // processes writing the same answer never stage into one file.
+    public static class GameData
+    {
+        public static readonly string Generation = ".staged-" + System.Guid.NewGuid().ToString("N");
+    }
+}

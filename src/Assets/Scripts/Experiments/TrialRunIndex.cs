@@ -13,12 +13,6 @@ namespace Torrinex
     // needs, so no one opens the run to enumerate. It is purely a CACHE, rebuildable from the
     // run itself, and the run is checked against its size and timestamp so an overwrite can
     // never answer with the previous content.
-    // The staging suffix of this process's index writes, so two processes never stage into one file.
-    static class RunAudit
-        {
-        public static readonly string Generation = ".staged-" + Guid.NewGuid().ToString("N");
-        }
-
     public static class TrialRunIndex
         {
         // The committed answer beside every run.
@@ -59,7 +53,7 @@ namespace Torrinex
             summary.runBytes = stamp.size;
             summary.runWrittenTicks = stamp.written;
             var file = runPath + Extension;
-            var staged = file + RunAudit.Generation;
+            var staged = file + GameData.Generation;
             Fault("index-partial", file);
             File.WriteAllText(staged, JsonUtility.ToJson(summary));
             Fault("index-commit", file);
