@@ -27,7 +27,7 @@ namespace Torrinex
 
         /// Steps the selected hour forward or back, round the four.
         public static void Cycle(int direction) =>
-            Selected = (TimeOfDay)(((int)Selected + direction) % 4 + 4) % 4;
+            Selected = (TimeOfDay)((((int)Selected + direction) % 4 + 4) % 4);
 
         /// Shows an hour on the scene as it stands: its sun, sky and global grade.
         public static void Apply(TimeOfDay t)

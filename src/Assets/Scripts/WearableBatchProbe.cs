@@ -108,6 +108,67 @@ public sealed partial class WearableBatchProbe : MonoBehaviour {
         finally { capturing = false; results.capturedFrames++; results.captureSeconds += Elapsed(total); }
     }
     void CaptureEvidence(Camera camera, string path) { File.WriteAllBytes(path + ".png", CaptureEvidence(camera, true)); }
+    // The batch: every wearable of the bundled catalogue on each body it qualifies on, fitted and left to
+    // settle, then measured at rest, in flight and in the showcase pose, with a still of each. A row with
+    // any failure fails the batch; an item with nothing to fit is excluded, with the reason.
+    IEnumerator Check() {
+        startedAt = Stopwatch.GetTimestamp();
+        output = (Environment.GetEnvironmentVariable("TORRINEX_WEARABLE_BATCH_OUTPUT") ?? Path.Combine(Application.persistentDataPath, "wearable-batch")) + "/";
+        Directory.CreateDirectory(output);
+        results.platform = Application.platform.ToString();
+        results.version = Application.version;
+        results.gpu = SystemInfo.graphicsDeviceName;
+        var catalog = JsonUtility.FromJson<OddmentCatalog>(Resources.Load<TextAsset>("oddments").text);
+        results.catalogItems = catalog.items.Select(i => i.id).ToArray();
+        results.bodyProfiles = WardrobeFitStandards.Bodies;
+        var material = new Material(Resources.Load<Shader>("Torrinex/Lit"));
+        var camera = ReviewCamera();
+        foreach (var pair in WardrobeFitStandards.Cases(catalog.items)) {
+            var item = catalog.items.First(i => i.id == pair.item);
+            var row = new Row { item = item.id, design = item.recipe, outfit = pair.outfit, status = "FAIL", companions = Array.Empty<string>() };
+            results.combinations.Add(row);
+            var wizard = new GameObject("Wearable batch " + item.id + " on " + pair.outfit).AddComponent<WizardAppearance>();
+            wizard.enabled = false;
+            wizard.clothPresets = new[] { material };
+            wizard.trimPresets = new[] { material };
+            wizard.Build();
+            wizard.Wardrobe.SetLook(catalog.items.Where(i => i.id == item.id || i.id == pair.outfit), false);
+            var deadline = Time.realtimeSinceStartup + 30f;
+            while (wizard.GetComponentsInChildren<WearableRig>().Any(r => !r.Ready && !r.Failed) && Time.realtimeSinceStartup < deadline) yield return null;
+            var itemRoot = wizard.Wardrobe.Presentation.Find(item.slot + "\u2011sibling");
+            var rigs = itemRoot != null ? itemRoot.GetComponentsInChildren<WearableRig>() : Array.Empty<WearableRig>();
+            if (rigs.Length == 0) {
+                row.status = "EXCLUDED";
+                row.exclusionReason = itemRoot == null ? "not worn" : "no wearable rig";
+                Object.Destroy(wizard.gameObject);
+                continue;
+            }
+            if (rigs.Any(r => !r.Ready || r.Failed)) row.failures.Add("rig not ready");
+            row.activeRenderers = itemRoot.GetComponentsInChildren<Renderer>().Count(r => r.enabled);
+            foreach (var pose in new[] { "rest", "flight", "showcase" }) {
+                var timing = new PoseTiming { pose = pose };
+                long posedAt = Stopwatch.GetTimestamp();
+                for (int frame = 0; frame < 90; frame++) {
+                    if (pose == "flight") wizard.PoseFlightPreview(frame / 60f);
+                    else if (pose == "showcase") wizard.PoseShowcase(1f);
+                    yield return null;
+                }
+                Measure(wizard, itemRoot, rigs, row, pose);
+                FrameCamera(camera, wizard, 0);
+                long capturedAt = Stopwatch.GetTimestamp();
+                CaptureEvidence(camera, output + item.id + "_" + pair.outfit + "_" + pose);
+                timing.captureSeconds = Elapsed(capturedAt);
+                timing.capturedFrames = 1;
+                timing.seconds = Elapsed(posedAt);
+                row.poseTimings.Add(timing);
+            }
+            if (row.failures.Count == 0) row.status = "PASS";
+            Object.Destroy(wizard.gameObject);
+            yield return null;
+        }
+        Object.Destroy(camera.gameObject);
+        Object.Destroy(material);
+    }
     void Start() {
         Application.runInBackground = true;
         QualitySettings.vSyncCount = 0;
