@@ -193,8 +193,8 @@ namespace Torrinex
 
         // An unknown mode id is a party, not a season.
         public static PlayActivity Online(string mode) =>
-            mode == MatchRules.Ranked || mode == OnlineRoom.RankedParty || mode == MatchRules.OnlineRanked ? PlayActivity.Ranked :
-            mode == MatchRules.Normal || mode == OnlineRoom.QueueParty ? PlayActivity.Quick : PlayActivity.Parties;
+            mode == MatchModes.Ranked1v1 || mode == MatchModes.Ranked2v2 || mode == MatchModes.Ranked3v3 || mode == OnlineRoom.RankedParty ? PlayActivity.Ranked :
+            mode == MatchModes.Quick1v1 || mode == MatchModes.Quick2v2 || mode == OnlineRoom.QueueParty ? PlayActivity.Quick : PlayActivity.Parties;
     }
 
     // One honest clock. Time counts only while the player attended within the last ten seconds AND
