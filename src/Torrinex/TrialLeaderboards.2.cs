@@ -257,6 +257,7 @@ namespace Torrinex
                 && hash == other.hash && recordSet == other.recordSet;
         }
         public string Label { get { return Copy.HH + version + (recordSet < 4 ? Copy.boC : Copy.E); } }
+        public float BestScore(int trial) { return scores != null && trial >= 0 && trial < scores.Length ? scores[trial] : 0f; }
         public static TrialVersion Of(Courtyard world)
         {
             return new TrialVersion { scheme = GameConfiguration.SchemeName(Ruleset.SchemeOf(world.tuning)),

@@ -15,6 +15,13 @@ namespace Torrinex
     {
         public const string VersionsKey = "Torrinex.Trials.VersionBests.v1";
         public const int Current = 4;
+        // The trial records kept in prefs beside the version bests: a course's key is a prefix, its part
+        // (the three layout trials, then the practice sites) and its number, cleared under the suffix;
+        // the first game's level bests, progress, totals and medals sit under their own keys.
+        public const string LayoutPart = "Trial-", SitePart = "Practice-", CompletedSuffix = Loc.Language.StorageCleared;
+        public const string LevelPrefix = "Level-", MedalPrefix = "Torrinex.Trials.Medal.";
+        public const string ProgressKey = "Torrinex.Trials.Progress", TotalTimeKey = "Torrinex.Trials.TotalTime",
+            TotalDistanceKey = "Torrinex.Trials.TotalDistance";
 
         public static string VersionStorageKey(string account)
         {

@@ -550,6 +550,15 @@ namespace Torrinex
         }
 
         /// <summary>
+        /// Abandons the trial under way, if any, and what was pending with it.
+        /// </summary>
+        public static void Stop()
+        {
+            if (Active != null) Active.Abandon();
+            Pending = false;
+        }
+
+        /// <summary>
         /// Abandons the trial without marking it done, so it returns next time.
         /// </summary>
         public void Abandon()
