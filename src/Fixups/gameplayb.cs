@@ -11,24 +11,6 @@ namespace Torrinex
     }
 }
 
-namespace Torrinex.arena
-{
-    // Launch switches of the arena harnesses that take the second seat themselves.
-    public static class Launch
-    {
-        public const string GoalmouthOpponentCommand = "--goalmouth-opponent";
-    }
-}
-
-namespace Torrinex
-{
-    // The account a signed-out player's cloud settings and trial records are kept under.
-    public static class PlayerCloudSettings
-    {
-        public const string Guest = "guest";
-    }
-}
-
 namespace Torrinex
 {
     // The menu's type faces, under Resources.
@@ -45,15 +27,5 @@ namespace Torrinex
     {
         // Set once the guided point after the yard has been played through.
         public const string LifeSkeletonKey = "onboarding.lifeSkeleton";
-    }
-}
-
-namespace Torrinex
-{
-    // What this run of the game stamps on the files it stages before moving them into place, so two
-    // processes writing the same answer never stage into one file.
-    public static class GameData
-    {
-        public static readonly string Generation = ".staged-" + System.Guid.NewGuid().ToString("N");
     }
 }

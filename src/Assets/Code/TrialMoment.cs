@@ -445,4 +445,10 @@ namespace Torrinex
         /// <summary>Drops the summary held and reads the run's index as it now stands.</summary>
         public void Invalidate() => summary = TrialRunIndex.Read(path);
     }
+
+    // The account a signed-out player's cloud settings and trial records are kept under.
+    public static class PlayerCloudSettings
+    {
+        public const string Guest = "guest";
+    }
 }

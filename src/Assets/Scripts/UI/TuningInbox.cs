@@ -157,4 +157,11 @@ namespace Torrinex
             return r;
             }
         }
+
+    // What this run of the game stamps on the files it stages before moving them into place, so two
+    // processes writing the same answer never stage into one file.
+    public static class GameData
+        {
+        public static readonly string Generation = ".staged-" + Guid.NewGuid().ToString("N");
+        }
     }

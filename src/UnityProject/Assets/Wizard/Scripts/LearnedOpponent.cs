@@ -401,3 +401,12 @@ namespace Torrinex
         }
     }
 }
+
+namespace Torrinex.arena
+{
+    // Launch switches of the arena harnesses that take the second seat themselves.
+    public static class Launch
+    {
+        public const string GoalmouthOpponentCommand = "--goalmouth-opponent";
+    }
+}
