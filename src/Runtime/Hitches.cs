@@ -369,4 +369,20 @@ namespace Torrinex
             public AppearanceCosts appearance;
         }
     }
+
+    // The spans a frame's report counts as appearance work: the wardrobe's rebuild of a look, and the
+    // protected Syrinor model's verification, read and parse.
+    public static class HitchReport
+    {
+        public const string MeasureRebuild = "wear-income";
+        public const string MeasureVerification = CoreText.Kks;
+        public const string MeasureRead = CoreText.Kkt;
+        public const string MeasureParse = CoreText.Kku;
+    }
+
+    // Span names measured outside the wardrobe.
+    public static class Hitch
+    {
+        public const string Rumble = "Rumble";
+    }
 }

@@ -15,6 +15,13 @@ namespace Torrinex
     {
         public const string VersionsKey = "Torrinex.Trials.VersionBests.v1";
         public const int Current = 4;
+        // The trial records kept in prefs beside the version bests: a course's key is a prefix, its part
+        // (the three layout trials, then the practice sites) and its number, cleared under the suffix;
+        // the first game's level bests, progress, totals and medals sit under their own keys.
+        public const string LayoutPart = "Trial-", SitePart = "Practice-", CompletedSuffix = Loc.Language.StorageCleared;
+        public const string LevelPrefix = "Level-", MedalPrefix = "Torrinex.Trials.Medal.";
+        public const string ProgressKey = "Torrinex.Trials.Progress", TotalTimeKey = "Torrinex.Trials.TotalTime",
+            TotalDistanceKey = "Torrinex.Trials.TotalDistance";
 
         public static string VersionStorageKey(string account)
         {
@@ -130,6 +137,14 @@ namespace Torrinex
         public string[] look = Array.Empty<string>();
         public List<TrialRunFrame> frames = new List<TrialRunFrame>();
         public float Duration => frames.Count > 1 ? frames[frames.Count - 1].time - frames[0].time : 0f;
+    }
+
+    /// <summary>One sample of a course run: when, where the wizard was and where the ember was.</summary>
+    [Serializable]
+    public sealed class TrialRunFrame
+    {
+        public float time;
+        public Vector3 wizard, ember;
     }
 
     [Serializable] sealed class TrialReplayCommit
@@ -305,6 +320,9 @@ namespace Torrinex
         }
 
         public static string RootFolder => Root;
+        // Every run file under the root, and the folder prefix of a run a retry has superseded.
+        public const string RunPattern = "*.wizreplay";
+        public const string SupersededPrefix = "superseded";
 
         public static TrialRun LoadLocal(string scheme, int trial, bool best)
         {
@@ -416,11 +434,21 @@ namespace Torrinex
         public long runBytes, runWrittenTicks;
         public TrialVersion Version => new TrialVersion { scheme = scheme, version = configurationVersion,
             hash = configurationHash ?? string.Empty, recordSet = recordSet };
+        /// <summary>Earned on courses older than the current record set.</summary>
+        public bool SetIsLegacy => recordSet != TrialRecordSet.Current;
     }
 
     public sealed class TrialRunEntry
     {
         public string path;
         public TrialRunSummary summary;
+        /// <summary>Drops the summary held and reads the run's index as it now stands.</summary>
+        public void Invalidate() => summary = TrialRunIndex.Read(path);
+    }
+
+    // The account a signed-out player's cloud settings and trial records are kept under.
+    public static class PlayerCloudSettings
+    {
+        public const string Guest = "guest";
     }
 }

@@ -536,7 +536,7 @@ namespace Torrinex
         {
             if (!Application.isBatchMode)
             {
-                PlayerPrefs.SetInt(TutorialGate.Key, 4);
+                PlayerPrefs.SetInt(Strings.ActsCompletedKey, 4);
                 PlayerPrefs.SetInt(TutorialGate.LifeSkeletonKey, 1);
                 PlayerPrefs.Save();
                 CloudSettings.NotifyChanged();
@@ -547,6 +547,15 @@ namespace Torrinex
             if (Active == this) Active = null;
             if (world != null && world.Menu != null) world.Menu.ShowYardComplete();
             Destroy(this);
+        }
+
+        /// <summary>
+        /// Abandons the trial under way, if any, and what was pending with it.
+        /// </summary>
+        public static void Stop()
+        {
+            if (Active != null) Active.Abandon();
+            Pending = false;
         }
 
         /// <summary>
