@@ -89,7 +89,7 @@ namespace Torrinex
         public string[] RemoteMatchLook { get; private set; } = Array.Empty<string>();
         public WizardSkin RemoteMatchSkin { get; private set; } = WizardSkin.Default;
         public string RemoteMatchCast { get; private set; }
-        public ControlScheme PartyMovement => Config != null ? Config.scheme : GameSession.SessionScheme ?? Ruleset.Selected;
+        public ControlScheme PartyMovement => Config != null ? Config.scheme : GameSession.SessionScheme;
         /// <summary>The remote human seats on the field, as a mask (the goal replay waits for them).</summary>
         public int GoalReplayRemoteSeats => HumanFieldMask & ~Teams.Bit(LocalSeat);
 
@@ -147,7 +147,7 @@ namespace Torrinex
         ImportedRoster importedRoster;
         byte savedCommonsRules;
         string previousPhysics;
-        ControlScheme? previousScheme;
+        ControlScheme previousScheme;
         Vector3 previousStats;
         bool previousPreview, previousBackground;
 

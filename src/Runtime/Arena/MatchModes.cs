@@ -138,14 +138,14 @@ namespace Torrinex
                 case Bots: return Language.ModeBots;
                 case Local: return Language.ModeLocal;
                 case Tutorial: return Language.ModeTraining;
-                case CrossPlatformPartyService.LocalMode: return Language.ModeCrossPlatformParty;
+                case PartyService.LocalMode: return Language.ModeCrossPlatformParty;
                 default: return Language.MatchFreePlay;
             }
         }
 
         // Whether the mode was played over the network, the cross-platform party's own mode included.
         public static bool IsOnline(string mode)
-            { return Array.IndexOf(Online, mode) >= 0 || mode == CrossPlatformPartyService.LocalMode; }
+            { return Array.IndexOf(Online, mode) >= 0 || mode == PartyService.LocalMode; }
 
         public static string NoXpReason(MatchReport report)
         {

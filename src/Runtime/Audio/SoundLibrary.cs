@@ -226,14 +226,4 @@ namespace Torrinex
             return request.downloadHandler.data;
         }
     }
-    // The menu groups a sound slot is filed under (the derived "event:" slots copy a spell, creature or battle slot and are filed as interface).
-    public static class SoundSlotGroups
-    {
-        public const string Spell="skills",Creature="rooms",Battle="combat",Interface="ui";
-    }
-    // The mixer buses a slot plays on; music may run longer than the other sounds.
-    public static class SoundBuses
-    {
-        public const string Music="music";
-    }
 }

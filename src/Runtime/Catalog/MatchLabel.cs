@@ -8,9 +8,6 @@ namespace Torrinex
     // The match screen used to show the size and venue as two unrelated chips; a player should
     // not have to reconstruct "what am I watching" from two fragments. This composes them into
     // one descriptive line, shared by the opening intro and the post-match result.
-    // What kind of match a label names.
-    public enum MatchLabelKind { Practice, Bot, Local, Private, Quick, Ranked, Party, Cup }
-
     public static class MatchLabel
     {
         public static string Mode(MatchLabelKind kind, int teamSize,

@@ -62,15 +62,6 @@ namespace Torrinex
             else File.Move(staged, file);
             }
 
-        // Index, off the main thread: the history page lists runs while their answers are written.
-        public static Task<TrialRunSummary> Enrich(string runPath) => Task.Run(() => Index(runPath));
-
-        // The server's version bests without the legacy ones from before configurations had versions (version 0).
-        public static TrialVersionHistory ModernOnly(IEnumerable<TrialVersion> versions) => new TrialVersionHistory
-            {
-            versions = (versions ?? Enumerable.Empty<TrialVersion>()).Where(v => v != null && v.version > 0).ToList()
-            };
-
         // Safe where a write's failure is not the caller's problem: the disk can be full or go away.
         public static bool TryWrite(string runPath, TrialRunSummary summary)
             {

@@ -180,7 +180,7 @@ namespace Torrinex
             Check0("client Ember reaches her concentration circle", world0.Wizards[1].ember.Body.position.x < -20f);
             if (host) { yield return new WaitForSecondsRealtime(2f); room.MoveParty(false); }
             yield return WaitUntil(() => !room.Hangout && room.Phase == RoomPhase.Waiting && !world0.PersonalCommons, 30f);
-            Check0("host migration ends host Commons", !world0.PersonalCommons && world0.Ember.Casters.Length == 5 && world0.LocalWizard.ember == world0.Ember && world0.LocalWizard.view.emberTarget == world0.Ember.transform);
+            Check0("host migration ends host Commons", !world0.PersonalCommons && world0.Ember.Casters.Count == 5 && world0.LocalWizard.ember == world0.Ember && world0.LocalWizard.view.emberTarget == world0.Ember.transform);
             yield return new WaitForSecondsRealtime(2f);
 
             InputSystem.RemoveDevice(pad);

@@ -3,6 +3,10 @@ using UnityEngine.UI;
 
 namespace Torrinex
 {
+    // Which artwork a currency icon draws: the trimmed icon, the icon on its base plate, or the second design
+    // (the Resources suffixes _icon, _icon_底, _icon_type2, in that order).
+    public enum CurrencyIconStyle { Icon, Plate, Alternate }
+
     [RequireComponent(typeof(CanvasRenderer))]
     public sealed class ShopCurrencyIcon : MaskableGraphic
     {

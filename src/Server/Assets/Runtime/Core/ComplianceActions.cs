@@ -22,7 +22,7 @@ namespace Torrinex
                 {
                     menu.ForceHomeForChecks();
                     yield return null;
-                    bool returned = menu.IsOpen && menu.Page == GameMenu.PageKind.Home && Has(menu, caa.eei.JD());
+                    bool returned = menu.IsOpen && menu.Page == MenuPage.Home && Has(menu, caa.eei.JD());
                     if (pause)
                     {
                         menu.Back();
