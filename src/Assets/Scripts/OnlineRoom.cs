@@ -343,7 +343,7 @@ namespace Torrinex
                 long account=PlayerIdentity.Valid(accountText)?
                     long.Parse(accountText,
                     System.Globalization.CultureInfo.InvariantCulture):0;
-                knownLooks[value.seat]=MatchLock.Instance.Find(account,
+                seatLooks[value.seat]=MatchLock.Instance.Find(account,
                     value.look,value.disciple==1);
             }
             catch(Exception error)
