@@ -93,14 +93,4 @@ namespace Torrinex
             return JsonUtility.FromJson<T>(json);
         }
     }
-
-    /// <summary>Reads what a player typed as a display name (PlayFab's 3–25 characters, trimmed).</summary>
-    public static class IdentityCodes
-    {
-        public static bool TryParse(string text, out string name)
-        {
-            name = (text ?? "").Trim();
-            return name.Length >= 3 && name.Length <= 25;
-        }
-    }
 }
