@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace Torrinex
 {
@@ -8,52 +9,95 @@ namespace Torrinex
         public const string ChildName = "Ember art";
     }
 
-    /// Sparks shed by the ember while it is being cast on: more the harder it is pulled, and a
-    /// flurry when it is braked. Rendered as small shards (CreateShard, shared with other effects).
-    /// Also the connection line from the primary caster's hand while casting, and the release
-    /// arrow (where a throw would go) while it is held.
+    /// <summary>
+    /// The ember's control visuals: shard motes shed from the ember and left behind in world space (more the harder
+    /// it is pulled, and a flurry when it is braked), the line that ties the primary caster's hands to it, and the
+    /// arrow of where a release would send it while it is held.
+    /// The shard is also the plain mesh of the hall's dust, the hearth's sparks and the trails.
+    /// </summary>
     public sealed class EmberControlParticles : MonoBehaviour
     {
         public Ember ember;
+        /// <summary>The sparks' particle system (replays record and replay it).</summary>
         public ParticleSystem Motes { get; private set; }
+        /// <summary>The line from the caster's hands to the ember.</summary>
         public LineRenderer Connection { get; private set; }
+        /// <summary>The arrow from the ember along where a throw would go.</summary>
         public LineRenderer ReleaseArrow { get; private set; }
+        public const float ArrowLength = 2.2f;
 
-        LineRenderer Line(string name, float width)
+        private Mesh shard;
+        private Material material;
+
+        /// <summary>A small elongated octahedron, pointed along z.</summary>
+        public static Mesh CreateShard()
+        {
+            var mesh = new Mesh { name = "Shard" };
+            mesh.vertices = new[]
+            {
+                new Vector3(0f, 0f, 1f), new Vector3(0.35f, 0f, 0f), new Vector3(0f, 0.35f, 0f),
+                new Vector3(-0.35f, 0f, 0f), new Vector3(0f, -0.35f, 0f), new Vector3(0f, 0f, -0.6f)
+            };
+            mesh.triangles = new[]
+            {
+                0, 1, 2, 0, 2, 3, 0, 3, 4, 0, 4, 1,
+                5, 2, 1, 5, 3, 2, 5, 4, 3, 5, 1, 4
+            };
+            mesh.RecalculateNormals();
+            mesh.RecalculateBounds();
+            return mesh;
+        }
+
+        private void Awake()
+        {
+            if (ember == null) ember = GetComponent<Ember>();
+            var go = new GameObject("Ember control sparks");
+            go.transform.SetParent(transform, false);
+            Motes = go.AddComponent<ParticleSystem>();
+            Motes.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
+            var main = Motes.main;
+            main.playOnAwake = false; main.loop = true; main.maxParticles = 300;
+            main.startLifetime = 0.6f; main.startSize = 0.06f; main.startSpeed = 1.2f;
+            main.startColor = CourtFlourishes.Honey;
+            main.simulationSpace = ParticleSystemSimulationSpace.World;
+            var emission = Motes.emission;
+            emission.rateOverTime = 0f;
+            var shape = Motes.shape;
+            shape.shapeType = ParticleSystemShapeType.Sphere; shape.radius = 0.3f;
+            shard = CreateShard();
+            material = new Material(Resources.Load<Shader>("Visuals/Additive Glow"));
+            material.SetColor("_Color", CourtFlourishes.Honey);
+            var renderer = go.GetComponent<ParticleSystemRenderer>();
+            if (renderer != null)
+            {
+                renderer.renderMode = ParticleSystemRenderMode.Mesh;
+                renderer.mesh = shard;
+                renderer.sharedMaterial = material;
+                renderer.shadowCastingMode = ShadowCastingMode.Off;
+            }
+            Motes.Play();
+            Connection = Line("Ember connection", 0.05f, 0.02f);
+            ReleaseArrow = Line("Ember release arrow", 0.09f, 0f);
+        }
+
+        private LineRenderer Line(string name, float start, float end)
         {
             var line = new GameObject(name).AddComponent<LineRenderer>();
             line.transform.SetParent(transform, false);
             line.useWorldSpace = true;
             line.positionCount = 2;
-            line.widthMultiplier = width;
-            line.startColor = line.endColor = CourtFlourishes.Honey;
+            line.widthCurve = AnimationCurve.Linear(0f, start, 1f, end);
+            line.widthMultiplier = 1f;
+            line.sharedMaterial = material;
+            Color honey = CourtFlourishes.Honey;
+            line.startColor = new Color(honey.r, honey.g, honey.b, 0.9f);
+            line.endColor = new Color(honey.r, honey.g, honey.b, 0.2f);
+            line.shadowCastingMode = ShadowCastingMode.Off;
             line.enabled = false;
             return line;
         }
 
-        void Awake()
-        {
-            var host = new GameObject("Ember control sparks");
-            host.transform.SetParent(transform, false);
-            Motes = host.AddComponent<ParticleSystem>();
-            var main = Motes.main;
-            main.loop = true;
-            main.simulationSpace = ParticleSystemSimulationSpace.World;
-            main.startLifetime = 0.6f;
-            main.startSpeed = 1.2f;
-            main.startSize = 0.06f;
-            main.startColor = CourtFlourishes.Honey;
-            main.maxParticles = 300;
-            var emission = Motes.emission;
-            emission.rateOverTime = 0f;
-            var renderer = host.GetComponent<ParticleSystemRenderer>();
-            if (renderer != null) { renderer.renderMode = ParticleSystemRenderMode.Mesh; renderer.mesh = CreateShard(); }
-            Motes.Play();
-            Connection = Line("Ember connection", 0.04f);
-            ReleaseArrow = Line("Ember release arrow", 0.06f);
-        }
-
-        void Update()
+        private void Update()
         {
             if (ember == null || ember.world == null) return;
             float pull = 0f;
@@ -75,22 +119,17 @@ namespace Torrinex
             {
                 Vector3 throwAt = ember.ReleasePreview;
                 ReleaseArrow.SetPosition(0, at);
-                ReleaseArrow.SetPosition(1, at + throwAt.normalized * Mathf.Min(4f, throwAt.magnitude * 0.15f));
+                ReleaseArrow.SetPosition(1, at + throwAt.normalized * Mathf.Min(ArrowLength, throwAt.magnitude * 0.15f));
             }
         }
 
-        // A small four-faced shard.
-        public static Mesh CreateShard()
+        private void OnDestroy()
         {
-            var mesh = new Mesh { name = "Ember shard" };
-            mesh.vertices = new[]
-            {
-                new Vector3(0f, 0.5f, 0f), new Vector3(-0.3f, -0.25f, 0.2f), new Vector3(0.3f, -0.25f, 0.2f), new Vector3(0f, -0.2f, -0.35f)
-            };
-            mesh.triangles = new[] { 0, 1, 2, 0, 2, 3, 0, 3, 1, 1, 3, 2 };
-            mesh.RecalculateNormals();
-            mesh.RecalculateBounds();
-            return mesh;
+            if (Motes != null) Destroy(Motes.gameObject);
+            if (Connection != null) Destroy(Connection.gameObject);
+            if (ReleaseArrow != null) Destroy(ReleaseArrow.gameObject);
+            if (shard != null) Destroy(shard);
+            if (material != null) Destroy(material);
         }
     }
 }
