@@ -43,7 +43,7 @@ namespace Torrinex
         public bool ResetPressed { get; private set; }
         public bool RecallPressed { get; private set; }
         public bool CheckpointPressed { get; private set; }
-        public Vector3? NetworkAim { get; private set; }
+        public Ray? NetworkAim { get; private set; }
         public int LocalDashPressSequence { get; private set; }
         public int LocalStrikePressSequence { get; private set; }
         public int LocalBrakePressSequence { get; private set; }
@@ -75,7 +75,7 @@ namespace Torrinex
         // ---- synthetic input (bots, probes, the tutorial partner) ----
         public void Feed(Vector2 move, Vector2 look, float pull, float push, bool jumpHeld, bool jumpPressed,
             bool dashPressed, bool sprintHeld, float airRoll = 0f, bool glideHeld = false, bool strikePressed = false,
-            Vector3? aim = null)
+            Ray? aim = null)
         {
             MoveInWorld = false;
             Move = Vector2.ClampMagnitude(move, 1f);
@@ -122,7 +122,7 @@ namespace Torrinex
             if (live || frame.strikes != 0) LocalStrikePressSequence = frame.strikes;
             if (live || frame.brakes != 0) LocalBrakePressSequence = frame.brakes;
             Look = Vector2.zero;
-            NetworkAim = frame.aimDirection.sqrMagnitude > 0f ? frame.aimDirection : (Vector3?)null;
+            NetworkAim = frame.aimDirection.sqrMagnitude > 0f ? new Ray(frame.aimOrigin, frame.aimDirection) : (Ray?)null;
             NetworkYaw = frame.yaw;
             NetworkElevation = frame.elevation;
         }

@@ -455,11 +455,12 @@ namespace UnityEngine
         public Hash128(ulong a, ulong b) { u64_0 = a; u64_1 = b; }
         public bool isValid => u64_0 != 0 || u64_1 != 0;
         static ulong Mix(ulong h) { h ^= h >> 33; h *= 0xff51afd7ed558ccdUL; h ^= h >> 33; h *= 0xc4ceb9fe1a85ec53UL; h ^= h >> 33; return h; }
-        public static Hash128 Compute(byte[] data)
+        public static Hash128 Compute(byte[] data) => Compute(data, 0, data.Length);
+        public static Hash128 Compute(byte[] data, int offset, int count)
         {
             ulong a = 0xcbf29ce484222325UL, b = 0x84222325cbf29ce4UL;
-            foreach (var x in data) { a = (a ^ x) * 0x100000001b3UL; b = (b ^ (byte)(x + 0x5b)) * 0x100000001b3UL; }
-            return new Hash128(Mix(a ^ (ulong)data.Length), Mix(b + (ulong)data.Length));
+            for (int i = offset; i < offset + count; i++) { byte x = data[i]; a = (a ^ x) * 0x100000001b3UL; b = (b ^ (byte)(x + 0x5b)) * 0x100000001b3UL; }
+            return new Hash128(Mix(a ^ (ulong)count), Mix(b + (ulong)count));
         }
         public static Hash128 Compute(string data) => Compute(System.Text.Encoding.UTF8.GetBytes(data ?? ""));
         public static Hash128 Parse(string s) => s != null && s.Length == 32 ? new Hash128(ulong.Parse(s.Substring(0, 16), NumberStyles.HexNumber), ulong.Parse(s.Substring(16), NumberStyles.HexNumber)) : default;

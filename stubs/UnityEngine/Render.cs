@@ -202,6 +202,10 @@ namespace UnityEngine
         public static void SetGlobalColor(string name, Color value) { }
         public static void SetGlobalVector(string name, Vector4 value) { }
         public static void SetGlobalTexture(string name, Texture value) { }
+        public static void SetGlobalFloat(int id, float value) { }
+        public static void SetGlobalColor(int id, Color value) { }
+        public static void SetGlobalVector(int id, Vector4 value) { }
+        public static void SetGlobalTexture(int id, Texture value) { }
         public static void EnableKeyword(string keyword) { }
         public static void DisableKeyword(string keyword) { }
         static Shader() { Resources.loaders[typeof(Shader)] = path => Find(path.StartsWith("builtin:") ? path.Substring(8) : path); }

@@ -5,7 +5,8 @@ namespace Torrinex
     /// <summary>Triangle mesh builder that groups faces by material. Output is flat-shaded.</summary>
     public sealed class FacetBatch
     {
-        public FacetBatch(int seed, bool wind = false) { random = new System.Random(seed); this.wind = wind; }
+        /// <param name="closed">false for open shapes (single leaves, cards): their shadows are cast from both sides.</param>
+        public FacetBatch(int seed, bool wind = false, bool closed = true) { random = new System.Random(seed); this.wind = wind; this.closed = closed; }
         public float Range(float a, float b) { return a + (float)random.NextDouble() * (b - a); }
         public int Next(int n) { return random.Next(n); }
 
@@ -72,10 +73,20 @@ namespace Torrinex
             }
         }
 
-        public void Build(string name, Transform parent, bool shadows)
+        /// <param name="recenter">each piece is placed at the centre of its own bounds, its vertices made relative to it.</param>
+        public void Build(string name, Transform parent, bool shadows = true, bool recenter = false)
         {
             foreach (var pair in groups)
             {
+                Vector3 centre = Vector3.zero;
+                if (recenter && pair.Value.v.Count > 0)
+                {
+                    var bounds = new Bounds(pair.Value.v[0], Vector3.zero);
+                    foreach (var p in pair.Value.v) bounds.Encapsulate(p);
+                    centre = bounds.center;
+                    for (int i = 0; i < pair.Value.v.Count; i++) pair.Value.v[i] -= centre;
+                    for (int i = 0; i < pair.Value.uv.Count; i++) { var u = pair.Value.uv[i]; pair.Value.uv[i] = new Vector4(u.x - centre.x, u.y - centre.y, u.z - centre.z, u.w); }
+                }
                 var mesh = new Mesh
                 {
                     name = name + caa.eei.Bq() + pair.Key.name,
@@ -92,17 +103,20 @@ namespace Torrinex
                 }
                 var go = new GameObject(mesh.name, typeof(MeshFilter), typeof(MeshRenderer));
                 go.transform.SetParent(parent, false);
+                go.transform.localPosition = centre;
                 go.GetComponent<MeshFilter>().sharedMesh = mesh;
                 go.AddComponent<GeneratedMeshCleanup>().mesh = mesh;
                 var rend = go.GetComponent<MeshRenderer>();
                 rend.sharedMaterial = pair.Key;
-                rend.shadowCastingMode = shadows ? UnityEngine.Rendering.ShadowCastingMode.On : UnityEngine.Rendering.ShadowCastingMode.Off;
+                rend.shadowCastingMode = !shadows ? UnityEngine.Rendering.ShadowCastingMode.Off
+                    : closed ? UnityEngine.Rendering.ShadowCastingMode.On : UnityEngine.Rendering.ShadowCastingMode.TwoSided;
             }
             groups.Clear();
         }
 
         private readonly System.Random random;
         private readonly bool wind;
+        private readonly bool closed;
         private Vector4 pivot;
         private readonly Dictionary<Material, (List<Vector3> v, List<int> t, List<Vector4> uv)> groups =
             new Dictionary<Material, (List<Vector3>, List<int>, List<Vector4>)>();
