@@ -38,7 +38,16 @@ namespace Torrinex
         public GameMenu Menu { get; private set; }
         public CourtCraft Craft { get; private set; }
         public GoalReplay GoalReplays { get; private set; }
-        public Behaviour Course, GripLesson;
+        public Behaviour Course, GripLesson, Indicators;
+        public PhysicsLab physicsLab => Physics;
+        public readonly GravityGlide whiteGravityGlide = new GravityGlide();
+        public CourtMood Mood => mood ??= new CourtMood(this);
+        CourtMood mood;
+        // What carries heat in the yard: every ember in play.
+        public IEnumerable<HeatTarget> Targets
+        {
+            get { for (int i = 0; i < SimulationEmberCount; i++) if (SimulationEmber(i) != null) yield return new HeatTarget(SimulationEmber(i)); }
+        }
         public WizardProgress Progress { get; private set; }
         public TrialCoach Coach { get; private set; }
         public PhysicsLab Physics { get; private set; }

@@ -107,7 +107,7 @@ namespace Torrinex
         // ---- throwing and striking ----
         public Vector3 LastReleasePoint { get; private set; }
         public Vector3 ReleaseWizardPosition { get; private set; }
-        public float ReleaseHeightAim => tuning.releaseHeightAim;
+        public float ReleaseHeightAim => tuning.releaseAimHeight;
         public Vector3 ReleasePreview => wizard != null ? ReleaseVelocity(wizard) : Vector3.zero;
         public int StrikeHits { get; private set; }
         public int Strikes { get; private set; }

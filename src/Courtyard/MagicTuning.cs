@@ -65,7 +65,9 @@ namespace Torrinex
         public float emberDynamicFriction = 0.4f;
         public float maxEmberSpeed = 42f;
         public float releasedFallGravity = 18f;
-        public float releaseHeightAim = 1.2f;
+        public float releaseAimHeight = 1.2f;
+        // While the ember is held the stick's vertical axis aims the release height (at its own sensitivity).
+        public bool releaseHeightAim = true;
         public float maximumSwingRadius = 14f;
         public float reelRate = 6f;
         public float reelMinRadius = 1.5f;

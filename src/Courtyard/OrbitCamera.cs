@@ -17,7 +17,8 @@ namespace Torrinex
         public float Yaw { get; private set; }
         public float CastingElevation { get; private set; } = 10f;
         public bool EmberCam { get; set; }
-        public bool Training { get; set; }
+        // The training course's focus, framed beside the wizard (none outside a course).
+        public Transform Training { get; set; }
 
         public WizardCameraProfile CameraProfile { get; private set; } = WizardCameraProfile.Builtin;
         public WizardCameraProfile PrefabCameraPose { get; private set; } = WizardCameraProfile.Builtin;
@@ -137,7 +138,7 @@ namespace Torrinex
         public void ResetTutorialView(Vector3 lookAt)
         {
             EndReveal(false);
-            Training = false;
+            Training = null;
             pitch = Settings.angle;
             if (target != null)
             {

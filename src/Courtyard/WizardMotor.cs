@@ -288,7 +288,7 @@ namespace Torrinex
             if (guidedFlight && !OnSolidGround) velocity.y = Mathf.Max(velocity.y, (guidedHeight - position.y) * 2f);
 
             // Gravity.
-            if (!OnSolidGround) velocity.y -= tuning.Gravity * (Gliding ? 0.35f : 1f) * dt;
+            if (!OnSolidGround) velocity.y -= tuning.Gravity * (Gliding ? (world != null ? world.whiteGravityGlide.GravityScale : GravityGlide.DefaultScale) : 1f) * dt;
 
             // Move and find the ground under the feet.
             Vector3 from = position;
