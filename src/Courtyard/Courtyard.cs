@@ -39,7 +39,8 @@ namespace Torrinex
         public CourtCraft Craft { get; private set; }
         public GoalReplay GoalReplays { get; private set; }
         public Behaviour Course, GripLesson, Indicators;
-        public PhysicsLab physicsLab => Physics;
+        public PhysicsLabPage physicsLab => physicsPage ??= new PhysicsLabPage(this);
+        PhysicsLabPage physicsPage;
         public readonly GravityGlide whiteGravityGlide = new GravityGlide();
         public CourtMood Mood => mood ??= new CourtMood(this);
         CourtMood mood;
@@ -200,6 +201,8 @@ namespace Torrinex
             foreach (WizardMotor w in Wizards) w.gameObject.AddComponent<TacklePresentation>().motor = w;
             Hud<LiveMatchStatsHud>("Live match stats").Initialize(this);
             Hud<InputOverlayHud>("Input overlay").Initialize(this);
+            gameObject.AddComponent<CourtyardHud>().world = this;
+            Hud<IllustratedActionHud>("Illustrated actions").Initialize(this);
             Hud<SkyRingWindow>("Sky rings").Build(this);
 
             Menu = new GameObject("Menu").AddComponent<GameMenu>();

@@ -141,11 +141,11 @@ namespace Torrinex
             // the record under the same name and is undoable afterwards.
             SettingsHistory.Record(world, "tuning inbox");
             receipt.before = new float[n]; receipt.after = new float[n];
-            for (var i = 0; i < n; i++) receipt.before[i] = lab.Get(idx[i]);
+            for (var i = 0; i < n; i++) receipt.before[i] = lab.Value(idx[i]);
             lab.NextSaveNote = "assistant request: " + (string.IsNullOrEmpty(req.note) ? "" : "— " + req.note);
             // Every value was validated above, so a request cannot half-apply.
             for (var i = 0; i < n; i++) lab.Set(idx[i], req.values[i]);
-            for (var i = 0; i < n; i++) receipt.after[i] = lab.Get(idx[i]);
+            for (var i = 0; i < n; i++) receipt.after[i] = lab.Value(idx[i]);
             receipt.applied = true;
             world.Ember.Report("Tuning request: " + n + (n == 1 ? " setting changed." : " settings changed."));
             return receipt;
