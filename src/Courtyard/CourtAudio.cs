@@ -4,7 +4,7 @@ namespace Torrinex
 {
     /// The court's sound: the music and ambience sources, the mixer levels, and the cues gameplay
     /// raises (a result, an accolade, a lesson's chime, a swell of the music).
-    public class CourtAudio : MonoBehaviour
+    public partial class CourtAudio : MonoBehaviour
     {
         const string MuteKey = "Torrinex.Audio.Muted", EffectsKey = "Torrinex.Audio.Effects", MusicKey = "Torrinex.Audio.Music";
         public Courtyard world;

@@ -18,6 +18,8 @@ namespace Torrinex
         public float Remaining => Mathf.Max(0f, Length - Elapsed);
         public bool LastPlay { get; private set; }
         public bool Overtime { get; set; }
+        // Seconds overtime may run before the match ends drawn (0 = until a goal).
+        public float OvertimeLength { get; set; } = 180f;
         public bool Deciding { get; private set; }
         public bool Finished { get; private set; }
         public bool EndedByMercy { get; private set; }
@@ -46,7 +48,13 @@ namespace Torrinex
             if (Finished || Deciding) return false;
             this.score0 = score0; this.score1 = score1;
             Elapsed += (float)dt;
-            if (Overtime) { OvertimeElapsed += (float)dt; return false; }
+            if (Overtime)
+            {
+                OvertimeElapsed += (float)dt;
+                if (OvertimeLength <= 0f || OvertimeElapsed < OvertimeLength) return false;
+                End(-1);
+                return true;
+            }
             if (!LastPlay)
             {
                 if (Elapsed < Length) return false;
