@@ -39,8 +39,8 @@ namespace Torrinex
         public float AuditionSpeed { get; set; }
         public bool AuditionOther { get; set; }
 
-        // The clips the match's cast callouts speak with.
-        public Dictionary<string, AudioClip> Cast => mix?.Clips;
+        // The clips the match's cast callouts speak with, by sound slot.
+        public Dictionary<string, AudioClip> Cast => SoundEvents.ToDictionary(slot => slot.id, slot => Clip(slot.id));
 
         public IEnumerable<SoundSlotDefinition> SoundEvents => SoundLibrary.Slots;
         public SoundSlotRevision Revision(string slot) => mix?.Manifest?.slots?.FirstOrDefault(s => s.id == slot);

@@ -105,9 +105,11 @@ namespace Torrinex
         bool guidedFlight; float guidedHeight;
 
         CapsuleCollider body;
+        public WizardCasting Casting { get; private set; }
 
         void Awake()
         {
+            Casting = new WizardCasting(this);
             body = gameObject.AddComponent<CapsuleCollider>();
             body.height = Height;
             body.radius = 0.45f;
