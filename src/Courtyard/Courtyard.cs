@@ -153,7 +153,7 @@ namespace Torrinex
         {
             TuningSource = TuningSource != null ? TuningSource : ScriptableObject.CreateInstance<MagicTuning>();
             tuning = Instantiate(TuningSource);
-            ApplySchemeDefaults(tuning, GameSession.SessionScheme);
+            ApplySchemeDefaults(tuning, GameSession.SessionScheme ?? Ruleset.Selected);
             if (!string.IsNullOrEmpty(PublishedPhysics))
             {
                 try { GameConfiguration.Apply(tuning, PublishedPhysics); }

@@ -6,13 +6,8 @@ namespace Torrinex
     /// the next Courtyard reads them when it boots.
     public static class GameSession
     {
-        // The scheme of this session: the last launched, else the player's selected one.
-        static ControlScheme? sessionScheme;
-        public static ControlScheme SessionScheme
-        {
-            get => sessionScheme ?? Ruleset.Selected;
-            set => sessionScheme = value;
-        }
+        // The scheme of this session: the last launched (none yet: the player's selected one is in force).
+        public static ControlScheme? SessionScheme;
         public static SecondPlayerMode SessionPlayers = SecondPlayerMode.Bot;
         public static SparringDifficulty? SessionDifficulty;
         public static ArenaField SessionField = ArenaField.Forest;

@@ -115,7 +115,7 @@ public sealed partial class TrialChamber : UnityEngine.MonoBehaviour
         if (index == RulesetIndex)
         {
             GameSession.SessionScheme = Ruleset.Cycle(Ruleset.SchemeOf(world.tuning), 1);
-            Ruleset.Select(GameSession.SessionScheme);
+            Ruleset.Select(GameSession.SessionScheme.Value);
             Ruleset.Reload(); return;
         }
         if (index == PlayersIndex)
