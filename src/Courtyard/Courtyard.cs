@@ -202,7 +202,6 @@ namespace Torrinex
             Hud<LiveMatchStatsHud>("Live match stats").Initialize(this);
             Hud<InputOverlayHud>("Input overlay").Initialize(this);
             gameObject.AddComponent<CourtyardHud>().world = this;
-            Hud<IllustratedActionHud>("Illustrated actions").Initialize(this);
             Hud<SkyRingWindow>("Sky rings").Build(this);
 
             Menu = new GameObject("Menu").AddComponent<GameMenu>();

@@ -170,7 +170,7 @@ namespace Torrinex
         public static readonly string[] Labels;
         public static readonly float[] Minimum, Maximum, Step;
         public static string Label(int k, bool freestyle) => At(k) is Row r ? (freestyle && r.freestyleLabel != null ? r.freestyleLabel : r.label) : null;
-        public static string Hint(int k, bool freestyle) => At(k) is Row r ? (freestyle && r.freestyleField != null ? "(Freestyle) " : "") + r.hint : "";
+        public static string Hint(int k, bool freestyle) => At(k)?.hint ?? "";
         public static string Unit(int k) => At(k)?.unit ?? "";
         public static string CategoryName(int category, bool freestyle) =>
             category == 7 && freestyle ? "Thrust" : category >= 0 && category < Categories.Length ? Categories[category] : "";
