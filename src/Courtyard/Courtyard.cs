@@ -38,7 +38,17 @@ namespace Torrinex
         public GameMenu Menu { get; private set; }
         public CourtCraft Craft { get; private set; }
         public GoalReplay GoalReplays { get; private set; }
-        public Behaviour Course, GripLesson;
+        public Behaviour Course, GripLesson, Indicators;
+        public PhysicsLabPage physicsLab => physicsPage ??= new PhysicsLabPage(this);
+        PhysicsLabPage physicsPage;
+        public readonly GravityGlide whiteGravityGlide = new GravityGlide();
+        public CourtMood Mood => mood ??= new CourtMood(this);
+        CourtMood mood;
+        // What carries heat in the yard: every ember in play.
+        public IEnumerable<HeatTarget> Targets
+        {
+            get { for (int i = 0; i < SimulationEmberCount; i++) if (SimulationEmber(i) != null) yield return new HeatTarget(SimulationEmber(i)); }
+        }
         public WizardProgress Progress { get; private set; }
         public TrialCoach Coach { get; private set; }
         public PhysicsLab Physics { get; private set; }
@@ -143,7 +153,7 @@ namespace Torrinex
         {
             TuningSource = TuningSource != null ? TuningSource : ScriptableObject.CreateInstance<MagicTuning>();
             tuning = Instantiate(TuningSource);
-            ApplySchemeDefaults(tuning, GameSession.SessionScheme);
+            ApplySchemeDefaults(tuning, GameSession.SessionScheme ?? Ruleset.Selected);
             if (!string.IsNullOrEmpty(PublishedPhysics))
             {
                 try { GameConfiguration.Apply(tuning, PublishedPhysics); }
@@ -191,6 +201,7 @@ namespace Torrinex
             foreach (WizardMotor w in Wizards) w.gameObject.AddComponent<TacklePresentation>().motor = w;
             Hud<LiveMatchStatsHud>("Live match stats").Initialize(this);
             Hud<InputOverlayHud>("Input overlay").Initialize(this);
+            gameObject.AddComponent<CourtyardHud>().world = this;
             Hud<SkyRingWindow>("Sky rings").Build(this);
 
             Menu = new GameObject("Menu").AddComponent<GameMenu>();

@@ -105,9 +105,11 @@ namespace Torrinex
         bool guidedFlight; float guidedHeight;
 
         CapsuleCollider body;
+        public WizardCasting Casting { get; private set; }
 
         void Awake()
         {
+            Casting = new WizardCasting(this);
             body = gameObject.AddComponent<CapsuleCollider>();
             body.height = Height;
             body.radius = 0.45f;
@@ -288,7 +290,7 @@ namespace Torrinex
             if (guidedFlight && !OnSolidGround) velocity.y = Mathf.Max(velocity.y, (guidedHeight - position.y) * 2f);
 
             // Gravity.
-            if (!OnSolidGround) velocity.y -= tuning.Gravity * (Gliding ? 0.35f : 1f) * dt;
+            if (!OnSolidGround) velocity.y -= tuning.Gravity * (Gliding ? (world != null ? world.whiteGravityGlide.GravityScale : GravityGlide.DefaultScale) : 1f) * dt;
 
             // Move and find the ground under the feet.
             Vector3 from = position;
