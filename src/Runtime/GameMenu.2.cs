@@ -252,10 +252,10 @@ namespace Torrinex
 
             try
             {
-                await account.WaitForSignIn();
+                if (!account.SignedIn) await account.RestoreAsync();
                 if (!PlayerAccess.IsAdmin)
                     throw new InvalidOperationException(Is.NotAdmin);
-                var response = await CommunitySocial.GetOverview(account.Context);
+                var response = await CommunitySocial.Read<CommunitySocial.Overview>(Game.Text.PlayerLocationModeration());
                 bool changed = playerOverview == null ||
                     playerOverview.observedAt != response.observedAt ||
                     playerOverview.players.Length !=
@@ -271,8 +271,8 @@ namespace Torrinex
             catch (Exception caught)
             {
                 Debug.LogWarning(
-                    Is.OverviewFailed + account.DescribeFailure(caught));
-                error = account.SignInErrorReason ?? Is.OverviewUnavailable;
+                    Is.OverviewFailed + PlayFabAccount.Friendly(caught));
+                error = !account.SignedIn && account.RestoreNotice.Length > 0 ? account.RestoreNotice : Is.OverviewUnavailable;
             }
             finally
             {

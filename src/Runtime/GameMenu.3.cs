@@ -23,7 +23,7 @@ namespace Torrinex
         async void RefreshCastingFit(){var service=Syrinoring.Instance;string id=service.Selected?.id;int visit=castingVisitRevision;
             bool changed=await service.Place(castingPlacement);
             if(this==null||!IsOpen||Page!=MenuPage.Syrinoring||!castingFit||visit!=castingVisitRevision||service!=Syrinoring.Instance||service.Selected?.id!=id)return;
-            castingFitPendingId=service.Selected?.placementRequest?.status==CastingPlacementRequest.Status.Ready?service.Selected.placementRequest.id:null;
+            castingFitPendingId=service.Selected?.placementRequest?.status==GameTerms.SyrinorPlacementRequested?service.Selected.placementRequest.id:null;
             if(changed){await service.Refresh();if(this!=null&&IsOpen&&Page==MenuPage.Syrinoring&&castingFit&&visit==castingVisitRevision&&service.Selected?.id==id){castingFit=false;BuildSyrinoring();}}
             else UpdateCastingFitStatus();
         }

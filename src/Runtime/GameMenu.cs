@@ -209,7 +209,7 @@ namespace Torrinex
             foreach (int team in new[] { 0, 1 })
             {
                 Section(Teams.TeamName(team));
-                foreach (string id in rotation.playing.Where(player => (team == 0 ? 0 : 2) == Teams.OfEffective(party.Member(player)?.seat ?? -1)))
+                foreach (string id in rotation.playing.Where(player => team == Teams.TeamOf(party.Member(player)?.seat ?? -1)))
                     AddRotationMember(party, id, edit);
             }
             if (rotation.queued.Length > 0)

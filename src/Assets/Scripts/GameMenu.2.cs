@@ -486,9 +486,9 @@ namespace Torrinex
                         if (study.Active)
                         {
                             Add(HomeSupport.SkipRestartTitle, HomeSupport.SkipRestartDetail, () => {
-                                    Page = study.Phase == Onboarding.Phase.Duel ? MenuPage.PracticeYard : MenuPage.Training;
+                                    Page = study.Finished ? MenuPage.PracticeYard : MenuPage.Training;
                                 PlayerMotion.HealAll();
-                                t = Time.unscaledTime;
+                                lastPhaseSkip = Time.unscaledTime;
                                 RebuildSoon(); });
                             Add(HomeSupport.PracticeYardTitle, HomeSupport.PracticeYardDetail, ReturnHome);
                         }

@@ -144,10 +144,9 @@ namespace Torrinex
                         if (!party.MatchmakingActive && !MatchRunning)
                             setup.Add(("MatchSetup", "Pick a gametype", () =>
                             {
-                                activeCard?.SlideOut();
-                                activePlaySoundscape.SetWardrobe(CompleteConsumables.TapPopBytes());
-                                activePlaySoundscape.Actioners(Courtyard.LoadActioners);
-                                party.AtFight();
+                                CloseTray();
+                                sound?.MenuSelect();
+                                Enter(MenuPage.PartyRules);
                             }, true));
                         y = Buttons(setup, y);
                     }
@@ -235,7 +234,7 @@ namespace Torrinex
                                 var p = party;
                                 if (p == null) return;
                                 p.AddFriend(it.id);
-                                if (p.InParty && p.IsLeader) p.InviteMember(it.id);
+                                if (p.InParty && p.IsLeader) p.InviteFriend(it.id);
                             }), null, y);
                     }
                 }

@@ -57,7 +57,7 @@ namespace Torrinex
             {
                 var disclose = second;
                 var only = secondButton;
-                System.Action toggle = () => { disclose.Value.Item2(); ColumnKeyboardSupport.SelectButtonForCurrentMoveInput(only); };
+                System.Action toggle = () => { disclose.Value.Item2(); trayFocus.Focus(only); };
                 rowButton.onClick.AddListener(() => toggle());
             }
             return y + TrayRow + 2f;
@@ -79,7 +79,7 @@ namespace Torrinex
             }
 
             PartyNote(LangText.Get("ui.pod.8ef3f10f53c3") + member.name + LangText.Get("ui.pod.eaa3faeb990b"), LangText.Get("ui.pod.913a0f7064f6"));
-            var message = await PlayFabFriends.Add(credential);
+            var message = await PartyService.Instance.AddFriend(credential);
             bool added = message == null;
             PartyNote(added ? member.name + LangText.Get("ui.pod.5a587be954ce")
                             : LangText.Get("ui.pod.337fc29a1802") + member.name + " yet: " + message,
@@ -265,7 +265,7 @@ namespace Torrinex
             {
                 configurationChecked = true;
                 ConfigurationLoading = true;
-                await MagicBootConfiguration.EnsureCurrentAsync();
+                await GameConfiguration.Refresh();
                 ConfigurationLoading = false;
             }
             BootReady();
