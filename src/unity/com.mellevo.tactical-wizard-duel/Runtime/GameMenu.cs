@@ -101,7 +101,7 @@ namespace Torrinex
                 IShopInventory store = OddmentStore.Current;
                 if (item != null && store.IsPreview && !OnlineRoom.Active && !HasSession)
                 {
-                    ShowError(PlayFabTrustedPlacementGrant.Available ? PlayFabAccount.SignInForTreasure : SparksAvailable.PurchasedDetail);
+                    ShowError(PlayFabTrustedPlacementGrant.Available ? Copy.Auth.notSignedIn : SparksAvailable.PurchasedDetail);
                     return;
                 }
                 if (item == null) { keepOpen(); return; }
@@ -118,7 +118,7 @@ namespace Torrinex
             }
             if (!account.SignedIn && !openingBalance)
             {
-                blocked(account.SignInMessage);
+                blocked(Copy.Auth.notSignedIn);
                 return;
             }
             shopOperationWorking = true;
@@ -140,7 +140,7 @@ namespace Torrinex
             {
                 walletChecking = false;
                 walletOrderId = null;
-                blocked(item == null ? account.StatusDetail : null);
+                blocked(item == null ? account.RestoreNotice : null);
                 return;
             }
             walletOrderId = null;
@@ -201,7 +201,7 @@ namespace Torrinex
             field.text = previous.ToString(CultureInfo.InvariantCulture);
             Text preview = Label(box, "", 32, 218, 696, 36, 22, Muted, false);
             Button review = null; CanvasGroup reviewAppearance = null;
-            void Changed(string text) { if (review != null) ShopCheckout.AnimateFieldVisibility(review, reviewAppearance, Dialog, ShopCheckout.TryTopUpAmount(field.text, quote, out _), () => {}); dialogSubmit = () => Review(); }
+            void Changed(string text) { if (review != null) UpdateTopUpSummary(field, quote, preview, review, reviewAppearance); dialogSubmit = () => Review(); }
             void Key(int digit) { if (field.text.Length < 6) field.text += digit.ToString(CultureInfo.InvariantCulture); }
             void Back() { if (field.text.Length > 0) field.text = field.text[..^1]; }
             void Clear() { field.text = ""; Changed(field.text); preview.text = ""; }
@@ -209,8 +209,7 @@ namespace Torrinex
             {
                 if (!ShopCheckout.TryTopUpAmount(field.text, quote, out int amount))
                 {
-                    preview.text = ShopCheckout.TryManualAmount(field.text, quote.minSparks, quote.maxSparks, out _)
-                        ? $"Enter a whole number between {quote.minSparks} and {quote.maxSparks}" : ShopCheckout.ManualReason;
+                    UpdateTopUpSummary(field, quote, preview, review, reviewAppearance);
                     dialogFocus.First();
                     field.Select(); field.ActivateInputField();
                     return;
@@ -280,6 +279,7 @@ namespace Torrinex
             if (IsOpen && Page == walletPage) CheckOddment(walletReturnItem);
         }
 
+#if LEFT_OUT_DUPLICATE // another copy of CheckWalletPayment (unreferenced): the build keeps caa/tpz/cmb.cs's CheckOddment
         private async void CheckWalletPayment(Oddment item)
         {
             if (!HasWalletOrder) return;
@@ -357,6 +357,7 @@ namespace Torrinex
             }
             ShowShopItem(item);
         }
+#endif
 
         private bool PaidShopChoice(IShopInventory store, Oddment item) =>
             !store.IsPreview && item.paidPrice > 0 && !string.IsNullOrEmpty(PlayFabShopSettings.Current.paidSparksItemId);
@@ -406,12 +407,12 @@ namespace Torrinex
             CurrencyAmount(Rect("Maker's Gold amount", wallet, 0, 0, 0, WardrobeTabHeight), false, store.Profile.balance.ToString("#,0"), 24, Paper, null, false, 0);
             bool checking = HasWalletOrder && ShopCheckout.Loading(walletState);
             if (checking && shopWallet)
-                shopWallet.text = ShopCheckout.BalanceWide + " " + ShopCheckout.WorkingWide;
+                shopWallet.text = Phrase.DialogWorking;
             RectTransform paid = Rect("Paid sparks pill", wallet, 0, 0, 0, WardrobeTabHeight);
             CurrencyRow(paid, 6);
             CurrencyAmount(
                 Rect("Purchased spark amount", paid, 0, 0, 0, WardrobeTabHeight), true,
-                checking ? ShopCheckout.BalanceWide + " " + ShopCheckout.WorkingWide
+                checking ? Phrase.DialogWorking
                     : store.Profile.paidBalance.ToString("#,0"), 24, Paper, null, false, 0);
             Button returnButton = null;
             if (topUp && !WalletUnresolved && !store.IsPreview && PlayFabShopSettings.Current.walletUrl == PlayFabShopSettings.WalletUrl)
@@ -482,7 +483,7 @@ namespace Torrinex
             if (shopWalletGroup) shopWalletGroup.SetActive(false);
             bool checking = HasWalletOrder && ShopCheckout.Loading(walletState);
             CurrencyAmount(Rect("Order wallet", box, 32, HomeNoticeTop, 696, WardrobeTabsY), true,
-                checking ? ShopCheckout.BalanceWide + " " + ShopCheckout.WorkingWide
+                checking ? Phrase.DialogWorking
                     : OddmentStore.Current.Profile.paidBalance.ToString("#,0"), 34, Paper, null, false, 0);
             if (loading)
             {
