@@ -212,12 +212,12 @@ namespace Torrinex
                 status.color = Muted;
             }
 
-            void Submit() { Confirm("", box); }
+            void Submit() { CloseDialog(); }
 
             async void SubmitSignInCode()
             {
                 ReadValue();
-                if (!IdentityCodes.TryParse(input.text, out var parsed)) { status.text = "No such player."; status.color = MenuArt.Ink; return; }
+                var parsed = input.text.Trim(); if (!PlayerIdentity.Valid(parsed)) { status.text = "No such player."; status.color = MenuArt.Ink; return; }
                 status.text = "Saving…"; status.color = Muted;
                 main.interactable = false;
                 try

@@ -254,7 +254,7 @@ namespace Torrinex
             collectorPanel = replayOther;
             CollectorButton("MP4 — 8-bit", "Choose the export container", 24f, 0f, 432f, () => { replayExportMov = !replayExportMov; EnsureReplayExportFits(); UpdateReplayControls(); });
             Label(collectorPanel, "Uses temporal denoising and AAC at more than 600 kbps.", 24f, 50f, 432f, 22f, 15, MatchMenuTheme.Muted);
-            CollectorButton("Match archive", "Open the retained and downloadable replays", 24f, 80f, 432f, () => ReplayArchive.Open());
+            CollectorButton("Match archive", "Open the retained and downloadable replays", 24f, 80f, 432f, () => OpenReplayLibrary(null));
             collectorPanel = replayClipPanel;
             replayCancel = CollectorButton("Cancel", "Stop the current export.", 24f, CollectionCardWidth, 432f, CancelReplayClip);
             replayCancel.gameObject.SetActive(false);

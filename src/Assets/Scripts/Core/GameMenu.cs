@@ -130,6 +130,7 @@ namespace Torrinex
                         world.Trials.Current == id && world.Trials.PreviewingReplay) ShowTrialBoard(); };
             world.Trials.OpenReplayCourt(id);
             if (world.Trials.Current != id) yield break;
+            MenuPage? MenuForRun = Page == MenuPage.TrialReplay ? null : Page;
             Close();
             world.Trials.Presentation.PlayRun(run, () =>
             {
@@ -137,7 +138,7 @@ namespace Torrinex
                     world.Trials.PreviewingReplay) world.Trials.CloseReplay();
                 if (MenuForRun.HasValue)
                     Navigate(MenuForRun.Value);
-                else { BuildPage(); SelectionChanged(); show = true; }
+                else { BuildPage(); SelectionChanged(); back(); }
                 void restore()
                 {
                     if (this == null || trialBoardVersion != revision || Page != MenuPage.Trials) return;
