@@ -14,17 +14,13 @@ namespace Torrinex {
                         try { await PlayerConfirmation.Start(ConfirmationAction.ControlModel); }
                         catch { }
                     }
-                    window = Window.TeammatesConfirm;
-                    window.Apply(() => {
-                        CloseDialog(true);
-                        ApplyRuleset(scheme);
-                    }, () => PickRuleset(scheme));
+                    System.Action askAgain = () => PickRuleset(scheme);
                     OpenDialog(
                         Strings.slash,
                         missing.Length == 1
                             ? $"{PlayerConfirmation.Name(missing[0])}{Strings.ControlApprovalLine}"
-                            : local.LocalText("confirm.control.question", missing.Length.ToString(), missing.Length == 1 ? Strings.TeammateSingular : Strings.TeammatePlural),
-                        null, ConfirmationStrip(), 1080f, 590f);
+                            : missing.Length + " " + (missing.Length == 1 ? Strings.TeammateSingular : Strings.TeammatePlural) + Strings.ControlApprovalLine,
+                        askAgain, ConfirmationStrip(), 1080f, 590f);
                     return;
                 }
             }

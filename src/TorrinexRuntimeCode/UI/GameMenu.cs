@@ -325,7 +325,7 @@ namespace Torrinex
                 {
                     castingReceiving = true;
                     castingHall.BeginTending(caa.eei.fz());
-                    state = MenuState.Looking;
+                    castingCeremony = true;
                     if (!HasSession) Time.timeScale = 0f;
                     return;
                 }
