@@ -140,7 +140,7 @@ namespace Torrinex
                     else if (parade)
                         CollectionPageButton("Cast Costume", outfitOn ? "Put the costume away" : "Dress the full parade together", 24, 512, () => _ = OperateCollection("Wardrobe.ToggleCostume", () => EquipCostume(item)), true, true, 724, 44);
                     else
-                        CollectionPageButton("Cast Costume", equipped ? "Put this outfit away" : "Dress in complete show", 24, equipped ? 512 : 240, () => _ = OperateCollection("Wardrobe.ToggleCostume", () => Task.FromResult(collectionInventory.Toggle(item.id))), true, true, 724, 44);
+                        CollectionPageButton("Cast Costume", equipped ? "Put this outfit away" : "Dress in complete show", 24, equipped ? 512 : 240, () => _ = OperateCollection("Wardrobe.ToggleCostume", () => collectionInventory.Equipped(item.id) ? collectionInventory.UnequipAsync(item.id) : collectionInventory.EquipAsync(item.id)), true, true, 724, 44);
                     bool setAlreadyComplete = set.Length > 1 && set.All(CollectionItemEquipped);
                     if (!keepsake && !parade && set.Length > 1 && !setAlreadyComplete)
                         CollectionPageButton("Wear Full Set", "All pieces together", 280, CollectionGridX, () => _ = OperateCollection("Wardrobe.EquipSet", () => EquipSet(set)), false, true, 724, 44);
@@ -198,7 +198,7 @@ namespace Torrinex
         async Task<string> EquipCostume(Oddment costume)
         {
             var saved = !string.IsNullOrEmpty(collectionInventory.Error);
-            string result = await collectionInventory.EquipCostume(costume);
+            string result = await EquipBodyReplacement(costume);
             if (result != null) saved = !string.IsNullOrEmpty(collectionInventory.Error);
             return saved ? null : result;
         }
@@ -206,7 +206,7 @@ namespace Torrinex
         async Task<string> EquipSet(Oddment[] set)
         {
             var saved = !string.IsNullOrEmpty(collectionInventory.Error);
-            string result = await collectionInventory.EquipSet(set);
+            string result = await collectionInventory.EquipAsync(set[0].id, true);
             if (result != null) saved = !string.IsNullOrEmpty(collectionInventory.Error);
             return saved ? null : result;
         }

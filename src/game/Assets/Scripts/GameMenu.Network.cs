@@ -30,7 +30,7 @@ namespace Torrinex
             if (challenges?.HasPendingWatch ?? false) Add(Txt.YourChallenge, Txt.GameStartIsPending, () => { }, Txt.Empty);
             foreach (WatchListing chosen in room.WatchList)
                 AddRow(new Row { stableId = chosen.id, title = chosen.Title,
-                    value = () => chosen.PhaseLabel + "  W/U/R/B/Y/G: " + chosen.openSeats + "  In: " + chosen.watchers,
+                    value = () => (chosen.overtime ? "Overtime" : "Live") + "  W/U/R/B/Y/G: " + chosen.openSeats + "  In: " + chosen.watchers,
                     tag = chosen.Full ? Txt.Full : Txt.Empty, locked = chosen.Full,
                     description = chosen.Describe(now) + Txt.BlankLineUpperCamera + (chosen.Full ? "This game has no room to watch right now." : "Game plays Winner rules A and understand updates."),
                     action = () => room.WatchChosen(chosen) });
