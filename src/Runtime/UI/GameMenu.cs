@@ -21,7 +21,7 @@ namespace Torrinex
                 {
                     HoopModes.Selected = (HoopMode)(((int)HoopModes.Selected + direction + 3) % 3);
                     PlayerPrefs.Save();
-                    hoopRow.description = caa.eei.Jy(caa.eei.Ja(), HoopModes.Describe(HoopModes.Selected));
+                    hoopRow.description = HoopModes.Describe(HoopModes.Selected);
                 });
             hoopRow = rows[rows.Count - 1];
         }
@@ -40,7 +40,7 @@ namespace Torrinex
                         world.RefreshTimeOfDay();
                         PlayerPrefs.Save();
                     }
-                    (row ?? rows[rows.Count - 1]).description = caa.eei.Jy(caa.eei.JB(), TimesOfDay.Describe(TimesOfDay.Selected));
+                    (row ?? rows[rows.Count - 1]).description = TimesOfDay.Describe(TimesOfDay.Selected);
                 });
             row = rows[rows.Count - 1];
         }

@@ -76,7 +76,7 @@ namespace Torrinex {
                 if (soundTuning == C.SoundSelection) {
                     Choice(C.SoundSelectionTitle, C.SoundSelectionHint,
                         () => sound.Profile(soundSlot).selection, d => {
-                            EditSoundProfile(p => p.selection = p.NextSelection(d));
+                            var order = new[] { "sequence", "shuffle", "weighted" }; EditSoundProfile(p => p.selection = order[(Array.IndexOf(order, p.selection) + d + order.Length) % order.Length]);
                         });
                 }
                 if (soundTuning == C.SoundOffScreen) {
@@ -400,7 +400,7 @@ namespace Torrinex {
             TrialVersionHistory saved, Func<int, bool> legacyScored) {
             // Only a modern sibling of the current scheme and impersonation path is comparable.
             var result = saved.versions.Where(v => v.recordSet == current.recordSet && v.version >= 0 && v.scheme == current.scheme
-                    && GameConfiguration.LegacyRecordSet(v.trialScheme) == GameConfiguration.LegacyRecordSet(current.trialScheme))
+                    && GameConfiguration.LegacyRecordSet(v.scheme) == GameConfiguration.LegacyRecordSet(current.scheme))
                 .OrderByDescending(v => v.recordSet).ThenByDescending(v => v.version).ToList();
             for (var set = 4; set >= 0; --set) if (legacyScored(set))
                 result.Add(new TrialVersion { scheme = current.scheme, version = -1, recordSet = set });
