@@ -183,7 +183,7 @@ namespace Torrinex
                 });
             }, "", false);
         }
-        private static bool IsCostume(Oddment i) => i != null && i.slot == CosmeticSlots.Headwear && (i.costume || KnownCostumes.Contains(i.id));
+        private static bool IsCostume(Oddment i) => i != null && i.slot == CosmeticSlots.Headwear && i.costume;
 
         /// <summary>Opens My Collection.</summary>
         public void OpenCollection()
@@ -240,10 +240,10 @@ namespace Torrinex
             collectionInventory = OddmentStore.Current;
             collectionInventory.Changed += CollectionChanged;
             var store = collectionInventory;
-            Oddment[] all = store.Items.Where(i => (i.slot != CosmeticSlots.Headwear || IsCostume(i)) && !(tricks.enabled && !store.IsPreview && World.Authority(room) && Ruleset.IsHandicapped(i))).GroupBy(i => i.id).Select(g => g.First()).ToArray();
+            Oddment[] all = store.Items.Where(i => (i.slot != CosmeticSlots.Headwear || IsCostume(i)) && !(world.Networked && !store.IsPreview && Ruleset.IsHandicapped(i))).GroupBy(i => i.id).Select(g => g.First()).ToArray();
             collectionOwned = all;
             collectionItems = SkinTabOpen ? Array.Empty<Oddment>() : collectionTab == 4 ? CollectionOutfitCards(all).OrderBy(i => i.title, StringComparer.CurrentCultureIgnoreCase).ToArray() :
-                all.Where(i => collectionTab == 1 ? IsCostume(i) : (int)i.slot == collectionTab).OrderBy(i => i.slot).ThenBy(i => i.title, StringComparer.CurrentCultureIgnoreCase).ToArray();
+                all.Where(i => collectionTab == 1 ? IsCostume(i) : collectionTab == 0).OrderBy(i => i.slot).ThenBy(i => i.title, StringComparer.CurrentCultureIgnoreCase).ToArray();
             if (collectionReveal != null)
             {
                 int index = Array.FindIndex(collectionItems, i => i.id == collectionReveal);
