@@ -360,7 +360,7 @@ namespace Torrinex
                     + Fmt(day.everyone[0].score) + Strings.Separator + day.played + Strings.InToday;
             }
             Add(Strings.DailyCourt, discipline + Strings.Dot + mine + second + Strings.WithinGrimoires,
-                day.Played ? () => { CourtSecrets.BeginVersusTrial(world, trial); GameFlow.StartSingle(); }
+                day.Played ? () => OpenTrial(trial)
                     : () => OpenTrial(trial),
                 day.Played ? Strings.Play : Strings.OpenDaily);
         }
