@@ -1030,7 +1030,7 @@ namespace Torrinex
         {
             var party = PartyService.Instance;
             if (party == null || rotationSelected == null) return;
-            party.SwapRotationPlayers(rotationSelected, team);
+            if (party.RotationCanEdit) party.Rotation.MoveToTeam(rotationSelected, team);
             rotationSelected = null;
             BuildRotationSurface(party);
         }
