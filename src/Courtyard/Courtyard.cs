@@ -121,6 +121,8 @@ namespace Torrinex
         public void SetTimeOfDay(TimeOfDay time) { TimesOfDay.Selected = time; RefreshTimeOfDay(); }
         public void SetDay(bool day) => SetTimeOfDay(day ? TimeOfDay.Day : TimeOfDay.Night);
         public void RefreshTimeOfDay() { TimeOfDayInForce = TimesOfDay.Selected; ApplyTimeOfDay(); }
+        /// <summary>Shows a time of day without changing the one the player chose (the render worker's replay).</summary>
+        public void ApplyTimeOfDay(TimeOfDay time) { TimeOfDayInForce = time; ApplyTimeOfDay(); }
         public void ApplyTimeOfDay()
         {
             DayLook = TimesOfDay.Look(TimeOfDayInForce);

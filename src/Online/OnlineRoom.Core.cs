@@ -89,7 +89,7 @@ namespace Torrinex
         public string[] RemoteMatchLook { get; private set; } = Array.Empty<string>();
         public WizardSkin RemoteMatchSkin { get; private set; } = WizardSkin.Default;
         public string RemoteMatchCast { get; private set; }
-        public ControlScheme PartyMovement => Config != null ? Config.scheme : GameSession.SessionScheme;
+        public ControlScheme PartyMovement => Config != null ? Config.scheme : GameSession.SessionScheme ?? Ruleset.Selected;
         /// <summary>The remote human seats on the field, as a mask (the goal replay waits for them).</summary>
         public int GoalReplayRemoteSeats => HumanFieldMask & ~Teams.Bit(LocalSeat);
 
@@ -285,7 +285,7 @@ namespace Torrinex
         void RememberLocalSession(Courtyard world)
         {
             previousPhysics = world.Physics.Export();
-            previousScheme = GameSession.SessionScheme;
+            previousScheme = GameSession.SessionScheme ?? Ruleset.Selected;
             previousPreview = world.Progress.PreviewStats;
             previousStats = new Vector3(world.tuning.concentration, world.tuning.airtimeMastery, world.tuning.fireResistance);
             previousBackground = Application.runInBackground;

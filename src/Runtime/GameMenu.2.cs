@@ -185,8 +185,10 @@ namespace Torrinex
                     WizardCameraProfile.Builtin ?
                     WizardCameraProfile.Prefab : WizardCameraProfile.Builtin));
             AddFollowRange(7);
+#if LEFT_OUT_UNKNOWN // WearableRig has no mount cycling: CanCycleMount stands nowhere
             Choice(Is.MountTitle, Is.MountHelp, () => Is.MountValue,
                 _ => world.LocalWizard.rig.CanCycleMount());
+#endif
             Section(Is.PitchSection);
             Choice(Is.PitchTitle, Is.PitchHelp, () =>
                     view.BuiltinPitchDirection > 0 ? Is.PitchNormal : Is.PitchInverted,

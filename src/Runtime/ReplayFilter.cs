@@ -15,6 +15,7 @@ namespace Torrinex {
     public const float ShortSeconds = 180f, LongSeconds = 360f;
 
     const string ConfirmedResult = "confirmed";
+    public const string AbandonedMode = "abandoned";
 
     public Result result;
     public Margin margin;

@@ -9,6 +9,8 @@ using UnityEngine.Networking;
 namespace Torrinex {
   // Current account names for the PlayFab ids a replay recorded.
   public static class ReplayNames {
+    /// <summary>The perspective of a replay this player uploaded from a guest seat.</summary>
+    public const string Guest = "guest";
     static readonly Regex Id = new Regex(@"^(?:playfab:)?([0-9A-Fa-f]{8,64})$");
     public static event Action Resolved;
     static readonly Dictionary<string, (string name, DateTime at)> cache = new Dictionary<string, (string, DateTime)>();

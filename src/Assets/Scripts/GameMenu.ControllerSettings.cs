@@ -57,7 +57,7 @@ namespace Torrinex {
             int last = Mathf.Min(entries.Count, first + 8);
             for (int i = first; i < last; i++) {
                 SettingsSnapshot entry = entries[i];
-                int changes = SettingsHistory.Differences(world, entry);
+                int changes = SettingsHistory.Changes(world, entry);
                 Add(SettingsHistory.Label(entry), changes + Strings.Changes + entry.configurationVersion, () => RestoreSettings(entry),
                     changes == 0 ? Strings.SettingsUnchanged : Strings.slash, false);
             }

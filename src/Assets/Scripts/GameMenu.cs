@@ -272,7 +272,11 @@ namespace Torrinex
             if (!trayCollapsed.Contains("Offline"))
             {
                 foreach (var f in offlineF)
+#if LEFT_OUT_UNKNOWN // PartyService has no direct messages: Message stands nowhere
                     y = Person("person:online:" + f.id, f.name, "Not online", OfflineDot, false, null, ("message", () => party.Message(f.id)), y);
+#else
+                    y = Person("person:online:" + f.id, f.name, "Not online", OfflineDot, false, null, null, y);
+#endif
             }
 
             trayContent.sizeDelta = new Vector2(TrayWidth, y + CollectionGap);

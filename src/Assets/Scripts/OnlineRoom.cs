@@ -330,6 +330,7 @@ namespace Torrinex
             catch(Exception){}
         }
 
+#if LEFT_OUT_UNREGISTERED // nothing registers this handler (ReceiveWatchedLook takes the message), and it needs MatchLock and EnsureImportedCasts, which stand nowhere
         async void ReceiveWatchLook(ulong sender,FastBufferReader reader)
         {
             if(!IsWatcher||sender!=NetworkManager.ServerClientId)return;
@@ -343,7 +344,7 @@ namespace Torrinex
                 long account=PlayerIdentity.Valid(accountText)?
                     long.Parse(accountText,
                     System.Globalization.CultureInfo.InvariantCulture):0;
-                seatLooks[value.seat]=MatchLock.Instance.Find(account,
+                knownLooks[value.seat]=MatchLock.Instance.Find(account,
                     value.look,value.disciple==1);
             }
             catch(Exception error)
@@ -351,6 +352,7 @@ namespace Torrinex
             try{await EnsureImportedCasts(Time.unscaledTime,value.seat);}
             catch(Exception error){Debug.LogWarning(caa.eei.cvl()+error.GetType().Name);}
         }
+#endif
 
         void ReceiveWatchEnd(ulong sender,FastBufferReader reader)
         {

@@ -190,6 +190,15 @@ namespace Torrinex
 		// question is not answered blind.
 		public static string Differences(Courtyard world, SettingsSnapshot s)
 		{
+			var parts = DifferingParts(world, s);
+			return parts.Count == 0 ? "This is already the current setup." : "This would change " + string.Join(", ", parts);
+		}
+
+		/// <summary>How many parts of the setup restoring this entry would change.</summary>
+		public static int Changes(Courtyard world, SettingsSnapshot s) => DifferingParts(world, s).Count;
+
+		static List<string> DifferingParts(Courtyard world, SettingsSnapshot s)
+		{
 			var now = Capture(world, "");
 			var parts = new List<string>();
 			if (now.scheme != s.scheme) parts.Add("the control scheme: " + s.scheme);
@@ -199,7 +208,7 @@ namespace Torrinex
 				string.Join("\n", now.pad) != string.Join("\n", s.pad ?? Array.Empty<string>()))
 				parts.Add("the controls");
 			if (now.secondPlayer != s.secondPlayer) parts.Add(Ruleset.SecondPlayerLabel((SecondPlayerMode)s.secondPlayer).ToLowerInvariant());
-			return parts.Count == 0 ? "This is already the current setup." : "This would change " + string.Join(", ", parts);
+			return parts;
 		}
 
 		static void Save()

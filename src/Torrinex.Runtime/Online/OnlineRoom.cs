@@ -279,11 +279,13 @@ namespace Torrinex
             }
             ResetImportedVictory();
             worldReady = false;
+#if LEFT_OUT_UNKNOWN // these five classes stand nowhere in the tree, and nothing says what they hold
             TeamPalette.ReuseTables();
             SpellArrangement.ReuseTables();
             SpellbookClaim.ReuseTables();
             DeltaDisplay.Claim?.UnlockNextMaster();
             WandCurrencyAdapter.ReuseNextInstance?.UnlockNextMaster();
+#endif
             if (!Online.HandoffActive) RankedMatch.SetLocalTeam(0);
             if (serviceConnection != null) { serviceConnection.Cancel(); serviceConnection.Dispose(); serviceConnection = null; }
             if (!Active) { await GoToMenu(error); return; }

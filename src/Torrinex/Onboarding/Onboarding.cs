@@ -349,7 +349,7 @@ namespace Torrinex
             lastLine = "";
             pointOffered = false;
             ResetGuidance();
-            world.Wizard.view.Training = false;
+            world.Wizard.view.Training = null;
             ArrivalCurtain.Dismiss(1.4f);
             TutorialAnalytics.RunStarted(Act, Situation);
             Enter();

@@ -63,6 +63,7 @@ namespace Torrinex
             return y + TrayRow + 2f;
         }
 
+#if LEFT_OUT_UNREFERENCED // nothing calls AddPartyFriend, and it needs SocialIdAddFallback and PartyMember.invite, which stand nowhere
         async System.Threading.Tasks.Task AddPartyFriend(PartyService.PartyMember member)
         {
             if (!SocialIdAddFallback.Supported)
@@ -85,6 +86,7 @@ namespace Torrinex
                             : LangText.Get("ui.pod.337fc29a1802") + member.name + " yet: " + message,
                       LangText.Get("ui.pod.913a0f7064f6"));
         }
+#endif
 
         void OpenFriendActions(PartyService.Friend friend)
         {
@@ -157,7 +159,11 @@ namespace Torrinex
             if (!IsOpen) Pause();
             var next = party.Members.Find(m => m.id != party.PartyId);
             var panel = BeginDialog(LangText.Get("ui.pod.5b191942793c"), next != null ? next.name + LangText.Get("ui.pod.8d9be07aba01") : LangText.Get("ui.pod.c4c7a4452cae"), CloseDialog, 940f, 300f, true, false);
+#if LEFT_OUT_UNKNOWN // Hangout (the party hangout scene) stands nowhere
             if (next != null) DialogButton(panel, LangText.Get("ui.pod.5e04ce221da8"), LangText.Get("ui.pod.ab69c9f76eb5") + next.name + ".", 32f, 172f, 430f, () => { _ = Hangout.LeaveToGameplay(); _ = HasSession ? party.HandOffLeadership(next) : party.LeaveAndEnd(); CloseDialog(); });
+#else
+            if (next != null) DialogButton(panel, LangText.Get("ui.pod.5e04ce221da8"), LangText.Get("ui.pod.ab69c9f76eb5") + next.name + ".", 32f, 172f, 430f, () => { _ = HasSession ? party.HandOffLeadership(next) : party.LeaveAndEnd(); CloseDialog(); });
+#endif
             var cancel = DialogButton(panel, LangText.Get("ui.pod.9465cfb702fc"), LangText.Get("ui.pod.59504187fdee"), next != null ? 478 : 32, 172f, next != null ? 430 : 876, CloseDialog);
             dialogFocus.Focus(cancel);
         }

@@ -11,6 +11,8 @@ namespace Torrinex
     /// <summary>Downloads matches the client no longer has from the server's own copies.</summary>
     public sealed class ReplayRestorer
     {
+        /// <summary>A restore being assembled from its downloaded blocks (distinct from every RestoreItem state).</summary>
+        public const string Restoring = "restoring";
         private readonly string folder;
         private readonly string downloads;
         private readonly ReplayRestoreLedger ledger;

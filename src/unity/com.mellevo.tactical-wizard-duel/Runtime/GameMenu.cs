@@ -543,7 +543,11 @@ namespace Torrinex
                     620, shopActionsY, 492, () => Equip(item), !loading && !store.Busy && !equipped, true);
                 if (primary.IsInteractable()) requested = primary;
             }
+#if LEFT_OUT_UNKNOWN // no contributor item exists: ContributorReward stands nowhere
             else if (item.origin == "event") { Label(box, "Special event item", 620, shopActionsY, 492, ChipHeight, 24, Paper, true); Label(box, item.id == ContributorReward.ShopId ? "Unlock it from the special events menu before adding it to your inventory." : item.description, 620, shopActionsY + 52, 492, 90, 18, Muted); }
+#else
+            else if (item.origin == "event") { Label(box, "Special event item", 620, shopActionsY, 492, ChipHeight, 24, Paper, true); Label(box, item.description, 620, shopActionsY + 52, 492, 90, 18, Muted); }
+#endif
             else if (!unlocked && !loading && !store.Busy && store.Error == null) { Label(box, "Returns soon", 620, shopActionsY, 492, ChipHeight, 24, Paper, true); Label(box, "Master it in Training to unlock this blueprint.", 620, shopActionsY + 52, 492, 90, 18, Muted); }
             else if (checkoutMondaySale)
             {

@@ -318,7 +318,7 @@ namespace Torrinex
             yaw = Mathf.Repeat(yaw + actions[5] *
                 settings.stickSensitivity * dt, 360f);
             pitch = Mathf.Clamp(pitch - actions[6] *
-                (heldEmber && ball.tuning.releaseHeightAim > 0f ?
+                (heldEmber && ball.tuning.releaseHeightAim ?
                     settings.emberHeightStickSensitivity :
                     settings.stickVerticalSensitivity) * dt, -55f,
                 65f);
