@@ -16,7 +16,7 @@ namespace Torrinex
         static readonly byte[] Magic = Encoding.ASCII.GetBytes("TORRINEX2");
         static readonly byte[] EncryptionKey = Derive("ec2.protected-content.encryption.v2");
         static readonly byte[] AuthenticationKey = Derive("ec2.protected-content.authentication.v2");
-        const int HeaderBytes = 24, TagBytes = 32, BlockBytes = 16;
+        const int HeaderBytes = 25, TagBytes = 32, BlockBytes = 16;
         public const int MaxBytes = 16 * 1024 * 1024;
         static byte[] Derive(string label)
         {

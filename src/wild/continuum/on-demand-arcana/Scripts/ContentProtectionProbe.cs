@@ -26,7 +26,7 @@ namespace Torrinex {
                     throw new Exception("protected binary content did not load");
                 var oldModule = SyrinorAsset.Parse(BundledSyrinor.Text);
                 oldModule.components = new[] { new CollectionComponent {
-                    id = "phantom/cyclone", anchor = "cloak", position = new float[3], rotation = new float[3], scale = new[]{1f,1f,1f}, parts = oldModule.parts } };
+                    id = "phantom-cyclone", anchor = "head", position = new float[3], rotation = new float[3], scale = new[]{1f,1f,1f}, parts = oldModule.parts } };
                 oldModule.parts = null;
                 oldModule.format = SyrinorAsset.NativeFormat;
                 ProtectedContent.Write(root, password, PolyPal.ReferenceCompatibility.Identity, Encoding.UTF8.GetBytes(JsonUtility.ToJson(oldModule)));
