@@ -43,6 +43,13 @@ namespace TorrinexPlayer
                 if (d.alpha > 0.01f) Add(items, TextGenerator.StripTags(d.text), r, 13, TextAnchor.UpperLeft, false, ref order);
             }
 
+            // A menu that shows its focus by colour alone names it: mark the row whose text is its SelectedTitle.
+            string focused = MenuFocus();
+            if (focused != null && !items.Any(i => i.selected))
+            {
+                int hit = items.FindIndex(i => i.text == focused);
+                if (hit >= 0) items[hit].selected = true;
+            }
             var sorted = items.OrderByDescending(i => i.y).ThenBy(i => i.x).ThenBy(i => i.order).ToList();
             var lines = new List<string>();
             for (int i = 0; i < sorted.Count;)
@@ -64,6 +71,20 @@ namespace TorrinexPlayer
             foreach (var l in lines.Take(MaxLines)) output.Append(l).Append('\n');
             if (lines.Count > MaxLines) output.Append("  ... (" + (lines.Count - MaxLines) + " more lines)\n");
             return output.Append("--- end ---\n").ToString();
+        }
+
+        /// <summary>The title of the focused row of an open menu that exposes IsOpen and SelectedTitle, if any.</summary>
+        static string MenuFocus()
+        {
+            foreach (var b in UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+            {
+                var type = b.GetType();
+                var open = type.GetProperty("IsOpen");
+                var title = type.GetProperty("SelectedTitle");
+                if (open?.PropertyType != typeof(bool) || title?.PropertyType != typeof(string)) continue;
+                try { if ((bool)open.GetValue(b)) return (string)title.GetValue(b); } catch (Exception) { }
+            }
+            return null;
         }
 
         /// <summary>Visits an active subtree, carrying the CanvasGroup alpha and the nearest clipping rectangle.</summary>

@@ -15,7 +15,7 @@ namespace Torrinex
         public const string SovereignPrefix = "hollow-sovereign.";
         public const string SovereignHat = "hollow-sovereign.hat";
 
-        private const string CatalogPath = "Catalogs/items";
+        private const string CatalogPath = "Oddments";
         private static readonly string[] BundledCatalogs =
         {
             "Catalogs/bundled-1", "Catalogs/bundled-2", "Catalogs/bundled-3"

@@ -243,10 +243,24 @@ namespace UnityEngine
         internal static readonly Dictionary<Type, Func<string, Object>> loaders = new Dictionary<Type, Func<string, Object>>();
         static readonly Dictionary<(Type, string), Object> cache = new Dictionary<(Type, string), Object>();
 
+        /// <summary>Finds a resource file as Unity does: the path without its extension, letter case ignored.</summary>
         internal static string FindFile(string path, params string[] extensions)
         {
-            var basePath = Path.Combine(Root, path.Replace('\\', '/'));
-            foreach (var ext in extensions) if (File.Exists(basePath + ext)) return basePath + ext;
+            var dir = Root;
+            var parts = path.Replace('\\', '/').Split('/');
+            for (int i = 0; i < parts.Length - 1; i++)
+            {
+                if (!Directory.Exists(dir)) return null;
+                dir = Directory.GetDirectories(dir).FirstOrDefault(d => string.Equals(Path.GetFileName(d), parts[i], StringComparison.OrdinalIgnoreCase));
+                if (dir == null) return null;
+            }
+            if (!Directory.Exists(dir)) return null;
+            var name = parts[parts.Length - 1];
+            foreach (var ext in extensions)
+            {
+                var hit = Directory.GetFiles(dir).FirstOrDefault(f => string.Equals(Path.GetFileName(f), name + ext, StringComparison.OrdinalIgnoreCase));
+                if (hit != null) return hit;
+            }
             return null;
         }
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));

@@ -183,6 +183,7 @@ namespace UnityEngine
     public enum ParticleSystemMeshShapeType { Vertex = 0, Edge = 1, Triangle = 2 }
     public enum ParticleSystemVertexStream { Position, Normal, Tangent, Color, UV, UV2, UV3, UV4, AnimBlend, AnimFrame, Center, VertexID, SizeX, SizeXY, SizeXYZ, Rotation, Rotation3D, RotationSpeed, RotationSpeed3D, Velocity, Speed, AgePercent, InvStartLifetime, StableRandomX }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public partial class ParticleSystem : Component
     {
         Dictionary<string, object> values = new Dictionary<string, object>();
