@@ -30,7 +30,12 @@ namespace Torrinex.Tests
             {
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
             };
-            info.Environment["TORRINEX_DATA"] = data ?? NewDataFolder();
+            data ??= NewDataFolder();
+            info.Environment["TORRINEX_DATA"] = data;
+            // The stand-ins' shared folders stay inside this run's data folder.
+            info.Environment["TORRINEX_BACKEND_DIR"] = Path.Combine(data, "backend");
+            info.Environment["TORRINEX_SERVICES_DIR"] = Path.Combine(data, "services");
+            info.Environment["TORRINEX_POSTHOG_DIR"] = Path.Combine(data, "posthog");
             using var process = Process.Start(info);
             var stdout = process.StandardOutput.ReadToEndAsync();
             var stderr = process.StandardError.ReadToEndAsync();

@@ -1,0 +1,39 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Torrinex.Tests
+{
+    public class MenuTests
+    {
+        [Fact]
+        public void StartShowsTheSignInGateAndTheKeysMoveTheSelection()
+        {
+            var run = Player.Start("", "wait 20\nscreen\nkey down\nwait 3\nscreen\nkey enter\nwait 5\nscreen\nkey esc\nwait 5\nscreen\nquit\n");
+            Assert.False(run.TimedOut, run.Log);
+            Assert.Equal(0, run.ExitCode);
+            var screens = run.Screen.Split("--- end ---");
+            Assert.Contains("> Log In", screens[0]);
+            Assert.Contains("Sign in before entering Torrinex.", screens[0]);
+            Assert.Contains("> Create Account", screens[1]);
+            Assert.Contains("[____] Type email", screens[2]);
+            Assert.Contains("Sign in before entering Torrinex.", screens[3]);
+        }
+
+        [Fact]
+        public void CreatingAnAccountFromTheMenuKeepsItInTheBackend()
+        {
+            var data = Player.NewDataFolder();
+            var run = Player.Start("", "wait 20\nkey down\nwait 2\nkey enter\nwait 5\n"
+                + "key enter\nwait 3\ntype Merlin\nwait 2\nkey enter\nwait 3\n"
+                + "key down\nwait 2\nkey enter\nwait 3\ntype merlin@example.com\nwait 2\nkey enter\nwait 3\n"
+                + "key down\nwait 2\nkey enter\nwait 3\ntype sorcery-2026\nwait 2\nkey enter\nwait 3\nscreen\n"
+                + "key down\nwait 2\nkey enter\nwait 60\nquit\n", data);
+            Assert.False(run.TimedOut, run.Log);
+            Assert.Contains("[************]", run.Screen);
+            var accounts = Path.Combine(data, "backend", "accounts");
+            var account = Directory.GetFiles(accounts).Select(File.ReadAllText).Single(a => a.Contains("merlin@example.com"));
+            Assert.DoesNotContain("sorcery-2026", account);
+        }
+    }
+}
