@@ -1137,8 +1137,8 @@ namespace UnityEngine
             };
             // No material assets ship and the one caller copes with null (as with a missing asset in Unity).
             Resources.loaders[typeof(Material)] = path => null;
-            // No prefabs ship: callers check for null.
-            Resources.loaders[typeof(GameObject)] = path => null;
+            // Prefabs ship as small JSON descriptions (Prefabs.cs).
+            Resources.loaders[typeof(GameObject)] = Prefabs.Load;
         }
     }
 }
