@@ -3,7 +3,7 @@ namespace Torrinex
     /// <summary>Region, marker and Resources names of the reference wardrobe's body assets.</summary>
     public static class CosmeticRegions
     {
-        public const string Torso = "Torso";
+        public const string Torso = "BirdBody";
         public const string Body = "Body";
         public const string HeadWear = "HeadWear";
         public const string ScarfEnd = "ScarfEnd";
