@@ -21,16 +21,21 @@ namespace Torrinex.Tests
         }
 
         [Fact]
-        public void CreatingAnAccountFromTheMenuKeepsItInTheBackend()
+        public void ANewAccountFromTheMenuIsKeptByTheBackendAndWelcomedThenHome()
         {
             var data = Player.NewDataFolder();
             var run = Player.Start("", "wait 20\nkey down\nwait 2\nkey enter\nwait 5\n"
                 + "key enter\nwait 3\ntype Merlin\nwait 2\nkey enter\nwait 3\n"
                 + "key down\nwait 2\nkey enter\nwait 3\ntype merlin@example.com\nwait 2\nkey enter\nwait 3\n"
                 + "key down\nwait 2\nkey enter\nwait 3\ntype sorcery-2026\nwait 2\nkey enter\nwait 3\nscreen\n"
-                + "key down\nwait 2\nkey enter\nwait 60\nquit\n", data);
+                + "key down\nwait 2\nkey enter\nwait 30\nscreen\nkey down\nwait 2\nkey enter\nwait 20\nscreen\nquit\n", data);
             Assert.False(run.TimedOut, run.Log);
-            Assert.Contains("[************]", run.Screen);
+            Assert.Equal(0, run.ExitCode);
+            var screens = run.Screen.Split("--- end ---");
+            Assert.Contains("[************]", screens[0]);
+            Assert.Contains("Welcome to Torrinex", screens[1]);
+            Assert.Contains("> Play", screens[2]);
+            Assert.Contains("Exit Game", screens[2]);
             var accounts = Path.Combine(data, "backend", "accounts");
             var account = Directory.GetFiles(accounts).Select(File.ReadAllText).Single(a => a.Contains("merlin@example.com"));
             Assert.DoesNotContain("sorcery-2026", account);
