@@ -429,6 +429,9 @@ namespace Torrinex
                 var button = Button(cell, "", () => BeginBinding(row.bindingAction.Value, pad), 19);
                 MenuArt.Frame(cell, .9f);
                 row.bindingCells[i] = button.targetGraphic as Image;
+                var edge = Rect("TopEdge", row.bindingCells[i].rectTransform, 0, 0, CollectionCardHeight, 3).gameObject.AddComponent<Image>();
+                edge.color = MenuArt.Gold;
+                edge.raycastTarget = false;
                 row.bindingLabels[i] = button.GetComponentInChildren<Text>();
                 row.bindingLabels[i].gameObject.AddComponent<MenuPromptStrip>().Centered = true;
             }
