@@ -305,7 +305,7 @@ namespace Torrinex
                     {
                         Choice(HomeSupport.DiagnosticsTitle, HomeSupport.DiagnosticsDetail, () => DiagnosticsMode.Labels[DiagnosticsMode.Setting], i => DiagnosticsMode.Cycle(i>0));
                     }
-                    Range("Controller Aim", HomeSupport.ControllerAimDetail, () => world.ControllerAimSensitivity, v => world.ControllerAimSensitivity = v, 0.5f, 5f, 0.1f, HomeSupport.NormalValue, Value);
+                    Range("Controller Aim", HomeSupport.ControllerAimDetail, () => world.ControllerAimSensitivity, v => world.ControllerAimSensitivity = v, 0.5f, 5f, 0.1f, "", Value);
                     BuildNameTagRows();
                     break;
                 case MenuPage.Admin:
