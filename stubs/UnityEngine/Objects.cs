@@ -643,6 +643,10 @@ namespace UnityEngine
             anchorMin = min; anchorMax = max; anchoredPosition = pos; sizeDelta = sd;
         }
         public void ForceUpdateRectTransforms() { }
+        /// <summary>A point of this rectangle's space (origin at its pivot) in the root's space, as laid out by RootRect.</summary>
+        Vector3 PivotInRoot { get { var r = RootRect; var local = rect; return new Vector3(r.x - local.x, r.y - local.y, 0f); } }
+        public new Vector3 TransformPoint(Vector3 p) => PivotInRoot + p;
+        public new Vector3 InverseTransformPoint(Vector3 p) => p - PivotInRoot;
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
