@@ -305,7 +305,7 @@ namespace Torrinex
                     {
                         Choice(HomeSupport.DiagnosticsTitle, HomeSupport.DiagnosticsDetail, () => DiagnosticsMode.Labels[DiagnosticsMode.Setting], i => DiagnosticsMode.Cycle(i>0));
                     }
-                    Range("Controller Aim", HomeSupport.ControllerAimDetail, () => world.ControllerAimSensitivity, v => world.ControllerAimSensitivity = v, 0.5f, 5f, 0.1f, HomeSupport.NormalValue, Value);
+                    Range("Controller Aim", HomeSupport.ControllerAimDetail, () => world.ControllerAimSensitivity, v => world.ControllerAimSensitivity = v, 0.5f, 5f, 0.1f, "", Value);
                     BuildNameTagRows();
                     break;
                 case MenuPage.Admin:
@@ -388,7 +388,7 @@ namespace Torrinex
                     BuildInputOverlay(ref heroTitle, ref heroSubtitle);
                     break;
                 case MenuPage.Sensitivity:
-                    heroTitle = HomeSupport.Sensitivity; if (world.tuning.freestyle) { AddChaseLookSpeed(); AddPersonalRange(0); AddPersonalRange(1); } var indices = world.tuning.freestyle ? new[] { 6, 13, 8, 9 } : new[] { 7, 12, 6, 13, 10, 11, 8, 9 }; foreach (int index in indices) { int i=index; Range(CameraPreferences.Labels[i], CameraHint(i), ()=>CameraPreferences.Values[i], v=>CameraPreferences.Values[i]=CameraPreferences.Round(i,v), CameraPreferences.Minimum[i], CameraPreferences.Maximum[i], CameraPreferences.Step[i], "", i==11?HomeSupport.InvertedValue:i==6||i==8||i==9||i==13?HomeSupport.PerSideValue:i>=6?Value:HomeSupport.NormalValue); } Add(HomeSupport.PreviewTitle, HomeSupport.PreviewDetail, OnFreePlayChosen); break;
+                    heroTitle = HomeSupport.Sensitivity; if (world.tuning.freestyle) { AddChaseLookSpeed(); AddPersonalRange(0); AddPersonalRange(1); } var indices = world.tuning.freestyle ? new[] { 6, 13, 8, 9 } : new[] { 7, 12, 6, 13, 10, 11, 8, 9 }; foreach (int index in indices) { int i=index; if (i >= CameraPreferences.Labels.Length || CameraPreferences.Maximum[i] <= CameraPreferences.Minimum[i]) continue; var camera = world.LocalWizard.view.Settings; Range(CameraPreferences.Labels[i], CameraHint(i), ()=>camera.Get(i), v=>{ camera.Set(i,v); world.LocalWizard.view.ApplySettings(); }, CameraPreferences.Minimum[i], CameraPreferences.Maximum[i], CameraPreferences.Step[i], "", i==11?HomeSupport.InvertedValue:i==6||i==8||i==9||i==13?HomeSupport.PerSideValue:i>=6?Value:HomeSupport.NormalValue); } Add(HomeSupport.PreviewTitle, HomeSupport.PreviewDetail, OnFreePlayChosen); break;
                 case MenuPage.SoundReview:
                     heroTitle = HomeSupport.ReviewChanges;
                     heroSubtitle = sound.LocalSoundEdits.Count != 0
