@@ -186,7 +186,7 @@ namespace Torrinex
             foreach (WizardMotor w in Wizards) w.input.trialChamber = Trials;
             GoalReplays = gameObject.AddComponent<GoalReplay>();
             GoalReplays.world = this;
-            gameObject.AddComponent<MatchExperience>();
+            gameObject.AddComponent<MatchExperience>().world = this;
             gameObject.AddComponent<CourtGoals>().world = this;
             gameObject.AddComponent<CourtFeedback>().world = this;
             gameObject.AddComponent<CourtImpact>().world = this;
