@@ -203,6 +203,7 @@ namespace UnityEngine
             transformField = new Transform();
             Attach(transformField);
             Engine.Register(this);
+            Engine.Register(transformField);
             if (inactive) selfActive = false;
         }
 
