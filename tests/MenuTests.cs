@@ -6,6 +6,13 @@ namespace Torrinex.Tests
 {
     public class MenuTests
     {
+        /// <summary>Create Account from the sign-in gate: Merlin, merlin@example.com, sorcery-2026; ends on Welcome.</summary>
+        public const string SignUp = "wait 20\nkey down\nwait 2\nkey enter\nwait 5\n"
+            + "key enter\nwait 3\ntype Merlin\nwait 2\nkey enter\nwait 3\n"
+            + "key down\nwait 2\nkey enter\nwait 3\ntype merlin@example.com\nwait 2\nkey enter\nwait 3\n"
+            + "key down\nwait 2\nkey enter\nwait 3\ntype sorcery-2026\nwait 2\nkey enter\nwait 3\n"
+            + "key down\nwait 2\nkey enter\nwait 30\n";
+
         [Fact]
         public void StartShowsTheSignInGateAndTheKeysMoveTheSelection()
         {
@@ -24,11 +31,8 @@ namespace Torrinex.Tests
         public void ANewAccountFromTheMenuIsKeptByTheBackendAndWelcomedThenHome()
         {
             var data = Player.NewDataFolder();
-            var run = Player.Start("", "wait 20\nkey down\nwait 2\nkey enter\nwait 5\n"
-                + "key enter\nwait 3\ntype Merlin\nwait 2\nkey enter\nwait 3\n"
-                + "key down\nwait 2\nkey enter\nwait 3\ntype merlin@example.com\nwait 2\nkey enter\nwait 3\n"
-                + "key down\nwait 2\nkey enter\nwait 3\ntype sorcery-2026\nwait 2\nkey enter\nwait 3\nscreen\n"
-                + "key down\nwait 2\nkey enter\nwait 30\nscreen\nkey down\nwait 2\nkey enter\nwait 20\nscreen\nquit\n", data);
+            var run = Player.Start("", SignUp.Replace("sorcery-2026\nwait 2\nkey enter\nwait 3\n", "sorcery-2026\nwait 2\nkey enter\nwait 3\nscreen\n")
+                + "screen\nkey down\nwait 2\nkey enter\nwait 20\nscreen\nquit\n", data);
             Assert.False(run.TimedOut, run.Log);
             Assert.Equal(0, run.ExitCode);
             var screens = run.Screen.Split("--- end ---");
