@@ -14,7 +14,7 @@ namespace Torrinex.Tests
                 + "key down\nwait 2\nkey enter\nwait 10\n"                           // Training
                 + "key down\nwait 2\nkey enter\nwait 10\n"                           // Practice Yard
                 + string.Concat(Enumerable.Repeat("key down\nwait 2\n", 10))          // Bonus Round, under Duels
-                + "key enter\nsleep 20\nscreen\nhold w 30\nsleep 5\nscreen\nquit\n";
+                + "key enter\nsleep 30\nscreen\nhold w 30\nsleep 10\nscreen\nquit\n";
             var run = Player.Start("", input, seconds: 240);
             Assert.False(run.TimedOut, run.Log);
             Assert.DoesNotContain("Exception:", run.Log);
