@@ -4,26 +4,10 @@ using UnityEngine;
 
 namespace Torrinex
 {
-    /// <summary>
-    /// One authored placement of a worn item: bounded offset, rotation and scale knobs signed for the item
-    /// named by <see cref="id"/>. The defaults are the identity placement; rotation is pitch * yaw * roll.
-    /// </summary>
-    [Serializable] public sealed class ShopFitValue
+    /// <summary>One authored placement of a worn item: a placement signed for the item named by <see cref="id"/>.</summary>
+    [Serializable] public sealed class ShopFitValue : SyrinorPlacement
     {
         public string id;
-        public float x, y, z;
-        public float pitch, yaw, roll;
-        public float scale = 1;
-
-        public bool Valid =>
-            A(x, -.06f, .06f) && A(y, -.04f, .06f) && A(z, -.06f, .06f) &&
-            A(pitch, -15, 15) && A(yaw, -35, 35) && A(roll, -15, 15) && A(scale, .90f, 1.20f);
-
-        private static bool A(float a, float b, float c) =>
-            !float.IsNaN(a) && !float.IsInfinity(a) && a >= b && a <= c;
-
-        public Quaternion Rotation => Quaternion.AngleAxis(pitch, Vector3.right) *
-            Quaternion.AngleAxis(yaw, Vector3.up) * Quaternion.AngleAxis(roll, Vector3.forward);
     }
 
     /// <summary>Per-item placement offsets of the wardrobe's catalog items (Resources "ShopFits").</summary>

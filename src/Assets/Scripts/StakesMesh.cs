@@ -42,7 +42,7 @@ namespace Torrinex
 
     /// <summary>Bounded offset, rotation and scale knobs; the defaults are the identity
     /// placement. Rotation is pitch * yaw * roll.</summary>
-    [Serializable] public sealed class SyrinorPlacement
+    [Serializable] public class SyrinorPlacement
     {
         public float x, y, z;
         public float pitch, yaw, roll;
