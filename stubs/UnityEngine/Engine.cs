@@ -72,19 +72,31 @@ namespace UnityEngine
         internal static void Register(Object o)
         {
             live.Add(o);
+            if (!byType.TryGetValue(o.GetType(), out var list)) { byType[o.GetType()] = list = new List<Object>(); matching.Clear(); }
+            list.Add(o);
             if (o is MonoBehaviour) { behaviours.Add((Component)o); behavioursDirty = true; }
         }
         static void Unregister(Object o)
         {
             o.destroyed = true;
             deadCount++;
-            if (deadCount > 256 && deadCount > live.Count / 2) { live.RemoveAll(x => x.destroyed); behaviours.RemoveAll(x => x.destroyed); deadCount = 0; }
+            if (deadCount > 256 && deadCount > live.Count / 2)
+            {
+                live.RemoveAll(x => x.destroyed); behaviours.RemoveAll(x => x.destroyed); deadCount = 0;
+                foreach (var list in byType.Values) list.RemoveAll(x => x.destroyed);
+            }
         }
+        // Objects by their own type, and for each asked type the types that are it, so a find reads only its own kind.
+        static readonly Dictionary<Type, List<Object>> byType = new Dictionary<Type, List<Object>>();
+        static readonly Dictionary<Type, List<Object>[]> matching = new Dictionary<Type, List<Object>[]>();
         internal static IEnumerable<Object> Find(Type type, bool includeInactive)
         {
-            foreach (var o in live.ToArray())
+            if (!matching.TryGetValue(type, out var lists))
+                matching[type] = lists = byType.Where(p => type.IsAssignableFrom(p.Key)).Select(p => p.Value).ToArray();
+            var found = lists.Length == 1 ? lists[0].ToArray() : lists.SelectMany(l => l).OrderBy(o => o.GetInstanceID()).ToArray();
+            foreach (var o in found)
             {
-                if (o.destroyed || !type.IsInstanceOfType(o)) continue;
+                if (o.destroyed) continue;
                 if (!includeInactive)
                 {
                     if (o is Component c && (c.gameObject == null || !c.gameObject.activeInHierarchy)) continue;
@@ -93,7 +105,7 @@ namespace UnityEngine
                 yield return o;
             }
         }
-        internal static IEnumerable<GameObject> Roots() => live.OfType<Transform>().Where(t => !t.destroyed && t.parent == null).Select(t => t.gameObject).ToArray();
+        internal static IEnumerable<GameObject> Roots() => Find(typeof(Transform), true).Cast<Transform>().Where(t => !t.destroyed && t.parent == null).Select(t => t.gameObject).ToArray();
 
         // ---- messages ----
         sealed class Messages

@@ -219,7 +219,7 @@ namespace UnityEngine
         public bool convex { get; set; }
         public MeshColliderCookingOptions cookingOptions { get; set; } = MeshColliderCookingOptions.CookForFasterSimulation | MeshColliderCookingOptions.EnableMeshCleaning | MeshColliderCookingOptions.WeldColocatedVertices | MeshColliderCookingOptions.UseFastMidphase;
         // World-space triangles, cached for the last pose and mesh contents.
-        Vector3[] worldVerts; int[] worldTris; Pose3 cachedPose; Mesh cachedMesh; int cachedCount = -1; Vector3[] cachedSource;
+        Vector3[] worldVerts, triMin, triMax; int[] worldTris; Geometry.TriangleGrid grid; Bounds worldBounds; Pose3 cachedPose; Mesh cachedMesh; int cachedCount = -1; Vector3[] cachedSource;
         internal override void OnAttached() { if (sharedMesh == null) sharedMesh = GetComponent<MeshFilter>()?.sharedMesh; }
         bool Triangles(Pose3 pose, out Vector3[] v, out int[] t)
         {
@@ -233,6 +233,15 @@ namespace UnityEngine
                 worldVerts = new Vector3[src.Length];
                 for (int i = 0; i < src.Length; i++) worldVerts[i] = matrix.MultiplyPoint3x4(src[i]);
                 worldTris = m.RawSubMeshes.SelectMany(s => s).ToArray();
+                worldBounds = new Bounds(worldVerts.Length > 0 ? worldVerts[0] : pose.p, Vector3.zero);
+                foreach (var p in worldVerts) worldBounds.Encapsulate(p);
+                triMin = new Vector3[worldTris.Length / 3]; triMax = new Vector3[triMin.Length];
+                for (int k = 0; k < triMin.Length; k++)
+                {
+                    Vector3 a = worldVerts[worldTris[3 * k]], b = worldVerts[worldTris[3 * k + 1]], c = worldVerts[worldTris[3 * k + 2]];
+                    triMin[k] = Vector3.Min(a, Vector3.Min(b, c)); triMax[k] = Vector3.Max(a, Vector3.Max(b, c));
+                }
+                grid = new Geometry.TriangleGrid(triMin, triMax, worldBounds);
                 cachedMesh = m; cachedSource = src; cachedCount = src.Length; cachedPose = pose;
             }
             v = worldVerts; t = worldTris;
@@ -243,15 +252,13 @@ namespace UnityEngine
             if (sharedMesh == null) return new Geometry.Shape { kind = Geometry.Kind.None };
             var lb = sharedMesh.bounds;
             var shape = Geometry.Shape.Box(pose.p + pose.r * Vector3.Scale(lb.center, pose.s), pose.r, Abs(Vector3.Scale(lb.extents, pose.s)));
-            if (Triangles(pose, out var v, out var t)) { shape.kind = Geometry.Kind.Mesh; shape.verts = v; shape.tris = t; }
+            if (Triangles(pose, out var v, out var t)) { shape.kind = Geometry.Kind.Mesh; shape.verts = v; shape.tris = t; shape.triMin = triMin; shape.triMax = triMax; shape.grid = grid; }
             return shape;
         }
         internal override Bounds ShapeBounds(Pose3 pose)
         {
             if (!Triangles(pose, out var v, out _) || v.Length == 0) return new Bounds(pose.p, Vector3.zero);
-            var b = new Bounds(v[0], Vector3.zero);
-            foreach (var p in v) b.Encapsulate(p);
-            return b;
+            return worldBounds;
         }
         internal override bool RayShape(Pose3 pose, Vector3 o, Vector3 d, float max, out float t, out Vector3 n, out int tri)
             => Geometry.RayMesh(ShapeAt(pose), o, d, max, convex || Physics.queriesHitBackfaces, out t, out n, out tri);

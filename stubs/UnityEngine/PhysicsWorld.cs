@@ -22,6 +22,8 @@ namespace UnityEngine
             public Quaternion rot;
             public Vector3[] verts;
             public int[] tris;
+            public Vector3[] triMin, triMax; // each triangle's box, where the collider keeps them
+            public TriangleGrid grid;        // and the triangles by grid cell
 
             public static Shape Sphere(Vector3 c, float r) => new Shape { kind = Kind.Sphere, c = c, a = c, b = c, r = Mathf.Abs(r), rot = Quaternion.identity };
             public static Shape Segment(Vector3 p0, Vector3 p1, float r) => new Shape { kind = Kind.Capsule, c = (p0 + p1) * 0.5f, a = p0, b = p1, r = Mathf.Abs(r), rot = Quaternion.identity };
@@ -41,7 +43,14 @@ namespace UnityEngine
 
             public bool Round => kind == Kind.Sphere || kind == Kind.Capsule;
             public Shape AsBox() => kind == Kind.Mesh ? new Shape { kind = Kind.Box, c = c, rot = rot, half = half } : this;
-            public Shape Moved(Vector3 d) { var s = this; s.c += d; s.a += d; s.b += d; if (verts != null) s.verts = verts.Select(v => v + d).ToArray(); return s; }
+            public Shape Moved(Vector3 d) { var s = this; s.c += d; s.a += d; s.b += d; if (verts != null) s.verts = verts.Select(v => v + d).ToArray(); s.triMin = s.triMax = null; s.grid = null; return s; }
+            // A lower bound of the squared distance from p to triangle k (0 when its box is unknown).
+            float TriangleFloor(int k, Vector3 p)
+            {
+                if (triMin == null) return 0f;
+                var q = Vector3.Max(triMin[k], Vector3.Min(p, triMax[k]));
+                return (p - q).sqrMagnitude;
+            }
             public Vector3 Center => c;
             public float MinSize => Round ? Mathf.Max(r, 1e-3f) : Mathf.Max(Mathf.Min(half.x, Mathf.Min(half.y, half.z)), 1e-3f);
 
@@ -93,14 +102,20 @@ namespace UnityEngine
                     {
                         if (verts == null || tris == null || tris.Length < 3) return BoxContact(p, rad, out normal, out depth);
                         float best = float.PositiveInfinity; Vector3 bestQ = p, bestN = Vector3.up;
-                        for (int i = 0; i + 2 < tris.Length; i += 3)
+                        // With a grid, only the triangles within the sphere's reach are read: beyond it there is no contact.
+                        var near = grid?.Near(p - Vector3.one * rad, p + Vector3.one * rad);
+                        if (near != null) best = rad * rad;
+                        int count = near?.Count ?? tris.Length / 3;
+                        for (int j = 0; j < count; j++)
                         {
+                            int i = 3 * (near != null ? near[j] : j);
+                            if (TriangleFloor(i / 3, p) >= best) continue;
                             Vector3 v0 = verts[tris[i]], v1 = verts[tris[i + 1]], v2 = verts[tris[i + 2]];
                             var q = ClosestOnTriangle(p, v0, v1, v2);
                             float d2 = (p - q).sqrMagnitude;
                             if (d2 < best) { best = d2; bestQ = q; bestN = Vector3.Cross(v1 - v0, v2 - v0); }
                         }
-                        if (float.IsPositiveInfinity(best)) return false;
+                        if (float.IsPositiveInfinity(best) || (near != null && bestQ == p && best == rad * rad)) return false;
                         float dist = Mathf.Sqrt(best);
                         var fn = bestN.normalized;
                         normal = dist > 1e-6f ? (p - bestQ) / dist : fn;
@@ -149,6 +164,7 @@ namespace UnityEngine
                         float best = float.PositiveInfinity; Vector3 bestQ = p;
                         for (int i = 0; i + 2 < tris.Length; i += 3)
                         {
+                            if (TriangleFloor(i / 3, p) >= best) continue;
                             var q = ClosestOnTriangle(p, verts[tris[i]], verts[tris[i + 1]], verts[tris[i + 2]]);
                             float d2 = (p - q).sqrMagnitude;
                             if (d2 < best) { best = d2; bestQ = q; }
@@ -300,6 +316,51 @@ namespace UnityEngine
                 n = face.normalized; if (facing > 0f) n = -n;
             }
             return triangle >= 0;
+        }
+
+        /// <summary>A mesh's triangles sorted into a uniform grid of cells over its bounds.</summary>
+        internal sealed class TriangleGrid
+        {
+            readonly Vector3 min, cell; readonly int nx, ny, nz;
+            readonly List<int>[] cells; readonly int[] seen; int pass;
+            readonly List<int> found = new List<int>();
+            public TriangleGrid(Vector3[] triMin, Vector3[] triMax, Bounds b)
+            {
+                min = b.min;
+                var size = Vector3.Max(b.size, Vector3.one * 1e-3f);
+                float step = Mathf.Max(Mathf.Max(size.x, Mathf.Max(size.y, size.z)) / 24f, 0.25f);
+                nx = Mathf.Max(1, Mathf.CeilToInt(size.x / step)); ny = Mathf.Max(1, Mathf.CeilToInt(size.y / step)); nz = Mathf.Max(1, Mathf.CeilToInt(size.z / step));
+                cell = new Vector3(size.x / nx, size.y / ny, size.z / nz);
+                cells = new List<int>[nx * ny * nz];
+                seen = new int[triMin.Length];
+                for (int k = 0; k < triMin.Length; k++)
+                {
+                    Cell(triMin[k], out int x0, out int y0, out int z0); Cell(triMax[k], out int x1, out int y1, out int z1);
+                    for (int x = x0; x <= x1; x++) for (int y = y0; y <= y1; y++) for (int z = z0; z <= z1; z++)
+                        (cells[(x * ny + y) * nz + z] ??= new List<int>()).Add(k);
+                }
+            }
+            void Cell(Vector3 p, out int x, out int y, out int z)
+            {
+                x = Mathf.Clamp((int)Mathf.Floor((p.x - min.x) / cell.x), 0, nx - 1);
+                y = Mathf.Clamp((int)Mathf.Floor((p.y - min.y) / cell.y), 0, ny - 1);
+                z = Mathf.Clamp((int)Mathf.Floor((p.z - min.z) / cell.z), 0, nz - 1);
+            }
+            /// <summary>The triangles in the cells that the box lo..hi touches (the list is reused by the next call).</summary>
+            public List<int> Near(Vector3 lo, Vector3 hi)
+            {
+                found.Clear(); pass++;
+                var max = min + Vector3.Scale(cell, new Vector3(nx, ny, nz));
+                if (hi.x < min.x || hi.y < min.y || hi.z < min.z || lo.x > max.x || lo.y > max.y || lo.z > max.z) return found;
+                Cell(lo, out int x0, out int y0, out int z0); Cell(hi, out int x1, out int y1, out int z1);
+                for (int x = x0; x <= x1; x++) for (int y = y0; y <= y1; y++) for (int z = z0; z <= z1; z++)
+                {
+                    var list = cells[(x * ny + y) * nz + z];
+                    if (list == null) continue;
+                    foreach (var k in list) if (seen[k] != pass) { seen[k] = pass; found.Add(k); }
+                }
+                return found;
+            }
         }
 
         static readonly Vector3[] noAxes = new Vector3[0];
