@@ -280,6 +280,9 @@ namespace Torrinex
                     Add("Preferences", HomeSupport.PreferencesDetail, Preferences);
                     Add(HomeSupport.ControlSetupTitle, HomeSupport.ControlSetupDetail,
                         OnControlsChosen);
+                    Add("Camera", "how the camera follows your wizard", OnCameraChosen);
+                    Add(HomeSupport.DisplayTitle, "screen, resolution and quality", OnDisplayChosen);
+                    Add("Audio", "sound device and volumes", OnAudioChosen);
                     Add(HomeSupport.ProfileAccountTitle, HomeSupport.ProfileAccountDetail,
                         OnAccountChosen);
                     Add(HomeSupport.ResultsGiftsTitle, HomeSupport.ResultsGiftsDetail, Career);

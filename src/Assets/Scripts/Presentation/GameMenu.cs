@@ -206,6 +206,8 @@ namespace Torrinex
             RefreshInputDiagram();
             if (rows.Count == 0)
             {
+                detail.gameObject.SetActive(false);
+                counter.gameObject.SetActive(false);
                 return;
             }
             Row row = rows[Selection];
