@@ -391,6 +391,8 @@ namespace Torrinex
             if (previous != null && previous != who) CasterOf(previous)?.Lock(tuning.duelRecatchDelay);
             Touch(who);
             Owner = who;
+            // A touch ends the kickoff float.
+            Suspended = false;
             if (world != null && world.Trials != null)
             {
                 if (previous != null && previous != who) world.Trials.RegisterSteal(who, previous);
@@ -438,6 +440,7 @@ namespace Torrinex
             if (brokeHold) { WizardMotor holder = Owner; Drop(false); CasterOf(holder)?.Lock(tuning.duelRecatchDelay); HoldSnaps++; world?.Trials?.RegisterDeflect(who); }
             Touch(who);
             LastThrower = who;
+            Suspended = false;
             Body.linearVelocity = PredictedStrikeVelocity(who);
             StrikeHits++;
             Punch(1f);

@@ -17,7 +17,7 @@ namespace Torrinex
         SparringStyle style;
         float nextThink, reactAt, windupUntil;
         Vector3 moveTarget;
-        bool pull, sprint, strike, dash, throwing;
+        bool pull, sprint, strike, dash, throwing, chasing;
         float wander;
 
         public void Configure(SparringDifficulty difficulty)
@@ -30,7 +30,7 @@ namespace Torrinex
         public void ResetDecisions()
         {
             nextThink = reactAt = windupUntil = 0f;
-            pull = sprint = strike = dash = throwing = false;
+            pull = sprint = strike = dash = throwing = chasing = false;
             moveTarget = motor != null ? motor.transform.position : Vector3.zero;
         }
 
@@ -40,7 +40,7 @@ namespace Torrinex
         {
             if (world == null || motor == null || input == null || motor.Parked || world.Trials == null) return;
             input.binding = InputBinding.Synthetic;
-            if (!world.Trials.Duel || world.Trials.Match.Finished || world.Menu != null && world.Menu.IsOpen && !world.Networked)
+            if (!world.Trials.Duel || world.Trials.Match.Finished || world.Trials.KickoffActive || world.Menu != null && world.Menu.IsOpen && !world.Networked)
             {
                 input.Feed(Vector2.zero, Vector2.zero, 0f, 0f, false, false, false, false);
                 return;
@@ -59,12 +59,15 @@ namespace Torrinex
             Vector3 ownGoal = world.Trials.DuelGoal(1 - team);
             wander = Random.Range(-style.Wander, style.Wander);
             strike = dash = false;
+            // It reacts once, when the ember comes loose, not again at every thought.
+            bool wasChasing = chasing;
+            chasing = ember.Owner == null;
 
             if (ember.Owner == motor)
             {
                 // Carry toward the rival goal; throw once in range and facing it.
                 Vector3 to = goal - self;
-                float range = style.ThrowSpeed * 0.9f;
+                float range = world.tuning.throwSpeed * style.ThrowSpeed * 0.9f;
                 moveTarget = goal;
                 sprint = to.magnitude > style.SprintDistance;
                 if (ScoringAllowed && new Vector2(to.x, to.z).magnitude < range && !throwing)
@@ -104,7 +107,7 @@ namespace Torrinex
             pull = distance < world.tuning.CatchRadius * 2.5f;
             sprint = distance > style.SprintDistance;
             dash = StakesBotTactics.DashApproach(meet - self, motor.Velocity, motor.transform.forward, world.tuning, true) && Random.value < 0.3f;
-            reactAt = Time.time + style.Reaction;
+            if (!wasChasing) reactAt = Time.time + style.Reaction;
         }
 
         void Drive()

@@ -133,6 +133,7 @@ namespace Torrinex
                         heroSubtitle = RankedPlacement.MatchLabel + HomeSupport.PlacementFragment
                             + RankedPlacement.Placement + HomeSupport.MatchesFragment;
                     AddFindMatch();
+                    Add(TrainingCourses.TrainingSupport.Duel, TrainingCourses.TrainingSupport.DuelDetail, OnDuelSetupChosen, "");
                     if (PartyService.Instance == null || !PartyService.Instance.InParty)
                     {
                         Add(HomeSupport.CreatePartyTitle, HomeSupport.CreatePartyDetail,
@@ -156,7 +157,7 @@ namespace Torrinex
                     heroTitle = "Local Duel";
                     if (duelLearned && !LearnedOpponent.Allowed) duelLearned = false;
                     Choice("Opponent", "learned Torrinex" + (LearnedOpponent.Allowed ? " or local player" : "") + ". The duel then rides the Beacon.", DuelOpponentLabel, CycleDuelOpponent);
-                    if (duelOpponent == SecondPlayerMode.Bot && !duelLearned) Choice("Bot team size", "players per side in the selected ruleset.", () => duelTeamSize.ToString(), i => duelTeamSize = i);
+                    if (duelOpponent == SecondPlayerMode.Bot && !duelLearned) Choice("Bot team size", "players per side in the selected ruleset.", DuelBotTeamsLabel, CycleDuelBotTeams);
                     if (duelOpponent == SecondPlayerMode.Bot && !duelLearned)
                     {
                         var difficultyRow = null as Row;
