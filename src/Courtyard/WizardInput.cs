@@ -18,7 +18,7 @@ namespace Torrinex
 
         public bool TrainingPromptOpen { get; set; }
         bool captured = true;
-        public bool Paused => primary != null && mirrorsPrimaryPause ? primary.Paused : !captured || TrainingPromptOpen;
+        public bool Paused => primary != null && mirrorsPrimaryPause ? primary.Paused : !captured;
         public bool UsingGamepad { get; private set; }
         public bool KeyboardAvailable => Keyboard.current != null;
         public Gamepad OverlayGamepad => Pad;
@@ -175,7 +175,7 @@ namespace Torrinex
             else if (!second && (Keyboard.current != null && Keyboard.current.anyKey.wasPressedThisFrame
                 || Mouse.current != null && Mouse.current.delta.ReadValue().sqrMagnitude > 0f)) UsingGamepad = false;
             ResetPressed = RecallPressed = CheckpointPressed = ShovePressed = false;
-            if (Paused)
+            if (Paused || TrainingPromptOpen)
             {
                 Move = Look = FlightStick = Vector2.zero;
                 SetPull(0f); SetPush(0f);

@@ -51,7 +51,7 @@ namespace Torrinex
 
         private static readonly Dictionary<string, string> Table = new Dictionary<string, string>
         {
-            ["dist.unit.cm"] = "cm",
+            ["dist.unit.cm"] = "m",
             ["hp.unit.s"] = "s",
             ["unit.p"] = "pts",
             ["trial.ceiling"] = "Ceiling",
