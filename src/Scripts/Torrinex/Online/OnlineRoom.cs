@@ -158,6 +158,9 @@ namespace Torrinex
                 || world.SecondPlayer != SecondPlayerMode.Remote)
                 return;
             World = world;
+            // Both machines play on even stats; the earned ones come back when the room is left.
+            world.Progress.PreviewStats = true;
+            world.tuning.concentration = world.tuning.airtimeMastery = world.tuning.fireResistance = 0f;
             if (IsHost)
                 Config = new NetworkMatchConfig
                 {
@@ -173,7 +176,7 @@ namespace Torrinex
                     tuning = JsonUtility.ToJson(world.tuning)
                 };
             else if (Config.configurationVersion != world.ConfigurationVersion
-                || Config.configurationHash != world.ConfigurationHash
+                || Config.configurationHash != (world.ConfigurationHash ?? "")
                 || Config.tuning != JsonUtility.ToJson(world.tuning))
             {
                 Leave("The match configuration differs on this machine.");
