@@ -1,5 +1,5 @@
 // Stand-in for Unity Gaming Services as the game calls them: Unity.Services.Core (UnityServices), Unity.Services.
-// Authentication (anonymous sign-in per profile), Unity.Services.Multiplayer (sessions, their properties, and the
+// Authentication (anonymous sign-in per device and profile), Unity.Services.Multiplayer (sessions, their properties, and the
 // network a session starts through an INetworkHandler: Relay or direct), Unity.Services.Lobbies (reading a session's
 // lobby) and Unity.Services.Qos (latency to the relay regions). Written from the game's calls.
 // These are server services; here they are a folder shared by the game processes of this machine: the setting
@@ -159,12 +159,6 @@ namespace Unity.Services.Authentication
         const int InvalidUserState = 10002, ServiceUnavailable = 10003;
         const string IdAlphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
 
-        [Serializable]
-        sealed class Account
-        {
-            public string playerId;
-        }
-
         public static AuthenticationService Instance { get; } = new AuthenticationService();
 
         public string Profile { get; internal set; } = "";
@@ -178,19 +172,20 @@ namespace Unity.Services.Authentication
                 throw new InvalidOperationException("Unity Services must be initialized before signing in.");
             if (IsSignedIn) throw new AuthenticationException(InvalidUserState, "The player is already signed in.");
             await Task.Yield();
-            var path = Path.Combine(ServicesFolder.Root, "players", (Profile.Length > 0 ? Profile : "default") + ".json");
+            // As the SDK, the anonymous player's session is cached on the device (PlayerPrefs, one per profile):
+            // two game processes with their own data folders are two players.
+            var key = "unity.services.authentication." + (Profile.Length > 0 ? Profile : "default") + ".playerId";
             try
             {
-                PlayerId = ServicesFolder.Locked(() =>
+                Directory.CreateDirectory(ServicesFolder.Root);
+                var cached = UnityEngine.PlayerPrefs.GetString(key, "");
+                if (cached.Length == 0)
                 {
-                    var account = ServicesFolder.Read<Account>(path);
-                    if (account?.playerId == null)
-                    {
-                        account = new Account { playerId = ServicesFolder.RandomText(28, IdAlphabet) };
-                        ServicesFolder.Write(path, account);
-                    }
-                    return account.playerId;
-                });
+                    cached = ServicesFolder.RandomText(28, IdAlphabet);
+                    UnityEngine.PlayerPrefs.SetString(key, cached);
+                    UnityEngine.PlayerPrefs.Save();
+                }
+                PlayerId = cached;
             }
             catch (IOException e)
             {
