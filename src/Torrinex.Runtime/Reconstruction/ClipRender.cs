@@ -247,6 +247,8 @@ namespace Torrinex
             viewer.Playing = false;
             viewer.ExportDirectory = Path.GetDirectoryName(job.output);
             Directory.CreateDirectory(viewer.ExportDirectory);
+            // The wizards' looks finish preparing before the first frame is captured, as in the render worker.
+            while (viewer.PreparingLooks) yield return null;
             viewer.ExportCinematic(plan);
             if (!viewer.Exporting) throw new InvalidOperationException(viewer.Notice);
 
