@@ -112,6 +112,7 @@ namespace Torrinex
                     Add("Settings",
                         "",
                         OnSettingsChosen);
+                    Add(Strings.Profile, "", OnProfileChosen);
                     Add("Credits",
                         "Torrinex and the people who helped shape it",
                         OnCreditsChosen);

@@ -55,9 +55,9 @@ public static class ReplaySharing {
         if (!Allowed) return "";
         ReplayUploader u = Driver.Instance?.Uploader;
         if (u == null) return "";
-        var (pending, stuck) = u.Queue.Counts();
-        string line = "Uploaded replays: " + pending;
-        if (stuck > 0) line += "   (" + stuck + " failed permanently — sent in the error report)";
+        var (recorded, stuck) = u.Queue.Counts();
+        string line = "Uploaded replays: " + recorded;
+        if (stuck > 0) line += "   (" + stuck + " waiting to upload)";
         if (stuck > 0 && !PlayFabAccount.Instance.SignedIn) line += "\nSign in to upload matches to Syrinor.";
         else if (stuck > 0 && !CloudSettings.Loaded(PlayFabAccount.Instance.PlayerId)) line += "\nShared replays load with the shared menu.";
         else if (stuck > 0 && u.Offline) line += "\nRetrying when the connection returns.";

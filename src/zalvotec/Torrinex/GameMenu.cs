@@ -41,7 +41,7 @@ namespace Torrinex
                     + Torrinex.Runtime.Vocabulary.V(" — type: ", " — ") + tag
                     : Torrinex.Runtime.Vocabulary.V("", "") + allEntries.Count + Torrinex.Runtime.Vocabulary.V(" match files", " mga file ng laro"))
                     + Torrinex.Runtime.Vocabulary.V("", "") + ReplayFilter.Name(replayFilter.sort) + Torrinex.Runtime.Vocabulary.V("", ""),
-                    () => Page = MenuPage.ReplayFilters,
+                    OpenReplayFilters,
                     replayFilter.Active ? replayFilter.ActiveCount + (replayFilter.ActiveCount == 1 ? Torrinex.Runtime.Vocabulary.V(" na kondisyon", " filter") : Torrinex.Runtime.Vocabulary.V(" mga kondisyon", " na filter")) : "");
             }
             int perPage = ReplayRenderJobs.Latest == null ? 5 : 4;
@@ -49,9 +49,10 @@ namespace Torrinex
             replayLibraryPage = Mathf.Clamp(replayLibraryPage, 0, pages - 1);
             foreach (var entry in entries.Skip(replayLibraryPage * perPage).Take(perPage)) AddReplayRow(entry);
             if (allEntries.Count == 0 && oddness == null) Add(Torrinex.Runtime.Vocabulary.V("No saved matches", "Walang naka-save na laro"), Torrinex.Runtime.Vocabulary.V("Finish a game, then open Save replay", "Tapusin ang isang laro pagkatapos Iayos ang posisyon sa loob ng bakuran. Nai-save ang camera"), null);
-            else if (entries.Count == 0 && allEntries.Count > 0) Add(Torrinex.Runtime.Vocabulary.V("Wala sa mga na-save na tala ang tumutugma", "No matches fit"), Torrinex.Runtime.Vocabulary.V("", "") + allEntries.Count + Torrinex.Runtime.Vocabulary.V(" matches are saved", " mga laro ang naka-save · palitan ang filter"), () => Page = MenuPage.ReplayFilters);
+            else if (entries.Count == 0 && allEntries.Count > 0) Add(Torrinex.Runtime.Vocabulary.V("Wala sa mga na-save na tala ang tumutugma", "No matches fit"), Torrinex.Runtime.Vocabulary.V("", "") + allEntries.Count + Torrinex.Runtime.Vocabulary.V(" matches are saved", " mga laro ang naka-save · palitan ang filter"), OpenReplayFilters);
             if (pages > 1) Choice(Torrinex.Runtime.Vocabulary.V("Page", "Pahina"), "", () => (replayLibraryPage + 1) + "/" + pages, step => replayLibraryPage = Mathf.Clamp(replayLibraryPage + step, 0, pages - 1));
-            Add(Torrinex.Runtime.Vocabulary.V("Back", "Bumalik"), Torrinex.Runtime.Vocabulary.V("Return to pause page", "Bumalik sa mga setting ng pag-ikot"), () => Page = MenuPage.Pause);
+            Add("Manage replays", "Delete, import or restore saved matches.", OpenManageReplays, "");
+            Add(Torrinex.Runtime.Vocabulary.V("Back", "Bumalik"), Torrinex.Runtime.Vocabulary.V("Return to your profile", "Bumalik sa mga setting ng pag-ikot"), Back);
         }
         private void AddReplayRow(ReplayEntry entry)
         {
@@ -80,7 +81,7 @@ namespace Torrinex
             if (!summary.complete)
                 details.Add(summary.mode == ReplayFilter.AbandonedMode ? Torrinex.Runtime.Vocabulary.V("Ended early", "Hindi tapos ang laro") : Torrinex.Runtime.Vocabulary.V("Incomplete record", "Kulang na talaan"));
             AddRow(new Row { title = (string.IsNullOrEmpty(summary.replayName) ? "" : summary.replayName + Torrinex.Runtime.Vocabulary.V(" — ", " — ")) + first + Torrinex.Runtime.Vocabulary.V(" ", " ") + summary.firstScore + "–" + summary.secondScore + Torrinex.Runtime.Vocabulary.V(" ", " ") + second, value = () => "▶",
-                description = string.Join(Torrinex.Runtime.Vocabulary.V(" · ", " · "), details), tag = result.ToUpperInvariant(), action = () => Page = MenuPage.ReplaySettings });
+                description = string.Join(Torrinex.Runtime.Vocabulary.V(" · ", " · "), details), tag = result.ToUpperInvariant(), action = () => OpenReplayPath(path) });
         }
         private static string ReplayResult(MatchReplaySummary s, int seat)
         {
@@ -126,9 +127,9 @@ namespace Torrinex
                 () => replayFilter.length, (f, v) => f.length = v, ReplayFilter.Name);
             ChoiceList(Torrinex.Runtime.Vocabulary.V("Scoring", "Mga natipong puntos"), Torrinex.Runtime.Vocabulary.V("Rally, match, or ring", "Rally, laro, o singsing"), Enum.GetValues(typeof(ReplayFilter.Goals)).Cast<ReplayFilter.Goals>().ToArray(),
                 () => replayFilter.goals, (f, v) => f.goals = v, ReplayFilter.Name);
-            Add(Torrinex.Runtime.Vocabulary.V("Apply", "Ilapat") + " — " + shown + (shown == 1 ? " match" : " matches"), Torrinex.Runtime.Vocabulary.V("Return to the sorted and filtered list", "Bumalik sa na-ayos at na-filter na listahan"), () => { replayLibraryPage = 0; Page = MenuPage.ReplayLibrary; }, "");
+            Add(Torrinex.Runtime.Vocabulary.V("Apply", "Ilapat") + " — " + shown + (shown == 1 ? " match" : " matches"), Torrinex.Runtime.Vocabulary.V("Return to the sorted and filtered list", "Bumalik sa na-ayos at na-filter na listahan"), () => { replayLibraryPage = 0; Back(); }, "");
             if (replayFilter.Active)
-                Add(Torrinex.Runtime.Vocabulary.V("Clear filters", "Alisin ang mga pagpipilian"), Torrinex.Runtime.Vocabulary.V("Show every match", "Ipakita ang lahat ng laro"), () => { replayFilter.Clear(); replayLibraryPage = 0; Page = MenuPage.ReplayLibrary; });
+                Add(Torrinex.Runtime.Vocabulary.V("Clear filters", "Alisin ang mga pagpipilian"), Torrinex.Runtime.Vocabulary.V("Show every match", "Ipakita ang lahat ng laro"), () => { replayFilter.Clear(); replayLibraryPage = 0; Back(); });
         }
         private void StartReplayBackfill(List<ReplayEntry> all)
         {
@@ -142,6 +143,8 @@ namespace Torrinex
             replayBackfillRunning = true;
             replayBackfillDone = 0;
             replayBackfillTotal = paths.Count;
+            // Resume after the page being built: a quick backfill must not rebuild it from inside its own build.
+            await System.Threading.Tasks.Task.Yield();
             foreach (string path in paths)
             {
                 replayBackfillTried.Add(path);

@@ -29,7 +29,7 @@ namespace Torrinex
                 replayControllerIcons.GetComponentInChildren<Text>().text =
                     "Controller " + InputPresentation.OverrideLabel;
             foreach ((Button button, string label, ReplayCameraMode mode) in replayCameraChoices)
-                button.GetComponentInChildren<Text>().text = label +
+                button.GetComponentInChildren<Text>(true).text = label +
                     (mode == matchViewer.Mode ? MenuArt.MarkerOn : MenuArt.MarkerOff);
             if (replayCameraHelp != null)
                 replayCameraHelp.text = gamepadHints ? "Y Camera • Right Stick Look • LT / RT Rise & Descend"
@@ -123,14 +123,14 @@ namespace Torrinex
             replayCameraLabel.text = "Camera: " + new[] { "Broadcast", "Ember", ReplayName(0), ReplayName(1), "Free" }[(int)matchViewer.Mode] +
                 (matchViewer.Mode is ReplayCameraMode.FirstWizard or ReplayCameraMode.SecondWizard
                     ? matchViewer.RecordedPerspective ? " • first-person" : " • third-person" : MenuArt.MarkerOff);
-            replayScope.GetComponentInChildren<Text>().text = replayWholeMatch ? "✓ Whole match" : "Choose clip instead";
+            replayScope.GetComponentInChildren<Text>(true).text = replayWholeMatch ? "✓ Whole match" : "Choose clip instead";
             (replayClipStart as Selectable).interactable = (replayClipEnd as Selectable).interactable =
                 !replayWholeMatch;
             replayClipStart.gameObject.SetActive(!replayWholeMatch);
             replayClipEnd.gameObject.SetActive(!replayWholeMatch);
             replayClipRange.text = (replayWholeMatch ? "Will record " : "Will record ") +
                                    TimeLabel(ReplayExportFrom) + " – " + TimeLabel(ReplayExportTo);
-            replaySave.GetComponentInChildren<Text>().text = replayWholeMatch ? "Record replay…" : "Record selected clip…";
+            replaySave.GetComponentInChildren<Text>(true).text = replayWholeMatch ? "Record replay…" : "Record selected clip…";
             MatchFrame now = matchViewer.Current;
             replayScore.text = ReplayTeamName(0) + "  " + now.firstScore + " – " + now.secondScore + "  " +
                                ReplayTeamName(1) + "  " + (now.overtime ? "OVERTIME" : TimeLabel(now.remaining));
