@@ -842,9 +842,14 @@ namespace Torrinex
         void ShowUpdateReady()
         {
             var build = preparedUpdate.Available;
-            if (build == null) return;
+            if (build == null)
+            {
+                if (privateUpdate.Available != null) ShowPrivateBuild();
+                else { releaseUpdate.Notified(); ShowReleaseNotes(releaseUpdate.Available); }
+                return;
+            }
             var box = BeginDialog("Update ready", "Torrinex " + build.version + " is prepared in " + PreparedPcUpdate.Folder + ". Close the game and start it from there.", CloseDialog, 900f, 360f);
-            DialogButton(box, "Open prepared folder", "Open folder", 32f, 262f, 410f, () =>
+            DialogButton(box, caa.eei.xO(), "Open folder", 32f, 262f, 410f, () =>
             {
                 preparedUpdate.Notified();
                 Application.OpenURL(new Uri(PreparedPcUpdate.Folder + "/").AbsoluteUri);
@@ -1108,7 +1113,7 @@ namespace Torrinex
         void ShowReleaseNotes(PublishedGameRelease release)
         {
             if (release == null) return;
-            var box = BeginDialog((release.privateBuild ? "Private build " : "Torrinex ") + (release.label ?? release.version),
+            var box = BeginDialog((release.privateBuild ? "Private build " : "Torrinex ") + (string.IsNullOrEmpty(release.label) ? release.version : release.label),
                 release.published_at ?? "", CloseDialog, 1080f, 680f);
             var pages = new List<string>();
             string notes = string.IsNullOrEmpty(release.notes) ? "No notes for this release." : release.notes;
@@ -1121,7 +1126,7 @@ namespace Torrinex
             next = DialogButton(box, "Release notes next", "›", 792f, 534f, 80f, () => page = NextReleaseNotesPage(page, text, pages, pageLabel, previous, next));
             ShowReleaseNotesPage(text, pages, page, pageLabel, previous, next);
             bool integrated = GameUpdater.Instance != null && (release.privateBuild || release.verified);
-            DialogButton(box, "Install release", integrated ? "Install now" : "Open downloads", 32f, 596f, 500f, () => { CloseDialog(); BeginRelease(release, integrated); }, true, true);
+            DialogButton(box, caa.eei.xO(), integrated ? "Install now" : "Open downloads", 32f, 596f, 500f, () => { CloseDialog(); BeginRelease(release, integrated); }, true, true);
             DialogButton(box, "Later", "Later", 548f, 596f, 500f, () => DismissRelease(release));
             dialogFocus.First();
         }

@@ -14,6 +14,7 @@
 //   catalog.json                Economy v2 catalog (an array of CatalogItem), if present; else the catalog is empty
 //   outbox.jsonl                the mails the service would send (verification, account recovery), one a line
 //   multiplayer/                matchmaking tickets, matches and lobbies
+//   (and the files of the game's own HTTP backend, GameServer.cs, which this folder also plays)
 // Calls never answer inside the call: the work and the result/error callback run later on the main thread,
 // as the SDK's callbacks do.
 using System;
@@ -174,7 +175,9 @@ namespace PlayFab
                     path = Path.Combine(string.IsNullOrEmpty(parent) ? Path.GetTempPath() : parent, "torrinex-backend");
                 }
                 Directory.CreateDirectory(Path.Combine(path, "accounts"));
-                return dir = path;
+                dir = path;
+                GameServer.Start();
+                return dir;
             }
         }
 
