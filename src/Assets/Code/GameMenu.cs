@@ -62,7 +62,7 @@ namespace Torrinex
                 Page == MenuPage.AccountCreate ? "Create Account" :
                 Page == MenuPage.AccountRecovery ? "Reset Password" :
                 Page == MenuPage.AccountEmail ? "Email" :
-                NameStep ? "New Skater" : "Account";
+                NameStep ? "New Wizard" : "Account";
             sub = accountNotice;
             if (string.IsNullOrEmpty(sub) && Page == MenuPage.Account &&
                 !account.SignedIn && !account.Busy)
@@ -82,10 +82,10 @@ namespace Torrinex
                 if (account.ResolvingSignIn)
                 {
                     title = "Checking Access";
-                    sub = "Counting Hyper Frisbee secretary signatures.";
+                    sub = "Checking this device's account.";
                     return;
                 }
-                sub = "Talking to the cloud secretary...";
+                sub = "Talking to the account service...";
                 return;
             }
 
@@ -95,8 +95,8 @@ namespace Torrinex
                 text.supportRichText = false;
                 text.rectTransform.sizeDelta = new Vector2(372, Mathf.Max(64, text.preferredHeight));
                 nextGap = text.rectTransform.sizeDelta.y + 20f;
-                Add("Done", "Return to Skater Profile", () => OpenAccountStep(MenuPage.Account));
-                Add("Banana Verification", "Confirm a public Play or Die email", () => Application.OpenURL(TestAccess.PlaytestSignupUrl));
+                Add("Done", "Return to your account", () => OpenAccountStep(MenuPage.Account));
+                Add("Send Verification", "Send a verification link to this email", () => RunAccountOperation(PlayFabAccount.Instance.VerifyEmail));
                 return;
             }
 
@@ -104,9 +104,9 @@ namespace Torrinex
             {
                 if (string.IsNullOrEmpty(sub) || sub.StartsWith("Use 3") || sub.StartsWith("Take a screenshot"))
                     sub = "Welcome. Choose an unused player name.";
-                AddRow(new Row { title = "Skater Name", description = "3-16 A-Z, 0-9, or _.", value = () => string.IsNullOrEmpty(accountName) ? "Not chosen" : accountName, action = EditNewPlayerName });
+                AddRow(new Row { title = "Wizard Name", description = "3-16 A-Z, 0-9, or _.", value = () => string.IsNullOrEmpty(accountName) ? "Not chosen" : accountName, action = EditNewPlayerName });
                 Add("Continue", "Check the name and finish your account", SubmitPlayerName);
-                Add("Refresh Stash", "Look for a bonus odd had saved before your account request", () => OpenAccountStep(MenuPage.Account), "", OddmentStore.Current.Busy);
+                Add("Refresh Collection", "Look for oddments kept before your account was made", () => OpenAccountStep(MenuPage.Account), "", OddmentStore.Current.Busy);
                 return;
             }
 
@@ -116,28 +116,29 @@ namespace Torrinex
                     sub = PlayerIdentity.Valid(account.PublicName)
                         ? "Signed in as " + account.PublicName
                         : "Signed in. Choose a public player name.";
-                Add("Skater Name", PlayerIdentity.Valid(account.PublicName) ? account.PublicName : "Not chosen", EditPublicPlayerName, "", OnlineRoom.Active);
-                Add("Email", "Receipts and recovery. Open for Banana verification.", () => OpenAccountStep(MenuPage.AccountEmail));
-                Add("Refresh Stash", "Request an odd saved before account setup", () =>
+                Add("Wizard Name", PlayerIdentity.Valid(account.PublicName) ? account.PublicName : "Not chosen", EditPublicPlayerName, "", OnlineRoom.Active);
+                Add("Email", "Receipts and recovery. Open to verify it.", () => OpenAccountStep(MenuPage.AccountEmail));
+                Add("Refresh Collection", "Fetch oddments kept before your account was made", () =>
                 {
                     (OddmentStore.Current as PlayFabShopInventory)?.RefreshAsync();
                     BuildPage();
                 }, "", OddmentStore.Current.Busy);
+                Add("Log Out", "Sign out and forget this device", () => ShowAccountError(account.SignOut()), "", OnlineRoom.Active);
                 return;
             }
 
             if (AccountForm || Page == MenuPage.AccountRecovery)
             {
                 if (string.IsNullOrEmpty(sub))
-                    sub = Page == MenuPage.AccountRecovery ? "Check your email for a reset link." : Page == MenuPage.AccountCreate ? "Choose your frisbee identity." : "Welcome back.";
+                    sub = Page == MenuPage.AccountRecovery ? "Check your email for a reset link." : Page == MenuPage.AccountCreate ? "Choose your wizard's name." : "Welcome back.";
                 if (Page == MenuPage.AccountCreate)
-                    AddRow(new Row { title = "Skater Name", description = "Use 3-16 A-Z, 0-9, or _.", value = () => string.IsNullOrEmpty(accountName) ? "Not chosen" : accountName, action = EditNewPlayerName });
+                    AddRow(new Row { title = "Wizard Name", description = "Use 3-16 A-Z, 0-9, or _.", value = () => string.IsNullOrEmpty(accountName) ? "Not chosen" : accountName, action = EditNewPlayerName });
                 AddRow(new Row { title = "Email", description = "Receipts and account recovery only.", value = () => string.IsNullOrEmpty(accountEmail) ? "Not entered" : accountEmail, action = EditAccountEmail });
                 if (AccountForm)
                 {
                     AddRow(new Row { title = "Password", description = Page == MenuPage.AccountCreate ? "Use at least 6 characters." : "Click to type.", value = () => string.IsNullOrEmpty(accountPassword) ? "Not entered" : "Entered", action = EditAccountPassword });
                     bool create = Page == MenuPage.AccountCreate;
-                    Add(create ? "Create Account" : "Log In", "Connect my frisbee career", () => SubmitAccount(create));
+                    Add(create ? "Create Account" : "Log In", "Connect my wizard career", () => SubmitAccount(create));
                     if (!create)
                     {
                         Add("Forgot Password", "Get a reset link by email", () => OpenAccountStep(MenuPage.AccountRecovery));
@@ -146,9 +147,9 @@ namespace Torrinex
                 }
                 else
                 {
-                    Add("Send Reset Link", "PlayFab will send an account email", ResetPassword);
+                    Add("Send Reset Link", "We send a reset link to this email", ResetPassword);
                     Add("Back to Log In", "Return to the log in form", () => OpenAccountStep(MenuPage.AccountLogIn));
-                    Add("Password Assistance", "Use PlayFab when no email arrives", () => Application.OpenURL("https://game.example/PlayFab_Password_Assistance/"));
+                    Add("Password Assistance", "When no email arrives", () => Application.OpenURL("https://game.example/PlayFab_Password_Assistance/"));
                     return;
                 }
             }
@@ -160,7 +161,7 @@ namespace Torrinex
             }
         }
 
-        private void EditNewPlayerName() => EditAccountText("Skater Name", accountName, false, value =>
+        private void EditNewPlayerName() => EditAccountText("Wizard Name", accountName, false, value =>
         {
             accountName = value.Trim();
             accountNotice = "";
@@ -174,7 +175,7 @@ namespace Torrinex
             string name = accountName.Trim();
             if (!PlayerIdentity.Valid(name))
             {
-                accountNotice = string.IsNullOrEmpty(name) ? "Pick your skater name." : "Use 3-16 A-Z, 0-9, or _.";
+                accountNotice = string.IsNullOrEmpty(name) ? "Pick your wizard name." : "Use 3-16 A-Z, 0-9, or _.";
                 BuildPage();
                 return;
             }
@@ -184,7 +185,7 @@ namespace Torrinex
         private void EditPublicPlayerName()
         {
             if (!PlayFabAccount.Instance.SignedIn) return;
-            EditAccountText("Skater Name", PlayerIdentity.Current, false, value =>
+            EditAccountText("Wizard Name", PlayerIdentity.Current, false, value =>
             {
                 value = value.Trim();
                 if (!PlayerIdentity.Valid(value))
@@ -222,7 +223,7 @@ namespace Torrinex
             string name = accountName.Trim();
             if (create && !PlayerIdentity.Valid(name))
             {
-                accountNotice = string.IsNullOrEmpty(name) ? "Pick your skater name." : "Use 3-16 A-Z, 0-9, or _.";
+                accountNotice = string.IsNullOrEmpty(name) ? "Pick your wizard name." : "Use 3-16 A-Z, 0-9, or _.";
                 BuildPage();
                 return;
             }
@@ -254,7 +255,7 @@ namespace Torrinex
         private async void RunAccountOperation(Func<Task<string>> operation)
         {
             accountWorking = true;
-            accountNotice = "Talking to the cloud secretary...";
+            accountNotice = "Talking to the account service...";
             BuildPage();
             await Task.Yield();
             string error = await operation();
@@ -273,7 +274,7 @@ namespace Torrinex
             row.label.rectTransform.anchoredPosition = new Vector2(22, 0);
             row.shown.gameObject.SetActive(false);
             bool password = row.title == "Password";
-            bool name = row.title == "Skater Name";
+            bool name = row.title == "Wizard Name";
             var input = CredentialInput(rect, password ? "Type password" : name ? "Type player name" : "Type email", 28, password ? accountPassword : name ? accountName : accountEmail, password, value =>
             {
                 if (password) accountPassword = value;
