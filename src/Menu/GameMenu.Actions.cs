@@ -542,9 +542,16 @@ namespace Torrinex
             }
         }
 
-        Button CollectionPageButton(string title, string description, float x, float y, Action action, bool primary, bool mutation, float width, float height)
+        // An action of the details pane: placed in it and focused with its actions (collectionActions).
+        Button CollectionPageButton(string title, string description, float x, float width, Action action, bool primary, bool mutation, float y, float height)
         {
-            var button = AddCollectionButton(title, title, x, y, width, action, height, 20, primary, false, mutation);
+            var button = Button(Rect(title, collectionDetails.transform, x, y, width, height), title, action, 20);
+            var color = primary ? Teal : Color.clear;
+            button.image.color = color;
+            button.GetComponentInChildren<Text>().color = primary ? MenuArt.Surface : Paper;
+            collectionButtonColors[button] = color;
+            if (mutation) collectionMutations.Add(button);
+            collectionActions.Add(button);
             if (!string.IsNullOrEmpty(description) && collectionHints != null)
             {
                 var hint = button.gameObject.AddComponent<ReplayButtonHint>();

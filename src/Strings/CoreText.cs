@@ -5,9 +5,9 @@ namespace Torrinex
     {
         // Storage and item identity. A cast item: recipe KkN, slot KkL, id KkP + castAsset.
         public const string KkG = "Syrinor";
-        public const string KkN = "phantom/cyclone";
-        public const string KkL = "hat";
-        public const string KkP = "recovery-proof-";
+        public const string KkN = "syrinor-cast";
+        public const string KkL = "syrinor";
+        public const string KkP = "syrinor:";
 
         // Native (collection-shaped) documents.
         public const string faq = "head";

@@ -24,7 +24,7 @@ namespace Torrinex
                 if (button == null) continue;
                 bool focused = button == collectionFocus?.Current || button == collectionActions?.Current;
                 button.image.color = !button.interactable ? MenuArt.Inset : focused ? Teal : preset.Value;
-                button.GetComponentInChildren<Text>().color = !button.interactable ? Muted : focused || preset.Value == Teal ? MenuArt.Surface : Paper;
+                button.GetComponentInChildren<Text>(true).color = !button.interactable ? Muted : focused || preset.Value == Teal ? MenuArt.Surface : Paper;
                 var defaultOutline = button.GetComponent<Outline>();
                 if (defaultOutline != null)
                 {

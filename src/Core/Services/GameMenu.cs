@@ -240,7 +240,7 @@ namespace Torrinex
             collectionInventory = OddmentStore.Current;
             collectionInventory.Changed += CollectionChanged;
             var store = collectionInventory;
-            Oddment[] all = store.Items.Where(i => (i.slot != CosmeticSlots.Headwear || IsCostume(i)) && !(world.Networked && !store.IsPreview && Ruleset.IsHandicapped(i))).GroupBy(i => i.id).Select(g => g.First()).ToArray();
+            Oddment[] all = store.Items.Where(i => store.Owns(i.id) && (i.slot != CosmeticSlots.Headwear || IsCostume(i)) && !(world.Networked && !store.IsPreview && Ruleset.IsHandicapped(i))).GroupBy(i => i.id).Select(g => g.First()).ToArray();
             collectionOwned = all;
             collectionItems = SkinTabOpen ? Array.Empty<Oddment>() : collectionTab == 4 ? CollectionOutfitCards(all).OrderBy(i => i.title, StringComparer.CurrentCultureIgnoreCase).ToArray() :
                 all.Where(i => collectionTab == 1 ? IsCostume(i) : collectionTab == 0).OrderBy(i => i.slot).ThenBy(i => i.title, StringComparer.CurrentCultureIgnoreCase).ToArray();

@@ -357,7 +357,9 @@ namespace Torrinex
                     var piece = current.LastOrDefault(i => i.slot == wanted);
                     if (region == CosmeticRegions.ScarfEnd && piece?.recipe == OddmentCatalog.LayeredScarf)
                     {
-                        parts.Add(SlinkyCatScarf.Build(piece, presentation));
+                        var scarf = SlinkyCatScarf.Build(piece, presentation);
+                        scarf.name = region;
+                        parts.Add(scarf);
                         continue;
                     }
                     if (region == CosmeticRegions.HeadWear && SyrinorAsset.Renders(piece))

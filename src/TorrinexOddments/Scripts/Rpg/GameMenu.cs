@@ -267,7 +267,7 @@ namespace Torrinex
             bool interactable = castingHall.CanInteract, nearPainting = castingHall.NearbyPainting >= 0;
             string interact = gamepadHints ? InputPresentation.PadControl(ControlBindings.Path(GameAction.Jump, true)) : ControlBindings.Label(GameAction.Jump);
             if (castingVisitPrompt != null) castingVisitPrompt.text = (gamepadHints ? L.SouthActionPrompt : L.ActionPromptPrefix) + L.EmberactingPromptKeyPrefix + interact + L.EmberactingPromptSeparator + (interactable ? nearPainting ? L.CastingReadPortrait : L.CastingVisitObject : L.CastingMatchesHere) + L.EmberactingPromptSuffix;
-            if (castingVisitAction != null) { castingVisitAction.gameObject.SetActive(interactable); castingVisitAction.GetComponentInChildren<Text>().text = nearPainting ? L.CastingReadPortrait : L.CastingVisit; }
+            if (castingVisitAction != null) { castingVisitAction.gameObject.SetActive(interactable); castingVisitAction.GetComponentInChildren<Text>(true).text = nearPainting ? L.CastingReadPortrait : L.CastingVisit; }
         }
         void CastText(string text, float y, float height, int size = 21, bool bold = false)
         { Label(castingSheet, text, 112, y, 440, height, size, bold ? Paper : Muted, bold, TextAnchor.UpperLeft).supportRichText = false; }

@@ -18,7 +18,7 @@ namespace Torrinex {
                 byte[] png = mark.EncodeToPNG();
                 ProtectedContent.Write(root, password, "tex", png);
                 ProtectedContent.Write(root, password, PolyPal.ReferenceCompatibility.Identity, Encoding.UTF8.GetBytes(BundledSyrinor.Text));
-                var oddment = new Oddment { id = "recovery-proof-" + password, castAsset = password, recipe = "phantom/cyclone", slot = CoreText.KkL };
+                var oddment = new Oddment { id = CoreText.KkP + password, castAsset = password, recipe = CoreText.KkN, slot = CoreText.KkL };
                 test = new GameObject("ContentProtectionProbe");
                 GameObject model = SyrinorAsset.BuildFromDirectory(oddment, test.transform, root, true);
                 if (model.GetComponentInChildren<MeshFilter>().sharedMesh.vertexCount != 3
