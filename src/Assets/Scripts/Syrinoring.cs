@@ -31,7 +31,8 @@ namespace Torrinex
             }
         }
 
-        const string Url = "http://127.0.0.1:8808";
+        // The local forge service; TORRINEX_FORGE_URL points the casting hall at another one on this machine.
+        static readonly string Url = Environment.GetEnvironmentVariable("TORRINEX_FORGE_URL") ?? "http://127.0.0.1:8808";
         public static bool LocalRequested => (Application.isEditor || Debug.isDebugBuild || Application.version.Contains(GameTerms.SyrinorDevelopmentVersionMatcher)) && Array.IndexOf(Environment.GetCommandLineArgs(), GameTerms.SyrinorLocalArgument) >= 0;
         public static bool Enabled => SyrinorCloud.Enabled ? PlayFabAccount.Instance.SignedIn : ((Application.isEditor || LocalRequested) && OddmentStore.Current.IsPreview && !OnlineRoom.Active);
 
