@@ -6,7 +6,7 @@ namespace Torrinex
         // Storage and item identity. A cast item: recipe KkN, slot KkL, id KkP + castAsset.
         public const string KkG = "Syrinor";
         public const string KkN = "syrinor-cast";
-        public const string KkL = "syrinor";
+        public const string KkL = "hat";
         public const string KkP = "syrinor:";
 
         // Native (collection-shaped) documents.

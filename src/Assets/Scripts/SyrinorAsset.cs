@@ -60,7 +60,7 @@ namespace Torrinex
                         || (c.motion != null && !string.IsNullOrEmpty(c.motion.kind)
                             && (!c.motion.Valid || (c.motion.kind != CoreText.KkT && c.motion.kind != CoreText.KkB)))))
                     throw new InvalidDataException(CoreText.KkS);
-                var item = new CollectionItem { slot = CosmeticSlots.Headwear, components = d.components };
+                var item = new CollectionItem { slot = CoreText.KkL, components = d.components };
                 d.components = CollectionAsset.Validate(new CollectionData { format = d.format == PhysicalNativeFormat ? CoreText.KkW : CoreText.KkU, id = CoreText.KkX, items = new[] { item } }).items[0].components;
                 item.components = d.components;
                 if (d.components.Sum(c => c.parts.Length) == 0)
@@ -225,7 +225,7 @@ namespace Torrinex
             if (IsNativeFormat(data.format))
             {
                 var garment = CollectionAsset.Build(
-                    new CollectionItem { slot = CosmeticSlots.Headwear, components = data.components }, parent, textures);
+                    new CollectionItem { slot = CoreText.KkL, components = data.components }, parent, textures);
                 garment.name = CoreText.KkD;
                 ApplyPlacement(garment.transform, item.castPlacement ?? new SyrinorPlacement());
                 return garment;
