@@ -83,7 +83,7 @@ namespace Torrinex.Tests
             Assert.False(first.TimedOut, first.Log);
             Assert.Equal(0, first.ExitCode);
             // The pad's binding is kept in the prefs under the control scheme's profile.
-            Assert.Matches("\"Torrinex\\.Controls\\.v1\\.(Stakes\\.)?Pad\\.Forward\":\\s*\"<Gamepad>/buttonNorth\"", File.ReadAllText(Path.Combine(data, "prefs.json")));
+            Assert.Matches(@"""Torrinex\.Controls\.v1\.(Stakes\.)?Pad\.Forward"":\s*""(<|\\u003C)Gamepad(>|\\u003E)/buttonNorth""", File.ReadAllText(Path.Combine(data, "prefs.json")));
 
             var look = "wait 20\n" + Keys("down", 6) + "key enter\nwait 10\n"
                 + "key down\nwait 2\nkey enter\nwait 5\nscreen\nkey esc\nwait 5\n"      // 0: Preferences

@@ -817,7 +817,7 @@ namespace Torrinex
             replayCameraChoices.Add((button, text, mode));
         }
 
-        void MotionWizard() => Navigate(MenuPage.Sensitivity);
+        void MotionWizard() => Navigate(MenuPage.ConnectionLine);
 
         // ---------------------------------------------------------------- career
 

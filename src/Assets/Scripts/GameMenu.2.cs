@@ -384,6 +384,7 @@ namespace Torrinex
                     Choice(HomeSupport.VibrationTitle, HomeSupport.VibrationDetail, () => ControllerRumble.Labels[ControllerRumble.Setting], i => ControllerRumble.Cycle(i > 0));
                     Choice(HomeSupport.ConnectionLineTitle, HomeSupport.ConnectionLineDetail, () => ConnectionLine.Labels[ConnectionLine.Setting], i => ConnectionLine.Cycle(i > 0));
                     Choice(HomeSupport.InputOverlayTitle, HomeSupport.InputOverlayDetail, () => InputOverlay.Labels[InputOverlay.Setting], i => InputOverlay.Cycle(i>0));
+                    rows[rows.Count - 1].action = OnInputOverlayChosen;
                     Add(HomeSupport.UseControllerLayoutTitle, HomeSupport.UseControllerLayoutDetail, OnGuideFromControlsChosen);
                     Add("Trials", "personal spell challenges", OnTrialsChosen);
                     break;
