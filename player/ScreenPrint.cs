@@ -1,8 +1,9 @@
 // Prints what the screen shows, as plain text: the visible UI text (uGUI Text and InputField contents of every
 // active canvas, and this frame's IMGUI labels), top to bottom then left to right, one screen row a line.
-// Markers: "> " before the text of the control selected in the EventSystem, " (off)" after the text of a
-// non-interactable control; an input field shows as [text] ("*" for passwords, "|" at the caret while it has focus)
-// or, when empty, as [____] followed by its placeholder. Nothing is drawn: positions come from RectTransform.RootRect.
+// Markers: "> " before the text of the control selected in the EventSystem (or of a button drawn with an enabled
+// focus outline, as the menu's dialogs show their focus), " (off)" after the text of a non-interactable control;
+// an input field shows as [text] ("*" for passwords, "|" at the caret while it has focus) or, when empty, as
+// [____] followed by its placeholder. Nothing is drawn: positions come from RectTransform.RootRect.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -131,7 +132,7 @@ namespace TorrinexPlayer
                 {
                     var owner = text.GetComponentInParent<Selectable>();
                     if (owner != null && !owner.IsInteractable()) visible = visible.TrimEnd() + " (off)";
-                    Add(items, visible, rt.RootRect, text.fontSize, text.alignment, IsSelected(t, selectedGo), ref order, text.lineSpacing);
+                    Add(items, visible, rt.RootRect, text.fontSize, text.alignment, IsSelected(t, selectedGo) || Outlined(owner), ref order, text.lineSpacing);
                 }
             }
 
@@ -153,6 +154,10 @@ namespace TorrinexPlayer
             for (; t != null; t = t.parent) if (t.gameObject == selectedGo) return true;
             return false;
         }
+
+        /// <summary>A button focused by an outline rather than by the EventSystem.</summary>
+        static bool Outlined(Selectable owner) =>
+            owner is Button && owner.GetComponent<Outline>() is Outline outline && outline.enabled;
 
         static Rect? Intersect(Rect? a, Rect b)
         {

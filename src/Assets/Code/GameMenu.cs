@@ -393,8 +393,8 @@ namespace Torrinex
                 if (action == GameAction.Recall) desc = "(free roll · 2 when Mustard Airdash is on)";
                 string extras = ControlBindings.Shared(action, false, world.tuning.freestyle);
                 string controllerExtra = ControlBindings.Shared(action, true, world.tuning.freestyle);
-                if (extras != "") desc += "  ·  Alt: " + extras;
-                if (controllerExtra != "") desc += "  ·  Pad: " + controllerExtra;
+                if (extras != "") desc += "  ·  Alt" + extras;
+                if (controllerExtra != "") desc += "  ·  Pad" + controllerExtra;
                 desc += "    Click to rebind";
                 Add(ControlBindings.ActionName(action, world.tuning.ImpulsePull, world.tuning.freestyle),
                     desc, () => BeginBinding(action, bindingPad), "");

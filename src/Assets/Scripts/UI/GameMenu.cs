@@ -415,7 +415,8 @@ namespace Torrinex
             inputDiagram.Configure(device);
             string highlight = Root.E();
             if (interactiveBindings && Selection < rows.Count && rows[Selection].bindingAction.HasValue)
-                highlight = ControlBindings.Path(rows[Selection].bindingAction.Value, bindingPad);
+                highlight = ControlBindings.Path(rows[Selection].bindingAction.Value, bindingPad)
+                    .Replace("<Keyboard>/", "k/").Replace("<Mouse>/", "m/").Replace("<Gamepad>/", "");
             inputDiagramTitle.text = device == PromptDevice.Keyboard ? Root.os()
                 : InputPresentation.Sony(device) ? Root.oS()
                 : device == PromptDevice.Xbox ? Root.@or() : Root.oR();
