@@ -824,7 +824,7 @@ namespace Torrinex
             replayCameraChoices.Add((button, text, mode));
         }
 
-        void MotionWizard() => Navigate(MenuPage.Sensitivity);
+        void MotionWizard() => Navigate(MenuPage.ConnectionLine);
 
         // ---------------------------------------------------------------- career
 
