@@ -48,5 +48,16 @@ namespace Torrinex.Tests
             Assert.Contains("Create Account", screens[2]);
             foreach (var screen in screens) ReadsAsTheGame(screen);
         }
+
+        [Fact]
+        public void TheNoTutorialGateFlagLetsANewAccountStraightHome()
+        {
+            var run = Player.Start("-noTutorialGate", MenuTests.SignUp + "screen\nquit\n");
+            Assert.False(run.TimedOut, run.Log);
+            Assert.Equal(0, run.ExitCode);
+            Assert.Contains("> Play", run.Screen);
+            Assert.DoesNotContain("Welcome to Torrinex", run.Screen);
+            Assert.DoesNotContain("[TutorialGate] decided", run.Log);
+        }
     }
 }
