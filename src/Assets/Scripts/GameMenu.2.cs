@@ -112,6 +112,7 @@ namespace Torrinex
                     Add("Settings",
                         "",
                         OnSettingsChosen);
+                    Add(Strings.Profile, "", OnProfileChosen);
                     Add("Credits",
                         "Torrinex and the people who helped shape it",
                         OnCreditsChosen);
@@ -133,6 +134,7 @@ namespace Torrinex
                         heroSubtitle = RankedPlacement.MatchLabel + HomeSupport.PlacementFragment
                             + RankedPlacement.Placement + HomeSupport.MatchesFragment;
                     AddFindMatch();
+                    Add(TrainingCourses.TrainingSupport.Duel, TrainingCourses.TrainingSupport.DuelDetail, OnDuelSetupChosen, "");
                     if (PartyService.Instance == null || !PartyService.Instance.InParty)
                     {
                         Add(HomeSupport.CreatePartyTitle, HomeSupport.CreatePartyDetail,
@@ -156,7 +158,7 @@ namespace Torrinex
                     heroTitle = "Local Duel";
                     if (duelLearned && !LearnedOpponent.Allowed) duelLearned = false;
                     Choice("Opponent", "learned Torrinex" + (LearnedOpponent.Allowed ? " or local player" : "") + ". The duel then rides the Beacon.", DuelOpponentLabel, CycleDuelOpponent);
-                    if (duelOpponent == SecondPlayerMode.Bot && !duelLearned) Choice("Bot team size", "players per side in the selected ruleset.", () => duelTeamSize.ToString(), i => duelTeamSize = i);
+                    if (duelOpponent == SecondPlayerMode.Bot && !duelLearned) Choice("Bot team size", "players per side in the selected ruleset.", DuelBotTeamsLabel, CycleDuelBotTeams);
                     if (duelOpponent == SecondPlayerMode.Bot && !duelLearned)
                     {
                         var difficultyRow = null as Row;
@@ -280,6 +282,9 @@ namespace Torrinex
                     Add("Preferences", HomeSupport.PreferencesDetail, Preferences);
                     Add(HomeSupport.ControlSetupTitle, HomeSupport.ControlSetupDetail,
                         OnControlsChosen);
+                    Add("Camera", "how the camera follows your wizard", OnCameraChosen);
+                    Add(HomeSupport.DisplayTitle, "screen, resolution and quality", OnDisplayChosen);
+                    Add("Audio", "sound device and volumes", OnAudioChosen);
                     Add(HomeSupport.ProfileAccountTitle, HomeSupport.ProfileAccountDetail,
                         OnAccountChosen);
                     Add(HomeSupport.ResultsGiftsTitle, HomeSupport.ResultsGiftsDetail, Career);
