@@ -6,11 +6,11 @@ namespace Torrinex
     [Serializable]
     public sealed class FreestyleChasePreferences
     {
-        public static readonly string[] Labels = { "UI_Distance", "UI_Height", "UI_Tilt", "UI_Shoulder", "UI_Field_Of_View", "UI_Response", "UI_Rotation_Speed", "UI_Mode_Change_Speed", "UI_Boost_Delay", "UI_Minimum_Speed", "UI_Minimum_Air_Time" };
-        public static readonly string[] Units = { "UI_Meters", "UI_Meters", "UI_Degrees", "UI_Meters", "UI_Degrees", "", "", "", "UI_Seconds", "UI_Meters_Per_Second", "UI_Seconds" };
+        public static readonly string[] Labels = { "Distance", "Height", "Tilt", "Shoulder", "Field of view", "Response", "Rotation speed", "Mode change speed", "Boost delay", "Minimum speed", "Minimum air time" };
+        public static readonly string[] Units = { " m", " m", "°", " m", "°", "", "", "", " s", " m/s", " s" };
         public static readonly string[] Hints =
         {
-            "UI_How_Far_The_Camera_Stays_From_The_Car", "UI_How_High_Above_The_Car_The_Camera_Sits", "UI_How_Much_The_Camera_Leans_Forward_Or_Backward", "UI_Sideways_Offset_For_A_Centered_Third_Person", "UI_How_Wide_Freestyle_Makes_The_Field_Of_View", "UI_How_Closely_The_Camera_Follows_Motion", "UI_How_Quickly_Your_View_Rotates_Around_The_Car", "UI_How_Quickly_The_Camera_Switches_Presets", "UI_How_Long_Normal_Flight_Uses_Its_Ordinary_Camera", "UI_How_Fast_The_Car_Must_Be_Moving_To_Begin_The_Change", "UI_How_Long_Freestyle_Must_Be_Confirmed_Before_It_Takes_Over"
+            "How far the camera stays from your wizard.", "How high above your wizard the camera sits.", "How much the camera leans forward or back.", "Sideways offset; 0 keeps your wizard centred.", "How wide the freestyle camera sees.", "How closely the camera follows your motion.", "How quickly your view turns around your wizard.", "How quickly the camera switches between presets.", "How long ordinary flight keeps the normal camera.", "How fast your wizard must fly before the camera changes.", "How long freestyle flight must hold before its camera takes over."
         };
         public static readonly float[] Minimum = { 3, .5f, 0, -2f, 40, 0, 1, .1f, 0, 0, 0 };
         public static readonly float[] Maximum = { 14, 4, 50, 2, 110, 1, 10, 10, 2, 20, 3 };
