@@ -310,7 +310,8 @@ namespace Torrinex
                     continue;
                 }
                 if (SecondPlayer == SecondPlayerMode.Remote) { motor.input.binding = InputBinding.Network; continue; }
-                if (SecondPlayer == SecondPlayerMode.Off) { motor.Park(Trials.ParkSpot(seat)); continue; }
+                // Two local players duel alone: the seats beyond theirs stay empty.
+                if (SecondPlayer == SecondPlayerMode.Off || SecondPlayer == SecondPlayerMode.Gamepad) { motor.Park(Trials.ParkSpot(seat)); continue; }
                 if (seat == 1 && LearnedOpponent.Requested && LearnedOpponent.TryAttach(this, motor)) continue;
                 var bot = motor.gameObject.AddComponent<WizardBot>();
                 bot.world = this;

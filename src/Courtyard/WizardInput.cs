@@ -150,9 +150,10 @@ namespace Torrinex
         }
 
         // ---- devices ----
+        // On a split screen each player keeps to their own pad: the first one, and the second.
         Gamepad Pad => binding == InputBinding.PlayerTwo
             ? (Gamepad.all.Count > 1 ? Gamepad.all[1] : null)
-            : Gamepad.current;
+            : trialChamber != null && trialChamber.world.SplitScreen && Gamepad.all.Count > 0 ? Gamepad.all[0] : Gamepad.current;
 
         bool Held(GameAction action, bool pad) =>
             ControlBindings.Resolve(action, Keyboard.current, Mouse.current, Pad, pad) is ButtonControl button && button.isPressed;
