@@ -1,0 +1,110 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Torrinex.Tests
+{
+    public class TrainingTests
+    {
+        // One account, created once from the sign-in gate (MenuTests.SignUp) and skipped past the tutorial; each test
+        // starts the game on a copy of that data folder, so the game signs it back in and opens on Home.
+        static readonly Lazy<string> Account = new Lazy<string>(() =>
+        {
+            var data = Player.NewDataFolder();
+            var run = Player.Start("", MenuTests.SignUp + "key down\nwait 2\nkey enter\nwait 20\nquit\n", data, 240);
+            Assert.False(run.TimedOut, run.Log);
+            return data;
+        });
+
+        static string SignedIn()
+        {
+            var data = Player.NewDataFolder();
+            foreach (var file in Directory.GetFiles(Account.Value, "*", SearchOption.AllDirectories))
+            {
+                var to = Path.Combine(data, Path.GetRelativePath(Account.Value, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(file, to);
+            }
+            return data;
+        }
+
+        // Home (after the sign-in and the start's refreshes settle) -> Training, where the Daily Court row is selected;
+        // then `downs` rows down: 1 Practice Yard, 2 Lessons & Tips, 3 Free Play, 4 Trials.
+        static string Training(int downs) => "sleep 25\nkey z\nwait 5\nkey down\nwait 3\nkey enter\nsleep 6\n"
+            + string.Concat(Enumerable.Repeat("key down\nwait 3\n", downs)) + "key enter\nwait 10\n";
+
+        static string[] Screens(Run run) => run.Screen.Split("--- end ---");
+
+        [Fact]
+        public void ATrialRunFromTheTrialsPageEndsWithAScoreThatTheTrialsPageShowsAsBest()
+        {
+            var data = SignedIn();
+            var input = Training(4) + "key enter\nwait 5\nscreen\n"                 // Trials -> Distance's tiers
+                + "key enter\nwait 60\nscreen\n"                                      // Novice: the trial's room
+                + "stick right 0 1 20\nwait 5\npad rb 30\nsleep 6\nscreen\n"           // aim high, cast
+                + "sleep 6\nkey esc\nwait 10\nkey down\nwait 3\nkey down\nwait 3\nkey enter\nwait 10\n" // Pause -> Choose Another Trial
+                + "key enter\nwait 10\nscreen\nquit\n";                                 // Distance's tiers
+            var run = Player.Start("", input, data, 180);
+            Assert.False(run.TimedOut, run.Log);
+            Assert.DoesNotContain("Exception:", run.Log);
+            var screens = Screens(run);
+            Assert.Contains("best —", screens[0]);
+            Assert.Contains("Goal 20 m", screens[1]);
+            Assert.Contains("PASSED", screens[2]);
+            var best = Regex.Match(screens[2], @"best (\d+\.\d) m").Groups[1].Value;
+            Assert.True(float.Parse(best, System.Globalization.CultureInfo.InvariantCulture) >= 20f, screens[2]);
+            Assert.Contains("Distance", screens[3]);
+            Assert.Contains("best " + best + " m", screens[3]);
+        }
+
+        [Fact]
+        public void FreePlayStartsOnTheKingsYardAndIsLeftFromPause()
+        {
+            var input = Training(3) + "screen\nkey enter\nwait 60\nscreen\nhold w 30\nkey esc\nwait 5\n"
+                + string.Concat(Enumerable.Repeat("key down\nwait 3\n", 5)) + "screen\nkey enter\nwait 30\nscreen\nquit\n";
+            var run = Player.Start("", input, SignedIn(), 150);
+            Assert.False(run.TimedOut, run.Log);
+            Assert.DoesNotContain("Exception:", run.Log);
+            var screens = Screens(run);
+            Assert.Contains("King's Yard", screens[0]);
+            Assert.Contains("Infinite energy", screens[0]);
+            Assert.Contains("OPEN PRACTICE", screens[1]);
+            Assert.Contains("Pause", screens[2]);
+            Assert.Contains("> Home", screens[2]);
+            Assert.Contains("> Play", screens[3]);
+        }
+            [Fact]
+        public void ThePracticeYardStartsItsFirstSituationAndIsLeftFromPause()
+        {
+            var input = Training(1) + "screen\nkey enter\nwait 60\nsleep 3\nscreen\nkey esc\nwait 10\n"   // Start Practice
+                + string.Concat(Enumerable.Repeat("key down\nwait 3\n", 4)) + "screen\nkey enter\nwait 30\nscreen\nquit\n";
+            var run = Player.Start("", input, SignedIn(), 150);
+            Assert.False(run.TimedOut, run.Log);
+            Assert.DoesNotContain("Exception:", run.Log);
+            var screens = Screens(run);
+            Assert.Contains("ACT 1 — FIND YOUR SPARK", screens[0]);
+            Assert.Contains("STAND ON THE MARK", screens[1]);
+            Assert.Contains("Practice Yard", screens[2]);
+            Assert.Contains("> Home", screens[2]);
+            Assert.Contains("> Play", screens[3]);
+        }
+
+        [Fact]
+        public void TheFirstLessonRunsToItsEnd()
+        {
+            // Lessons & Tips -> Moving: the yard's first situation. Sprint once, then step toward the mark at z 14 a
+            // little at a time, stopping after each step: standing still on it ends the lesson.
+            var step = "hold w 8\nhold leftShift 3\nwait 20\nscreen\n";
+            var input = Training(2) + "screen\nkey enter\nwait 60\nsleep 4\nkey enter\nsleep 3\n"
+                + string.Concat(Enumerable.Repeat(step, 24)) + "quit\n";
+            var run = Player.Start("", input, SignedIn(), 180);
+            Assert.False(run.TimedOut, run.Log);
+            Assert.DoesNotContain("Exception:", run.Log);
+            var screens = Screens(run);
+            Assert.Contains("> Moving", screens[0]);
+            Assert.Contains(screens, s => s.Contains("BEAT LOCKED") || s.Contains("ONTO THE BED"));
+        }
+    }
+}
