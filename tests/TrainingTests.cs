@@ -43,8 +43,9 @@ namespace Torrinex.Tests
             var data = SignedIn();
             var input = Training(4) + "key enter\nwait 5\nscreen\n"                 // Trials -> Distance's tiers
                 + "key enter\nwait 60\nscreen\n"                                      // Novice: the trial's room
-                + "stick right 0 1 20\nwait 5\npad rb 30\nsleep 6\nscreen\n"           // aim high, cast
-                + "sleep 6\nkey esc\nwait 10\nkey down\nwait 3\nkey down\nwait 3\nkey enter\nwait 10\n" // Pause -> Choose Another Trial
+                + "stick right 0 1 20\nwait 5\npad rb 30\nsleep 6\nscreen\n"           // aim high, cast: the results
+                + "key down\nwait 3\nkey down\nwait 3\nkey enter\nwait 60\nscreen\n"      // Trial Chamber: again
+                + "key esc\nwait 10\nkey down\nwait 3\nkey down\nwait 3\nkey enter\nwait 10\n" // Pause -> Choose Another Trial
                 + "key enter\nwait 10\nscreen\nquit\n";                                 // Distance's tiers
             var run = Player.Start("", input, data, 180);
             Assert.False(run.TimedOut, run.Log);
@@ -55,8 +56,9 @@ namespace Torrinex.Tests
             Assert.Contains("PASSED", screens[2]);
             var best = Regex.Match(screens[2], @"best (\d+\.\d) m").Groups[1].Value;
             Assert.True(float.Parse(best, System.Globalization.CultureInfo.InvariantCulture) >= 20f, screens[2]);
-            Assert.Contains("Distance", screens[3]);
-            Assert.Contains("best " + best + " m", screens[3]);
+            Assert.Contains("Best " + best + " m", screens[3]);
+            Assert.Contains("Novice", screens[4]);
+            Assert.Contains("best " + best + " m", screens[4]);
         }
 
         [Fact]

@@ -88,7 +88,7 @@ namespace Torrinex
         public CameraFollowPreferences PublishedCameraFollow =>
             string.IsNullOrEmpty(PublishedPhysics) ? null : GameConfiguration.ReadCameraFollow(PublishedPhysics);
         public int ConfigurationVersion => Release.version;
-        public string ConfigurationHash => Release.sha256;
+        public string ConfigurationHash => Release.version == 0 ? PlayerCloudSettings.Guest : Release.sha256;
 
         // ---- modes: this world in an online room, and a replica of the host's ----
         public bool Networked => OnlineRoom.Active && OnlineRoom.Instance != null && OnlineRoom.Instance.World == this;
