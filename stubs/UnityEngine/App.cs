@@ -83,7 +83,8 @@ namespace UnityEngine
         public static string companyName => "Valvolin";
         public static string identifier => "com.valvolin.torrinex";
         public static string buildGUID => "00000000000000000000000000000000";
-        public static string cloudProjectId => "";
+        /// <summary>The services project the build is linked to: the Unity Services stand-in (stubs/Unity/Services.cs).</summary>
+        public static string cloudProjectId => "torrinex-local-services";
         public static SystemLanguage systemLanguage => SystemLanguage.English;
         public static string persistentDataPath
         {

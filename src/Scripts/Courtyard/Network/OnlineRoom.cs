@@ -109,7 +109,7 @@ namespace Torrinex
                 Count = 20,
                 FilterOptions = new List<FilterOption>
                 {
-                    new FilterOption(FilterField.Name, ActiveQuickTag, FilterOperation.Contains),
+                    new FilterOption(FilterField.StringIndex1, ActiveQuickTag, FilterOperation.Equal),
                     new FilterOption(FilterField.IsLocked, RoomInformation.OpenFilterValue, FilterOperation.EqualTo),
                 },
                 SortOptions = new List<SortOption> { new SortOption(SortOrder.Ascending, SortField.CreationTime) },
