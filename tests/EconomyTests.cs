@@ -1,0 +1,172 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace Torrinex.Tests
+{
+    /// <summary>The account and its services, played through the player against the stand-ins' folders.</summary>
+    public class EconomyTests : IDisposable
+    {
+        const string Email = "merlin@example.com", Password = "sorcery-2026";
+        // From the sign-in gate: Log In, the email and password typed, then Log In.
+        const string LogIn = "key enter\nwait 5\nkey enter\nwait 3\ntype " + Email + "\nwait 2\nkey enter\nwait 3\n" + PasswordAndLogIn;
+        // On the Log In page with the email kept: the password, then Log In.
+        const string PasswordAndLogIn = "key down\nwait 2\nkey enter\nwait 3\ntype " + Password + "\nwait 2\nkey enter\nwait 3\nkey down\nwait 2\nkey enter\nwait 40\n";
+        const string SkipTutorial = "key down\nwait 2\nkey enter\nwait 20\n";
+
+        readonly string backendUrl = Environment.GetEnvironmentVariable("TORRINEX_BACKEND_URL");
+
+        // The game's own backend listens in the game's process: each test gives it an address of its own.
+        public EconomyTests()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Environment.SetEnvironmentVariable("TORRINEX_BACKEND_URL", "http://127.0.0.1:" + port);
+        }
+
+        public void Dispose() => Environment.SetEnvironmentVariable("TORRINEX_BACKEND_URL", backendUrl);
+
+        static string Down(int rows) => string.Concat(Enumerable.Repeat("key down\nwait 3\n", rows));
+
+        static string[] Screens(Run run) => run.Screen.Split("--- end ---");
+
+        static Run Play(string input, string data, int seconds = 120)
+        {
+            var run = Player.Start("", input + "quit\n", data, seconds);
+            Assert.False(run.TimedOut, run.Log);
+            Assert.Equal(0, run.ExitCode);
+            Assert.DoesNotContain("Exception:", run.Log);
+            return run;
+        }
+
+        // A first run creates the account from the gate and skips the tutorial; the backend file of the account.
+        static string SignedUp(string data)
+        {
+            Play(MenuTests.SignUp + SkipTutorial, data);
+            return Directory.GetFiles(Path.Combine(data, "backend", "accounts")).Single();
+        }
+
+        static string Outbox(string data) => File.ReadAllText(Path.Combine(data, "backend", "outbox.jsonl"));
+
+        [Fact]
+        public void TheAccountIsRememberedVerifiedSignedOutRecoveredAndLoggedInAgain()
+        {
+            var data = Player.NewDataFolder();
+            SignedUp(data);
+            // Restarted: the remembered device signs in by itself. Settings › Profile & Account › Email › Send Verification, then Log Out.
+            var run = Play("wait 30\nscreen\n" + Down(6) + "key enter\nwait 10\n" + Down(3) + "key enter\nwait 10\n"
+                + Down(1) + "key enter\nwait 10\n" + Down(1) + "key enter\nwait 20\nscreen\nkey esc\nwait 5\n"
+                + Down(2) + "key enter\nwait 10\nscreen\n", data);
+            var screens = Screens(run);
+            Assert.Contains("> Play", screens[0]);
+            Assert.Contains("Appears as:   " + Email, screens[1]);
+            Assert.Contains("Signed out.", screens[2]);
+            Assert.Contains("Log In", screens[2]);
+            Assert.Equal(2, Outbox(data).Split('\n').Count(line => line.Contains("\"verification\"")));
+
+            // Signed out, the device is forgotten: the gate, Forgot Password › Send Reset Link, then Log In.
+            run = Play("wait 20\nscreen\nkey enter\nwait 5\nkey enter\nwait 3\ntype " + Email + "\nwait 2\nkey enter\nwait 3\n"
+                + Down(3) + "key enter\nwait 5\n" + Down(1) + "key enter\nwait 10\nscreen\nkey esc\nwait 5\n"
+                + "key enter\nwait 5\n" + PasswordAndLogIn
+                + "screen\n", data);
+            screens = Screens(run);
+            Assert.Contains("Sign in before entering Torrinex.", screens[0]);
+            Assert.Contains("a reset link will arrive by email", screens[1]);
+            Assert.Contains("\"recovery\",\"to\":\"" + Email + "\"", Outbox(data));
+            Assert.Contains("> Play", screens[2]);
+        }
+
+        [Fact]
+        public void TheGiftTheBackendHoldsIsListedOpenedAndMarkedRead()
+        {
+            var data = Player.NewDataFolder();
+            var id = Path.GetFileNameWithoutExtension(SignedUp(data));
+            var gifts = Path.Combine(data, "backend", "gifts", id + ".json");
+            Directory.CreateDirectory(Path.GetDirectoryName(gifts));
+            File.WriteAllText(gifts, "{\"gifts\":[{\"id\":\"g1\",\"type\":\"currency\",\"currency\":\"sparks\",\"name\":\"A purse of sparks\","
+                + "\"message\":\"For your first duel\",\"amount\":250,\"createdAt\":1796934393445,\"readAt\":0}]}");
+            var run = Play("wait 30\n" + Down(5) + "key enter\nwait 20\nscreen\nkey enter\nwait 10\nscreen\n", data);
+            var screens = Screens(run);
+            Assert.Contains("> A purse of sparks", screens[0]);
+            Assert.Contains("NEW", screens[0]);
+            Assert.Contains("Received as a currency bonus", screens[1]);
+            Assert.NotEqual(0L, (long)JsonNode.Parse(File.ReadAllText(gifts))["gifts"][0]["readAt"]);
+        }
+
+        [Fact]
+        public void ASettingChangedOnOneDeviceIsAppliedOnAFreshOne()
+        {
+            var first = Player.NewDataFolder();
+            // Welcome › Settings › Preferences: Controller Aim up three steps; the tutorial closes the menu, the change goes up.
+            Play(MenuTests.SignUp + Down(2) + "key enter\nwait 10\n" + Down(6) + "key enter\nwait 10\n" + Down(4)
+                + "key right\nwait 3\nkey right\nwait 3\nkey right\nwait 3\nkey esc\nwait 5\nkey esc\nwait 5\n"
+                + "key up\nwait 3\nkey up\nwait 3\nkey enter\nwait 20\nsleep 7\n", first);
+            var fresh = Player.NewDataFolder();
+            CopyFolder(Path.Combine(first, "backend"), Path.Combine(fresh, "backend"));
+            var run = Play("wait 20\n" + LogIn + Down(2) + "key enter\nwait 10\n" + Down(6) + "key enter\nwait 10\n" + Down(4) + "screen\n", fresh);
+            Assert.Contains("> Controller Aim   1.30", run.Screen);
+        }
+
+        [Fact]
+        public void TheUpdateCardShowsTheFeedsReleaseAndNoneWithoutOne()
+        {
+            var data = Player.NewDataFolder();
+            var run = Play(MenuTests.SignUp + SkipTutorial + "wait 20\nscreen\n" + Down(6) + "key enter\nwait 10\nscreen\n", data);
+            Assert.DoesNotContain(" out!", run.Screen);
+            Assert.DoesNotContain("Update ready", run.Screen);
+            File.WriteAllText(Path.Combine(data, "backend", "releases.json"), "{\"release\":{\"id\":\"r-1-2\",\"version\":\"1.2.0\","
+                + "\"notes\":\"Faster embers and a new court.\",\"published_at\":\"2026-12-01T00:00:00Z\",\"verified\":true}}");
+            run = Play("wait 60\nscreen\nkey esc\nwait 5\n" + Down(6) + "key enter\nwait 10\n" + Down(1) + "screen\n", data);
+            var screens = Screens(run);
+            Assert.Contains("Torrinex 1.2.0 out!", screens[0]);
+            Assert.Contains("Faster embers and a new court.", screens[0]);
+            Assert.Contains("> Update ready", screens[1]);
+            Assert.Contains("Version 1.2.0 is out. See what's new.", screens[1]);
+        }
+
+        [Fact]
+        public void TheTutorialsEventsReachTheAnalyticsStandIn()
+        {
+            var data = Player.NewDataFolder();
+            Play(MenuTests.SignUp + "key enter\nwait 100\n", data);
+            var id = Path.GetFileNameWithoutExtension(Directory.GetFiles(Path.Combine(data, "backend", "accounts")).Single());
+            var events = File.ReadAllLines(Path.Combine(data, "posthog", "events.jsonl")).Select(line => JsonNode.Parse(line)).ToList();
+            foreach (var name in new[] { "tutorial_start", "tutorial_step_start", "tutorial_exit" })
+                Assert.Contains(events, e => (string)e["event"] == name && (string)e["distinct_id"] == "playfab:" + id);
+        }
+
+        [Fact]
+        public void OnlyAnAccountTheBackendMarksAdminOpensTheAdminPagesAndTheirChangesHold()
+        {
+            var data = Player.NewDataFolder();
+            var account = SignedUp(data);
+            var settings = "wait 30\n" + Down(6) + "key enter\nwait 10\n" + Down(8) + "screen\n";
+            Assert.DoesNotContain("Admins", Play(settings, data).Screen);
+            var json = JsonNode.Parse(File.ReadAllText(account));
+            json["readOnlyData"]["gameRole"] = new JsonObject { ["value"] = "admin", ["lastUpdated"] = DateTime.UtcNow, ["permission"] = "Private" };
+            File.WriteAllText(account, json.ToJsonString());
+            // Settings › Admins › Internet-Relayed Duels: one step right.
+            var run = Play(settings + "key enter\nwait 10\nscreen\n" + Down(9) + "key right\nwait 5\nscreen\n", data);
+            var screens = Screens(run);
+            Assert.Contains("> Admins", screens[0]);
+            Assert.Contains("Convocations", screens[1]);
+            Assert.Contains("Always", screens[2]);
+            Assert.Contains("\"Torrinex.Online.BeaconDuel.v1\": 2", File.ReadAllText(Path.Combine(data, "prefs.json")));
+        }
+
+        static void CopyFolder(string from, string to)
+        {
+            foreach (var dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
+                Directory.CreateDirectory(dir.Replace(from, to));
+            Directory.CreateDirectory(to);
+            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+                File.Copy(file, file.Replace(from, to));
+        }
+    }
+}
