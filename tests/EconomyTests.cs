@@ -160,6 +160,36 @@ namespace Torrinex.Tests
             Assert.Contains("\"Torrinex.Online.BeaconDuel.v1\": 2", File.ReadAllText(Path.Combine(data, "prefs.json")));
         }
 
+        [Fact]
+        public void TheCareerPageShowsTheServersCareer()
+        {
+            var data = Player.NewDataFolder();
+            var account = SignedUp(data);
+            // What the server writes after matches: 900 XP is level 3 (250 + 400 to reach it), 250 of 550 toward level 4.
+            var career = "{\"version\":2,\"xp\":900,\"matches\":3,\"wins\":2,\"losses\":1,\"totals\":{\"goals\":7}}";
+            var json = JsonNode.Parse(File.ReadAllText(account));
+            json["readOnlyData"]["syrinor.career.v2"] = new JsonObject { ["value"] = career, ["lastUpdated"] = DateTime.UtcNow, ["permission"] = "Private" };
+            File.WriteAllText(account, json.ToJsonString());
+            // Settings › Results & Gifts.
+            var run = Play("wait 30\n" + Down(6) + "key enter\nwait 10\n" + Down(4) + "key enter\nwait 20\nscreen\n", data);
+            Assert.Contains("My Career", run.Screen);
+            Assert.Contains("Level 3 · 250 / 550 XP to level 4", run.Screen);
+            Assert.Contains("7 goals", run.Screen);
+        }
+
+        [Fact]
+        public void TimePlayedInTheYardsDuelIsCountedInThePlayersLedger()
+        {
+            var data = Player.NewDataFolder();
+            // Home › Training › Practice Yard › Bonus Round (as DuelTests), then a little flying.
+            Play(MenuTests.SignUp + SkipTutorial + "key down\nwait 2\nkey enter\nwait 10\nkey down\nwait 2\nkey enter\nwait 10\n"
+                + string.Concat(Enumerable.Repeat("key down\nwait 2\n", 10)) + "key enter\nsleep 20\nhold w 60\nsleep 8\n", data, 180);
+            var id = Path.GetFileNameWithoutExtension(Directory.GetFiles(Path.Combine(data, "backend", "accounts")).Single());
+            var ledger = JsonNode.Parse(File.ReadAllText(Path.Combine(data, "wizard-playtime-" + id + ".json")));
+            Assert.InRange((double)ledger["tutorial"], 5, 60);
+            Assert.Equal(0d, (double)ledger["ranked"]);
+        }
+
         static void CopyFolder(string from, string to)
         {
             foreach (var dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
