@@ -101,5 +101,14 @@ namespace Torrinex.Tests
             foreach (var view in new[] { "view-front.png", "view-three-quarter.png", "view-side.png", "view-back.png", "underside.png" })
                 Assert.True(new FileInfo(Path.Combine(output, view)).Length > 0, view);
         }
+
+        [Fact]
+        public void TheProtectionProbeRebuildsACastFromProtectedContentAndRejectsACorruptedByte()
+        {
+            var run = Player.Start("-batchmode --torrinex-protection-probe", "", Player.NewDataFolder());
+            Assert.False(run.TimedOut, run.Log);
+            Assert.Equal(0, run.ExitCode);
+            Assert.Contains("TorrinexContentProtectionProbe:PASS", run.Log);
+        }
     }
 }
