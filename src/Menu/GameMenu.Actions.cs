@@ -43,7 +43,7 @@ namespace Torrinex
         MenuPage RequestedPage => accountGateActive ? MenuPage.Home : Page;
 
         bool InlineAccountField(Row row) =>
-            AccountFieldRows && row.value != null && (row.title == "Email" || row.title == "Password" || row.title == "Skater Name");
+            AccountFieldRows && row.value != null && (row.title == "Email" || row.title == "Password" || row.title == "Wizard Name");
 
         void EditAccountEmail() => EditAccountText("Email", accountEmail, false, value =>
         {

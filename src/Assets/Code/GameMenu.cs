@@ -62,7 +62,7 @@ namespace Torrinex
                 Page == MenuPage.AccountCreate ? "Create Account" :
                 Page == MenuPage.AccountRecovery ? "Reset Password" :
                 Page == MenuPage.AccountEmail ? "Email" :
-                NameStep ? "New Skater" : "Account";
+                NameStep ? "New Wizard" : "Account";
             sub = accountNotice;
             if (string.IsNullOrEmpty(sub) && Page == MenuPage.Account &&
                 !account.SignedIn && !account.Busy)
@@ -95,8 +95,8 @@ namespace Torrinex
                 text.supportRichText = false;
                 text.rectTransform.sizeDelta = new Vector2(372, Mathf.Max(64, text.preferredHeight));
                 nextGap = text.rectTransform.sizeDelta.y + 20f;
-                Add("Done", "Return to Skater Profile", () => OpenAccountStep(MenuPage.Account));
-                Add("Banana Verification", "Confirm a public Play or Die email", () => Application.OpenURL(TestAccess.PlaytestSignupUrl));
+                Add("Done", "Return to your account", () => OpenAccountStep(MenuPage.Account));
+                Add("Playtest Sign-up", "Sign up to playtest Torrinex with this email", () => Application.OpenURL(TestAccess.PlaytestSignupUrl));
                 return;
             }
 
@@ -104,9 +104,9 @@ namespace Torrinex
             {
                 if (string.IsNullOrEmpty(sub) || sub.StartsWith("Use 3") || sub.StartsWith("Take a screenshot"))
                     sub = "Welcome. Choose an unused player name.";
-                AddRow(new Row { title = "Skater Name", description = "3-16 A-Z, 0-9, or _.", value = () => string.IsNullOrEmpty(accountName) ? "Not chosen" : accountName, action = EditNewPlayerName });
+                AddRow(new Row { title = "Wizard Name", description = "3-16 A-Z, 0-9, or _.", value = () => string.IsNullOrEmpty(accountName) ? "Not chosen" : accountName, action = EditNewPlayerName });
                 Add("Continue", "Check the name and finish your account", SubmitPlayerName);
-                Add("Refresh Stash", "Look for a bonus odd had saved before your account request", () => OpenAccountStep(MenuPage.Account), "", OddmentStore.Current.Busy);
+                Add("Refresh Oddments", "Look for oddments kept for you before you made your account", () => OpenAccountStep(MenuPage.Account), "", OddmentStore.Current.Busy);
                 return;
             }
 
@@ -116,9 +116,9 @@ namespace Torrinex
                     sub = PlayerIdentity.Valid(account.PublicName)
                         ? "Signed in as " + account.PublicName
                         : "Signed in. Choose a public player name.";
-                Add("Skater Name", PlayerIdentity.Valid(account.PublicName) ? account.PublicName : "Not chosen", EditPublicPlayerName, "", OnlineRoom.Active);
-                Add("Email", "Receipts and recovery. Open for Banana verification.", () => OpenAccountStep(MenuPage.AccountEmail));
-                Add("Refresh Stash", "Request an odd saved before account setup", () =>
+                Add("Wizard Name", PlayerIdentity.Valid(account.PublicName) ? account.PublicName : "Not chosen", EditPublicPlayerName, "", OnlineRoom.Active);
+                Add("Email", "Receipts and recovery. Open for playtest sign-up.", () => OpenAccountStep(MenuPage.AccountEmail));
+                Add("Refresh Oddments", "Fetch oddments kept for you before your account was made", () =>
                 {
                     (OddmentStore.Current as PlayFabShopInventory)?.RefreshAsync();
                     BuildPage();
@@ -131,7 +131,7 @@ namespace Torrinex
                 if (string.IsNullOrEmpty(sub))
                     sub = Page == MenuPage.AccountRecovery ? "Check your email for a reset link." : Page == MenuPage.AccountCreate ? "Choose your frisbee identity." : "Welcome back.";
                 if (Page == MenuPage.AccountCreate)
-                    AddRow(new Row { title = "Skater Name", description = "Use 3-16 A-Z, 0-9, or _.", value = () => string.IsNullOrEmpty(accountName) ? "Not chosen" : accountName, action = EditNewPlayerName });
+                    AddRow(new Row { title = "Wizard Name", description = "Use 3-16 A-Z, 0-9, or _.", value = () => string.IsNullOrEmpty(accountName) ? "Not chosen" : accountName, action = EditNewPlayerName });
                 AddRow(new Row { title = "Email", description = "Receipts and account recovery only.", value = () => string.IsNullOrEmpty(accountEmail) ? "Not entered" : accountEmail, action = EditAccountEmail });
                 if (AccountForm)
                 {
@@ -160,7 +160,7 @@ namespace Torrinex
             }
         }
 
-        private void EditNewPlayerName() => EditAccountText("Skater Name", accountName, false, value =>
+        private void EditNewPlayerName() => EditAccountText("Wizard Name", accountName, false, value =>
         {
             accountName = value.Trim();
             accountNotice = "";
@@ -184,7 +184,7 @@ namespace Torrinex
         private void EditPublicPlayerName()
         {
             if (!PlayFabAccount.Instance.SignedIn) return;
-            EditAccountText("Skater Name", PlayerIdentity.Current, false, value =>
+            EditAccountText("Wizard Name", PlayerIdentity.Current, false, value =>
             {
                 value = value.Trim();
                 if (!PlayerIdentity.Valid(value))
@@ -273,7 +273,7 @@ namespace Torrinex
             row.label.rectTransform.anchoredPosition = new Vector2(22, 0);
             row.shown.gameObject.SetActive(false);
             bool password = row.title == "Password";
-            bool name = row.title == "Skater Name";
+            bool name = row.title == "Wizard Name";
             var input = CredentialInput(rect, password ? "Type password" : name ? "Type player name" : "Type email", 28, password ? accountPassword : name ? accountName : accountEmail, password, value =>
             {
                 if (password) accountPassword = value;
