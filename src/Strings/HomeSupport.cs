@@ -148,7 +148,7 @@ namespace Torrinex
         public const string DisplayNamesPrivacyDetail = "whether other players see your name";
         public const string PartyInvitesTitle = "Party Invites";
         public const string PartyInvitesDetail = "who can invite you to a party";
-        public const string LeadAudienceDetail = "who can follow your party";
+        public const string LeadAudienceDetail = "who can see you on the leaderboards";
         public const string BlockedPlayersTitle = "Blocked Players";
         public const string BlockedPlayersDetail = "players you have blocked";
         public const string AllowlistsTitle = "Allowlists";
