@@ -263,7 +263,7 @@ namespace Torrinex
         public const string MainGoalCommaEasy = " · easy ";
         public const string ComaRegular = ", regular ";
         public const string ComaHard = ", hard ";
-        public const string Golden = ", golden";
+        public const string Golden = ", golden goal";
         public const string GoldenStay = " (done)";
         public const string ForCraftingAndTrial = ".";
         public const string Memory = "Court";
