@@ -20,19 +20,22 @@ namespace Torrinex.Tests
         }
 
         [Fact]
-        public void HomeAndSettingsReadWithNoRawNames()
+        public void HomeSettingsAndItsPagesReadWithNoRawNames()
         {
+            string Down(int n) => string.Concat(System.Linq.Enumerable.Repeat("key down\nwait 2\n", n));
             var run = Player.Start("", MenuTests.SignUp + "key down\nwait 2\nkey enter\nwait 20\nscreen\n"
-                + "key down\nwait 2\nkey down\nwait 2\nkey down\nwait 2\nkey down\nwait 2\nkey down\nwait 2\nkey down\nwait 2\n"
-                + "key enter\nwait 8\nscreen\nkey down\nwait 2\nkey enter\nwait 8\nscreen\nkey esc\nwait 8\nkey down\nwait 2\n"
-                + "key enter\nwait 8\nscreen\nquit\n");
+                + Down(6) + "key enter\nwait 8\nscreen\n"                        // Settings
+                + Down(3) + "key enter\nwait 8\nscreen\n" + Down(7) + "screen\n" // Camera, its orbit and chase rows
+                + "key esc\nwait 8\nkey up\nwait 2\nkey enter\nwait 8\nscreen\nquit\n"); // Controls
             Assert.False(run.TimedOut, run.Log);
             Assert.Equal(0, run.ExitCode);
             var screens = Screens(run);
-            Assert.Equal(4, screens.Length);
+            Assert.Equal(5, screens.Length);
             Assert.Contains("> Play", screens[0]);
-            Assert.Contains("Settings", screens[1]);
             Assert.Contains("Check for updates", screens[1]);
+            Assert.Contains("How far behind your wizard the camera sits.", screens[2]);
+            Assert.Contains("> Distance   6.0 m", screens[3]);
+            Assert.Contains("Bind Buttons", screens[4]);
             foreach (var screen in screens) ReadsAsTheGame(screen);
         }
 
