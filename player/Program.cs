@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using UnityEngine;
@@ -55,6 +56,7 @@ namespace TorrinexPlayer
         readonly BlockingCollection<string> lines = new BlockingCollection<string>();
         int waitFrames;
         double waitUntil;
+        string findText; int findTries; // "find": the row being looked for, and how many rows were passed
         readonly VirtualDevices devices = new VirtualDevices();
 
         public void Start()
@@ -74,11 +76,23 @@ namespace TorrinexPlayer
             devices.BeforeFrame();
             if (waitFrames > 0) { waitFrames--; return; }
             if (waitUntil > Time.realtimeSinceStartupAsDouble) return;
+            if (findText != null && !devices.Busy && Find()) return;
             while (!devices.Busy && lines.TryTake(out var line))
                 if (Run(line.Trim())) break;
         }
 
         public void AfterFrame() => devices.AfterFrame();
+
+        /// <summary>One step of "find": true while it still moves the selection (the next commands wait).</summary>
+        bool Find()
+        {
+            var screen = ScreenPrint.Capture().Split('\n');
+            if (screen.Any(l => l.StartsWith("> " + findText, StringComparison.Ordinal) || l.Contains("   > " + findText, StringComparison.Ordinal))) { findText = null; return false; }
+            if (++findTries > 80) { Console.Error.WriteLine("[player] find: no row '" + findText + "'"); findText = null; return false; }
+            devices.Key("down", 1);
+            waitFrames = 2;
+            return true;
+        }
 
         /// <summary>Runs one command; true when the command takes frames (the rest waits for them).</summary>
         bool Run(string line)
@@ -102,6 +116,7 @@ namespace TorrinexPlayer
                     case "pad": devices.Pad(words[0], Frames(1, 1), words.Length > 2 && int.TryParse(words[2], out var pi) ? pi : 0); return true;
                     case "stick": devices.Stick(words[0], Parse(words[1]), Parse(words[2]), Frames(3, 10), words.Length > 4 && int.TryParse(words[4], out var si) ? si : 0); return true;
                     case "type": devices.Type(rest); return true;
+                    case "find": findTries = 0; findText = rest; return true;
                     default: Console.Error.WriteLine("[player] unknown command: " + line); return false;
                 }
             }
