@@ -49,7 +49,7 @@ namespace Torrinex
     public enum TrialKind { Distance, Ring, Hoop, Impact, Ward = Impact, Ascent, WizardHeight, ClimbRace, PlankJump }
 
     // 0 is the "no override" value of the prompt settings ("an override of 0 means Auto").
-    public enum PromptDevice { Generic, Auto = Generic, Keyboard, KeyboardMouse, Xbox, PlayStation3, PlayStation4, PlayStation5 }
+    public enum PromptDevice { Generic, Auto = Generic, Keyboard, KeyboardMouse = Keyboard, Xbox, PlayStation3, PlayStation4, PlayStation5 }
 
     public enum TrainingCourse { Basics, Advanced }
 

@@ -264,7 +264,7 @@ namespace Torrinex
                 groupLayout.childAlignment = TextAnchor.MiddleLeft;
                 groupLayout.childControlWidth = groupLayout.childControlHeight = true;
                 groupLayout.childForceExpandWidth = groupLayout.childForceExpandHeight = false;
-                foreach (string written in InputPresentation.Controls(match.Groups[1].Value, d))
+                foreach (string written in InputPresentation.Controls(match.Groups[1].Value.Trim(), d))
                 {
                     string stop = d == PromptDevice.Keyboard ? written : InputPresentation.PadControl(written);
                     GameObject glyphObject = new GameObject(InputPresentation.Name(stop, d), typeof(RectTransform), typeof(InputGlyph), typeof(LayoutElement));

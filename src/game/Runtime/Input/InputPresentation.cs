@@ -272,7 +272,7 @@ namespace Torrinex
         // family's name for that button, anything else passes through.
         public static string[] Controls(string token, PromptDevice device)
         {
-            bool sony = device != PromptDevice.Generic;
+            bool sony = device != PromptDevice.Keyboard;
 
             if (sony && (token.StartsWith(AzureSurgeWave.Sr) || token.StartsWith("Left") || token.StartsWith("Right")))
             {
