@@ -8,8 +8,8 @@ namespace Torrinex.Tests
     public class MenuPagesTests
     {
         const string SkipTutorial = "key down\nwait 2\nkey enter\nwait 20\n";
-        /// <summary>From Home with Play selected: Exit Game (the last of nine rows), then Confirm in the dialog.</summary>
-        static readonly string ExitGame = Keys("down", 8) + "key enter\nwait 5\nkey right\nwait 2\nkey enter\nwait 600\n";
+        /// <summary>From Home with Play selected: Exit Game (the last of ten rows), then Confirm in the dialog.</summary>
+        static readonly string ExitGame = Keys("down", 9) + "key enter\nwait 5\nkey right\nwait 2\nkey enter\nwait 600\n";
 
         static string Keys(string key, int times) => string.Concat(Enumerable.Repeat("key " + key + "\nwait 2\n", times));
         static string[] Screens(Run run) => run.Screen.Split("--- end ---");
@@ -39,8 +39,8 @@ namespace Torrinex.Tests
                 + "key down\nwait 2\nscreen\n"                              // 0: Training selected
                 + "pad south\nwait 10\nscreen\n"                            // 1: the Training page
                 + "pad east\nwait 10\nscreen\n"                             // 2: back on Home
-                + "pad down\nwait 2\n" + Keys("down", 5) + "key enter\nwait 10\nscreen\n" // 3: Credits
-                + "key esc\nwait 10\n" + Keys("up", 6) + "key enter\nwait 10\n"
+                + "pad down\nwait 2\n" + Keys("down", 6) + "key enter\nwait 10\nscreen\n" // 3: Credits
+                + "key esc\nwait 10\n" + Keys("up", 7) + "key enter\nwait 10\n"
                 + Keys("down", 3) + "key enter\nwait 10\nkey enter\nsleep 5\n" // Free Play, King's Yard
                 + "key esc\nwait 10\nscreen\n"                              // 4: Pause
                 + "key enter\nwait 10\nscreen\n"                            // 5: back in the match
@@ -103,6 +103,7 @@ namespace Torrinex.Tests
             Assert.Contains("Hidden", screens[1]);
             Assert.Matches(@"Input Overlay\s+On", screens[1]);
             Assert.Contains("Forward   I", screens[2]);
+            Assert.Contains("Sneak   Default   LS", screens[2]);   // the pad column names the bound button
             Assert.Contains("Follow response   0.40", screens[3]);
             Assert.Contains("Distance   6.8", screens[4]);
             Assert.Contains("Windowed", screens[5]);
