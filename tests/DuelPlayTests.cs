@@ -65,5 +65,64 @@ namespace Torrinex.Tests
             Assert.All(Scores(run), s => Assert.Equal((0, 0), s));
             Assert.True(Scores(run).Length == 2, run.Screen);
         }
+
+        [Fact]
+        public void TheFirstDuelOpensWithItsArrivalAndTheGuideCoachesAfterItsGoal()
+        {
+            var input = MenuTests.SignUp + "screen\nkey down\nwait 2\nkey enter\nwait 20\nscreen\n"   // Welcome, then skip to Home
+                + "key down\nwait 2\nkey enter\nwait 10\nkey down\nwait 2\nkey enter\nwait 10\n"      // Training, Practice Yard
+                + string.Concat(Enumerable.Repeat("key down\nwait 2\n", 10)) + "key enter\nsleep 4\nscreen\n" // Bonus Round
+                + string.Concat(Enumerable.Repeat("sleep 4\nscreen\n", 12))
+                + "key esc\nwait 10\nscreen\nquit\n";
+            var run = Player.Start("", input, seconds: 240);
+            Assert.False(run.TimedOut, run.Log);
+            Assert.DoesNotContain("Exception:", run.Log);
+            var screens = Screens(run);
+            Assert.Contains("Welcome to Torrinex", screens[0]);
+            Assert.Contains("Score your first goal against the Apprentice.", screens[1]);
+            Assert.Contains("The Duel", screens[2]);
+            Assert.Contains("First to score wins", screens[2]);
+            // The guide plays and scores; its card then tells the player how to answer.
+            var card = screens.FirstOrDefault(s => s.Contains("Catch the ember first"));
+            Assert.True(card != null, run.Screen);
+            Assert.Matches(@"0 - 1", card);
+            Assert.Contains("Repeat Duel", screens[screens.Length - 2]);
+        }
+
+        [Fact]
+        public void TheLearnedOpponentFlagStartsADuelAgainstTheModelForAnAdmin()
+        {
+            var data = Player.NewDataFolder();
+            var first = Player.Start("", MenuTests.SignUp + "key down\nwait 2\nkey enter\nwait 20\nquit\n", data);
+            Assert.Equal(0, first.ExitCode);
+            // The backend stand-in marks the account admin (the learned opponent is for admins only).
+            var file = System.IO.Directory.GetFiles(System.IO.Path.Combine(data, "backend", "accounts")).Single();
+            var account = System.Text.Json.Nodes.JsonNode.Parse(System.IO.File.ReadAllText(file));
+            account["readOnlyData"]["gameRole"] = new System.Text.Json.Nodes.JsonObject { ["value"] = "admin" };
+            System.IO.File.WriteAllText(file, account.ToJsonString());
+            var run = Player.Start("--learned-opponent", "wait 30\nsleep 15\nscreen\nquit\n", data, 180);
+            Assert.False(run.TimedOut, run.Log);
+            Assert.Contains("[Wizard] learned opponent foot match active: 193 observation inputs", run.Log);
+            Assert.DoesNotContain("learned opponent unavailable", run.Log);
+            Assert.DoesNotContain("inference aborted", run.Log);
+            Assert.Matches(@"\d+ - \d+\s+\d:\d\d", run.Screen);
+        }
+
+        [Fact]
+        public void TheGuidePageShowsTheStakesControls()
+        {
+            var input = MenuTests.SignUp + "key down\nwait 2\nkey enter\nwait 20\n"
+                + string.Concat(Enumerable.Repeat("key down\nwait 2\n", 6)) + "key enter\nwait 10\n"   // Settings
+                + "key down\nwait 2\nkey down\nwait 2\nkey enter\nwait 10\n"                          // Controls
+                + string.Concat(Enumerable.Repeat("key down\nwait 2\n", 6)) + "key enter\nwait 10\nscreen\n" // Controller Layout
+                + "key down\nwait 2\nkey down\nwait 2\nkey down\nwait 2\nscreen\nquit\n";
+            var run = Player.Start("", input);
+            Assert.False(run.TimedOut, run.Log);
+            var screens = Screens(run);
+            Assert.Contains("Controller Layout", screens[0]);
+            foreach (var rule in new[] { "Learn the Basics", "Moving", "The Ember", "Striking", "Scoring" })
+                Assert.Contains(rule, screens[0]);
+            Assert.Contains("> The Ember", screens[1]);
+        }
     }
 }

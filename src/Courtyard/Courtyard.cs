@@ -291,7 +291,18 @@ namespace Torrinex
             ApplySecondPlayer();
         }
 
-        void Update() => Progress.Tick(Time.deltaTime);
+        void Update()
+        {
+            Progress.Tick(Time.deltaTime);
+            // The learned opponent is for admins, whose role is confirmed after the world boots: once it is,
+            // a duel whose bot seat disagrees with the request is launched again (once a session).
+            if (!Networked && Trials.Duel && !learnedRelaunched && !LearnedOpponent.Matches(this, SecondPlayer))
+            {
+                learnedRelaunched = true;
+                GameSession.Launch(this, 30, LearnedOpponent.Requested ? ControlScheme.Freestyle : Ruleset.SchemeOf(tuning), SecondPlayer);
+            }
+        }
+        static bool learnedRelaunched;
 
         // The second seat follows the session: a sparring bot (or the learned one), a local gamepad
         // on a split screen, or a remote player whom the online room seats.

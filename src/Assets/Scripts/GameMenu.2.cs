@@ -156,7 +156,7 @@ namespace Torrinex
                 case MenuPage.DuelSetup:
                     heroTitle = "Local Duel";
                     if (duelLearned && !LearnedOpponent.Allowed) duelLearned = false;
-                    Choice("Opponent", "learned Torrinex" + (LearnedOpponent.Allowed ? " or local player" : "") + ". The duel then rides the Beacon.", DuelOpponentLabel, CycleDuelOpponent);
+                    Choice("Opponent", "a sparring bot" + (LearnedOpponent.Allowed ? ", the learned wizard" : "") + " or a second player on the second controller.", DuelOpponentLabel, CycleDuelOpponent);
                     if (duelOpponent == SecondPlayerMode.Bot && !duelLearned) Choice("Bot team size", "players per side in the selected ruleset.", DuelBotTeamsLabel, CycleDuelBotTeams);
                     if (duelOpponent == SecondPlayerMode.Bot && !duelLearned)
                     {

@@ -18,7 +18,7 @@ namespace Torrinex
             "f8d065399ddb441a40a49650e92561f1eb5791dc3c6c13ace35092ab7a38337f";
         public const string CameraResource = "LearnedOpponent/training-camera-settings";
         public const string CameraSha256 =
-            "8d2c333c8a93745f86921fc1a2a547337ff1947064f0612816ad83677c0e59e5";
+            "e1c5e671bd8b5d06c1387bf88ddac2c6f57d51e76365368160f7e5688767954d";
         public const string TuningResource = "LearnedOpponent/training-freestyle-payload";
         public const string TuningSha256 =
             "69e99f7f293fa8e4e939fb64f59d0de412eebd30d1e9c37c5bc0855a38195423";
