@@ -67,12 +67,12 @@ namespace Torrinex.Tests
         }
 
         [Fact]
-        public void TheFirstDuelOpensWithItsArrivalAndTheGuideCoachesAfterItsGoal()
+        public void TheFirstDuelOpensWithItsArrivalAndTheGuideLeavesTheGoalToThePlayer()
         {
             var input = MenuTests.SignUp + "screen\nkey down\nwait 2\nkey enter\nwait 20\nscreen\n"   // Welcome, then skip to Home
                 + "key down\nwait 2\nkey enter\nwait 10\nkey down\nwait 2\nkey enter\nwait 10\n"      // Training, Practice Yard
                 + string.Concat(Enumerable.Repeat("key down\nwait 2\n", 10)) + "key enter\nsleep 4\nscreen\n" // Bonus Round
-                + string.Concat(Enumerable.Repeat("sleep 4\nscreen\n", 12))
+                + string.Concat(Enumerable.Repeat("sleep 5\nscreen\n", 6))
                 + "key esc\nwait 10\nscreen\nquit\n";
             var run = Player.Start("", input, seconds: 240);
             Assert.False(run.TimedOut, run.Log);
@@ -82,10 +82,10 @@ namespace Torrinex.Tests
             Assert.Contains("Score your first goal against the Apprentice.", screens[1]);
             Assert.Contains("The Duel", screens[2]);
             Assert.Contains("First to score wins", screens[2]);
-            // The guide plays and scores; its card then tells the player how to answer.
-            var card = screens.FirstOrDefault(s => s.Contains("Catch the ember first"));
-            Assert.True(card != null, run.Screen);
-            Assert.Matches(@"0 - 1", card);
+            // The guide plays the ember but holds its shots: the first goal is the player's to score, and the clock runs.
+            var clocks = Regex.Matches(run.Screen, @"0 - 0\s+(\d+):(\d\d)").Select(m => int.Parse(m.Groups[1].Value) * 60 + int.Parse(m.Groups[2].Value)).ToList();
+            Assert.Equal(7, clocks.Count);
+            Assert.True(clocks[clocks.Count - 1] < clocks[0], run.Screen);
             Assert.Contains("Repeat Duel", screens[screens.Length - 2]);
         }
 

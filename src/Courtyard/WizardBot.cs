@@ -68,8 +68,9 @@ namespace Torrinex
                 // Carry toward the rival goal; throw once in range and facing it.
                 Vector3 to = goal - self;
                 float range = world.tuning.throwSpeed * style.ThrowSpeed * 0.9f;
-                moveTarget = goal;
-                sprint = to.magnitude > style.SprintDistance;
+                // A guide told not to score keeps the ember where it is instead of carrying it in.
+                moveTarget = ScoringAllowed ? goal : self;
+                sprint = ScoringAllowed && to.magnitude > style.SprintDistance;
                 if (ScoringAllowed && new Vector2(to.x, to.z).magnitude < range && !throwing)
                 {
                     throwing = true;

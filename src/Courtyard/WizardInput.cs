@@ -94,8 +94,8 @@ namespace Torrinex
             NetworkAim = aim;
         }
 
-        // A remote seat's frame (or a simulated one, from the learned opponent): its move is on
-        // the ground in world axes, and its press counters carry over as they are.
+        // A remote seat's frame: its move is on the ground in world axes, and its press counters
+        // carry over as they are.
         public void FeedNetwork(NetworkInputFrame frame, bool jumpPressed, bool pullStarted, bool live)
         {
             MoveInWorld = true;
@@ -127,8 +127,12 @@ namespace Torrinex
             NetworkElevation = frame.elevation;
         }
 
-        public void ApplySimulationInput(NetworkInputFrame frame, bool jumpPressed, bool pullStarted, bool live) =>
+        // The learned opponent's move is a stick in its own camera's frame (LearnedOpponent.CourtMove), not world axes.
+        public void ApplySimulationInput(NetworkInputFrame frame, bool jumpPressed, bool pullStarted, bool live)
+        {
             FeedNetwork(frame, jumpPressed, pullStarted, live);
+            MoveInWorld = false;
+        }
 
         uint seenJumps, seenShoves, seenRecalls;
 
