@@ -62,6 +62,27 @@ namespace Torrinex.Tests
         }
 
         [Fact]
+        public void ATrialsBestRunIsListedOnBestRunsAndPlaysBack()
+        {
+            var data = SignedIn();
+            var input = Training(4) + "key enter\nwait 5\nkey enter\nwait 60\n"          // Distance, Novice
+                + "stick right 0 1 20\nwait 5\npad rb 30\nsleep 6\n"                    // a passing cast: the results
+                + "key down\nwait 3\nkey down\nwait 3\nkey enter\nwait 60\n"             // Trial Chamber: again
+                + "key esc\nwait 10\nkey down\nwait 3\nkey down\nwait 3\nkey enter\nwait 10\n" // Pause -> Choose Another Trial
+                + string.Concat(Enumerable.Repeat("key down\nwait 3\n", 6)) + "key enter\nsleep 3\nscreen\n" // Personal Bests
+                + "key enter\nwait 20\nscreen\nquit\n";                                 // its run, played back
+            var run = Player.Start("", input, data, 180);
+            Assert.False(run.TimedOut, run.Log);
+            Assert.DoesNotContain("Exception:", run.Log);
+            Assert.Contains("replay recorded", run.Log);
+            Assert.Single(Directory.GetFiles(Path.Combine(data, "Replays"), "best.wizreplay", SearchOption.AllDirectories));
+            var screens = Screens(run);
+            Assert.Contains("Best Runs", screens[0]);
+            Assert.Contains("> Distance – Novice", screens[0]);
+            Assert.Contains("REPLAY", screens[1]);
+        }
+
+        [Fact]
         public void FreePlayStartsOnTheKingsYardAndIsLeftFromPause()
         {
             var input = Training(3) + "screen\nkey enter\nwait 60\nscreen\nhold w 30\nkey esc\nwait 5\n"
@@ -72,8 +93,10 @@ namespace Torrinex.Tests
             var screens = Screens(run);
             Assert.Contains("King's Yard", screens[0]);
             Assert.Contains("Infinite energy", screens[0]);
-            Assert.Contains("OPEN PRACTICE", screens[1]);
+            Assert.Contains("Dash", screens[1]);                  // the court's HUD, the menu closed
             Assert.Contains("Pause", screens[2]);
+            Assert.Contains("Arena", screens[2]);
+            Assert.Contains("Contact heat", screens[2]);          // free play's own options
             Assert.Contains("> Home", screens[2]);
             Assert.Contains("> Play", screens[3]);
         }

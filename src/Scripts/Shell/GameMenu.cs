@@ -331,7 +331,7 @@ namespace Torrinex {
                 : C.DateUnavailable;
         private void BuildTrialBestRuns(ref string title, ref string sub) {
             title = C.TrialBestRunsTitle;
-            var current = TrialVersion.Of(world);
+            var current = TrialRecordSet.Versions.versions.FirstOrDefault(v => v.Same(TrialVersion.Of(world))) ?? TrialVersion.Of(world);
             var runs = TrialRuns();
             var eligible = new List<(int id, TrialRunEntry entry)>();
             for (var trial = 0; trial < 24 && trial / 3 < DisciplineTitles.Length; ++trial) {
