@@ -69,7 +69,7 @@ namespace Torrinex.Tests
                 + "stick right 0 1 20\nwait 5\npad rb 30\nsleep 6\n"                    // a passing cast: the results
                 + "key down\nwait 3\nkey down\nwait 3\nkey enter\nwait 60\n"             // Trial Chamber: again
                 + "key esc\nwait 10\nkey down\nwait 3\nkey down\nwait 3\nkey enter\nwait 10\n" // Pause -> Choose Another Trial
-                + string.Concat(Enumerable.Repeat("key down\nwait 3\n", 6)) + "key enter\nsleep 3\nscreen\n" // Personal Bests
+                + string.Concat(Enumerable.Repeat("key down\nwait 3\n", 6)) + "key enter\nsleep 3\nkey esc\nwait 5\nkey enter\nwait 5\nscreen\n" // Personal Bests (again, once its runs are read)
                 + "key enter\nwait 20\nscreen\nquit\n";                                 // its run, played back
             var run = Player.Start("", input, data, 180);
             Assert.False(run.TimedOut, run.Log);
@@ -78,7 +78,7 @@ namespace Torrinex.Tests
             Assert.Single(Directory.GetFiles(Path.Combine(data, "Replays"), "best.wizreplay", SearchOption.AllDirectories));
             var screens = Screens(run);
             Assert.Contains("Best Runs", screens[0]);
-            Assert.Contains("> Distance – Novice", screens[0]);
+            Assert.Contains("> Distance — Novice", screens[0]);
             Assert.Contains("REPLAY", screens[1]);
         }
 
