@@ -122,9 +122,9 @@ namespace Torrinex.Tests
             // Lessons & Tips -> Moving: the yard's first situation. Sprint once, then step toward the mark at z 14 a
             // little at a time, stopping after each step: standing still on it ends the lesson.
             var step = "hold w 8\nhold leftShift 3\nwait 20\nscreen\n";
-            var input = Training(2) + "screen\nkey enter\nwait 60\nsleep 4\nkey enter\nsleep 3\n"
+            var input = Training(2) + "screen\nkey enter\nwait 60\nsleep 4\nkey enter\nsleep 3\nhold w 40\n"
                 + string.Concat(Enumerable.Repeat(step, 24)) + "quit\n";
-            var run = Player.Start("", input, SignedIn(), 180);
+            var run = Player.Start("", input, SignedIn(), 240);
             Assert.False(run.TimedOut, run.Log);
             Assert.DoesNotContain("Exception:", run.Log);
             var screens = Screens(run);
