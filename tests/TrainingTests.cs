@@ -83,24 +83,28 @@ namespace Torrinex.Tests
         }
 
         [Fact]
-        public void FreePlayStartsOnTheKingsYardAndIsLeftFromPause()
+        public void FreePlayStartsWithItsOptionsOnTheKingsYardAndIsLeftFromPause()
         {
-            var input = Training(3) + "screen\nkey enter\nwait 60\nscreen\nhold w 30\nkey esc\nwait 5\n"
+            var data = SignedIn();
+            var input = Training(3) + "screen\n" + string.Concat(Enumerable.Repeat("key down\nwait 3\n", 6))
+                + "key right\nwait 5\n" + string.Concat(Enumerable.Repeat("key up\nwait 3\n", 6))  // Infinite energy: On
+                + "key enter\nwait 60\nscreen\nhold w 30\nkey esc\nwait 5\n"                  // King's Yard
                 + string.Concat(Enumerable.Repeat("key down\nwait 3\n", 5)) + "screen\nkey enter\nwait 30\nscreen\nquit\n";
-            var run = Player.Start("", input, SignedIn(), 150);
+            var run = Player.Start("", input, data, 150);
             Assert.False(run.TimedOut, run.Log);
             Assert.DoesNotContain("Exception:", run.Log);
             var screens = Screens(run);
             Assert.Contains("King's Yard", screens[0]);
-            Assert.Contains("Infinite energy", screens[0]);
             Assert.Contains("Dash", screens[1]);                  // the court's HUD, the menu closed
             Assert.Contains("Pause", screens[2]);
             Assert.Contains("Arena", screens[2]);
-            Assert.Contains("Contact heat", screens[2]);          // free play's own options
+            Assert.Contains("Infinite energy\n  On", screens[2]);  // free play's own options, as chosen
             Assert.Contains("> Home", screens[2]);
             Assert.Contains("> Play", screens[3]);
+            Assert.Matches("\"Syrinor.FreePlay.InfiniteEnergy.v1\": 1", File.ReadAllText(Path.Combine(data, "prefs.json")));
         }
-            [Fact]
+
+        [Fact]
         public void ThePracticeYardStartsItsFirstSituationAndIsLeftFromPause()
         {
             var input = Training(1) + "screen\nkey enter\nwait 60\nsleep 3\nscreen\nkey esc\nwait 10\n"   // Start Practice
