@@ -62,22 +62,49 @@ namespace Torrinex.Tests
         }
 
         [Fact]
-        public void FreePlayStartsOnTheKingsYardAndIsLeftFromPause()
+        public void ATrialsBestRunIsListedOnBestRunsAndPlaysBack()
         {
-            var input = Training(3) + "screen\nkey enter\nwait 60\nscreen\nhold w 30\nkey esc\nwait 5\n"
+            var data = SignedIn();
+            var input = Training(4) + "key enter\nwait 5\nkey enter\nwait 60\n"          // Distance, Novice
+                + "stick right 0 1 20\nwait 5\npad rb 30\nsleep 6\n"                    // a passing cast: the results
+                + "key down\nwait 3\nkey down\nwait 3\nkey enter\nwait 60\n"             // Trial Chamber: again
+                + "key esc\nwait 10\nkey down\nwait 3\nkey down\nwait 3\nkey enter\nwait 10\n" // Pause -> Choose Another Trial
+                + string.Concat(Enumerable.Repeat("key down\nwait 3\n", 6)) + "key enter\nsleep 3\nkey esc\nwait 5\nkey enter\nwait 5\nscreen\n" // Personal Bests (again, once its runs are read)
+                + "key enter\nwait 20\nscreen\nquit\n";                                 // its run, played back
+            var run = Player.Start("", input, data, 180);
+            Assert.False(run.TimedOut, run.Log);
+            Assert.DoesNotContain("Exception:", run.Log);
+            Assert.Contains("replay recorded", run.Log);
+            Assert.Single(Directory.GetFiles(Path.Combine(data, "Replays"), "best.wizreplay", SearchOption.AllDirectories));
+            var screens = Screens(run);
+            Assert.Contains("Best Runs", screens[0]);
+            Assert.Contains("> Distance — Novice", screens[0]);
+            Assert.Contains("REPLAY", screens[1]);
+        }
+
+        [Fact]
+        public void FreePlayStartsWithItsOptionsOnTheKingsYardAndIsLeftFromPause()
+        {
+            var data = SignedIn();
+            var input = Training(3) + "screen\n" + string.Concat(Enumerable.Repeat("key down\nwait 3\n", 6))
+                + "key right\nwait 5\n" + string.Concat(Enumerable.Repeat("key up\nwait 3\n", 6))  // Infinite energy: On
+                + "key enter\nwait 60\nscreen\nhold w 30\nkey esc\nwait 5\n"                  // King's Yard
                 + string.Concat(Enumerable.Repeat("key down\nwait 3\n", 5)) + "screen\nkey enter\nwait 30\nscreen\nquit\n";
-            var run = Player.Start("", input, SignedIn(), 150);
+            var run = Player.Start("", input, data, 150);
             Assert.False(run.TimedOut, run.Log);
             Assert.DoesNotContain("Exception:", run.Log);
             var screens = Screens(run);
             Assert.Contains("King's Yard", screens[0]);
-            Assert.Contains("Infinite energy", screens[0]);
-            Assert.Contains("OPEN PRACTICE", screens[1]);
+            Assert.Contains("Dash", screens[1]);                  // the court's HUD, the menu closed
             Assert.Contains("Pause", screens[2]);
+            Assert.Contains("Arena", screens[2]);
+            Assert.Contains("Infinite energy\n  On", screens[2]);  // free play's own options, as chosen
             Assert.Contains("> Home", screens[2]);
             Assert.Contains("> Play", screens[3]);
+            Assert.Matches("\"Syrinor.FreePlay.InfiniteEnergy.v1\": 1", File.ReadAllText(Path.Combine(data, "prefs.json")));
         }
-            [Fact]
+
+        [Fact]
         public void ThePracticeYardStartsItsFirstSituationAndIsLeftFromPause()
         {
             var input = Training(1) + "screen\nkey enter\nwait 60\nsleep 3\nscreen\nkey esc\nwait 10\n"   // Start Practice
@@ -99,9 +126,9 @@ namespace Torrinex.Tests
             // Lessons & Tips -> Moving: the yard's first situation. Sprint once, then step toward the mark at z 14 a
             // little at a time, stopping after each step: standing still on it ends the lesson.
             var step = "hold w 8\nhold leftShift 3\nwait 20\nscreen\n";
-            var input = Training(2) + "screen\nkey enter\nwait 60\nsleep 4\nkey enter\nsleep 3\n"
+            var input = Training(2) + "screen\nkey enter\nwait 60\nsleep 4\nkey enter\nsleep 3\nhold w 40\n"
                 + string.Concat(Enumerable.Repeat(step, 24)) + "quit\n";
-            var run = Player.Start("", input, SignedIn(), 180);
+            var run = Player.Start("", input, SignedIn(), 240);
             Assert.False(run.TimedOut, run.Log);
             Assert.DoesNotContain("Exception:", run.Log);
             var screens = Screens(run);
