@@ -199,6 +199,26 @@ namespace Torrinex.Tests
             first.Exit();
         }
 
+        // C4: a third process watches a live quick match by its room code; the host admits it as a watcher.
+        [Fact]
+        public void AThirdProcessWatchesALiveMatchByItsCode()
+        {
+            var machine = new Machine();
+            var first = machine.Start("-batchmode -nographics -wiznetmatchmake -wiznethandoff", Merlin, 150, "sleep 100\nquit\n");
+            Assert.True(first.WaitFor(@"quick match found no room; creating one").Success, first.Log);
+            var second = machine.Start("-batchmode -nographics -wiznetmatchmake -wiznethandoff", Morgana, 150, "sleep 90\nquit\n");
+            var code = second.WaitFor(@"\[TorrinexNet\] joining ([A-Z0-9]{6})");
+            Assert.True(code.Success, second.Log);
+            Assert.True(second.WaitFor(@"host released kickoff").Success, second.Log);
+            var watcher = machine.Start("-batchmode -nographics -wiznetwatchcode " + code.Groups[1].Value + " -wiznethandoff", Vivian, 150, "sleep 40\nquit\n");
+            Assert.True(watcher.WaitFor(@"Match started - watcher").Success, watcher.Log);
+            Assert.True(first.WaitFor(@"\[Watch\] watcher ready: \d+, watchers: 1, phase: Playing").Success, first.Log);
+            Assert.Contains("[TorrinexNet] admission admitted watcher", first.Log);
+            watcher.Exit();
+            second.Exit();
+            first.Exit();
+        }
+
         // C5: a wizard who leaves a live match forfeits it: the other side wins, and the rated result says so.
         [Fact]
         public void LeavingALiveMatchForfeitsItToTheOtherSide()
