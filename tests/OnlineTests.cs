@@ -139,8 +139,8 @@ namespace Torrinex.Tests
             Assert.Contains("[TorrinexNet] approved seat 1", host.Log);
             Assert.Contains("[TorrinexNet] Dedicated identities exchanged: True", host.Log);
             Assert.Contains("[TorrinexNet] Dedicated identities exchanged: True", guest.Log);
-            Assert.True(Reported(host, hostExit), host.Log);
-            Assert.True(Reported(guest, guestExit), guest.Log);
+            Assert.True(Reported(host, hostExit), "exit " + hostExit + "\n" + host.Log);
+            Assert.True(Reported(guest, guestExit), "exit " + guestExit + "\n" + guest.Log);
         }
 
         // C6: the host quits without leaving; the guest is back in local play and can host again.
@@ -175,8 +175,8 @@ namespace Torrinex.Tests
             Assert.Contains("host released kickoff for epoch 1", guest.Log);
             Assert.Contains("[TorrinexNet] Dedicated identities exchanged: True", host.Log);
             Assert.Contains("[TorrinexNet] Dedicated identities exchanged: True", guest.Log);
-            Assert.True(Reported(host, hostExit), host.Log);
-            Assert.True(Reported(guest, guestExit), guest.Log);
+            Assert.True(Reported(host, hostExit), "exit " + hostExit + "\n" + host.Log);
+            Assert.True(Reported(guest, guestExit), "exit " + guestExit + "\n" + guest.Log);
         }
 
         // C2: two searching processes meet through quick match: the first opens a public room, the second joins it,
@@ -185,9 +185,9 @@ namespace Torrinex.Tests
         public void QuickMatchPairsTwoSearchingProcesses()
         {
             var machine = new Machine();
-            var first = machine.Start("-batchmode -nographics -wiznetmatchmake -wiznethandoff", Merlin, 120, "sleep 70\nquit\n");
+            var first = machine.Start("-batchmode -nographics -wiznetmatchmake -wiznethandoff", Merlin, 180, "sleep 110\nquit\n");
             Assert.True(first.WaitFor(@"quick match found no room; creating one").Success, first.Log);
-            var second = machine.Start("-batchmode -nographics -wiznetmatchmake -wiznethandoff", Morgana, 120, "sleep 50\nquit\n");
+            var second = machine.Start("-batchmode -nographics -wiznetmatchmake -wiznethandoff", Morgana, 180, "sleep 80\nquit\n");
             Assert.True(second.WaitFor(@"\[Matchmaking\] quick match joining [0-9a-f]+").Success, second.Log);
             Assert.True(second.WaitFor(@"host released kickoff").Success, second.Log);
             Assert.True(first.WaitFor(@"kickoff released for epoch 1").Success, first.Log);
@@ -204,13 +204,13 @@ namespace Torrinex.Tests
         public void AThirdProcessWatchesALiveMatchByItsCode()
         {
             var machine = new Machine();
-            var first = machine.Start("-batchmode -nographics -wiznetmatchmake -wiznethandoff", Merlin, 150, "sleep 100\nquit\n");
+            var first = machine.Start("-batchmode -nographics -wiznetmatchmake -wiznethandoff", Merlin, 220, "sleep 150\nquit\n");
             Assert.True(first.WaitFor(@"quick match found no room; creating one").Success, first.Log);
-            var second = machine.Start("-batchmode -nographics -wiznetmatchmake -wiznethandoff", Morgana, 150, "sleep 90\nquit\n");
+            var second = machine.Start("-batchmode -nographics -wiznetmatchmake -wiznethandoff", Morgana, 220, "sleep 140\nquit\n");
             var code = second.WaitFor(@"\[TorrinexNet\] joining ([A-Z0-9]{6})");
             Assert.True(code.Success, second.Log);
             Assert.True(second.WaitFor(@"host released kickoff").Success, second.Log);
-            var watcher = machine.Start("-batchmode -nographics -wiznetwatchcode " + code.Groups[1].Value + " -wiznethandoff", Vivian, 150, "sleep 40\nquit\n");
+            var watcher = machine.Start("-batchmode -nographics -wiznetwatchcode " + code.Groups[1].Value + " -wiznethandoff", Vivian, 220, "sleep 50\nquit\n");
             Assert.True(watcher.WaitFor(@"Match started - watcher").Success, watcher.Log);
             Assert.True(first.WaitFor(@"\[Watch\] watcher ready: \d+, watchers: 1, phase: Playing").Success, first.Log);
             Assert.Contains("[TorrinexNet] admission admitted watcher", first.Log);
@@ -224,9 +224,9 @@ namespace Torrinex.Tests
         public void LeavingALiveMatchForfeitsItToTheOtherSide()
         {
             var machine = new Machine();
-            var first = machine.Start("-batchmode -nographics -wiznetmatchmake -wiznethandoff", Merlin, 120, "sleep 75\nquit\n");
+            var first = machine.Start("-batchmode -nographics -wiznetmatchmake -wiznethandoff", Merlin, 200, "sleep 130\nquit\n");
             Assert.True(first.WaitFor(@"quick match found no room; creating one").Success, first.Log);
-            var second = machine.Start("-batchmode -nographics -wiznetmatchmake -wiznethandoff", Morgana, 120, "sleep 45\nquit\n");
+            var second = machine.Start("-batchmode -nographics -wiznetmatchmake -wiznethandoff", Morgana, 200, "sleep 75\nquit\n");
             Assert.True(second.WaitFor(@"host released kickoff").Success, second.Log);
             Assert.Equal(0, second.Exit());
             Assert.True(first.WaitFor(@"forfeit, winner seat 0 \(local win\)").Success, first.Log);

@@ -119,6 +119,16 @@ namespace Torrinex
         static PartyPreset takenPreset;
         static bool takenVersus;
 
+        /// <summary>The party lives beside the world from the start, with its notices (SocialNotice brings it).</summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        static void Boot()
+        {
+            if (Instance != null) return;
+            var social = new GameObject("Party");
+            DontDestroyOnLoad(social);
+            social.AddComponent<SocialNotice>();
+        }
+
         void Awake()
         {
             if (Instance != null && Instance != this) { Destroy(this); return; }

@@ -1,9 +1,12 @@
-// Stand-in for the ranked part of the game's own HTTP backend (RankedMatch.RequestJson: "<TORRINEX_BACKEND_URL>/ranked/…",
-// default http://127.0.0.1:8790): the rated-match service that identifies the player by the PlayFab ClientSessionTicket
-// in X-Authorization. It runs in-process: the first game process of this machine listens on <root>/ranked/ when the
+// Stand-in for the ranked and friends parts of the game's own HTTP backend (RankedMatch.RequestJson:
+// "<TORRINEX_BACKEND_URL>/ranked/…", CommunitySocial.Request: "<root>/API/Friends/…" and "<root>/community/search";
+// default root http://127.0.0.1:8790): services that identify the player by the PlayFab ClientSessionTicket in
+// X-Authorization. It runs in-process: the first game process of this machine listens on those routes when the
 // stand-ins load (a process that finds the address taken leaves it to the one listening; other routes of the same
 // root may be served by other listeners of the process). It keeps its state in the PlayFab stand-in's folder
-// (TORRINEX_BACKEND_DIR), under ranked/:
+// (TORRINEX_BACKEND_DIR): friends are the accounts' own friend lists (as PlayFab's GetFriendsList reads them),
+// open friend requests are social/requests.json, a player is online while it asked anything in the last 60 s;
+// the rated matches are under ranked/:
 //   matches/<matchId>.json   host, guest, status (open, settled, void), each side's report, the settled result
 //   players/<PlayFabId>.json rating, games, wins, losses, the rating history, a leaver's cool-down
 // Routes (POST, JSON):
@@ -14,6 +17,10 @@
 //   ranked/result  {matchId}: the caller's RankedResult once settled, else empty
 //   ranked/cancel  {matchId}: the match is void
 //   ranked/board   {mode}: the caller's standing and the top ten; ranked/history {mode}: the caller's last changes
+//   API/Friends/List     {status, observedAt, players: [{id, name, status friend|incoming|outgoing, online, heartbeat}]}
+//   API/Friends/Request  {name} or {id}: a request (or friends at once when the other asked first) {status sent|friend|unknown, id, name}
+//   API/Friends/Accept {id}, API/Friends/Remove {id}: answer a request; end a friendship or a request
+//   community/search     {query}: {status, players: [{id, name}]}, wizard names that start with the query
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,6 +47,8 @@ namespace PlayFab
             if (!root.StartsWith("http://127.", StringComparison.Ordinal) && !root.StartsWith("http://localhost", StringComparison.Ordinal)) return;
             listener = new HttpListener();
             listener.Prefixes.Add(root + "ranked/");
+            listener.Prefixes.Add(root + "API/Friends/");
+            listener.Prefixes.Add(root + "community/");
             try { listener.Start(); }
             catch (HttpListenerException) { listener = null; return; }
             Task.Run(Serve);
@@ -65,12 +74,13 @@ namespace PlayFab
                 string body;
                 using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
                 var account = LocalBackend.ByTicket(context.Request.Headers["X-Authorization"]);
-                var route = context.Request.Url.AbsolutePath.TrimEnd('/');
-                route = route.Substring(route.LastIndexOf('/') + 1);
+                var path = context.Request.Url.AbsolutePath.TrimEnd('/');
+                var route = path.Substring(path.LastIndexOf('/') + 1);
                 var request = string.IsNullOrWhiteSpace(body) ? new JObject() : JObject.Parse(body);
                 if (context.Request.HttpMethod != "POST") { status = 404; reply = "{\"error\":\"no such route\"}"; }
                 else if (account == null) { status = 401; reply = "{\"error\":\"unauthorized\"}"; }
-                else reply = LocalBackend.Locked(() => Route(route, account.PlayFabId, request, ref status));
+                else reply = LocalBackend.Locked(() => path.Contains("/ranked/") ? Route(route, account.PlayFabId, request, ref status)
+                    : Social(route, account, request, ref status));
             }
             catch (Exception e)
             {
@@ -160,6 +170,96 @@ namespace PlayFab
             status = 404;
             return "{\"error\":\"no such route\"}";
         }
+
+        static string Social(string route, BackendAccount me, JObject request, ref int status)
+        {
+            var seen = Seen();
+            seen[me.PlayFabId] = Now;
+            Save(SocialPath("seen"), seen);
+            var requests = Requests();
+            switch (route)
+            {
+                case "List":
+                {
+                    var players = new JArray();
+                    void Add(string id, string state)
+                    {
+                        long heartbeat = (long?)seen[id] ?? 0;
+                        players.Add(new JObject { ["id"] = id, ["name"] = LocalBackend.Load(id)?.DisplayName ?? "", ["status"] = state, ["online"] = Now - heartbeat < 60000, ["heartbeat"] = heartbeat });
+                    }
+                    foreach (var id in me.Friends) Add(id, "friend");
+                    foreach (var r in requests.Where(r => (string)r["to"] == me.PlayFabId)) Add((string)r["from"], "incoming");
+                    foreach (var r in requests.Where(r => (string)r["from"] == me.PlayFabId)) Add((string)r["to"], "outgoing");
+                    return new JObject { ["status"] = "ok", ["observedAt"] = Now, ["players"] = players }.ToString(Formatting.None);
+                }
+                case "Request":
+                {
+                    string name = (string)request["name"], wanted = (string)request["id"];
+                    var other = wanted != null ? LocalBackend.Load(wanted)
+                        : LocalBackend.All().FirstOrDefault(a => string.Equals(a.DisplayName, name, StringComparison.OrdinalIgnoreCase));
+                    if (other == null || other.PlayFabId == me.PlayFabId) return "{\"status\":\"unknown\"}";
+                    var reply = new JObject { ["id"] = other.PlayFabId, ["name"] = other.DisplayName ?? "" };
+                    if (me.Friends.Contains(other.PlayFabId)) reply["status"] = "friend";
+                    else if (requests.Any(r => (string)r["from"] == other.PlayFabId && (string)r["to"] == me.PlayFabId))
+                    {
+                        Befriend(me, other, requests);
+                        reply["status"] = "friend";
+                    }
+                    else
+                    {
+                        if (!requests.Any(r => (string)r["from"] == me.PlayFabId && (string)r["to"] == other.PlayFabId))
+                            requests.Add(new JObject { ["from"] = me.PlayFabId, ["to"] = other.PlayFabId, ["at"] = Now });
+                        reply["status"] = "sent";
+                    }
+                    Save(SocialPath("requests"), new JObject { ["requests"] = requests });
+                    return reply.ToString(Formatting.None);
+                }
+                case "Accept":
+                {
+                    var other = LocalBackend.Load((string)request["id"]);
+                    if (other == null || !requests.Any(r => (string)r["from"] == other.PlayFabId && (string)r["to"] == me.PlayFabId))
+                    { status = 404; return "{\"error\":\"no such request\"}"; }
+                    Befriend(me, other, requests);
+                    Save(SocialPath("requests"), new JObject { ["requests"] = requests });
+                    return "{\"status\":\"friend\"}";
+                }
+                case "Remove":
+                {
+                    string id = (string)request["id"];
+                    var other = LocalBackend.Load(id);
+                    me.Friends.Remove(id);
+                    LocalBackend.Save(me);
+                    if (other != null && other.Friends.Remove(me.PlayFabId)) LocalBackend.Save(other);
+                    foreach (var r in requests.Where(r => (string)r["from"] == id && (string)r["to"] == me.PlayFabId
+                        || (string)r["from"] == me.PlayFabId && (string)r["to"] == id).ToList()) r.Remove();
+                    Save(SocialPath("requests"), new JObject { ["requests"] = requests });
+                    return "{\"status\":\"ok\"}";
+                }
+                case "search":
+                {
+                    string query = ((string)request["query"] ?? "").Trim();
+                    var found = query.Length == 0 ? Enumerable.Empty<BackendAccount>() : LocalBackend.All()
+                        .Where(a => a.PlayFabId != me.PlayFabId && a.DisplayName != null && a.DisplayName.StartsWith(query, StringComparison.OrdinalIgnoreCase));
+                    return new JObject { ["status"] = "ok", ["players"] = new JArray(found.Take(20).Select(a => new JObject { ["id"] = a.PlayFabId, ["name"] = a.DisplayName })) }.ToString(Formatting.None);
+                }
+            }
+            status = 404;
+            return "{\"error\":\"no such route\"}";
+        }
+
+        static void Befriend(BackendAccount me, BackendAccount other, JArray requests)
+        {
+            if (!me.Friends.Contains(other.PlayFabId)) me.Friends.Add(other.PlayFabId);
+            if (!other.Friends.Contains(me.PlayFabId)) other.Friends.Add(me.PlayFabId);
+            LocalBackend.Save(me);
+            LocalBackend.Save(other);
+            foreach (var r in requests.Where(r => (string)r["from"] == other.PlayFabId && (string)r["to"] == me.PlayFabId
+                || (string)r["from"] == me.PlayFabId && (string)r["to"] == other.PlayFabId).ToList()) r.Remove();
+        }
+
+        static JObject Seen() => File.Exists(SocialPath("seen")) ? JObject.Parse(File.ReadAllText(SocialPath("seen"))) : new JObject();
+        static JArray Requests() => File.Exists(SocialPath("requests")) ? (JArray)JObject.Parse(File.ReadAllText(SocialPath("requests")))["requests"] : new JArray();
+        static string SocialPath(string name) => Path.Combine(LocalBackend.Dir, "social", name + ".json");
 
         // Both sides reported the same outcome, or a side forfeited: the match counts, ratings move.
         static void Settle(JObject match)
