@@ -68,6 +68,8 @@ namespace Torrinex
         readonly HashSet<string> invited = new HashSet<string>();
         readonly HashSet<string> muted = new HashSet<string>();
         readonly HashSet<string> online = new HashSet<string>();
+        // Friends lists the requests this player sent too; these are the ones the other side accepted.
+        readonly HashSet<string> confirmed = new HashSet<string>();
 
         public bool FriendsLoaded { get; private set; }
         public NoticeLog Notices { get; } = new NoticeLog();
@@ -154,7 +156,7 @@ namespace Torrinex
         public bool IsMember(string id) => Member(id) != null;
         public bool IsMember(Friend friend) => friend != null && IsMember(friend.id);
         public bool IsInvited(string id) => invited.Contains(id);
-        public bool IsConfirmed(string id) => Friends.Exists(f => f.id == id);
+        public bool IsConfirmed(string id) => confirmed.Contains(id);
         public bool IsOnline(string id) => online.Contains(id) || (Member(id)?.connected ?? false);
         public bool SameGameVersion(string id) => true;
         public bool Arriving(string id) => invited.Contains(id) && !IsMember(id);
@@ -194,11 +196,13 @@ namespace Torrinex
                 Friends.Clear();
                 Requests.Clear();
                 online.Clear();
+                confirmed.Clear();
                 foreach (var player in overview.players ?? Array.Empty<CommunitySocial.Player>())
                 {
                     if (player == null || string.IsNullOrEmpty(player.id)) continue;
                     if (player.status == "incoming") Requests.Add(new FriendRequest { id = player.id, name = player.name });
-                    else if (player.status == "friend") Friends.Add(new Friend { id = player.id, name = player.name });
+                    else if (player.status == "friend" || player.status == "outgoing") Friends.Add(new Friend { id = player.id, name = player.name });
+                    if (player.status == "friend") confirmed.Add(player.id);
                     if (player.online) online.Add(player.id);
                 }
                 FriendsLoaded = true;
@@ -229,6 +233,7 @@ namespace Torrinex
             {
                 await CommunitySocial.Request("/API/Friends/Remove", new CommunitySocial.Body { id = friend.id });
                 Friends.RemoveAll(f => f.id == friend.id);
+                confirmed.Remove(friend.id);
                 Revision++;
                 return null;
             }
@@ -278,7 +283,7 @@ namespace Torrinex
         static string Channel(string lobby) => "party/" + lobby;
         readonly Dictionary<string, string> lobbyIds = new Dictionary<string, string>();
         string declinedLobby;
-        float nextPoll;
+        float nextPoll, nextFriends;
         bool polling;
 
         async Task<string> LobbyOf(string arrangement)
@@ -303,6 +308,8 @@ namespace Torrinex
             TickRotation();
             if (polling || Time.unscaledTime < nextPoll || !PlayFabAccount.Instance.SignedIn) return;
             nextPoll = Time.unscaledTime + 2f;
+            // Friends' requests and who is online change on the others' side: read them every few seconds.
+            if (Time.unscaledTime >= nextFriends) { nextFriends = Time.unscaledTime + 6f; _ = RefreshFriends(); }
             _ = Poll();
         }
 
