@@ -219,6 +219,24 @@ namespace Torrinex.Tests
             first.Exit();
         }
 
+        // C3: a friend request by wizard name is accepted on the other side, then the leader's party invite arrives and is
+        // taken: the friend joins the party (the -wiznetfriend check, leader and friend).
+        [Fact]
+        public void AFriendRequestAndAPartyInviteGoThrough()
+        {
+            var machine = new Machine();
+            var leader = machine.Start("-batchmode -nographics -wiznetfriend -wiznetrole host -wiznetidentity Morgana -wiznethandoff", Merlin, 300);
+            var friend = machine.Start("-batchmode -nographics -wiznetfriend -wiznetrole friend -wiznetidentity Merlin -wiznethandoff", Morgana, 300);
+            Assert.True(friend.WaitFor(@"\[PartyCheck\] friend request received: True").Success, friend.Log);
+            Assert.True(leader.WaitFor(@"\[PartyCheck\] friend confirmed and online: True").Success, leader.Log);
+            Assert.True(friend.WaitFor(@"\[PartyCheck\] friendship mutual: True").Success, friend.Log);
+            Assert.True(friend.WaitFor(@"\[PartyCheck\] party invite received True").Success, friend.Log);
+            Assert.True(friend.WaitFor(@"\[PartyCheck\] friend joined as a member True").Success, friend.Log);
+            int friendExit = friend.Exit(), leaderExit = leader.Exit();
+            Assert.True(Reported(leader, leaderExit), "exit " + leaderExit + "\n" + leader.Log);
+            Assert.True(Reported(friend, friendExit), "exit " + friendExit + "\n" + friend.Log);
+        }
+
         // C5: a wizard who leaves a live match forfeits it: the other side wins, and the rated result says so.
         [Fact]
         public void LeavingALiveMatchForfeitsItToTheOtherSide()

@@ -96,7 +96,8 @@ namespace Torrinex
         public int ChatUnread { get; private set; }
         public string ChatNotice { get; private set; } = "";
         public int ChatWaitSeconds => Mathf.Max(0, Mathf.CeilToInt(chatAllowedAt - Time.unscaledTime));
-        public bool ChannelUp => InParty && OnlineRoom.Active && OnlineRoom.Instance.PartyRoom;
+        /// <summary>The party channel (this player's inbox) answered its last read.</summary>
+        public bool ChannelUp { get; private set; }
         public PartyRotation Rotation { get; private set; }
         public bool Wagered { get; private set; }
         /// <summary>The leader stakes the party's next match (or not).</summary>
@@ -145,7 +146,8 @@ namespace Torrinex
         // == Who is here ============================================================
 
         static string Me => PlayFabAccount.Instance.PlayerId ?? "";
-        public bool InParty => Members.Count > 1;
+        /// <summary>This player opened (by inviting) or joined a party.</summary>
+        public bool InParty => Members.Count > 0;
         public PartyMember Leader => Members.Find(m => m.IsLeader);
         public bool IsLeader => !InParty || Leader?.id == Me;
         public string LeaderName => Leader?.name ?? "";
@@ -320,6 +322,7 @@ namespace Torrinex
             try
             {
                 var inbox = await Read(Inbox(Me));
+                ChannelUp = true;
                 if (inbox.TryGetValue("invite", out string json) && JsonUtility.FromJson<PendingPartyInvite>(json) is PendingPartyInvite invite
                     && !string.IsNullOrEmpty(invite.lobbyId) && invite.lobbyId != LobbyId && invite.lobbyId != declinedLobby)
                 {
@@ -342,7 +345,7 @@ namespace Torrinex
                 }
                 if (!string.IsNullOrEmpty(LobbyId) && Members.Count > 0) ReadChannel(await Read(Channel(LobbyId)));
             }
-            catch (Exception error) { Debug.LogWarning("[Party] channel not read: " + error.GetType().Name); }
+            catch (Exception error) { ChannelUp = false; Debug.LogWarning("[Party] channel not read: " + error.GetType().Name); }
             finally { polling = false; }
         }
 
