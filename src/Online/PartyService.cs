@@ -68,6 +68,8 @@ namespace Torrinex
         readonly HashSet<string> invited = new HashSet<string>();
         readonly HashSet<string> muted = new HashSet<string>();
         readonly HashSet<string> online = new HashSet<string>();
+        // Friends lists the requests this player sent too; these are the ones the other side accepted.
+        readonly HashSet<string> confirmed = new HashSet<string>();
 
         public bool FriendsLoaded { get; private set; }
         public NoticeLog Notices { get; } = new NoticeLog();
@@ -94,7 +96,8 @@ namespace Torrinex
         public int ChatUnread { get; private set; }
         public string ChatNotice { get; private set; } = "";
         public int ChatWaitSeconds => Mathf.Max(0, Mathf.CeilToInt(chatAllowedAt - Time.unscaledTime));
-        public bool ChannelUp => InParty && OnlineRoom.Active && OnlineRoom.Instance.PartyRoom;
+        /// <summary>The party channel (this player's inbox) answered its last read.</summary>
+        public bool ChannelUp { get; private set; }
         public PartyRotation Rotation { get; private set; }
         public bool Wagered { get; private set; }
         /// <summary>The leader stakes the party's next match (or not).</summary>
@@ -119,6 +122,16 @@ namespace Torrinex
         static PartyPreset takenPreset;
         static bool takenVersus;
 
+        /// <summary>The party lives beside the world from the start, with its notices (SocialNotice brings it).</summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        static void Boot()
+        {
+            if (Instance != null) return;
+            var social = new GameObject("Party");
+            DontDestroyOnLoad(social);
+            social.AddComponent<SocialNotice>();
+        }
+
         void Awake()
         {
             if (Instance != null && Instance != this) { Destroy(this); return; }
@@ -133,7 +146,8 @@ namespace Torrinex
         // == Who is here ============================================================
 
         static string Me => PlayFabAccount.Instance.PlayerId ?? "";
-        public bool InParty => Members.Count > 1;
+        /// <summary>This player opened (by inviting) or joined a party.</summary>
+        public bool InParty => Members.Count > 0;
         public PartyMember Leader => Members.Find(m => m.IsLeader);
         public bool IsLeader => !InParty || Leader?.id == Me;
         public string LeaderName => Leader?.name ?? "";
@@ -144,7 +158,7 @@ namespace Torrinex
         public bool IsMember(string id) => Member(id) != null;
         public bool IsMember(Friend friend) => friend != null && IsMember(friend.id);
         public bool IsInvited(string id) => invited.Contains(id);
-        public bool IsConfirmed(string id) => Friends.Exists(f => f.id == id);
+        public bool IsConfirmed(string id) => confirmed.Contains(id);
         public bool IsOnline(string id) => online.Contains(id) || (Member(id)?.connected ?? false);
         public bool SameGameVersion(string id) => true;
         public bool Arriving(string id) => invited.Contains(id) && !IsMember(id);
@@ -184,11 +198,13 @@ namespace Torrinex
                 Friends.Clear();
                 Requests.Clear();
                 online.Clear();
+                confirmed.Clear();
                 foreach (var player in overview.players ?? Array.Empty<CommunitySocial.Player>())
                 {
                     if (player == null || string.IsNullOrEmpty(player.id)) continue;
                     if (player.status == "incoming") Requests.Add(new FriendRequest { id = player.id, name = player.name });
-                    else if (player.status == "friend") Friends.Add(new Friend { id = player.id, name = player.name });
+                    else if (player.status == "friend" || player.status == "outgoing") Friends.Add(new Friend { id = player.id, name = player.name });
+                    if (player.status == "friend") confirmed.Add(player.id);
                     if (player.online) online.Add(player.id);
                 }
                 FriendsLoaded = true;
@@ -219,6 +235,7 @@ namespace Torrinex
             {
                 await CommunitySocial.Request("/API/Friends/Remove", new CommunitySocial.Body { id = friend.id });
                 Friends.RemoveAll(f => f.id == friend.id);
+                confirmed.Remove(friend.id);
                 Revision++;
                 return null;
             }
@@ -268,7 +285,7 @@ namespace Torrinex
         static string Channel(string lobby) => "party/" + lobby;
         readonly Dictionary<string, string> lobbyIds = new Dictionary<string, string>();
         string declinedLobby;
-        float nextPoll;
+        float nextPoll, nextFriends;
         bool polling;
 
         async Task<string> LobbyOf(string arrangement)
@@ -293,6 +310,8 @@ namespace Torrinex
             TickRotation();
             if (polling || Time.unscaledTime < nextPoll || !PlayFabAccount.Instance.SignedIn) return;
             nextPoll = Time.unscaledTime + 2f;
+            // Friends' requests and who is online change on the others' side: read them every few seconds.
+            if (Time.unscaledTime >= nextFriends) { nextFriends = Time.unscaledTime + 6f; _ = RefreshFriends(); }
             _ = Poll();
         }
 
@@ -303,6 +322,7 @@ namespace Torrinex
             try
             {
                 var inbox = await Read(Inbox(Me));
+                ChannelUp = true;
                 if (inbox.TryGetValue("invite", out string json) && JsonUtility.FromJson<PendingPartyInvite>(json) is PendingPartyInvite invite
                     && !string.IsNullOrEmpty(invite.lobbyId) && invite.lobbyId != LobbyId && invite.lobbyId != declinedLobby)
                 {
@@ -325,7 +345,7 @@ namespace Torrinex
                 }
                 if (!string.IsNullOrEmpty(LobbyId) && Members.Count > 0) ReadChannel(await Read(Channel(LobbyId)));
             }
-            catch (Exception error) { Debug.LogWarning("[Party] channel not read: " + error.GetType().Name); }
+            catch (Exception error) { ChannelUp = false; Debug.LogWarning("[Party] channel not read: " + error.GetType().Name); }
             finally { polling = false; }
         }
 
