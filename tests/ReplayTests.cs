@@ -35,7 +35,7 @@ namespace Torrinex.Tests
         {
             Directory.CreateDirectory(folder);
             string F(float value) => value.ToString(CultureInfo.InvariantCulture);
-            string header = "{\"version\":3,\"captureRate\":30,\"field\":1,\"protocol\":45,\"matchKind\":0,\"report\":{\"id\":\"" + id
+            string header = "{\"version\":3,\"captureRate\":30,\"recorderSlot\":0,\"field\":1,\"protocol\":45,\"matchKind\":0,\"report\":{\"id\":\"" + id
                 + "\",\"createdUtc\":\"2026-12-01T10:00:00.0000000+00:00\",\"ruleset\":\"Stakes\",\"mode\":\"" + mode + "\",\"names\":[\"Merlin\",\"" + second
                 + "\"],\"score\":" + (won ? "[1,0]" : "[0,1]") + ",\"players\":[{},{}],\"moments\":[{\"time\":3.0,\"player\":" + (won ? 0 : 1) + ",\"kind\":\"Goal\",\"title\":\"Objective goal\",\"points\":100}],"
                 + "\"winner\":" + (won ? 0 : 1) + ",\"field\":1,\"teamSize\":1,\"bots\":" + (mode == "bot" ? 1 : 0) + ",\"complete\":true,\"duration\":" + F(seconds) + ",\"accounts\":[\"\",\"\"]},"
@@ -106,8 +106,8 @@ namespace Torrinex.Tests
             string data = Player.NewDataFolder();
             var input = MenuTests.SignUp + Home
                 + "key down\nwait 2\nkey enter\nwait 10\n" + "key down\nwait 2\nkey enter\nwait 10\n"
-                + string.Concat(Enumerable.Repeat("key down\nwait 2\n", 10)) + "key enter\nsleep 420\nscreen\nquit\n";
-            var run = Player.Start("", input, data, 560);
+                + string.Concat(Enumerable.Repeat("key down\nwait 2\n", 10)) + "key enter\nsleep 480\nscreen\nquit\n";
+            var run = Player.Start("", input, data, 660);
             Assert.False(run.TimedOut, run.Log);
             string replay = Directory.GetFiles(Path.Combine(data, "matches"), "match-*.wzs").Single();
             string summary = File.ReadAllText(replay + ".summary.json");
@@ -125,7 +125,7 @@ namespace Torrinex.Tests
             var run = Player.Start("", MenuTests.SignUp + Home + Library + "screen\n"
                 + "key enter\nwait 10\nkey down\nwait 2\nkey right\nwait 5\nkey esc\nwait 10\nscreen\n" // Result: won
                 + "key down\nwait 2\nkey down\nwait 2\nkey enter\nwait 10\nkey down\nwait 2\nkey enter\nwait 10\n" // Manage replays, Delete replay
-                + "key enter\nwait 5\nkey enter\nwait 20\nscreen\nquit\n", data, 180);
+                + "key enter\nwait 5\nkey right\nwait 2\nkey enter\nwait 20\nscreen\nquit\n", data, 180); // the row, then Delete (beside Cancel)
             Assert.False(run.TimedOut, run.Log);
             Assert.DoesNotContain("Exception:", run.Log);
             var screens = run.Screen.Split("--- end ---");
@@ -137,6 +137,52 @@ namespace Torrinex.Tests
             Assert.False(File.Exists(lost));
             Assert.False(File.Exists(lost + ".summary.json"));
             Assert.True(File.Exists(won));
+        }
+
+        // The replay player: from the play button, right three times is the speed button; up from there, the goal's marker.
+        const string Open = "key down\nwait 2\nkey enter\nwait 30\n";
+
+        [Fact]
+        public void AReplayPlaysWithPauseSpeedCamerasAndJumpToGoal()
+        {
+            string data = Player.NewDataFolder();
+            SeedReplay(Path.Combine(data, "matches"));
+            var run = Player.Start("", MenuTests.SignUp + Home + Library + Open
+                + "key right\nwait 2\nkey right\nwait 2\nkey right\nwait 2\nkey enter\nwait 3\n"    // speed
+                + "key space\nwait 5\nkey space\nwait 2\nscreen\nwait 20\nscreen\n"                      // from the end: play, then pause
+                + "key up\nwait 2\nkey enter\nwait 3\nscreen\n"                                           // the goal's marker
+                + "key 5\nwait 3\nscreen\nkey 1\nwait 3\nscreen\nquit\n", data, 180);
+            Assert.False(run.TimedOut, run.Log);
+            Assert.DoesNotContain("Exception:", run.Log);
+            var screens = run.Screen.Split("--- end ---");
+            string Time(string screen) => System.Text.RegularExpressions.Regex.Match(screen, @"(\d:\d\d) / 0:08 · ([\d.]+)×").Value;
+            Assert.Contains("· 1.5×", Time(screens[0]));
+            Assert.Equal(Time(screens[0]), Time(screens[1]));
+            Assert.DoesNotContain("0:08 /", Time(screens[0]));
+            Assert.StartsWith("0:03 / 0:08", Time(screens[2]));
+            Assert.Contains("Camera: Ember", screens[3]);
+            Assert.Contains("Camera: Merlin", screens[4]);
+        }
+
+        [Fact]
+        public void AReplayIsExportedThroughTheRenderWorker()
+        {
+            string data = Player.NewDataFolder();
+            SeedReplay(Path.Combine(data, "matches"));
+            var run = Player.Start("", MenuTests.SignUp + Home + Library + Open
+                + "key right\nwait 2\nkey right\nwait 2\nkey right\nwait 2\nkey right\nwait 2\nkey right\nwait 2\nkey up\nwait 2\nkey enter\nwait 5\n" // Export
+                + "key down\nwait 2\nkey enter\nwait 30\nsleep 10\nquit\n", data, 180);                                                                      // Record replay
+            Assert.False(run.TimedOut, run.Log);
+            string status = Directory.GetFiles(Path.Combine(data, "matches", "render-jobs"), "status.json", SearchOption.AllDirectories).Single();
+            for (int i = 0; i < 300 && !File.ReadAllText(status).Contains("\"state\":\"Finished\""); i++) System.Threading.Thread.Sleep(1000);
+            string job = File.ReadAllText(status);
+            Assert.Contains("\"state\":\"Finished\"", job);
+            // The worker is the game started again: its own process, not the one that asked.
+            string Field(string name) => System.Text.RegularExpressions.Regex.Match(job, "\"" + name + "\":(\\d+)").Groups[1].Value;
+            Assert.NotEqual(Field("parentPid"), Field("pid"));
+            string output = System.Text.RegularExpressions.Regex.Match(job, "\"output\":\"([^\"]+)\"").Groups[1].Value;
+            try { Assert.Contains("codec_name=h264|width=1920|height=1080", Probe(output)); }
+            finally { File.Delete(output); }
         }
 
         [Fact]

@@ -207,6 +207,7 @@ namespace Torrinex
                 var hint = button.gameObject.AddComponent<ReplayButtonHint>();
                 hint.Hint = highlight.Label + " · " + TimeLabel(highlight.time) + " · " + highlight.playerName;
                 hint.Show = (message) => replayHint.text = message;
+                collectorFocus.Add(button);
             }
             timelineArea.SetAsLastSibling();
 
@@ -219,7 +220,7 @@ namespace Torrinex
             restart.GetComponentInChildren<Text>().color = MatchMenuTheme.Muted;
             CollectorButton("Replay speed", "1×", 580f, 812f, 84f, () => matchViewer.Speed = matchViewer.Speed == 0.5f ? 1f : matchViewer.Speed == 1f ? 1.5f : matchViewer.Speed == 1.5f ? 2f : 0.5f, false);
             replayHint = Label(collectorPanel, "", 684f, 812f, 210f, 46f, 15, MatchMenuTheme.Muted);
-            replayCameraOpener = CollectorButton("Choose camera", "Choose camera", 912f, 812f, 220f, () => OpenReplayDrawer(replayCameraPanel, replayCameraOpener, "All wizards"), false);
+            replayCameraOpener = CollectorButton("Choose camera", "Choose camera", 912f, 812f, 220f, () => OpenReplayDrawer(replayCameraPanel, replayCameraOpener, ReplayName(0)), false);
             replayClipOpener = CollectorButton("Export replay", "Export", 1156f, 812f, 232f, () => OpenReplayDrawer(replayClipPanel, replayClipOpener, "Whole match"), true);
             RectTransform g = collectorPanel;
             replayClipPanel = Rect("Replay export drawer", g, 940f, 214f, 480f, 510f);
@@ -351,7 +352,7 @@ namespace Torrinex
                 button.interactable = button.transform.IsChildOf(drawer);
             }
             matchTimeline.interactable = false;
-            collectorFocus.Focus(drawer.GetComponentsInChildren<Button>().First(b => string.IsNullOrEmpty(first) || Label(b).Equals(first, StringComparison.OrdinalIgnoreCase)));
+            collectorFocus.Focus(drawer.GetComponentsInChildren<Button>().First(b => string.IsNullOrEmpty(first) || Label(b).IndexOf(first, StringComparison.OrdinalIgnoreCase) >= 0));
         }
 
         private void CloseReplayDrawer()

@@ -101,7 +101,7 @@ namespace Torrinex
             title = Torrinex.Runtime.Vocabulary.V("FILTER NG MGA LARO", "I-FILTER ANG MGA LARO");
             var all = ReplayEntries(out string oddness);
             int shown = Filtered(all, replayFilter).Count();
-            sub = (replayFilter.Active ? shown + " of " + all.Count + " matches match" : all.Count + " matches saved") + ". Nagbabago agad ang listahan.";
+            sub = (replayFilter.Active ? shown + " of " + all.Count + " matches match" : all.Count + " matches saved") + ". The list changes at once.";
             Choice(Torrinex.Runtime.Vocabulary.V("Sort by", "Pag-ayos ayon sa"), Torrinex.Runtime.Vocabulary.V("How the matches list is ordered", "Paano ayusin ang listahan ng mga laro"), () => ReplayFilter.Name(replayFilter.sort), step => replayFilter.sort = (ReplayFilter.Sort)Mathf.RoundToInt(Mathf.Repeat((int)replayFilter.sort + step, Enum.GetValues(typeof(ReplayFilter.Sort)).Length)));
             ChoiceList(Torrinex.Runtime.Vocabulary.V("Result", "Resulta"), Torrinex.Runtime.Vocabulary.V("For the replay viewer", "Para sa tagatingin ng tala"), Enum.GetValues(typeof(ReplayFilter.Result)).Cast<ReplayFilter.Result>().ToArray(),
                 () => replayFilter.result, (f, v) => f.result = v, ReplayFilter.Name);

@@ -26,7 +26,7 @@ namespace Torrinex
             var pad = Gamepad.current;
             if (replayPrompts != null) replayPrompts.text = "Save  •  Esc or B Back";
             if (replayControllerIcons != null)
-                replayControllerIcons.GetComponentInChildren<Text>().text =
+                replayControllerIcons.GetComponentInChildren<Text>(true).text =
                     "Controller " + InputPresentation.OverrideLabel;
             foreach ((Button button, string label, ReplayCameraMode mode) in replayCameraChoices)
                 button.GetComponentInChildren<Text>(true).text = label +
