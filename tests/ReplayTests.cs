@@ -149,7 +149,8 @@ namespace Torrinex.Tests
             SeedReplay(Path.Combine(data, "matches"));
             var run = Player.Start("", MenuTests.SignUp + Home + Library + Open
                 + "key right\nwait 2\nkey right\nwait 2\nkey right\nwait 2\nkey enter\nwait 3\n"    // speed
-                + "key space\nwait 5\nkey space\nwait 2\nscreen\nwait 20\nscreen\n"                      // from the end: play, then pause
+                + "key j\nwait 2\nkey j\nwait 2\nkey period\nwait 2\nscreen\nwait 20\nscreen\n"         // back to the start; a frame step pauses
+                + "key space\nsleep 3\nscreen\nkey period\nwait 2\n"                                             // play, pause
                 + "key up\nwait 2\nkey enter\nwait 3\nscreen\n"                                           // the goal's marker
                 + "key 5\nwait 3\nscreen\nkey 1\nwait 3\nscreen\nquit\n", data, 180);
             Assert.False(run.TimedOut, run.Log);
@@ -158,10 +159,10 @@ namespace Torrinex.Tests
             string Time(string screen) => System.Text.RegularExpressions.Regex.Match(screen, @"(\d:\d\d) / 0:08 · ([\d.]+)×").Value;
             Assert.Contains("· 1.5×", Time(screens[0]));
             Assert.Equal(Time(screens[0]), Time(screens[1]));
-            Assert.DoesNotContain("0:08 /", Time(screens[0]));
-            Assert.StartsWith("0:03 / 0:08", Time(screens[2]));
-            Assert.Contains("Camera: Ember", screens[3]);
-            Assert.Contains("Camera: Merlin", screens[4]);
+            Assert.NotEqual(Time(screens[1]), Time(screens[2]));
+            Assert.StartsWith("0:03 / 0:08", Time(screens[3]));
+            Assert.Contains("Camera: Ember", screens[4]);
+            Assert.Contains("Camera: Merlin", screens[5]);
         }
 
         [Fact]
@@ -202,7 +203,9 @@ namespace Torrinex.Tests
                 var upload = Player.Start("", MenuTests.SignUp + Home + "sleep 15\nquit\n", data, 150);
                 Assert.False(upload.TimedOut, upload.Log);
                 string account = Directory.GetFiles(Path.Combine(data, "backend", "accounts")).Select(Path.GetFileNameWithoutExtension).Single();
-                Assert.Equal(sha, host.Stored(account).Select(Path.GetFileNameWithoutExtension).Single());
+                var stored = host.Stored(account);
+                Assert.True(stored.Length == 1, upload.Log + File.ReadAllText(Path.Combine(data, "replay_upload.json")));
+                Assert.Equal(sha, Path.GetFileNameWithoutExtension(stored[0]));
                 File.Delete(replay);
                 File.Delete(replay + ".summary.json");
                 var restore = Player.Start("", "wait 30\n" + Library + RestoreKeys + "wait 30\nscreen\nquit\n", data, 150);

@@ -194,8 +194,8 @@ namespace Torrinex.StandIns
             {
                 using var document = JsonDocument.Parse(File.ReadAllText(file));
                 var root = document.RootElement;
-                if (root.TryGetProperty("SessionTickets", out var tickets) && tickets.EnumerateArray().Any(t => t.GetString() == ticket))
-                    return root.GetProperty("PlayFabId").GetString();
+                if (root.TryGetProperty("sessionTickets", out var tickets) && tickets.EnumerateArray().Any(t => t.GetString() == ticket))
+                    return root.GetProperty("playFabId").GetString();
             }
             return null;
         }

@@ -46,7 +46,8 @@ public static class ReplaySharing {
 
     public static HashSet<string> KnownHashes() {
         IReadOnlyList<ReplayUploadEntry> entries = Driver.Instance?.Uploader.Queue.Entries ?? Array.Empty<ReplayUploadEntry>();
-        return new HashSet<string>(entries.Select(e => e.sha256).Where(h => h.Length == 64));
+        // Only a copy still on this device is known: a replay whose file was removed is offered for restore.
+        return new HashSet<string>(entries.Where(e => File.Exists(Path.Combine(MatchArchive.Folder, e.file))).Select(e => e.sha256).Where(h => h.Length == 64));
     }
 
     public static void Saved(string path) { if (Allowed) Driver.Instance?.Uploader.Notice(path); }
