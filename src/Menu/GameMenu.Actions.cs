@@ -621,6 +621,7 @@ namespace Torrinex
         {
             shopSelection = index;
             SelectShopItem(index);
+            InspectShopSelection();
         }
 
         void MoveShopFocus(Button button) => ScrollShopToFocus(button);

@@ -144,7 +144,7 @@ namespace Torrinex
                 }
                 var click = card.gameObject.AddComponent<Button>();
                 click.targetGraphic = frame;
-                click.onClick.AddListener(() => SelectShopItem(shopCardIndices[click]));
+                click.onClick.AddListener(() => OpenShopCard(shopCardIndices[click]));
                 shopCardIndices[click] = slot;
                 shopFocus.Add(click);
             }

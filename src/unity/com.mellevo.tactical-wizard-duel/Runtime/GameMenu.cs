@@ -533,7 +533,7 @@ namespace Torrinex
                 int balance = paid ? store.Profile.paidBalance : store.Profile.balance;
                 bool allowed = !loading && !store.Busy && store.Error == null && unlocked && balance >= price;
                 return ShopBuyButton(box, paid ? "Buy with sparks" : "Buy with gold", "Buy", paid, price, x,
-                    shopActionsY, width, () => Buy(item), allowed, status, "Not enough balance.");
+                    shopActionsY, width, () => { shopCurrency = paid ? Copy.Shop.paidSpark : Copy.Shop.Spark; Buy(item); }, allowed, status, "Not enough balance.");
             }
             if (store.Owns(item.id))
             {
