@@ -190,6 +190,35 @@ namespace Torrinex.Tests
             Assert.Equal(0d, (double)ledger["ranked"]);
         }
 
+        [Fact]
+        public void AnOfferInTheRotationIsOpenedAndItsPurchaseIsRefusedUnpaid()
+        {
+            var data = Player.NewDataFolder();
+            var account = SignedUp(data);
+            // The store's catalog: one store row in its rotation window that sells the Brass Monocle for 300 sparks.
+            var rotatesAt = DateTimeOffset.UtcNow.AddHours(3).ToUnixTimeMilliseconds();
+            File.WriteAllText(Path.Combine(data, "backend", "catalog.json"), "[{\"Id\":\"store-rotation\",\"Type\":\"store\","
+                + "\"CreatorEntity\":{\"Type\":\"title\",\"Id\":\"A7D3\"},\"AlternateIds\":[{\"Type\":\"FriendlyId\",\"Value\":\"stores/rotation\"}],"
+                + "\"StartDate\":\"2026-01-01T00:00:00Z\",\"EndDate\":\"2099-01-01T00:00:00Z\",\"ItemReferences\":[{\"Id\":\"item-monocle\"}],"
+                + "\"DisplayProperties\":{\"rotation\":{\"rotatesAt\":" + rotatesAt + "}}},"
+                + "{\"Id\":\"item-monocle\",\"Type\":\"bundle\",\"CreatorEntity\":{\"Type\":\"title\",\"Id\":\"A7D3\"},"
+                + "\"AlternateIds\":[{\"Type\":\"FriendlyId\",\"Value\":\"items/oddment.monocle\"}],\"DisplayProperties\":{\"schema\":0,\"itemId\":\"oddment.monocle\"},"
+                + "\"PriceOptions\":{\"Prices\":[{\"Amounts\":[{\"ItemId\":\"sparks\",\"Amount\":300}]}]}}]");
+            var json = JsonNode.Parse(File.ReadAllText(account));
+            json["inventory"] = new JsonArray(new JsonObject { ["id"] = "sparks", ["amount"] = 500 });
+            File.WriteAllText(account, json.ToJsonString());
+            // Home › Collection, up to the Oddments tab; the first card, Buy, then Wear Now.
+            var run = Play("wait 30\n" + Down(4) + "key enter\nwait 20\nkey up\nwait 3\nkey left\nwait 3\nkey enter\nwait 30\nscreen\n"
+                + "key enter\nwait 20\nscreen\nkey down\nwait 3\nkey enter\nwait 20\nkey up\nwait 3\nkey enter\nwait 30\nscreen\n", data);
+            var screens = Screens(run);
+            Assert.Contains("> Brass Monocle", screens[0]);
+            Assert.Contains("2h 59m", screens[0]);
+            Assert.Contains("A lens on a brass chain, worn at the brim.", screens[1]);
+            Assert.Contains("Buy   300", screens[1]);
+            Assert.Contains("The purchase was not made. Your sparks are unchanged.", screens[2]);
+            Assert.Equal(500, (int)JsonNode.Parse(File.ReadAllText(account))["inventory"][0]["amount"]);
+        }
+
         static void CopyFolder(string from, string to)
         {
             foreach (var dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
