@@ -334,7 +334,7 @@ namespace Torrinex
         float lastPhaseSkip;
         RankedBoard leaderboard;
         string leaderboardError;
-        string leaderboardMode = "";
+        string leaderboardMode = Strings.CasualQueue;
         int leaderboardPage;
         int leaderboardRevision;
         GameObject leaderboardSurface;
