@@ -219,6 +219,31 @@ namespace Torrinex.Tests
             Assert.Equal(500, (int)JsonNode.Parse(File.ReadAllText(account))["inventory"][0]["amount"]);
         }
 
+        [Fact]
+        public void TheLeaderboardRatingHistoryAndGrimoireReadTheRankedBackend()
+        {
+            var data = Player.NewDataFolder();
+            var id = Path.GetFileNameWithoutExtension(SignedUp(data));
+            // What the ranked backend keeps after four rated wins (+16 each from 1000), and a rival ahead.
+            var players = Path.Combine(data, "backend", "ranked", "players");
+            Directory.CreateDirectory(players);
+            var at = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var history = string.Join(",", Enumerable.Range(1, 4).Select(i => "{\"matchId\":\"m" + i + "\",\"at\":" + (at - (5 - i) * 3600000L)
+                + ",\"version\":" + i + ",\"games\":" + i + ",\"placement\":3,\"before\":" + (984 + 16 * i) + ",\"after\":" + (1000 + 16 * i) + ",\"delta\":16,\"won\":true}"));
+            File.WriteAllText(Path.Combine(players, id + ".json"), "{\"id\":\"" + id + "\",\"rating\":1064,\"games\":4,\"wins\":4,\"losses\":0,\"leaverUntil\":0,\"history\":[" + history + "]}");
+            File.WriteAllText(Path.Combine(players, "AAAA000000000001.json"), "{\"id\":\"AAAA000000000001\",\"rating\":1120,\"games\":6,\"wins\":5,\"losses\":1,\"leaverUntil\":0,\"history\":[]}");
+            // Home › Grimoire (the leaderboard), its Grimoire row, back, then Rating History.
+            var run = Play("wait 30\n" + Down(3) + "key enter\nwait 20\nscreen\nkey up\nwait 3\nkey up\nwait 3\nkey enter\nwait 20\nscreen\n"
+                + "key esc\nwait 10\nkey down\nwait 3\nkey enter\nwait 20\nscreen\n", data);
+            var screens = Screens(run);
+            Assert.Contains("Casual results", screens[0]);
+            Assert.Contains("#2", screens[0]);
+            Assert.Contains("2. Merlin (you)", screens[0]);
+            Assert.Contains("Every sovereign who held the crown", screens[1]);
+            Assert.Contains("1,064 RATING (+16)", screens[2]);
+            Assert.Contains("1,048 RATING BECOMES RANKED", screens[2]);
+        }
+
         static void CopyFolder(string from, string to)
         {
             foreach (var dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
