@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -109,6 +110,67 @@ namespace Torrinex.Tests
             Assert.False(run.TimedOut, run.Log);
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("TorrinexContentProtectionProbe:PASS", run.Log);
+        }
+
+        /// <summary>Player.Start with the casting service pointed at the forge stand-in: the game's Resources copied with
+        /// the service enabled at that address (TORRINEX_RESOURCES) and TORRINEX_CASTING_URL naming it.</summary>
+        static Run StartWithForge(string input, string data)
+        {
+            var url = "http://127.0.0.1:" + new System.Random().Next(18800, 18999);
+            var resources = Path.Combine(data, "Resources");
+            foreach (var file in Directory.GetFiles(Path.Combine(System.AppContext.BaseDirectory, "Resources"), "*", SearchOption.AllDirectories))
+            {
+                var copy = Path.Combine(resources, Path.GetRelativePath(Path.Combine(System.AppContext.BaseDirectory, "Resources"), file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+                File.Copy(file, copy, true);
+            }
+            File.WriteAllText(Path.Combine(resources, "Cloud", "CollectibleService.json"), JsonSerializer.Serialize(new { enabled = true, url }));
+            var info = new ProcessStartInfo(Player.Executable, "")
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            };
+            info.Environment["TORRINEX_DATA"] = data;
+            info.Environment["TORRINEX_BACKEND_DIR"] = Path.Combine(data, "backend");
+            info.Environment["TORRINEX_SERVICES_DIR"] = Path.Combine(data, "services");
+            info.Environment["TORRINEX_POSTHOG_DIR"] = Path.Combine(data, "posthog");
+            info.Environment["TORRINEX_RESOURCES"] = resources;
+            info.Environment["TORRINEX_CASTING_URL"] = url;
+            using var process = Process.Start(info)!;
+            var stdout = process.StandardOutput.ReadToEndAsync();
+            var stderr = process.StandardError.ReadToEndAsync();
+            process.StandardInput.Write(input);
+            process.StandardInput.Close();
+            var run = new Run();
+            if (!process.WaitForExit(120_000)) { run.TimedOut = true; process.Kill(true); process.WaitForExit(); }
+            run.ExitCode = process.ExitCode;
+            run.Screen = stdout.Result;
+            run.Log = stderr.Result;
+            return run;
+        }
+
+        [Fact]
+        public void TheForgeCastsAPaidIncantationAndTheGameReceivesTheVerifiedRelic()
+        {
+            var data = Player.NewDataFolder();
+            var account = Path.GetFileNameWithoutExtension(NewAccount(data));
+            // An incantation already paid for at the forge, still forming.
+            var orders = Path.Combine(data, "backend", "casting", account);
+            Directory.CreateDirectory(orders);
+            File.WriteAllText(Path.Combine(orders, "jobs.json"), "[{\"id\":\"a1b2c3d4e5f60718\",\"requestId\":\"r-1\",\"blurb\":\"a tall golden hat with stars\",\"title\":\"A Tall Golden Hat\",\"status\":\"accepted\",\"created\":0,\"revealed\":false}]");
+
+            var run = StartWithForge("wait 90\nscreen\nquit\n", data);
+            Assert.False(run.TimedOut, run.Log);
+            Assert.Equal(0, run.ExitCode);
+            Assert.Contains("Your Syrinor is ready.", run.Screen);
+            Assert.Contains("Syrinoring · Casting Hall", run.Screen);
+            // The forge cast a mesh from the incantation; the game checked it against the manifest and keeps it protected.
+            Assert.Contains("ready_for_viewing", File.ReadAllText(Path.Combine(orders, "jobs.json")));
+            var color = JsonNode.Parse(File.ReadAllText(Path.Combine(orders, "a1b2c3d4e5f60718", "syrinor-mesh.json")))!["parts"]![0]!["color"]!.AsArray();
+            Assert.Equal(.85, color[0]!.GetValue<double>(), 2); // golden, as the incantation asked
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(data, "Syrinor", "a1b2c3d4e5f60718")));
+            var save = File.ReadAllText(Path.Combine(data, "syrinor-account-" + account + ".json"));
+            Assert.Contains("\"complete\"", save);
+            Assert.Contains("\"downloaded\"", save);
         }
     }
 }

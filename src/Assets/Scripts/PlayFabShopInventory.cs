@@ -143,10 +143,10 @@ namespace Torrinex
 
         public void ApplyCastingOwnership()
         {
-            Profile.owned.RemoveAll(id => Regex.IsMatch(id, @"^ofd\.syrinor\.v1\."));
+            Profile.owned.RemoveAll(id => id.StartsWith(GameTerms.SyrinorAssetPrefix));
             Profile.owned.AddRange(SyrinorCloud.Items.Select(i => i.id));
             Profile.equipped.RemoveAll(id =>
-                Regex.IsMatch(id, @"^ofd\.syrinor\.v1\.") && !Profile.owned.Contains(id));
+                id.StartsWith(GameTerms.SyrinorAssetPrefix) && !Profile.owned.Contains(id));
             Changed?.Invoke();
         }
 
