@@ -71,7 +71,7 @@ namespace Torrinex
                 CastText(!service.Connected ? L.CastingSignInBody : service.Unresolved ? L.CastingDeliveryLocalBody : draft?.status == SyrinorJob.ReadyForReveal && draft.stage != SyrinorJob.HardFail ? L.CastingDeliveredBody : L.CastingListeningBody, 350, 160, 23);
                 CastButton(L.CastingStartOver, L.CastingStartOver, 536, ReturnFromCasting, true);
                 if (service.Unresolved) CastButton(L.CastingRetry, L.CastingRetry, 604, () => { service.Recover(); BuildSyrinoring(); });
-                else CastButton(L.CastingCheckAgain, "CastingOpen", 604, () => { service.Refresh(costsAttempt:false); BuildSyrinoring(); });
+                else CastButton(L.CastingCheckAgain, L.CastingCheckAgain, 604, () => { service.Refresh(costsAttempt:false); BuildSyrinoring(); });
                 CastPreview(null, true);
                 castingHall?.BeginCasting();
             }
