@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -109,6 +110,85 @@ namespace Torrinex.Tests
             Assert.False(run.TimedOut, run.Log);
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("TorrinexContentProtectionProbe:PASS", run.Log);
+        }
+
+        /// <summary>Player.Start with the casting service pointed at the forge stand-in: the game's Resources copied with
+        /// the service enabled at that address (TORRINEX_RESOURCES) and TORRINEX_CASTING_URL naming it.</summary>
+        static Run StartWithForge(string input, string data)
+        {
+            var url = "http://127.0.0.1:" + new System.Random().Next(18800, 18999);
+            var resources = Path.Combine(data, "Resources");
+            foreach (var file in Directory.GetFiles(Path.Combine(System.AppContext.BaseDirectory, "Resources"), "*", SearchOption.AllDirectories))
+            {
+                var copy = Path.Combine(resources, Path.GetRelativePath(Path.Combine(System.AppContext.BaseDirectory, "Resources"), file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+                File.Copy(file, copy, true);
+            }
+            File.WriteAllText(Path.Combine(resources, "Cloud", "CollectibleService.json"), JsonSerializer.Serialize(new { enabled = true, url }));
+            var info = new ProcessStartInfo(Player.Executable, "")
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            };
+            info.Environment["TORRINEX_DATA"] = data;
+            info.Environment["TORRINEX_BACKEND_DIR"] = Path.Combine(data, "backend");
+            info.Environment["TORRINEX_SERVICES_DIR"] = Path.Combine(data, "services");
+            info.Environment["TORRINEX_POSTHOG_DIR"] = Path.Combine(data, "posthog");
+            info.Environment["TORRINEX_RESOURCES"] = resources;
+            info.Environment["TORRINEX_CASTING_URL"] = url;
+            using var process = Process.Start(info)!;
+            var stdout = process.StandardOutput.ReadToEndAsync();
+            var stderr = process.StandardError.ReadToEndAsync();
+            process.StandardInput.Write(input);
+            process.StandardInput.Close();
+            var run = new Run();
+            if (!process.WaitForExit(120_000)) { run.TimedOut = true; process.Kill(true); process.WaitForExit(); }
+            run.ExitCode = process.ExitCode;
+            run.Screen = stdout.Result;
+            run.Log = stderr.Result;
+            return run;
+        }
+
+        // Home -> Collection -> the Syrinoring tab; through the hall's four paintings; a walk that the hall's own walls
+        // guide (down the north path, against its left edge, then up to the book desk); the book opens with the pad's north.
+        const string WalkToTheBook = "wait 30\nkey down\nkey down\nkey down\nkey down\nwait 2\nkey enter\nwait 40\nkey tab\nwait 3\nkey tab\nwait 3\n"
+            + "key right\nwait 3\nkey right\nwait 3\nkey right\nwait 3\nkey enter\nwait 60\nkey enter\nwait 5\nkey enter\nwait 5\nkey enter\nwait 5\nkey enter\nwait 30\n"
+            + "hold s 250\nstick left 0 0.4 110\nhold a 60\nhold w 350\nwait 10\npad north\nwait 30\n";
+
+        [Fact]
+        public void TheCastingHallTakesAPaidIncantationAndTheForgeCastsTheRelicForIt()
+        {
+            var data = Player.NewDataFolder();
+            var file = NewAccount(data);
+            var account = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
+            account["inventory"] = new JsonArray(new JsonObject { ["id"] = "paid-sparks", ["amount"] = 500 });
+            File.WriteAllText(file, account.ToJsonString());
+
+            // Write on the page, Cast, confirm the price; close the dialog; the relic arrives; Wear it starts the reveal.
+            var run = StartWithForge(WalkToTheBook + "screen\nkey enter\nwait 5\ntype a tall golden hat with stars\nwait 3\n"
+                + "pad down\nwait 3\npad down\nwait 3\npad south\nwait 10\nscreen\npad right\nwait 3\npad south\nwait 60\npad east\nwait 30\nscreen\n"
+                + "sleep 5\nwait 100\nscreen\npad south\nwait 30\nscreen\nquit\n", data);
+            Assert.False(run.TimedOut, run.Log);
+            Assert.Equal(0, run.ExitCode);
+            var screens = run.Screen.Split("--- end ---");
+            Assert.Contains("Write Your Request", screens[0]);
+            Assert.Contains("Cast   150", screens[0]);
+            Assert.Contains("Pay for a Cast", screens[1]);
+            Assert.Contains("The hall is casting", screens[2]);
+            Assert.Contains("Your casting is ready", screens[3]);
+            Assert.Contains("Wear it", screens[3]);
+            Assert.Contains("Done", screens[4]);
+
+            // The forge took the price once and cast a golden hat from the incantation; the game checked it against the
+            // manifest and keeps it protected.
+            Assert.Contains("350", File.ReadAllText(file));
+            var orders = Path.Combine(data, "backend", "casting", Path.GetFileNameWithoutExtension(file));
+            var order = JsonNode.Parse(File.ReadAllText(Path.Combine(orders, "jobs.json")))!.AsArray().Single()!;
+            Assert.Equal("a tall golden hat with stars", order["blurb"]!.GetValue<string>());
+            Assert.Equal("ready_for_viewing", order["status"]!.GetValue<string>());
+            var id = order["id"]!.GetValue<string>();
+            var color = JsonNode.Parse(File.ReadAllText(Path.Combine(orders, id, "syrinor-mesh.json")))!["parts"]![0]!["color"]!.AsArray();
+            Assert.Equal(.85, color[0]!.GetValue<double>(), 2);
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(data, "Syrinor", id)));
         }
     }
 }
