@@ -23,6 +23,15 @@ namespace Torrinex.Tests
             return dir;
         }
 
+        static int FreePort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
         /// <summary>Runs the player with the arguments, typing the input lines, until it exits or the time runs out.</summary>
         public static Run Start(string arguments, string input = "", string data = null, int seconds = 120)
         {
@@ -36,6 +45,8 @@ namespace Torrinex.Tests
             info.Environment["TORRINEX_BACKEND_DIR"] = Path.Combine(data, "backend");
             info.Environment["TORRINEX_SERVICES_DIR"] = Path.Combine(data, "services");
             info.Environment["TORRINEX_POSTHOG_DIR"] = Path.Combine(data, "posthog");
+            // The game's own backend stand-in listens in the game's process: each run gets its own port unless a test set one.
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TORRINEX_BACKEND_URL"))) info.Environment["TORRINEX_BACKEND_URL"] = "http://127.0.0.1:" + FreePort();
             using var process = Process.Start(info);
             var stdout = process.StandardOutput.ReadToEndAsync();
             var stderr = process.StandardError.ReadToEndAsync();

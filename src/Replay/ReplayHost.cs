@@ -3,11 +3,11 @@ using System;
 namespace Torrinex
 {
     /// <summary>The replay host that upload and restore talk to. It is a setting, never the game's
-    /// real host: TORRINEX_REPLAY_URL when set, otherwise a host on this machine.</summary>
+    /// real host: TORRINEX_REPLAY_URL when set, otherwise the replay host under the game's backend (Server.BaseUrl).</summary>
     public static class ReplayHost
     {
         public const string Setting = "TORRINEX_REPLAY_URL";
-        public const string Default = "http://127.0.0.1:8790/";
+        public const string Route = "replay-host/";
 
         /// <summary>The base URL, always ending in "/", so a route is appended to it.</summary>
         public static string Url
@@ -15,7 +15,7 @@ namespace Torrinex
             get
             {
                 string url = Environment.GetEnvironmentVariable(Setting);
-                if (string.IsNullOrWhiteSpace(url)) url = Default;
+                if (string.IsNullOrWhiteSpace(url)) url = Server.BaseUrl.TrimEnd('/') + "/" + Route;
                 url = url.Trim();
                 return url.EndsWith("/", StringComparison.Ordinal) ? url : url + "/";
             }
