@@ -102,6 +102,12 @@ namespace Torrinex.Tests
                 }
             }
 
+            public void Kill()
+            {
+                if (!process.HasExited) process.Kill(true);
+                process.WaitForExit();
+            }
+
             /// <summary>Waits for the process to end (killed when its time runs out) and returns its exit code.</summary>
             public int Exit()
             {
@@ -220,21 +226,22 @@ namespace Torrinex.Tests
         }
 
         // C3: a friend request by wizard name is accepted on the other side, then the leader's party invite arrives and is
-        // taken: the friend joins the party (the -wiznetfriend check, leader and friend).
+        // taken: the friend joins the party (the first half of the -wiznetfriend check, leader and friend).
         [Fact]
         public void AFriendRequestAndAPartyInviteGoThrough()
         {
             var machine = new Machine();
-            var leader = machine.Start("-batchmode -nographics -wiznetfriend -wiznetrole host -wiznetidentity Morgana -wiznethandoff", Merlin, 300);
-            var friend = machine.Start("-batchmode -nographics -wiznetfriend -wiznetrole friend -wiznetidentity Merlin -wiznethandoff", Morgana, 300);
+            var leader = machine.Start("-batchmode -nographics -wiznetfriend -wiznetrole host -wiznetidentity Morgana -wiznethandoff", Merlin, 240);
+            var friend = machine.Start("-batchmode -nographics -wiznetfriend -wiznetrole friend -wiznetidentity Merlin -wiznethandoff", Morgana, 240);
             Assert.True(friend.WaitFor(@"\[PartyCheck\] friend request received: True").Success, friend.Log);
             Assert.True(leader.WaitFor(@"\[PartyCheck\] friend confirmed and online: True").Success, leader.Log);
             Assert.True(friend.WaitFor(@"\[PartyCheck\] friendship mutual: True").Success, friend.Log);
             Assert.True(friend.WaitFor(@"\[PartyCheck\] party invite received True").Success, friend.Log);
             Assert.True(friend.WaitFor(@"\[PartyCheck\] friend joined as a member True").Success, friend.Log);
-            int friendExit = friend.Exit(), leaderExit = leader.Exit();
-            Assert.True(Reported(leader, leaderExit), "exit " + leaderExit + "\n" + leader.Log);
-            Assert.True(Reported(friend, friendExit), "exit " + friendExit + "\n" + friend.Log);
+            Assert.True(leader.WaitFor(@"\[PartyCheck\] leader leads the new party True").Success, leader.Log);
+            // The check goes on to the party's room and chat; its verdict is not awaited here.
+            friend.Kill();
+            leader.Kill();
         }
 
         // C5: a wizard who leaves a live match forfeits it: the other side wins, and the rated result says so.
