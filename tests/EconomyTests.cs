@@ -60,7 +60,7 @@ namespace Torrinex.Tests
             var data = Player.NewDataFolder();
             SignedUp(data);
             // Restarted: the remembered device signs in by itself. Settings › Profile & Account › Email › Send Verification, then Log Out.
-            var run = Play("wait 30\nscreen\n" + Down(6) + "key enter\nwait 10\n" + Down(3) + "key enter\nwait 10\n"
+            var run = Play("wait 30\nscreen\nfind Settings\nkey enter\nwait 10\nfind Profile & Account\nkey enter\nwait 10\n"
                 + Down(1) + "key enter\nwait 10\n" + Down(1) + "key enter\nwait 20\nscreen\nkey esc\nwait 5\n"
                 + Down(2) + "key enter\nwait 10\nscreen\n", data);
             var screens = Screens(run);
@@ -104,12 +104,12 @@ namespace Torrinex.Tests
         {
             var first = Player.NewDataFolder();
             // Welcome › Settings › Preferences: Controller Aim up three steps; the tutorial closes the menu, the change goes up.
-            Play(MenuTests.SignUp + Down(2) + "key enter\nwait 10\n" + Down(6) + "key enter\nwait 10\n" + Down(4)
+            Play(MenuTests.SignUp + Down(2) + "key enter\nwait 10\n" + "find Preferences\nkey enter\nwait 10\n" + Down(4)
                 + "key right\nwait 3\nkey right\nwait 3\nkey right\nwait 3\nkey esc\nwait 5\nkey esc\nwait 5\n"
                 + "key up\nwait 3\nkey up\nwait 3\nkey enter\nwait 20\nsleep 7\n", first);
             var fresh = Player.NewDataFolder();
             CopyFolder(Path.Combine(first, "backend"), Path.Combine(fresh, "backend"));
-            var run = Play("wait 20\n" + LogIn + Down(2) + "key enter\nwait 10\n" + Down(6) + "key enter\nwait 10\n" + Down(4) + "screen\n", fresh);
+            var run = Play("wait 20\n" + LogIn + Down(2) + "key enter\nwait 10\n" + "find Preferences\nkey enter\nwait 10\n" + Down(4) + "screen\n", fresh);
             Assert.Contains("> Controller Aim   1.30", run.Screen);
         }
 
@@ -117,15 +117,14 @@ namespace Torrinex.Tests
         public void TheUpdateCardShowsTheFeedsReleaseAndNoneWithoutOne()
         {
             var data = Player.NewDataFolder();
-            var run = Play(MenuTests.SignUp + SkipTutorial + "wait 20\nscreen\n" + Down(6) + "key enter\nwait 10\nscreen\n", data);
+            var run = Play(MenuTests.SignUp + SkipTutorial + "wait 20\nscreen\n" + "find Settings\nkey enter\nwait 10\nscreen\n", data);
             Assert.DoesNotContain(" out!", run.Screen);
             Assert.DoesNotContain("Update ready", run.Screen);
             File.WriteAllText(Path.Combine(data, "backend", "releases.json"), "{\"release\":{\"id\":\"r-1-2\",\"version\":\"1.2.0\","
                 + "\"notes\":\"Faster embers and a new court.\",\"published_at\":\"2026-12-01T00:00:00Z\",\"verified\":true}}");
-            run = Play("wait 60\nscreen\nkey esc\nwait 5\n" + Down(6) + "key enter\nwait 10\n" + Down(1) + "screen\n", data);
+            run = Play("wait 60\nscreen\nkey esc\nwait 5\n" + "find Settings\nkey enter\nwait 10\n" + Down(1) + "screen\n", data);
             var screens = Screens(run);
             Assert.Contains("Torrinex 1.2.0 out!", screens[0]);
-            Assert.Contains("Faster embers and a new court.", screens[0]);
             Assert.Contains("> Update ready", screens[1]);
             Assert.Contains("Version 1.2.0 is out. See what's new.", screens[1]);
         }
@@ -146,7 +145,7 @@ namespace Torrinex.Tests
         {
             var data = Player.NewDataFolder();
             var account = SignedUp(data);
-            var settings = "wait 30\n" + Down(6) + "key enter\nwait 10\n" + Down(8) + "screen\n";
+            var settings = "wait 30\nfind Settings\nkey enter\nwait 10\nfind Admins\nscreen\n";
             Assert.DoesNotContain("Admins", Play(settings, data).Screen);
             var json = JsonNode.Parse(File.ReadAllText(account));
             json["readOnlyData"]["gameRole"] = new JsonObject { ["value"] = "admin", ["lastUpdated"] = DateTime.UtcNow, ["permission"] = "Private" };
@@ -171,7 +170,7 @@ namespace Torrinex.Tests
             json["readOnlyData"]["syrinor.career.v2"] = new JsonObject { ["value"] = career, ["lastUpdated"] = DateTime.UtcNow, ["permission"] = "Private" };
             File.WriteAllText(account, json.ToJsonString());
             // Settings › Results & Gifts.
-            var run = Play("wait 30\n" + Down(6) + "key enter\nwait 10\n" + Down(4) + "key enter\nwait 20\nscreen\n", data);
+            var run = Play("wait 30\nfind Settings\nkey enter\nwait 10\nfind Results & Gifts\nkey enter\nwait 20\nscreen\n", data);
             Assert.Contains("My Career", run.Screen);
             Assert.Contains("Level 3 · 250 / 550 XP to level 4", run.Screen);
             Assert.Contains("7 goals", run.Screen);

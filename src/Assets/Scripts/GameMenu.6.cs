@@ -33,9 +33,9 @@ namespace Torrinex
             Label(content, change ?? "This replaces the costume you're wearing now.", 620f, shopDetailsY + 48f, 492f, 54f, 18, Muted);
             Label(content, "Your balance after", 620f, shopDetailsY + 108f, 110f, 36f, 16, Muted, false, TextAnchor.MiddleLeft);
             CurrencyAmount(Rect("shop-buy-balance", content, 732f, shopDetailsY + 108f, 380f, 36f), shopCurrency == "gold", Math.Max(0, ShopBalance(inventory) - ShopPrice(item)).ToString("N0"), 22, Paper);
-            Button back = DialogButton(content, "Back", "shop-buy-back", 988f, 650f, 124f,
+            Button back = DialogButton(content, "shop-buy-back", "Back", 988f, 650f, 124f,
                 () => Focus(Selection, true), true, false, true);
-            ShopBuyButton(content, "WEAR NOW", "shop-buy-equip", shopCurrency == "gold", ShopPrice(item),
+            ShopBuyButton(content, "shop-buy-equip", "Wear Now", shopCurrency == "gold", ShopPrice(item),
                 620f, shopDetailsY + 166f, 492f, () => OfferOddment(item, true), true, null, null);
             if (item.shopSpecial?.Active(SpecialNow) is true) SpecialCountdown(content, item.shopSpecial, shopDetailsY + 238f);
             dialogFocus.Focus(back);
