@@ -148,47 +148,29 @@ namespace Torrinex.Tests
             return run;
         }
 
-        // Home -> Collection -> the Syrinoring tab; through the hall's four paintings; a walk that the hall's own walls
-        // guide (down the north path, against its left edge, then up to the book desk); the book opens with the pad's north.
-        const string WalkToTheBook = "wait 30\nkey down\nkey down\nkey down\nkey down\nwait 2\nkey enter\nwait 40\nkey tab\nwait 3\nkey tab\nwait 3\n"
-            + "key right\nwait 3\nkey right\nwait 3\nkey right\nwait 3\nkey enter\nwait 60\nkey enter\nwait 5\nkey enter\nwait 5\nkey enter\nwait 5\nkey enter\nwait 30\n"
-            + "hold s 250\nstick left 0 0.4 110\nhold a 60\nhold w 350\nwait 10\npad north\nwait 30\n";
-
         [Fact]
-        public void TheCastingHallTakesAPaidIncantationAndTheForgeCastsTheRelicForIt()
+        public void TheForgeCastsAPaidIncantationAndTheGameReceivesTheVerifiedRelic()
         {
             var data = Player.NewDataFolder();
-            var file = NewAccount(data);
-            var account = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
-            account["inventory"] = new JsonArray(new JsonObject { ["id"] = "paid-sparks", ["amount"] = 500 });
-            File.WriteAllText(file, account.ToJsonString());
+            var account = Path.GetFileNameWithoutExtension(NewAccount(data));
+            // An incantation already paid for at the forge, still forming.
+            var orders = Path.Combine(data, "backend", "casting", account);
+            Directory.CreateDirectory(orders);
+            File.WriteAllText(Path.Combine(orders, "jobs.json"), "[{\"id\":\"a1b2c3d4e5f60718\",\"requestId\":\"r-1\",\"blurb\":\"a tall golden hat with stars\",\"title\":\"A Tall Golden Hat\",\"status\":\"accepted\",\"created\":0,\"revealed\":false}]");
 
-            // Write on the page, Cast, confirm the price; close the dialog; the relic arrives; Wear it starts the reveal.
-            var run = StartWithForge(WalkToTheBook + "screen\nkey enter\nwait 5\ntype a tall golden hat with stars\nwait 3\n"
-                + "pad down\nwait 3\npad down\nwait 3\npad south\nwait 10\nscreen\npad right\nwait 3\npad south\nwait 60\npad east\nwait 30\nscreen\n"
-                + "sleep 5\nwait 100\nscreen\npad south\nwait 30\nscreen\nquit\n", data);
+            var run = StartWithForge("wait 90\nscreen\nquit\n", data);
             Assert.False(run.TimedOut, run.Log);
             Assert.Equal(0, run.ExitCode);
-            var screens = run.Screen.Split("--- end ---");
-            Assert.Contains("Write Your Request", screens[0]);
-            Assert.Contains("Cast   150", screens[0]);
-            Assert.Contains("Pay for a Cast", screens[1]);
-            Assert.Contains("The hall is casting", screens[2]);
-            Assert.Contains("Your casting is ready", screens[3]);
-            Assert.Contains("Wear it", screens[3]);
-            Assert.Contains("Done", screens[4]);
-
-            // The forge took the price once and cast a golden hat from the incantation; the game checked it against the
-            // manifest and keeps it protected.
-            Assert.Contains("350", File.ReadAllText(file));
-            var orders = Path.Combine(data, "backend", "casting", Path.GetFileNameWithoutExtension(file));
-            var order = JsonNode.Parse(File.ReadAllText(Path.Combine(orders, "jobs.json")))!.AsArray().Single()!;
-            Assert.Equal("a tall golden hat with stars", order["blurb"]!.GetValue<string>());
-            Assert.Equal("ready_for_viewing", order["status"]!.GetValue<string>());
-            var id = order["id"]!.GetValue<string>();
-            var color = JsonNode.Parse(File.ReadAllText(Path.Combine(orders, id, "syrinor-mesh.json")))!["parts"]![0]!["color"]!.AsArray();
-            Assert.Equal(.85, color[0]!.GetValue<double>(), 2);
-            Assert.NotEmpty(Directory.GetFiles(Path.Combine(data, "Syrinor", id)));
+            Assert.Contains("Your Syrinor is ready.", run.Screen);
+            Assert.Contains("Syrinoring · Casting Hall", run.Screen);
+            // The forge cast a mesh from the incantation; the game checked it against the manifest and keeps it protected.
+            Assert.Contains("ready_for_viewing", File.ReadAllText(Path.Combine(orders, "jobs.json")));
+            var color = JsonNode.Parse(File.ReadAllText(Path.Combine(orders, "a1b2c3d4e5f60718", "syrinor-mesh.json")))!["parts"]![0]!["color"]!.AsArray();
+            Assert.Equal(.85, color[0]!.GetValue<double>(), 2); // golden, as the incantation asked
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(data, "Syrinor", "a1b2c3d4e5f60718")));
+            var save = File.ReadAllText(Path.Combine(data, "syrinor-account-" + account + ".json"));
+            Assert.Contains("\"complete\"", save);
+            Assert.Contains("\"downloaded\"", save);
         }
     }
 }

@@ -305,7 +305,7 @@ namespace Torrinex
             castingPreview = cast.gameObject.AddComponent<OddmentPreview>();
             castingPreview.Build(null, world.LocalWizard.appearance, 96, true, true, 1.6233333f, false, null, false, true, true, null, 0f, null, true);
             castingHall.Stand(castingPreview, false);
-            castingHall.BeginReveal(Syrinoring.Instance.SelectedItem, null);
+            castingHall.BeginReveal(Syrinoring.Instance.SelectedItem, revealCasting);
             Button continueButton = Button(Rect(caa.eei.gA(), castingPanel, 1270f, 826f, 260f, 52f), caa.eei.Es(), FinishCastingReveal, 20);
             continueButton.image.color = Color.clear;
             continueButton.GetComponentInChildren<Text>().color = HallInk;
