@@ -70,8 +70,8 @@ namespace Torrinex.Tests
         public void TheFirstDuelOpensWithItsArrivalAndTheGuideLeavesTheGoalToThePlayer()
         {
             var input = MenuTests.SignUp + "screen\nkey down\nwait 2\nkey enter\nwait 20\nscreen\n"   // Welcome, then skip to Home
-                + "key down\nwait 2\nkey enter\nwait 10\nkey down\nwait 2\nkey enter\nwait 10\n"      // Training, Practice Yard
-                + string.Concat(Enumerable.Repeat("key down\nwait 2\n", 10)) + "key enter\nsleep 4\nscreen\n" // Bonus Round
+                + "find Training\nkey enter\nwait 10\nfind Practice Yard\nkey enter\nwait 10\n"      // Training, Practice Yard
+                + "find Bonus Round\nkey enter\nsleep 4\nscreen\n"                                 // Bonus Round
                 + string.Concat(Enumerable.Repeat("sleep 5\nscreen\n", 6))
                 + "key esc\nwait 10\nscreen\nquit\n";
             var run = Player.Start("", input, seconds: 240);
@@ -80,8 +80,8 @@ namespace Torrinex.Tests
             var screens = Screens(run);
             Assert.Contains("Welcome to Torrinex", screens[0]);
             Assert.Contains("Score your first goal against the Apprentice.", screens[1]);
-            Assert.Contains("The Duel", screens[2]);
-            Assert.Contains("First to score wins", screens[2]);
+            // The opening card, shown while the duel starts.
+            Assert.Contains(screens.Skip(2), s => s.Contains("The Duel") && s.Contains("First to score wins"));
             // The guide plays the ember but holds its shots: the first goal is the player's to score, and the clock runs.
             var clocks = Regex.Matches(run.Screen, @"0 - 0\s+(\d+):(\d\d)").Select(m => int.Parse(m.Groups[1].Value) * 60 + int.Parse(m.Groups[2].Value)).ToList();
             Assert.Equal(7, clocks.Count);

@@ -24,8 +24,8 @@ namespace Torrinex.Tests
         {
             string Down(int n) => string.Concat(System.Linq.Enumerable.Repeat("key down\nwait 2\n", n));
             var run = Player.Start("", MenuTests.SignUp + "key down\nwait 2\nkey enter\nwait 20\nscreen\n"
-                + Down(6) + "key enter\nwait 8\nscreen\n"                        // Settings
-                + Down(3) + "key enter\nwait 8\nscreen\n" + Down(7) + "screen\n" // Camera, its orbit and chase rows
+                + "find Settings\nkey enter\nwait 8\nscreen\n"                        // Settings
+                + "find Camera\nkey enter\nwait 8\nscreen\nfind Chase distance\nscreen\n" // Camera, its orbit and chase rows
                 + "key esc\nwait 8\nkey up\nwait 2\nkey enter\nwait 8\nscreen\nquit\n"); // Controls
             Assert.False(run.TimedOut, run.Log);
             Assert.Equal(0, run.ExitCode);
@@ -34,7 +34,7 @@ namespace Torrinex.Tests
             Assert.Contains("> Play", screens[0]);
             Assert.Contains("Check for updates", screens[1]);
             Assert.Contains("How far behind your wizard the camera sits.", screens[2]);
-            Assert.Contains("> Distance   6.0 m", screens[3]);
+            Assert.Contains("> Chase distance   6.0 m", screens[3]);
             Assert.Contains("Bind Buttons", screens[4]);
             foreach (var screen in screens) ReadsAsTheGame(screen);
         }

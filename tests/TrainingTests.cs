@@ -30,10 +30,9 @@ namespace Torrinex.Tests
             return data;
         }
 
-        // Home (after the sign-in and the start's refreshes settle) -> Training, where the Daily Court row is selected;
-        // then `downs` rows down: 1 Practice Yard, 2 Lessons & Tips, 3 Free Play, 4 Trials.
-        static string Training(int downs) => "sleep 25\nkey z\nwait 5\nkey down\nwait 3\nkey enter\nsleep 6\n"
-            + string.Concat(Enumerable.Repeat("key down\nwait 3\n", downs)) + "key enter\nwait 10\n";
+        // Home (after the sign-in and the start's refreshes settle) -> Training -> the row that starts with `row`
+        // (Practice Yard, Lessons & Tips, Free Play, Trials), found by its name.
+        static string Training(string row) => "sleep 25\nfind Training\nkey enter\nsleep 6\nfind " + row + "\nkey enter\nwait 10\n";
 
         static string[] Screens(Run run) => run.Screen.Split("--- end ---");
 
@@ -41,7 +40,7 @@ namespace Torrinex.Tests
         public void ATrialRunFromTheTrialsPageEndsWithAScoreThatTheTrialsPageShowsAsBest()
         {
             var data = SignedIn();
-            var input = Training(4) + "key enter\nwait 5\nscreen\n"                 // Trials -> Distance's tiers
+            var input = Training("Trials") + "key enter\nwait 5\nscreen\n"                 // Trials -> Distance's tiers
                 + "key enter\nwait 60\nscreen\n"                                      // Novice: the trial's room
                 + "stick right 0 1 20\nwait 5\npad rb 30\nsleep 6\nscreen\n"           // aim high, cast: the results
                 + "key down\nwait 3\nkey down\nwait 3\nkey enter\nwait 60\nscreen\n"      // Trial Chamber: again
@@ -65,7 +64,7 @@ namespace Torrinex.Tests
         public void ATrialsBestRunIsListedOnBestRunsAndPlaysBack()
         {
             var data = SignedIn();
-            var input = Training(4) + "key enter\nwait 5\nkey enter\nwait 60\n"          // Distance, Novice
+            var input = Training("Trials") + "key enter\nwait 5\nkey enter\nwait 60\n"          // Distance, Novice
                 + "stick right 0 1 20\nwait 5\npad rb 30\nsleep 6\n"                    // a passing cast: the results
                 + "key down\nwait 3\nkey down\nwait 3\nkey enter\nwait 60\n"             // Trial Chamber: again
                 + "key esc\nwait 10\nkey down\nwait 3\nkey down\nwait 3\nkey enter\nwait 10\n" // Pause -> Choose Another Trial
@@ -86,7 +85,7 @@ namespace Torrinex.Tests
         public void FreePlayStartsWithItsOptionsOnTheKingsYardAndIsLeftFromPause()
         {
             var data = SignedIn();
-            var input = Training(3) + "screen\n" + string.Concat(Enumerable.Repeat("key down\nwait 3\n", 6))
+            var input = Training("Free Play") + "screen\n" + string.Concat(Enumerable.Repeat("key down\nwait 3\n", 6))
                 + "key right\nwait 5\n" + string.Concat(Enumerable.Repeat("key up\nwait 3\n", 6))  // Infinite energy: On
                 + "key enter\nwait 60\nscreen\nhold w 30\nkey esc\nwait 5\n"                  // King's Yard
                 + string.Concat(Enumerable.Repeat("key down\nwait 3\n", 5)) + "screen\nkey enter\nwait 30\nscreen\nquit\n";
@@ -107,7 +106,7 @@ namespace Torrinex.Tests
         [Fact]
         public void ThePracticeYardStartsItsFirstSituationAndIsLeftFromPause()
         {
-            var input = Training(1) + "screen\nkey enter\nwait 60\nsleep 3\nscreen\nkey esc\nwait 10\n"   // Start Practice
+            var input = Training("Practice Yard") + "screen\nkey enter\nwait 60\nsleep 3\nscreen\nkey esc\nwait 10\n"   // Start Practice
                 + string.Concat(Enumerable.Repeat("key down\nwait 3\n", 4)) + "screen\nkey enter\nwait 30\nscreen\nquit\n";
             var run = Player.Start("", input, SignedIn(), 150);
             Assert.False(run.TimedOut, run.Log);
@@ -126,7 +125,7 @@ namespace Torrinex.Tests
             // Lessons & Tips -> Moving: the yard's first situation. Sprint once, then step toward the mark at z 14 a
             // little at a time, stopping after each step: standing still on it ends the lesson.
             var step = "hold w 8\nhold leftShift 3\nwait 20\nscreen\n";
-            var input = Training(2) + "screen\nkey enter\nwait 60\nsleep 4\nkey enter\nsleep 3\nhold w 40\n"
+            var input = Training("Lessons") + "screen\nkey enter\nwait 60\nsleep 4\nkey enter\nsleep 3\nhold w 40\n"
                 + string.Concat(Enumerable.Repeat(step, 24)) + "quit\n";
             var run = Player.Start("", input, SignedIn(), 240);
             Assert.False(run.TimedOut, run.Log);
