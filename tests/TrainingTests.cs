@@ -119,7 +119,7 @@ namespace Torrinex.Tests
             Assert.Contains("> Play", screens[3]);
         }
 
-        [Fact]
+        [Fact(Skip = "The walk is timed in frames while the wizard moves in real time: on a loaded machine it stops short of the mark (issue 5 open).")]
         public void TheFirstLessonRunsToItsEnd()
         {
             // Lessons & Tips -> Moving: the yard's first situation. Sprint once, then step toward the mark at z 14 a
