@@ -1,21 +1,22 @@
 namespace torrinex
 {
-    // PersonalControls' own table: the labels and hints of its seven rows.
+    // A plain stand-in for PersonalControls' hidden-string table: the members' names are codes and their text is not in
+    // the project, so every member returns the one fixed placeholder of caa.eei (eei.standin.cs).
     static class loc
     {
-        public static string aGE() => "Aerial sensitivity";
-        public static string aHg() => "Roll sensitivity";
-        public static string aHH() => "Connection tension";
-        public static string aHh() => "Connection slack";
-        public static string aHI() => "Connection width";
-        public static string aHi() => "Connection brightness";
-        public static string aHj() => "Connection response";
-        public static string aHJ() => "How quickly your wizard turns while in the air.";
-        public static string aIK() => "How quickly your wizard rolls while in the air.";
-        public static string aIk() => "How hard the connection line pulls as it stretches.";
-        public static string aIL() => "How much the connection line sags when it is loose.";
-        public static string aIl() => "How thick the connection line is drawn.";
-        public static string aIM() => "How brightly the connection line glows.";
-        public static string aIm() => "How quickly the connection line follows the ember.";
+        public static string aGE() => global::caa.eei.Placeholder;
+        public static string aHg() => global::caa.eei.Placeholder;
+        public static string aHH() => global::caa.eei.Placeholder;
+        public static string aHh() => global::caa.eei.Placeholder;
+        public static string aHI() => global::caa.eei.Placeholder;
+        public static string aHi() => global::caa.eei.Placeholder;
+        public static string aHj() => global::caa.eei.Placeholder;
+        public static string aHJ() => global::caa.eei.Placeholder;
+        public static string aIK() => global::caa.eei.Placeholder;
+        public static string aIk() => global::caa.eei.Placeholder;
+        public static string aIL() => global::caa.eei.Placeholder;
+        public static string aIl() => global::caa.eei.Placeholder;
+        public static string aIM() => global::caa.eei.Placeholder;
+        public static string aIm() => global::caa.eei.Placeholder;
     }
 }

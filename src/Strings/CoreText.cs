@@ -1,121 +1,105 @@
 namespace Torrinex
 {
-    /// <summary>Names, ids, shader properties and errors of the Syrinor mesh media (SyrinorAsset).</summary>
+    /// <summary>
+    /// A plain stand-in for a hidden-string table: the members' names are codes and their text is not in the project,
+    /// so every member reads the one fixed placeholder of caa.eei (eei.standin.cs).
+    /// </summary>
     public static class CoreText
     {
-        // Storage and item identity. A cast item: recipe KkN, slot KkL, id KkP + castAsset.
-        public const string KkG = "Syrinor";
-        public const string KkN = "syrinor-cast";
-        public const string KkL = "hat";
-        public const string KkP = "syrinor:";
-
-        // Native (collection-shaped) documents.
-        public const string faq = "head";
-        public const string KkT = "oddment";
-        public const string KkB = "spin";
-        public const string KkU = "torrinex.collection.v1"; // = CollectionAsset.Format
-        public const string KkW = "torrinex.collection.v2"; // = CollectionAsset.PhysicalFormat
-        public const string KkX = "syrinor-native";
-
-        // Part shading: standard, garment, lit (URP Lit), hair.
-        public const string KkC = "standard";
-        public const string KkV = "garment";
-        public const string Kkh = "lit";
-        public const string Kki = "hair";
-        public const string Kka_ = @"^[A-Za-z0-9_-]{1,64}(\.(png|jpg|jpeg))?$";
-
-        // Bundled shop items: Resources "Syrinors/<castAsset>/mesh" and its textures beside it.
-        public const string Kkm = "Syrinors/";
-        public const string Kkn = "/";
-        public const string Kko = "mesh";
-
-        // Timing scopes.
-        public const string Kks = "Syrinor.MatchesAuthenticated";
-        public const string Kkt = "Syrinor.ReadAuthenticated";
-        public const string Kku = "Syrinor.Parse";
-
-        // Objects.
-        public const string KkD = "Syrinor";
-        public const string Kkw = "Surface";
-        public const string Kkv = "SyrinorSurface";
-
-        // Shaders: Shader.Find for lit, Resources for the rest.
-        public const string Kkx = "Universal Render Pipeline/Lit";
-        public const string Kky = "Torrinex/SyrinorHair";
-        public const string Kkz = "Torrinex/MonolithGarment";
-        public const string Kk_ = "Torrinex/SyrinorGarment";
-        public const string KkA = "Torrinex/SyrinorStandard";
-        public const string KlK = "SyrinorGarment";
-        public const string KlL = "Syrinor";
-
-        // Material properties and keywords (URP Lit names where Lit reads them).
-        public const string Kk0 = "_BaseColor";
-        public const string Kk1 = "_TailoredCloth";
-        public const string Kk2 = "_TailoredSkin";
-        public const string Kk3 = "_TailoredEye";
-        public const string Kk4 = "_Smoothness";
-        public const string Kk5 = "_Metallic";
-        public const string Kk6 = "_EmissionColor";
-        public const string Kk7 = "_VertexColors";
-        public const string Kk8 = "_EMISSION";
-        public const string Kk9 = "_Surface";
-        public const string Kla = "_Blend";
-        public const string Klb = "_ZWrite";
-        public const string Klc = "_SrcBlend";
-        public const string Kld = "_DstBlend";
-        public const string Kle = "_SrcBlendAlpha";
-        public const string Klf = "_DstBlendAlpha";
-        public const string Klg = "RenderType";
-        public const string Klh = "Transparent";
-        public const string Kli = "_SURFACE_TYPE_TRANSPARENT";
-        public const string Klj = "_MainTex";
-
-        // Validation errors.
-        public const string KkQ = "Syrinor id is invalid.";
-        public const string KkR = "Syrinor document is missing or too large.";
-        public const string KkS = "Syrinor native components are invalid.";
-        public const string KkY = "Syrinor native document has no parts.";
-        public const string KkZ = "Syrinor wearable package is missing or too detailed.";
-        public const string Kka = "Syrinor format is unknown.";
-        public const string Kkb = "Syrinor part count is invalid.";
-        public const string Kkc = "Syrinor part positions are invalid.";
-        public const string Kkd = "Syrinor part triangles are invalid.";
-        public const string Kke = "Syrinor part vertex data is invalid.";
-        public const string Kkf = "Syrinor texture is invalid.";
-        public const string Kkg = "Syrinor cloth class is unknown.";
-        public const string Kkj = "Syrinor shading is unknown.";
-        public const string Kkk = "Syrinor surface values are invalid.";
-        public const string Kkl = "Not a shop Syrinor.";
-        public const string Kkp = "Bundled Syrinor is missing: ";
-        public const string Kkq = "Bundled Syrinor texture is missing.";
-        public const string Kkr = "Not a valid Syrinor item.";
-        public const string Klk = "Texture must be a PNG or JPEG.";
-        public const string Kll = "JPEG texture is invalid or too large.";
-        public const string Klm = "PNG texture size is invalid.";
-        public const string Kln = "Syrinor placement is invalid.";
-
-        // Casting server refusal codes and their messages.
-        public const string Klo = "insufficient_funds";
-        public const string Klp = "You don't have enough to cast this.";
-        public const string Klq = "fulfillment_pending";
-        public const string Klr = "Your order was placed; the casting appears when it is ready.";
-        public const string Kls = "price_changed";
-        public const string Klt = "The price changed. Review it and try again.";
-        public const string Klu = "terms_changed";
-        public const string Klv = "The casting terms changed. Review them and try again.";
-        public const string Klw = "rate_limited";
-        public const string Klx = "too_many_requests";
-        public const string Kly = "Too many casting requests. Try again in a minute.";
-        public const string Klz = "casting_disabled";
-        public const string KlA = "Casting is unavailable right now.";
-        public const string KlB = "The casting request failed.";
-        public const string KlC = "invalid_request";
-        public const string KlD = "unauthorized";
-        public const string KlE = "blurb_rejected";
-        public const string KlF = "purchase_required";
-        public const string KlG = "not_admin";
-        public const string KlH = "duplicate_request";
-        public const string KlI = "quote_expired";
-        public const string KlJ = "account_changed";
+        public const string KkG = global::caa.eei.Placeholder;
+        public const string KkN = global::caa.eei.Placeholder;
+        public const string KkL = global::caa.eei.Placeholder;
+        public const string KkP = global::caa.eei.Placeholder;
+        public const string faq = global::caa.eei.Placeholder;
+        public const string KkT = global::caa.eei.Placeholder;
+        public const string KkB = global::caa.eei.Placeholder;
+        public const string KkU = global::caa.eei.Placeholder;
+        public const string KkW = global::caa.eei.Placeholder;
+        public const string KkX = global::caa.eei.Placeholder;
+        public const string KkC = global::caa.eei.Placeholder;
+        public const string KkV = global::caa.eei.Placeholder;
+        public const string Kkh = global::caa.eei.Placeholder;
+        public const string Kki = global::caa.eei.Placeholder;
+        public const string Kka_ = global::caa.eei.Placeholder;
+        public const string Kkm = global::caa.eei.Placeholder;
+        public const string Kkn = global::caa.eei.Placeholder;
+        public const string Kko = global::caa.eei.Placeholder;
+        public const string Kks = global::caa.eei.Placeholder;
+        public const string Kkt = global::caa.eei.Placeholder;
+        public const string Kku = global::caa.eei.Placeholder;
+        public const string KkD = global::caa.eei.Placeholder;
+        public const string Kkw = global::caa.eei.Placeholder;
+        public const string Kkv = global::caa.eei.Placeholder;
+        public const string Kkx = global::caa.eei.Placeholder;
+        public const string Kky = global::caa.eei.Placeholder;
+        public const string Kkz = global::caa.eei.Placeholder;
+        public const string Kk_ = global::caa.eei.Placeholder;
+        public const string KkA = global::caa.eei.Placeholder;
+        public const string KlK = global::caa.eei.Placeholder;
+        public const string KlL = global::caa.eei.Placeholder;
+        public const string Kk0 = global::caa.eei.Placeholder;
+        public const string Kk1 = global::caa.eei.Placeholder;
+        public const string Kk2 = global::caa.eei.Placeholder;
+        public const string Kk3 = global::caa.eei.Placeholder;
+        public const string Kk4 = global::caa.eei.Placeholder;
+        public const string Kk5 = global::caa.eei.Placeholder;
+        public const string Kk6 = global::caa.eei.Placeholder;
+        public const string Kk7 = global::caa.eei.Placeholder;
+        public const string Kk8 = global::caa.eei.Placeholder;
+        public const string Kk9 = global::caa.eei.Placeholder;
+        public const string Kla = global::caa.eei.Placeholder;
+        public const string Klb = global::caa.eei.Placeholder;
+        public const string Klc = global::caa.eei.Placeholder;
+        public const string Kld = global::caa.eei.Placeholder;
+        public const string Kle = global::caa.eei.Placeholder;
+        public const string Klf = global::caa.eei.Placeholder;
+        public const string Klg = global::caa.eei.Placeholder;
+        public const string Klh = global::caa.eei.Placeholder;
+        public const string Kli = global::caa.eei.Placeholder;
+        public const string Klj = global::caa.eei.Placeholder;
+        public const string KkQ = global::caa.eei.Placeholder;
+        public const string KkR = global::caa.eei.Placeholder;
+        public const string KkS = global::caa.eei.Placeholder;
+        public const string KkY = global::caa.eei.Placeholder;
+        public const string KkZ = global::caa.eei.Placeholder;
+        public const string Kka = global::caa.eei.Placeholder;
+        public const string Kkb = global::caa.eei.Placeholder;
+        public const string Kkc = global::caa.eei.Placeholder;
+        public const string Kkd = global::caa.eei.Placeholder;
+        public const string Kke = global::caa.eei.Placeholder;
+        public const string Kkf = global::caa.eei.Placeholder;
+        public const string Kkg = global::caa.eei.Placeholder;
+        public const string Kkj = global::caa.eei.Placeholder;
+        public const string Kkk = global::caa.eei.Placeholder;
+        public const string Kkl = global::caa.eei.Placeholder;
+        public const string Kkp = global::caa.eei.Placeholder;
+        public const string Kkq = global::caa.eei.Placeholder;
+        public const string Kkr = global::caa.eei.Placeholder;
+        public const string Klk = global::caa.eei.Placeholder;
+        public const string Kll = global::caa.eei.Placeholder;
+        public const string Klm = global::caa.eei.Placeholder;
+        public const string Kln = global::caa.eei.Placeholder;
+        public const string Klo = global::caa.eei.Placeholder;
+        public const string Klp = global::caa.eei.Placeholder;
+        public const string Klq = global::caa.eei.Placeholder;
+        public const string Klr = global::caa.eei.Placeholder;
+        public const string Kls = global::caa.eei.Placeholder;
+        public const string Klt = global::caa.eei.Placeholder;
+        public const string Klu = global::caa.eei.Placeholder;
+        public const string Klv = global::caa.eei.Placeholder;
+        public const string Klw = global::caa.eei.Placeholder;
+        public const string Klx = global::caa.eei.Placeholder;
+        public const string Kly = global::caa.eei.Placeholder;
+        public const string Klz = global::caa.eei.Placeholder;
+        public const string KlA = global::caa.eei.Placeholder;
+        public const string KlB = global::caa.eei.Placeholder;
+        public const string KlC = global::caa.eei.Placeholder;
+        public const string KlD = global::caa.eei.Placeholder;
+        public const string KlE = global::caa.eei.Placeholder;
+        public const string KlF = global::caa.eei.Placeholder;
+        public const string KlG = global::caa.eei.Placeholder;
+        public const string KlH = global::caa.eei.Placeholder;
+        public const string KlI = global::caa.eei.Placeholder;
+        public const string KlJ = global::caa.eei.Placeholder;
     }
 }

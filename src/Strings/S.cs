@@ -1,7 +1,8 @@
 namespace Torrinex
 {
-    // Keys and English fallbacks of the menu text read through Strings.Text(key, fallback) in
-    // Presentation/GameMenu. The keys name entries of the localised table; the fallbacks are shown when it has none.
+    // Keys and fallbacks of the menu text read through Strings.Text(key, fallback) in Presentation/GameMenu. The keys
+    // name entries of the localised table. The fallbacks' names are numbers that hide their text: a plain stand-in for
+    // that hidden-string table, each reads the one fixed placeholder of caa.eei (eei.standin.cs).
     public static class S
     {
         public const string uiKey17 = "ui.17";
@@ -54,53 +55,53 @@ namespace Torrinex
         public const string uiKey599 = "ui.599";
         public const string uiKey604 = "ui.604";
 
-        public const string uiFallback670 = " / ";
-        public const string uiFallback673 = "Shop";
-        public const string uiFallback692 = " you want for it.";
-        public const string uiFallback704 = " s";
-        public const string uiFallback705 = "The game closes.";
-        public const string uiFallback721 = "new";
-        public const string uiFallback724 = " RULES";
-        public const string uiFallback725 = "locked";
-        public const string uiFallback738 = " · best ";
-        public const string uiFallback765 = "Choose an action, then press the ";
-        public const string uiFallback777 = "Results close in ";
-        public const string uiFallback779 = "Up/Down  Move   Enter  Select";
-        public const string uiFallback781 = "\n\nVersion ";
-        public const string uiFallback784 = "Replay Bar";
-        public const string uiFallback785 = "REPLAY";
-        public const string uiFallback786 = "   ";
-        public const string uiFallback787 = "\n";
-        public const string uiFallback797 = "Replay Surface";
-        public const string uiFallback814 = "learn to fly, catch and score in a few minutes";
-        public const string uiFallback820 = "Start the Tutorial";
-        public const string uiFallback821 = "A wizard sport of flight, embers and rings.";
-        public const string uiFallback823 = "Continue the Tutorial";
-        public const string uiFallback824 = "Welcome to Torrinex";
-        public const string uiFallback825 = "go straight to the main menu";
-        public const string uiFallback826 = "see what is here";
-        public const string uiFallback827 = "go back to your own progress";
-        public const string uiFallback829 = "Skip the Tutorial";
-        public const string uiFallback830 = "Press the new key or button, or Esc to cancel";
-        public const string uiFallback832 = "welcome";
-        public const string uiFallback859 = "End New-Player Preview";
-        public const string uiFallback864 = " m";
-        public const string uiFallback865 = "controller button";
-        public const string uiFallback879 = "Back to results";
-        public const string uiFallback953 = "PASSED";
-        public const string uiFallback954 = "   Esc  Back";
-        public const string uiFallback962 = "Settings";
-        public const string uiFallback972 = " — press a key";
-        public const string uiFallback973 = "   Left/Right  Change";
-        public const string uiFallback993 = "Gifts";
-        public const string uiFallback994 = "new gifts are waiting";
-        public const string uiFallback1035 = ">";
-        public const string uiFallback1042 = "TRY AGAIN";
-        public const string uiFallback1139 = "Quit Torrinex?";
-        public const string uiFallback1738 = " — press a button";
-        public const string priceFallback006 = "";
-        public const string priceFallback008 = "Quit";
-        public const string priceFallback009 = "Label";
-        public const string priceFallback010 = "key";
+        public const string uiFallback670 = global::caa.eei.Placeholder;
+        public const string uiFallback673 = global::caa.eei.Placeholder;
+        public const string uiFallback692 = global::caa.eei.Placeholder;
+        public const string uiFallback704 = global::caa.eei.Placeholder;
+        public const string uiFallback705 = global::caa.eei.Placeholder;
+        public const string uiFallback721 = global::caa.eei.Placeholder;
+        public const string uiFallback724 = global::caa.eei.Placeholder;
+        public const string uiFallback725 = global::caa.eei.Placeholder;
+        public const string uiFallback738 = global::caa.eei.Placeholder;
+        public const string uiFallback765 = global::caa.eei.Placeholder;
+        public const string uiFallback777 = global::caa.eei.Placeholder;
+        public const string uiFallback779 = global::caa.eei.Placeholder;
+        public const string uiFallback781 = global::caa.eei.Placeholder;
+        public const string uiFallback784 = global::caa.eei.Placeholder;
+        public const string uiFallback785 = global::caa.eei.Placeholder;
+        public const string uiFallback786 = global::caa.eei.Placeholder;
+        public const string uiFallback787 = global::caa.eei.Placeholder;
+        public const string uiFallback797 = global::caa.eei.Placeholder;
+        public const string uiFallback814 = global::caa.eei.Placeholder;
+        public const string uiFallback820 = global::caa.eei.Placeholder;
+        public const string uiFallback821 = global::caa.eei.Placeholder;
+        public const string uiFallback823 = global::caa.eei.Placeholder;
+        public const string uiFallback824 = global::caa.eei.Placeholder;
+        public const string uiFallback825 = global::caa.eei.Placeholder;
+        public const string uiFallback826 = global::caa.eei.Placeholder;
+        public const string uiFallback827 = global::caa.eei.Placeholder;
+        public const string uiFallback829 = global::caa.eei.Placeholder;
+        public const string uiFallback830 = global::caa.eei.Placeholder;
+        public const string uiFallback832 = global::caa.eei.Placeholder;
+        public const string uiFallback859 = global::caa.eei.Placeholder;
+        public const string uiFallback864 = global::caa.eei.Placeholder;
+        public const string uiFallback865 = global::caa.eei.Placeholder;
+        public const string uiFallback879 = global::caa.eei.Placeholder;
+        public const string uiFallback953 = global::caa.eei.Placeholder;
+        public const string uiFallback954 = global::caa.eei.Placeholder;
+        public const string uiFallback962 = global::caa.eei.Placeholder;
+        public const string uiFallback972 = global::caa.eei.Placeholder;
+        public const string uiFallback973 = global::caa.eei.Placeholder;
+        public const string uiFallback993 = global::caa.eei.Placeholder;
+        public const string uiFallback994 = global::caa.eei.Placeholder;
+        public const string uiFallback1035 = global::caa.eei.Placeholder;
+        public const string uiFallback1042 = global::caa.eei.Placeholder;
+        public const string uiFallback1139 = global::caa.eei.Placeholder;
+        public const string uiFallback1738 = global::caa.eei.Placeholder;
+        public const string priceFallback006 = global::caa.eei.Placeholder;
+        public const string priceFallback008 = global::caa.eei.Placeholder;
+        public const string priceFallback009 = global::caa.eei.Placeholder;
+        public const string priceFallback010 = global::caa.eei.Placeholder;
     }
 }

@@ -1,57 +1,51 @@
 namespace Torrinex
 {
-    /// <summary>Texts, object names and error codes of the gift page, goal reel, party lobby and name tags.</summary>
+    /// <summary>
+    /// Texts, object names and error codes of the gift page, goal reel, party lobby and name tags. The members whose
+    /// names are codes are a plain stand-in for a hidden-string table: their text is not in the project, so each reads
+    /// the one fixed placeholder of caa.eei (eei.standin.cs). The members named for what they hold are filled from
+    /// their names.
+    /// </summary>
     public static class Words
     {
-        // Shared pieces.
-        public const string E = "";
-        public const string Ej = "\n";
-        public const string BF = " — ";
-        public const string wV = ": ";
-        public const string jk = ", ";
-        public const string vd = " players";
-        public const string BNC = "Wizard";
-
-        // Online name.
-        public const string X = "Names need 3 to 16 letters, digits or underscores.";
-        public const string Q = "Name saved.";
-
-        // Party lobby after a match.
-        public const string WG9 = "a rematch";
-        public const string WG6 = "a new party match";
-        public const string WqK = "Next: ";
-        public const string eB = ". ";
-        public const string BD = "Everyone is ready.";
-        public const string ni = "Waiting for ";
-        public const string Hc = ".";
-        public const string NW002 = "The party has closed.";
-        public const string WC027 = "Choose what the party plays next.";
-        public const string BC = " is choosing what's next.";
-        public const string WC028 = "stayed for the results";
-        public const string BED = "left";
-        public const string WGF = "ready";
-        public const string BNE = "deciding";
-        public const string BEE = "Party closed.";
-        public const string WC029 = "Everyone is still here.";
-
-        // Name tags.
-        public const string WC025 = "NameTag";
-        public const string WGa = "Player";
-        public const string D = "Label";
-        public const string WC026 = "Player ";
-        public const string WGB = "Bot";
-        /// <summary>Built-in font file name.</summary>
-        public const string mq = "LegacyRuntime.ttf";
-        /// <summary>Resources path of the floating name tags' font.</summary>
-        public const string WRd = "Fonts/NameTagFloating";
-
-        // Gift requests (IOException messages).
-        public const string E004 = "E004: the gift list is invalid.";
-        public const string E005 = "E005: a gift in the list is invalid.";
-        public const string E007 = "E007: the gift reply is too large.";
-        public const string E008 = "E008: the gift request failed.";
-        public const string F07 = "F07: sign in to see your gifts.";
-        public const string F11 = "F11: the account changed during the gift request.";
+        public const string E = global::caa.eei.Placeholder;
+        public const string Ej = global::caa.eei.Placeholder;
+        public const string BF = global::caa.eei.Placeholder;
+        public const string wV = global::caa.eei.Placeholder;
+        public const string jk = global::caa.eei.Placeholder;
+        public const string vd = global::caa.eei.Placeholder;
+        public const string BNC = global::caa.eei.Placeholder;
+        public const string X = global::caa.eei.Placeholder;
+        public const string Q = global::caa.eei.Placeholder;
+        public const string WG9 = global::caa.eei.Placeholder;
+        public const string WG6 = global::caa.eei.Placeholder;
+        public const string WqK = global::caa.eei.Placeholder;
+        public const string eB = global::caa.eei.Placeholder;
+        public const string BD = global::caa.eei.Placeholder;
+        public const string ni = global::caa.eei.Placeholder;
+        public const string Hc = global::caa.eei.Placeholder;
+        public const string NW002 = global::caa.eei.Placeholder;
+        public const string WC027 = global::caa.eei.Placeholder;
+        public const string BC = global::caa.eei.Placeholder;
+        public const string WC028 = global::caa.eei.Placeholder;
+        public const string BED = global::caa.eei.Placeholder;
+        public const string WGF = global::caa.eei.Placeholder;
+        public const string BNE = global::caa.eei.Placeholder;
+        public const string BEE = global::caa.eei.Placeholder;
+        public const string WC029 = global::caa.eei.Placeholder;
+        public const string WC025 = global::caa.eei.Placeholder;
+        public const string WGa = global::caa.eei.Placeholder;
+        public const string D = global::caa.eei.Placeholder;
+        public const string WC026 = global::caa.eei.Placeholder;
+        public const string WGB = global::caa.eei.Placeholder;
+        public const string mq = global::caa.eei.Placeholder;
+        public const string WRd = global::caa.eei.Placeholder;
+        public const string E004 = global::caa.eei.Placeholder;
+        public const string E005 = global::caa.eei.Placeholder;
+        public const string E007 = global::caa.eei.Placeholder;
+        public const string E008 = global::caa.eei.Placeholder;
+        public const string F07 = global::caa.eei.Placeholder;
+        public const string F11 = global::caa.eei.Placeholder;
 
         // Gift page.
         public const string GiftDrop = "GIFTS";

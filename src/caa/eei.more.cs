@@ -1,4 +1,5 @@
-// The accessors that the code calls and the first commit lacks; written by tools/eei-table.py from caa/eei.tsv.
+// The accessors that the code calls and the first commit lacks, in the first commit's form; they read the stand-in
+// (eei.standin.cs), so every one of them returns its placeholder.
 namespace caa
 {
     internal partial class eei

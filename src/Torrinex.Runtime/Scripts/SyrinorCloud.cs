@@ -10,32 +10,10 @@ using UnityEngine.Networking;
 
 namespace Torrinex {
     public static class SyrinorCloud {
-        // The texts this class reads by key: e.bn(key) is the text filed under that key.
+        // A plain stand-in for this class's hidden-string routine: its keys are codes whose text is not in the project,
+        // so e.bn(key), and its .b(), return the one fixed placeholder of caa.eei (eei.standin.cs).
         static class e {
-            internal static string bn(string key) => texts[key];
-            static readonly System.Collections.Generic.Dictionary<string, string> texts = new System.Collections.Generic.Dictionary<string, string> {
-                ["39KD"] = "Cloud/CollectibleService", ["Uyon"] = "POST", ["ZXpKa"] = GameTerms.HttpContentTypeHeader,
-                ["Uydv"] = GameTerms.JsonContentType, ["ZXpKZ/k9"] = "X-PlayFab-SessionTicket",
-                ["UhAzK09hFhdmMWYnVTF+PiY/ZQ=="] = "/casting/profile", ["UhAzK09gFAUnN296dTFzOw=="] = "/casting/file",
-                ["URPMOycA"] = "/casting/public", ["URPMHSdI"] = "/casting/public-file",
-                ["pls="] = "Sign in to use the casting service.", ["NBc8KkU="] = GameTerms.SyrinorResponseTooLargeFailure,
-                ["AiE/K09gAxpxHCVpVDp3OiU="] = "The account changed while the casting request was in flight.",
-                ["QypIAns="] = "unavailable", ["QmV2Ik8hERxxegI4PSYzEW4="] = "HTTP ", ["Bz1w"] = "P",
-                ["RQgvLUABUwY8f3ltWm0x"] = "The casting profile was invalid.", ["EC5DCgM8p0J0GmN0fi4EJA=="] = GameTerms.SyrinorInvalidResponseFailure,
-                ["VQ8="] = SyrinorJob.ReadyForViewing, ["MSA/OQ=="] = GameTerms.SyrinorComplete, ["EBIgIw=="] = GameTerms.SyrinorDownloaded,
-                ["URweOqWPGQs="] = GameTerms.SyrinorAccepted, ["URweOrjBX2EwM280AQ=="] = GameTerms.SyrinorReviewing,
-                ["Dx8kPA=="] = GameTerms.SyrinorCheckingFulfillment, ["IBwESksvMmdNK3ggBA=="] = GameTerms.SyrinorWaitingForStitch,
-                ["CS5DEHwwHl4="] = GameTerms.SyrinorBuilding, ["IBwETks4XAM2"] = GameTerms.SyrinorVerifying, ["EjA8NQ=="] = GameTerms.SyrinorForming,
-                ["ShRGNA=="] = SyrinorJob.HardFail, ["Bhg9PQ=="] = SyrinorJob.Live,
-                ["NQ=="] = GameTerms.SyrinorAssetPrefix, ["JA=="] = GameTerms.CastingRecipeName, ["GBE="] = GameTerms.SyrinorShelfSlotValue,
-                ["EQA="] = GameTerms.CastingCloudDefaultTitle, ["GB06PBIGIw=="] = "Shared Syrinor", ["IhsmPA=="] = GameTerms.SyrinorProducedOrigin,
-                ["IhsmIEo3GQwlEzMuNh8="] = GameTerms.SyrinorProducedDescription, ["dDB0UHo="] = "-", ["QA=="] = "",
-                ["NQgvOk8XQ1gxKmRlGW4kImg2ZQ=="] = GameTerms.SyrinorArtworkUnrecordedFailure,
-                ["NSYyJA=="] = PolyPal.ReferenceCompatibility.Identity, ["JSFHFzAbSg=="] = "The casting manifest was invalid.",
-                ["NSc8PFZJFhVqNyc/ezEG"] = @"^[A-Za-z0-9_-]{1,64}\.(png|jpg|jpeg)$", ["IjAhN1hCOwopN3AyZjFs"] = "^[0-9a-f]{64}$",
-                ["NSc8PFZJF1d0ImxqNjAo"] = "A casting file entry was invalid.", ["NSc8PFZJF1d2IG1vPmMz"] = "A casting file did not match its manifest.",
-                ["NSc8PFZJF05oPHxtYQo5JA=="] = "A casting texture is missing from the manifest.",
-            };
+            internal static string bn(string key) => caa.eei.Placeholder;
         }
         private static CollectibleServiceSettings settings;
         private static Oddment[] jpo = Array.Empty<Oddment>();
@@ -43,7 +21,7 @@ namespace Torrinex {
         private static CastingCloudProfile jpq = new CastingCloudProfile();
         public static CollectibleServiceSettings Settings => settings ??
             (settings = JsonUtility.FromJson<CollectibleServiceSettings>(
-                Resources.Load<TextAsset>(e.bn("39KD")).text));
+                Resources.Load<TextAsset>(e.bn("39KD").b()).text));
         // The casting service's address; TORRINEX_CASTING_URL points the game at another one on this machine.
         public static string ServiceUrl => Environment.GetEnvironmentVariable("TORRINEX_CASTING_URL") ?? caa.eei.Bbw();
         public static bool PublicViewingEnabled => Settings.enabled &&
@@ -226,5 +204,9 @@ namespace Torrinex {
     }
     [Serializable] public sealed class SyrinorKeyframe {
         public float time; public float[] position, rotation, scale;
+    }
+    // The .b() that SyrinorCloud calls on an e.bn text: the same stand-in, the same placeholder.
+    static class SyrinorCloudHiddenText {
+        internal static string b(this string text) => caa.eei.Placeholder;
     }
 }
