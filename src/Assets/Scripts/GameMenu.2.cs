@@ -166,7 +166,7 @@ namespace Torrinex
                             () => SparringOpponents.Label(duelDifficulty), i =>
                         {
                             duelDifficulty = SparringOpponents.Cycle(duelDifficulty,
-                                i == 0 ? -1 : 1);
+                                i < 0 ? -1 : 1);
                             if (difficultyRow != null)
                                 difficultyRow.hint.text = SparringOpponents.Description(duelDifficulty);
                         });

@@ -243,7 +243,7 @@ namespace Torrinex
             Oddment[] all = store.Items.Where(i => store.Owns(i.id) && (i.slot != CosmeticSlots.Headwear || IsCostume(i)) && !(world.Networked && !store.IsPreview && Ruleset.IsHandicapped(i))).GroupBy(i => i.id).Select(g => g.First()).ToArray();
             collectionOwned = all;
             collectionItems = SkinTabOpen ? Array.Empty<Oddment>() : collectionTab == 4 ? CollectionOutfitCards(all).OrderBy(i => i.title, StringComparer.CurrentCultureIgnoreCase).ToArray() :
-                all.Where(i => collectionTab == 1 ? IsCostume(i) : collectionTab == 0).OrderBy(i => i.slot).ThenBy(i => i.title, StringComparer.CurrentCultureIgnoreCase).ToArray();
+                all.Where(i => collectionTab == 1 ? IsCostume(i) : Array.IndexOf(CollectionSlots, i.slot) == collectionTab).OrderBy(i => i.slot).ThenBy(i => i.title, StringComparer.CurrentCultureIgnoreCase).ToArray();
             if (collectionReveal != null)
             {
                 int index = Array.FindIndex(collectionItems, i => i.id == collectionReveal);
