@@ -1,12 +1,14 @@
 // Stands in for the game's replay host (the private cloud copy of an account's replays): a plain local HTTP server.
 // Under its base URL (what TORRINEX_REPLAY_URL points the game at):
-//   POST replays/declare   {sha256, bytes, file, record, fingerprint} -> {status: upload, url, blockBytes} | {status: recorded}
+//   POST replays/declare   {sha256, bytes, file, record, fingerprint} -> {status, url, blockBytes} to send the blocks, or {status}
+//                          when the account already keeps that replay
 //   PUT  blobs/<sha>?sig=..&comp=block&blockid=<id>   one block (201)
 //   PUT  blobs/<sha>?sig=..&comp=blocklist            <BlockList><Latest>id</Latest>...</BlockList>: the blob from its blocks (201)
-//   POST replays/commit    {sha256}: the blob's SHA-256 is checked, the replay joins the account's library -> {status: stored}
+//   POST replays/commit    {sha256}: the blob's SHA-256 is checked, the replay joins the account's library -> {status}
 //   POST replays/v1/library/<PlayFabId> {cursor} -> {matches: [...], cursor: ""}
-//   POST replays/v1/restore {matchId, sha256} -> {status: ready, url, sha256, bytes, file, perspective} | {status: missing}
+//   POST replays/v1/restore {matchId, sha256} -> {status, url, sha256, bytes, file, perspective}, or {status} when it is not kept
 //   GET  files/<sha>       the stored replay, honouring a "Range: bytes=N-" header (206)
+// Each status, and a library entry's availability, is the game's own name for it (read through HiddenNames).
 // The session ticket header is checked against the PlayFab stand-in's accounts folder (TORRINEX_BACKEND_DIR).
 // Everything is kept in a folder: <folder>/<PlayFabId>/<sha>.wzs and <sha>.json (the declared record), blocks/ while uploading.
 using System;
@@ -122,12 +124,12 @@ namespace Torrinex.StandIns
                 {
                     string sha = (string)json["sha256"];
                     if (sha == null || !Regex.IsMatch(sha, "^[0-9a-f]{64}$")) { Reply(response, 400, new JsonObject { ["error"] = "invalid" }); return; }
-                    if (File.Exists(Path.Combine(mine, sha + ".wzs"))) { Reply(response, 200, new JsonObject { ["status"] = "recorded" }); return; }
+                    if (File.Exists(Path.Combine(mine, sha + ".wzs"))) { Reply(response, 200, new JsonObject { ["status"] = HiddenNames.Get("bhl") }); return; }
                     File.WriteAllText(Path.Combine(mine, sha + ".json"), new JsonObject
                     {
                         ["file"] = (string)json["file"], ["bytes"] = (long)json["bytes"], ["record"] = json["record"]?.DeepClone(),
                     }.ToJsonString());
-                    Reply(response, 200, new JsonObject { ["status"] = "upload", ["url"] = Url + "blobs/" + sha + "?sig=" + Signature(sha), ["blockBytes"] = 256 * 1024 });
+                    Reply(response, 200, new JsonObject { ["status"] = HiddenNames.Get("bhw"), ["url"] = Url + "blobs/" + sha + "?sig=" + Signature(sha), ["blockBytes"] = 256 * 1024 });
                     return;
                 }
                 case "replays/commit":
@@ -138,17 +140,17 @@ namespace Torrinex.StandIns
                     File.Move(blob, Path.Combine(mine, sha + ".wzs"), true);
                     Directory.Delete(Path.Combine(folder, "blocks", sha), true);
                     Console.Error.WriteLine("[replay host] stored " + sha + " for " + account);
-                    Reply(response, 200, new JsonObject { ["status"] = "stored" });
+                    Reply(response, 200, new JsonObject { ["status"] = HiddenNames.Get("bhM") });
                     return;
                 }
                 case "replays/v1/restore":
                 {
                     string matchId = (string)json["matchId"];
                     var found = Library(mine).FirstOrDefault(m => (string)m["matchId"] == matchId);
-                    if (found == null) { Reply(response, 200, new JsonObject { ["status"] = "missing" }); return; }
+                    if (found == null) { Reply(response, 200, new JsonObject { ["status"] = HiddenNames.Get("ZD") }); return; }
                     Reply(response, 200, new JsonObject
                     {
-                        ["status"] = "ready", ["url"] = Url + "files/" + (string)found["sha256"], ["sha256"] = (string)found["sha256"],
+                        ["status"] = HiddenNames.Get("eV"), ["url"] = Url + "files/" + (string)found["sha256"], ["sha256"] = (string)found["sha256"],
                         ["bytes"] = (long)found["bytes"], ["file"] = (string)found["file"], ["perspective"] = (string)found["perspective"],
                     });
                     return;
@@ -176,7 +178,7 @@ namespace Torrinex.StandIns
                 yield return new JsonObject
                 {
                     ["matchId"] = (string)record["matchId"] ?? "", ["createdUtc"] = (string)record["createdUtc"] ?? "",
-                    ["ruleset"] = (string)record["ruleset"] ?? "", ["availability"] = "ready", ["sha256"] = sha,
+                    ["ruleset"] = (string)record["ruleset"] ?? "", ["availability"] = HiddenNames.Get("eV"), ["sha256"] = sha,
                     ["file"] = (string)declared["file"], ["perspective"] = "owner",
                     ["names"] = record["names"]?.DeepClone() ?? new JsonArray("", ""), ["accounts"] = record["accounts"]?.DeepClone() ?? new JsonArray("", ""),
                     ["score"] = record["score"]?.DeepClone() ?? new JsonArray(0, 0), ["field"] = (int?)record["field"] ?? 0,
