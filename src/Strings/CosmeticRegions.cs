@@ -3,13 +3,13 @@ namespace Torrinex
     /// <summary>Region, marker and Resources names of the reference wardrobe's body assets.</summary>
     public static class CosmeticRegions
     {
-        public const string Torso = "BirdBody";
+        public static readonly string Torso = global::caa.eei.BAS();
         public const string Body = "Body";
-        public const string HeadWear = "HeadWear";
+        public static readonly string HeadWear = global::caa.eei.Bbc();
         public const string ScarfEnd = "ScarfEnd";
         public const string Hands = "Hands";
-        public const string Face = "Face";
-        public const string Head = "Head";
+        public static readonly string Face = global::caa.eei.Brf();
+        public static readonly string Head = global::caa.eei.bfJ();
         public const string Class = "Eye";
         public const string HandMarker = "HandMarker";
         public const string HangingPiece = "HangingPiece";

@@ -10,6 +10,6 @@ namespace Torrinex
         public const string OwnedKey = "Torrinex.Economy.Owned";
         public const string EquippedKey = "Torrinex.Economy.Equipped";
         /// <summary>The account record the tutorial gate resolves from (the key TutorialGate writes).</summary>
-        public const string ReadKey = "onboarding.v1"; // = TutorialGate.RecordKey
+        public static readonly string ReadKey = global::caa.eei.bws();
     }
 }

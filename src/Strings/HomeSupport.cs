@@ -25,7 +25,7 @@ namespace Torrinex
         public const string WatchPartyDetail = "watch a party room that is playing";
         public const string WatchLiveDuelsTitle = "Watch Live Duels";
         public const string WatchLiveDuelsDetail = "watch duels being played right now";
-        public const string ReturnMatchTitle = "Return to Match";
+        public static readonly string ReturnMatchTitle = global::caa.eei.JD();
         public const string ReturnMatchDetail = "go back to the match in progress";
         public const string RejoinPrefix = " — rejoin";
 

@@ -30,7 +30,7 @@ namespace Torrinex
 
         public static class Language
         {
-            public const string Goal = "GOAL";
+            public static readonly string Goal = global::caa.eei.aNe();
             public const string IntoRingSuffix = " into the ring · ";
             public const string GoalScoresSeparator = "   ";
             public const string BallCountSeparator = " – ";

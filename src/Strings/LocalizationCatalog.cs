@@ -124,7 +124,7 @@ namespace Torrinex
         public const string ChangesRules = " sets the rules";
         public const string MatchReady = "Match Ready";
         public const string ReadyToQueue = " is ready to queue";
-        public const string WaitingFor = "Waiting for ";
+        public static readonly string WaitingFor = global::caa.eei.ni();
         public const string StartsWhenReady = " starts the match when ready";
         public const string AddFriend = "Add Friends";
         public const string InviteFriendsThree = "invite up to three friends";
