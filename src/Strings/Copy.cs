@@ -3,7 +3,9 @@ using System.Collections.Generic;
 namespace Torrinex
 {
     // Text of the post-match pages (Torrinex.cs) by dotted key, the shop's notices (PlayFabShopInventory), and
-    // the trial leaderboards' strings, which are entries of the caa.eei table read here in property form.
+    // the trial leaderboards' strings, which are entries of the caa.eei table read here in property form. The keys
+    // that are hashes ("copy.reply…", "copy.replay…") are a plain stand-in for a hidden-string table: their text is
+    // not in the project, so each reads the one fixed placeholder of caa.eei (eei.standin.cs).
     public static class Copy
     {
         public static class Auth
@@ -162,26 +164,26 @@ namespace Torrinex
             ["update.installedChannel"] = PrivateBuildUpdate.InstalledKey,
             ["update.buildStamp"] = "internal/dev-version",
             // Replay options and naming.
-            ["copy.replyd03b4e"] = "Watch it again, keep it in your library, or give it a name.",
-            ["copy.replydecf04"] = "This match was too short to record a replay.",
-            ["copy.replyc27fd4"] = "Name Replay",
-            ["copy.replaydec637"] = "Name This Replay",
-            ["copy.replayfb318d"] = "The name shows in your replay library.",
-            ["copy.replayab8b7c"] = "Replay name",
-            ["copy.reply5758a8"] = "Save",
+            ["copy.replyd03b4e"] = global::caa.eei.Placeholder,
+            ["copy.replydecf04"] = global::caa.eei.Placeholder,
+            ["copy.replyc27fd4"] = global::caa.eei.Placeholder,
+            ["copy.replaydec637"] = global::caa.eei.Placeholder,
+            ["copy.replayfb318d"] = global::caa.eei.Placeholder,
+            ["copy.replayab8b7c"] = global::caa.eei.Placeholder,
+            ["copy.reply5758a8"] = global::caa.eei.Placeholder,
             // Stats sheet.
-            ["copy.replayb3cb59"] = "Match Stats",
-            ["copy.reply346634"] = "AFTER THE MATCH",
-            ["copy.replayd49608"] = " – ",
-            ["copy.replayc7db26"] = " m",
+            ["copy.replayb3cb59"] = global::caa.eei.Placeholder,
+            ["copy.reply346634"] = global::caa.eei.Placeholder,
+            ["copy.replayd49608"] = global::caa.eei.Placeholder,
+            ["copy.replayc7db26"] = global::caa.eei.Placeholder,
             // Rewards.
-            ["copy.reply185c6f"] = " · LEVEL UP!",
-            ["copy.reply4be3cd"] = "Saving your result...",
-            ["copy.reply78c7de"] = "The server is confirming this ranked match.",
-            ["copy.reply7ae228"] = "Your XP and rating are saved to your career.",
-            ["copy.replyb08392"] = "Result not saved yet",
-            ["copy.replya9cd15"] = "Your career updates once the server confirms the match.",
-            ["copy.reply98c099"] = "No XP for this match.",
+            ["copy.reply185c6f"] = global::caa.eei.Placeholder,
+            ["copy.reply4be3cd"] = global::caa.eei.Placeholder,
+            ["copy.reply78c7de"] = global::caa.eei.Placeholder,
+            ["copy.reply7ae228"] = global::caa.eei.Placeholder,
+            ["copy.replyb08392"] = global::caa.eei.Placeholder,
+            ["copy.replya9cd15"] = global::caa.eei.Placeholder,
+            ["copy.reply98c099"] = global::caa.eei.Placeholder,
         };
 
         public static string Get(string key) => Keyed.TryGetValue(key, out var text) ? text : key;

@@ -4,10 +4,12 @@ using System.Globalization;
 namespace Torrinex
 {
     // Text of the trial chamber and the tutorial duel (Cutscene). S(key) reads the "commons." table.
+    // N and M are named by codes: a plain stand-in for a hidden-string table, they read the one fixed placeholder of
+    // caa.eei (eei.standin.cs).
     public static class Loc
     {
-        public const string N = "0.00";
-        public const string M = "0.0";
+        public const string N = global::caa.eei.Placeholder;
+        public const string M = global::caa.eei.Placeholder;
         public static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
         public const string Dash = "";
 

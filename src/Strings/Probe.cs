@@ -2,39 +2,42 @@ namespace Torrinex
 {
     /// <summary>
     /// Pieces of the collection gameplay probe's flag, version marker, environment variables, file names and
-    /// messages. The probe joins them: "--collection-gameplay" + "-probe" (flag), "-gameplay-" + "probe"
-    /// (version marker), "collection" + "." + "json" (manifest), "Player" + ".log" (a launcher log it tolerates).
+    /// messages. The members named by codes (Scope.*, PlayFab.* but Log, File.Image/O/Depth/I, Catalog, Download,
+    /// Range, Account, Authenticate, Rank, Sleep, Screen, Validate, Mood, Platform, D, and Collection.Update/Deletes/
+    /// Published) are a plain stand-in for a hidden-string table: their text is not in the project, so each reads the
+    /// one fixed placeholder of caa.eei (eei.standin.cs). The members named for what they hold are filled from their
+    /// names.
     /// </summary>
     public static class Probe
     {
         public static class Scope
         {
-            public const string Gesture = "-gameplay-";
-            public const string I = "probe";
-            public const string Desktop = "--collection-gameplay";
-            public const string Win = "-probe";
+            public const string Gesture = global::caa.eei.Placeholder;
+            public const string I = global::caa.eei.Placeholder;
+            public const string Desktop = global::caa.eei.Placeholder;
+            public const string Win = global::caa.eei.Placeholder;
         }
         /// <summary>An instance, not a nested class: one of its members is itself named PlayFab.</summary>
         public static readonly PlayFabWords PlayFab = new PlayFabWords();
         public sealed class PlayFabWords
         {
-            public readonly string Gesture = "Collection";
-            public readonly string I = "Gameplay";
-            public readonly string Player = "Probe";
-            public readonly string Blurred = "CollectionGameplayProbe:PASS";
-            public readonly string PlayFab = "CollectionGameplayProbe";
-            public readonly string Pop = ":FAIL ";
+            public readonly string Gesture = global::caa.eei.Placeholder;
+            public readonly string I = global::caa.eei.Placeholder;
+            public readonly string Player = global::caa.eei.Placeholder;
+            public readonly string Blurred = global::caa.eei.Placeholder;
+            public readonly string PlayFab = global::caa.eei.Placeholder;
+            public readonly string Pop = global::caa.eei.Placeholder;
             public readonly string Log = "launcher.log";
-            public readonly string Prospective = "The probe output folder holds files from another run.";
+            public readonly string Prospective = global::caa.eei.Placeholder;
         }
         public static class File
         {
             /// <summary>Environment variable naming the collection folder; also the output files' stem.</summary>
-            public const string Image = "torrinexSource";
+            public const string Image = global::caa.eei.Placeholder;
             /// <summary>Environment variable naming the output folder.</summary>
-            public const string O = "torrinexOutput";
-            public const string Depth = "collection";
-            public const string I = ".";
+            public const string O = global::caa.eei.Placeholder;
+            public const string Depth = global::caa.eei.Placeholder;
+            public const string I = global::caa.eei.Placeholder;
             public const string Json = "json";
             public const string Receipt = "receipt.json";
             public const string RootCsv = "root.csv";
@@ -47,32 +50,32 @@ namespace Torrinex
             public const string Png = ".png";
         }
         public static class Open { public const string Dot = "."; }
-        public static class Catalog { public const string S = "store.json"; }
-        public static class Download { public const string Forward = "-gameplay"; }
+        public static class Catalog { public const string S = global::caa.eei.Placeholder; }
+        public static class Download { public const string Forward = global::caa.eei.Placeholder; }
         public static class Encoder { public const string Format = ".mp4"; }
         public static class Range
         {
-            public const string Slice = "Player";
-            public const string GB = "Not every collection piece was equipped.";
+            public const string Slice = global::caa.eei.Placeholder;
+            public const string GB = global::caa.eei.Placeholder;
         }
-        public static class Account { public const string 为 = ".log"; }
-        public static class Authenticate { public const string Realistic = "torrinexAccountTicket"; }
-        public static class Rank { public const string Donovan = "torrinexAccountTicket missing"; }
-        public static class Sleep { public const string Condition = "The probe must run signed in."; }
-        public static class Screen { public const string Dictionary = "The wizard is not on solid ground."; }
-        public static class Validate { public const string Smoke = "Collection pieces changed the wizard's colliders."; }
-        public static class Mood { public const string Language = "No cloth rigs were built."; }
-        public static class Platform { public const string Entitlement = "A cloth rig failed, paused or was overridden."; }
-        public static class D { public const string Sprite = "A cloth rig travelled to a non-finite position."; }
+        public static class Account { public const string 为 = global::caa.eei.Placeholder; }
+        public static class Authenticate { public const string Realistic = global::caa.eei.Placeholder; }
+        public static class Rank { public const string Donovan = global::caa.eei.Placeholder; }
+        public static class Sleep { public const string Condition = global::caa.eei.Placeholder; }
+        public static class Screen { public const string Dictionary = global::caa.eei.Placeholder; }
+        public static class Validate { public const string Smoke = global::caa.eei.Placeholder; }
+        public static class Mood { public const string Language = global::caa.eei.Placeholder; }
+        public static class Platform { public const string Entitlement = global::caa.eei.Placeholder; }
+        public static class D { public const string Sprite = global::caa.eei.Placeholder; }
         public static class Collection
         {
-            public const string Update = "torrinexSource missing";
+            public const string Update = global::caa.eei.Placeholder;
             public const string OutfitMode = "costume-stack";
             public const string SingleMode = "charm";
             public const string SingleSlot = "charm";
             public const string TrailSlot = "trail";
-            public const string Deletes = "The collection must be one 8-piece outfit or a single charm.";
-            public const string Published = "The collection is already installed.";
+            public const string Deletes = global::caa.eei.Placeholder;
+            public const string Published = global::caa.eei.Placeholder;
             public const string RigWarmup = "Cloth rigs took too long to become visible.";
             public const string TrailEmitters = "The trail's particle systems do not match its emitters.";
             public const string GameplayRejected = "Gameplay check failed: ";

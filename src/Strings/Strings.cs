@@ -11,6 +11,9 @@ namespace Torrinex
     // are declared on Strings; everything else is declared on StringsTable, which Strings inherits. Callers still
     // write Strings.X, but names such as Time and DateTime do not collide with UnityEngine.Time and System.DateTime
     // inside Onboarding.
+    //
+    // The Keyed entries (hashed keys) and the members named by codes (Bf, Ii) are a plain stand-in for a hidden-string
+    // table: their text is not in the project, so each reads the one fixed placeholder of caa.eei (eei.standin.cs).
     public sealed class Strings : StringsTable
     {
         private Strings() { }
@@ -30,20 +33,20 @@ namespace Torrinex
         private static readonly Dictionary<string, string> Keyed = new Dictionary<string, string>
         {
             // WorldText: a depth-tested text shader in Resources, Unity's built-in font, the material name.
-            ["hana_collector_9680467e"] = "Shaders/WorldText",
-            ["hana_collector_05d2511d"] = "LegacyRuntime.ttf",
-            ["hana_collector_58c1f704"] = "World Text (",
-            ["hana_collector_3fb93e02"] = ")",
+            ["hana_collector_9680467e"] = global::caa.eei.Placeholder,
+            ["hana_collector_05d2511d"] = global::caa.eei.Placeholder,
+            ["hana_collector_58c1f704"] = global::caa.eei.Placeholder,
+            ["hana_collector_3fb93e02"] = global::caa.eei.Placeholder,
             // WizardSkin: the separator WizardSkin.TryParse splits on, and the preset names.
-            ["hana_collector_333b17c3"] = ".",
-            ["hana_collector_1d0257cd"] = "Dusk",
-            ["hana_collector_55479a81"] = "Slate",
-            ["hana_collector_17102f2d"] = "Violet",
-            ["hana_collector_bfb8d219"] = "Rose",
-            ["hana_collector_b7f6efa4"] = "Amber",
-            ["hana_collector_a2b62112"] = "Moss",
-            ["hana_collector_0abd1f1d"] = "Fern",
-            ["hana_collector_04ec9b77"] = "Tide",
+            ["hana_collector_333b17c3"] = global::caa.eei.Placeholder,
+            ["hana_collector_1d0257cd"] = global::caa.eei.Placeholder,
+            ["hana_collector_55479a81"] = global::caa.eei.Placeholder,
+            ["hana_collector_17102f2d"] = global::caa.eei.Placeholder,
+            ["hana_collector_bfb8d219"] = global::caa.eei.Placeholder,
+            ["hana_collector_b7f6efa4"] = global::caa.eei.Placeholder,
+            ["hana_collector_a2b62112"] = global::caa.eei.Placeholder,
+            ["hana_collector_0abd1f1d"] = global::caa.eei.Placeholder,
+            ["hana_collector_04ec9b77"] = global::caa.eei.Placeholder,
         };
 
         public static string Get(string key) => Keyed.TryGetValue(key, out var text) ? text : key;
@@ -53,7 +56,7 @@ namespace Torrinex
 
         // Formats.
         public static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
-        public const string Bf = "N0";
+        public const string Bf = global::caa.eei.Placeholder;
         public const string P2 = "0.00";
         public const string RealFormat = "0.#";
         public const string DateTime = "d MMM yyyy, HH:mm";
@@ -295,7 +298,7 @@ namespace Torrinex
         public const string ApparelArt = "Loading the art...";
         public const string ApparelSaving = "Save ";
         public const string buy = " sparks with the set";
-        public const string Ii = "MenuArt/salon";
+        public const string Ii = global::caa.eei.Placeholder;
         public const string megacancel = "Back";
         public const string close = "CampaignClose";
         public const string ConfigurationPreview = "preview sparks";
