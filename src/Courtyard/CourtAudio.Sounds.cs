@@ -201,7 +201,7 @@ namespace Torrinex
             request.uploadHandler = new UnityEngine.Networking.UploadHandlerRaw(Encoding.UTF8.GetBytes(manifest));
             request.downloadHandler = new UnityEngine.Networking.DownloadHandlerBuffer();
             request.SetRequestHeader("Content-Type", "application/json");
-            request.SetRequestHeader("X-Torrinex-Authorization", PlayFabAccount.Instance.Context.ClientSessionTicket);
+            request.SetRequestHeader(caa.eei.xz(), PlayFabAccount.Instance.Context.ClientSessionTicket);
             request.timeout = 25;
             var operation = request.SendWebRequest();
             while (!operation.isDone) await Task.Yield();

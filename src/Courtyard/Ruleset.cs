@@ -68,7 +68,7 @@ namespace Torrinex
         }
 
         // A full look hides the wizard's silhouette, which the other side reads play from.
-        public static bool IsHandicapped(Oddment item) => item != null && item.slot == "fullLook";
+        public static bool IsHandicapped(Oddment item) => item != null && item.slot == caa.eei.bKV();
 
         // Reloads the world: the scene's objects go at the end of the frame, and a fresh Courtyard
         // boots from the session on the next one, as a scene load would.

@@ -46,7 +46,7 @@ namespace Torrinex
     /// <summary>The two kinds of catalog bundle: one outfit, or a collection of three outfits.</summary>
     public static class ShopBundleKind
     {
-        public const string outfit = "outfit";
-        public const string collection = "collection";
+        public static readonly string outfit = caa.eei.aaX();
+        public static readonly string collection = caa.eei.bdS();
     }
 }

@@ -72,10 +72,10 @@ namespace Torrinex
             "Race up the climb against the clock.",
             "Leap as far as you can from the plank.",
         };
-        static readonly string[] CollectionTabs = { "All", "Outfits", "Embers", "Skin", "Sets" };
+        static readonly string[] CollectionTabs = { "All", caa.eei.aDS(), "Embers", "Skin", "Sets" };
         static readonly string[] CollectionSlots = { "coin", "wand", "hat", "cloak", "collar", "leftBracer", "rightBracer", "tailGem" };
         // Indexed by shop category: 0 everything, 3–10 the equipment slots, 11 the seasonal campaign.
-        static readonly string[] ShopTabs = { "All", "Outfits", "Embers", "Coins", "Wands", "Hats", "Cloaks", "Collars", "Left Bracers", "Right Bracers", "Tail Gems", "Campaign" };
+        static readonly string[] ShopTabs = { "All", caa.eei.aDS(), "Embers", "Coins", "Wands", caa.eei.aDR(), "Cloaks", "Collars", "Left Bracers", "Right Bracers", "Tail Gems", "Campaign" };
         static readonly string[] SkinRowNames = { "Hue", "Tint", "Depth" };
         static readonly Vector2Int[] HighlightSizes = { new Vector2Int(1920, 1080), new Vector2Int(1080, 1920), new Vector2Int(1080, 1080) };
         static readonly (ControlScheme scheme, string description)[] RulesetList =

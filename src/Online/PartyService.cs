@@ -40,9 +40,9 @@ namespace Torrinex
         }
         [Serializable] public class PartyJoinRequest
         {
-            public const string StatusPending = "pending";
+            public static readonly string StatusPending = caa.eei.gs();
             public const string StatusApproved = "approved";
-            public const string StatusDeclined = "declined";
+            public static readonly string StatusDeclined = caa.eei.Ib();
             public string id, player, name, status = StatusPending;
         }
         /// <summary>A join request this player sent to another party.</summary>

@@ -5,7 +5,9 @@ namespace Torrinex
     public static class ExportResult
     {
         public const string ErrorSource = "REX-SOURCE";
-        public const string ErrorPermission = "REX-PERMISSION";
+        // The render worker reports this one through caa.eei.BqV(); ReplayExportFailure's switch needs a constant,
+        // so it is the placeholder that accessor returns.
+        public const string ErrorPermission = global::caa.eei.Placeholder;
         public const string ErrorCanceled = "REX-CANCELED";
         public const string ErrorUnsupported = "REX-UNSUPPORTED";
         public const string ErrorWrite = "REX-WRITE";

@@ -8,7 +8,7 @@ namespace Torrinex
         public const string SaveFailed = ExportResult.ErrorWrite;
         public const string Cancelled = ExportResult.ErrorCanceled;
         public const string EncoderMissing = ExportResult.ErrorUnsupported;
-        public const string PreparationFailed = "REX-LOOKS";
+        public static readonly string PreparationFailed = caa.eei.Bqq();
         public const string EncoderFailed = "REX-ENCODER";
         public const string EncoderRejected = "REX-FRAMES";
     }

@@ -994,7 +994,7 @@ namespace Torrinex
     // an online result waiting for the match service, and an interrupted casual match, which never gets one.
     public static class MatchResultState
     {
-        public const string Pending = "pending";
+        public static readonly string Pending = caa.eei.gs();
         public const string Interrupted = "casual-only";
     }
 }
