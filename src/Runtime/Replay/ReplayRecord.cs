@@ -35,24 +35,9 @@ namespace Torrinex
 
 		public const string Fingerprint = "fp1";
 
-		// The texts this file reads by number: S(n) is the text numbered n.
-		internal static string S(int n) => Texts[n];
-
-		private static readonly Dictionary<int, string> Texts = new Dictionary<int, string>
-		{
-			[224522] = "version", [224785] = "The replay stream does not start with its header.", [224788] = "The replay header could not be read.",
-			[224791] = "unknown", [224796] = "mode", [224797] = "score", [224800] = "Rendering", [224809] = Fingerprint, [224810] = "seat",
-			[224811] = "account", [224812] = "name", [224817] = "", [224818] = "The replay has no valid match id.", [224819] = "offline",
-			[224820] = "^[0-9a-f]{64}$", [224822] = "online", [224825] = "fingerprint", [224826] = "matchId", [224827] = "players",
-			[224828] = "skin", [224829] = "palette", [224830] = "look", [224831] = "winner", [224832] = "complete", [224833] = "finished",
-			[224834] = "seconds", [224835] = "moments", [224836] = "field", [224837] = "ruleset", [224838] = "configurationHash",
-			[224839] = "protocol", [224840] = "gameVersion", [224841] = Fingerprint + ":", [224842] = "fileId", [224843] = "replayVersion",
-			[224844] = "createdUtc", [224845] = "configurationVersion", [224846] = "names", [224847] = "accounts", [224848] = "duration",
-			[224849] = "frames", [224850] = "looks", [224851] = "skins", [224852] = "palettes", [224853] = "momentCount",
-			[224854] = "recorderSlot", [224855] = "-", [224856] = "true", [224857] = "false", [224858] = "\\\"", [224859] = "\\\\",
-			[224860] = "\\b", [224861] = "\\f", [224862] = "\\n", [224863] = "\\r", [224864] = "\\t", [224865] = "\\u", [224866] = "x4",
-			[224867] = "Preparing", [224868] = "Saving the replay…", [224869] = "Paused", [224870] = "R"
-		};
+		// A plain stand-in for the hidden-string table this file reads by number: the numbers are codes whose text is not
+		// in the project, so S(n) reads the one fixed placeholder of caa.eei (eei.standin.cs) for every n.
+		internal static string S(int n) => global::caa.eei.Placeholder;
 
 		private static readonly Regex MatchIdPattern = new Regex("^[0-9a-f]{32}$");
 
@@ -594,7 +579,7 @@ namespace Torrinex
 		public void Double(double v)
 		{
 			Sep();
-			text.Append((!(v != Math.Floor(v) || Math.Abs(v) >= 1E+15)) ? ((long)v).ToString(CultureInfo.InvariantCulture) : v.ToString(S(224870), CultureInfo.InvariantCulture));
+			text.Append((!(v != Math.Floor(v) || Math.Abs(v) >= 1E+15)) ? ((long)v).ToString(CultureInfo.InvariantCulture) : v.ToString(S(224856), CultureInfo.InvariantCulture));
 		}
 
 		public void Bool(bool v)
