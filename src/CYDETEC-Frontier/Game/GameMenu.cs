@@ -170,7 +170,7 @@ namespace Torrinex
 
         private static UnityWebRequest PrivateRequest(string route, string id, string ticket)
         {
-            var request = new UnityWebRequest(Server.BaseUrl + route, caa.eei.xX())
+            var request = new UnityWebRequest(caa.eei.xw() + route, caa.eei.xX())
             {
                 uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(JsonUtility.ToJson(new PrivateUpdateQuery
                 {

@@ -22,10 +22,8 @@ namespace Torrinex {
         public static CollectibleServiceSettings Settings => settings ??
             (settings = JsonUtility.FromJson<CollectibleServiceSettings>(
                 Resources.Load<TextAsset>(e.bn("39KD").b()).text));
-        // The casting service's address; TORRINEX_CASTING_URL points the game at another one on this machine.
-        public static string ServiceUrl => Environment.GetEnvironmentVariable("TORRINEX_CASTING_URL") ?? caa.eei.Bbw();
         public static bool PublicViewingEnabled => Settings.enabled &&
-            Settings.url == ServiceUrl;
+            Settings.url == caa.eei.Bbw();
         public static bool Enabled => PublicViewingEnabled && !Syrinoring.LocalRequested;
         internal static bool RequestEnabled(string route, bool publicViewing, bool localRequested) =>
             publicViewing && (!localRequested || route == e.bn("URPMOycA") ||
