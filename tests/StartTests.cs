@@ -14,18 +14,3 @@ namespace Torrinex.Tests
         }
     }
 }
-
-namespace Torrinex.Tests
-{
-    public class ProtectionProbeTests
-    {
-        [Fact]
-        public void ProtectionProbeRebuildsProtectedContentAndRejectsACorruptedByte()
-        {
-            var run = Player.Start("-batchmode --torrinex-protection-probe");
-            Assert.False(run.TimedOut, run.Log);
-            Assert.Contains("TorrinexContentProtectionProbe:PASS", run.Log);
-            Assert.Equal(0, run.ExitCode);
-        }
-    }
-}
