@@ -116,7 +116,7 @@ namespace Torrinex
 
         float chatAllowedAt, searchStartedAt = -1f, journeyStartedAt = -1f;
         /// <summary>The matchmaking ticket of the running search (a network check reads it by name).</summary>
-        string matchTicket, matchQueue;
+        string searchTicket, matchQueue;
         int searchGeneration;
         const string CodeKey = "code";
         static PartyPreset takenPreset;
@@ -738,8 +738,8 @@ namespace Torrinex
                 var ticket = await Matchmaking().Request<CreateMatchmakingTicketResult>(
                     new CreateMatchmakingTicketRequest { QueueName = matchQueue });
                 if (search != searchGeneration) return null;
-                matchTicket = ticket.TicketId;
-                _ = FollowTicket(search, matchQueue, matchTicket);
+                searchTicket = ticket.TicketId;
+                _ = FollowTicket(search, matchQueue, searchTicket);
                 return null;
             }
             catch (Exception error)
@@ -835,8 +835,8 @@ namespace Torrinex
             searchGeneration++;
             searchStartedAt = journeyStartedAt = -1f;
             MatchmakingNotice = "";
-            string ticket = matchTicket, queue = matchQueue;
-            matchTicket = null;
+            string ticket = searchTicket, queue = matchQueue;
+            searchTicket = null;
             if (!string.IsNullOrEmpty(ticket))
                 _ = Matchmaking().Request<CancelMatchmakingTicketResult>(new CancelMatchmakingTicketRequest { QueueName = queue, TicketId = ticket })
                     .ContinueWith(t => { if (t.IsFaulted) Debug.LogWarning("[Party] ticket not cancelled: " + t.Exception.GetBaseException().GetType().Name); });
@@ -868,14 +868,14 @@ namespace Torrinex
         {
             searchGeneration++;
             searchStartedAt = journeyStartedAt = -1f;
-            matchTicket = null;
+            searchTicket = null;
             MatchmakingNotice = "";
         }
 
         public void MatchStartupFailed(string message)
         {
             searchGeneration++;
-            matchTicket = null;
+            searchTicket = null;
             searchStartedAt = journeyStartedAt = -1f;
             MatchmakingNotice = message ?? "";
             Revision++;
