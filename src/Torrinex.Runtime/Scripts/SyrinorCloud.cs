@@ -1,3 +1,5 @@
+// Its hidden strings, e.bn(key) and .b(), are a plain stand-in for the missing hidden-string routine: each returns the
+// one fixed placeholder of caa.eei (see the class e below).
 using System;
 using System.IO;
 using System.Linq;
