@@ -37,32 +37,12 @@ namespace PlayFab
     static class RankedBackend
     {
         const int Placement = 3, StartRating = 1000, LeaverSeconds = 120;
-        static HttpListener listener;
-
         [ModuleInitializer]
         internal static void Start()
         {
             var value = Environment.GetEnvironmentVariable("TORRINEX_BACKEND_URL");
-            var root = (string.IsNullOrWhiteSpace(value) ? "http://127.0.0.1:8790" : value.Trim()).TrimEnd('/') + "/";
-            if (!root.StartsWith("http://127.", StringComparison.Ordinal) && !root.StartsWith("http://localhost", StringComparison.Ordinal)) return;
-            listener = new HttpListener();
-            listener.Prefixes.Add(root + "ranked/");
-            listener.Prefixes.Add(root + "API/Friends/");
-            listener.Prefixes.Add(root + "community/");
-            try { listener.Start(); }
-            catch (HttpListenerException) { listener = null; return; }
-            Task.Run(Serve);
-        }
-
-        static async Task Serve()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Answer(context));
-            }
+            var root = Torrinex.StandIns.LocalHttp.LoopbackRoot(string.IsNullOrWhiteSpace(value) ? "http://127.0.0.1:8790" : value);
+            if (root != null) Torrinex.StandIns.LocalHttp.Listen(Answer, root + "ranked/", root + "API/Friends/", root + "community/");
         }
 
         static void Answer(HttpListenerContext context)
@@ -71,8 +51,7 @@ namespace PlayFab
             string reply;
             try
             {
-                string body;
-                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
+                string body = Torrinex.StandIns.LocalHttp.Body(context.Request);
                 var account = LocalBackend.ByTicket(context.Request.Headers["X-Authorization"]);
                 var path = context.Request.Url.AbsolutePath.TrimEnd('/');
                 var route = path.Substring(path.LastIndexOf('/') + 1);
@@ -87,16 +66,7 @@ namespace PlayFab
                 status = 400;
                 reply = "{\"error\":" + JsonConvert.ToString(e.Message) + "}";
             }
-            try
-            {
-                var bytes = Encoding.UTF8.GetBytes(reply);
-                context.Response.StatusCode = status;
-                context.Response.ContentType = "application/json";
-                context.Response.ContentLength64 = bytes.Length;
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
-            }
-            catch (Exception) { }
+            Torrinex.StandIns.LocalHttp.Reply(context.Response, status, Encoding.UTF8.GetBytes(reply));
         }
 
         static string Route(string route, string player, JObject request, ref int status)

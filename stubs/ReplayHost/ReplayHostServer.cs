@@ -45,7 +45,7 @@ namespace Torrinex.StandIns
         public void Start()
         {
             listener.Start();
-            Task.Run(Loop);
+            LocalHttp.Serve(listener, Serve);
         }
 
         public void Dispose() { try { listener.Stop(); listener.Close(); } catch (ObjectDisposedException) { } }
@@ -53,17 +53,6 @@ namespace Torrinex.StandIns
         /// <summary>The replays stored for an account (their SHA-256 names), for a look from outside.</summary>
         public string[] Stored(string playFabId) =>
             Directory.Exists(Path.Combine(folder, playFabId)) ? Directory.GetFiles(Path.Combine(folder, playFabId), "*.wzs") : Array.Empty<string>();
-
-        async Task Loop()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Serve(context));
-            }
-        }
 
         void Serve(HttpListenerContext context)
         {
