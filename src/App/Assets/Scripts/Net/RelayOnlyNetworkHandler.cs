@@ -91,6 +91,7 @@ namespace Torrinex
             Failure = RelayStartFailure.None;
             var stage = RelayStartFailure.Unexpected;
             var acquired = false;
+            var owns = false;
             try
             {
                 var token = lifetime.Token;
@@ -124,6 +125,7 @@ namespace Torrinex
                     stage = RelayStartFailure.TransportNotReady;
                     throw new InvalidOperationException("Unity Transport is not ready");
                 }
+                owns = true;
                 var linked = CancellationTokenSource.CreateLinkedTokenSource(
                     lifetime.Token);
                 try
@@ -170,7 +172,7 @@ namespace Torrinex
                         ? RelayStartFailure.Cancelled
                         : stage,
                     started);
-                if (acquired && driver.Available && !driver.ShuttingDown) driver.Shutdown();
+                if (acquired && owns && driver.Available && !driver.ShuttingDown) driver.Shutdown();
                 throw;
             }
             finally
