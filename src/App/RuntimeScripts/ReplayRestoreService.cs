@@ -285,7 +285,7 @@ namespace Torrinex
           try { System.IO.File.Delete(partial); } catch (System.IO.IOException) { }
           return new RestoreDownload { http = 0, length = 0 };
         }
-        if (http is not (200 or 206) && System.IO.File.Exists(partial))
+        if (http != 0 && http is not (200 or 206) && System.IO.File.Exists(partial))
         {
           try
           {
