@@ -77,7 +77,7 @@ namespace Torrinex
         async System.Threading.Tasks.Task RefreshCareerPage()
         {
             await PlayFabCareer.Instance.RefreshAsync();
-            int revision = PlayFabCareer.Instance.Revision;
+            int revision = PlayFabAccount.Instance.Revision;
             if (world == null || Page != MenuPage.Career ||
                 !PlayFabAccount.Instance.SignedIn || PlayFabCareer.Instance.Loading ||
                 PlayFabCareer.Instance.Notice.StartsWith(P.account.session_expired()))
