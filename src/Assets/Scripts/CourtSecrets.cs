@@ -148,7 +148,7 @@ namespace Torrinex {
         int closest = -1;
         float closestReach = float.MaxValue;
         for (int i = 0, count = life.Birds; i < count; i++) {
-          if (!life.BirdInFlight(i)) continue;
+          if (life.BirdState(i) is CourtLife.BirdMode.Riding or CourtLife.BirdMode.Tumbling or CourtLife.BirdMode.Dizzy) continue;
           Vector3 at = life.BirdPosition(i);
           if (emberLive) {
             DistanceTests++;
