@@ -53,12 +53,18 @@ namespace Torrinex
                 545f, 515f, 160f, () => { symbols = !symbols; RebuildKeyboard(); }, true, false, false);
             DialogButton(box, "Keyboard ABC", LocalizationCatalog.Letters,
                 716f, 515f, 160f, () => { symbols = false; RebuildKeyboard(); }, true, false, false);
+            System.Action submit = () =>
+            {
+                string value = input.text;
+                CloseDialog();
+                save?.Invoke(value);
+            };
             DialogButton(box, "Confirm Account Text", LocalizationCatalog.KeyboardDone,
-                887f, 515f, 160f, () => { dialogFocus.Activate(); }, true, false, false);
+                887f, 515f, 160f, () => submit(), true, false, false);
             Label(box, guidance ?? (publicEntry ? LocalizationCatalog.PublicGuide
                                                 : LocalizationCatalog.AccountGuide), 32f, 595f, 1016f, 30f,
                   16, Muted, false, TextAnchor.UpperLeft);
-            dialogSubmit = () => dialogFocus.Activate();
+            dialogSubmit = submit;
             dialogFocus.First();
             input.Select();
             input.ActivateInputField();
