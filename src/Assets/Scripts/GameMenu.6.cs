@@ -322,8 +322,8 @@ namespace Torrinex
         void BuildShopTryOnPause()
         {
             RectTransform panel = BeginDialog("Try " + shopTryOn.item.title, "This room is a safe preview, not match progress.", Close, 900f, 400f, true, false);
-            DialogButton(panel, "Keep Watching", "shop-try-keep", 32f, 205f, 398f, Close, true, false, false);
-            DialogButton(panel, "Return to Shop", "shop-try-return", 454f, 205f, 414f, ReturnToShopPreview, true, true, false);
+            DialogButton(panel, "shop-try-keep", "Keep Watching", 32f, 205f, 398f, Close, true, false, false);
+            DialogButton(panel, "shop-try-return", "Return to Shop", 454f, 205f, 414f, ReturnToShopPreview, true, true, false);
             Label(panel, "Use the hazard to judge the look. Return sends you back to this shelf.", 32f, 282f, 836f, 42f, 16, Muted);
             dialogFocus.First();
         }
