@@ -61,7 +61,7 @@ namespace Torrinex {
                 Add(SettingsHistory.Label(entry), changes + Strings.Changes + entry.configurationVersion, () => RestoreSettings(entry),
                     changes == 0 ? Strings.SettingsUnchanged : Strings.slash, false);
             }
-            if (pages > 1) Choice(Strings.Page, Strings.slash, () => ((settingsHistoryPage + pages - 1) % pages).ToString(), value => settingsHistoryPage = (settingsHistoryPage + value + pages) % pages);
+            if (pages > 1) Choice(Strings.Page, Strings.slash, () => (settingsHistoryPage + 1).ToString(), value => settingsHistoryPage = (settingsHistoryPage + value + pages) % pages);
         }
     }
 }
