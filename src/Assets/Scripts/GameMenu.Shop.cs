@@ -136,7 +136,7 @@ namespace Torrinex {
             CampaignArt(Rect("campaign.detail.art", box, 32f, 88f, 552f, 552f), outfit, 4, 1f, true);
             Label(box, CampaignIncluded(outfit), 620f, 226f, 492f, 110f, 19, Paper, false);
             Label(box, notice ?? Strings.ApparelRotates, 620f, 346f, 492f, 88f, 19, Muted, false);
-            if (provider.OwnsCampaignOutfit(outfit.id)) DialogButton(box, Strings.apparelWear, Strings.FinishSetting, 620f, 460f, 492f, () => { CloseDialog(); BuildShop(shopTab); }, true, true, false);
+            if (provider.OwnsCampaignOutfit(outfit.id)) DialogButton(box, Strings.apparelWear, Strings.FinishSetting, 620f, 460f, 492f, () => { CloseDialog(); BuildShop(shopTab); EquipCampaignOutfit(outfit); }, true, true, false);
             else {
                 ShopBuyButton(box, Strings.apparelBuyOutfit, Strings.BuyMoney, true, outfit.paidPrice, 620f, 460f, 492f, () => ConfirmCampaignCollection(reviewedPrice), CampaignCanBuy(outfit.paidPrice), null, null);
                 if (!OddmentStore.Current.IsPreview && OddmentStore.Current.Profile.paidBalance < outfit.paidPrice) DialogButton(box, Strings.BuyCurrenciesInStore, Strings.store, 620f, 526f, 492f, () => { CloseDialog(); DeferGoldTransaction(null); StartStoreTransaction(); }, true, false, false);
