@@ -55,8 +55,8 @@ Seat CreateSeat(Transform parent,string name) {
  seat.energyLabel=Label(seat.root,"MANA",24,22,272,21,13);
  seat.dash=Ability(seat.root,nameof(IllustratedArts.DashTexture),dashSprite,312,out seat.dashBase);
  seat.strike=Ability(seat.root,nameof(IllustratedArts.BeamTexture),strikeSprite,404,out seat.strikeBase);
- seat.dashLabel=Label(seat.root,"Onboarding/stakes flaunt",308,22,90,21,13);seat.dashLabel.text=nameof(IllustratedArts.DashTexture);
- seat.strikeLabel=Label(seat.root,"Onboarding/stakes renounced choice",400,22,90,21,13);seat.strikeLabel.text=nameof(IllustratedArts.BeamTexture);
+ seat.dashLabel=Label(seat.root,"Onboarding/stakes flaunt",308,22,90,21,13);seat.dashLabel.text="DASH";
+ seat.strikeLabel=Label(seat.root,"Onboarding/stakes renounced choice",400,22,90,21,13);seat.strikeLabel.text="STRIKE";
  return seat;
 }
 static RectTransform Rect(Transform parent,string name,float x,float y,float w,float h) {
