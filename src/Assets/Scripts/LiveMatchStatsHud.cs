@@ -60,9 +60,9 @@ namespace Torrinex
             _panel.anchoredPosition = Vector2.zero;
             MenuArt.Panel(_panel, MenuArt.Surface, false).raycastTarget = false;
             _title = Label(_panel, Strings.Time.StatsTimed, 32f, 22f, 1200f, 44f, 30, true, TextAnchor.MiddleLeft);
-            string[] headers = { Strings.Time.StatName, Strings.Time.StatScore, Strings.Time.StatPoints,
+            string[] headers = { Strings.Time.StatName, Strings.Time.StatScore,
                 Strings.Time.StatGoals, Strings.Time.StatAssists, Strings.Time.StatSaves, Strings.Time.StatPing,
-                Strings.Time.StatLoss };
+                Strings.Time.StatLoss, Strings.Time.StatLoss };
             float[] starts = { 32f, 390f, 490f, 580f, 670f, 770f, 900f, 1050f };
             float[] widths = { 340f, 88f, 78f, 78f, 78f, 108f, 138f, 182f };
             for (int i = 0; i < headers.Length; i++)
