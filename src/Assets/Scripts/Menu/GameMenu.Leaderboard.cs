@@ -17,10 +17,11 @@ namespace Torrinex
             leaderboardError = null;
             if (leaderboard == null) Build();
             var revision = PlayFabAccount.Instance.Revision;
+            var mode = leaderboardMode;
             try
             {
-                var reply = await RankedMatch.Leaderboard(leaderboardMode);
-                if (this == null || !IsOpen || Page != MenuPage.Leaderboard || PlayFabAccount.Instance.Revision != revision) return;
+                var reply = await RankedMatch.Leaderboard(mode);
+                if (this == null || !IsOpen || Page != MenuPage.Leaderboard || PlayFabAccount.Instance.Revision != revision || leaderboardMode != mode) return;
                 leaderboard = reply;
                 leaderboardRevision = revision;
                 leaderboardError = null;
@@ -33,7 +34,11 @@ namespace Torrinex
             finally
             {
                 loadingLeaderboard = false;
-                if (this != null && IsOpen && Page == MenuPage.Leaderboard && PlayFabAccount.Instance.Revision == revision) Build();
+                if (this != null && IsOpen && Page == MenuPage.Leaderboard && PlayFabAccount.Instance.Revision == revision)
+                {
+                    if (leaderboardMode != mode) LoadLeaderboard();
+                    else Build();
+                }
             }
         }
 
@@ -115,16 +120,26 @@ namespace Torrinex
             mmrHistoryError = null;
             if (mmrHistory == null) Build();
             var revision = PlayFabAccount.Instance.Revision;
+            var mode = leaderboardMode;
+            var cursor = mmrHistoryCursors[mmrHistoryCursors.Count - 1];
             try
             {
-                mmrHistory = await RankedMatch.History(leaderboardMode, mmrHistoryCursors[mmrHistoryCursors.Count - 1], mmrHistoryGeneration);
-                mmrHistoryRevision = revision;
+                var reply = await RankedMatch.History(mode, cursor, mmrHistoryGeneration);
+                if (leaderboardMode == mode && mmrHistoryCursors[mmrHistoryCursors.Count - 1] == cursor)
+                {
+                    mmrHistory = reply;
+                    mmrHistoryRevision = revision;
+                }
             }
             catch (Exception error) { mmrHistoryError = Strings.OfflineHistory; Debug.LogWarning("[Ranked] History request failed: " + error.Message); }
             finally
             {
                 loadingMmrHistory = false;
-                if (this != null && IsOpen && Page == MenuPage.MmrHistory && PlayFabAccount.Instance.Revision == revision) Build();
+                if (this != null && IsOpen && Page == MenuPage.MmrHistory && PlayFabAccount.Instance.Revision == revision)
+                {
+                    if (leaderboardMode != mode || mmrHistoryCursors[mmrHistoryCursors.Count - 1] != cursor) LoadMmrHistory();
+                    else Build();
+                }
             }
         }
 
