@@ -130,10 +130,10 @@ namespace Torrinex
             VecOriented(ref writer, ember != null ? ember.Velocity / DistanceScale : Vector3.zero, ref section);
             VecOriented(ref writer, ember != null ? ember.Body.angularVelocity / 10f : Vector3.zero, ref section);
             writer.Add(ember != null && ember.Owner == wizard ? 1 : 0);
-            writer.Add(duel && ember.Owner == world.Wizards[1 - section.side] ? 1 : 0);
+            writer.Add(duel && ember != null && ember.Owner == world.Wizards[1 - section.side] ? 1 : 0);
             writer.Add(ember != null && ember.Owner == null ? 1 : 0);
             writer.Add(ember != null && (section.side == 0 ? ember.Held : ember.Casters[0].Held) ? 1 : 0);
-            writer.Add(duel && (section.side == 0 ? ember.Casters[0].Held : ember.Held) ? 1 : 0);
+            writer.Add(duel && ember != null && (section.side == 0 ? ember.Casters[0].Held : ember.Held) ? 1 : 0);
             writer.Add(ember?.Heat ?? 0f);
             writer.Add((ember?.HoldRemaining ?? 0f) / 10f);
             writer.Add(ember != null ? ember.LockoutRemaining(wizard) : 0f);
