@@ -75,7 +75,7 @@ namespace Torrinex
             foreach (var pair in new[] { new[] { "launchSocketSpacingPercent", "launchSocketSpacingPercentMax" }, new[] { "offhandSocketSpacingPercent", "offhandSocketSpacingPercentMax" }, new[] { "spellShieldSegmentSpacingPercent", "spellShieldSegmentSpacingPercentMax" }, new[] { "spellShieldAxialSpacingPercent", "spellShieldAxialSpacingPercentMax" } })
             {
                 int minimum = Array.FindIndex(Schema.fields, f => f.name == pair[0]), maximum = Array.FindIndex(Schema.fields, f => f.name == pair[1]);
-                if (minimum >= 0 && maximum >= 0 && configuration.values[minimum] > configuration.values[maximum]) throw new IOException("A configured spacing range is invalid.");
+                if (minimum >= 0 && maximum >= 0 && minimum < configuration.values.Length && maximum < configuration.values.Length && configuration.values[minimum] > configuration.values[maximum]) throw new IOException("A configured spacing range is invalid.");
             }
             if (configuration.cameraFollow != null && configuration.cameraFollow.Length != 0)
             {
