@@ -143,7 +143,9 @@ namespace Torrinex
                 case CapsuleCollider k:
                     var axis = k.direction == 0 ? Vector3.right : k.direction == 1 ? Vector3.up : Vector3.forward;
                     float along = Mathf.Abs(k.direction == 0 ? scale.x : k.direction == 1 ? scale.y : scale.z);
-                    float rr = k.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Max(Mathf.Abs(scale.y), Mathf.Abs(scale.z)));
+                    float rr = k.radius * (k.direction == 0 ? Mathf.Max(Mathf.Abs(scale.y), Mathf.Abs(scale.z))
+                        : k.direction == 1 ? Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z))
+                        : Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.y)));
                     float hh = Mathf.Max(k.height * along, 2f * rr);
                     var c0 = tr.TransformPoint(k.center); var u = tr.TransformDirection(axis) * (hh / 2f - rr);
                     Capsule(c0 - u, c0 + u, rr, c);
