@@ -69,7 +69,7 @@ namespace Torrinex
         static bool Endpoint(string value, string path)
         {
             return Uri.TryCreate(value, UriKind.Absolute, out Uri uri) && uri.Scheme == Uri.UriSchemeHttps && uri.Host == "api.playfabapi.com" &&
-                uri.Port >= 1024 && uri.Port <= 65535 && uri.AbsolutePath == path && uri.UserInfo == "" && uri.Query == "" && uri.Fragment == "";
+                (uri.IsDefaultPort || uri.Port >= 1024 && uri.Port <= 65535) && uri.AbsolutePath == path && uri.UserInfo == "" && uri.Query == "" && uri.Fragment == "";
         }
 
         internal static bool Validate(string[] ids, string[] names)
