@@ -278,7 +278,7 @@ namespace Torrinex
             }
 
             var lightStage = StorybookPresentation.LightStage(stage.transform, stage.transform.position + Vector3.up);
-            root.Wardrobe.SetPresentationKey(lightStage);
+            root.Wardrobe?.SetPresentationKey(lightStage);
             if (Flying)
             {
                 Rig.localRotation = Quaternion.Euler(0, 115, 0);
