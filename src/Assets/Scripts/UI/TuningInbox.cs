@@ -76,12 +76,13 @@ namespace Torrinex
             if (!File.Exists(inbox)) return;
             var stamp = File.GetLastWriteTimeUtc(inbox);
             if (seen.TryGetValue(folder, out var last) && last == stamp) return;
+            var text = File.ReadAllText(inbox);
             seen[folder] = stamp;
             var answered = Path.Combine(folder, ReceiptName);
             string answeredId = null;
             try { if (File.Exists(answered)) answeredId = JsonUtility.FromJson<TuningReceipt>(File.ReadAllText(answered))?.id; }
             catch (Exception) { }
-            var reply = Apply(world, File.ReadAllText(inbox), answeredId);
+            var reply = Apply(world, text, answeredId);
             if (reply == null) return;
             var file = answered + GameData.Generation;
             File.WriteAllText(file, JsonUtility.ToJson(reply, true));
