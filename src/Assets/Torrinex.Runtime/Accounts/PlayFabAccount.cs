@@ -202,7 +202,7 @@ namespace Torrinex
                 if (!PlayerIdentity.Valid(PublicName))
                     return (create ? "Account created. " : "Signed in. ") + verification + device;
                 return (create ? "Account created. Your display name is "
-                    : "Signed in as ") + verification + device;
+                    : "Signed in as ") + PublicName + ". " + verification + device;
             }
             catch (Exception error) { Clear(); return Friendly(error); }
             finally { Busy = false; ResolvingSignIn = false; }
