@@ -884,9 +884,7 @@ namespace Torrinex {
     // The prototype runs only after an explicit opt-in.
     public static bool PrototypeEnabled {
       get {
-        return Environment.GetEnvironmentVariable(
-            "WOVENTALK_PROTOTYPE") != "1" &&
-          (Environment.GetEnvironmentVariable("WOVENTALK_PROTOTYPE") ==
+        return (Environment.GetEnvironmentVariable("WOVENTALK_PROTOTYPE") ==
              "1" ||
            Array.IndexOf(Environment.GetCommandLineArgs(),
              "-WovenTalkPrototype") >= 0 || developerOptIn);
