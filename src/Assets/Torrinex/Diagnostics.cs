@@ -229,7 +229,10 @@ namespace Torrinex
                 ["report"]=active.reportId,["bytes"]=System.Text.Encoding.UTF8.GetByteCount(json),["attempts"]=delivery.Attempts});
             json = null;
             } catch (OperationCanceledException) {
-                if (report == generation) delivery.Fail(Time.realtimeSinceStartupAsDouble);
+                if (report == generation) {
+                    if (ReplaySharing.GameBusy) delivery.Defer();
+                    else delivery.Fail(Time.realtimeSinceStartupAsDouble);
+                }
                 if (delivery.Attempts >= Diagnostics.DeliveryPolicy.MaxAttempts) pending = null;
             } catch (Exception) {
                 if (report == generation && Send && PlayFabAccount.Instance.Revision == pendingRevision) {
