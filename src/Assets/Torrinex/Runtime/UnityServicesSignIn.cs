@@ -13,6 +13,8 @@ namespace Torrinex
         private readonly Func<string> profile;
         private readonly Func<object> account;
         private Task pending;
+        private string pendingProfile;
+        private object pendingAccount;
         public UnityServicesSignIn(
             Func<Task> initialize,
             Func<bool> authorized,
@@ -31,21 +33,28 @@ namespace Torrinex
             cancellation.ThrowIfCancellationRequested();
             string owner = profile();
             object subject = account();
-            if (pending == null || pending.IsCompleted)
+            if (pending == null || pending.IsCompleted ||
+                !string.Equals(pendingProfile, owner, StringComparison.Ordinal) ||
+                pendingAccount != subject)
             {
                 TaskCompletionSource<bool> completion = new TaskCompletionSource<bool>();
+                Task previous = pending;
                 pending = completion.Task;
-                SignIn(completion, owner, subject);
+                pendingProfile = owner;
+                pendingAccount = subject;
+                SignIn(completion, owner, subject, previous);
             }
             return AwaitCurrent(pending, owner, subject, cancellation);
         }
         private async Task SignIn(
             TaskCompletionSource<bool> completion,
             string wantedProfile,
-            object wantedAccount)
+            object wantedAccount,
+            Task previous)
         {
             try
             {
+                if (previous != null) await Task.WhenAny(previous);
                 await initialize();
                 Current(wantedProfile, wantedAccount);
                 if (!authorized()) await signIn();
