@@ -66,6 +66,11 @@ namespace Torrinex
                     Profile = Parse(result.Data != null && result.Data.TryGetValue(Key, out var record) ? record.Value : null);
                     Loaded = true; Changed?.Invoke(); return Notice = "Server career loaded.";
                 }
+                catch (PlayFabRequestFailure failure)
+                {
+                    if (requestGeneration != generation || revision != account.Revision) return "Career request superseded.";
+                    return Notice = (Loaded ? "Career request failed; local career retained. " : "Career request failed; try again. ") + "Error: " + failure.Code + (failure.RetryAfter > 0 ? ", retry after " + failure.RetryAfter + "s." : ".");
+                }
                 catch (Exception)
                 {
                     if (requestGeneration != generation || revision != account.Revision) return "Career request superseded.";
