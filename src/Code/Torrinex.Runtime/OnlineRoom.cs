@@ -131,8 +131,9 @@ namespace Torrinex
             }
             var requestedAccount = new SessionJoinAccount(
                 PlayFabAccount.Instance.Context, PlayFabAccount.Instance.PlayerId);
+            var requestedLobby = party?.LobbyId;
             if (LeaveHangoutThen(next =>
-                    RequestWatchRoom(next, listing, code, true, party?.LobbyId,
+                    RequestWatchRoom(next, listing, code, true, requestedLobby,
                         requestedAccount, generation),
                 confirmed && (party?.Searching ?? false)))
                 return;
