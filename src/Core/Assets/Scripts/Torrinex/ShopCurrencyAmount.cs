@@ -16,7 +16,8 @@ namespace Torrinex
         public void Refresh()
         {
             if (amount == null || icon == null) return;
-            if (sizing is null) sizing = gameObject.GetComponent<LayoutElement>() ?? gameObject.AddComponent<LayoutElement>();
+            if (sizing == null) sizing = gameObject.GetComponent<LayoutElement>();
+            if (sizing == null) sizing = gameObject.AddComponent<LayoutElement>();
             float size = amount.fontSize * 1.15f, iconWidth = size * icon.ArtAspect;
             float prefixWidth = prefix != null ? Mathf.Ceil(prefix.preferredWidth) + 13f : 0, numberWidth = Mathf.Ceil(amount.preferredWidth) + 1f;
             float width = prefixWidth + iconWidth + 6 + numberWidth;
