@@ -89,7 +89,7 @@ namespace Torrinex
                 DialogButton(panel, "Learn More", "Open the community challenges screen.", 329f, 172f, 282f, delegate {
                     CloseDialog();
                     challengeDialog = false;
-                    Navigate(MenuPage.Find, 0);
+                    Navigate(MenuPage.CommunityChallenges, 0);
                 }, true);
                 DialogButton(panel, "Dismiss", "Keep playing; this page opens again for a new challenge.", 626f, 172f, 282f, delegate {
                     CloseDialog();
