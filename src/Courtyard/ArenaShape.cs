@@ -142,7 +142,7 @@ namespace Torrinex
                     for (int c = 0; c < columns; c++)
                     {
                         int a = r * (columns + 1) + c, b = a + columns + 1;
-                        triangles.AddRange(new[] { a, b, a + 1, a + 1, b, b + 1 });
+                        triangles.AddRange(new[] { a, a + 1, b, a + 1, b + 1, b });
                     }
             }
             if (!walls || roof)
