@@ -174,7 +174,7 @@ namespace Torrinex
             SoundsStatus = "Publishing to the draft…";
             try
             {
-                List<SoundLocalEdit> edits = LocalSoundEdits.Where(e => slot == null || e.slot == slot).ToList();
+                List<SoundLocalEdit> edits = LocalSoundEdits.Where(e => (slot == null || e.slot == slot) && review.slots.Any(s => s.id == e.slot)).ToList();
                 foreach (SoundLocalEdit edit in edits)
                 {
                     SoundSlotRevision target = review.slots.FirstOrDefault(s => s.id == edit.slot);
