@@ -133,7 +133,7 @@ namespace Torrinex
         {
             if (Muted) return;
             AudioClip clip = Resources.Load<AudioClip>("Sounds/" + id);
-            if (clip != null) effects.PlayOneShot(clip, volume * EffectsLevel);
+            if (clip != null) effects.PlayOneShot(clip, volume);
         }
     }
 }
