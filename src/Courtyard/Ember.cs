@@ -277,11 +277,11 @@ namespace Torrinex
 
         void Awake()
         {
-            Body = gameObject.GetComponent<Rigidbody>() ?? gameObject.AddComponent<Rigidbody>();
+            Body = gameObject.TryGetComponent(out Rigidbody rb) ? rb : gameObject.AddComponent<Rigidbody>();
             Body.useGravity = false;
             Body.mass = 0.5f;
             Body.collisionDetectionMode = CollisionDetectionMode.ContinuousDynamic;
-            var sphere = gameObject.GetComponent<SphereCollider>() ?? gameObject.AddComponent<SphereCollider>();
+            var sphere = gameObject.TryGetComponent(out SphereCollider sc) ? sc : gameObject.AddComponent<SphereCollider>();
             sphere.radius = Radius;
             visual = transform.childCount > 0 ? transform.GetChild(0) : null;
             if (visual != null) visual.localScale = Vector3.one * Radius * 2f;
@@ -518,7 +518,7 @@ namespace Torrinex
                 if (control) ember.Strike(this);
             }
             if (!ember.PossessionRules || ember.Owner == null || ember.Owner == Wizard || Pulling)
-                if (control || Held) ember.Cast(this, dt);
+                if (control) ember.Cast(this, dt);
         }
     }
 
