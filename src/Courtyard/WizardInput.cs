@@ -57,7 +57,7 @@ namespace Torrinex
         const float DoublePullWindow = 0.35f;
         public bool ConsumeDoublePull()
         {
-            bool twice = lastPullStart - previousPullStart <= DoublePullWindow;
+            bool twice = lastPullStart > previousPullStart && lastPullStart - previousPullStart <= DoublePullWindow;
             if (twice) previousPullStart = lastPullStart = -10f;
             return twice;
         }
