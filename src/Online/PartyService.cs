@@ -377,7 +377,7 @@ namespace Torrinex
             var lines = channel.Where(pair => pair.Key.StartsWith("c:", StringComparison.Ordinal) && pair.Value != null)
                 .OrderBy(pair => pair.Key, StringComparer.Ordinal).Select(pair => JsonUtility.FromJson<ChatLine>(pair.Value))
                 .Where(line => line != null).ToList();
-            int fresh = lines.Count(line => !ChatLines.Exists(old => old.player == line.player && old.at == line.at));
+            int fresh = lines.Skip(Math.Max(0, lines.Count - MaxChat)).Count(line => !ChatLines.Exists(old => old.player == line.player && old.at == line.at));
             if (fresh > 0)
             {
                 ChatLines.Clear();
@@ -410,10 +410,11 @@ namespace Torrinex
         async Task OpenChannel()
         {
             bool fresh = Members.Count == 0;
-            EnsureSelf();
             if (!fresh) return;
+            if (string.IsNullOrEmpty(LobbyId)) LobbyId = NetworkProtocol.RandomCode();
             await Write(Channel(LobbyId), "leader", Me);
             await Write(Channel(LobbyId), "m:" + Me, PlayerIdentity.Current ?? "");
+            EnsureSelf();
         }
 
         public Task<string> InviteFriend(string id) => InviteFriend(Friends.Find(f => f.id == id));
