@@ -20,7 +20,7 @@ namespace Torrinex
         private static SoundSlotSchema schema;
         private static SoundEventSchema events;
         private readonly string directory;
-        public static SoundSlotDefinition[] LegacySlots=>(schema??=JsonUtility.FromJson<SoundSlotSchema>(Resources.Load<TextAsset>("SoundEvents").text)).slots;
+        public static SoundSlotDefinition[] LegacySlots=>(schema??=JsonUtility.FromJson<SoundSlotSchema>(Resources.Load<TextAsset>("SoundEvents").text)).slots.Where(d=>d.sinceSchema<=1).ToArray();
         public static SoundEventSchema Events=>events??=JsonUtility.FromJson<SoundEventSchema>(Resources.Load<TextAsset>("SoundEvents").text);
         public static SoundSlotDefinition[] Slots=>Events.slots;
         public static SoundSlotDefinition Definition(string id)
