@@ -102,7 +102,7 @@ namespace Torrinex
                 catch (IOException)
                 {
                     // Another process holds it past the wait.
-                    return null;
+                    throw;
                 }
             }
         }
