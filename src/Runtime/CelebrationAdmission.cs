@@ -35,7 +35,7 @@ namespace Torrinex {
                     requestId, "D", out Guid request) ||
                 request.ToString("D") != requestId ||
                 requestId[14] < '1' || requestId[14] > '5' ||
-                "89AB".IndexOf(requestId[19]) < 0) return false;
+                "89ab".IndexOf(requestId[19]) < 0) return false;
             for (var i = 0; i < clipId.Length; i++) {
                 var c = clipId[i];
                 if ((c < 'a' || c > 'z') && (c < '0' || c > '9')
