@@ -38,6 +38,11 @@ namespace Torrinex
             var swinging = trials.Hoops == HoopMode.Pendulum && clock != null;
             UnityEngine.Debug.Log($"{nameof(HoopSyncNetworkCheck)}: offered state night={night} hoops on={hoopsOn} swinging={swinging}");
             ok &= night & hoopsOn & swinging;
+            if (clock == null)
+            {
+                Finish(false, "the goal frame has no pendulum hoop");
+                yield break;
+            }
 
             var deadline = UnityEngine.Time.realtimeSinceStartup + 6f;
             while (UnityEngine.Time.realtimeSinceStartup < deadline)
