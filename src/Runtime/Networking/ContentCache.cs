@@ -308,7 +308,7 @@ namespace Torrinex
                 {
                     expectedTextures = SyrinorAsset.Parse(System.Text.Encoding.UTF8.GetString(bytes)).parts.Select(x => x.texture).Where(t => !string.IsNullOrEmpty(t)).Distinct().ToArray();
                 }
-                else { SyrinorAsset.ValidateTexture(bytes); if (!decodes(bytes)) throw new IOException("Downloaded content was not a decodable image: " + item.name); }
+                else if (item.name != HeroCredit.File) { SyrinorAsset.ValidateTexture(bytes); if (!decodes(bytes)) throw new IOException("Downloaded content was not a decodable image: " + item.name); }
                 string contentPath = ProtectedContent.PathFor(temporary, item.name);
                 Write(contentPath, ProtectedContent.Encode(bytes, p.packageHash, item.name), p.packageHash);
                 seal.files[i] = new SealFile { name = item.name, sha256 = item.sha256, bytes = item.bytes,
