@@ -110,7 +110,7 @@ namespace Torrinex
                 FilterOptions = new List<FilterOption>
                 {
                     new FilterOption(FilterField.StringIndex1, ActiveQuickTag, FilterOperation.Equal),
-                    new FilterOption(FilterField.IsLocked, RoomInformation.OpenFilterValue, FilterOperation.EqualTo),
+                    new FilterOption(FilterField.IsLocked, RoomInformation.OpenFilterValue, FilterOperation.Equal),
                 },
                 SortOptions = new List<SortOption> { new SortOption(SortOrder.Ascending, SortField.CreationTime) },
             };
