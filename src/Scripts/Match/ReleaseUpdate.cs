@@ -95,7 +95,6 @@ namespace Torrinex
             var parsed = new VersionParts { numbers = new long[3], pre = match.Groups[4].Value };
             for (int i = 0; i < 3; i++)
                 if (!long.TryParse(match.Groups[i + 1].Value, NumberStyles.None, CultureInfo.InvariantCulture, out parsed.numbers[i])) return null;
-            if (Regex.IsMatch(parsed.pre, @"^[8-9]\d+$")) parsed.pre = "";
             foreach (string part in parsed.pre.Split('.')) if (Regex.IsMatch(part, @"^0\d+$")) return null;
             return parsed;
         }
