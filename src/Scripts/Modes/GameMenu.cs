@@ -262,7 +262,7 @@ namespace Torrinex
             }
             // Several goals share one game, so the catalog has to page instead of merely
             // squeezing its rows down the screen.
-            highlightPage = Mathf.Clamp(highlightIndex / 7, 0, (highlightEvents.Length - 1) / 7);
+            highlightPage = Mathf.Clamp(highlightPage, 0, (highlightEvents.Length - 1) / 7);
             for (int slot = 0; slot < 7; slot++)
             {
                 int index = highlightPage * 7 + slot;
