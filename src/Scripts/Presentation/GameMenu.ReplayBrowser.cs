@@ -122,8 +122,8 @@ namespace Torrinex
                     ShowReplayImport(typed, "Could not import this replay. Check the path, then try again.");
                 }
             }, true, true);
-            dialogSubmit = () => dialogCancelButton.onClick.Invoke();
-            dialogUseController = () => dialogCancelButton.onClick.Invoke();
+            dialogSubmit = () => confirm.onClick.Invoke();
+            dialogUseController = () => { file.DeactivateInputField(); dialogFocus.Focus(confirm); };
             dialogFocus.Focus(confirm);
             if (gamepadHints) dialogUseController();
             else { file.ActivateInputField(); file.Select(); }
