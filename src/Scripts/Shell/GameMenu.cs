@@ -40,7 +40,7 @@ namespace Torrinex {
                 v => sound.TestLevel(soundSlot, v / 100f),
                 0f, 200f, 5f, C.Percent, C.Modified);
             Choice(C.SoundPlayback, C.SoundPlaybackHint,
-                () => sound.UsingBundled(soundSlot) ? C.SoundSounds : C.SoundBundled,
+                () => sound.UsingBundled(soundSlot) ? C.SoundBundled : C.SoundSounds,
                 _ => sound.TestBundled(soundSlot, !sound.UsingBundled(soundSlot)));
             foreach (var group in SoundLibrary.Events.fields.Where(f =>
                     SoundEventProfile.IsTunable(soundSlot, f.name)).Select(f => f.group).Distinct())
