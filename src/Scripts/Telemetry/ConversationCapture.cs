@@ -12,7 +12,7 @@ namespace Torrinex
         [Serializable] sealed class RequestBody { public string lobby, id, match, text; }
 
         // Fire-and-forget: capture can never block play, chat or sign-in.
-        public static Task Party(string lobby, string message) => Send(new RequestBody { lobby = lobby, id = message });
+        public static Task Party(string lobby, string message) => Send(new RequestBody { lobby = lobby, id = Guid.NewGuid().ToString("N"), text = message });
 
         // The typed sentence, with a fresh id and the text cleaned before it is sent.
         public static Task Match(string match, string text) => Send(
