@@ -41,8 +41,8 @@ namespace Torrinex
                     if (segment < segments && ring < rings)
                     {
                         int current = ring * (segments + 1) + segment;
-                        triangles.AddRange(new[] { current, current + segments + 1, current + 1, current + 1,
-                        current + segments + 1, current + segments + 2 });
+                        triangles.AddRange(new[] { current, current + 1, current + segments + 1, current + 1,
+                        current + segments + 2, current + segments + 1 });
                     }
                 }
             }
