@@ -684,7 +684,7 @@ namespace Torrinex
                 var moment = Report.moments[shownMoment++];
                 if (moment.player == LocalSlot) Accolades.Enqueue(moment);
             }
-            if (!world.Menu.IsOpen && !world.LocalInput.Paused && !world.GoalReplays.Showing)
+            if ((world.Menu == null || !world.Menu.IsOpen) && !world.LocalInput.Paused && !world.GoalReplays.Showing)
                 Accolades.Tick(Time.unscaledDeltaTime, moment =>
                 {
                     Latest = moment; LatestAt = Time.unscaledTime;
