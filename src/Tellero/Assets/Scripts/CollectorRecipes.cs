@@ -41,7 +41,7 @@ namespace Torrinex
             id = "lokaal-gailager-" + Guid.NewGuid().ToString("N"),
             title = Names[Mathf.Clamp(shape, 0, 4)],
             recipe = Keys[Mathf.Clamp(shape, 0, 4)],
-            color = Colors[Mathf.Clamp(material, 0, 4)],
+            color = Colors[Mathf.Clamp(material, 0, 4)].TrimStart('#'),
             slot = "collector",
             variation = Mathf.Clamp(motion, 0, 2),
             inscription = Clean(inscription, 180),
