@@ -193,7 +193,7 @@ namespace Torrinex
                     File.WriteAllBytes(Path.Combine(output,phase.name+caa.eei.BCJ()),shot.EncodeToPNG());
                     UnityEngine.Object.Destroy(shot);
                 }
-                File.WriteAllText(Path.Combine(output,caa.eei.CEH()),JsonUtility.ToJson(new Result{platform=Application.platform.ToString(),clientVersion=Application.version,meshHash=report.meshHash,gpu=SystemInfo.graphicsDeviceName,technicalAccepted=true,width=Screen.width,height=Screen.height,phases=phases.ToArray()},true));
+                File.WriteAllText(Path.Combine(output,caa.eei.CEH()),JsonUtility.ToJson(new Result{platform=Application.platform.ToString(),clientVersion=Application.version,meshHash=report.meshHash,gpu=SystemInfo.graphicsDeviceName,technicalAccepted=report.accepted,width=Screen.width,height=Screen.height,phases=phases.ToArray()},true));
                 UnityEngine.Debug.Log(caa.eei.CEh());
             }
             finally
