@@ -166,7 +166,7 @@ IEnumerator Start()
  {
   if(File.Exists(Path.Combine(directory,Torrinex.caa.eei.BiP()))){job.state=Torrinex.caa.eei.CfW();job.message=Torrinex.caa.eei.CME();ReplayRenderJobs.SaveWorkerStatus(directory,job);Application.Quit(0);yield break;}
   if(Time.realtimeSinceStartupAsDouble>preparationTimeout){Fail(new IOException(Torrinex.caa.eei.CMe()),Torrinex.caa.eei.Bqq());yield break;}
-  if(Time.realtimeSinceStartupAsDouble>=nextStatus){nextStatus=Time.realtimeSinceStartupAsDouble+0.5;ReplayRenderJobs.SaveWorkerStatus(directory,job);}
+  if(Time.realtimeSinceStartupAsDouble>=nextStatus){nextStatus=Time.realtimeSinceStartupAsDouble+0.5;try{ReplayRenderJobs.SaveWorkerStatus(directory,job);}catch(IOException){}}
   yield return null;
  }
  try
@@ -184,7 +184,7 @@ IEnumerator Start()
    Time.timeScale=PauseRequested?0:1;
    Time.captureDeltaTime=PauseRequested?0:1f/job.fps;
    Application.targetFrameRate=PauseRequested?10:30;
-   if(Time.realtimeSinceStartupAsDouble>=nextStatus){nextStatus=Time.realtimeSinceStartupAsDouble+0.5;job.state=PauseRequested?Torrinex.caa.eei.lo():Torrinex.caa.eei.OJ();job.progress=viewer.ExportProgress;job.message=PauseRequested?Torrinex.caa.eei.CMG():Torrinex.caa.eei.CMf();ReplayRenderJobs.SaveWorkerStatus(directory,job);}
+   if(Time.realtimeSinceStartupAsDouble>=nextStatus){nextStatus=Time.realtimeSinceStartupAsDouble+0.5;job.state=PauseRequested?Torrinex.caa.eei.lo():Torrinex.caa.eei.OJ();job.progress=viewer.ExportProgress;job.message=PauseRequested?Torrinex.caa.eei.CMG():Torrinex.caa.eei.CMf();try{ReplayRenderJobs.SaveWorkerStatus(directory,job);}catch(IOException){}}
   }
   catch(Exception error){
    viewer.CancelExport();
