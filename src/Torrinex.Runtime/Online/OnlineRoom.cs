@@ -275,7 +275,6 @@ namespace Torrinex
                 }, NetworkDelivery.ReliableSequenced);
                 manager.Shutdown();
                 NotifyRosterWatchers();
-                session = null;
             }
             ResetImportedVictory();
             worldReady = false;
