@@ -320,7 +320,7 @@ namespace Torrinex
         private static void Boot()
         {
             if (Application.isEditor || Output == null ||
-                Array.IndexOf(Environment.GetCommandLineArgs(), "-nographics") < 0 ||
+                Array.IndexOf(Environment.GetCommandLineArgs(), "-nographics") >= 0 ||
                 FindFirstObjectByType<ForestPerformanceReview>() != null) return;
             var host = new GameObject("Forest Performance Review");
             DontDestroyOnLoad(host);
