@@ -751,7 +751,8 @@ namespace Torrinex
                 var eye = eyes[i];
                 var eyeRenderer = eye.GetComponent<Renderer>();
                 if (eyeRenderer != null) eyeRenderer.sharedMaterial = livingEyes;
-                eyeShapes[i] = eye.GetComponent<WizardEyeShape>() ?? eye.gameObject.AddComponent<WizardEyeShape>();
+                var existingShape = eye.GetComponent<WizardEyeShape>();
+                eyeShapes[i] = existingShape != null ? existingShape : eye.gameObject.AddComponent<WizardEyeShape>();
                 eyeShapes[i].Initialize();
             }
         }
