@@ -122,7 +122,7 @@ namespace Torrinex
 
         public static bool IsTunable(string slot, string field)
             => field != "gain" && field != "resource"
-                && (!slot.EndsWith("-step")
+                && (slot.EndsWith("-step")
                     || (field != "stepDistance" && field != "minimumSpeed"));
 
         public SoundEventProfile Clone()
