@@ -346,7 +346,7 @@ namespace Torrinex
             AddRow(wager);
             AddRankedSearchChoice(party);
             Add("Find match as a teamless wizard", "Start a one-versus-one ranked duel.",
-                () => StartTeamSearch());
+                () => OnlineRoom.Get().FindMatch(world, 2, false));
         }
 
         static string BotLevel()
@@ -421,7 +421,11 @@ namespace Torrinex
                     CloseDialog();
                     StartCoroutine(party.ResolveRequest(r.id, true));
                 });
-                DialogButton(panel, "Decline", "Cancel", 478f, 172f, 430f, CloseDialog);
+                DialogButton(panel, "Decline", "Cancel", 478f, 172f, 430f, () =>
+                {
+                    CloseDialog();
+                    StartCoroutine(party.ResolveRequest(r.id, false));
+                });
                 dialogFocus.Focus(accept);
             }
             else if (party.Notices.Pending("Settled", party.AcceptedRevision) && !DialogOpen && !CodeForm && !AccountRequired &&
@@ -562,10 +566,10 @@ namespace Torrinex
             }
             else if (step.x != 0 && trayFocus?.Current != null &&
                      trayKeys.TryGetValue(trayFocus.Current, out string disclosedName) &&
-                     disclosedName.StartsWith("Toggle:"))
+                     disclosedName.StartsWith(FoldControlPrefix))
                 // A whole-row disclosure honours direction: right always unfolds the
                 // group, left always folds it, regardless of its current state.
-                ToggleTraySection(disclosedName.Substring(8), step.x < 0);
+                ToggleTraySection(disclosedName.Substring(FoldControlPrefix.Length), step.x < 0);
             else if (step.x != 0) TrayStep(step.x);
             if (MenuNavigation.Confirm) trayFocus.Activate();
             return true;
@@ -576,7 +580,7 @@ namespace Torrinex
         {
             if (trayFocus?.Current == null || !trayKeys.TryGetValue(trayFocus.Current, out string key)) return;
             string target = x > 0 && !key.EndsWith(":rank") ? key + ":rank" :
-                            x < 0 && key.EndsWith(":rank") ? key.Substring(0, key.Length - 2) : null;
+                            x < 0 && key.EndsWith(":rank") ? key.Substring(0, key.Length - 5) : null;
             if (key == "Relation:Allow" && x > 0) target = "Relation:Friend";
             else if (key == "Relation:Friend" && x < 0) target = "Relation:Allow";
             if (target == null) return;
