@@ -28,10 +28,14 @@ namespace Torrinex
 
         // Transient drain state that a Play-mode "Reload Domain: Disabled" session would otherwise carry across.
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
-        static void Reset() { stills.Clear(); recent.Clear(); queue.Clear(); loading.Clear(); failed.Clear(); runner = null; }
+        static void Reset() { stills.Clear(); recent.Clear(); queue.Clear(); loading.Clear(); failed.Clear(); current.Clear(); runner = null; }
 
         static readonly HashSet<RawImage> loading = new HashSet<RawImage>();
         static readonly HashSet<RawImage> failed = new HashSet<RawImage>();
+        static readonly Dictionary<RawImage, Job> current = new Dictionary<RawImage, Job>();
+
+        static bool Stale(Job job) => !(current.TryGetValue(job.target, out var c) && c == job);
+        static void Done(Job job) { if (!Stale(job)) current.Remove(job.target); }
 
         /// <summary>True if a slot of the set lies inside the hierarchy. Destroyed slots are pruned first.</summary>
         static bool AnyUnder(HashSet<RawImage> set, Transform root)
@@ -57,12 +61,13 @@ namespace Torrinex
             failed.Remove(target);
             if (!live && key != null && stills.TryGetValue(key, out var cached) && cached != null && cached.IsCreated())
             {
-                Touch(key); target.texture = cached; target.color = Color.white; loading.Remove(target); return;
+                Touch(key); target.texture = cached; target.color = Color.white; loading.Remove(target); current.Remove(target); return;
             }
             target.texture = null;
             target.color = new Color(1, 1, 1, 0);
             if (!live) loading.Add(target);
-            queue.Enqueue(new Job { target = target, key = live ? null : key, build = build, live = live });
+            var job = new Job { target = target, key = live ? null : key, build = build, live = live };
+            current[target] = job; queue.Enqueue(job);
             if (runner == null)
             {
                 var host = new GameObject("PreviewRunner");
@@ -118,10 +123,11 @@ namespace Torrinex
                 while (builds < BuildsPerFrame && queue.Count > 0 && (Stopwatch.GetTimestamp() - start) * 1000.0 / Stopwatch.Frequency < BuildBudgetMs)
                 {
                     var job = queue.Dequeue();
-                    if (job.target == null) { loading.Remove(job.target); continue; }          // Popup closed while queued
+                    if (Stale(job)) continue;
+                    if (job.target == null) { loading.Remove(job.target); Done(job); continue; }          // Popup closed while queued
                     builds++;
                     if (job.key != null && stills.TryGetValue(job.key, out var rt) && rt != null && rt.IsCreated())
-                    { Touch(job.key); job.target.texture = rt; job.target.color = Color.white; loading.Remove(job.target); continue; }
+                    { Touch(job.key); job.target.texture = rt; job.target.color = Color.white; loading.Remove(job.target); Done(job); continue; }
 
                     var preview = job.target.gameObject.AddComponent<OddmentPreview>();
                     try { job.build(preview); }
@@ -129,7 +135,7 @@ namespace Torrinex
                     {
                         // One malformed/removed item must degrade only its own tile.
                         UnityEngine.Debug.LogWarning("[Torrinex] preview build failed: " + e.GetType().Name);
-                        loading.Remove(job.target); failed.Add(job.target); Unavailable(job.target);
+                        loading.Remove(job.target); failed.Add(job.target); Done(job); Unavailable(job.target);
                         UnityEngine.Object.Destroy(preview);
                         continue;
                     }
@@ -144,20 +150,24 @@ namespace Torrinex
             {
                 float deadline = Time.unscaledTime + 20;
                 int settled = 0;
-                while (preview != null && job.target != null && !job.live && settled < 4)
+                while (preview != null && job.target != null && !job.live && settled < 4 && !Stale(job))
                 {
                     bool ready = HasModel(preview);
                     if (preview.ArtworkFailed || (!ready && Time.unscaledTime > deadline))
-                    { UnityEngine.Debug.LogWarning("[Torrinex] preview artwork missing: " + job.key); loading.Remove(job.target); failed.Add(job.target); Unavailable(job.target); UnityEngine.Object.Destroy(preview); yield break; }
+                    { UnityEngine.Debug.LogWarning("[Torrinex] preview artwork missing: " + job.key); loading.Remove(job.target); failed.Add(job.target); Done(job); Unavailable(job.target); UnityEngine.Object.Destroy(preview); yield break; }
                     // Wait until the model has rendered for several consecutive frames.
                     settled = ready ? settled + 1 : 0; yield return null;
                 }
+                if (Stale(job)) { if (preview != null) UnityEngine.Object.Destroy(preview); yield break; }
                 loading.Remove(job.target);
-                if (preview == null || job.target == null) yield break;
+                if (preview == null || job.target == null) { Done(job); yield break; }
                 job.target.color = Color.white;
-                if (job.live) yield break;
+                if (job.live) { Done(job); yield break; }
                 yield return new WaitForEndOfFrame();
-                if (preview == null || job.target == null || preview.Texture == null) yield break;
+                if (Stale(job)) { if (preview != null) UnityEngine.Object.Destroy(preview); yield break; }
+                if (preview == null || job.target == null || preview.Texture == null) { Done(job); yield break; }
+                if (job.key != null && stills.TryGetValue(job.key, out var kept) && kept != null && kept.IsCreated())
+                { Touch(job.key); job.target.texture = kept; Done(job); UnityEngine.Object.Destroy(preview); yield break; }
                 // Freeze the settled frame into its own RenderTexture, bind the snapshot and release the pooled
                 // preview. The cache is capped, so memory stays bounded.
                 var source = preview.Texture;
@@ -166,6 +176,7 @@ namespace Torrinex
                 Graphics.Blit(source, rt);
                 job.target.texture = rt;
                 if (job.key != null) Store(job.key, rt);
+                Done(job);
                 UnityEngine.Object.Destroy(preview);
             }
 
