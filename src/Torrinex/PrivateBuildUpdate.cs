@@ -66,7 +66,7 @@ namespace Torrinex
                 || uri.UserInfo != "" || uri.Fragment != "" || uri.Query.Length > 4096) return false;
             string platform = windows ? "windows" : "web";
             if (uri.AbsolutePath != "/dev-builds/" + release.id + "/" + platform + "/" + artifact.sha256 + "/" + artifact.name) return false;
-            return Regex.IsMatch(uri.Query, @"^\?v1-[A-Za-z0-9_-]+$") && Regex.IsMatch(uri.Query, "-(windows|web)-")
+            return Regex.IsMatch(uri.Query, @"^\?v1-[A-Za-z0-9._-]+$") && Regex.IsMatch(uri.Query, "-(windows|web)-")
                 && Regex.IsMatch(uri.Query, "-" + Regex.Escape((release.version ?? "").TrimStart('v')) + "-");
         }
     }
