@@ -203,7 +203,8 @@ namespace Torrinex
                 lamp.enabled = look.lanterns;
                 lamp.intensity = look.lanternIntensity * s;
                 if (look.lanternRange > 0f) lamp.range = look.lanternRange * Mathf.Sqrt(s) * DisplayPreferences.LanternReach;
-                var flicker = lamp.GetComponent<LanternFlicker>() ?? lamp.gameObject.AddComponent<LanternFlicker>();
+                var flicker = lamp.GetComponent<LanternFlicker>();
+                if (flicker == null) flicker = lamp.gameObject.AddComponent<LanternFlicker>();
                 flicker.rest = lamp.intensity;
                 flicker.enabled = look.lanterns;
             }
