@@ -50,7 +50,7 @@ namespace Torrinex
             {
                 CastText(L.CastingEmberTitle, CollectionCardWidth, 90f, 30, true);
                 CastText(L.CastingEmberBody, 326, 170, 22);
-                CastButton(L.CastingJoin, "applicationURL", 680, OpenOddments, true);
+                CastButton(L.CastingJoin, L.CastingJoin, 680, OpenOddments, true);
                 CastPreview(null);
             }
             else if (castingFit && selectedItem != null) BuildCastingFit(selectedItem);
@@ -90,7 +90,7 @@ namespace Torrinex
 	                if (another) CastButton(L.CastingContentReady, L.CastingReceivedTitle, 596, () => { service.SelectPendingPreview(); BuildSyrinoring(); }, true);
 	                float startY = another ? 660 : 648;
 	                if (draft.serverStatus==SyrinorJob.RefundedVisible || draft.serverStatus==SyrinorJob.RefundDenied) CastButton(L.CastingDismiss, L.CastingStartOver, startY, () => { Save(); BuildSyrinoring(); }, !another);
-	                else CastButton(L.CastingDiscardContinue, "CastingOpen", startY, () => { service.DiscardBeforeConfirmation(); Save(); BuildSyrinoring(); }, !another);
+	                else CastButton(L.CastingDiscardContinue, L.CastingStartOver, startY, () => { service.DiscardBeforeConfirmation(); Save(); BuildSyrinoring(); }, !another);
 	                CastPreview(null, true);
 	            }
 	            else BuildCastingDraft();
@@ -203,7 +203,7 @@ namespace Torrinex
             {
                 var job = jobs[castingHistoryPage * perPage + i]; float x = i < 2 ? 120 : 512; float y = 356 + i % 2 * 198;
                 var entry = Button(Rect(L.CastingHistoryRestore + job.id, castingSheet, x, y, castingBookPage ? 326 : 440, 196),
-                    L.CastingFitPage, () => { castingHistoryFocus = job.id; service.SelectHistory(job.id); BuildSyrinoring();
+                    L.CastingFitPage, () => { castingHistoryFocus = job.id; service.SelectHistory(job.id); castingHistory = false; castingHistoryDetail = true; BuildSyrinoring();
 	                    var restore = System.Linq.Enumerable.FirstOrDefault(castingSurface.GetComponentsInChildren<Button>(), button => button.name == L.CastingHistoryReview || button.name == L.CastingHistoryRestore);
                         if (restore != null) castingFocus.Focus(restore);
                         else castingFocus.First();
