@@ -66,7 +66,7 @@ namespace Torrinex
         public static string ExclusionReason(Oddment item, string outfit)
         {
             if (item == null) return null;
-            if (item.slot == CastFields.Skirt && item.model == Str.Ids.Skirt && (outfit == Str.Wardrobe.Outfit1 || outfit == Str.Ids.Posy)) return Str.Wardrobe.NeedsSkirt;
+            if (item.slot == CastFields.Skirt && item.model == Str.Ids.Skirt && (outfit == Str.Ids.Outfit1 || outfit == Str.Ids.Posy)) return Str.Wardrobe.NeedsSkirt;
             if (item.recipe == Str.WardrobeShop.Recipe && outfit != Str.Ids.WitchNight) return Str.Wardrobe.NeedsPantsuit;
             if (item.id == Str.Outfits.Pirate && outfit == Str.Ids.Outfit1) return Str.Wardrobe.NoCutlassWithSkirt;
             if (item.id == Str.Outfits.Pirate && outfit == Str.Ids.Outfit2) return Str.Wardrobe.NoCutlassWithPantsuit;
