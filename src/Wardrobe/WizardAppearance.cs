@@ -155,7 +155,8 @@ namespace Torrinex
             foreach (var filter in VisualBody.GetComponentsInChildren<MeshFilter>(true))
             {
                 if (filter.sharedMesh == null || !FlightClothWind.IsCloth(filter.name) && !FlightClothWind.IsCloth(filter.sharedMesh.name)) continue;
-                var wind = filter.GetComponent<FlightClothWind>() ?? filter.gameObject.AddComponent<FlightClothWind>();
+                var wind = filter.GetComponent<FlightClothWind>();
+                if (wind == null) wind = filter.gameObject.AddComponent<FlightClothWind>();
                 wind.owner = this;
             }
         }
@@ -332,8 +333,8 @@ namespace Torrinex
             if (input == null) input = GetComponent<WizardInput>();
             if (motor != null && motor.world != null)
             {
-                clothPresets ??= motor.world.cloth;
-                trimPresets ??= motor.world.trim;
+                if (clothPresets == null || clothPresets.Length == 0) clothPresets = motor.world.cloth;
+                if (trimPresets == null || trimPresets.Length == 0) trimPresets = motor.world.trim;
             }
             Build();
             // A playing wizard leaves its flight trail; the wardrobe styles it by the worn magic.
