@@ -42,7 +42,7 @@ namespace Torrinex
             ReleaseFile copy = new ReleaseFile { name = artifact.name, path = artifact.path, bytes = artifact.bytes, sha256 = artifact.sha256 };
             return new PublishedGameRelease { id = release.id, version = release.version, verified = release.verified, published_at = release.published_at, privateBuild = release.privateBuild, files = new ReleaseFiles { installer = windows ? copy : null, macInstaller = windows ? null : copy } };
         }
-        public static string AppVersion(string version) => Regex.Replace(version.TrimStart('v'), @"\.0(?=\.|$)", "");
+        public static string AppVersion(string version) => Regex.Replace(version.TrimStart('v'), @"(?:\.0)+$", "");
         public static bool Verify(string path, ReleaseFile artifact)
         {
             if (new FileInfo(path).Length != artifact.bytes) return false;
