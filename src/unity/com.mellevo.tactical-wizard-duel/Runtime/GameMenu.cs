@@ -127,6 +127,8 @@ namespace Torrinex
             {
                 if (!await SyrinorCloud.RefreshBoundProfileAsync(accountRevision)) {
                     if (accountRevision != PlayFabAccount.Instance.Revision) return;
+                    shopOperationWorking = false;
+                    walletChecking = false;
                     walletNeed = 0;
                     if (SyrinoringEconomy.Authoritative(SyrinorCloud.Profile)) keepOpen(); else blocked(null);
                     return;
