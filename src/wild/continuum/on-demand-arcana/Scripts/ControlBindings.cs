@@ -111,7 +111,7 @@ namespace Torrinex {
                 StakesKeyboardFocus => InputPresentation.Name("<Gamepad>/start", InputPresentation.ControllerDevice),
                 StakesPadFocus => InputPresentation.Name("<Gamepad>/select", InputPresentation.ControllerDevice),
                 "<Gamepad>/rightTrigger" => InputPresentation.Name("<Gamepad>/rightTrigger", InputPresentation.ControllerDevice),
-                "<Gamepad>/rightStick/down" => InputPresentation.Name("<Gamepad>/leftStick/down", InputPresentation.ControllerDevice),
+                "<Gamepad>/rightStick/down" => InputPresentation.Name("<Gamepad>/rightStick/down", InputPresentation.ControllerDevice),
                 _ => path.Replace("leftStick", "L").Replace("rightStick", "R").Replace("<Gamepad>/", "")
             };
         }
