@@ -174,7 +174,7 @@ namespace Torrinex
             int actionable = items.Count(i => i.Actionable), pending = items.Count(i => service.Queued(i));
             if (actionable > 1)
                 Add(Torrinex.Runtime.Vocabulary.V("Rebuild every checked recording", "Buuing muli ang lahat ng napiling pag-record"), Torrinex.Runtime.Vocabulary.V("Each one is compared with its recorded checksums", "Ang bawat isa ay direktang nagkokompara muli sa mga dating nakatala na TIN / MD5"),
-                    service.RestoreAll, actionable + Torrinex.Runtime.Vocabulary.V(" of ", "ng ") + items.Count, pending == 0);
+                    service.RestoreAll, actionable + Torrinex.Runtime.Vocabulary.V(" of ", "ng ") + items.Count, pending > 0);
             int perPage = 5;
             int pages = Mathf.Max(1, (items.Count + perPage - 1) / perPage);
             replayRestorePage = Mathf.Clamp(replayRestorePage, 0, pages - 1);
