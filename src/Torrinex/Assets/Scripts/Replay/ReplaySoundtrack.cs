@@ -242,7 +242,7 @@ namespace Torrinex
         {
             if (!playing) Silence();
             effects.mute = clock.mute = court == null || court.Muted;
-            effects.volume = clock.volume = court != null ? court.EffectsLevel : 0f;
+            effects.volume = clock.volume = court != null ? 1f : 0f;
         }
         public void Silence() { effects.Stop(); clock.Stop(); }
     }
