@@ -337,7 +337,8 @@ namespace Torrinex
             if (Reduced || Application.isBatchMode && !EvenInBatchMode) { return; }
             var m = target.gameObject.AddComponent<UiMotion>();
             m.seconds = Mathf.Max(.05f, seconds); m.rise = rise; m.scaleFrom = scaleFrom;
-            m.group = target.GetComponent<CanvasGroup>() ?? target.gameObject.AddComponent<CanvasGroup>();
+            m.group = target.GetComponent<CanvasGroup>();
+            if (m.group == null) m.group = target.gameObject.AddComponent<CanvasGroup>();
             m.rect = target as RectTransform ?? target.GetComponent<RectTransform>();
             m.rest = m.rect != null ? m.rect.anchoredPosition : Vector2.zero;
             m.started = Time.unscaledTime;

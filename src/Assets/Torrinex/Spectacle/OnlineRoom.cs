@@ -594,7 +594,8 @@ namespace Torrinex
             seats[seat].lookJson = LookSerializer.ToJson(Torrinex.Look.Default);
             ShareLooks(seat);
             WizardMotor motor = World.Wizards[seat];
-            var bot = motor.GetComponent<WizardBot>() ?? motor.gameObject.AddComponent<WizardBot>();
+            var bot = motor.GetComponent<WizardBot>();
+            if (bot == null) bot = motor.gameObject.AddComponent<WizardBot>();
             bot.world = World; bot.motor = motor; bot.input = motor.input;
             bot.Configure(PartyBotDifficulty);
             motor.input.binding = InputBinding.Synthetic;

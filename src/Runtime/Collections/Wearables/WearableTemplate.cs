@@ -83,7 +83,8 @@ namespace Torrinex {
         }
         // Validation is checked here, not left to a build step.
         public static WearableTemplate Declare(Transform root, Kind kind, string reason = null) {
-            var template = root.GetComponent<WearableTemplate>() ?? root.gameObject.AddComponent<WearableTemplate>();
+            var template = root.GetComponent<WearableTemplate>();
+            if (template == null) template = root.gameObject.AddComponent<WearableTemplate>();
             template.kind = kind;
             template.reason = reason;
             template.Validate();
