@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace Torrinex
 {
-    // Text of the post-match pages (Torrinex.cs) by dotted key, the shop's notices (PlayFabShopInventory), and
+    // Text of the post-match pages (GameMenu.PostScoreboard.cs) by dotted key, the shop's notices (PlayFabShopInventory), and
     // the trial leaderboards' strings, which are entries of the caa.eei table read here in property form. The keys
     // that are hashes ("copy.reply…", "copy.replay…") are a plain stand-in for a hidden-string table: their text is
     // not in the project, so each reads the one fixed placeholder of caa.eei (eei.standin.cs).

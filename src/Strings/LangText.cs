@@ -1,6 +1,6 @@
 namespace Torrinex
 {
-    // A plain stand-in for the party tray's hidden-string table (monsterfootball GameMenu): its keys are hashes whose
+    // A plain stand-in for the party tray's hidden-string table (GameMenu.BootAndFriends.cs): its keys are hashes whose
     // text is not in the project, so every key reads the one fixed placeholder of caa.eei (eei.standin.cs).
     public static class LangText
     {

@@ -146,7 +146,7 @@ namespace Torrinex {
             dialogFocus.First();
         }
 
-#if LEFT_OUT_DUPLICATE // another copy of EquipCampaignOutfit: the build keeps caa/tpz/cmb.cs's
+#if LEFT_OUT_DUPLICATE // another copy of EquipCampaignOutfit: the build keeps GameMenu.ServerChecks.cs's
         async void EquipCampaignOutfit(Oddment outfit) {
             if (CampaignShop is not { } provider || !provider.OwnsCampaignOutfit(outfit.id)) return;
             Oddment[] worn = CampaignPieces(outfit); if (worn.Length == 0) { ShowDialog(Strings.currentSetOwned); return; }

@@ -599,7 +599,7 @@ namespace Torrinex
             }
         }
 
-#if LEFT_OUT_DUPLICATE // another copy of CheckGifts: the build keeps caa/tpz/cmb.cs's
+#if LEFT_OUT_DUPLICATE // another copy of CheckGifts: the build keeps GameMenu.ServerChecks.cs's
         private async void CheckGifts()
         {
             checkingGifts = true;

@@ -247,7 +247,7 @@ namespace Torrinex
             dialogFocus.First(); field.Select(); field.ActivateInputField();
         }
 
-#if LEFT_OUT_DUPLICATE // another copy of StartSparksCheckout: the build keeps Runtime/GameMenu.3.cs's
+#if LEFT_OUT_DUPLICATE // another copy of StartSparksCheckout: the build keeps Runtime/GameMenu.ServiceRequests.cs's
         private async void StartSparksCheckout(
             Oddment item, SparksQuote quote, int amount, bool attest)
         {
@@ -281,7 +281,7 @@ namespace Torrinex
             if (IsOpen && Page == walletPage) CheckOddment(walletReturnItem);
         }
 
-#if LEFT_OUT_DUPLICATE // another copy of CheckWalletPayment (unreferenced): the build keeps caa/tpz/cmb.cs's CheckOddment
+#if LEFT_OUT_DUPLICATE // another copy of CheckWalletPayment (unreferenced): the build keeps GameMenu.ServerChecks.cs's CheckOddment
         private async void CheckWalletPayment(Oddment item)
         {
             if (!HasWalletOrder) return;

@@ -358,7 +358,7 @@ namespace Torrinex
                     status, known != null && !party.IsConfirmed(p.id));
             }
         }
-#if LEFT_OUT_DUPLICATE // another copy of SearchPlayers: the build keeps Runtime/GameMenu.3.cs's
+#if LEFT_OUT_DUPLICATE // another copy of SearchPlayers: the build keeps Runtime/GameMenu.ServiceRequests.cs's
         async void SearchPlayers(string query)
         {
             if (query == null || query.Length != 4 || playerSearchBusy ||

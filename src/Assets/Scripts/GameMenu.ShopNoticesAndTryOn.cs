@@ -44,7 +44,7 @@ namespace Torrinex
         internal static bool WholeShopOutfit(Oddment item) => item?.slot == caa.eei.cH()
             && (item.shopBundle?.kind == "outfit" || WardrobeSets.IsSetPiece(item));
 
-#if LEFT_OUT_DUPLICATE // another copy of OfferOddment, written against a season campaign that is not in the tree: the build keeps caa/tpz/cmb.cs's
+#if LEFT_OUT_DUPLICATE // another copy of OfferOddment, written against a season campaign that is not in the tree: the build keeps GameMenu.ServerChecks.cs's
         async void CompleteShopItem(Oddment item, bool purchase)
         {
             IShopInventory inventory = OddmentStore.Current;
