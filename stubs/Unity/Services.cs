@@ -407,7 +407,6 @@ namespace Unity.Services.Multiplayer
     public enum FilterOperation
     {
         Equal,
-        EqualTo = Equal,
         Contains,
     }
 
