@@ -10,15 +10,15 @@ namespace Torrinex {
         readonly System.Collections.Generic.Dictionary<WizardMotor, Vector3> practiceVisitors = new System.Collections.Generic.Dictionary<WizardMotor, Vector3>();
         readonly System.Collections.Generic.Dictionary<Camera, float> skyViewRanges = new System.Collections.Generic.Dictionary<Camera, float>();
         public bool IsWizardTrial => Active && Kind >= TrialKind.WizardHeight;
-        public bool WizardAttemptStarted { get => jad; private set => jad = value; }
+        public bool WizardAttemptStarted { get => wizardAttemptStarted; private set => wizardAttemptStarted = value; }
         public float WizardRunTime => WizardAttemptStarted ? (Finished ? wizardFinalTime : Time.time - wizardStarted) : 0;
-        public int RaceCheckpoint { get => jae; private set => jae = value; }
+        public int RaceCheckpoint { get => raceCheckpoint; private set => raceCheckpoint = value; }
         public int RacePlatformCount => racePlatforms.Count;
         public Vector3 RaceNextPoint => RaceCheckpoint < racePlatforms.Count
                 ? racePlatforms[RaceCheckpoint].bounds.center + Vector3.up * racePlatforms[RaceCheckpoint].bounds.extents.y : TargetPoint;
         public float PlankHeight => new float[] { 24, PracticeLaneX, 60 }[Tier];
         public Vector3 PlankEdge => Origin + new Vector3(0, PlankHeight, 10);
-        public float FurthestReach { get => jaf; private set => jaf = value; }
+        public float FurthestReach { get => furthestReach; private set => furthestReach = value; }
         int pendingSlot = -1; string headingName = "North"; string headingMark = "E"; readonly string[] localBotNames = new string[6];
         public readonly int[] DuelScore = new int[2];
         public readonly DuelMatch Match = new DuelMatch();

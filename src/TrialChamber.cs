@@ -4,10 +4,10 @@ using UnityEngine;
 namespace Torrinex {
 	public sealed partial class TrialChamber : UnityEngine.MonoBehaviour
 	{
-		public string Feedback { get { return izg; } private set { izg = value; } }
-		public bool Duel { get { return izh; } private set { izh = value; } }
+		public string Feedback { get { return feedback; } private set { feedback = value; } }
+		public bool Duel { get { return duel; } private set { duel = value; } }
 		public bool Arena { get { return Duel || Current == ArenaFreePlayIndex; } }
-		public string LocalBotName { get { return izi; } private set { izi = value; } }
+		public string LocalBotName { get { return localBotName; } private set { localBotName = value; } }
 
 		public string LocalBotNameFor(int seat) {
 			return seat == 1 ? LocalBotName : (seat > 1 && seat < localBotNames.Length ? localBotNames[seat] ?? "" : "");
@@ -32,7 +32,7 @@ namespace Torrinex {
 		public UnityEngine.Vector3 DuelGoal(int player) {
 			return duelGoalFrames[player] != null ? duelGoalFrames[player].position : Origin + new UnityEngine.Vector3(0f, DuelGoalRadius + 0.4f, player == 0 ? RulesetIndex : -20f);
 		}
-		public float DuelGoalRadius { get { return izj; } private set { izj = value; } }
+		public float DuelGoalRadius { get { return duelGoalRadius; } private set { duelGoalRadius = value; } }
 		private void ResetKickoffSequence() { kickoffFormation = 0; kickoffTeamSize = ActiveTeamSize; }
 
 		private UnityEngine.Vector3 SeatSpawn(int seat) { return Arena ? ArenaSpawn(seat) : (seat == 1 ? duelSpawn2 : (seat == 0 ? wizardSpawn : (duelSpawn2 + UnityEngine.Vector3.right * (2.5f * (seat - 1))))); }
@@ -62,7 +62,7 @@ namespace Torrinex {
 		}
 		public bool CastingTrial { get { return Active && (int)Kind <= (int)TrialKind.Impact; } }
 		public bool ElevatedCasting { get { return CastingTrial && Tier == 2; } }
-		public bool RejectedCast { get { return izk; } private set { izk = value; } }
+		public bool RejectedCast { get { return rejectedCast; } private set { rejectedCast = value; } }
 
 		public float ReplayStartTime {
 			get {
@@ -114,15 +114,15 @@ namespace Torrinex {
 		}
 		public float Goal { get { return PracticeTrial ? 0f : GoalFor(Kind, Tier); } }
 		public float LaneHalfWidth { get { return new float[] { PlankReach, PracticeReleaseZ, 7f }[Tier]; } }
-		public float LiveDistance { get { return izl; } private set { izl = value; } }
-		public float PeakHeight { get { return izm; } private set { izm = value; } }
-		public float CurrentHeight { get { return izn; } private set { izn = value; } }
-		public float LiveSpeed { get { return izo; } private set { izo = value; } }
-		public float WizardDistance { get { return izp; } private set { izp = value; } }
-		public float FlightTime { get { return izq; } private set { izq = value; } }
-		public float AttemptBest { get { return izr; } private set { izr = value; } }
-		public bool NewRecord { get { return izs; } private set { izs = value; } }
-		public string ResultMessage { get { return izt; } private set { izt = value; } }
+		public float LiveDistance { get { return liveDistance; } private set { liveDistance = value; } }
+		public float PeakHeight { get { return peakHeight; } private set { peakHeight = value; } }
+		public float CurrentHeight { get { return currentHeight; } private set { currentHeight = value; } }
+		public float LiveSpeed { get { return liveSpeed; } private set { liveSpeed = value; } }
+		public float WizardDistance { get { return wizardDistance; } private set { wizardDistance = value; } }
+		public float FlightTime { get { return flightTime; } private set { flightTime = value; } }
+		public float AttemptBest { get { return attemptBest; } private set { attemptBest = value; } }
+		public bool NewRecord { get { return newRecord; } private set { newRecord = value; } }
+		public string ResultMessage { get { return resultMessage; } private set { resultMessage = value; } }
 		public bool HasResult { get { return !string.IsNullOrEmpty(ResultMessage); } }
 		public bool TrackingCast { get { return Active && Kind == TrialKind.Distance && flightActive; } }
 		public bool ShowingDistanceFlight { get { return Active && (Kind == TrialKind.Distance && (shot)) || FreePlay && !Arena && practiceCast; }}
@@ -136,14 +136,14 @@ namespace Torrinex {
 			return UnityEngine.Mathf.Clamp01((5f - Elapsed) / 2f);
 		} }
 		public static float CarryDistance(UnityEngine.Vector3 landing) { return UnityEngine.Mathf.Max(0f, landing.z - Origin.z - 4f); }
-		public UnityEngine.Vector3 TargetPoint { get { return izu; } private set { izu = value; } }
-		public float Aperture { get { return izv; } private set { izv = value; } }
+		public UnityEngine.Vector3 TargetPoint { get { return targetPoint; } private set { targetPoint = value; } }
+		public float Aperture { get { return aperture; } private set { aperture = value; } }
 		public UnityEngine.Rigidbody ReplayBody { get { return guard; } }
-		public int RingPasses { get { return izw; } private set { izw = value; } }
-		public int FreePlayGoals { get { return izx; } private set { izx = value; } }
-		public float LastGoalSpeed { get { return izy; } private set { izy = value; } }
-		public int LastFreePlayGoalSide { get { return izz; } private set { izz = value; } }
-		public int LastFreePlayGoalPoints { get { return jaa; } private set { jaa = value; } }
+		public int RingPasses { get { return ringPasses; } private set { ringPasses = value; } }
+		public int FreePlayGoals { get { return freePlayGoals; } private set { freePlayGoals = value; } }
+		public float LastGoalSpeed { get { return lastGoalSpeed; } private set { lastGoalSpeed = value; } }
+		public int LastFreePlayGoalSide { get { return lastFreePlayGoalSide; } private set { lastFreePlayGoalSide = value; } }
+		public int LastFreePlayGoalPoints { get { return lastFreePlayGoalPoints; } private set { lastFreePlayGoalPoints = value; } }
 		private static UnityEngine.Color Surface { get { return new UnityEngine.Color(CourtStyle.Ink.r, CourtStyle.Ink.g, CourtStyle.Ink.b, 0.98f); } }
 		private bool ephemeral {
 			get { return UnityEngine.Application.isBatchMode || System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "--trial-audit") >= 0; }

@@ -17,7 +17,7 @@ namespace Torrinex
         public const string LampName = "GroveLanternCandle";
         const float HallDaisTop = 0.62f;
 
-        Material jjf; Material jjg;
+        Material courtLine; Material hallGlow;
 
         // How vines grow over a wall: stems per metre, how far a run droops, and the seed.
         public struct VineStyle

@@ -24,10 +24,10 @@ namespace Torrinex
         const string stakeOwn = "own", stakeTarget = "target";
 
         // ---- property backing fields ----
-        string izg; bool izh; string izi; float izj; bool izk;
-        float izl, izm, izn, izo, izp, izq, izr; bool izs; string izt;
-        Vector3 izu; float izv; int izw, izx; float izy; int izz, jaa;
-        uint jab; bool jad; int jae; float jaf;
+        string feedback; bool duel; string localBotName; float duelGoalRadius; bool rejectedCast;
+        float liveDistance, peakHeight, currentHeight, liveSpeed, wizardDistance, flightTime, attemptBest; bool newRecord; string resultMessage;
+        Vector3 targetPoint; float aperture; int ringPasses, freePlayGoals; float lastGoalSpeed; int lastFreePlayGoalSide, lastFreePlayGoalPoints;
+        uint networkRoundReset; bool wizardAttemptStarted; int raceCheckpoint; float furthestReach;
 
         // ---- attempt state ----
         public int Current { get; private set; } = -1;

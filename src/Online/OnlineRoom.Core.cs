@@ -125,11 +125,11 @@ namespace Torrinex
         Action<NetworkState> relayStateChange;
         PartyCommonsAdmission admission;
 
-        int ide; NetworkMatchConfig idf; uint idg, idh; bool idi, idj, idk; int idl; Courtyard idm;
-        double idn, ido, idp, idq; float idu; double idv; int[] idw; double[] idx; double idy; bool idz;
-        int iea, ieb; bool iec; long ied; int iee, ief; bool ieg; int ieh;
-        readonly List<WatchListing> iei = new List<WatchListing>();
-        bool iej; string iek = ""; float iel = -1f; bool iem;
+        int pingMilliseconds; NetworkMatchConfig config; uint sentInputs, receivedSnapshots; bool directConnection, privacyRejected, relayStartupFailed; int privacyRejectionCount; Courtyard world;
+        double snapshotGapForAudit, inputGapForAudit, hostResidenceForAudit, visibleInputAgeForAudit; float movedAt; double victoryStateSentAt; int[] victoryStateEmotes; double[] victoryStateCueStarts; double victoryWindowReceivedAt; bool victoryWindowRetained;
+        int victoryCuesReceived, victoryFutureCuesReceived; bool isWatcher; long watcherBytesSent; int watcherSnapshotsSent, ignoredWatcherMessages; bool returnToWatchList; int watchLeaver;
+        readonly List<WatchListing> watchList = new List<WatchListing>();
+        bool watchListLoading; string watchListError = ""; float watchListUpdatedAt = -1f; bool watchListLimited;
 
         VictorySpotlight.Window? victoryWindow;
         uint matchEpoch, lastSnapshot, probeSequence, probeEpoch;

@@ -53,17 +53,17 @@ public sealed partial class OnlineRoom : MonoBehaviour {
                 Time.unscaledTimeAsDouble);
         }
     }
-    public bool IsWatcher { get => iec; private set => iec = value; }   // remote spectator
+    public bool IsWatcher { get => isWatcher; private set => isWatcher = value; }   // remote spectator
     public static bool Watching => Active && Instance.IsWatcher;
     static int WatcherCap => WatcherCapOverride < 0 ? 4 : WatcherCapOverride;
     public int WatcherCount => watchers.Count;
     public int ReadyWatcherCount => readyWatchers.Count;
-    public long WatcherBytesSent { get => ied; private set => ied = value; }       // host-side counter
-    public int WatcherSnapshotsSent { get => iee; private set => iee = value; }
-    public int IgnoredWatcherMessages { get => ief; private set => ief = value; }
-    public bool ReturnToWatchList { get => ieg; set => ieg = value; }              // Back from a finished watch goes here
+    public long WatcherBytesSent { get => watcherBytesSent; private set => watcherBytesSent = value; }       // host-side counter
+    public int WatcherSnapshotsSent { get => watcherSnapshotsSent; private set => watcherSnapshotsSent = value; }
+    public int IgnoredWatcherMessages { get => ignoredWatcherMessages; private set => ignoredWatcherMessages = value; }
+    public bool ReturnToWatchList { get => returnToWatchList; set => returnToWatchList = value; }              // Back from a finished watch goes here
     public string WatchedTitle => (watchHostName.Length > 0 ? watchHostName : caa.eei.ajx()) + caa.eei.ajY() + (watchGuestName.Length > 0 ? watchGuestName : caa.eei.ajy());
-    public int WatchLeaver { get => ieh; private set => ieh = value; }
+    public int WatchLeaver { get => watchLeaver; private set => watchLeaver = value; }
     public bool Watchable => RotationRoom || (roomAllowsWatchers && guestAllowsWatchers && !FreePlay);
     bool PrivacySettled {
         get {
@@ -108,11 +108,11 @@ public sealed partial class OnlineRoom : MonoBehaviour {
         Debug.Log(caa.eei.aKB() + acceptingChallenge);
         acceptingChallenge = null;
     }
-    public List<WatchListing> WatchList => iei;
-    public bool WatchListLoading { get => iej; private set => iej = value; }
-    public string WatchListError { get => iek; private set => iek = value; }
-    public float WatchListUpdatedAt { get => iel; private set => iel = value; }
-    public bool WatchListLimited { get => iem; private set => iem = value; }             // result may be incomplete
+    public List<WatchListing> WatchList => watchList;
+    public bool WatchListLoading { get => watchListLoading; private set => watchListLoading = value; }
+    public string WatchListError { get => watchListError; private set => watchListError = value; }
+    public float WatchListUpdatedAt { get => watchListUpdatedAt; private set => watchListUpdatedAt = value; }
+    public bool WatchListLimited { get => watchListLimited; private set => watchListLimited = value; }             // result may be incomplete
     public void Watch(Courtyard world, WatchListing listing) => RequestWatch(world, listing, null);
     public void WatchByCode(Courtyard world, string code) => RequestWatch(world, null, code);
     bool ValidateWatchRequest(Courtyard world, WatchListing listing, string code) {

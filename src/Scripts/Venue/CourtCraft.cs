@@ -78,8 +78,8 @@ namespace Torrinex
 
         public Material HallGlow
         {
-            get { return jjg; }
-            private set { jjg = value; }
+            get { return hallGlow; }
+            private set { hallGlow = value; }
         }
 
         public void SetHallHeat(float heat)

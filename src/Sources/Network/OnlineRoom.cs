@@ -99,24 +99,24 @@ public sealed partial class OnlineRoom : MonoBehaviour
                 ? caa.eei.aIf()
                 : caa.eei.aIe();
 
-    public int PingMilliseconds { get => ide; private set => ide = value; }
-    public NetworkMatchConfig Config { get => idf; private set => idf = value; }
-    public uint SentInputs { get => idg; private set => idg = value; }
-    public uint ReceivedSnapshots { get => idh; private set => idh = value; }
+    public int PingMilliseconds { get => pingMilliseconds; private set => pingMilliseconds = value; }
+    public NetworkMatchConfig Config { get => config; private set => config = value; }
+    public uint SentInputs { get => sentInputs; private set => sentInputs = value; }
+    public uint ReceivedSnapshots { get => receivedSnapshots; private set => receivedSnapshots = value; }
 
-    public bool DirectConnection { get => idi; private set => idi = value; }
-    public bool PrivacyRejected { get => idj; private set => idj = value; }
-    internal bool RelayStartupFailed { get => idk; private set => idk = value; }
+    public bool DirectConnection { get => directConnection; private set => directConnection = value; }
+    public bool PrivacyRejected { get => privacyRejected; private set => privacyRejected = value; }
+    internal bool RelayStartupFailed { get => relayStartupFailed; private set => relayStartupFailed = value; }
 
     internal bool ConnectionStartRejected => PrivacyRejected || RelayStartupFailed;
 
-    public int PrivacyRejectionCount { get => idl; private set => idl = value; }
-    public Courtyard World { get => idm; private set => idm = value; }
+    public int PrivacyRejectionCount { get => privacyRejectionCount; private set => privacyRejectionCount = value; }
+    public Courtyard World { get => world; private set => world = value; }
     public NetworkManager Manager => manager;
-    public double SnapshotGapForAudit { get => idn; private set => idn = value; }
-    public double InputGapForAudit { get => ido; private set => ido = value; }
-    public double HostResidenceForAudit { get => idp; private set => idp = value; }
-    public double VisibleInputAgeForAudit { get => idq; private set => idq = value; }
+    public double SnapshotGapForAudit { get => snapshotGapForAudit; private set => snapshotGapForAudit = value; }
+    public double InputGapForAudit { get => inputGapForAudit; private set => inputGapForAudit = value; }
+    public double HostResidenceForAudit { get => hostResidenceForAudit; private set => hostResidenceForAudit = value; }
+    public double VisibleInputAgeForAudit { get => visibleInputAgeForAudit; private set => visibleInputAgeForAudit = value; }
     public ulong TransportRttForAudit => transport != null && manager != null && manager.IsListening && (!IsHost || guestId != ulong.MaxValue) ? transport.GetCurrentRtt(IsHost ? guestId : NetworkManager.ServerClientId) : 0;
     public float SnapshotAge => Time.unscaledTime - snapshotReceivedAt;
     private void Awake()

@@ -18,9 +18,9 @@ namespace Torrinex {
             internal static string bn(string key) => caa.eei.Placeholder;
         }
         private static CollectibleServiceSettings settings;
-        private static Oddment[] jpo = Array.Empty<Oddment>();
-        private static CastingCloudProfile jpp = new CastingCloudProfile();
-        private static CastingCloudProfile jpq = new CastingCloudProfile();
+        private static Oddment[] items = Array.Empty<Oddment>();
+        private static CastingCloudProfile profile = new CastingCloudProfile();
+        private static CastingCloudProfile placementStatus = new CastingCloudProfile();
         public static CollectibleServiceSettings Settings => settings ??
             (settings = JsonUtility.FromJson<CollectibleServiceSettings>(
                 Resources.Load<TextAsset>(e.bn("39KD").b()).text));
@@ -30,9 +30,9 @@ namespace Torrinex {
         internal static bool RequestEnabled(string route, bool publicViewing, bool localRequested) =>
             publicViewing && (!localRequested || route == e.bn("URPMOycA") ||
             route == e.bn("URPMHSdI"));
-        public static Oddment[] Items { get => jpo; private set => jpo = value; }
-        public static CastingCloudProfile Profile { get => jpp; private set => jpp = value; }
-        public static CastingCloudProfile PlacementStatus { get => jpq; private set => jpq = value; }
+        public static Oddment[] Items { get => items; private set => items = value; }
+        public static CastingCloudProfile Profile { get => profile; private set => profile = value; }
+        public static CastingCloudProfile PlacementStatus { get => placementStatus; private set => placementStatus = value; }
         static SyrinorCloud() => PlayFabAccount.Instance.Changed += () => {
             Items = Array.Empty<Oddment>();
             Profile = new CastingCloudProfile();

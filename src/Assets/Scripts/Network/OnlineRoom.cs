@@ -372,13 +372,13 @@ namespace Torrinex
                 return postLobby.names[seat];
             return PlayerName(seat);
         }
-        internal double VictoryStateSentAt { get => idv; private set => idv = value; }
-        internal int[] VictoryStateEmotes { get => idw; private set => idw = value; }
-        internal double[] VictoryStateCueStarts { get => idx; private set => idx = value; }
-        internal double VictoryWindowReceivedAt { get => idy; private set => idy = value; }
-        internal bool VictoryWindowRetained { get => idz; private set => idz = value; }
-        internal int VictoryCuesReceived { get => iea; private set => iea = value; }
-        internal int VictoryFutureCuesReceived { get => ieb; private set => ieb = value; }
+        internal double VictoryStateSentAt { get => victoryStateSentAt; private set => victoryStateSentAt = value; }
+        internal int[] VictoryStateEmotes { get => victoryStateEmotes; private set => victoryStateEmotes = value; }
+        internal double[] VictoryStateCueStarts { get => victoryStateCueStarts; private set => victoryStateCueStarts = value; }
+        internal double VictoryWindowReceivedAt { get => victoryWindowReceivedAt; private set => victoryWindowReceivedAt = value; }
+        internal bool VictoryWindowRetained { get => victoryWindowRetained; private set => victoryWindowRetained = value; }
+        internal int VictoryCuesReceived { get => victoryCuesReceived; private set => victoryCuesReceived = value; }
+        internal int VictoryFutureCuesReceived { get => victoryFutureCuesReceived; private set => victoryFutureCuesReceived = value; }
         void ResetVictoryWindow() {
             ResetImportedVictory();
             victoryDepartures = victoryDepartureLooks = 0;

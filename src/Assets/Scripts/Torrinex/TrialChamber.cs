@@ -616,8 +616,8 @@ namespace Torrinex
 
         public uint NetworkRoundReset
         {
-            get { return jab; }
-            private set { jab = value; }
+            get { return networkRoundReset; }
+            private set { networkRoundReset = value; }
         }
 
         internal void SimulateHostDuel()

@@ -50,7 +50,7 @@ namespace Torrinex
             }
         }
 
-        public Material CourtLine { get { return jjf; } private set { jjf = value; } }
+        public Material CourtLine { get { return courtLine; } private set { courtLine = value; } }
         public Material ForestLine { get { ForestMaterials(); return CourtLine; } }
         public Material ForestFloor { get { ForestMaterials(); return forestFloor; } }
 

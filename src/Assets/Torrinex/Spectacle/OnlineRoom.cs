@@ -17,7 +17,7 @@ namespace Torrinex
         public SparringDifficulty PartyBotDifficulty => SparringOpponents.Clamp(Mathf.Max(0, partyBots - 1));
         public string PartyBotsLabel => partyBots > 0 ? SparringOpponents.Label(PartyBotDifficulty) : "Off";
         public int TeamPlayers(int team) => Teams.TeamMembers(OccupiedMask, SeatCount, team);
-        public float MovedAt { get => idu; private set => idu = value; }
+        public float MovedAt { get => movedAt; private set => movedAt = value; }
 
         public List<string> PartyMissing()
         {
