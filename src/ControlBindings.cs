@@ -12,7 +12,7 @@ namespace Torrinex {
         }
         const string Prefix = "Torrinex.Controls.v1.";
         const string NotBound = "";
-        const string LefreeDefault = "<Gamepad>/leftShoulder";
+        const string LeftShoulderDefault = "<Gamepad>/leftShoulder";
         const string StakesKeyboardFocus = "<Gamepad>/buttonWest";
         const string StakesPadFocus = "<Gamepad>/buttonEast";
         public const string StakesCameraMigrationKey = "Torrinex.Controls.v1.Stakes.CameraR3.v1";
@@ -38,10 +38,10 @@ namespace Torrinex {
             string target = Key(GameAction.FreeAirRoll, true);
             if (PlayerPrefs.HasKey(target)) return;
             // Replace only the current default.
-            bool old = PlayerPrefs.GetString(Key(GameAction.RollLeft, true), NotBound) == LefreeDefault;
-            if (!old && PlayerPrefs.GetString(Key(GameAction.RollRight, true), NotBound) == LefreeDefault)
+            bool old = PlayerPrefs.GetString(Key(GameAction.RollLeft, true), NotBound) == LeftShoulderDefault;
+            if (!old && PlayerPrefs.GetString(Key(GameAction.RollRight, true), NotBound) == LeftShoulderDefault)
                 PlayerPrefs.SetString(Key(GameAction.RollRight, true), NotBound);
-            PlayerPrefs.SetString(target, old ? NotBound : LefreeDefault);
+            PlayerPrefs.SetString(target, old ? NotBound : LeftShoulderDefault);
             PlayerPrefs.Save();
         }
         public static string Path(GameAction action, bool pad) {
@@ -104,7 +104,7 @@ namespace Torrinex {
                 "<Gamepad>/buttonNorth" => WizardInput.Button("North"),
                 "<Gamepad>/dpad/down" => WizardInput.Button("DpadDown"),
                 "<Gamepad>/rightShoulder" => WizardInput.Button("RightShoulder"),
-                LefreeDefault => WizardInput.Button("LeftShoulder"),
+                LeftShoulderDefault => WizardInput.Button("LeftShoulder"),
                 "<Gamepad>/dpad/left" => WizardInput.Button("DpadLeft"),
                 "<Gamepad>/rightStickPress" => WizardInput.Button("RightStickPress"),
                 "<Gamepad>/dpad/right" => WizardInput.Button("DpadRight"),
@@ -161,7 +161,7 @@ namespace Torrinex {
             "<Gamepad>/rightStick/up", "<Gamepad>/rightStick/down",
             "<Gamepad>/rightStick/left", "<Gamepad>/rightStick/right",
             "<Gamepad>/leftTrigger", "<Gamepad>/rightTrigger",
-            LefreeDefault, NotBound,
+            LeftShoulderDefault, NotBound,
             NotBound, NotBound, NotBound,
             StakesKeyboardFocus
         };
@@ -187,7 +187,7 @@ namespace Torrinex {
             "<Gamepad>/rightStick/up", "<Gamepad>/rightStick/down",
             "<Gamepad>/rightStick/left", "<Gamepad>/rightStick/right",
             NotBound, "<Gamepad>/rightTrigger",
-            LefreeDefault, "<Gamepad>/rightShoulder",
+            LeftShoulderDefault, "<Gamepad>/rightShoulder",
             "<Gamepad>/buttonNorth", NotBound, NotBound,
             StakesKeyboardFocus
         };

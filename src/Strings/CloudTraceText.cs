@@ -4,7 +4,7 @@ namespace Torrinex
     {
         public const string SettingsBlobTooLarge = "CloudSettings: the settings are too large to upload; the account copy is unchanged.";
         public const string SyncFailed = "CloudSettings: sync failed: ";
-        public const string SyncFailedPushRestotre = "CloudSettings: sync failed while restoring the account copy: ";
+        public const string SyncFailedPushRestored = "CloudSettings: sync failed while restoring the account copy: ";
         public const string UploadFailed = "CloudSettings: upload failed: ";
     }
 }

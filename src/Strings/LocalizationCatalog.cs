@@ -138,7 +138,7 @@ namespace Torrinex
         public const string AppliesBeforeLaunch = "applies before the match starts";
         public const string Mobility = "Movement";
         public const string MobilityHost = "how wizards move; the host chooses";
-        public const string FrienliesWith = "Friendlies";
+        public const string Friendlies = "Friendlies";
         public const string AppliesNextParty = "applies to the next party match";
         public const string On = "On";
         public const string Off = "Off";

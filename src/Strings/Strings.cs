@@ -262,7 +262,7 @@ namespace Torrinex
         public const string Play = "play";
         public const string OpenDaily = "open";
         public const string MemoryFields = "";
-        public const string MissteriesAlongCurrentRelease = " in the Kingdom";
+        public const string InTheKingdom = " in the Kingdom";
         public const string MainGoalCommaEasy = " · easy ";
         public const string ComaRegular = ", regular ";
         public const string ComaHard = ", hard ";

@@ -494,7 +494,7 @@ namespace Torrinex
             try { await PushAsync(UnityEngine.PlayerPrefs.GetInt(Scoped(GameConfiguration.RevisionKey), 0)); }
             catch (System.Exception e)
             {
-                Debug.LogWarning(CloudTraceText.SyncFailedPushRestotre + e.GetType().Name);
+                Debug.LogWarning(CloudTraceText.SyncFailedPushRestored + e.GetType().Name);
             }
         }
 

@@ -349,7 +349,7 @@ namespace Torrinex
                         Choice(LocalizationCatalog.Mobility, LocalizationCatalog.MobilityHost, () => MovementModes.Name(room.PartyMovement),
                                step => { room.CyclePartyMovement(step); BuildPage(); });
                     }
-                    Choice(LocalizationCatalog.FrienliesWith, LocalizationCatalog.AppliesNextParty, () => ModsSettings.DuelFriendlies.Get() ? LocalizationCatalog.On : LocalizationCatalog.Off,
+                    Choice(LocalizationCatalog.Friendlies, LocalizationCatalog.AppliesNextParty, () => ModsSettings.DuelFriendlies.Get() ? LocalizationCatalog.On : LocalizationCatalog.Off,
                            step => { ModsSettings.DuelFriendlies.Set(!ModsSettings.DuelFriendlies.Get()); BuildPage(); });
                     break;
                 case MenuPage.Results:

@@ -30,7 +30,7 @@ namespace Torrinex
         private Vector2 lean;
         private Material contactMaterial;
         private float pointerMoved = -100f;
-        const int Ik = 24;
+        const int DepthBits = 24;
 
         public void Follow(RectTransform tag, float feet) { nameTag = tag; feetY = feet; }
 
@@ -59,7 +59,7 @@ namespace Torrinex
             if (target == null || target.height != ht)
             {
                 if (target != null) { lens.targetTexture = null; target.Release(); Destroy(target); }
-                target = new RenderTexture(wd, ht, Ik) { antiAliasing = 4 }; target.Create();
+                target = new RenderTexture(wd, ht, DepthBits) { antiAliasing = 4 }; target.Create();
                 lens.targetTexture = target;
             }
             target.name = home ? caa.eei.BRg() : caa.eei.BRG();

@@ -384,7 +384,7 @@ namespace Torrinex
         {
             var goals = CourtGoalsRecord.Shared;
             return Strings.MemoryFields + goals.Count(ArenaField.Forest) + Strings.Slash + 24 + Strings.FieldSeparator
-                + goals.Count(ArenaField.Kingdom) + Strings.Slash + 24 + Strings.MissteriesAlongCurrentRelease;
+                + goals.Count(ArenaField.Kingdom) + Strings.Slash + 24 + Strings.InTheKingdom;
         }
 
         private void BuildGoalTracksPage(ref string title, ref string sub)

@@ -418,10 +418,10 @@ namespace Torrinex
                 return;
             if (TrayOpen) CloseTray();
             var panel = BeginDialog("PartyChat", "Party Chat", CloseDialog, 1080, 700);
-            const float viewortTop = 140;
+            const float viewportTop = 140;
             const float viewportHeight = 348;
             var viewport = Rect("Chat.Viewport", panel, 32,
-                viewortTop, panel.rect.width - 64, viewportHeight);
+                viewportTop, panel.rect.width - 64, viewportHeight);
             MenuArt.Panel(viewport, MenuArt.Inset);
             viewport.gameObject.AddComponent<RectMask2D>();
             partyChatScroll = viewport.gameObject.AddComponent<ScrollRect>();
@@ -433,10 +433,10 @@ namespace Torrinex
             partyChatContent = Rect("Chat.Content", viewport, 0, 0,
                 panel.rect.width - 64, viewportHeight);
             partyChatScroll.content = partyChatContent;
-            partyChatStatus = Label(panel, string.Empty, 32, viewortTop + viewportHeight + 17,
+            partyChatStatus = Label(panel, string.Empty, 32, viewportTop + viewportHeight + 17,
                 panel.rect.width - 64, 48, 18, Muted);
             partyChatStatus.supportRichText = false;
-            float bottom = viewortTop + viewportHeight + 96;
+            float bottom = viewportTop + viewportHeight + 96;
             DialogButton(panel, "Chat.Top", "Top", 32, bottom, 156, () => ScrollPartyChat(-1000));
             DialogButton(panel, "Chat.Bottom", "Bottom", 200, bottom, 156,
                 () => ScrollPartyChat(1000));
