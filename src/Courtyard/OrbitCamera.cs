@@ -86,8 +86,7 @@ namespace Torrinex
         {
             get
             {
-                Vector3 forward = Quaternion.Euler(0f, Yaw, 0f) * Vector3.forward;
-                return forward;
+                return Quaternion.Euler(0f, Yaw, 0f) * Vector3.forward;
             }
         }
 

@@ -90,8 +90,7 @@ namespace Torrinex
             bool equipped = CollectionItemEquipped(item);
             bool keepsake = collectionTab == 4 && WardrobeSets.IsSetPiece(item);
             var set = unclaimed ? Array.Empty<Oddment>() : SetPieces(item);
-            var details = collectionDetails;
-            var stageRect = Rect("Wardrobe Stage", details.transform, 0, 0, 560, 530);
+            var stageRect = Rect("Wardrobe Stage", collectionDetails.transform, 0, 0, 560, 530);
             stageRect.SetAsFirstSibling();
             var stage = stageRect.gameObject.AddComponent<RawImage>();
             var drag = stageRect.gameObject.AddComponent<OddmentPreviewDrag>();
