@@ -22,7 +22,7 @@ public sealed partial class OnlineRoom : MonoBehaviour {
         {
             reader.ReadValueSafe(out NetworkForfeitRequest request);
             int seat = SeatOf(sender);
-            if (request.version != 45u || !ForfeitRequestAllowed(IsHost, Phase, World.Trials.Match.Finished,
+            if (request.version != NetworkProtocol.Version || !ForfeitRequestAllowed(IsHost, Phase, World.Trials.Match.Finished,
                     matchEpoch, request.epoch, seat, HostSeat, SeatCount, HumanFieldMask)) return;
             FinishExplicitForfeit(seat);
         }
@@ -72,7 +72,7 @@ public sealed partial class OnlineRoom : MonoBehaviour {
             joining.Face(joining.transform.position + Vector3.back);
         }
         Send(caa.eei.aIo(), data.client,
-            new NetworkMatchStart { version = 45u, epoch = matchEpoch }, NetworkDelivery.ReliableSequenced);
+            new NetworkMatchStart { version = NetworkProtocol.Version, epoch = matchEpoch }, NetworkDelivery.ReliableSequenced);
         BroadcastSeat(seat);
         Debug.Log(caa.eei.aJb() + seat);
     }
@@ -141,7 +141,7 @@ public sealed partial class OnlineRoom : MonoBehaviour {
     bool BeforeFirstGo => Phase == RoomPhase.Playing && firstGoPending;
     bool AcceptMatchStart(NetworkMatchStart start)
     {
-        return start.version == 45u && start.epoch == matchEpoch + 1;
+        return start.version == NetworkProtocol.Version && start.epoch == matchEpoch + 1;
     }
     void BeginKickoffPreparation()
     {
@@ -273,7 +273,7 @@ public sealed partial class OnlineRoom : MonoBehaviour {
         {
             reader.ReadValueSafe(out NetworkKickoffReady ready);
             int seat = SeatOf(sender);
-            if (ready.version != 45u || seat < 0 || !seats[seat].ready
+            if (ready.version != NetworkProtocol.Version || seat < 0 || !seats[seat].ready
                 || !seats[seat].onField || seats[seat].bot) return;
             if (kickoffGate.Confirm(ready.epoch, seat, ready.humans))
                 Debug.Log(caa.eei.aJk() + seat + caa.eei.aJL() + ready.epoch);
@@ -314,7 +314,7 @@ public sealed partial class OnlineRoom : MonoBehaviour {
         else if (!preparationSent)
         {
             Send(caa.eei.aIO(), 0,
-                new NetworkKickoffReady { version = 45u,
+                new NetworkKickoffReady { version = NetworkProtocol.Version,
                     epoch = matchEpoch, humans = (ushort)preparationMask }, NetworkDelivery.ReliableSequenced);
             preparationSent = true;
         }
@@ -468,7 +468,7 @@ public sealed partial class OnlineRoom : MonoBehaviour {
             Allocator.Temp, -1);
         try
         {
-            uint version = 45u;
+            uint version = NetworkProtocol.Version;
             diagnostic.WriteValueSafe(in version); diagnostic.WriteValueSafe(in matchEpoch);
             diagnostic.WriteValueSafe(in probeSequence);
             int receiverLoss = inbound.Permille;
@@ -505,7 +505,7 @@ public sealed partial class OnlineRoom : MonoBehaviour {
             reader.ReadValueSafe(out uint sequence);
             reader.ReadValueSafe(out int permille);
             reader.ReadValueSafe(out int samples);
-            if (version != 45u || epoch != matchEpoch
+            if (version != NetworkProtocol.Version || epoch != matchEpoch
                 || !ValidDiagnosticSample(permille, samples)) return;
             if (probeEpoch != matchEpoch) ResetPacketDiagnostics();
             float now = Time.unscaledTime;

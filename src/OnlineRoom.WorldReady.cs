@@ -22,7 +22,7 @@ namespace Torrinex
                 PrepareWatcherWorld(world);
                 worldReady = true;
                 world.Menu.ShowRoot(MenuPage.Room);
-                Send(NetworkTags.RoomReady, NetworkManager.ServerClientId, new NetworkSignal { version = 45u }, NetworkDelivery.ReliableSequenced);
+                Send(NetworkTags.RoomReady, NetworkManager.ServerClientId, new NetworkSignal { version = NetworkProtocol.Version }, NetworkDelivery.ReliableSequenced);
                 return;
             }
             WireSeats(world);
@@ -41,7 +41,7 @@ namespace Torrinex
                 GuestReady = true;
                 if (Quick) matchFoundAt = Time.unscaledTime;
                 Send(NetworkTags.Ready, NetworkManager.ServerClientId, new NetworkReady {
-                    version = 45u,
+                    version = NetworkProtocol.Version,
                     playerName = new FixedString64Bytes(localPlayerName),
                     playFabId = new FixedString64Bytes(PlayFabAccount.Instance.PlayerId ?? string.Empty)
                 }, NetworkDelivery.ReliableSequenced);

@@ -31,10 +31,10 @@ namespace Torrinex
         /// <summary>Seats a room holds for the given team size plus the watcher allowance.</summary>
         public static int Capacity(int seats) => Teams.Clamp(seats) + MaxWatchers;
 
-        public static string PlayerPayload => "red:" + 45u.ToString();
+        public static string PlayerPayload => "red:" + NetworkProtocol.Version.ToString();
         public static string WatcherPayload => PlayerPayload + ":reader";
 
-        private static string Role(string name) => name + ":" + 45u.ToString();
+        private static string Role(string name) => name + ":" + NetworkProtocol.Version.ToString();
         public static string QuickTag => Role("quick");
         public static string TeamQuickTag => Role("team-quick");
         public static string QuickTagFor(int seats) => seats <= 2 ? QuickTag : TeamQuickTag;

@@ -270,7 +270,7 @@ namespace Torrinex
                     values[sentinel]==-1;
             }
             public bool Valid(uint expectedEpoch,int count,int expectedHost)=>
-                version==45u&&epoch==expectedEpoch&&
+                version==NetworkProtocol.Version&&epoch==expectedEpoch&&
                 host==expectedHost&&host>=0&&host<count&&
                 milliseconds!=null&&milliseconds.Length==count&&
                 milliseconds.All(value=>value>=-1&&value<=9999)&&
@@ -321,7 +321,7 @@ namespace Torrinex
             try
             {
                 reader.ReadValueSafe(out NetworkWatchInfo value);
-                if(value.version!=45u)return;
+                if(value.version!=NetworkProtocol.Version)return;
                 string host=value.hostName.ToString();
                 string guest=value.guestName.ToString();
                 if(PlayerIdentity.Valid(host))watchHostName=host;
@@ -360,7 +360,7 @@ namespace Torrinex
             try
             {
                 reader.ReadValueSafe(out NetworkWatchEnd value);
-                if(value.version!=45u||
+                if(value.version!=NetworkProtocol.Version||
                     value.winner<0||value.winner>1)return;
                 World.Trials.DuelScore[0]=Mathf.Clamp(value.hostScore,0,999);
                 World.Trials.DuelScore[1]=Mathf.Clamp(value.guestScore,0,999);

@@ -80,13 +80,13 @@ public sealed partial class OnlineRoom : MonoBehaviour {
                 PropertyIndex.None);
         return p;
     }
-    void SendPrivacy() => Send(caa.eei.aIU(), 0, new NetworkPrivacy { version = 45u,
+    void SendPrivacy() => Send(caa.eei.aIU(), 0, new NetworkPrivacy { version = NetworkProtocol.Version,
         allowWatchers = (byte)(roomAllowsWatchers ? 1 : 0) }, NetworkDelivery.ReliableSequenced);
     void ReceivePrivacy(ulong sender, FastBufferReader reader) {
         int seat = SeatOf(sender); if (!IsHost || seat < 0) return;
         try {
             reader.ReadValueSafe(out NetworkPrivacy n);
-            if (n.version != 45u) return;
+            if (n.version != NetworkProtocol.Version) return;
             seats[seat].allowsWatchers = n.allowWatchers != 0; seats[seat].privacyKnown = true;
             guestAllowsWatchers = true;
             foreach (int remote in RemoteSeats()) if (seats[remote].Connected && !seats[remote].allowsWatchers) guestAllowsWatchers = false;
@@ -168,7 +168,7 @@ public sealed partial class OnlineRoom : MonoBehaviour {
     void ReceiveWatchReady(ulong sender, FastBufferReader reader) {
         if (!IsHost || !watchers.Contains(sender) || !configuredWatchers.Contains(sender) ||
             readyWatchers.Contains(sender)) { IgnoredWatcherMessages++; return; }
-        try { reader.ReadValueSafe(out NetworkSignal n); if (n.version != 45u) return; }
+        try { reader.ReadValueSafe(out NetworkSignal n); if (n.version != NetworkProtocol.Version) return; }
         catch (Exception) { return; }
         readyWatchers.Add(sender);
         SendWatchInfo(sender);
@@ -180,12 +180,12 @@ public sealed partial class OnlineRoom : MonoBehaviour {
     }
     void SendSignalToWatcher(string name, ulong watcher) {
         using (var writer = new FastBufferWriter(64, Allocator.Temp)) {
-            writer.WriteValueSafe(new NetworkSignal { version = 45u });
+            writer.WriteValueSafe(new NetworkSignal { version = NetworkProtocol.Version });
             SendToWatcher(name, watcher, writer, NetworkDelivery.ReliableSequenced);
         }
     }
     void SendWatchInfo(ulong watcher) {
-        var info = new NetworkWatchInfo { version = 45u,
+        var info = new NetworkWatchInfo { version = NetworkProtocol.Version,
             hostName = new FixedString64Bytes(localPlayerName ?? caa.eei.E()),
             guestName = new FixedString64Bytes(GuestReady ? remotePlayerName ?? caa.eei.E() : caa.eei.E()) };
         using (var writer = new FastBufferWriter(256, Allocator.Temp)) {
@@ -240,7 +240,7 @@ public sealed partial class OnlineRoom : MonoBehaviour {
     // Broadcast the current round's epoch (prospective when between rounds), not a per-watcher counter.
     void SendStartToWatcher(ulong watcher, uint epoch) {
         using (var writer = new FastBufferWriter(64, Allocator.Temp)) {
-            writer.WriteValueSafe(new NetworkMatchStart { version = 45u, epoch = epoch });
+            writer.WriteValueSafe(new NetworkMatchStart { version = NetworkProtocol.Version, epoch = epoch });
             SendToWatcher(caa.eei.aIo(), watcher, writer, NetworkDelivery.ReliableSequenced);
         }
     }
@@ -251,7 +251,7 @@ public sealed partial class OnlineRoom : MonoBehaviour {
     }
     void SendEndToWatchers(int leaver) {
         if (!IsHost || World == null || readyWatchers.Count == 0) return;
-        var finish = new NetworkWatchEnd { version = 45u, hostScore = World.Trials.DuelScore[0],
+        var finish = new NetworkWatchEnd { version = NetworkProtocol.Version, hostScore = World.Trials.DuelScore[0],
             guestScore = World.Trials.DuelScore[1], winner = (sbyte)World.Trials.Match.Winner, leaver = (sbyte)leaver };
         using (var writer = new FastBufferWriter(64, Allocator.Temp)) { writer.WriteValueSafe(finish);
             foreach (var id in readyWatchers) SendToWatcher(caa.eei.aIT(), id, writer, NetworkDelivery.ReliableSequenced); }

@@ -245,7 +245,7 @@ namespace Torrinex
             { LeaveRoom(); return; }
             RankedMatch.NotifyLeaving();
             if (IsHost) { FinishExplicitForfeit(LocalSeat); return; }
-            if (manager != null && manager.IsConnectedClient) Send(NetworkProtocol.ForfeitRequest, NetworkManager.ServerClientId, new NetworkForfeitRequest{ version = 45u, epoch = matchEpoch }, NetworkDelivery.ReliableSequenced);
+            if (manager != null && manager.IsConnectedClient) Send(NetworkProtocol.ForfeitRequest, NetworkManager.ServerClientId, new NetworkForfeitRequest{ version = NetworkProtocol.Version, epoch = matchEpoch }, NetworkDelivery.ReliableSequenced);
             ConcludeEarly(Teams.Other(LocalTeam), false);
         }
         void ConcludeByForfeit()
@@ -500,7 +500,7 @@ namespace Torrinex
             qualitySentAt = Time.unscaledTime + 1f;
             string json = JsonUtility.ToJson(new ConnectionQualityState
             {
-                version = 45u, epoch = matchEpoch, host = HostSeat,
+                version = NetworkProtocol.Version, epoch = matchEpoch, host = HostSeat,
                 milliseconds = Enumerable.Range(0, SeatCount).Select(PlayerPingMilliseconds).ToArray(),
                 upLossPermille = Enumerable.Range(0, SeatCount).Select(s => PlayerDiagnosticLossPermille(s, true)).ToArray(),
                 downLossPermille = Enumerable.Range(0, SeatCount).Select(s => PlayerDiagnosticLossPermille(s, false)).ToArray()

@@ -113,7 +113,7 @@ namespace Torrinex
         string SeatRosterName(int seat) =>
             seat != HostSeat && !seats[seat].Connected && !seats[seat].bot ? FinishedPlayerName(seat) : PlayerName(seat);
         NetworkSeatInfo SeatInfo(int seat) => new NetworkSeatInfo {
-            version = 45u,
+            version = NetworkProtocol.Version,
             seat = (byte)seat,
             occupied = (byte)(seat == HostSeat || seats[seat].Connected || seats[seat].bot ? 1 : 0),
             ready = (byte)(seat == HostSeat || seats[seat].ready || seats[seat].bot ? 1 : 0),
@@ -138,7 +138,7 @@ namespace Torrinex
             if (IsHost || sender != NetworkManager.ServerClientId) return;
             try {
                 reader.ReadValueSafe(out NetworkSeatInfo info);
-                if (info.version != 45u || info.seat >= SeatCount) return;
+                if (info.version != NetworkProtocol.Version || info.seat >= SeatCount) return;
                 string name = info.playerName.ToString();
                 bool known = (knownSeatMask & Teams.Bit(info.seat)) != 0;
                 if (World != null && World.PersonalCommons && (info.occupied == 0 || !known
@@ -190,7 +190,7 @@ namespace Torrinex
         void SendMatchEnd(int winner, int leaver) {
             if (!IsHost || World == null) return;
             var end = new NetworkWatchEnd {
-                version = 45u, hostScore = World.Trials.DuelScore[0], guestScore = World.Trials.DuelScore[1],
+                version = NetworkProtocol.Version, hostScore = World.Trials.DuelScore[0], guestScore = World.Trials.DuelScore[1],
                 winner = (sbyte)winner, leaver = (sbyte)leaver
             };
             foreach (ulong client in SeatClients())
@@ -200,7 +200,7 @@ namespace Torrinex
             if (IsHost || IsWatcher || sender != NetworkManager.ServerClientId || World == null || Phase != RoomPhase.Playing) return;
             try {
                 reader.ReadValueSafe(out NetworkWatchEnd end);
-                if (end.version != 45u || end.winner < 0 || end.winner > 1) return;
+                if (end.version != NetworkProtocol.Version || end.winner < 0 || end.winner > 1) return;
                 World.Trials.DuelScore[0] = Mathf.Clamp(end.hostScore, 0, 999);
                 World.Trials.DuelScore[1] = Mathf.Clamp(end.guestScore, 0, 999);
                 ParkDepartedSeat(end.leaver);

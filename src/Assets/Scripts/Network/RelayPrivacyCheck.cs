@@ -128,7 +128,7 @@ namespace Torrinex
                 {
                     role = spec.role, scenario = spec.scenario, route = spec.route,
                     applicationVersion = Application.version,
-                    protocol = 45
+                    protocol = NetworkProtocol.Version
                 };
                 var credentials = JsonUtility.FromJson<Credentials>(File.ReadAllText(
                     Environment.GetEnvironmentVariable(HarnessContract.Credentials)));

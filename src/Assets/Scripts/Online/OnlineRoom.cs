@@ -44,7 +44,7 @@ namespace Torrinex
             if (!CanReturnToLobby) return;
             if (PostMatchActive) { EnsurePostLobby(); LeaveReviewersBehind(); }
             foreach (ulong client in SeatClients())
-                Send(NetworkProtocol.LobbyMessage, client, new NetworkSignal { version = 45 },
+                Send(NetworkProtocol.LobbyMessage, client, new NetworkSignal { version = NetworkProtocol.Version },
                     NetworkDelivery.ReliableSequenced);
             DisconnectWatchers("Back to Lobby");
             RemoveBots();
@@ -193,7 +193,7 @@ namespace Torrinex
             foreach (ulong client in SeatClients())
                 Send(NetworkProtocol.StartMessage, client, new NetworkMatchStart
                 {
-                    version = 45,
+                    version = NetworkProtocol.Version,
                     epoch = matchEpoch + 1,
                 }, NetworkDelivery.ReliableSequenced);
             SendStartToWatchers();
@@ -712,7 +712,7 @@ namespace Torrinex
             World.Wizards[seat].input.FeedNetwork(new NetworkInputFrame(), false, false, false);
             World.Ember.CasterOf(World.Wizards[seat])?.Release();
             ParkDepartedSeat(seat);
-            Send(NetworkProtocol.CauldronMessage, client, new NetworkCasualWatch { version = 45, epoch = matchEpoch, seat = (byte)seat }, NetworkDelivery.ReliableSequenced);
+            Send(NetworkProtocol.CauldronMessage, client, new NetworkCasualWatch { version = NetworkProtocol.Version, epoch = matchEpoch, seat = (byte)seat }, NetworkDelivery.ReliableSequenced);
             BroadcastSeat(seat); SendRosterTo(client); SendWatchInfo(client);
             int forfeiting = ForfeitingHumanTeam();
             if (forfeiting >= 0) { SendMatchEnd(Teams.Other(forfeiting), seat); ConcludeByForfeit(); SendEndToWatchers(seat); }
@@ -724,7 +724,7 @@ namespace Torrinex
         {
             if (IsHost || IsWatcher || !RotationRoom || !PartyRoom || MatchRoom || Quick
                 || Phase != RoomPhase.Playing || World == null) return;
-            Send(NetworkProtocol.CauldronMessage, NetworkManager.ServerClientId, new NetworkCasualWatch { version = 45, epoch = matchEpoch, seat = (byte)LocalSeat }, NetworkDelivery.ReliableSequenced);
+            Send(NetworkProtocol.CauldronMessage, NetworkManager.ServerClientId, new NetworkCasualWatch { version = NetworkProtocol.Version, epoch = matchEpoch, seat = (byte)LocalSeat }, NetworkDelivery.ReliableSequenced);
         }
 
         private void ReceiveCasualWatch(ulong sender, FastBufferReader reader)
@@ -732,7 +732,7 @@ namespace Torrinex
             try
             {
                 reader.ReadValueSafe(out NetworkCasualWatch demand, default(FastBufferWriter.ForStructs));
-                if (demand.version != 45 || demand.epoch != matchEpoch) return;
+                if (demand.version != NetworkProtocol.Version || demand.epoch != matchEpoch) return;
                 if (IsHost)
                 {
                     int senderSeat = SeatOf(sender);

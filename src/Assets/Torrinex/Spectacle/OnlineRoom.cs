@@ -188,7 +188,7 @@ namespace Torrinex
 
         NetworkPartyInfo PartyInfo => new()
         {
-            version = 45u, teamSize = (byte)partyTeamSize, bots = (byte)partyBots, hostSeat = (byte)HostSeat,
+            version = NetworkProtocol.Version, teamSize = (byte)partyTeamSize, bots = (byte)partyBots, hostSeat = (byte)HostSeat,
             value = (byte)(preset == PartyPreset.None ? 0 : 1), hoops = (byte)Mathf.Clamp(Config != null ? Config.hoops : roomHoops, 0, 2),
             timeOfDay = (byte)(PartyTimeOfDay < 0 ? 255 : Mathf.Clamp(PartyTimeOfDay, 0, 3)), field = (byte)Mathf.Clamp(Config != null ? Config.field : roomField, 0, 2),
             freePlayFlags = PartyRuleFlags
@@ -252,7 +252,7 @@ namespace Torrinex
             try
             {
                 reader.ReadValueSafe(out NetworkPartyInfo incoming);
-                if (incoming.version != 45u) return;
+                if (incoming.version != NetworkProtocol.Version) return;
                 if (incoming.hostSeat >= SeatCount) return;
                 hostSeat = incoming.hostSeat;
                 if (Config != null) Config.hostSeat = HostSeat;
@@ -336,7 +336,7 @@ namespace Torrinex
             }
             byte rules = PreparePartyActivityRules(hangout);
             foreach (ulong client in SeatClients())
-                Send(MsgActivity, client, new NetworkPartyInfo { version = 45u, value = (byte)(hangout ? 1 : 0), freePlayFlags = rules }, NetworkDelivery.ReliableSequenced);
+                Send(MsgActivity, client, new NetworkPartyInfo { version = NetworkProtocol.Version, value = (byte)(hangout ? 1 : 0), freePlayFlags = rules }, NetworkDelivery.ReliableSequenced);
             foreach (int seat in RemoteSeats()) seats[seat].onField = false;
             ChangePlace(hangout);
             if (hangout)
@@ -381,7 +381,7 @@ namespace Torrinex
             try
             {
                 reader.ReadValueSafe<NetworkPartyInfo>(out var incoming);
-                if (incoming.version != 45u) return;
+                if (incoming.version != NetworkProtocol.Version) return;
                 bool hangout = incoming.value == 1;
                 if (hangout == Hangout || incoming.freePlayFlags > 3) return;
                 ApplyPartyRuleFlags(incoming.freePlayFlags);
@@ -452,7 +452,7 @@ namespace Torrinex
                 MoveToTeam(LocalSeat, team);
             }
             else if (manager != null && manager.IsListening)
-                Send(MsgTeamRequest, NetworkManager.ServerClientId, new NetworkPartyInfo { version = 45u, value = (byte)team }, NetworkDelivery.ReliableSequenced);
+                Send(MsgTeamRequest, NetworkManager.ServerClientId, new NetworkPartyInfo { version = NetworkProtocol.Version, value = (byte)team }, NetworkDelivery.ReliableSequenced);
         }
 
         public void RequestPartySwap(int target)
@@ -461,7 +461,7 @@ namespace Torrinex
                 || !SeatOccupied(target) || Teams.SameTeam(LocalSeat, target)) return;
             if (IsHost) SwapPartyTeams(LocalSeat, target);
             else if (manager != null && manager.IsListening)
-                Send(MsgTeamRequest, NetworkManager.ServerClientId, new NetworkPartyInfo { version = 45u, value = (byte)(target + 2) }, NetworkDelivery.ReliableSequenced);
+                Send(MsgTeamRequest, NetworkManager.ServerClientId, new NetworkPartyInfo { version = NetworkProtocol.Version, value = (byte)(target + 2) }, NetworkDelivery.ReliableSequenced);
         }
 
         void ReceiveTeamRequest(ulong sender, FastBufferReader reader)
@@ -471,7 +471,7 @@ namespace Torrinex
             try
             {
                 reader.ReadValueSafe(out NetworkPartyInfo request);
-                if (request.version != 45u) return;
+                if (request.version != NetworkProtocol.Version) return;
                 if (request.value >= 2) { SwapPartyTeams(seat, request.value - 2); return; }
                 if (Teams.TeamOf(seat) == request.value) return;
                 preset = PartyPreset.None; presetStartAt = -1f;
@@ -524,7 +524,7 @@ namespace Torrinex
             {
                 var s = seats[touched];
                 if (touched != HostSeat && s.Connected && !s.bot)
-                    Send(MsgAssign, s.client, new NetworkSeatAssign { version = 45u, seat = (byte)touched }, NetworkDelivery.ReliableSequenced);
+                    Send(MsgAssign, s.client, new NetworkSeatAssign { version = NetworkProtocol.Version, seat = (byte)touched }, NetworkDelivery.ReliableSequenced);
                 ResetSeatLook(touched);
                 if (s.lookJson == null) s.lookJson = LookSerializer.ToJson(Torrinex.Look.Default);
                 if (touched == LegacyGuestSeat) remoteLookJson = s.lookJson;
@@ -541,7 +541,7 @@ namespace Torrinex
             try
             {
                 reader.ReadValueSafe(out NetworkSeatAssign assign);
-                if (assign.version != 45u || assign.seat >= SeatCount || assign.seat == HostSeat || assign.seat == localSeat) return;
+                if (assign.version != NetworkProtocol.Version || assign.seat >= SeatCount || assign.seat == HostSeat || assign.seat == localSeat) return;
                 int previous = localSeat;
                 localSeat = assign.seat;
                 GameSession.SessionSeat = localSeat;

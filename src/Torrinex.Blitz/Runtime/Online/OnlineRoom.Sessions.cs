@@ -115,7 +115,7 @@ namespace Torrinex
             {
                 if (!IsWatcher && manager != null && manager.IsListening)
                 {
-                    NetworkSignal value = new NetworkSignal { version = 45u };
+                    NetworkSignal value = new NetworkSignal { version = NetworkProtocol.Version };
                     if (IsHost)
                     {
                         foreach (ulong client in SeatClients())
