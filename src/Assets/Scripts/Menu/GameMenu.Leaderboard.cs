@@ -383,8 +383,8 @@ namespace Torrinex
         private static string JourneySummary()
         {
             var goals = CourtGoalsRecord.Shared;
-            return Strings.MemoryFields + goals.Count(ArenaField.Forest) + Strings.Slash + 24 + Strings.FieldSeparator
-                + goals.Count(ArenaField.Kingdom) + Strings.Slash + 24 + Strings.InTheKingdom;
+            return Strings.MemoryFields + goals.Count(ArenaField.Forest) + Strings.Slash + CourtGoalText.Count + Strings.FieldSeparator
+                + goals.Count(ArenaField.Kingdom) + Strings.Slash + CourtGoalText.Count + Strings.InTheKingdom;
         }
 
         private void BuildGoalTracksPage(ref string title, ref string sub)
@@ -392,10 +392,10 @@ namespace Torrinex
             title = Strings.CourtGoals;
             var goals = CourtGoalsRecord.Shared;
             var field = journeyField;
-            sub = ArenaFields.Name(field) + Strings.ColonSpace + goals.Count(field) + Strings.Slash + 24 + Strings.MainGoalCommaEasy + goals.CountTier(field, GoalTier.Easy) + Strings.ComaRegular + goals.CountTier(field, GoalTier.Regular) + Strings.ComaHard + goals.CountTier(field, GoalTier.Hard) + Strings.Golden + (goals.IsDone(field, CourtGoal.Golden) ? Strings.GoldenStay : Strings.Empty) + Strings.ForCraftingAndTrial;
+            sub = ArenaFields.Name(field) + Strings.ColonSpace + goals.Count(field) + Strings.Slash + CourtGoalText.Count + Strings.MainGoalCommaEasy + goals.CountTier(field, GoalTier.Easy) + Strings.ComaRegular + goals.CountTier(field, GoalTier.Regular) + Strings.ComaHard + goals.CountTier(field, GoalTier.Hard) + Strings.Golden + (goals.IsDone(field, CourtGoal.Golden) ? Strings.GoldenStay : Strings.Empty) + Strings.ForCraftingAndTrial;
             Choice(Strings.Memory, Strings.SwitchFields, () => ArenaFields.Name(journeyField),
                 _ => { journeyField = journeyField == ArenaField.Forest ? ArenaField.Kingdom : ArenaField.Forest; BuildPage(); });
-            for (int i = 0; i < 24; i++)
+            for (int i = 0; i < CourtGoalText.Count; i++)
             {
                 var goal = (CourtGoal)i;
                 var tier = CourtGoalText.Tier(goal);

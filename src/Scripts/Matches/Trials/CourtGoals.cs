@@ -105,7 +105,7 @@ namespace Torrinex
             var rec = CourtGoalsRecord.Shared;
             int n = rec.Count(field);
             var left = rec.Next(field);
-            return $"{n}/{24} GOALS" + (left.HasValue ? $"  :  {CourtGoalText.Name(left.Value)}" : "  :  ALL DONE");
+            return $"{n}/{CourtGoalText.Count} GOALS" + (left.HasValue ? $"  :  {CourtGoalText.Name(left.Value)}" : "  :  ALL DONE");
         }
 
         /// <summary>The first unfinished goal on either field, Forest first, then Kingdom.</summary>
