@@ -306,7 +306,7 @@ namespace Torrinex
                 RestorePendingMenuLocation();
                 return;
             }
-            world.Trials.Choose(30, true);
+            world.Trials.Choose(TrialChamber.DuelIndex, true);
             HasSession = false;
             ShowRoot(MenuPage.Home);
         }

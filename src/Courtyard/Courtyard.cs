@@ -299,7 +299,7 @@ namespace Torrinex
             if (!Networked && Trials.Duel && !learnedRelaunched && !LearnedOpponent.Matches(this, SecondPlayer))
             {
                 learnedRelaunched = true;
-                GameSession.Launch(this, 30, LearnedOpponent.Requested ? ControlScheme.Freestyle : Ruleset.SchemeOf(tuning), SecondPlayer);
+                GameSession.Launch(this, TrialChamber.DuelIndex, LearnedOpponent.Requested ? ControlScheme.Freestyle : Ruleset.SchemeOf(tuning), SecondPlayer);
             }
         }
         static bool learnedRelaunched;
@@ -381,7 +381,7 @@ namespace Torrinex
         {
             if (!string.IsNullOrEmpty(story)) Ember.Report(story);
             Menu.Close();
-            Trials.Choose(30, true);
+            Trials.Choose(TrialChamber.DuelIndex, true);
         }
 
         public event Action PartyCodeChanged, BoardPillarsChanged;

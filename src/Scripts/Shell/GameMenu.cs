@@ -255,7 +255,7 @@ namespace Torrinex {
             LearnedOpponent.Requested = false;
             GameSession.LocalSoloVersusTeam = false;
             GameSession.LocalTeamSize = 1;
-            GameSession.Launch(world, 30, localScheme, SecondPlayerMode.Bot);
+            GameSession.Launch(world, TrialChamber.DuelIndex, localScheme, SecondPlayerMode.Bot);
         }
 
         /// <summary>Leave the sandbox and go search for people.</summary>

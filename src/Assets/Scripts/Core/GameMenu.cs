@@ -117,7 +117,7 @@ namespace Torrinex
                 CloudSettings.NotifyChanged();
                 GameSession.SessionScheme = scheme; GameSession.SessionPlayers = world.SecondPlayer;
                 GameSession.PendingActivity = HasSession
-                    ? world.Trials.Current : 30; GameSession.PendingHome = !HasSession;
+                    ? world.Trials.Current : TrialChamber.DuelIndex; GameSession.PendingHome = !HasSession;
                 Ruleset.Reload();
             }
         }

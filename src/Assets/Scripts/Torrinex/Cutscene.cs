@@ -358,7 +358,7 @@ namespace Torrinex
             GameSession.LocalTeamSize = 1;
             GameSession.SessionField = ArenaField.Forest;
             Attach(world);
-            GameSession.Launch(world, 30, ControlScheme.Stakes, SecondPlayerMode.Bot);
+            GameSession.Launch(world, TrialChamber.DuelIndex, ControlScheme.Stakes, SecondPlayerMode.Bot);
         }
 
         /// <summary>

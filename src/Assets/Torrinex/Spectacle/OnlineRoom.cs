@@ -173,7 +173,7 @@ namespace Torrinex
         void RebuildLobbyCourt()
         {
             if (World == null || !worldReady || Hangout || Phase != RoomPhase.Waiting) return;
-            World.Trials.Choose(30, false);
+            World.Trials.Choose(TrialChamber.DuelIndex, false);
             WireSeats(World);
         }
 

@@ -280,7 +280,7 @@ namespace Torrinex
 
         public void FinishTraining(bool skipped)
         {
-            world.Trials.Choose(30, false);
+            world.Trials.Choose(TrialChamber.DuelIndex, false);
             HasSession = false;
             ShowRoot(skipped ? MenuPage.Training : MenuPage.TrainingComplete);
         }
@@ -326,7 +326,7 @@ namespace Torrinex
             {
                 GameSession.SessionField = ArenaField.Forest;
             }
-            GameSession.Launch(world, 30, LearnedOpponent.Requested ? ControlScheme.Freestyle : localScheme, duelOpponent);
+            GameSession.Launch(world, TrialChamber.DuelIndex, LearnedOpponent.Requested ? ControlScheme.Freestyle : localScheme, duelOpponent);
         }
 
         private void Restart()
@@ -430,7 +430,7 @@ namespace Torrinex
             world.GetComponent<FirstSteps>().Exit();
             world.GetComponent<Onboarding>().Exit();
             OnboardingMatch.Active?.Abandon();
-            world.Trials.Choose(30, false);
+            world.Trials.Choose(TrialChamber.DuelIndex, false);
             HasSession = false;
             ShowRoot(MenuPage.Home);
         }

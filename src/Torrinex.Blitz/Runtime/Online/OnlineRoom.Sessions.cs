@@ -192,7 +192,7 @@ namespace Torrinex
                 GameSession.PendingPracticeStats = previousPreview ? new Vector3?(previousStats) : null;
                 GameSession.SessionScheme = previousScheme;
                 GameSession.SessionPlayers = SecondPlayerMode.Off;
-                GameSession.PendingActivity = 30;
+                GameSession.PendingActivity = TrialChamber.DuelIndex;
                 GameSession.PendingHome = true;
                 Ruleset.Reload();
             }

@@ -157,7 +157,7 @@ namespace Torrinex
         {
             GameSession.LocalTeamSize = 2;
             GameSession.SessionField = ArenaField.Forest;
-            GameSession.Launch(world, 30, Ruleset.SchemeOf(world.tuning),
+            GameSession.Launch(world, TrialChamber.DuelIndex, Ruleset.SchemeOf(world.tuning),
                 SecondPlayerMode.Bot);
             float ready = Time.realtimeSinceStartup + 30f;
             while (Time.realtimeSinceStartup < ready)
@@ -402,7 +402,7 @@ namespace Torrinex
 
             GameSession.SessionField = ArenaField.Forest;
             world.Menu.MarkSession();
-            world.Trials.Choose(32, true);
+            world.Trials.Choose(TrialChamber.ArenaFreePlayIndex, true);
             world.Menu.Close();
             // Let Reset + scene roster + CharacterController teleport settle
             // before measuring the gameplay hot loop, not the loading impact.

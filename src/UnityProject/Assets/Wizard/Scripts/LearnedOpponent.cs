@@ -58,7 +58,7 @@ namespace Torrinex
             GameSession.SessionPlayers = SecondPlayerMode.Bot;
             // The policy was trained on the Freestyle scheme.
             GameSession.SessionScheme = ControlScheme.Freestyle;
-            GameSession.PendingActivity = 30;
+            GameSession.PendingActivity = TrialChamber.DuelIndex;
             Debug.Log("[Wizard] learned opponent foot match launched");
         }
 
