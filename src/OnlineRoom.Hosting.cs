@@ -137,7 +137,7 @@ namespace Torrinex
             roomRelayRegion = PartyHostSelection.ValidRegion(relayRegion) ? relayRegion : null;
             matchStartAt = -1f;
             matchOpenedAt = Time.unscaledTime;
-            await BeginRequested(world, true, world.tuning.purist, null, null, 30, roster.Count, null, true, roster);
+            await BeginRequested(world, true, world.tuning.purist, null, null, NetworkProtocol.Colosseum, roster.Count, null, true, roster);
         }
 
         public async void HostParty(Courtyard world, bool hangout, bool? allowWatchers = null)
@@ -147,7 +147,7 @@ namespace Torrinex
             IsWatcher = false;
             partyRequested = true;
             roomAllowsWatchers = !hangout && (allowWatchers ?? MatchPrivacy.AllowWatchers);
-            await Begin(world, true, world.tuning.purist, null, null, hangout ? 25 : 30, hangout ? 12 : 6);
+            await Begin(world, true, world.tuning.purist, null, null, hangout ? NetworkProtocol.Race : NetworkProtocol.Colosseum, hangout ? 12 : 6);
         }
 
         public async void HostRotation(Courtyard world, PartyRotation rotation)
@@ -168,7 +168,7 @@ namespace Torrinex
             partyTeamSize = rotation.teamSize;
             partyAutoSize = false;
             partyBots = rotation.bots;
-            await Begin(world, true, world.tuning.purist, null, null, 30, rotation.teamSize * 2);
+            await Begin(world, true, world.tuning.purist, null, null, NetworkProtocol.Colosseum, rotation.teamSize * 2);
         }
 
         static async Task DisposeWhenCreated(Task<ISession> pending)

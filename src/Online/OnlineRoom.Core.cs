@@ -312,7 +312,7 @@ namespace Torrinex
             IsWatcher = false;
             partyRequested = admission != null;
             roomAllowsWatchers = MatchPrivacy.AllowWatchers;
-            return BeginRequested(world, false, world.tuning.purist, code.Trim().ToUpperInvariant(), null, 30, 2,
+            return BeginRequested(world, false, world.tuning.purist, code.Trim().ToUpperInvariant(), null, NetworkProtocol.Colosseum, 2,
                 admission, false, null);
         }
 

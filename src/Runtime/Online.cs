@@ -54,7 +54,7 @@ namespace Torrinex
             Error = caa.eei.E(); Quick = true; IsWatcher = false; roomAllowsWatchers = MatchPrivacy.AllowWatchers;
             matchFoundAt = quickStartAt = -1; quickJoinId = sessionId; acceptingChallenge = sessionId; acceptingName = challenger ?? caa.eei.E();
             Debug.Log(caa.eei.bZx() + sessionId); quickSeats = 2;
-            await Begin(world, false, world.tuning.purist, null, null, 30, 2);
+            await Begin(world, false, world.tuning.purist, null, null, NetworkProtocol.Colosseum, 2);
         }
 
         async Task ApplyRemoteLook(int slot, WizardMotor remote, string json, bool record)
@@ -135,7 +135,7 @@ namespace Torrinex
             CommunityChallenges.Instance?.CancelWatch(caa.eei.E());
             IsWatcher = true; Quick = false; partyRequested = false; watchSessionId = sessionId;
             watchHostName = watchGuestName = caa.eei.E(); WatchLeaver = -1; ReturnToWatchList = true;
-            await Begin(world, false, world.tuning.purist, code, address, 30, 2);
+            await Begin(world, false, world.tuning.purist, code, address, NetworkProtocol.Colosseum, 2);
             if (Phase == RoomPhase.Idle && !disposing) IsWatcher = false;
         }
     }

@@ -254,14 +254,14 @@ public sealed partial class OnlineRoom : MonoBehaviour
         JoinRoom(world, code, admission);
     }
 
-    public int Activity => Config?.activity ?? 30;
+    public int Activity => Config?.activity ?? NetworkProtocol.Colosseum;
     public ArenaField Field => ArenaFields.Clamp(Config?.@field ?? 0);
     public bool FreePlay => Activity == 24;
-    public bool Hangout => PartyRoom && Activity == 25;
+    public bool Hangout => PartyRoom && Activity == NetworkProtocol.Race;
     public static bool InHangout => Active && Instance.Hangout;
     private bool Casual => FreePlay || Hangout;
 
-    private Task Begin(Courtyard world, bool host, bool purist, string code, string directAddress, int activity = 30, int seats = 2) =>
+    private Task Begin(Courtyard world, bool host, bool purist, string code, string directAddress, int activity = NetworkProtocol.Colosseum, int seats = 2) =>
         BeginRequested(world, host, purist, code, directAddress, activity, seats, null, false, null);
 
     private static string NextSessionType() =>

@@ -158,7 +158,7 @@ namespace Torrinex
                 room.WatchByCode(world, Arg("-wiznetwatchcode"));
                 yield break;
             }
-            if (Flag("-wiznethost")) room.Create(world, world.tuning.purist, 30);
+            if (Flag("-wiznethost")) room.Create(world, world.tuning.purist, NetworkProtocol.Colosseum);
             else if (Flag("-wiznetguest")) room.Join(world, Arg("-wiznetguest"));
             else room.StartDirect(world, host, Arg("-wiznetaddress") ?? "127.0.0.1", null, Flag("-wiznetteam") ? 6 : int.TryParse(Arg("-wiznetsize"), out int armySize) ? armySize : 2, solo: Flag("-wiznetteam"), seconds: Flag("-wiznetsky") ? 24 : 30);
             if (!Flag("-wiznethandoff")) yield break;

@@ -363,9 +363,9 @@ namespace Torrinex
             lastSnapshot = 0;
             ResetPostLobby();
             World.Trials.EndFlaunt();
-            if (Config != null) Config.activity = hangout ? 25 : 30;
+            if (Config != null) Config.activity = hangout ? NetworkProtocol.Race : NetworkProtocol.Colosseum;
             World.ConfigureCommonsEmbers(false);
-            World.Trials.Choose(hangout ? 25 : 30, false);
+            World.Trials.Choose(hangout ? NetworkProtocol.Race : NetworkProtocol.Colosseum, false);
             WireSeats(World);
             MovedAt = Time.unscaledTime;
             preset = PartyPreset.None;

@@ -88,7 +88,7 @@ namespace Torrinex
                 quickJoinId = found;
                 Debug.Log("[Matchmaking] quick match " + (found == null ? "found no room; creating one" : "joining " + found)
                     + (quickSeats > 2 ? " with team seats" : ""));
-                await Begin(world, found == null, world.tuning.purist, null, null, 30, quickSeats);
+                await Begin(world, found == null, world.tuning.purist, null, null, NetworkProtocol.Colosseum, quickSeats);
             }
             catch (Exception e)
             {
@@ -191,7 +191,7 @@ namespace Torrinex
             partyRequested = false;
             roomAllowsWatchers = MatchPrivacy.AllowWatchers;
             matchOpenedAt = Time.unscaledTime;
-            await BeginRequested(world, false, world.tuning.purist, code, null, 30, 2, null, true, null);
+            await BeginRequested(world, false, world.tuning.purist, code, null, NetworkProtocol.Colosseum, 2, null, true, null);
         }
 
         public async void CreateWithAdmission(Courtyard world, string code = null, PartyCommonsAdmission admission = null)
@@ -203,7 +203,7 @@ namespace Torrinex
             IsWatcher = false;
             partyRequested = false;
             roomAllowsWatchers = MatchPrivacy.AllowWatchers;
-            await BeginRequested(world, false, world.tuning.purist, code, null, 30, 2, admission, false, null);
+            await BeginRequested(world, false, world.tuning.purist, code, null, NetworkProtocol.Colosseum, 2, admission, false, null);
         }
     }
 }

@@ -27,7 +27,7 @@ namespace Torrinex
             Quick = false;
             IsWatcher = false;
             partyRequested = roomAllowsWatchers = true;
-            await Begin(world, false, world.tuning.purist, rotation.room, null, 30, 2);
+            await Begin(world, false, world.tuning.purist, rotation.room, null, NetworkProtocol.Colosseum, 2);
         }
 
         async Task RelaunchRemote(ControlScheme scheme)
