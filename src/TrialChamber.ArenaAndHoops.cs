@@ -13,7 +13,7 @@ namespace Torrinex {
             if (world.Menu && world.Menu.ShopTryOnActive) return;
             if (world.Input.Paused) return;
             if (heading == null) {
-                heading = CourtStyle.HudStyle(RulesetIndex, true, TextAnchor.MiddleLeft);
+                heading = CourtStyle.HudStyle(28, true, TextAnchor.MiddleLeft);
                 body = CourtStyle.HudStyle(17, false, TextAnchor.MiddleLeft);
                 small = CourtStyle.HudStyle(14, false, TextAnchor.MiddleLeft);
                 distanceStyle = CourtStyle.HudStyle(46, true, TextAnchor.MiddleCenter, false);
@@ -121,7 +121,7 @@ namespace Torrinex {
                 GUI.color = accent;
                 GUI.Label(new Rect(left + 18f, panelY + 8f, 684f, 30f), resultTitle, resultHeading);
                 GUI.color = baseColor;
-                GUI.Label(new Rect(left + 18f, panelY + PracticeLaneX, 684f, 48f), ResultMessage, resultBody);
+                GUI.Label(new Rect(left + 18f, panelY + 36f, 684f, 48f), ResultMessage, resultBody);
                 GUI.Label(new Rect(left + 18f, panelY + 88f, 684f, 30f), TrialLeaderboards.Notice, centered);
                 GUI.Label(new Rect(left + 18f, panelY + 122f, 684f, 24f), Finished ? ControlBindings.Label(GameAction.Checkpoint, world.LocalInput.UsingGamepad) + caa.eei.aoy()
                     : IsWizardTrial ? caa.eei.aoY() : caa.eei.aox(), centered);
@@ -216,7 +216,7 @@ namespace Torrinex {
                 frame.SetPositionAndRotation(Origin + goal,
                     Quaternion.LookRotation(player == 0 ? Vector3.back : Vector3.forward));
                 duelGoalFrames[player] = frame;
-                for (int segment = 0; segment < ArenaFreePlayIndex; segment++) {
+                for (int segment = 0; segment < 32; segment++) {
                     float angle = (segment + 0.5f) * Mathf.PI * 2f / 32f;
                     Vector3 radial = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f);
                     GameObject post = Box(caa.eei.aod(), goal + radial * (DuelGoalRadius + 0.12f),

@@ -297,7 +297,7 @@ public sealed partial class TrialChamber : UnityEngine.MonoBehaviour
             if (CastingTrial)
             {
                 landingFloor = Box("LandingCourt", new UnityEngine.Vector3(0, ElevatedCasting ? -24.6f : -0.6f, -3500f), new UnityEngine.Vector3(4000, 1.2f, 8000), world.ground).GetComponent<UnityEngine.Collider>();
-                castingTerrace = ElevatedCasting ? Box("CastingTerrace", new UnityEngine.Vector3(0, -0.5f, 1f), new UnityEngine.Vector3(PracticeReleaseZ, 1f, 26f), world.stoneLight).GetComponent<UnityEngine.Collider>() : landingFloor;
+                castingTerrace = ElevatedCasting ? Box("CastingTerrace", new UnityEngine.Vector3(0, -0.5f, 1f), new UnityEngine.Vector3(14f, 1f, 26f), world.stoneLight).GetComponent<UnityEngine.Collider>() : landingFloor;
                 float halfCrossLine = ElevatedCasting ? 7 : 2000;
                 Box("CastingBoundary", new UnityEngine.Vector3(0, 0.035f, 4f), new UnityEngine.Vector3(halfCrossLine * 2f, 0.025f, 0.22f), world.Craft.Inlay, false);
                 foreach (float side in new float[] { -1, 1 })
@@ -314,13 +314,13 @@ public sealed partial class TrialChamber : UnityEngine.MonoBehaviour
                             new UnityEngine.Vector3(0.12f, 0.025f, 26f), world.Craft.Bronze, false);
                     WorldLabel("< NARROW · UP", new UnityEngine.Vector3(0, 0.7f, 12f), 0.09f);
                     if (Kind != TrialKind.Distance)
-                        Box("CastingGrip", new UnityEngine.Vector3(0, -0.6f, 12 + Tier * 4), new UnityEngine.Vector3(12f, 1.2f, PracticeReleaseZ), world.stoneLight);
+                        Box("CastingGrip", new UnityEngine.Vector3(0, -0.6f, 12 + Tier * 4), new UnityEngine.Vector3(12f, 1.2f, 14f), world.stoneLight);
                 }
             }
             else
             {
                 landingFloor = ForestArena ? Box("ForestFloor", new UnityEngine.Vector3(0, -0.6f, 4f), new UnityEngine.Vector3(ForestField.HalfWidth * 2f + 2f, 1.2f, ForestField.HalfLength * 2f + 2f), Field == ArenaField.Kingdom ? MonolithLook.Enabled ? world.Craft.MonolithFloor : world.Craft.KingdomFloor : world.Craft.ForestFloor).GetComponent<UnityEngine.Collider>() : FreePlay && !Arena ? Box("PracticeEarth", new UnityEngine.Vector3(0, -0.6f, 180), new UnityEngine.Vector3(1800, 1.2f, 1800), world.Craft.PracticeEarth).GetComponent<UnityEngine.Collider>() : Box("ForestFloor", new UnityEngine.Vector3(0, -0.6f, 24f), new UnityEngine.Vector3(70f, 1.2f, 120f), world.ground).GetComponent<UnityEngine.Collider>();
-                castingTerrace = Arena || FreePlay ? landingFloor : Box("StartPlatform", new UnityEngine.Vector3(0, 0.02f, 0), new UnityEngine.Vector3(PracticeReleaseZ, 0.2f, 8f), world.stoneLight).GetComponent<UnityEngine.Collider>();
+                castingTerrace = Arena || FreePlay ? landingFloor : Box("StartPlatform", new UnityEngine.Vector3(0, 0.02f, 0), new UnityEngine.Vector3(14f, 0.2f, 8f), world.stoneLight).GetComponent<UnityEngine.Collider>();
             }
             for (int line = 1; distance && line <= 20; line++)
             {

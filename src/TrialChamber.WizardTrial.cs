@@ -16,7 +16,7 @@ namespace Torrinex {
         public int RacePlatformCount => racePlatforms.Count;
         public Vector3 RaceNextPoint => RaceCheckpoint < racePlatforms.Count
                 ? racePlatforms[RaceCheckpoint].bounds.center + Vector3.up * racePlatforms[RaceCheckpoint].bounds.extents.y : TargetPoint;
-        public float PlankHeight => new float[] { 24, PracticeLaneX, 60 }[Tier];
+        public float PlankHeight => new float[] { 24, 36, 60 }[Tier];
         public Vector3 PlankEdge => Origin + new Vector3(0, PlankHeight, 10);
         public float FurthestReach { get => furthestReach; private set => furthestReach = value; }
         int pendingSlot = -1; string headingName = "North"; string headingMark = "E"; readonly string[] localBotNames = new string[6];
@@ -107,7 +107,7 @@ namespace Torrinex {
             Box(Loc.S("commons.tr_cast_mark"), new Vector3(0, .135f, 0), new Vector3(4, .02f, .14f), world.trim[0], false);
             if (Kind == TrialKind.ClimbRace) { BuildRace(); return; }
             foreach (float x in new float[] { -9, 9 }) {
-                Box(Loc.S("commons.tr_gauge_post"), new Vector3(x, 20, 4), new Vector3(.2f, PracticeLaneX, .2f), world.stoneLight, false);
+                Box(Loc.S("commons.tr_gauge_post"), new Vector3(x, 20, 4), new Vector3(.2f, 36, .2f), world.stoneLight, false);
                 for (int h = 2; h <= 40; h += 2) {
                     Box(Loc.S("commons.tr_mark"), new Vector3(x, h + .12f, 4), new Vector3(h % 10 == 0 ? 2 : .8f, .07f, .12f), world.moss, false);
                     if (h % 10 == 0) WorldLabel(h + Loc.S("commons.m"), new Vector3(x, h + .55f, 3.8f), .11f);

@@ -30,7 +30,7 @@ namespace Torrinex {
 		}
 		public UnityEngine.Transform DuelGoalFrame(int player) { return duelGoalFrames[player]; }
 		public UnityEngine.Vector3 DuelGoal(int player) {
-			return duelGoalFrames[player] != null ? duelGoalFrames[player].position : Origin + new UnityEngine.Vector3(0f, DuelGoalRadius + 0.4f, player == 0 ? RulesetIndex : -20f);
+			return duelGoalFrames[player] != null ? duelGoalFrames[player].position : Origin + new UnityEngine.Vector3(0f, DuelGoalRadius + 0.4f, player == 0 ? 28f : -20f);
 		}
 		public float DuelGoalRadius { get { return duelGoalRadius; } private set { duelGoalRadius = value; } }
 		private void ResetKickoffSequence() { kickoffFormation = 0; kickoffTeamSize = ActiveTeamSize; }
@@ -108,12 +108,12 @@ namespace Torrinex {
 			case TrialKind.Distance: return DistanceGoal(tier);
 			case TrialKind.PlankJump: return new float[] { 60f, 120f, 180f }[tier];
 			case TrialKind.WizardHeight: return new float[] { 6f, 12f, 20f }[tier];
-			case TrialKind.Impact: return new float[] { 8f, PracticeReleaseZ, 20f }[tier];
+			case TrialKind.Impact: return new float[] { 8f, 14f, 20f }[tier];
 			default: return 0f;
 			}
 		}
 		public float Goal { get { return PracticeTrial ? 0f : GoalFor(Kind, Tier); } }
-		public float LaneHalfWidth { get { return new float[] { PlankReach, PracticeReleaseZ, 7f }[Tier]; } }
+		public float LaneHalfWidth { get { return new float[] { 300f, 14f, 7f }[Tier]; } }
 		public float LiveDistance { get { return liveDistance; } private set { liveDistance = value; } }
 		public float PeakHeight { get { return peakHeight; } private set { peakHeight = value; } }
 		public float CurrentHeight { get { return currentHeight; } private set { currentHeight = value; } }

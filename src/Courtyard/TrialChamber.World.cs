@@ -12,12 +12,12 @@ namespace Torrinex
         public const int CourtyardIndex = 25;
         public const int TutorialIndex = 26;
         public const int AdvancedTutorialIndex = 27;
-        public const int RulesetIndex = 28;   // also the blue goal's z and the heading's font size
+        public const int RulesetIndex = 28;
         public const int SoundIndex = 29;
         public const int DuelIndex = 30;
         public const int PlayersIndex = 31;
-        public const int ArenaFreePlayIndex = 32;   // also the ring's segment count
-        const float PracticeLaneX = 36f;      // the lane's gauge height, a plank tier and a pixel offset
+        public const int ArenaFreePlayIndex = 32;
+        const float PracticeLaneX = 36f;      // the practice lane's width (its distance gauges)
         const float PracticeReleaseZ = 14f;
         const float PlankReach = 300f;
         const float PlankFloorLength = 1500f;
