@@ -14,8 +14,6 @@ namespace Torrinex
         public static string Accessory() => "charm";
         public static string HeadSlot() => "headTop";
         public static string Bare() => "bare";
-        public static string FormatV2() => "torrinex.collection.v3"; // = CollectionAsset.WearingFormat
-        public static string FormatPaintV2() => "torrinex.collection.v4"; // = CollectionAsset.TrailFormat
         public static string HeadRequiresBareError() => "Collection head piece requires the bare wearing mode";
         public static string HeadSeparateError() => "Collection head piece must be qualified on its own";
     }

@@ -54,7 +54,7 @@ namespace Torrinex
             .SelectMany(item=>QualificationBodies(item).Select(body=>new Pair{item=item.id,outfit=body})).ToArray();
         public static void Validate(CollectionData data)
         {
-            if(data.format!=StringTable.FormatV2()&&data.format!=StringTable.FormatPaintV2())return;
+            if(data.format!=CollectionAsset.WearingFormat&&data.format!=CollectionAsset.TrailFormat)return;
             if(data.items.Any(i=>i.slot==StringTable.HeadSlot())&&data.wearingMode!=StringTable.Bare())
                 throw new InvalidDataException(StringTable.HeadRequiresBareError());
         }
