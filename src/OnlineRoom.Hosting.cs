@@ -147,7 +147,7 @@ namespace Torrinex
             IsWatcher = false;
             partyRequested = true;
             roomAllowsWatchers = !hangout && (allowWatchers ?? MatchPrivacy.AllowWatchers);
-            await Begin(world, true, world.tuning.purist, null, null, hangout ? NetworkProtocol.Race : NetworkProtocol.Colosseum, hangout ? 12 : 6);
+            await Begin(world, true, world.tuning.purist, null, null, hangout ? NetworkProtocol.Commons : NetworkProtocol.Colosseum, hangout ? 12 : 6);
         }
 
         public async void HostRotation(Courtyard world, PartyRotation rotation)

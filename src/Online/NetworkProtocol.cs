@@ -13,8 +13,8 @@ namespace Torrinex
         public const uint TickIndex = 0u;
 
         // == Activities ==========================================================
-        public const int Tutorial = 24;   // free play on the practice ground
-        public const int Race = 25;       // the party commons (hangout)
+        public const int PracticeGround = 24; // free play on the practice ground
+        public const int Commons = 25;    // the party commons (hangout)
         public const int Colosseum = 30;  // the duel arena
 
         // == Room limits =========================================================

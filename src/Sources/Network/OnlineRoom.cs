@@ -257,7 +257,7 @@ public sealed partial class OnlineRoom : MonoBehaviour
     public int Activity => Config?.activity ?? NetworkProtocol.Colosseum;
     public ArenaField Field => ArenaFields.Clamp(Config?.@field ?? 0);
     public bool FreePlay => Activity == 24;
-    public bool Hangout => PartyRoom && Activity == NetworkProtocol.Race;
+    public bool Hangout => PartyRoom && Activity == NetworkProtocol.Commons;
     public static bool InHangout => Active && Instance.Hangout;
     private bool Casual => FreePlay || Hangout;
 

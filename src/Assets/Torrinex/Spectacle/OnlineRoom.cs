@@ -363,9 +363,9 @@ namespace Torrinex
             lastSnapshot = 0;
             ResetPostLobby();
             World.Trials.EndFlaunt();
-            if (Config != null) Config.activity = hangout ? NetworkProtocol.Race : NetworkProtocol.Colosseum;
+            if (Config != null) Config.activity = hangout ? NetworkProtocol.Commons : NetworkProtocol.Colosseum;
             World.ConfigureCommonsEmbers(false);
-            World.Trials.Choose(hangout ? NetworkProtocol.Race : NetworkProtocol.Colosseum, false);
+            World.Trials.Choose(hangout ? NetworkProtocol.Commons : NetworkProtocol.Colosseum, false);
             WireSeats(World);
             MovedAt = Time.unscaledTime;
             preset = PartyPreset.None;

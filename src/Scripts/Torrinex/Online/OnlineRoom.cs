@@ -90,9 +90,9 @@ namespace Torrinex
             {
                 reader.ReadValueSafe(out string json);
                 Config = JsonUtility.FromJson<NetworkMatchConfig>(json);
-                if (Config != null && Config.activity != NetworkProtocol.Tutorial
+                if (Config != null && Config.activity != NetworkProtocol.PracticeGround
                     && Config.activity != NetworkProtocol.Colosseum
-                    && !(Config.activity == NetworkProtocol.Race && Config.party))
+                    && !(Config.activity == NetworkProtocol.Commons && Config.party))
                     throw new ArgumentException("The host selected an unsupported room.");
                 if (Config != null && !ArenaFields.OnlineAllowed((ArenaField)Config.field))
                     throw new ArgumentException("A non-parity field reached online setup.");
@@ -103,7 +103,7 @@ namespace Torrinex
                 if (Config != null && (!NetworkProtocol.ValidRoomSeats(Config.seats, Config.party,
                         Quick, MatchRoom)
                     || (Config.seats > NetworkProtocol.MaxDuelSeats
-                        && !(Config.activity == NetworkProtocol.Race && Config.party)
+                        && !(Config.activity == NetworkProtocol.Commons && Config.party)
                         && (!ArenaFields.OnlineAllowed((ArenaField)Config.field) || Config.activity != NetworkProtocol.Colosseum))))
                     throw new ArgumentException("Invalid compile-time room size.");
                 if (Config != null && !IsWatcher
