@@ -3,7 +3,7 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Unity.InferenceEngine;
 using Unity.Services.Authentication;
-using Unity.Services.QoS;
+using Unity.Services.Qos;
 using MagicaCloth2;
 using PlayFab;
 using PlayFab.ClientModels;

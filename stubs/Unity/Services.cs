@@ -1263,4 +1263,3 @@ namespace Unity.Services.Qos
     }
 }
 
-namespace Unity.Services.QoS { internal static class ServicesPlaceholder { } }

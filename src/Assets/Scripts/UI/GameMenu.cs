@@ -2,7 +2,7 @@ using System;
 using Unity.Collections;
 using Unity.Services.Authentication;
 using Unity.Services.Multiplayer;
-using Unity.Services.QoS;
+using Unity.Services.Qos;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.InputSystem;
