@@ -45,18 +45,18 @@ namespace Torrinex
                 if (names.Contains(entry.file)) return;
                 state.files.Add(entry);
                 names.Add(entry.file);
-            }
 
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            var tmp = path + ".tmp";
-            File.WriteAllText(tmp, JsonUtility.ToJson(state));
-            if (File.Exists(path))
-            {
-                File.Replace(tmp, path, null);
-                return;
-            }
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                var tmp = path + ".tmp";
+                File.WriteAllText(tmp, JsonUtility.ToJson(state));
+                if (File.Exists(path))
+                {
+                    File.Replace(tmp, path, null);
+                    return;
+                }
 
-            File.Move(tmp, path);
+                File.Move(tmp, path);
+            }
         }
 
         public static string DefaultPath => Path.Combine(Application.persistentDataPath, LedgerFileName);
