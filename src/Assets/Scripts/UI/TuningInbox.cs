@@ -80,7 +80,7 @@ namespace Torrinex
             seen[folder] = stamp;
             var answered = Path.Combine(folder, ReceiptName);
             string answeredId = null;
-            try { if (File.Exists(answered)) answeredId = JsonUtility.FromJson<TuningReceipt>(File.ReadAllText(answered))?.id; }
+            try { if (File.Exists(answered)) { var receipt = JsonUtility.FromJson<TuningReceipt>(File.ReadAllText(answered)); if (receipt != null && receipt.applied) answeredId = receipt.id; } }
             catch (Exception) { }
             var reply = Apply(world, text, answeredId);
             if (reply == null) return;
@@ -91,7 +91,7 @@ namespace Torrinex
             File.Move(file, answered);
             }
 
-        // Validates the whole request, then applies it. Null when the request was already answered.
+        // Validates the whole request, then applies it. Null when the request was already applied.
         public static TuningReceipt Apply(Courtyard world, string json, string answeredId)
             {
             var receipt = new TuningReceipt { time = DateTimeOffset.UtcNow.ToString("o"), ruleset = Ruleset.SchemeOf(world.tuning).ToString() };
@@ -100,8 +100,8 @@ namespace Torrinex
             try { req = JsonUtility.FromJson<TuningRequest>(json); }
             catch (ArgumentException) { req = null; }
             if (req == null || string.IsNullOrEmpty(req.id)) { receipt.id = ""; return Fail(receipt, "request was not valid JSON of the known shape"); }
-            // A request is answered once: the tool re-sends a request that has failed, so the same
-            // file is routinely seen more than once, and an answer must not be rebuilt for it.
+            // A request is applied once: the tool re-sends a request that has failed, so the same
+            // file is routinely seen more than once; a failed one is answered again, an applied one is not.
             if (req.id == answeredId) return null;
             receipt.id = req.id; receipt.note = req.note ?? ""; receipt.labels = req.labels ?? Array.Empty<string>();
 
