@@ -295,9 +295,9 @@ namespace Torrinex
                 }
             }
             RoofVines(ribs, height, halfWidth, bottom, runningBayZ, roundCentres, ForestVineStyle);
+            Combine(ribs);
             foreach (Renderer part in ribs.GetComponentsInChildren<Renderer>())
                 part.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            Combine(ribs);
             canopy.Build("TorrinexForestCanopy", ribs, true);
             ribs.gameObject.AddComponent<ArenaDressing>();
             for (int bay = 1; bay < bays - 1; bay += 2)
