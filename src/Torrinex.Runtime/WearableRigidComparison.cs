@@ -221,7 +221,7 @@ namespace Torrinex
                     segment.transform.localRotation = Quaternion.FromToRotation(Vector3.up, local);
                     var collider = segment.AddComponent<CapsuleCollider>();
                     collider.direction = 1;
-                    collider.radius = recipe.radius + recipe.contactPadding;
+                    collider.radius = recipe != null ? recipe.radius + recipe.contactPadding : hanger.radius;
                     collider.height = local.magnitude + 2.0f * collider.radius;
                     collider.contactOffset = 0.002f;
                 }
