@@ -347,6 +347,8 @@ namespace Torrinex
             if (PlayFabAccount.Instance.PlayerId == owner && SpecialEntitlements.BeatDeveloper)
                 devVictoryAcknowledgement.Dismiss(owner);
             devVictoryEligibleAt = -1f;
+            CloseDialog();
+            OpenCollection();
         }
 
         static Font BookFont => bookFont != null ? bookFont
