@@ -91,7 +91,7 @@ namespace Torrinex
                     challengeDialog = false;
                     Navigate(MenuPage.CommunityChallenges, 0);
                 }, true);
-                DialogButton(panel, "Dismiss", "Keep playing; this page opens again for a new challenge.", 626f, 172f, 282f, delegate {
+                DialogButton(panel, "Watch", "Watch the challenge from here.", 626f, 172f, 282f, delegate {
                     CloseDialog();
                     challengeDialog = false;
                     WatchChallenge(feed, notice);
